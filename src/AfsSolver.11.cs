@@ -1,0 +1,6 @@
+namespace AdvancedSurfaceTools
+{
+    public static partial class AfsSolver
+    {
+    }
+}

@@ -1,0 +1,6 @@
+using SolidWorks.Interop.sldworks;
+using SolidWorks.Interop.swconst;
+
+namespace AdvancedSurfaceTools
+{
+}

@@ -1,0 +1,22 @@
+using System.Collections.Generic;
+using System.Linq;
+
+namespace AdvancedSurfaceTools
+{
+    /// <summary>
+    /// A closed area to cut a pattern into, plus the holes (pockets, cutouts) that must not be cut.
+    /// </summary>
+    public sealed class ReliefRegion
+    {
+        public Vec2[] Outer;
+        public List<Vec2[]> Holes = new List<Vec2[]>();
+        public double Depth = 1.0;
+        /// <summary>Average of the outer boundary's points</summary>
+        public Vec2 Centre
+        {
+            // A plain average of the outer points, not an area centroid, so crowded points pull it
+            // their way. Outer must be set and non-empty.
+            get { return new Vec2(Outer.Average(p => p.X), Outer.Average(p => p.Y)); }
+        }
+    }
+}

@@ -1,0 +1,286 @@
+/*
+ * Builds a two-sided thin shell from the pads' vertices, edges and faces plus a face beneath them,
+ * hands it to the SOLIDWORKS modeler as one boundary-representation body, and returns only its
+ * front faces as a sheet. Rim entities are shared by both sides while interior ones are doubled,
+ * so the front and the reversed back close on each other along the rim. Three ref timers
+ * accumulate the seconds spent building loops, building entities and importing. Every failure
+ * returns null with a reason in why. Curves and surfaces are parked in the shared _held list so
+ * they stay referenced through the kernel call.
+ */
+using SolidWorks.Interop.sldworks;
+using SolidWorks.Interop.swconst;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+
+namespace AdvancedSurfaceTools
+{
+    internal static partial class SkinBuilder
+    {
+        /// <summary>
+        /// Returns null with why set on any failure. faceCount becomes the number of front faces,
+        /// the between face included, once the loops are owned. The timers are added to rather than
+        /// reset, so callers can sum them over several calls.
+        /// </summary>
+        static Body2 HandOver(Modeler modeler, Picked pf, int faceIndex, Face2 piece,
+            List<PadGeo> pads, out int faceCount, ref double tLoops, ref double tObjects, ref double tImport, out string why)
+        {
+            why = null;
+            faceCount = 0;
+            var watch = Stopwatch.StartNew();
+            var held = _held;
+            pf.Fresh?.Invoke();
+            // A non-negative DevMaxPads narrows the pads to a window: for example, DevPadsFrom 3
+            // with DevMaxPads 2 keeps only the fourth and fifth pads.
+            if (DevMaxPads >= 0)
+                pads = pads.Skip(DevPadsFrom).Take(DevMaxPads).ToList();
+
+            var vs = new List<V>();
+            var es = new List<E>();
+            var fs = new List<F>();
+            // The face beneath the pads is tagged 1 + faceIndex, capped at 61: faceIndex 4 gives
+            // tag 5, and faceIndex 90 gives 61.
+            var between = new F { Surface = pf.Between, Role = "between", Tag = 1 + Math.Min(faceIndex, 60) };
+            foreach (var p in pads)
+            {
+                vs.AddRange(p.Vertices);
+                es.AddRange(p.Edges);
+                fs.AddRange(p.Faces);
+            }
+            // A pad's foot loop goes on the face it stands in only when that face is among the
+            // collected faces; otherwise the loop is added to the between face.
+            foreach (var p in pads)
+                if (p.Foot != null)
+                    (p.StandsIn != null && fs.Contains(p.StandsIn) ? p.StandsIn : between).Loops.Add(p.Foot);
+
+            var vAt = new Dictionary<(long, long, long), V>();
+            var eByKey = new Dictionary<string, E>();
+            if (!OwnLoops(modeler, piece, pf, between, vAt, eByKey, vs, es, out var whyOwn))
+            {
+                why = "a face's edges: " + whyOwn;
+                return null;
+            }
+            fs.Add(between);
+            faceCount = fs.Count;
+            // An edge used by fewer than two face loops lies on the rim, and its end vertices are
+            // rim vertices too. These flags decide below which entities are shared by front and
+            // back.
+            foreach (var e in eByKey.Values)
+                e.Boundary = e.Uses < 2;
+            foreach (var e in eByKey.Values.Where(e => e.Boundary))
+            {
+                if (e.A != null) e.A.Boundary = true;
+                if (e.B != null) e.B.Boundary = true;
+            }
+
+            // Everything up to here counts as loop time; the watch is restarted at each stage
+            // boundary.
+            tLoops += watch.Elapsed.TotalSeconds; watch.Restart();
+
+            // These are parallel lists for CreateBrepBody3. An entity's index in topo is its id.
+            // par, chi and sen hold parent-child links with a sense. Curves, surfaces and point
+            // data follow the order in which entities of their kind are created.
+            var topo = new List<int>();
+            var par = new List<int>();
+            var chi = new List<int>();
+            var sen = new List<int>();
+            var curves = new List<Curve>();
+            var cTol = new List<double>();
+            var param = new List<double>();
+            var surfs = new List<Surface>();
+            var fTol = new List<double>();
+
+            int NewEntity(swTopoEntity_e kind)
+            {
+                topo.Add((int)kind);
+                return topo.Count - 1;
+            }
+
+            void Link(int parent, int child, int sense)
+            {
+                par.Add(parent);
+                chi.Add(child);
+                sen.Add(sense);
+            }
+
+            // Entity 0 is the single shell that every face, front and back, is linked under.
+            int solid = NewEntity(swTopoEntity_e.swTopoShell);
+            foreach (var v in vs)
+            {
+                v.Front = NewEntity(swTopoEntity_e.swTopoVertex);
+                param.AddRange(v.P.ToArray()); fTol.Add(v.Tol);
+                // A rim vertex is one entity for both sides. An interior vertex gets a second
+                // entity at the same point for the back, and its point and tolerance are pushed
+                // again so the lists stay aligned with the entities.
+                if (v.Boundary) v.Back = v.Front;
+                else
+                {
+                    v.Back = NewEntity(swTopoEntity_e.swTopoVertex);
+                    param.AddRange(v.P.ToArray()); fTol.Add(v.Tol);
+                }
+            }
+            bool missingCurve = false;
+            foreach (var e in es)
+            {
+                // Each side asks for its own curve.
+                Curve curve = e.Curve(), other = null;
+                if (curve == null) { missingCurve = true; MissingCurve(e); break; }
+                e.Front = NewEntity(swTopoEntity_e.swTopoEdge);
+                curves.Add(curve); cTol.Add(e.Tol);
+                // Each edge entity is linked to its two end vertices on the same side, so back
+                // edges end at back vertices. Edges without end vertices get no links.
+                if (e.A != null) { Link(e.Front, e.A.Front, 0); Link(e.Front, e.B.Front, 0); }
+                if (e.Boundary) e.Back = e.Front;
+                else
+                {
+                    // An interior edge's back copy gets a second, separately made curve rather
+                    // than sharing the front's.
+                    other = e.Curve();
+                    if (other == null) { missingCurve = true; break; }
+                    e.Back = NewEntity(swTopoEntity_e.swTopoEdge);
+                    curves.Add(other); cTol.Add(e.Tol);
+                    if (e.A != null) { Link(e.Back, e.A.Back, 0); Link(e.Back, e.B.Back, 0); }
+                }
+            }
+            // A missing curve aborts the whole hand-over. The break above leaves the lists half
+            // filled, so nothing is passed on.
+            if (missingCurve)
+            {
+                why = "SOLIDWORKS made no curve for an edge" + _missingWhat;
+                return null;
+            }
+
+            var backIds = new HashSet<int>();
+            var tagOf = new Dictionary<int, int>();
+            var dumped = new Dictionary<int, string>();
+            // All front faces are created first, then all back faces over the same surfaces. Each
+            // face entity is followed by its own loop entities.
+            foreach (bool back in new[] { false, true })
+                foreach (var f in fs)
+                {
+                    var s = f.Surface(); if (s == null) { why = "SOLIDWORKS made no surface for a face"; return null; }
+                    int fc = NewEntity(swTopoEntity_e.swTopoFace);
+                    surfs.Add(s);
+                    Link(solid, fc, 0);
+                    // The entity index fc is later compared with GetFaceId on the returned body,
+                    // so the code relies on the kernel numbering faces by their entity index.
+                    // tagOf maps a front face's index to its tag, and backIds marks the backs.
+                    if (back) backIds.Add(fc); else tagOf[fc] = f.Tag;
+                    if (Dump) dumped[fc] = (back ? "back " : "front ") + f.Role + " loops " + string.Join(" | ", f.Loops.Select(l =>
+                        string.Join(",", l.Select(x => (back ? x.Item1.Back : x.Item1.Front) + (x.Item2 * (back ? -1 : 1) > 0 ? "+" : "-")))));
+                    foreach (var loop in f.Loops)
+                    {
+                        int l = NewEntity(swTopoEntity_e.swTopoLoop);
+                        Link(fc, l, 0);
+                        // The back copy walks each loop in reverse order, on back edges, with each
+                        // sense negated, so it faces the other way. For example, (e1,+1),(e2,-1)
+                        // becomes e2.Back with +1, then e1.Back with -1.
+                        if (!back)
+                            foreach (var (e, sign) in loop)
+                                Link(l, e.Front, sign);
+                        else
+                            for (int k = loop.Length - 1; k >= 0; k--)
+                                Link(l, loop[k].Item1.Back, -loop[k].Item2);
+                    }
+                }
+
+            // Kept in the shared list so the curve and surface objects stay reachable; the failure
+            // paths below also call GC.KeepAlive on it.
+            held.AddRange(curves);
+            held.AddRange(surfs);
+
+            tObjects += watch.Elapsed.TotalSeconds; watch.Restart();
+            Body2 body = null;
+            // The Repair flag is passed only when FollowWalls is set. A thrown error and a null
+            // body both fail, with the Unsound report appended.
+            try { body = modeler.CreateBrepBody3(2, topo.Count, topo.ToArray(), cTol.ToArray(),
+                                                        fTol.ToArray(), param.ToArray(), curves.ToArray(),
+                                                        new Surface[curves.Count], null, null, surfs.ToArray(),
+                                                        par.Count, par.ToArray(), chi.ToArray(), sen.ToArray(),
+                                                        FollowWalls ? Repair : 0) as Body2; }
+            catch (Exception ex)
+            { why = "the faces were not taken (" + ex.Message + ")" + Unsound(fs, pf, pads); GC.KeepAlive(held); return null; }
+            if (body == null)
+            { why = "the faces were not taken" + Unsound(fs, pf, pads); GC.KeepAlive(held); return null; }
+
+            // back0 holds every face of the body, front and back alike; a null GetFaces result is
+            // treated as empty.
+            var back0 = ((object[])body.GetFaces() ?? new object[0]).Cast<Face2>().ToList();
+            if (Dump)
+            {
+                // The handed-over counts include interior vertices and edges twice, once for each
+                // side.
+                int heldV = vs.Sum(v => v.Boundary ? 1 : 2), heldE = es.Sum(e => e.Boundary ? 1 : 2);
+                Log.Info("Relief", $"skin dump: handed over {heldV} vertices, {heldE} edges ({es.Count(e => e.Boundary)} on the rim), {2 * fs.Count} faces; came back: type {body.GetType()}, {body.GetVertexCount()} vertices, {body.GetEdgeCount()} edges, {back0.Count} faces; {Generator.FaultsAt(body)}");
+                try
+                {
+                    var ch = body.Check3;
+                    // At most four faults from Check3 are read, and faults on entities other than
+                    // faces are skipped.
+                    for (int i = 0; ch != null && i < Math.Min(4, ch.Count); i++)
+                        if (ch.get_Entity2(i) is Face2 fback)
+                        {
+                            var s = fback.GetSurface() as Surface;
+                            var rows = new List<string>();
+                            foreach (Edge ed in fback.GetEdges() as object[] ?? new object[0])
+                            {
+                                var cp = ed.GetCurveParams3();
+                                var c = ed.GetCurve() as Curve;
+                                double dev = 0;
+                                // Nine evenly spaced parameters from UMin to UMax are evaluated on
+                                // the edge curve, and the largest distance to the face's surface
+                                // is logged in nanometres. The span is scaled by 1000 into
+                                // millimetres, with -1 marking a missing end vertex.
+                                for (int k = 0; k <= 8; k++)
+                                {
+                                    var pt = c.Evaluate2(cp.UMinValue + (cp.UMaxValue - cp.UMinValue) * k / 8.0, 0) as double[];
+                                    if (pt != null && s.GetClosestPointOn(pt[0], pt[1], pt[2]) is double[] q) dev = Math.Max(dev, Dist(pt, q));
+                                }
+                                var ps = (ed.GetStartVertex() as Vertex)?.GetPoint() as double[];
+                                var pe = (ed.GetEndVertex() as Vertex)?.GetPoint() as double[];
+                                double span = ps != null && pe != null ? Dist(ps, pe) * 1000 : -1;
+                                double tolerance = 0;
+                                rows.Add($"edge {ed.GetID()} (curve kind {c.Identity()}, ends {span:0.###} mm apart, tolerant {ed.IsTolerant(ref tolerance)}): {dev * 1e9:0.##} nm off");
+                            }
+                            Log.Info("Relief", $"skin dump: faulty face {fback.GetFaceId()} ({(dumped.TryGetValue(fback.GetFaceId(), out var d) ? d : "?")}), code {ch.get_ErrorCode(i)}, surface kind {s.Identity()}: {string.Join("; ", rows)}");
+                        }
+                }
+                catch (Exception ex) { Log.Info("Relief", $"skin dump: the faulty faces were not read: {ex.Message}"); }
+            }
+            // The fronts are the faces whose id is not a back id. Their count must equal the
+            // number of front faces handed over.
+            var fronts = back0.Where(f => !backIds.Contains(f.GetFaceId())).ToArray();
+            if (fronts.Length != fs.Count)
+            { why = $"the faces came back as {fronts.Length} of {fs.Count}"; GC.KeepAlive(held); return null; }
+
+            // The fault report is taken now because body is reassigned to the sheet on the next
+            // line.
+            var faultReport = Dump ? $"type {body.GetType()}, {back0.Count} faces, {body.GetEdgeCount()} edges, {Generator.FaultsAt(body)}" : null;
+            body = (Body2)modeler.CreateSheetFromFaces(fronts);
+            if (body == null || body.GetFaceCount() != fs.Count)
+            { why = $"the front faces could not be copied as one sheet ({body?.GetFaceCount()} of {fs.Count} faces)"; GC.KeepAlive(held); return null; }
+            if (Dump)
+            {
+                Log.Info("Relief", $"skin dump: the fronts as a sheet: {body.GetFaceCount()} faces, {body.GetEdgeCount()} edges, {Generator.FaultsAt(body)} (the body they came from: {faultReport})");
+                DumpFaults(body, "the fronts as a sheet");
+            }
+            var shFaces = ((object[])body.GetFaces() ?? new object[0]).Cast<Face2>().ToList();
+            // Tags are carried over only when every sheet face still has a front entity index as
+            // its id and no id repeats; otherwise every face id is set to 0.
+            bool faceIdsKept = TagFaces && shFaces.All(f => tagOf.ContainsKey(f.GetFaceId())) &&
+                shFaces.Select(f => f.GetFaceId()).Distinct().Count() == shFaces.Count;
+            // _tagsLostSaid makes this note appear once, not on every call.
+            if (TagFaces && !faceIdsKept && !_tagsLostSaid)
+            {
+                _tagsLostSaid = true;
+                Log.Info("Relief", "skin: the sheet copied from the hand-over did not keep its faces' numbers — tagged later, face by face");
+            }
+            foreach (var f in shFaces)
+                f.SetFaceId(faceIdsKept ? tagOf[f.GetFaceId()] : 0);
+            // Import time covers the kernel call, the fault dump, the sheet copy and the tagging.
+            tImport += watch.Elapsed.TotalSeconds;
+            return body;
+        }
+    }
+}
