@@ -1,0 +1,7 @@
+/* Approx: the static class GeoBuilder.18.cs imports with `using static`; nothing in it is called unqualified there yet. */
+namespace AdvancedSurfaceTools
+{
+    public static class Approx
+    {
+    }
+}
