@@ -698,10 +698,4 @@ namespace AdvancedSurfaceTools
                                     + e.Third * ((double)n * n / ((n - 1.0) * (n - 2)) * leg * leg * leg));
         }
     }
-
-    public enum BlendLegs
-    {
-        Rule,           // legs from the leg rule
-        Even            // legs searched for the most even change of curvature
-    }
 }
