@@ -92,7 +92,7 @@ namespace AdvancedSurfaceTools
             // A Relations curve outside a 2D sketch is capped at Curvature. Example: Torsion asked
             // of a Relations curve in a 3D sketch gives Curvature's order. The same request on an
             // Exact curve, or in a 2D sketch, keeps Torsion's order.
-            if (Kind == BlendCurveKind.Relations && !sketch2D)
+            if (Kind == BlendCurveKind.Held && !sketch2D)
                 order = System.Math.Min(order, (int)BlendCurveContinuity.Curvature);
             return order;
         }
@@ -104,7 +104,7 @@ namespace AdvancedSurfaceTools
             // If either end is above tangency, an Exact curve takes its own Legs setting and a
             // Relations curve takes Even. Example: the start is Curvature and the end is Tangency;
             // an Exact curve with Legs Rule returns Rule, and a Relations curve returns Even.
-            if (orderStart > (int)BlendCurveContinuity.Tangency || orderEnd > (int)BlendCurveContinuity.Tangency)
+            if (orderStart > (int)BlendCurveContinuity.Tangent || orderEnd > (int)BlendCurveContinuity.Tangent)
                 return Kind == BlendCurveKind.Exact ? Legs : BlendLegs.Even;
             // Both ends are at tangency or below, so the leg rule applies whatever Kind or Legs
             // say.

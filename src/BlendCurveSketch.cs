@@ -1374,4 +1374,33 @@ namespace AdvancedSurfaceTools
         /// </summary>
         private struct WriteContext { public SketchRelationManager rm; public List<string> notes; public BlendCurveWritten w; public Sketch sketch; public ModelDoc2 doc; public SketchManager sm; }
     }
+
+    internal static partial class BlendCurveSketch2D
+    {
+        /// <summary>
+        /// The first and second end of a line, an arc or a spline as sketch points; null for a closed
+        /// curve (a circle, a closed spline), which has no ends, and for other kinds of segment.
+        /// </summary>
+        internal static (SketchPoint, SketchPoint)? EndPoints(SketchSegment s)
+        {
+            SketchPoint a = null, b = null;
+            switch ((swSketchSegments_e)((ISketchSegment)s).GetType())
+            {
+                case swSketchSegments_e.swSketchLINE:
+                    a = ((SketchLine)s).GetStartPoint2() as SketchPoint; b = ((SketchLine)s).GetEndPoint2() as SketchPoint;
+                    break;
+                case swSketchSegments_e.swSketchARC:
+                    if (((SketchArc)s).IsCircle() != 0) return null;
+                    a = ((SketchArc)s).GetStartPoint2() as SketchPoint; b = ((SketchArc)s).GetEndPoint2() as SketchPoint;
+                    break;
+                case swSketchSegments_e.swSketchSPLINE:
+                    var points = ((SketchSpline)s).GetPoints2() as object[];
+                    if (points == null || points.Length < 2) return null;
+                    a = points[0] as SketchPoint; b = points[points.Length - 1] as SketchPoint;
+                    break;
+            }
+            if (a == null || b == null || (Pos(a) - Pos(b)).Length < 1e-12) return null;
+            return (a, b);
+        }
+    }
 }

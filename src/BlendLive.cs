@@ -27,6 +27,41 @@ namespace AdvancedSurfaceTools
         internal static int Updates;
         internal static string LastUpdate { get; private set; }
 
+        /// <summary>
+        /// Follows the sketch solves of the active part and of every part made active later.
+        /// </summary>
+        internal static void Attach(SldWorks app)
+        {
+            _app = app;
+            app.ActiveModelDocChangeNotify += OnActiveDoc;
+            OnActiveDoc();
+        }
+
+        internal static void Detach()
+        {
+            if (_app != null)
+                try { _app.ActiveModelDocChangeNotify -= OnActiveDoc; } catch (Exception) { }
+            foreach (PartDoc part in Hooked)
+                try { part.SketchSolveNotify -= OnSolve; } catch (Exception) { }
+            Hooked.Clear();
+            _timer?.Stop();
+            _timer?.Dispose();
+            _timer = null;
+            _pending = null;
+            _app = null;
+        }
+
+        private static int OnActiveDoc()
+        {
+            try
+            {
+                if (_app?.ActiveDoc is PartDoc part && Hooked.Add(part))
+                    part.SketchSolveNotify += OnSolve;
+            }
+            catch (Exception ex) { Log.Warn("Blend", "live blend", ex); }
+            return 0;
+        }
+
         private static int OnSolve(string featName)
         {
             Solves++;
@@ -104,7 +139,7 @@ namespace AdvancedSurfaceTools
                 var outputs = BlendSketch.Outputs(by, b);
                 // A blend whose output is not intact is left alone; if it never had an output
                 // hash, it is removed from the store.
-                if (outputs != BlendSketch.Survival.Intact) { refused++; if (b.OutputHash == null) { store.Blends.Remove(b); dirty = true; } continue; }
+                if (outputs != BlendSketch.OutputState.Intact) { refused++; if (b.OutputHash == null) { store.Blends.Remove(b); dirty = true; } continue; }
                 if (b.OutputHash == null) { b.OutputHash = BlendSketch.OutputHash(BlendSketch.Find(by, b.Output)); dirty = true; }
                 var A = BlendSketch.Find(by, b.Start);
                 var Z = BlendSketch.Find(by, b.End);

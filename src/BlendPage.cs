@@ -238,7 +238,7 @@ namespace AdvancedSurfaceTools
         if (!letGoCache.TryGetValue(d, out state)) letGoCache[d] = state = BlendSketch.Outputs(byRef, d);
         // One segment of a blend that no longer holds its in-betweens is enough to set letGo; that
         // blend is never returned, even if other selected segments also belong to it.
-        if (state != BlendSketch.OutputState.EditableHeld) letGo = true;
+        if (state != BlendSketch.OutputState.Intact) letGo = true;
         else if (!owners.Contains(d)) owners.Add(d);
       }
       return owners;

@@ -403,7 +403,7 @@ namespace AdvancedSurfaceTools
             {
                 var p = _anchors[i];
                 var q = _anchors[i + 1];
-                var piece = new BlendMorph.OutPiece { Kind = _straight[i] ? BlendKind.Line : BlendKind.Spline,
+                var piece = new BlendMorph.OutPiece { Kind = _straight[i] ? BlendKind.Line : BlendKind.Curve,
                     KinkBefore = _kink[i] };
                 if (_straight[i])
                     piece.Points.AddRange (new[] { P (p.A, p.B), P (q.A, q.B) });

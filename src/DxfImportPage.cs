@@ -1039,7 +1039,7 @@ namespace AdvancedSurfaceTools
             var shift = new Vec2(0, 0);
             // The bounds are taken from 17 points along each entity, at steps of 1/16 from 0 to 1,
             // so arcs and splines count their curve and not only their ends.
-            if (Settings.Position == DxfPosition.Centred)
+            if (Settings.Position == DxfPosition.CentredOnOrigin)
             {
                 double minx = double.MaxValue, miny = double.MaxValue, maxx = double.MinValue, maxy = double.MinValue;
                 foreach (var e in _result.Entities)

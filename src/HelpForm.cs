@@ -12,6 +12,7 @@ namespace AdvancedSurfaceTools
         internal const string DocsBase = "https://www.vellerel.com/docs/";
         internal const string TutorialsUrl = "https://www.vellerel.com/tutorials";
         internal const string SupportEmail = "support@vellerel.com";
+        internal const string DownloadPage = "https://www.vellerel.com/download";
 
         // the installed version, three parts
         internal static string Version => typeof(SupportLinks).Assembly.GetName().Version.ToString(3);
@@ -78,6 +79,13 @@ namespace AdvancedSurfaceTools
                 MessageBox.Show("Could not open " + url + ":\n" + ex.Message, "VelleRel Suite",
                     MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
+        }
+
+        // the host's main window as a dialog owner; null (no owner) when it has none
+        internal static IWin32Window MainWindow(SldWorks app)
+        {
+            IntPtr main = Process.GetCurrentProcess().MainWindowHandle;
+            return main == IntPtr.Zero ? null : new Owner(main);
         }
 
         // a window handle as a dialog owner
@@ -150,7 +158,7 @@ namespace AdvancedSurfaceTools
                 var download = new Button { Text = "Download update", AutoSize = true };
                 // Falls back to the general download page when the update carries no download
                 // link.
-                download.Click += (_, __) => SupportLinks.OpenUrl(info.Download ?? "https://www.vellerel.com/download");
+                download.Click += (_, __) => SupportLinks.OpenUrl(info.Download ?? SupportLinks.DownloadPage);
                 row.Controls.Add(download);
                 layout.Controls.Add(row);
             }

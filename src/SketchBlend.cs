@@ -81,7 +81,7 @@ namespace AdvancedSurfaceTools
             // themselves) are never produced. By distance, for example, a largest gap of 10 with
             // Distance 3 gives ceil(3.33) - 1 = 3 steps, 2.5 apart. Distance is floored at 1e-3 so
             // the division stays finite.
-            int n = s.Spacing == BlendSpacing.ByCount
+            int n = s.Spacing == BlendSpacing.Steps
                 ? Math.Max(0, s.Steps)
                 : Math.Max(0, (int)Math.Ceiling(pairs.Max(p => p.MaxGap()) / Math.Max(1e-3, s.Distance)) - 1);
             // The cap applies to both modes, so a tiny Distance can give at most MaxSteps steps.

@@ -147,7 +147,7 @@ namespace AdvancedSurfaceTools
             // bounds, never below 1e-7 mm; a 500 mm drawing gives 0.001 mm.
             double barrier = Math.Max(Math.Max(SketchClean.Size(drawing.Entities), bezierPieces.Count == 0 ? 0.0 : Math.Max(maxX - minX, maxY - minY)) * 2e-6, 1e-7);
             foreach (double[][] knots in bezierPieces)
-                drawing.Entities.Add(DxfReader.SamplePiece(knots, barrier));
+                drawing.Entities.Add(DxfReader.SamplePiece(knots, barrier, null));
             return drawing;
         }
 

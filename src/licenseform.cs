@@ -27,6 +27,14 @@ namespace AdvancedSurfaceTools
         private readonly TextBox _key = new TextBox();
         private readonly Button _activate = new Button(), _check = new Button(), _close = new Button();
 
+        /// <summary>Shows the dialog modally over the host's window, with an optional reason on top and the
+        /// module a tool is waiting for in bold.</summary>
+        internal static void Show(SldWorks app, string reason = null, LicenseModule? wanted = null)
+        {
+            using (var form = new LicenseForm(app, reason, wanted))
+                form.ShowDialog(SupportLinks.MainWindow(app));
+        }
+
         private LicenseForm(SldWorks app, string reason, LicenseModule? wanted)
         {
             _app = app;
