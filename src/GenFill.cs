@@ -14,7 +14,7 @@ namespace AdvancedSurfaceTools
         public GenFill() { Rotation = PointRotation.Fixed; }
         [Browsable(false)]
         public override bool HasCurves => false;
-        internal override IEnumerable<(Vec2[] pts, bool closed)> Curves(CreaseFrame f)
+        internal override IEnumerable<(Vec2[] Pts, bool Closed)> Curves(CreaseFrame f)
         { yield break; }
 
         internal override IEnumerable<GenPoint> Points(CreaseFrame f)

@@ -36,7 +36,7 @@ namespace AdvancedSurfaceTools
         CreaseHelix Helix => new CreaseHelix { Name = Name, Count = Count, Angle = Angle,
             LeftHanded = LeftHanded, Shift = Shift };
 
-        internal override IEnumerable<(Vec2[] pts, bool closed)> Curves(CreaseFrame f) => Helix.Curves(f);
+        internal override IEnumerable<(Vec2[] Pts, bool Closed)> Curves(CreaseFrame f) => Helix.Curves(f);
 
         internal override IEnumerable<GenPoint> Points(CreaseFrame f)
         {

@@ -32,7 +32,7 @@ namespace AdvancedSurfaceTools
         /// <summary>
         /// Each call builds a fresh CreaseLines from the current settings and takes its curves.
         /// </summary>
-        internal override IEnumerable<(Vec2[] pts, bool closed)> Curves(CreaseFrame f) =>
+        internal override IEnumerable<(Vec2[] Pts, bool Closed)> Curves(CreaseFrame f) =>
             new CreaseLines { Name = Name, Spacing = LineSpacing, Angle = Direction, Shift = Shift,
                 Amplitude = Amplitude, Wavelength = Wavelength, Phase = Phase, PhaseStep = PhaseStep }.Curves(f);
     }

@@ -27,7 +27,7 @@ namespace AdvancedSurfaceTools
         /// </summary>
         internal override double RowOf(Vec2[] pts, int index, CreaseFrame f) =>
             f.Outline == null ? index : Math.Round(f.Outline.DistanceToEdge(pts[pts.Length / 2], 1e6) / Math.Max(0.001, RowSpacing) * 4) / 4;
-        internal override IEnumerable<(Vec2[] pts, bool closed)> Curves(CreaseFrame f) =>
+        internal override IEnumerable<(Vec2[] Pts, bool Closed)> Curves(CreaseFrame f) =>
             new CreaseOffsets { Name = Name, Spacing = RowSpacing, First = First, Count = Count, Resolution = Resolution }.Curves(f);
     }
 }

@@ -47,7 +47,7 @@ namespace AdvancedSurfaceTools
             return double.IsNaN(v) ? index : Math.Round((v - Level) / Math.Max(1e-9, Step));
         }
 
-        internal override IEnumerable<(Vec2[] pts, bool closed)> Curves(CreaseFrame f)
+        internal override IEnumerable<(Vec2[] Pts, bool Closed)> Curves(CreaseFrame f)
         {
             // A step of zero or less would give an unbounded number of levels, so no curves are
             // made.

@@ -43,7 +43,7 @@ namespace AdvancedSurfaceTools
         /// Each sketch curve is a flat array of x, y pairs, so four numbers make two points, the
         /// least a curve can have; an odd trailing number is dropped.
         /// </summary>
-        internal override IEnumerable<(Vec2[] pts, bool closed)> Curves(CreaseFrame f)
+        internal override IEnumerable<(Vec2[] Pts, bool Closed)> Curves(CreaseFrame f)
         {
             // Rotation turns the sketch about its own origin, then it moves
             // by the offset.

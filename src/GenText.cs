@@ -86,7 +86,7 @@ namespace AdvancedSurfaceTools
         [Category(T), DisplayName("Centre Y (mm)")] public double Y { get; set; }
         [Category(T), DisplayName("Angle (°)")] public double TextAngle { get; set; }
 
-        internal override IEnumerable<(Vec2[] pts, bool closed)> Curves(CreaseFrame f)
+        internal override IEnumerable<(Vec2[] Pts, bool Closed)> Curves(CreaseFrame f)
         {
             // Empty while the text is blank.
             if (string.IsNullOrEmpty(Text) || Height <= 0) yield break;

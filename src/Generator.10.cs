@@ -108,10 +108,6 @@ namespace AdvancedSurfaceTools
             return n;
         }
 
-        // whether two axis-aligned boxes overlap
-        private static bool Overlaps(double[] a, double[] b) =>
-            a[0] <= b[3] && b[0] <= a[3] && a[1] <= b[4] && b[1] <= a[4] && a[2] <= b[5] && b[2] <= a[5];
-
         /// <summary>
         /// A MaxShapes of zero or less means no limit; otherwise the first MaxShapes shapes are
         /// kept in their given order, and the result is flagged as having hit the limit.

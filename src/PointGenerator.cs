@@ -128,7 +128,7 @@ namespace AdvancedSurfaceTools
         /// Each curve is a polyline in the frame's 2D coordinates; closed means a segment also runs
         /// from its last point back to its first.
         /// </summary>
-        internal abstract IEnumerable<(Vec2[] pts, bool closed)> Curves(CreaseFrame f);
+        internal abstract IEnumerable<(Vec2[] Pts, bool Closed)> Curves(CreaseFrame f);
 
         [Category("5 Body"), DisplayName("Body"),
          Description("Mode = Body: AsSet = the body of the Body group; else this generator's own " +

@@ -24,7 +24,7 @@ namespace AdvancedSurfaceTools
 
         public GenFlow() => Spacing = 5;
 
-        internal override IEnumerable<(Vec2[] pts, bool closed)> Curves(CreaseFrame f)
+        internal override IEnumerable<(Vec2[] Pts, bool Closed)> Curves(CreaseFrame f)
         {
             GeoExpression e;
             try { e = GeoExpression.Compile(Direction, new[] { "x", "y", "L" }); }

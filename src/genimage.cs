@@ -117,7 +117,7 @@ namespace AdvancedSurfaceTools
 
         public override bool ScaleBy(double k) { Width = Math.Round(Width * k, 2); return true; }
 
-        internal override IEnumerable<(Vec2[] pts, bool closed)> Curves(CreaseFrame f)
+        internal override IEnumerable<(Vec2[] Pts, bool Closed)> Curves(CreaseFrame f)
         {
             if (_png == null) yield break;
             double hw = Width / 2, hh = Field().HeightMm / 2;
