@@ -3,7 +3,8 @@
  * outline and makes it run counter-clockwise. It maps the outline onto the faces, pushed along
  * their normals by the shift, and then builds a patch: either the face's own offset surface or a
  * B-spline fitted through a grid of face samples. It trims the patch by curves made from the
- * outline and thickens it, keeping the side whose volume matches the requested direction. Stage
+ * outline and thickens it, keeping the side whose box centre lies the requested way along the
+ * outline's normal. Stage
  * times accumulate in ReliefSeconds, which ReliefTimes and Timed share. The remaining helpers map
  * lines, find recorded faces on a body copy and compare volumes against stored references.
  */
@@ -20,7 +21,7 @@ namespace AdvancedSurfaceTools
     {
         /// <summary>
         /// Returns null with a reason in why on every refusal. The form flags select the layout:
-        /// bit 4 splits the outline at corners, bit 1 opens it at its sharpest bend, bit 2 cuts it
+        /// bit 4 splits the outline at corners, bit 1 opens it on its longest edge, bit 2 cuts it
         /// into two halves, and bit 32 uses the face's own surface. With both set, one two-sided
         /// thicken is returned unchecked.
         /// </summary>
@@ -71,11 +72,11 @@ namespace AdvancedSurfaceTools
                 else sharp.Clear();
             }
 
-            // The loop is opened halfway along the segment that follows its sharpest bend.
+            // The loop is opened halfway along its longest edge.
             if ((form & 1) != 0 && loop.Length > 3)
             {
-                // Picks the index that Bend ranks highest. The new loop starts at the midpoint
-                // after it and so gains one point.
+                // Picks the edge that Bend (its length) ranks highest. The new loop starts at that
+                // edge's midpoint and so gains one point.
                 int c0 = Enumerable.Range(0, loop.Length).OrderByDescending(i => Bend(loop, i)).First();
                 var c1 = loop[c0] + (loop[(c0 + 1) % loop.Length] - loop[c0]) * 0.5;
                 loop = new[] { c1 }.Concat(loop.Skip(c0 + 1)).Concat(loop.Take(c0 + 1)).ToArray();
@@ -111,6 +112,11 @@ namespace AdvancedSurfaceTools
                 return null;
             }
             var normal = (centre * (1.0 / found)).Normalized();
+            // Length of edge i of the closed loop.
+            static double Bend(Vec2[] l, int i) => (l[(i + 1) % l.Length] - l[i]).Length;
+            // Height of a body's box centre along the outline's mean normal; NaN without a body or box.
+            double VolumeOrNaN(Body2 b) => b?.GetBodyBox() is double[] box && box.Length >= 6
+                ? new Vec3((box[0] + box[3]) / 2, (box[1] + box[4]) / 2, (box[2] + box[5]) / 2).Dot(normal) : double.NaN;
 
             // The face's own surface, offset, used as the patch when the whole outline lies on one face.
             Func<Surface> exact = null;
@@ -325,8 +331,8 @@ namespace AdvancedSurfaceTools
                     why = "SOLIDWORKS could thicken it to the other side only";
                     return null;
                 }
-                // Both sides were measurable. The outward side's volume is larger than the other's,
-                // so comparing the two says which of them was asked for.
+                // Both sides were measurable. The outward side's box centre lies higher along the
+                // normal than the other's, so comparing the two says which of them was asked for.
                 return vOut > vIn == outward ? outSide : inSide;
             }
             finally
@@ -470,6 +476,32 @@ namespace AdvancedSurfaceTools
             // ref. A result shorter than three values reads as null.
             if (!l.asked) { l.asked = true; l.point = c.f.GetClosestPointOn(l.centre.X, l.centre.Y, l.centre.Z) as double[]; }
             return l.point == null || l.point.Length < 3 ? null : l.point;
+        }
+
+        // The state the helpers above share by ref.
+        private struct EmitState
+        {
+            public SurfaceMapper mapper;
+            public List<(IList<Vec3>, bool)> lines;
+        }
+        private struct Scratch
+        {
+            public Body2 target;
+            public List<(double[] Box, double Area)> boxes;
+            public SurfaceMapper mapper;
+            public bool solid;
+            public double volume0, volumeBefore, volumeSeen;
+            public int faults0;
+        }
+        private struct Confirm
+        {
+            public Face2 f;
+        }
+        private struct LineConfirm
+        {
+            public bool asked;
+            public double[] point;
+            public Vec3 centre;
         }
     }
 }

@@ -797,5 +797,44 @@ namespace AdvancedSurfaceTools
                 return size;
             }
         }
+
+        /// <summary>One replay's passes over the applied tools, with the tools it has dropped.</summary>
+        private sealed class ReplayPass
+        {
+            public ReliefReplay replay;
+            public HashSet<int> dropped;
+
+            /// <summary>
+            /// Applies tools from..to-1 that are not dropped, each checked by Hurt. A tool whose
+            /// boolean fails or hurts the body is tried in another form; where none takes, its
+            /// index goes into fault.bad and the pass stops.
+            /// </summary>
+            internal Body2 ApplyFrom(Body2 current, int from, int to, ref ReplayFault fault)
+            {
+                for (int x = from; x < to && fault.bad < 0; x++)
+                {
+                    replay.ct.ThrowIfCancellationRequested();
+                    if (dropped.Contains(x)) continue;
+                    Body2 before = (Body2)current.Copy2(false);
+                    Body2 next = BodyWriter.Apply(current, (Body2)replay.applied[x].Item1.Copy2(false), replay.op, out _);
+                    string hurt = next == null ? "the boolean failed" : replay.Hurt(next);
+                    if (hurt == null) { current = next; continue; }
+                    replay.lastHurt = hurt;
+                    replay.Mark(string.Format("checked replay: tool {0} (region {1}) — {2}", x, replay.applied[x].Item3, hurt));
+                    if (replay.TryOtherForm(x, before, out Body2 other)) current = other;
+                    else { fault.bad = x; current = before; }
+                }
+                return current;
+            }
+
+            /// <summary>The applied entry at index i stays unless it was dropped.</summary>
+            internal bool IsKept((Body2, BodyPlacement?, int, int) entry, int i) => !dropped.Contains(i);
+        }
+
+        /// <summary>The tool a replay pass stopped at; -1 for none.</summary>
+        private struct ReplayFault
+        {
+            public int bad;
+        }
     }
 }

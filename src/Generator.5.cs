@@ -73,6 +73,16 @@ namespace AdvancedSurfaceTools
             bool solid = target.GetType() == (int)swBodyType_e.swSolidBody;
             int faults0 = target.Check2();
             double volumeBefore = volume0, volumeSeen = double.NaN;
+            // Each pass's base and damage checks: the helpers of Generator.11.cs over this split's
+            // target, face boxes and volumes.
+            Scratch Pad(List<(double[] Box, double Area)> b, bool so, int f0, double v0, double vb, double vs) =>
+                new Scratch { target = target, boxes = b, mapper = mapper, solid = so, faults0 = f0, volume0 = v0, volumeBefore = vb, volumeSeen = vs };
+            (Body2, List<(Surface, List<Face2>)>) PrepareBase(Modeler m, List<(double[] Box, double Area)> b, GenerateResult r)
+            { var sc = Pad(b, solid, faults0, volume0, volumeBefore, volumeSeen); return ownBody(ref sc); }
+            string DiagnoseSplitBody(Body2 copy, bool perStep, ref bool so, ref int f0, ref double vs, ref double vb, double v0)
+            { var sc = Pad(boxes, so, f0, v0, vb, vs); string why = damage(copy, perStep, ref sc); vs = sc.volumeSeen; vb = sc.volumeBefore; return why; }
+            string CheckSplitBody(Body2 copy, ref bool so, ref int f0, ref double vs, ref double vb, double v0)
+            { var sc = Pad(boxes, so, f0, v0, vb, vs); string why = damage(copy, ref sc); vs = sc.volumeSeen; vb = sc.volumeBefore; return why; }
 
             // placed, cutIndex, loose, extend, restarts, reworkSpent and degrade survive restarts;
             // everything reset inside the loop does not.

@@ -234,7 +234,7 @@ namespace AdvancedSurfaceTools
             {
                 // Failing here stops the run before the shadow is worked out.
                 if (s.Pulls == null || s.Pulls.Count == 0) throw new InvalidOperationException("Along a pull direction: no plane is picked. Pick a reference plane in the Pull direction group (its normal is the direction).");
-                var run = new PullRun { Shadow = ShadowOf(target) };
+                var run = new PullRun { Shadow = PullPlanes.Shadow(target) };
                 return run;
             }
             /// <summary>

@@ -375,7 +375,7 @@ namespace AdvancedSurfaceTools
             if (s.MakesRelief && s.ShapesTo == ShapeOutput.Emboss && target.GetType() == (int)swBodyType_e.swSheetBody)
                 throw new InvalidOperationException("An emboss needs a solid (a surface body cannot be added to). Use Deboss (holes) or a 3D sketch.");
             if (s.MakesRelief) return;   // relief tools combine as the settings say, solid or surface
-            if (s.Combine == CombineAs.Add && target.GetType() == (int)swBodyType_e.swSheetBody)
+            if (s.Combine == BodyCombine.Add && target.GetType() == (int)swBodyType_e.swSheetBody)
                 throw new InvalidOperationException("Bodies cannot be added to a surface body. Use Cut (holes) or Separate bodies.");
         }
 
