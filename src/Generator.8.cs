@@ -556,7 +556,9 @@ namespace AdvancedSurfaceTools
 			double reach = depth + rise + 0.0003;
 			double area = Math.Abs(area2) / 2d * 1e-6;
 			double expect = area * 2d * reach;
-			Body2 Tool(bool firstWay, bool withSides) => PrismBody(modeler, math, o, n, x, onPlane, sides, reach, expect, firstWay, withSides);
+			var prism = new PrismFrame { Modeler = modeler, Math = math, Origin = o, Normal = n, XAxis = x, Outline = onPlane, Sides = sides, Reach = reach, Expected = expect };
+			// The first way thickens the sheet both ways, the other extrudes it one way.
+			Body2 Tool(bool firstWay, bool withSides) => TryPrism(firstWay, withSides, prism);
 
 			// path records which attempt built the tool: 0 and 1 with sides in either direction, 2
 			// and 3 without sides, and 4 when no tool was made. Falling back to side-less attempts

@@ -130,6 +130,10 @@ namespace AdvancedSurfaceTools
             return frame.Modeler.ThickenSheet(sheet, frame.Reach, (int)swThickenDirection_e.swThickenDirection_Both);
         }
 
+        /// <summary>A B-spline curve through the points moved by <paramref name="shift"/>.</summary>
+        static Curve CurveThrough(IEnumerable<Vec3> pts, Vec3 shift, PrismFrame frame) =>
+            GeoBuilder.CurveThrough(frame.Modeler, pts.SelectMany(p => (p + shift).ToArray()).ToArray());
+
         /// <summary>A valid solid whose volume lies between half and twice the expected one.</summary>
         static bool IsPlausibleSolid(Body2 body, PrismFrame frame)
         {
@@ -192,6 +196,8 @@ namespace AdvancedSurfaceTools
             /// </summary>
             long _lastMs = long.MinValue / 2;
             public ProgressThrottle(IProgress<GenerateProgress> target) { _target = target; }
+            /// <summary>A phase with no count.</summary>
+            public void Send(string phase) => Send(phase, 0, 0);
             public void Send(string phase, int done, int total)
             {
                 if (_target == null) return;

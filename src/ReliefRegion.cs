@@ -11,6 +11,8 @@ namespace AdvancedSurfaceTools
         public Vec2[] Outer;
         public List<Vec2[]> Holes = new List<Vec2[]>();
         public double Depth = 1.0;
+        /// <summary>Which way the region's shape goes from the faces.</summary>
+        public BandSign Band;
         /// <summary>Average of the outer boundary's points</summary>
         public Vec2 Centre
         {
@@ -18,5 +20,10 @@ namespace AdvancedSurfaceTools
             // their way. Outer must be set and non-empty.
             get { return new Vec2(Outer.Average(p => p.X), Outer.Average(p => p.Y)); }
         }
+    }
+
+    public enum BandSign
+    {
+        Up,
     }
 }
