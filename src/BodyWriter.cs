@@ -883,6 +883,9 @@ namespace AdvancedSurfaceTools
             ? ((object[])b.GetFaces() ?? Array.Empty<object>()).Cast<Face2>().Sum(f => f.GetArea())
             : (b.GetMassProperties(1.0) as double[])?[3] ?? 0;
 
+        /// <summary>The largest of the pieces a boolean gave, by <see cref="Size"/>.</summary>
+        internal static Body2 Largest(IEnumerable<Body2> bodies) => bodies.OrderByDescending(Size).First();
+
         // A face's area rounded to whole square microns.
         internal static double Area(Face2 f) => Math.Round(f.GetArea() * 1e12);
 

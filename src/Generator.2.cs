@@ -417,5 +417,66 @@ namespace AdvancedSurfaceTools
             result.WriteSeconds = result.Seconds - result.MapSeconds;
             return built.Body;
         }
+
+        /// <summary>
+        /// A region as the pull check sees it: about 24 points of its outline on the faces, with
+        /// their normals, and its middle; null where fewer than three outline points lie on them.
+        /// </summary>
+        static PullShape PullShapeOf(SurfaceMapper mapper, ReliefRegion region, double height, bool emboss)
+        {
+            int step = Math.Max(1, region.Outer.Length / 24);
+            var spots = region.Outer.Where((_, i) => i % step == 0).Select(p => mapper.Frame(p))
+                .Where(f => f != null).Select(f => f.Value).ToList();
+            if (spots.Count < 3) return null;
+            // The middle is the region's centre, or its first spot where the centre is off the faces.
+            var middle = mapper.Frame(region.Centre) ?? spots[0];
+            return new PullShape
+            {
+                Outline = spots.Select(f => f.Origin).ToArray(), Normals = spots.Select(f => f.Normal).ToArray(),
+                Middle = middle.Origin, MiddleNormal = middle.Normal, MiddleX = middle.X,
+                Depth = region.Depth * height, Emboss = emboss
+            };
+        }
+
+        /// <summary>
+        /// The regions across a parting line cut there: each part is where the faces look along
+        /// one pull by more than the draft, the first pull taking its part first; where the faces
+        /// take no pull a strip stays free. The other regions come back as they are, and the run
+        /// counts the ones trimmed.
+        /// </summary>
+        static List<ReliefRegion> TrimAtParting(SurfaceMapper mapper, List<ReliefRegion> regions, PatternSettings s,
+            double height, bool emboss, PullRun pull)
+        {
+            var rule = new ReliefPull(s.Pulls, s.DraftAngle, true, UnfitRelief.BuildAnyway);
+            var kept = new List<ReliefRegion>();
+            foreach (var r in regions)
+            {
+                var shape = PullShapeOf(mapper, r, height, emboss);
+                var verdict = shape == null ? null : Demould.Judge(shape, s.Pulls, s.DraftAngle, pull.Shadow);
+                if (verdict == null || verdict.Fail != PullFail.AcrossParting) { kept.Add(r); continue; }
+                // A grid of about 48 steps across the region; the parts keep one step apart.
+                double step = Math.Max(0.05, Math.Max(r.Outer.Max(p => p.X) - r.Outer.Min(p => p.X),
+                    r.Outer.Max(p => p.Y) - r.Outer.Min(p => p.Y)) / 48);
+                var taken = new Clipper2Lib.PathsD();
+                var parts = new List<ReliefRegion>();
+                for (int label = 0; label < 2 * rule.Count; label++)
+                {
+                    var d = rule.Pull(label).Normalized();
+                    // How many degrees past the draft the faces look along this pull.
+                    double? Past(Vec2 p)
+                    {
+                        var f = mapper.Frame(p);
+                        return f == null ? (double?)null
+                            : Math.Asin(Math.Max(-1.0, Math.Min(1.0, f.Value.Normal.Dot(d)))) * 180 / Math.PI - s.DraftAngle;
+                    }
+                    parts.AddRange(Relief2D.Where(r, Past, 0.5, step, taken, step, out var got));
+                    taken.AddRange(got);
+                }
+                if (parts.Count == 0) { kept.Add(r); continue; }
+                kept.AddRange(parts);
+                pull.Trimmed++;
+            }
+            return kept;
+        }
     }
 }

@@ -232,6 +232,57 @@ namespace AdvancedSurfaceTools
 			if (shapes == 0) return null;
 			remaining = left;
 			return kept;
+
+			// A region too shallow to build (its floor lies on the faces) drops out.
+			bool dissolved(ReliefRegion r) => r.Depth * height < 1e-6;
+			double prismDepth(ReliefRegion r) => r.Depth * height;
+			// The faces' sheet thickened to one side.
+			Body2 tool(double depth, int side) => modeler.ThickenSheet((Body2)((Body2)sheet).Copy2(false), depth, side) as Body2;
+			SurfaceFrame? spanFrame(ReliefRegion r) => mapper.Frame(r.Centre);
+			// Whether a side's slab lies outside the body: its box centre above the faces at u.
+			bool bulgesBelow(Body2 b) => b?.GetBodyBox() is double[] box && box.Length >= 6
+				&& (new Vec3((box[0] + box[3]) / 2, (box[1] + box[4]) / 2, (box[2] + box[5]) / 2) - u.Value.Origin).Dot(u.Value.Normal) > 0;
+			// The layer of depth t a shape is cut from, made once per depth: outside for an
+			// emboss, inside for a deboss.
+			Body2 overshoot(double t)
+			{
+				if (!layers.TryGetValue(t, out Body2 layer)) layers[t] = layer = tool(t, emboss ? outSide : 1 - outSide);
+				return layer;
+			}
+		}
+
+		/// <summary>
+		/// A region's tool along the pull it is judged to leave by: a prism on its outline standing
+		/// along that pull, less its holes. The verdict goes into the run, index its place there;
+		/// null with the reason where the region cannot leave the mould and is not built anyway.
+		/// </summary>
+		static Body2 PullTool(Modeler modeler, MathUtility math, SurfaceMapper mapper, ReliefRegion r, double depth, bool emboss,
+			PatternSettings s, PullRun pull, out SurfaceFrame? frame, out string why, out int index)
+		{
+			frame = null; why = null; index = -1;
+			var shape = PullShapeOf(mapper, r, 1.0, emboss);
+			if (shape == null) { why = "its outline leaves the faces"; return null; }
+			shape.Depth = depth;
+			var verdict = Demould.Judge(shape, s.Pulls, s.DraftAngle, pull.Shadow);
+			index = pull.Verdicts.Count;
+			pull.Regions[index] = r; pull.Shapes.Add(shape); pull.Verdicts.Add(verdict);
+			if (!verdict.Ok && s.Unfit != UnfitShapes.BuildAnyway) { why = "it cannot leave the mould"; return null; }
+			if (!verdict.Ok) verdict.BuiltAnyway = true;
+			var d = verdict.Pull;
+			var x = shape.MiddleX - d * shape.MiddleX.Dot(d);
+			if (x.Length < 1e-6) x = d.Cross(Math.Abs(d.X) < 0.9 ? Vec3.UnitX : Vec3.UnitY);
+			var along = new SurfaceFrame { Origin = shape.Middle, Normal = d, X = x.Normalized() };
+			Body2 made = Prism(modeler, math, mapper, r.Outer, depth, along, out frame, out _, out why);
+			foreach (Vec2[] h in r.Holes)
+			{
+				if (made == null) break;
+				Body2 hole = Prism(modeler, math, mapper, h, depth, along, out _, out _, out _);
+				object[] rest = hole == null ? null : ((IBody2)made).Operations2((int)swBodyOperationType_e.SWBODYCUT, hole, out _) as object[];
+				// A hole that cannot be cut out drops the whole tool.
+				made = rest == null || rest.Length == 0 ? null : rest.Cast<Body2>().OrderByDescending(b => b.GetFaceCount()).First();
+				if (made == null) why = "a hole could not be cut out of its tool";
+			}
+			return made;
 		}
 	}
 }

@@ -206,6 +206,27 @@ namespace AdvancedSurfaceTools
                 $"{noPiece} without a piece, {ok.Count(x => !x)} that did not take)");
             note = $"straight walls: {made.Count} shape(s) in {sw.Elapsed.TotalSeconds:0.0} s";
             return acc;
+
+            // A region's height in metres.
+            double PerpAt(ReliefRegion r, double height) => r.Depth * height;
+            // The layer of the target's own faces, the region's height thick, outside for an emboss
+            // and inside for a deboss (the side whose box centre lies that way along the frame's
+            // normal); made once per faces and height.
+            Body2 LayerOverFaces(List<int> own, double height, SurfaceFrame at)
+            {
+                string key = string.Join(",", own) + "|" + height.ToString("R");
+                if (layers.TryGetValue(key, out Body2 layer)) return layer;
+                Body2 Side(int side) => modeler.CreateSheetFromFaces(own.Select(i => faces[i]).ToArray()) is Body2 sheet
+                    ? modeler.ThickenSheet(sheet, height, side) as Body2 : null;
+                double Up(Body2 b) => b?.GetBodyBox() is double[] box && box.Length >= 6
+                    ? (new Vec3((box[0] + box[3]) / 2, (box[1] + box[4]) / 2, (box[2] + box[5]) / 2) - at.Origin).Dot(at.Normal) : double.NaN;
+                Body2 one = Side(0), two = Side(1);
+                double upOne = Up(one), upTwo = Up(two);
+                if (double.IsNaN(upOne) || double.IsNaN(upTwo)) layer = double.IsNaN(upOne) ? two : one;
+                else layer = upOne > upTwo == emboss ? one : two;
+                if (layer != null) { layers[key] = layer; layersMade++; }
+                return layer;
+            }
         }
     }
 }
