@@ -798,6 +798,128 @@ namespace AdvancedSurfaceTools
             }
         }
 
+        private sealed partial class ReliefReplay
+        {
+            /// <summary>
+            /// Builds region ri's tool in the first form that makes one and applies it to the body.
+            /// Checked at once when alone or with stepChecks: a body it hurts takes the tool in
+            /// another form, else the region is refused. After a failed boolean unchecked, the body
+            /// is replayed only when it did not survive. True when the tool went in; alone, its
+            /// volume is checked against the plan at once, else with its window.
+            /// </summary>
+            internal bool Upd(int ri, bool alone)
+            {
+                ReliefRegion region = regions[ri];
+                string why = null;
+                Body2 tool = null;
+                int form = 0;
+                foreach (int f in SlabForms)
+                {
+                    if ((f & 24) != 0 && !AcrossSharpEdge(mapper, region)) continue;
+                    if ((tool = ReliefTool(modeler, mapper, region, h * region.Depth, emboss, out why, f)) != null) { form = f; break; }
+                }
+                if (tool == null) return Refuse(ri, why ?? "no tool could be made of it");
+                SurfaceFrame? at = mapper.Frame(region.Centre);
+                applied.Add(((Body2)tool.Copy2(false), at.HasValue
+                    ? new BodyPlacement { Origin = at.Value.Origin, Axis = at.Value.Normal, X = at.Value.X, Scale = 1 } : (BodyPlacement?)null, ri, form));
+                bool check = alone || stepChecks;
+                double from = volume;
+                Body2 before = check ? (Body2)body.Copy2(false) : null;
+                Body2 after = Timed(4, () => BodyWriter.Apply(body, tool, op, out _));
+                string hurt = after == null ? "the boolean failed" : check ? Timed(6, () => Hurt(after)) : null;
+                if (hurt != null)
+                {
+                    lastHurt = hurt;
+                    Mark(string.Format("region {0} form {1}: {2}", ri, form, hurt));
+                    if (check && TryOtherForm(applied.Count - 1, before, out Body2 other)) after = other;
+                    else
+                    {
+                        applied.RemoveAt(applied.Count - 1);
+                        if (before != null) body = before;
+                        else if (Hurt(body) == null) replaysSkipped++;
+                        else { replays++; body = Replay(false); }
+                        return Refuse(ri, hurt);
+                    }
+                }
+                body = after;
+                touched = true;
+                if (alone) Check(new List<int> { ri }, applied.Count - 1, from);
+                return true;
+            }
+
+            /// <summary>
+            /// Closes the window: its regions' volume against their plan (see Check), then a new
+            /// window starts and a checkpoint may be taken.
+            /// </summary>
+            internal void Flush()
+            {
+                if (window.Count > 0)
+                {
+                    var rs = window.ToList();
+                    window.Clear();
+                    Check(rs, windowStart, windowVolume);
+                }
+                windowVolume = volume;
+                windowStart = applied.Count;
+                Checkpoint();
+            }
+
+            /// <summary>
+            /// Measures the body against the plan of the regions whose tools went in from applied
+            /// index start on. A change the wrong way, too much, or too little for a single region
+            /// takes those tools off again (a replay without them); several regions are then built
+            /// again in two halves, each checked the same way, and a single one is refused.
+            /// </summary>
+            private void Check(List<int> rs, int start, double from)
+            {
+                volume = Volume(body);
+                if (!WrongWay(volume, from) && !TooMuch(rs, volume, from) && !(rs.Count == 1 && TooLittle(rs[0], volume, from))) return;
+                Mark(string.Format("regions {0}: {1:0.##} mm³ for {2:0.##} planned — taken off again",
+                    string.Join(", ", rs), Math.Abs(volume - from) * 1e+09, PlannedVolumeOf(rs) * 1e+09));
+                applied.RemoveRange(start, applied.Count - start);
+                body = Replay(false);
+                volume = Volume(body);
+                if (rs.Count == 1) { Refuse(rs[0], "its volume missed the plan"); return; }
+                windowsRedone++;
+                foreach (var half in new[] { rs.Take(rs.Count / 2).ToList(), rs.Skip(rs.Count / 2).ToList() })
+                {
+                    ct.ThrowIfCancellationRequested();
+                    int at = applied.Count;
+                    double v0 = volume;
+                    var took = half.Where(r => Upd(r, false)).ToList();
+                    if (took.Count > 0) Check(took, at, v0);
+                }
+            }
+
+            /// <summary>
+            /// A region not made: a whole one is tried once more in two pieces, appended to regions
+            /// for the loop to build (see piecesOf); a piece, or a region that gives no pieces, is
+            /// counted as missed with its reason. Always false.
+            /// </summary>
+            private bool Refuse(int ri, string why)
+            {
+                ReliefRegion r = regions[ri];
+                if (!inPieces.Contains(ri) && !piecesOf.ContainsKey(ri))
+                {
+                    bool alongX = r.Outer.Max(p => p.X) - r.Outer.Min(p => p.X) >= r.Outer.Max(p => p.Y) - r.Outer.Min(p => p.Y);
+                    var parts = Relief2D.Pieces(r, 2, alongX);
+                    if (parts.Count > 1)
+                    {
+                        piecesOf[ri] = new List<int>();
+                        foreach (var part in parts) { piecesOf[ri].Add(regions.Count); inPieces.Add(regions.Count); regions.Add(part); }
+                        retriedInPieces++;
+                        return false;
+                    }
+                }
+                missed++;
+                if (reasons.Count < 3) reasons.Add(why);
+                return false;
+            }
+
+            /// <summary>The finished body against the target: null when it is sound.</summary>
+            internal string CheckDamage() => BodyWriter.Damage(target, body, faults0);
+        }
+
         /// <summary>One replay's passes over the applied tools, with the tools it has dropped.</summary>
         private sealed class ReplayPass
         {

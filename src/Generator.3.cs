@@ -391,6 +391,43 @@ namespace AdvancedSurfaceTools
                 + (retriedInPieces > 0 ? $", {retriedInPieces} refused region(s) made in pieces" : "")
                 + ")";
             return body;
+
+            void Dbg(string text)
+            {
+                if (CrashTrail.On) CrashTrail.Mark(string.Format("relief {0:0.0} s: {1}", trailClock.Elapsed.TotalSeconds, text));
+            }
+            // The steps below run on a ReliefReplay that holds the state above while they run; the
+            // locals take back what they changed.
+            T Run<T>(Func<ReliefReplay, T> step)
+            {
+                var j = new ReliefReplay
+                {
+                    trailClock = trailClock, target = target, faults0 = faults0, solidTarget = solidTarget, regions = regions,
+                    h = h, applied = applied, mapper = mapper, modeler = modeler, emboss = emboss, op = op, cpCount = cpCount,
+                    replays = replays, replayPerTool = replayPerTool, copySeconds = copySeconds, cpBody = cpBody, body = body,
+                    ct = ct, lastHurt = lastHurt, result = result, missed = missed, every = every, volumesTaken = volumesTaken,
+                    faultyForms = faultyForms, toolsFaulty = toolsFaulty, touched = touched, stepChecks = stepChecks,
+                    volume = volume, replaysSkipped = replaysSkipped, inPieces = inPieces, piecesOf = piecesOf,
+                    retriedInPieces = retriedInPieces, reasons = reasons, window = window, windowVolume = windowVolume,
+                    windowStart = windowStart, windowsRedone = windowsRedone
+                };
+                try { return step(j); }
+                finally
+                {
+                    cpCount = j.cpCount; replays = j.replays; replayPerTool = j.replayPerTool; copySeconds = j.copySeconds;
+                    cpBody = j.cpBody; body = j.body; lastHurt = j.lastHurt; missed = j.missed; every = j.every;
+                    volumesTaken = j.volumesTaken; toolsFaulty = j.toolsFaulty; touched = j.touched; volume = j.volume;
+                    replaysSkipped = j.replaysSkipped; retriedInPieces = j.retriedInPieces; windowVolume = j.windowVolume;
+                    windowStart = j.windowStart; windowsRedone = j.windowsRedone;
+                }
+            }
+            bool Upd(int ri, bool alone) => Run(j => j.Upd(ri, alone));
+            void Settle() => Run(j => { j.Checkpoint(); return 0; });
+            void Flush() => Run(j => { j.Flush(); return 0; });
+            string CheckDamage() => Run(j => j.CheckDamage());
+            Body2 AddShapes(bool check, Body2 faulty) => Run(j => j.Replay(check, faulty));
+            bool Overdone(IEnumerable<int> rs, double done, double from) => Run(j => j.TooMuch(rs, done, from));
+            double Planned(IEnumerable<int> rs) => Run(j => j.PlannedVolumeOf(rs));
         }
 
         /// <summary>

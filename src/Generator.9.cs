@@ -451,5 +451,29 @@ namespace AdvancedSurfaceTools
                     : "SOLIDWORKS could not imprint it";
             return made;
         }
+
+        /// <summary>
+        /// A copy of the body with its faces split along the outlines of the regions that were left
+        /// out, each outline (and hole) imprinted by SplitLoop with a tag of its own; lines counts
+        /// those that made a face. Null with the reasons where none did.
+        /// </summary>
+        static Body2 SplitLeftOut(Modeler modeler, SurfaceMapper mapper, Body2 body, IList<Face2> faces,
+                                  List<ReliefRegion> left, out int lines, out string why)
+        {
+            lines = 0; why = null;
+            var copy = (Body2)body.Copy2(false);
+            // Every face of the copy is a group of its own; SplitLoop imprints on those near each outline.
+            var groups = ((object[])copy.GetFaces() ?? new object[0]).Cast<Face2>()
+                .Select(f => ((Surface)f.GetSurface(), new List<Face2> { f })).ToList();
+            var failed = new List<string>();
+            int tag = 0;
+            foreach (var loop in left.SelectMany(r => new[] { r.Outer }.Concat(r.Holes)))
+            {
+                if (SplitLoop(modeler, mapper, copy, groups, Smooth(loop, true), ++tag, out string one) > 0) lines++;
+                else failed.Add(one ?? "not split");
+            }
+            if (failed.Count > 0) why = failed.Count + " not split: " + string.Join("; ", failed.Distinct().Take(3));
+            return lines > 0 ? copy : null;
+        }
     }
 }
