@@ -59,7 +59,7 @@ namespace AdvancedSurfaceTools
         public string Name { get; set; } = "";
 
         /// <summary>Each crease line as its points and whether to close it into a ring.</summary>
-        internal abstract IEnumerable<(Vec2[], bool)> Curves(CreaseFrame f);
+        internal abstract IEnumerable<(Vec2[] Points, bool Closed)> Curves(CreaseFrame f);
 
         /// <summary>
         /// The leading glyph marks enabled and disabled sources differently wherever the source is

@@ -457,7 +457,7 @@ namespace AdvancedSurfaceTools
         /// <summary>
         /// Boxes hold min x, y, z and then max x, y, z, so axis 0..2 pairs with axis + 3.
         /// </summary>
-        internal static double BoxMid(double[] box, int axis)
+        internal static double BoxCenter(double[] box, int axis)
         {
             return (box[axis] + box[axis + 3]) / 2;
         }
@@ -486,22 +486,11 @@ namespace AdvancedSurfaceTools
             keys.@set.Add(((long)Math.Round(at.X * 1e+07), (long)Math.Round(at.Y * 1e+07)));
         }
 
-        /// <summary>
-        /// The two end points are sorted ordinally, so an edge gives the same key in either
-        /// direction. The closest point to a fixed far point (1000, 2000, 3000) separates edges
-        /// that share both ends. Edges without vertices are keyed by that point alone, behind a
-        /// "c".
-        /// </summary>
-        internal static string EdgeKey(Edge e)
-        {
-            double[] start = (e.GetStartVertex() as Vertex)?.GetPoint() as double[];
-            double[] end = (e.GetEndVertex() as Vertex)?.GetPoint() as double[];
-            if (start == null || end == null)
-                return "c" + del(e.GetClosestPointOn(1000.0, 2000.0, 3000.0) as double[]);
-            string a = del(start);
-            string b = del(end);
-            string c = del(e.GetClosestPointOn(1000.0, 2000.0, 3000.0) as double[]);
-            return (string.CompareOrdinal(a, b) < 0 ? a + "|" + b : b + "|" + a) + "|" + c;
-        }
+        // What the cell helpers above read: the four cell corners, the cut's frames, layout and
+        // facet, the piece a design key is taken on and the set the keys go into.
+        private struct agf { public Vec3[] corner; }
+        private struct age { public FrameCache frames; public GeoLayout layout; public GeoFacet f; }
+        private struct adl { public GeoFacet p; }
+        private struct adm { public HashSet<(long, long)> set; }
     }
 }

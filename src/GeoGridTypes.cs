@@ -118,6 +118,7 @@ public sealed class GeoFacet
 	public GeoTile Tile;
 	public bool Top;
 	public int RimSides;
+	public bool InsideLock;
 	public bool FlatCentre, OnEdge, Wall; public GeoFacet Of; public Func<double, double, Vec2> Sub; public int CutSides;
 	public Vec3[] Q;
 	public Vec2[] Poly2;
