@@ -616,7 +616,7 @@ namespace AdvancedSurfaceTools
             var gapT = s.Reference == AfsReference.Guide ? o.GuideGapTargetM : o.GapTargetM;
             var angleT = s.Reference == AfsReference.Mirror ? o.MirrorTargetDeg : s.Reference == AfsReference.Guide ? o.GuideTargetDeg : o.AngleTargetDeg;
             return m.GapMaxM <= gapT
-                && (s.Applied == AfsContinuity.Contact || m.AngleMaxDeg <= angleT)
+                && (s.Applied == AfsContinuity.G0 || m.AngleMaxDeg <= angleT)
                 && (s.Applied != AfsContinuity.G2 || m.CurvatureMaxPct <= o.CurvatureTargetPct);
         }
 
@@ -799,7 +799,7 @@ namespace AdvancedSurfaceTools
                     var body = bodies[bi]; double u = us[bi], v = vs[bi];
                     m.GapMaxM = Math.Max(m.GapMaxM, (body.Point(u, v) - sample.Point).Length);
                     // Contact sides measure only the gap.
-                    if (seg.Applied == AfsContinuity.Contact) continue;
+                    if (seg.Applied == AfsContinuity.G0) continue;
                     var n = body.Normal(u, v);
                     // b is normal to both the side's tangent and its inward direction; the angle
                     // is between it and the face normal, and the absolute value keeps a flipped

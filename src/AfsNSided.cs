@@ -126,7 +126,7 @@ namespace AdvancedSurfaceTools
                 // A span's inward direction is only used as a plate direction when it has a
                 // reference and a continuity other than Free or PosTan.
                 bool usable = a.HasReference && a.Applied != AfsContinuity.Free
-                    && a.Applied != AfsContinuity.PosTan;
+                    && a.Applied != AfsContinuity.G0;
                 // Each span's last sample is left out because it repeats the next span's first, so
                 // every boundary point appears once and the list closes on itself.
                 for (int j = 0; j < a.Samples.Count - 1; j++) all.Add((a.Samples[j], a.Applied, usable));

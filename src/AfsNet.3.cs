@@ -523,7 +523,7 @@ namespace AdvancedSurfaceTools
                 worst = System.Math.Max(worst, q.GapMaxM / (q.Guide ? o.GuideGapTargetM : o.GapTargetM));
                 // Angle counts only for tied continuities, and curvature only for G2. Guide curves
                 // use their own targets.
-                if (q.Continuity != AfsContinuity.Perimeter && q.Continuity != AfsContinuity.Free) worst = System.Math.Max(worst, q.AngleMaxDeg / (q.Guide ? o.GuideTargetDeg : o.AngleTargetDeg));
+                if (q.Continuity != AfsContinuity.G0 && q.Continuity != AfsContinuity.Free) worst = System.Math.Max(worst, q.AngleMaxDeg / (q.Guide ? o.GuideTargetDeg : o.AngleTargetDeg));
                 if (q.Continuity == AfsContinuity.G2) worst = System.Math.Max(worst, q.CurvatureMaxPct / o.CurvatureTargetPct);
                 if (double.IsNaN(q.GapMaxM) || double.IsNaN(q.AngleMaxDeg) || double.IsNaN(q.CurvatureMaxPct)) return double.MaxValue;
                 }

@@ -317,7 +317,7 @@ namespace AdvancedSurfaceTools
                 Edge e = ed;
                 // Only inner edges shared by exactly two faces and asking some continuity are
                 // glued.
-                if (e.Faces.Count != 2 || e.Across == AfsContinuity.None) continue;
+                if (e.Faces.Count != 2 || e.Across == AfsContinuity.G0) continue;
                 // Edges for which MovesNow holds write into dyn on every call. The rest write into
                 // the static system and are skipped while it comes from the cache.
                 bool fix = MovesNow(e);

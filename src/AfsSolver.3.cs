@@ -614,14 +614,14 @@ namespace AdvancedSurfaceTools
             // ratio is zero for None or Free and uses the mirror, guide or normal target in that
             // order. A folded-back span adds 1e9, so it outranks any finite shortfall: a 0.05 mm
             // gap against 0.1 mm and 2° against 1° score 2, and the same span folded scores 1e9+2.
-            return r.Quality.Count == 0 ? 0.0 : r.Quality.Max(sm => (sm.FoldedBack > 0 ? 1e9 : 0.0) + Math.Max(sm.GapMaxM / Math.Max(1e-12, sm.Guide ? o.GuideGapTargetM : o.GapTargetM), sm.Continuity == AfsContinuity.None || sm.Continuity == AfsContinuity.Free ? 0.0 : sm.AngleMaxDeg / (sm.Mirror ? o.MirrorTargetDeg : sm.Guide ? o.GuideTargetDeg : o.AngleTargetDeg)));
+            return r.Quality.Count == 0 ? 0.0 : r.Quality.Max(sm => (sm.FoldedBack > 0 ? 1e9 : 0.0) + Math.Max(sm.GapMaxM / Math.Max(1e-12, sm.Guide ? o.GuideGapTargetM : o.GapTargetM), sm.Continuity == AfsContinuity.G0 || sm.Continuity == AfsContinuity.Free ? 0.0 : sm.AngleMaxDeg / (sm.Mirror ? o.MirrorTargetDeg : sm.Guide ? o.GuideTargetDeg : o.AngleTargetDeg)));
         }
 
         private static double Miss(AfsSpanQuality q, AfsOptions o)
         {
             // Unlike the overload above, a Free span contributes nothing, not even its gap, and G2
             // spans add their curvature percentage against CurvatureTargetPct.
-            return q.Continuity == AfsContinuity.Free ? 0.0 : Math.Max(q.GapMaxM / Math.Max(1e-12, q.Guide ? o.GuideGapTargetM : o.GapTargetM), Math.Max(q.Continuity == AfsContinuity.None ? 0.0 : q.AngleMaxDeg / (q.Mirror ? o.MirrorTargetDeg : q.Guide ? o.GuideTargetDeg : o.AngleTargetDeg), q.Continuity == AfsContinuity.G2 ? q.CurvatureMaxPct / Math.Max(1e-12, o.CurvatureTargetPct) : 0.0));
+            return q.Continuity == AfsContinuity.Free ? 0.0 : Math.Max(q.GapMaxM / Math.Max(1e-12, q.Guide ? o.GuideGapTargetM : o.GapTargetM), Math.Max(q.Continuity == AfsContinuity.G0 ? 0.0 : q.AngleMaxDeg / (q.Mirror ? o.MirrorTargetDeg : q.Guide ? o.GuideTargetDeg : o.AngleTargetDeg), q.Continuity == AfsContinuity.G2 ? q.CurvatureMaxPct / Math.Max(1e-12, o.CurvatureTargetPct) : 0.0));
         }
 
         /// Worst normalized miss over everything a contact promises (spans and constraint

@@ -481,7 +481,7 @@ namespace AdvancedSurfaceTools
         static Vec3 UpAt(AfsSpan sp, AfsSample x, Vec3 loopNormal)
         {
             // A free or tangent span gives no inward direction to use: lift it level with the loop
-            if (sp.Continuity != AfsContinuity.Free && sp.Continuity != AfsContinuity.Tangent
+            if (sp.Continuity != AfsContinuity.Free && sp.Continuity != AfsContinuity.G0
                 && x.Inward.Dot(x.Inward) > 0.25)
             {
                 // Used only when the inward vector is longer than 0.5, since its squared length

@@ -672,7 +672,7 @@ namespace AdvancedSurfaceTools
                         // Angle between the surface normal and the boundary normal Tangent ×
                         // Inward. Taking the absolute value ignores orientation, and Min(1) keeps
                         // rounding out of the Acos domain.
-                        if (cont != AfsContinuity.Position) r.JoinAngleDeg =
+                        if (cont != AfsContinuity.G0) r.JoinAngleDeg =
                             System.Math.Max(r.JoinAngleDeg, System.Math.Acos(System.Math.Min(1.0, System.Math.Abs(S.Normal(u, v).Dot(
                                 target.Tangent.Cross(target.Inward).Normalized())))) * 180 / System.Math.PI);
                     }
@@ -680,7 +680,7 @@ namespace AdvancedSurfaceTools
                     {
                         // At a corner whose curvature jumps, G1-zone samples are scored only on
                         // that corner and skip the span statistics.
-                        if (cont != AfsContinuity.Position && zoneG1[si][k])
+                        if (cont != AfsContinuity.G0 && zoneG1[si][k])
                         {
                             var c = CornerOf(r.Corners, spans, si, k, sp.Samples.Count, zoneG1[si][k], zoneG2[si][k]);
                             if (c != null && c.CurvatureJump)
@@ -706,7 +706,7 @@ namespace AdvancedSurfaceTools
                         // Guide spans use their own gap target.
                         bool miss = g > (q.Guide ? o.GuideGapTargetM : o.GapTargetM);
 
-                        if (cont == AfsContinuity.Position)
+                        if (cont == AfsContinuity.G0)
                         {
                             // The 1e-12 guard keeps a zero target from dividing by zero.
                             if (miss) { r.FailUv.Add(dom.Uv[si][k]); r.FailMiss.Add(g / System.Math.Max(1e-12, q.Guide ? o.GuideGapTargetM : o.GapTargetM)); }

@@ -11,7 +11,6 @@ using System.Linq;
 
 namespace AdvancedSurfaceTools
 {
-    public enum FillJoinKind { Smooth, Corner, Dip, Tip, Kink }
 
     public sealed class FillJoin
     {

@@ -386,7 +386,7 @@ namespace AdvancedSurfaceTools
                 // Guide spans are judged against the guide targets. Plane and Free spans skip the
                 // angle term, and only G2 spans add curvature.
                 s = Math.Max(s, q.GapMaxM / (q.Guide ? o.GuideGapTargetM : o.GapTargetM));
-                if (q.Continuity != FillContinuity.Plane && q.Continuity != FillContinuity.Free)
+                if (q.Continuity != FillContinuity.G0 && q.Continuity != FillContinuity.Free)
                     s = Math.Max(s, q.AngleMaxDeg / (q.Guide ? o.GuideTargetDeg : o.AngleTargetDeg));
                 if (q.Continuity == FillContinuity.G2) s = Math.Max(s, q.CurvatureMaxPct / o.CurvatureTargetPct);
                 if (double.IsNaN(q.GapMaxM) || double.IsNaN(q.AngleMaxDeg) || double.IsNaN(q.CurvatureMaxPct)) return double.MaxValue;

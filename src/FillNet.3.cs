@@ -134,7 +134,7 @@ namespace AdvancedSurfaceTools
                     FillSpan spn = work[sp];
                     // Spans with no reference surface, or with contact or free continuity, have no
                     // direction to compare against.
-                    if (!spn.HasReference || spn.Applied == FillContinuity.Contact || spn.Applied == FillContinuity.Free) continue;
+                    if (!spn.HasReference || spn.Applied == FillContinuity.G0 || spn.Applied == FillContinuity.Free) continue;
                     var path = e.Path;
                     // The third path point, when present, is used instead of the second to read a
                     // steadier direction. A two-point path falls back to its other end.

@@ -205,7 +205,7 @@ namespace AdvancedSurfaceTools
           // swapped, so every cut is stored from side 0 or 1. The opposite side runs the other way
           // round the loop, so Fb rises as Fa falls.
           if (fa > 1) { int c2 = fa; fa = fb; fb = c2; double cp = pa; pa = pb; pb = cp; double cs = s; s = t; t = cs; trace.Reverse(); }
-          var cut = new Cut { Fa = pa, Fb = pb, Sa = t, Sb = s, Curve = trace, Across = FillProfiles.Splits(curves[k].Profile) ? FillProfiles.Across(curves[k].Profile) : FillContinuity.Sharp };
+          var cut = new Cut { Fa = pa, Fb = pb, Sa = t, Sb = s, Curve = trace, Across = FillProfiles.Splits(curves[k].Profile) ? FillProfiles.Across(curves[k].Profile) : FillContinuity.G1 };
           for (int d = 0; d < dipsAt.Count; d++)
           {
             // Wrap(x + L/2) - L/2 is the signed distance along the loop. Example: L = 10, a dip at

@@ -165,7 +165,7 @@ namespace AdvancedSurfaceTools
             // A folded-back span adds 1e9, so it outranks any finite gap or angle ratio. Contact
             // and Free rows score on the gap alone.
             return r.Quality.Count == 0 ? 0 : r.Quality.Max(q => (q.FoldedBack > 0 ? 1e9 : 0) + Math.Max(q.GapMaxM / Math.Max(1e-12, q.Guide ? o.GuideGapTargetM : o.GapTargetM),
-                        q.Continuity == FillContinuity.Contact || q.Continuity == FillContinuity.Free ? 0 : q.AngleMaxDeg / ((q.Mirror ? o.MirrorTargetDeg : q.Guide ? o.GuideTargetDeg : o.AngleTargetDeg))));
+                        q.Continuity == FillContinuity.G0 || q.Continuity == FillContinuity.Free ? 0 : q.AngleMaxDeg / ((q.Mirror ? o.MirrorTargetDeg : q.Guide ? o.GuideTargetDeg : o.AngleTargetDeg))));
         }
         /// <summary>
         /// Free rows never count. Contact rows ignore the angle, and only G2 rows add the curvature
@@ -173,7 +173,7 @@ namespace AdvancedSurfaceTools
         /// </summary>
         private static double Miss(FillSpanQuality q, FillOptions o) => q.Continuity != FillContinuity.Free
             ? Math.Max(q.GapMaxM / Math.Max(1e-12, q.Guide ? o.GuideGapTargetM : o.GapTargetM),
-                Math.Max(q.Continuity == FillContinuity.Contact ? 0 : q.AngleMaxDeg / (q.Mirror ? o.MirrorTargetDeg : q.Guide ? o.GuideTargetDeg : o.AngleTargetDeg),
+                Math.Max(q.Continuity == FillContinuity.G0 ? 0 : q.AngleMaxDeg / (q.Mirror ? o.MirrorTargetDeg : q.Guide ? o.GuideTargetDeg : o.AngleTargetDeg),
                 q.Continuity == FillContinuity.G2 ? q.CurvatureMaxPct / Math.Max(1e-12, o.CurvatureTargetPct) : 0))
             : 0;
         private static double MissAll(FillResult r, FillOptions o) => Math.Max(

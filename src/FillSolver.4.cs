@@ -389,7 +389,7 @@ namespace AdvancedSurfaceTools
         static Vec3 UpAt(FillSpan sp, FillSample x, Vec3 loopNormal)
         {
             // A squared length above 0.25 means the inward vector is longer than 0.5.
-            if (sp.Continuity != FillContinuity.Free && sp.Continuity != FillContinuity.Closed && x.Inward.Dot(x.Inward) > 0.25)
+            if (sp.Continuity != FillContinuity.Free && sp.Continuity != FillContinuity.G0 && x.Inward.Dot(x.Inward) > 0.25)
             {
                 Vec3 cand = x.Tangent.Cross(x.Inward);             /* normal of the adjacent face */
                 if (cand.Dot(cand) > 1e-12) return cand.Normalized();

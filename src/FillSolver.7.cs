@@ -79,7 +79,7 @@ namespace AdvancedSurfaceTools
             foreach (var span in spans)
             {
                 if (!span.HasReference || span.Applied == FillContinuity.Free
-                    || span.Applied == FillContinuity.Position) continue;
+                    || span.Applied == FillContinuity.G0) continue;
                 // Only every third sample of a tangent or curvature span contributes, which thins
                 // the normal set.
                 for (int k = 0; k < span.Samples.Count; k += 3)

@@ -485,8 +485,8 @@ namespace AdvancedSurfaceTools
                 double Off(FillSample smp) => Math.Abs(InFrame(C, smp).Item3 - smp.N);
                 // The mean normal at the corner is taken from the two tangents where they
                 // span a plane, else from the referenced sides' own normals.
-                bool havA = A.HasReference && A.Applied != FillContinuity.None;
-                bool havB = B.HasReference && B.Applied != FillContinuity.None;
+                bool havA = A.HasReference && A.Applied != FillContinuity.G0;
+                bool havB = B.HasReference && B.Applied != FillContinuity.G0;
                 if (havA || havB)
                 {
                     var Ta = sa.Tangent.Cross(sa.Inward);

@@ -4,7 +4,6 @@ using System.Linq;
 
 namespace AdvancedSurfaceTools
 {
-    public enum FillContinuity { Free, G0, G1, G2 }
 
     public sealed class FillSpan
     {
