@@ -299,7 +299,7 @@ namespace AdvancedSurfaceTools
                 // Tools whose origin FaultyAmong matches against the stored centres are left out
                 // from the start as known faults.
                 if (FaultyShapes.TryGetValue(key, out var centres))
-                    known = Enumerable.Range(0, run.tools.Count).Where(i => FaultyAmong(run.tools[i].Frame.Origin, centres)).ToList();
+                    known = Enumerable.Range(0, run.tools.Count).Where(i => FaultyAmong(run.tools[i].Region.Centre, centres)).ToList();
             }
             var rest = Enumerable.Range(0, run.tools.Count).Except(known).ToList();
             run.met = new bool[run.tools.Count];
@@ -660,6 +660,178 @@ namespace AdvancedSurfaceTools
                    (grazed ? string.Format("; a shape that only grazed the faces had damaged the result: cut again without it ({0:0.0} s)", tSearch) : "") +
                    (known.Count > 0 ? string.Format("; {0} shape(s) known from the last build to need walls that follow the surface", known.Count) : "");
             return joined;
+        }
+
+        /// <summary>Whether a stored centre lies within a micrometre of this one.</summary>
+        static bool FaultyAmong(Vec2 centre, List<Vec2> centres) => centres.Any(c => (c - centre).Length < 1e-3);
+
+        // The helpers of the straight-walls build, over its state.
+        private sealed partial class ParallelRun
+        {
+            /// <summary>A region acts when its height reaches a micrometre.</summary>
+            public bool IsAction(ReliefRegion r) => HeightOf(r) >= 1e-6;
+            public double HeightOf(ReliefRegion r) => r.Depth * h;
+            public SurfaceFrame? FrameOf(ReliefRegion r) => mapper.Frame(r.Centre);
+            public Vec2 CentreOf(int i) => tools[i].Region.Centre;
+
+            /// <summary>A copy of the sheet thickened by thick to one side.</summary>
+            public Body2 ParallelLayer(double thick, int toSide) => modeler.ThickenSheet((Body2)sheet.Copy2(false), thick, toSide) as Body2;
+
+            /// <summary>
+            /// Whether the layer lies outside the body: its box centre above the faces at at0,
+            /// along their normal. The side it was thickened to is then the one against the
+            /// sheet's normal, which points inward.
+            /// </summary>
+            public bool ParallelNormalInward(Body2 layer) => layer.GetBodyBox() is double[] box && box.Length >= 6
+                && (new Vec3((box[0] + box[3]) / 2, (box[1] + box[4]) / 2, (box[2] + box[5]) / 2) - at0.Value.Origin).Dot(at0.Value.Normal) > 0;
+
+            /// <summary>A tool cut down to a height: its common with a layer that thick on the build's side.</summary>
+            public Body2 ParallelMaxHeight(Body2 tool, double height)
+            {
+                if (!slabs.TryGetValue(height, out Body2 slab)) slabs[height] = slab = ParallelLayer(height, side);
+                var parts = slab == null ? null : ((Body2)slab.Copy2(false)).Operations2(common, tool, out _) as object[];
+                return parts == null || parts.Length == 0 ? null : parts.Cast<Body2>().OrderByDescending(b => b.GetFaceCount()).First();
+            }
+
+            /// <summary>The layer on the build's side, or while clipped its pieces inside the body (the wall).</summary>
+            private List<Body2> Layer()
+            {
+                var layer = ParallelLayer(hh, side);
+                if (layer == null || !clipped) return layer == null ? null : new List<Body2> { layer };
+                var parts = layer.Operations2(common, (Body2)target.Copy2(false), out _) as object[];
+                return parts == null || parts.Length == 0 ? null : parts.Cast<Body2>().ToList();
+            }
+
+            /// <summary>Whether a web can be cut from the wall: the layer has a part inside the body.</summary>
+            public bool CanCutFromWall()
+            {
+                bool was = clipped;
+                clipped = true;
+                try { return Layer() != null; } finally { clipped = was; }
+            }
+
+            /// <summary>
+            /// The web: the layer less the tools in which, cut out one at a time. A tool whose cut
+            /// took something from the web is flagged in met; a refused cut puts its tool in
+            /// refused with SOLIDWORKS' code. timed keeps each cut's time (and, with ParallelProbe,
+            /// one cut out of a fresh layer before and after). Null when there is no layer.
+            /// </summary>
+            public List<Body2> JoinOneAtATime(List<int> which, bool[] met, bool timed)
+            {
+                var web = Layer();
+                if (web == null) return null;
+                double Probe()
+                {
+                    var clock = System.Diagnostics.Stopwatch.StartNew();
+                    var fresh = ParallelLayer(hh, side);
+                    fresh?.Operations2(cut, (Body2)tools[which[0]].Body.Copy2(false), out _);
+                    return clock.Elapsed.TotalMilliseconds;
+                }
+                if (timed) cutMs = new List<double>();
+                if (timed && ParallelProbe && which.Count > 0) probeFirst = Probe();
+                foreach (int i in which)
+                {
+                    ct.ThrowIfCancellationRequested();
+                    var clock = System.Diagnostics.Stopwatch.StartNew();
+                    var tb = tools[i].Body.GetBodyBox() as double[];
+                    var next = new List<Body2>();
+                    bool changed = false;
+                    foreach (var piece in web)
+                    {
+                        if (tb != null && piece.GetBodyBox() is double[] pb && !BoxesOverlap(tb, pb)) { webApart++; next.Add(piece); continue; }
+                        double before = BodyWriter.Volume(piece);
+                        var parts = ((Body2)piece.Copy2(false)).Operations2(cut, (Body2)tools[i].Body.Copy2(false), out int err) as object[];
+                        if (parts == null)
+                        {
+                            if (err != 0) { webRefused++; refused.Add(i); refusedCodes.Add(err); }
+                            next.Add(piece);
+                            continue;
+                        }
+                        var kept = parts.Cast<Body2>().ToList();
+                        if (before - kept.Sum(BodyWriter.Volume) > 1e-9 * before + 1e-15) changed = true;
+                        next.AddRange(kept);
+                    }
+                    web = next;
+                    if (changed && met != null) met[i] = true;
+                    if (timed) cutMs.Add(clock.Elapsed.TotalMilliseconds);
+                }
+                if (timed && ParallelProbe && which.Count > 0) probeLast = Probe();
+                return web;
+            }
+
+            /// <summary>
+            /// The web joined with the body (JoinWebs: the layer added and the web cut away for an
+            /// emboss, the web's part put back for a deboss); null with the reason in status.
+            /// </summary>
+            public Body2 BooleanPacked(List<Body2> web, out string status)
+            {
+                var joined = JoinWebs(modeler, sheet, target, web.Select(w => (Body2)w.Copy2(false)).ToList(), hh, side, emboss,
+                    out status, out double volume, clipped);
+                if (joined == null) return null;
+                joinedBody = joined;
+                joinedVolume = volume;
+                if (joinedOnFirst == null) joinedOnFirst = joined;
+                return joined;
+            }
+
+            /// <summary>Each used tool's part of the layer put into a copy of the body in turn; null with the reason in status.</summary>
+            public Body2 ParallelBooleanStrip(out string status)
+            {
+                status = null;
+                var layer = ParallelLayer(hh, side);
+                Body2 body = layer == null ? null : BaseOf(target);
+                foreach (int i in use)
+                {
+                    if (body == null) break;
+                    var parts = ((Body2)layer.Copy2(false)).Operations2(common, (Body2)tools[i].Body.Copy2(false), out _) as object[];
+                    foreach (Body2 part in parts ?? new object[0])
+                        if (body != null) body = BodyWriter.Apply(body, part, emboss ? add : cut, out _);
+                }
+                if (body == null) { status = "the shapes' parts of the layer did not join the body one by one"; return null; }
+                joinedBody = body;
+                joinedVolume = double.NaN;
+                if (joinedOnFirst == null) joinedOnFirst = body;
+                return body;
+            }
+
+            /// <summary>
+            /// Null when the joined body is sound: no new faults against the target and its volume
+            /// moved the way of the relief. What was measured is kept in checked0.
+            /// </summary>
+            public string CheckJoined(Body2 joined)
+            {
+                var clock = System.Diagnostics.Stopwatch.StartNew();
+                double v = joined == joinedBody && !double.IsNaN(joinedVolume) ? joinedVolume : BodyWriter.Volume(joined);
+                checked0.VolumeSeconds = clock.Elapsed.TotalSeconds;
+                clock.Restart();
+                if (targetFaults == null) targetFaults = target.Check2();
+                string why = BodyWriter.Damage(target, joined, targetFaults, v, out int faults);
+                checked0.CheckSeconds = clock.Elapsed.TotalSeconds;
+                if (why == null && (emboss ? v <= vBody : v >= vBody))
+                    why = string.Format("its volume went the wrong way ({0:0.#} to {1:0.#} mm³)", vBody * 1e9, v * 1e9);
+                if (why == null) { checked0.Volume = v; checked0.Faults = faults; }
+                return why;
+            }
+
+            /// <summary>
+            /// One step of the bisection: whether the web of these tools alone is still faulty
+            /// (inWeb: a piece of it fails the check; else its join does).
+            /// </summary>
+            public bool StillFaulty(List<int> subset, bool inWeb, int expected)
+            {
+                tests++;
+                var web = JoinOneAtATime(subset, null, false);
+                bool faulty = web == null || (inWeb ? web.Any(w => w.Check2() != 0)
+                    : !(BooleanPacked(web, out _) is Body2 joined) || CheckJoined(joined) != null);
+                Log.Info("Relief", string.Format("parallel walls: test {0} of about {1}, {2} shape(s): {3}", tests, expected, subset.Count, faulty ? "faulty" : "sound"));
+                return faulty;
+            }
+
+            /// <summary>A tool that took nothing from the web.</summary>
+            public bool NotBuiltInWeb(int i) => !met[i];
+            public bool LeftOut(int i) => !met[i];
+            /// <summary>A tool that took nothing from the web with no cut refused: it only grazed the faces.</summary>
+            public bool Grazed(int i) => !met[i] && !refused.Contains(i);
         }
     }
 }
