@@ -415,7 +415,7 @@ namespace AdvancedSurfaceTools
                 var border = new SegmentSet(mapper.FaceBoundary(f));
                 // A piece may run past its own face by up to reach, so the pieces of neighbouring
                 // faces overlap at the edge and can be united.
-                bool AllowedAt(Vec2 p) => mapper.FaceAt(p) == f || border.Clearance(p) <= reach;
+                bool AllowedAt(Vec2 p) => mapper.FaceAt(p) == f || border.Distance(p, 2 * reach) <= reach;
                 const double sliver = 0.001;
                 foreach (var piece in PolyClip.ClipToAllowed(ring, AllowedAt, grid))
                 {

@@ -453,6 +453,46 @@ namespace AdvancedSurfaceTools
         }
 
         /// <summary>
+        /// How far to carry a piece's end past itself toward a point beyond it, in the surface's
+        /// tangent plane there: the whole reach at a sharp joint or an open end, at a smooth joint
+        /// no further than that point. Zero where the way has no length.
+        /// </summary>
+        static Vec3 EndOvershoot(SurfaceFrame end, Vec3 toward, bool smooth, double reach)
+        {
+            var d = toward - end.Origin;
+            d = d - end.Normal * d.Dot(end.Normal);
+            if (d.Length < 1e-12) return new Vec3(0, 0, 0);
+            return d.Normalized() * (smooth ? Math.Min(reach, d.Length) : reach);
+        }
+
+        /// <summary>
+        /// Imprints a curve on the near faces of a group. A face that takes it gives way, in the
+        /// group's list and in near, to the faces it made, which carry the tag as their id. made
+        /// counts the new faces, imprinted the new edges, which also go into edits.
+        /// </summary>
+        static void ImprintCurve(Curve curve, (Surface surf, List<Face2> faces) group, List<Face2> near, int tag,
+                                 ref int made, ref int imprinted, List<Edge> edits)
+        {
+            foreach (var f in near.ToList())
+            {
+                object edges = null, faces = null;
+                var tm = SplitTick();
+                try { f.ImprintCurve(curve, ref edges, ref faces); }
+                catch (COMException) { continue; }
+                finally { SplitTook(6, tm); }
+                var newEdges = (edges as object[] ?? new object[0]).OfType<Edge>().ToList();
+                var newFaces = (faces as object[] ?? new object[0]).OfType<Face2>().ToList();
+                imprinted += newEdges.Count;
+                edits.AddRange(newEdges);
+                if (newFaces.Count == 0) continue;
+                made += newFaces.Count;
+                foreach (var nf in newFaces) nf.SetFaceId(tag);
+                group.faces.Remove(f); group.faces.AddRange(newFaces);
+                near.Remove(f); near.AddRange(newFaces);
+            }
+        }
+
+        /// <summary>
         /// A copy of the body with its faces split along the outlines of the regions that were left
         /// out, each outline (and hole) imprinted by SplitLoop with a tag of its own; lines counts
         /// those that made a face. Null with the reasons where none did.

@@ -237,6 +237,11 @@ namespace AdvancedSurfaceTools
                     // gap that sits inside another drawn shape is kept.
                     region.Holes.RemoveAll(h => IsSliver(h) || IsSmallGap(h, gapArea) && !solid.Any(e => Inside(PointIn(h), e)));
                     region.Depth = entry.Key;
+                    // A region that is one band alone keeps its centre line, for a stripe's own tool.
+                    var bands = kept.Where(k => Math.Round(k.Depth, 6) == entry.Key).SelectMany(k => k.Pieces)
+                        .Where(q => q.Band && q.Spine != null && q.Spine.Length >= 2 && Inside(q.Spine[q.Spine.Length / 2], region.Outer)).ToList();
+                    if (bands.Count == 1 && Math.Abs(SignedArea(region.Outer)) <= 1.05 * Math.Abs(SignedArea(bands[0].Points)))
+                    { region.Spine = bands[0].Spine; region.HalfWidth = bands[0].HalfWidth; }
                     regions.Add(region);
                 }
             }

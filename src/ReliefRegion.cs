@@ -13,6 +13,9 @@ namespace AdvancedSurfaceTools
         public double Depth = 1.0;
         /// <summary>Which way the region's shape goes from the faces.</summary>
         public BandSign Band;
+        /// <summary>The centre line and half width of a stripe: a region made of one band alone.</summary>
+        public Vec2[] Spine;
+        public double HalfWidth;
         /// <summary>Average of the outer boundary's points</summary>
         public Vec2 Centre
         {

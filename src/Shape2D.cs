@@ -9,6 +9,9 @@ namespace AdvancedSurfaceTools
         /// Closed, NonZero and Band are flags per piece.
         /// </summary>
         public bool Closed, NonZero, Band;
+        /// <summary>A band's centre line and half its width (a stroke drawn as a band).</summary>
+        public Vec2[] Spine;
+        public double HalfWidth;
     }
 
     public class Shape2D
