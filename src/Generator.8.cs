@@ -340,6 +340,18 @@ namespace AdvancedSurfaceTools
 		}
 
 		/// <summary>
+		/// The webs as the cache keeps them: saved and restored; as given where saving fails.
+		/// </summary>
+		static List<Body2> AsKept(Modeler modeler, List<Body2> webs)
+		{
+			var held = FeatureCache.SaveBodies(webs);
+			if (held == null) return webs;
+			var back = FeatureCache.RestoreBodies(modeler, held);
+			FeatureCache.Release(held);
+			return back != null && back.Count == webs.Count ? back : webs;
+		}
+
+		/// <summary>
 		/// Log text: counts all web faces and those with a nonzero face ID, listing at most twelve
 		/// IDs followed by an ellipsis when there are more.
 		/// </summary>
