@@ -199,10 +199,10 @@ namespace AdvancedSurfaceTools
                 // 150 kept shapes, the loop stops as soon as the hundredth shape has been drawn.
                 if (result.ShapesDrawn >= s.MaxShapes) { result.HitLimit = true; break; }
                 var mapped = MapShape(kept[i], mapper, s, out bool @partial);
-                // Under BorderMode.Ignore a shape that runs off the faces is dropped entirely
+                // Under BorderMode.Drop a shape that runs off the faces is dropped entirely
                 // rather than drawn in part, because MapShape stops at the first piece that falls
                 // off.
-                if (mapped.Count == 0 || (@partial && s.Border == BorderMode.Ignore))
+                if (mapped.Count == 0 || (@partial && s.Border == BorderMode.Drop))
                 {
                     result.ShapesMissed++;
                     continue;
@@ -374,7 +374,7 @@ namespace AdvancedSurfaceTools
             if (frame == null) return null;
             // The axis defaults to the face normal unless a direction is passed in.
             var n = frame.Value.Normal; var axis = along ?? n;
-            if (along == null && s.Axis != BodyAxis.FaceNormal)
+            if (along == null && s.Axis != BodyAxis.SurfaceNormal)
             {
                 // A model axis is used only when no direction was passed in.
                 axis = s.Axis == BodyAxis.ModelX ? Vec3.UnitX : s.Axis == BodyAxis.ModelY ? Vec3.UnitY : Vec3.UnitZ;
@@ -394,7 +394,7 @@ namespace AdvancedSurfaceTools
             // x·cos + (axis × x)·sin is enough; at 90° x becomes axis × x.
             x = (x * Math.Cos(rot) + axis.Cross(x) * Math.Sin(rot)).Normalized();
             double skirt = 0;
-            var type = c.Body != BodyType.Default ? c.Body : s.Body;
+            var type = c.Body != BodyType.None ? c.Body : s.Body;
             // Spheres and custom bodies get no skirt; every other type is extended down to meet
             // the surface beneath it.
             if (type != BodyType.Sphere)
@@ -450,7 +450,7 @@ namespace AdvancedSurfaceTools
             missed = false;
             var frame = mapper.Frame(c.Center);
             if (frame == null) { missed = true; return null; }
-            var type = c.Body != BodyType.Default ? c.Body : s.Body;
+            var type = c.Body != BodyType.None ? c.Body : s.Body;
             bool cut = s.Combine == BodyCombine.Cut;
             var outline = new List<Vec3>(); var normals = new List<Vec3>();
             var points = c.Pieces.SelectMany(pc => pc.Points).ToArray();
@@ -655,7 +655,7 @@ namespace AdvancedSurfaceTools
                 partial = true;
                 // Returns the pieces mapped so far; MapPieces then drops the whole shape because
                 // partial is set.
-                if (s.Border == BorderMode.Ignore) return plates;
+                if (s.Border == BorderMode.Drop) return plates;
                 // Clip: keep each mapped run whole, splitting at any point that fell off the surface
                 plates.AddRange(SplitRuns(mapped, piece.Closed));
             }

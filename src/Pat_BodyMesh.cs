@@ -95,7 +95,7 @@ namespace AdvancedSurfaceTools
             foreach (var placement in placements)
             {
                 // A placement's own body type overrides the settings' default.
-                BodyType kind = placement.Body != BodyType.Default ? placement.Body : s.Body;   // a region's own body wins
+                BodyType kind = placement.Body != BodyType.None ? placement.Body : s.Body;   // a region's own body wins
                 Tri t;
                 if (kind == BodyType.Custom)
                 {

@@ -1348,7 +1348,7 @@ namespace AdvancedSurfaceTools
             //The face that stays: outline inset by the margin, minus the keep-out zones (AllowedArea)
             AllowedArea allowed = area();
 
-            if (mode == BorderMode.Discard)
+            if (mode == BorderMode.Drop)
             {
                 //Every piece must lie wholly inside, else the whole shape goes
                 if (fate != ShapeFate.Kept) { cs.Fate = fate; return; }

@@ -89,10 +89,10 @@ namespace AdvancedSurfaceTools
         public double ShapeAngle { get; set; }
 
         /// <summary>
-        /// Maps Body onto BodyType by member name, so every GenBody value other than None needs a
+        /// Maps Body onto BodyType by member name, so every GenBody value other than AsSet needs a
         /// BodyType member with the same name, or Enum.Parse throws.
         /// </summary>
-        internal BodyType BodyType => Body == GenBody.None ? BodyType.None
+        internal BodyType BodyType => Body == GenBody.AsSet ? BodyType.None
             : (BodyType)Enum.Parse(typeof(BodyType), Body.ToString());
 
         public override string ToString() => (Enabled ? "•" : "◦") + " " + Name;
