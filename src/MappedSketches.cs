@@ -116,7 +116,7 @@ namespace AdvancedSurfaceTools
         /// <remarks>
         /// A picked segment or point belongs only to the run that made it; a picked sketch gives its last run.
         /// </remarks>
-        public static (Feature, MappedRun)? Selected(ModelDoc2 doc)
+        public static (Feature Feature, MappedRun Run)? Selected(ModelDoc2 doc)
         {
             SelectionMgr sel = (SelectionMgr)doc.SelectionManager;
             for (int i = 1; i <= sel.GetSelectedObjectCount2(-1); i++)

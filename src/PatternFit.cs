@@ -69,7 +69,7 @@ namespace AdvancedSurfaceTools
         {
             // The shape is measured from a composition with offset 0,0. It does not use the fit's
             // compose, so ScoreOnly is not set for it.
-            var first = PatternComposer.Compose(s, Pattern2D.Generate(s, 0, 0)).FirstOrDefault();
+            var first = PatternComposer.Compose(s, Pattern2D.Generate(s, 0, 0), null).FirstOrDefault();
             var pts = first?.Pieces.SelectMany(pc => pc.Points).ToList();
             if (pts == null || pts.Count == 0) return (0, 0);
             return (pts.Max(p => Math.Abs(p.X - first.Center.X)), pts.Max(p => Math.Abs(p.Y - first.Center.Y)));
