@@ -407,7 +407,7 @@ namespace AdvancedSurfaceTools
             var n = fixedN.Select(x => x ?? 0).ToList();
             // An open chain with one free span, placed by spacing and not pinned to its ends, is
             // walked at its natural gap rather than fitted to the span's end.
-            bool wholeLoop = spans.Count == 1 && free.Count == 1 && !c.Closed && p.By == PathSpacing.Spacing && p.Ends != PathEnds.ExactlyAtEnds;
+            bool wholeLoop = spans.Count == 1 && free.Count == 1 && !c.Closed && p.By == PathSpacing.Spacing && p.Ends != PathEnds.BothEnds;
             if (p.By == PathSpacing.Count && free.Count > 0)
             {
                 int count = Math.Max(1, p.Count);

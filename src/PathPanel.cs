@@ -114,7 +114,7 @@ namespace AdvancedSurfaceTools
             };
             // A curve is itself a target in the list, written apart, so its own settings
             // are a row: click it on the surface and it is a row here.
-            PanelChrome.IconList(_items, o => o is PathEdge ? PanelGlyph.Stack : PanelGlyph.Target);
+            PanelChrome.IconList(_items, o => o is PathEdge ? PanelGlyph.SourceEdge : PanelGlyph.SourceCurve);
             // Fill and RefreshTexts change the selection while they rebuild rows; showing in
             // between would prune or retarget the editor part way through.
             _items.SelectedIndexChanged += delegate { if (!_filling) ShowSelected(); };

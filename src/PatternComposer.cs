@@ -390,7 +390,7 @@ namespace AdvancedSurfaceTools
                     note = string.Format("Spacing modifier: {0:N0} {1}", shapes.Count(c => c.Fate == ShapeFate.Kept), unit);
                     // The vertical-spacing notice appears only when the row spacing differs from
                     // the pitch by more than 1e-9.
-                    if (s.Layout == PatternLayout.Square && s.RowSpacing > 0 && Math.Abs(s.RowSpacing - s.Pitch) > 1e-9)
+                    if (s.Layout == PatternLayout.SquareGrid && s.RowSpacing > 0 && Math.Abs(s.RowSpacing - s.Pitch) > 1e-9)
                         note += " · Vertical spacing does not apply with a Spacing modifier (the squares are split from the horizontal spacing)";
                     if (s.Follows) note += " · Follow edges does not apply with a Spacing modifier";
                     return shapes;
@@ -419,7 +419,7 @@ namespace AdvancedSurfaceTools
             //Seamless around the face: when the face wraps and the pattern tiles itself, fit one period
             //into a whole number of pattern cells (where the fit does not hold the note says so)
             int fittedCells = 0;
-            bool periodicLayout = s.Layout == PatternLayout.Square || s.Layout == PatternLayout.HexGrid
+            bool periodicLayout = s.Layout == PatternLayout.SquareGrid || s.Layout == PatternLayout.HexGrid
                 || s.Layout == PatternLayout.Staggered || s.Layout == PatternLayout.Voronoi
                 || s.Layout == PatternLayout.TriangleGrid;
             // Sketches skip both the seamless fit and its notes.

@@ -34,7 +34,7 @@ namespace AdvancedSurfaceTools
             double mod = ((current.Rotation % 360) + 360) % 360;
             bool clean = Math.Abs(Math.IEEERemainder(mod, 90)) < 1e-6;
             if (OutlineMask.IsRectangle(outline) && outline.Period <= 0
-                && (current.Layout == PatternLayout.Cartesian || current.Layout == PatternLayout.HexGrid) && (clean || rotate))
+                && (current.Layout == PatternLayout.SquareGrid || current.Layout == PatternLayout.HexGrid) && (clean || rotate))
             {
                 double baseAngle = clean ? mod : 0;
                 var angles = new List<double> { baseAngle };

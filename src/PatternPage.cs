@@ -255,7 +255,7 @@ namespace AdvancedSurfaceTools
             // argument limits it to Shape and Body kinds.
             page._mapping = new ClosedFaces.Follower(
                 settingsXml == null && feature == null, settings.Mode,
-                settings.Kind == PatternKind.Shape || settings.Kind == PatternKind.Body);
+                settings.Kind == PatternKind.Pattern || settings.Kind == PatternKind.Body);
             // Editing a feature needs its own faces up front (the
             // analysis, the mapping settings, the canvas preview), and
             // they are not selectable while the feature is rolled in.
@@ -1002,7 +1002,7 @@ namespace AdvancedSurfaceTools
             // A zero or NaN face area means no faces have been analysed yet, so there is nothing
             // to fit.
             if (double.IsNaN(_autoPitch) || !(_faceArea > 0)
-                || (_kind != PatternKind.Shape && _kind != PatternKind.Body)) return false;
+                || (_kind != PatternKind.Pattern && _kind != PatternKind.Body)) return false;
             // If the pitch no longer equals the last proposal, the user typed it, so the fit stops
             // for good.
             if (Settings.Pitch != _autoPitch)

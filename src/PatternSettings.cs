@@ -172,7 +172,7 @@ namespace AdvancedSurfaceTools
 
         /// <summary>The outlines go into a relief or split line rather than a 3D sketch.</summary>
         [Browsable(false), XmlIgnore]
-        public bool MakesRelief => HasOutline && ShapesTo != ShapeOutput.ThreeDSketch;
+        public bool MakesRelief => HasOutline && ShapesTo != ShapeOutput.Sketch3D;
 
         /// <summary>The generator will build a feature: bodies, a path that is not put into sketch
         /// points, or a relief.</summary>
@@ -571,8 +571,8 @@ namespace AdvancedSurfaceTools
         /// <summary>The lattice settings the triangle and ring grid layouts are built from.</summary>
         internal GeoSettings LatticeSettings() => new GeoSettings
         {
-            Lattice = Layout == PatternLayout.RingGrid ? GeoLatticeType.Radial
-                                                       : GeoLatticeType.TriangleGrid,
+            Lattice = Layout == PatternLayout.RingGrid ? GeoLatticeType.Rings
+                                                       : GeoLatticeType.Triangle,
             CellSize = Pitch, Stretch = 1.0, Rotation = 0, OffsetX = 0, OffsetY = 0,
             RingPattern = RingPattern, RingSpacing = RingSpacing, RingTwist = RingTwist,
             RingCentre = RingCentre, RingFit = RingFit, RingSymmetry = RingSymmetry,
@@ -1930,7 +1930,7 @@ namespace AdvancedSurfaceTools
             // Writing changes the object: SketchFrom is brought in line with whether a sketch is
             // mapped, so readers before version 4 take the sketch or the generators correctly.
             if (Kind == PatternKind.Sketch)
-                SketchFrom = MapsSketch ? SketchSource.SketchOnly : SketchSource.Generators;
+                SketchFrom = MapsSketch ? SketchSource.Sketch : SketchSource.Generators;
 
             // A chain from the newest feature down: the first condition that holds sets the
             // version. For example, a pattern whose newest feature is a pull direction gets 6, and
@@ -2017,7 +2017,7 @@ namespace AdvancedSurfaceTools
             {
                 // Files before version 4 chose one source. SketchOnly turns the generators off, so
                 // only the sketch stays mapped.
-                if (s.SketchFrom == SketchSource.SketchOnly)
+                if (s.SketchFrom == SketchSource.Sketch)
                 {
                     // Generators stay in the list but are disabled, so the user can turn them on
                     // again.

@@ -140,7 +140,7 @@ namespace AdvancedSurfaceTools
 
             // A closed spline needs at least three points; with fewer the piece falls back to
             // lines.
-            if (type == CurveType.Smooth && pts.Length >= (piece.Closed ? 3 : 2))
+            if (type == CurveType.Spline && pts.Length >= (piece.Closed ? 3 : 2))
             {
                 // A closed spline repeats its first point at the end.
                 int count = pts.Length + (piece.Closed ? 1 : 0);
