@@ -44,7 +44,7 @@ namespace AdvancedSurfaceTools
             if (f.Period <= 0) { f.Notes.Add(CreaseHelix.Needs(Name)); yield break; }
             if (Spacing < 0.05) { f.Notes.Add(Name + ": spacing below 0.05 mm"); yield break; }
             var helix = Helix;
-            var frame = helix.Frame(); Vec2 dir = frame.dir, nrm = frame.nrm;
+            var frame = helix.Frame(); Vec2 dir = frame.along, nrm = frame.across;
             int lines = Math.Max(1, Count);
             // Example: Period 100 and Angle 25 give a pitch of about 90.6; Spacing 6 gives 15
             // steps about 6.04 apart, and the note below reports that.

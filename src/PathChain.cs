@@ -17,7 +17,7 @@ namespace AdvancedSurfaceTools
     /// One or several curves; a chain of several does not have to meet itself; closed only as one curve.</summary>
     public sealed class PathChain
     {
-        public readonly List<(PathPiece piece, bool forward)> Pieces = new List<(PathPiece, bool)>();
+        public readonly List<(PathPiece Piece, bool Rev)> Pieces = new List<(PathPiece, bool)>();
         public bool Closed;
         public Vec3[] Points;
         public double[] S;

@@ -785,11 +785,11 @@ namespace AdvancedSurfaceTools
             // Rebuilt on every opening, replacing the placeholder and any earlier entries.
             _presets.DropDownItems.Clear();
             // Only presets of the page's own kind: a body pick must not break a sketch pattern page.
-            foreach (var b in Presets.BuiltIn.Where(b => b.Create().Kind == _kind))
+            foreach (var b in Presets.BuiltIn.Where(b => b.Make().Kind == _kind))
             {
                 // Create runs once to read a built-in's kind and again on each pick, so every pick
                 // applies a fresh object.
-                var create = b.Create;
+                var create = b.Make;
                 _presets.DropDownItems.Add(b.Name, null, (_, __) => ApplyPreset(create()));
             }
             // Every user file is read and parsed just to learn its kind; files KindOf cannot read
@@ -801,7 +801,7 @@ namespace AdvancedSurfaceTools
                 var path = u.Path;
                 // The file is read at click time inside Try, so a file that changed or vanished
                 // since the menu opened reports in the status line.
-                _presets.DropDownItems.Add(u.File, null, (_, __) => Try(() =>
+                _presets.DropDownItems.Add(u.Name, null, (_, __) => Try(() =>
                     ApplyPreset(PatternSettings.FromXml(System.IO.File.ReadAllText(path)))));
             }
             _presets.DropDownItems.Add(new ToolStripSeparator());
@@ -843,7 +843,7 @@ namespace AdvancedSurfaceTools
         /// <summary>Test hook: apply the i-th built-in preset of this page's kind — the menu
         /// picks the same.</summary>
         internal void PresetForTest(int i)
-            => ApplyPreset(Presets.BuiltIn.Where(b => b.Create().Kind == _kind).ElementAt(i).Create());
+            => ApplyPreset(Presets.BuiltIn.Where(b => b.Make().Kind == _kind).ElementAt(i).Make());
 
         private void OpenFile()
         {
