@@ -380,6 +380,14 @@ namespace AdvancedSurfaceTools
             return d;
         }
         public static double MergeClose = 0.2;
+        /// <summary>Plies closer than this count as touching: the shapes they belong to move together around the period.</summary>
+        public static double JoinGap = 0.2;
+        /// <summary>
+        /// The levels a region spans when it takes the whole relief: from the faces (Min) to the
+        /// top (Max); a region's own Min and Max start there. A region short of that range stands
+        /// its Max less Thickness high.
+        /// </summary>
+        public const double Min = 0, Max = 1, Thickness = 0;
 
         /// <summary>
         /// A region holding two or more filled loops, all of them from round shapes
@@ -466,7 +474,7 @@ namespace AdvancedSurfaceTools
         }
 
         // Offset by delta with round joins, computed at a fixed 1e-4 resolution
-        private static Clipper2Lib.PathsD Grown(Clipper2Lib.PathsD paths, double delta)
+        internal static Clipper2Lib.PathsD Grown(Clipper2Lib.PathsD paths, double delta)
         {
             // Points are scaled by 1e4 to integers, matching the 4 decimals used elsewhere.
             // Coordinates must stay within the Int64 range after scaling.

@@ -16,6 +16,8 @@ namespace AdvancedSurfaceTools
         /// <summary>The centre line and half width of a stripe: a region made of one band alone.</summary>
         public Vec2[] Spine;
         public double HalfWidth;
+        /// <summary>The levels the region spans (see Relief2D.Min).</summary>
+        public double Min = Relief2D.Min, Max = Relief2D.Max;
         /// <summary>Average of the outer boundary's points</summary>
         public Vec2 Centre
         {
