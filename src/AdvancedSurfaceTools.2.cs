@@ -384,11 +384,11 @@ namespace AdvancedSurfaceTools
                 case TextureKind.Formula:
                     {
                         GeoExpression e;
-                        try { e = GeoExpression.Compile(s.TextureFormula ?? "", "x", "y", "W"); }
+                        try { e = GeoExpression.Compile(s.TextureFormula ?? "", new[] { "x", "y", "W" }); }
                         catch (FormatException fx) { throw new InvalidOperationException("Texture formula: " + fx.Message); }
                         // v is flipped so that y increases upward across the tile. A NaN result
                         // becomes 0, and other values are clamped to [0, 1].
-                        f = (u, v) => { double z = e.Eval(u * tile, (1 - v) * tile, tile); return double.IsNaN(z) ? 0 : Math.Max(0, Math.Min(1, z)); };
+                        f = (u, v) => { double z = e.Eval(new[] { u * tile, (1 - v) * tile, tile }); return double.IsNaN(z) ? 0 : Math.Max(0, Math.Min(1, z)); };
                     }
                     normalise = false;
                     break;

@@ -23,6 +23,8 @@ namespace AdvancedSurfaceTools
     {
         private sealed partial class BoundaryBisect
         {
+            public Vec2[] loop;
+
             /// <summary>
             /// Binary search for the loop boundary between a point taken as inside and one taken as
             /// outside. Each of the 30 halvings keeps the midpoint on whichever side it falls, so
