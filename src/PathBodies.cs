@@ -101,7 +101,7 @@ namespace AdvancedSurfaceTools
         }
 
         /// <summary>A sketch segment as a polyline in model space; model units in, mm out.</summary>
-        public static Item ReadSegment(SketchSegment seg, int index)
+        public static Item ReadSegment(SketchSegment seg, int index = 0)
         {
             if (seg.ConstructionGeometry) return null;      // construction curves are a drawing aid
             Sketch sk = seg.GetSketch() as Sketch;
