@@ -874,6 +874,17 @@ namespace AdvancedSurfaceTools
             /// </summary>
             private void Check(List<int> rs, int start, double from)
             {
+                bool was = checking;
+                checking = true;
+                try { CheckWindow(rs, start, from); }
+                finally { checking = was; }
+            }
+
+            /// <summary>While a window is checked its refused regions are not made in pieces: the loop may be past them.</summary>
+            private bool checking;
+
+            private void CheckWindow(List<int> rs, int start, double from)
+            {
                 volume = Volume(body);
                 if (!WrongWay(volume, from) && !TooMuch(rs, volume, from) && !(rs.Count == 1 && TooLittle(rs[0], volume, from))) return;
                 Mark(string.Format("regions {0}: {1:0.##} mm³ for {2:0.##} planned — taken off again",
@@ -895,13 +906,13 @@ namespace AdvancedSurfaceTools
 
             /// <summary>
             /// A region not made: a whole one is tried once more in two pieces, appended to regions
-            /// for the loop to build (see piecesOf); a piece, or a region that gives no pieces, is
-            /// counted as missed with its reason. Always false.
+            /// for the loop to build (see piecesOf); a piece, a region refused by a window's check,
+            /// or one that gives no pieces, is counted as missed with its reason. Always false.
             /// </summary>
             private bool Refuse(int ri, string why)
             {
                 ReliefRegion r = regions[ri];
-                if (!inPieces.Contains(ri) && !piecesOf.ContainsKey(ri))
+                if (!checking && !inPieces.Contains(ri) && !piecesOf.ContainsKey(ri))
                 {
                     bool alongX = r.Outer.Max(p => p.X) - r.Outer.Min(p => p.X) >= r.Outer.Max(p => p.Y) - r.Outer.Min(p => p.Y);
                     var parts = Relief2D.Pieces(r, 2, alongX);
