@@ -240,18 +240,18 @@ namespace AdvancedSurfaceTools
             }
 
             var all = ((object[])facesSheet.GetFaces()).Cast<Face2>().ToList();
-            // Face indices grouped by their dem key.
+            // Face indices grouped by their box key (FaceBoxKey).
             var byBox = new Dictionary<string, List<int>>();
             for (var i = 0; i < all.Count; i++)
             {
-                var key = dem(all[i]);
+                var key = FaceBoxKey(all[i]);
                 if (!byBox.TryGetValue(key, out var lst))
                     byBox[key] = lst = new List<int>();
                 lst.Add(i);
             }
-            // Returns the first index stored under the face's dem key, or -1 when there is none;
+            // Returns the first index stored under the face's box key, or -1 when there is none;
             // faces that share a key get the same index.
-            int FaceIndex(Face2 face) => byBox.TryGetValue(dem(face), out var found) ? found[0] : -1;
+            int FaceIndex(Face2 face) => byBox.TryGetValue(FaceBoxKey(face), out var found) ? found[0] : -1;
 
             // Every edge between two faces, and those of them that the imprint did not make.
             var oriEd = new List<(int, int)>();

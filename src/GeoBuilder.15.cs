@@ -352,7 +352,7 @@ namespace AdvancedSurfaceTools
         /// <summary>
         /// Reads entry 3 of the mass property array, requested with a density of 1.0.
         /// </summary>
-        internal static double BodyVolume(Body2 b)
+        internal static double Vol(Body2 b)
         {
             return ((double[])b.GetMassProperties(1.0))[3];
         }
@@ -361,7 +361,7 @@ namespace AdvancedSurfaceTools
         /// Box values are in metres, and the mid point in mm is (min + max) / 2 × 1000, hence ×
         /// 500; a box from 0.01 to 0.03 gives 20 mm.
         /// </summary>
-        internal static string BodyWhere(Body2 b)
+        internal static string BodyText(Body2 b)
         {
             double[] box = (double[])b.GetBodyBox();
             return $"on the model at ({(box[0] + box[3]) * 500:0.#}, {(box[1] + box[4]) * 500:0.#}, {(box[2] + box[5]) * 500:0.#}) mm";

@@ -4,7 +4,7 @@
  * Check2, copies and a free-edge test. The scope classes carry state shared between build steps.
  * FacetNetScope samples facets into warped 2D grids and turns them into StripNets. BuildScope and
  * AssignScope record bodies, sheets and flat-facet counts into the shared result, and RimScope
- * groups faces with a union-find. ReportScope and SplitScope test sample points against faces,
+ * groups faces with a union-find. ReportScope and AlternateEdgeMiddle test sample points against faces,
  * first with a cheap box check and then with a closest-point query.
  */
 using System;
@@ -175,7 +175,7 @@ namespace AdvancedSurfaceTools
             internal HashSet<string> RunEdgeKeys(ValueTuple<SolidWorks.Interop.sldworks.Body2, SolidWorks.Interop.sldworks.Body2, List<Vec3>, bool, EdgeKind> rn)
             {
                 return new HashSet<string>(from Edge e in (((IBody2)rn.Item1).GetEdges() as object[] ?? new object[0]).OfType<SolidWorks.Interop.sldworks.Edge>()
-                                           select GeoBuilder.deo(e));
+                                           select GeoBuilder.EdgeKey(e));
             }
 
             internal SolidWorks.Interop.sldworks.Body2 CopyBody3(SolidWorks.Interop.sldworks.Body2 b)
@@ -186,7 +186,7 @@ namespace AdvancedSurfaceTools
             internal HashSet<string> BodyEdgeKeys(SolidWorks.Interop.sldworks.Body2 b)
             {
                 return new HashSet<string>(from Edge e in (((IBody2)b).GetEdges() as object[] ?? new object[0]).OfType<SolidWorks.Interop.sldworks.Edge>()
-                                           select GeoBuilder.deo(e));
+                                           select GeoBuilder.EdgeKey(e));
             }
 
             internal bool IsFreeEdge3(SolidWorks.Interop.sldworks.Edge e)
@@ -776,8 +776,8 @@ namespace AdvancedSurfaceTools
             internal int IndexOf(Face2 f)
             {
                 List<int> cand;
-                // Faces are bucketed by their dem key; a null face or an unknown key gives -1.
-                if (f == null || !this.byBox.TryGetValue(GeoBuilder.dem(f), out cand)) return -1;
+                // Faces are bucketed by their box key (FaceBoxKey); a null face or an unknown key gives -1.
+                if (f == null || !this.byBox.TryGetValue(GeoBuilder.FaceBoxKey(f), out cand)) return -1;
                 // A single candidate is returned without the IsSame check; only shared buckets
                 // compare faces.
                 if (cand.Count == 1) return cand[0];
@@ -842,7 +842,7 @@ namespace AdvancedSurfaceTools
             }
         }
 
-        sealed partial class SplitScope
+        sealed partial class AlternateEdgeMiddle
         {
             public Dictionary<Face2, double[]> boxes;
             public int[] group;

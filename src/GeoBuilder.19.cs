@@ -180,7 +180,7 @@ namespace AdvancedSurfaceTools
             {
                 // True when hsd holds for pt on any face of the region, checked through the view's
                 // owner.
-                return region.Any(f => view.owner.hsd(f, pt));
+                return region.Any(f => view.owner.LiesOn(f, pt));
             }
         }
 
@@ -223,10 +223,10 @@ namespace AdvancedSurfaceTools
             public int c;
             public GeoBuilder.AlternateEdgeMiddle owner;
             /// <summary>
-            /// An edge passes when its deo key was not among cell c's earlier keys or it lies on a
+            /// An edge passes when its EdgeKey was not among cell c's earlier keys or it lies on a
             /// knife face.
             /// </summary>
-            internal bool IsNewOrKnife(Edge e) { return !owner.cellBefore[c].Contains(deo(e)) || owner.OnKnife(e); }
+            internal bool IsNewOrKnife(Edge e) { return !owner.cellBefore[c].Contains(EdgeKey(e)) || owner.OnKnife(e); }
         }
 
         private sealed class OuterKindMatch
@@ -239,7 +239,7 @@ namespace AdvancedSurfaceTools
         {
             public Vec3 pt;
             public GeoBuilder.AlternateEdgeMiddle owner;
-            internal bool Holds(Face2 f) { return owner.hsd(f, pt); }
+            internal bool Holds(Face2 f) { return owner.LiesOn(f, pt); }
         }
 
         private sealed class TileView
@@ -256,7 +256,7 @@ namespace AdvancedSurfaceTools
         {
             public Vec3 mp;
             public GeoBuilder.TileView view;
-            internal bool Holds(Face2 sf) { return view.owner.hsd(sf, mp); }
+            internal bool Holds(Face2 sf) { return view.owner.LiesOn(sf, mp); }
         }
 
         private sealed class LoggedEdges

@@ -17,7 +17,7 @@ namespace AdvancedSurfaceTools
 {
     public static partial class GeoBuilder
     {
-        private sealed partial class EdgeCutterBuild
+        private sealed partial class EdgeCutter
         {
             /// <summary>
             /// The side faces of one edge kind, grouped into runs of faces that share an edge; each run
@@ -62,11 +62,11 @@ namespace AdvancedSurfaceTools
                     {
                         Body2 sheet = modeler.CreateSheetFromFaces(run);
                         // A null sheet gives no edges, so extended stays null. The edge test is
-                        // cached in hui on first use.
+                        // cached in edgeTest on first use.
                         var mid = sheet == null ? new List<Edge>()
                             : ((object[])((Body2)sheet).GetEdges()).Cast<Edge>()
                                 .Where(e => e.GetCurve() is Curve c && c.IsLine())
-                                .Where(hui ?? (hui = LiesOnPickedFaces)).ToList();
+                                .Where(edgeTest ?? (edgeTest = LiesOnPickedFaces)).ToList();
                         // Continued a millimetre past the requested height.
                         Body2 extended = mid.Count == 0 ? null
                             : ((Body2)sheet).ExtendSurface(mid.ToArray(), false, 0,
@@ -82,7 +82,7 @@ namespace AdvancedSurfaceTools
                             // Which way the sheet's normal points fixes which side of it the matter lies on,
                             // so both thicken directions are tried and the one whose share inside the
                             // solid suits the edge kind best is kept.
-                            double best = kind == EdgeKind.Spline ? double.MaxValue : -1.0;
+                            double best = kind == EdgeKind.Convex ? double.MaxValue : -1.0;
                             // Spline runs seek the smallest fit and other kinds the largest; -1
                             // lets any real fit, which is at least 0, replace it.
                             foreach (var d in new[] { swThickenDirection_e.swThickenDirection_Side1, swThickenDirection_e.swThickenDirection_Side2 })
@@ -100,13 +100,13 @@ namespace AdvancedSurfaceTools
                                     // dividing by zero.
                                     double fit = (piece == null ? 0 : piece.Cast<Body2>().Sum(p => Vol(p))) / Math.Max(1e-18, Vol(th));
                                     // The strict comparison keeps Side1 on a tie.
-                                    if (kind == EdgeKind.Spline ? fit < best : fit > best) { best = fit; cutter = th; }
+                                    if (kind == EdgeKind.Convex ? fit < best : fit > best) { best = fit; cutter = th; }
                                 }
                             }
                             // Spline cutters may lie at most 20 % inside the solid, other kinds at
                             // least 80 %; a spline best of 0.25 is rejected and reported as 25 %.
                             if (cutter == null) why = "the continued faces could not be thickened";
-                            else if (kind == EdgeKind.Spline ? best > 0.2 : best < 0.8)
+                            else if (kind == EdgeKind.Convex ? best > 0.2 : best < 0.8)
                             {
                                 why = string.Format("the continued faces lie {0:0} % in the solid on their better side", best * 100);
                                 cutter = null;
@@ -121,7 +121,7 @@ namespace AdvancedSurfaceTools
                 // Adds to any earlier note with a "; " separator.
                 if (cannotContinue > 0) cutterNote =
                     (cutterNote != null ? cutterNote + "; " : "") +
-                    (kind == EdgeKind.Spline
+                    (kind == EdgeKind.Convex
                         ? string.Format("{0} run(s) of side faces not continued ({1}): the cells stand over them", cannotContinue, whyNot)
                         : string.Format("{0} run(s) of faces at an inner corner not continued ({1}): the pockets reach under them", cannotContinue, whyNot));
                 return result;

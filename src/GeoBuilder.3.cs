@@ -122,7 +122,7 @@ namespace AdvancedSurfaceTools
             foreach (bool pocket in new[] { false, true })
             {
                 // the tiles whose cell reaches this side of the border's depth
-                var cellsAt = tops.Keys.Where(t => t.StandsInto && t.Pocket == pocket).ToList();
+                var cellsAt = tops.Keys.Where(t => Math.Abs(t.Height) >= EdgeMinHeight && t.Height < 0 == pocket).ToList();
                 if (cellsAt.Count == 0) continue;
                 // the cells together first; each cell's tool is cut to the cell in the join
                 var together_ = EdgeToolsTogether ? TogetherStretch(modeler, frames, netsOf, tops, keep, cellsAt, pocket, out note) : null;
@@ -168,6 +168,23 @@ namespace AdvancedSurfaceTools
                 + (together < tops.Count - short_ - cells && note != null ? $" (cell by cell: together {note})" : "") + (cells > 0 ? $", ⚠ {cells} cell(s) at the edge left out ({bad})" : "")
                 + $" in {stopwatch.Elapsed.TotalSeconds:0.0} s";
             return tools;
+        }
+
+        /// <summary>The cells' tools sewn together from their tops, a base below and a skirt between.</summary>
+        private static System.Collections.Generic.List<Body2> TogetherStretch(Modeler modeler, FrameCache frames,
+            Dictionary<GeoTile, System.Collections.Generic.List<StripNet>> netsOf, Dictionary<GeoTile, System.Collections.Generic.List<Body2>> tops,
+            System.Collections.Generic.List<object> keep, System.Collections.Generic.List<GeoTile> cells, bool pocket, out string why)
+        {
+            return new ToolBuilder { modeler = modeler, frames = frames, netsOf = netsOf, tops = tops, keep = keep }.Build(cells, pocket, out why);
+        }
+
+        /// <summary>The cells' tools made one cell at a time; cells that fail are dropped.</summary>
+        private static System.Collections.Generic.List<EdgeTool> TogetherSingles(Modeler modeler, FrameCache frames,
+            Dictionary<GeoTile, System.Collections.Generic.List<StripNet>> netsOf, Dictionary<GeoTile, System.Collections.Generic.List<Body2>> tops,
+            System.Collections.Generic.List<object> keep, System.Collections.Generic.List<GeoTile> cells, bool pocket)
+        {
+            var builder = new ToolBuilder { modeler = modeler, frames = frames, netsOf = netsOf, tops = tops, keep = keep };
+            return new TilewiseTools { tilesNow = cells, pocketNow = pocket, filter = new WallRemovingMaterial { pocket = pocket, builder = builder } }.Build();
         }
 
         /// <summary>

@@ -37,6 +37,15 @@ namespace AdvancedSurfaceTools
             CrashTrail.Mark($"margin 0: {edges.Count} boundary edge(s) read; the cutters");
             int caught = 0;
             int caughtPocket = 0;
+            // The cutters from the side faces of one edge kind; their note joins cutterNote.
+            var cutters = new EdgeCutter { edges = edges, modeler = modeler, faces = faces, height = height, reach = reach, original = original };
+            List<Body2> ConvexCells(EdgeKind kind, out int sideCount)
+            {
+                cutters.cutterNote = cutterNote;
+                List<Body2> made = cutters.EdgeCutters(kind, out sideCount);
+                cutterNote = cutters.cutterNote;
+                return made;
+            }
             // Cutters are fetched only for the kinds of tool present: convex side-face cells for
             // raised tools and concave ones for pockets. The out counts appear in the note.
             var join = tools.Any(t => !t.Pocket) ? ConvexCells(EdgeKind.Convex, out caught) : new List<Body2>();

@@ -309,7 +309,7 @@ namespace AdvancedSurfaceTools
             SurfaceProjector project, out string note)
         {
             note = null;
-            if (s.ModelCell == ModelCell.Triangle) return SurfaceLattice.Triangles(lattice, project);
+            if (s.ModelCell == GeoModelCell.Triangle) return SurfaceLattice.Triangles(lattice, project);
             if (!s.FlatCells) return SurfaceLattice.Hexagons(lattice, project, null);
             var flat = FlatCellsOf(lattice, s.FlatOnConvex ? project : null);
             if (!flat.Ok)

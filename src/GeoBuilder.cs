@@ -116,9 +116,10 @@ namespace AdvancedSurfaceTools
             // Every instance field, public or not, is saved before the first attempt; ResetHead
             // restores these values before each rebuild so counts from a failed attempt do not
             // carry into the next.
-            var saved = fields.ToDictionary(f => f, f => HeadState.Read(result, f));
-            // Flag fields are also kept as plain ints for ResetHead.
-            var flags = fields.Where(Head.FlagField).ToDictionary(f => f, f => Convert.ToInt32(f.GetValue(result)));
+            var head = new ResultSnapshot { result = result, fields = fields };
+            var saved = fields.ToDictionary(f => f, head.ValueOf);
+            // List fields also keep their counts, which ResetHead trims them back to.
+            var flags = fields.Where(head.IsList).ToDictionary(f => f, head.CountOf);
             string retryNote = null;
             try
             {
@@ -150,14 +151,14 @@ namespace AdvancedSurfaceTools
                             {
                                 // The current result, bodies and sheets are kept so a worse nudged
                                 // build can be rolled back.
-                                var headBefore = SnapshotHead(result, fields);
+                                var headBefore = head.Snapshot();
                                 var builtBefore = built;
                                 var sheetsBefore = heldSheets;
                                 int failedBefore = result.Failed;
                                 // Centres accumulate, so the second round nudges the first round's
                                 // failures as well as the new ones.
                                 melted.AddRange(result.FailedCutAt);
-                                ResetHead(result, saved, flags);
+                                head.Reset(saved, flags);
                                 // ToList copies the centres, so a later AddRange does not change
                                 // the nudge already handed out.
                                 GeoLayout.ForcedNudges = new GeoLayout.Nudge { Centres = melted.ToList(), Shift = EdgeMinHeight * k };
@@ -179,7 +180,7 @@ namespace AdvancedSurfaceTools
                                 // facets are refused; otherwise the previous state is restored and
                                 // nudging stops.
                                 if (done != null && ok && result.Failed < failedBefore) { built = done; heldSheets = doneSheets; }
-                                else { RestoreHead(result, headBefore); built = builtBefore; heldSheets = sheetsBefore; break; }
+                                else { head.Restore(headBefore); built = builtBefore; heldSheets = sheetsBefore; break; }
                             }
                             // On attempt 0, a build that sewed edge cells but still lost cells is
                             // rebuilt with booleans, within CompareBudget, to see which loses
@@ -187,11 +188,11 @@ namespace AdvancedSurfaceTools
                             if (attempt == 0 && CompareWithBooleans && _edgeSewnUsed && !_edgeSewnOff && !EdgeSewNoFallback
                                 && result.CutCellsLeftOut + result.EdgeCellsLost > 0 && clock.Elapsed.TotalSeconds < CompareBudget)
                             {
-                                var headBefore = SnapshotHead(result, fields);
+                                var headBefore = head.Snapshot();
                                 var builtBefore = built;
                                 var sheetsBefore = heldSheets;
                                 int withSew = result.CutCellsLeftOut + result.EdgeCellsLost;
-                                ResetHead(result, saved, flags);
+                                head.Reset(saved, flags);
                                 // This stays set afterwards; the method returns right after this
                                 // block and the finally clears it.
                                 _edgeSewnOff = true;
@@ -216,7 +217,7 @@ namespace AdvancedSurfaceTools
                                     retryNote = (retryNote != null ? retryNote + " · " : "")
                                         + $"the cells at the edge sewn in left {withSew} cell(s) out: joined by booleans ({withBoolean} left out)";
                                 }
-                                else { RestoreHead(result, headBefore); built = builtBefore; heldSheets = sheetsBefore; }
+                                else { head.Restore(headBefore); built = builtBefore; heldSheets = sheetsBefore; }
                             }
                             // Relief gets the sheets of the build being returned, not of a
                             // discarded one.
@@ -311,7 +312,7 @@ namespace AdvancedSurfaceTools
                         return built;
                     }
                     // The result goes back to its pre-attempt state before the next rebuild.
-                    ResetHead(result, saved, flags);
+                    head.Reset(saved, flags);
                 }
             }
             finally
