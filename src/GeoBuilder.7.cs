@@ -68,10 +68,30 @@ namespace AdvancedSurfaceTools
                 {
                     keep.AddRange(replacements);
                 }
-                // Both are cleared before the loop, so values left from an earlier call are not
-                // reused by the kind 1 and 2 tries.
-                SheetGround.RestOriginal = null;
-                SheetGround.CleanedOriginal = null;
+                // Both start empty on every call, so the kind 1 and 2 tries copy this solid's faces.
+                List<Body2> restOriginal = null;
+                Body2[] cleanedOriginal = null;
+                // The other faces copied one by one as sheets, once; their knit at 10 µm is kept as
+                // cleanedOriginal only when it joined some and checks clean. Null when a face does
+                // not copy.
+                Body2[] RestForSewn()
+                {
+                    if (restOriginal != null) return restOriginal.Any(x => x == null) ? null : restOriginal.ToArray();
+                    restOriginal = rest.Select(f => modeler.CreateSheetFromFaces(new[] { f })).ToList();
+                    keep.AddRange(restOriginal);
+                    if (restOriginal.Any(x => x == null)) { why = "SOLIDWORKS could not copy the solid's other faces"; return null; }
+                    if (restOriginal.Count > 1)
+                    {
+                        int err = 0;
+                        var knit = (modeler.CreateBodiesFromSheets2(restOriginal.ToArray(), 1, 1e-5, ref err) as object[])?.Cast<Body2>().ToArray();
+                        if (knit != null && knit.Length > 0 && knit.Length < restOriginal.Count)
+                        {
+                            keep.AddRange(knit);
+                            if (knit.Sum(b => b.Check2()) == 0) cleanedOriginal = knit;
+                        }
+                    }
+                    return restOriginal.ToArray();
+                }
                 why = null;
                 // worstRaw is passed by ref to every NoNewFaults call, so it carries across tries;
                 // it is printed as "before" in each summary and handed to OriginalNote.
@@ -84,21 +104,21 @@ namespace AdvancedSurfaceTools
                     (1e-5, 1), (1e-4, 2), (3e-4, 2), (1e-4, 1), (3e-4, 1),
                 };
                 // Kind chooses the rest set: 0 is fresh copies of the replacement pieces, 1 is
-                // RestForSewn(), and 2 is CleanedOriginal, used only when RestForSewn() is
+                // RestForSewn(), and 2 is cleanedOriginal, used only when RestForSewn() is
                 // non-null.
                 foreach (var (t, kind) in tols)
                 {
                     // Kind 0 copies the replacement pieces on every try, so the originals in
                     // replacements stay unchanged for the next try.
-                    var sheetRest = kind == 1 ? SheetGround.RestForSewn()
+                    var sheetRest = kind == 1 ? RestForSewn()
                         : kind == 0 ? (replacements == null ? null : replacements.Select(b => (Body2)b.Copy2(false)).ToArray())
-                        : SheetGround.RestForSewn() != null ? SheetGround.CleanedOriginal : null;
+                        : RestForSewn() != null ? cleanedOriginal : null;
                     if (sheetRest == null)
                     {
                         // A missing rest set skips to the next pair, except for kind 1 when
-                        // RestOriginal holds a null entry; that case ends the loop, so no later
+                        // restOriginal holds a null entry; that case ends the loop, so no later
                         // pair is tried.
-                        if (kind != 1 || SheetGround.RestOriginal == null || !SheetGround.RestOriginal.Any(f => f == null)) continue;
+                        if (kind != 1 || restOriginal == null || !restOriginal.Any(f => f == null)) continue;
                         break;
                     }
                     else
@@ -276,7 +296,7 @@ namespace AdvancedSurfaceTools
         }
 
         // A gap at a cell: at the average of its grid points, where they are, or else at the cell's frame origin.
-        private static void GapAt(GeoResult result, FrameCache frames, Vec2 cell, double[,,] q)
+        private static void GapAt(GeoResult result, FrameCache frames, Vec2 cell, double[,,] q = null)
         {
             // With a grid, the gap is placed at the centroid of all its points; a grid with no
             // points divides by zero and gives NaN.
