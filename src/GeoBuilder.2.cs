@@ -59,7 +59,7 @@ namespace AdvancedSurfaceTools
                 mapper.BakeSurface();
 
             Vec2 min = mapper.ExtentMin, max = mapper.ExtentMax;
-            SurfaceOutline outline = mapper.Outline;
+            FaceOutline outline = mapper.Outline;
             // The result gets the outline and extent before the layout runs, so a layout exception
             // still leaves them in place for the caller.
             result.Outline = outline;
@@ -187,7 +187,7 @@ namespace AdvancedSurfaceTools
             List<Vec2> tightFailed = new List<Vec2>();
             // FrameAt gives the bend radius under each cell. Cells whose height exceeds it are
             // removed, and their centres are collected for gap markers.
-            int tightBends = layout.LeaveTightBendsOut(FrameAt, out double tightRadius, tightFailed);
+            int tightBends = layout.LeaveTightBendsOut(frames.Get, out double tightRadius, tightFailed);
             if (tightBends > 0)
             {
                 result.Info = (result.Info != null ? result.Info + " · " : "")
@@ -241,7 +241,7 @@ namespace AdvancedSurfaceTools
             // their lids run onto the faces on open sides.
             if (s.CutAtEdge && s.Profile == GeoProfile.FlatPanels)
                 foreach (IGrouping<GeoTile, GeoFacet> group in layout.Facets.Where(f => f.Tile != null && f.Tile.AtEdge && !f.Wall).GroupBy(f => f.Tile))
-                    foreach (var (net, side) in StripRim(group.Select(NetOf).ToList(), frames))
+                    foreach (var (net, side) in StripRim(group.Select(f => EdgeNet(layout, f, n)).ToList(), frames))
                         if ((net.WallSides & (1 << side)) == 0) net.Facet.RimSides |= 1 << side;
             // gap is passed by ref to every Samples call and collects a value over the whole build
             // that is finally handed to SewAndClose.
@@ -267,6 +267,9 @@ namespace AdvancedSurfaceTools
             // the lids are built in an order where every partner is made before its neighbours
             bool reorder = stripOnCut && s.Profile == GeoProfile.FlatPanels && LeaveRefusedCellsOut
                 && layout.Facets.Any(x => x.Tile.Cut);
+            // The cut cells' facets come first, so their refusals are known before the rest.
+            bool FlatLid(GeoFacet f) => f.Tile.Cut;
+            int FlatOrderKey(GeoFacet f) => f.Tile.Cut ? 0 : 1;
             if (reorder)
                 order = order.OrderBy(i => FlatOrderKey(layout.Facets[i])).ThenBy(i => i).ToList();
             // lastCut is the loop position of the last flat lid. The rebuild of panels next to
@@ -274,11 +277,21 @@ namespace AdvancedSurfaceTools
             int lastCut = reorder ? order.FindLastIndex(i => FlatLid(layout.Facets[i])) : -1;
             // The rebuild below only replaces facets that have an entry here.
             Dictionary<int, List<Body2>> builtOf = reorder ? new Dictionary<int, List<Body2>>() : null;
+            // A built body takes its label when face names are kept, and a facet's bodies are
+            // noted for that rebuild.
+            void Register(Body2 body, int label) { if (named) Label(body, label); }
+            void OutNote(int facet, Body2 body)
+            {
+                if (builtOf == null) return;
+                if (!builtOf.TryGetValue(facet, out List<Body2> bodies)) builtOf[facet] = bodies = new List<Body2>();
+                bodies.Add(body);
+            }
 
             // one facet: a wall, a plane face, a streamed lid or a patch
             void BuildFacet(int oi, int i, GeoFacet f)
             {
                 bool flatCentre = f.FlatCentre;
+                Vec2 P(double a, double b) => layout.Warp(f.At(a, b));
                 Stopwatch sw = Stopwatch.StartNew();
                 // _bentByField is static and set inside Samples. It is cleared first so the flag
                 // read after sampling belongs to this facet only.
@@ -302,10 +315,10 @@ namespace AdvancedSurfaceTools
                     // skipped with no failure counted.
                     if (width < 2e-6) return;
                     // A low wall is left out only if five points along its base, at 0, 0.25, 0.5,
-                    // 0.75 and 1, all lie on the faces. It is counted in LowWalls, not as a
-                    // failure.
+                    // 0.75 and 1, all come down on the faces' edge. It is counted in LowWalls, not
+                    // as a failure.
                     if (s.CutAcrossOnEdge && width < LowWallOnEdge && outline != null
-                        && Enumerable.Range(0, 5).All(w => OnFaceCheck(frames, f.At(w * 0.25, 0))))
+                        && Enumerable.Range(0, 5).All(w => WallFootOnEdge(layout, f, outline, w * 0.25)))
                     {
                         result.LowWalls++;
                         return;
@@ -513,16 +526,24 @@ namespace AdvancedSurfaceTools
                     int biggestClass = kindOf.GroupBy(x => x).Max(x => x.Count());
                     var assign = FacetTiles.Assign(cellList.Select(t => t.Cell.Center).ToList(), kindOf,
                         GeoStreams.TileFacets / Math.Max(1.0, (double)direct.Count / biggestClass));
+                    // A lid's tile and its place in it; with no tiles fitted (null) no lid is in a
+                    // tile.
+                    int TileOf(int k) => assign == null ? -1 : assign[cellAt[direct[k].Tile]].tile;
+                    long KeyOf(int k) => assign == null ? 0 : assign[cellAt[direct[k].Tile]].key;
                     // by tile, then by kind (cell shape), then in build order
                     List<int> stream = Enumerable.Range(0, direct.Count)
-                        .OrderBy(k => assign[cellAt[direct[k].Tile]])
+                        .OrderBy(TileOf).ThenBy(KeyOf)
                         .ThenBy(k => Kind(direct[k].Tile))
                         .ThenBy(k => k).ToList();
-                    Restored(streams, stream.Select(k => direct[k].Grid).ToList(), stream.Select(k => cellAt[direct[k].Tile]).ToList(),
-                        stream.Select(k => assign[cellAt[direct[k].Tile]]).ToList(), stream.Select(k => direct[k].Index).ToList(), result,
-                        ct, (sheet, keys) => { directBodies.Add(sheet); OutStream(keys, sheet); },
-                        (sheet, keys) => Register(sheet, 1 + direct[stream[keys[0]]].Index),
-                        count => directFacets += count);
+                    // Joined bodies go beside the sheets, singles among them, and the lids no
+                    // stream takes are built one by one afterwards, as before.
+                    List<int> work = new List<int>();
+                    Restored(streams, stream.Select(k => direct[k].Grid).ToList(), stream.Select(TileOf).ToList(),
+                        stream.Select(k => cellAt[direct[k].Tile]).ToList(), stream.Select(k => 1 + direct[k].Index).ToList(), result,
+                        ct, (sheet, keys) => { directBodies.Add(sheet); directFacets += keys.Count; result.FlatFacets += keys.Count(k => direct[stream[k]].Flat); },
+                        (sheet, keys) => { sheets.Add((sheet, direct[stream[keys[0]]].At)); result.FlatFacets += keys.Count(k => direct[stream[k]].Flat); },
+                        k => work.Add(direct[stream[k]].Index));
+                    foreach (int w in work) BuildFacet(layout.Facets.Count, w, layout.Facets[w]);
                     patchTime += patchSw.Elapsed;
                 }
             }
@@ -658,7 +679,7 @@ namespace AdvancedSurfaceTools
                     foreach (GeoTile t in refusedCutTiles) { stripLeft.Add(t); atEdgeTools?.Remove(t); edgePoints?.Remove(t); }
                 }
                 // nothing of the rim is left off the faces: no tool is needed
-                if (_edgeSewNow && outline != null && stripNets.Count > 0 && !StripRim(stripNets, frames).Any(r => OnFace(outline, r.Item1.Projections[r.Item2])))
+                if (_edgeSewNow && outline != null && stripNets.Count > 0 && !StripRim(stripNets, frames).Any(r => r.Item1.Side(r.Item2).Any(m => outline.Contains(m) && outline.DistanceToEdge(m, 0.1) > 0.02)))
                 {
                     tool = new List<Body2>();
                     how = "none: the cells cover the faces to their edge";
@@ -749,7 +770,7 @@ namespace AdvancedSurfaceTools
                                 }
                                 // the kept bodies' area must match the faces' area less the cut cells'
                                 double facesArea = faces.Sum(x => x.GetArea());
-                                double expectedArea = facesArea - NetArea(stripNets);
+                                double expectedArea = facesArea - new BuildScope { frames = frames }.SurfaceArea(stripNets);
                                 double bandArea = onFaces.Sum(b => ((object[])b.GetFaces()).Cast<Face2>().Sum(x => x.GetArea()));
                                 // The kept area must match the faces' area less the cut nets
                                 // within 0.3 % of the faces' area. Example: 0.01 m² allows 3e-5
@@ -780,9 +801,9 @@ namespace AdvancedSurfaceTools
                     // A retry also stops if the cells left out so far plus these would exceed
                     // MaxCellsLeftOut.
                     if (refusedCells.Count != StripRefused.Select(x => x.Facet?.Tile).Distinct().Count() || stripLeft.Count + refusedCells.Count > MaxCellsLeftOut) break;
-                    // Without the leave-out option, a cell that hangs from the edge stops the
-                    // retries.
-                    if (!LeaveRefusedCellsOut && refusedCells.Any(TileHangsFromEdge)) break;
+                    // Without the leave-out option, a cell that hangs from the edge (more than a
+                    // tenth of a cell of it on the faces) stops the retries.
+                    if (!LeaveRefusedCellsOut && refusedCells.Any(new BuildScope { stripNets = stripNets, s = s }.TileLargeEnough)) break;
                     foreach (GeoTile tile in refusedCells) stripLeft.Add(tile);
                     HashSet<Vec2> centres = new HashSet<Vec2>(refusedCells.Select(t => t.Cell.Center));
                     sheets.RemoveAll(x => centres.Contains(x.At));

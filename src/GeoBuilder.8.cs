@@ -48,6 +48,34 @@ namespace AdvancedSurfaceTools
             double unused = 0;
             (double Deg, int Short, List<Vec3> Marks) smoothLeast = (90, 0, new List<Vec3>());
             (Vec3, Vec3)? FrameAt(Vec2 de) => frames.Get(layout.Warp(de)) is SurfaceFrame fr ? (fr.Origin, fr.Normal) : null;
+            // The raised facets' grids, flat and lifted, with the faces' normal at their middle:
+            // what the smoothness check measures the draft on.
+            List<(double[,,] Base, double[,,] Skin, Vec3 At)> LayerGrids()
+            {
+                var grids = new List<(double[,,] Base, double[,,] Skin, Vec3 At)>();
+                foreach (var f in layout.Facets.Where(x => x.Tile != null && x.Tile.Height != 0 && !x.FlatCentre && !x.Tile.Strip))
+                    if (Samples(layout, f, n, frames, s, ref unused, flat: true) is double[,,] flatGrid
+                        && Samples(layout, f, n, frames, s, ref unused) is double[,,] lifted && FrameAt(f.At(0.5, 0.5)) is { } mid)
+                        grids.Add((flatGrid, lifted, mid.Item2));
+                return grids;
+            }
+            // A custom cell's face on the model: each tile point mapped through the cell, placed on
+            // the faces and raised by its height, or left on the faces when flat. Null when a
+            // point is off the faces.
+            double[,,] TileSamples(GeoCustomCell cc, TileFace tf, bool flat)
+            {
+                var grid = new double[tf.Nu, tf.Nv, 3];
+                for (int i = 0; i < tf.Nu; i++)
+                    for (int j = 0; j < tf.Nv; j++)
+                    {
+                        var m = cc.Map(tf.At(i, j));
+                        if (frames.Get(m) is not SurfaceFrame fr) return null;
+                        double h = flat ? 0 : layout.Height(cc, tf.At(i, j), m, s, outline);
+                        var p = fr.Origin + (cc.Tile?.Lift ?? fr.Normal) * (h / 1000.0);
+                        grid[i, j, 0] = p.X; grid[i, j, 1] = p.Y; grid[i, j, 2] = p.Z;
+                    }
+                return grid;
+            }
             if (smooth)
             {
                 // The baseline uses the same planes, draft and unfit settings as relief, but with
@@ -57,7 +85,7 @@ namespace AdvancedSurfaceTools
                 // Points the mapper cannot place get a NaN position, so they can be told apart
                 // from real design points.
                 GeoPull.SmoothChecked(layout, s, baseline, PullTris(faces, mapper), (face, p) => mapper.Forward(p) is Vec2 de ? de : nan,
-                    FrameAt, outline, mapper.ExtentMin, mapper.ExtentMax, n, () => frames.LayerGridsNow,
+                    FrameAt, outline, mapper.ExtentMin, mapper.ExtentMax, n, LayerGrids,
                     out smoothKept, out smoothLeast);
             }
             // Flat tiles, flat-centred facets and strip tiles are skipped. The other facets
@@ -66,16 +94,16 @@ namespace AdvancedSurfaceTools
             var cells = (from f in layout.Facets
                          where f.Tile != null && f.Tile.Height != 0 && !f.FlatCentre && !f.Tile.Strip
                          group f by f.Tile into g
-                         select new GeoPull.PullCell { Tile = g.Key, Middle = FrameAt(g.Key.Contour!.Middle) }).ToList();
+                         select new GeoPull.PullCell { Tile = g.Key, Middle = FrameAt(g.Key.Apex) }).ToList();
             foreach (var cc in layout.CustomCells.Where(c => c.Tile != null && c.ZScale != 0))   // the not-flat patches go through the same pull
             {
                 var cell = new GeoPull.PullCell { Tile = cc.Tile, Middle = FrameAt(cc.Center) };
-                // Only faces that pass FlatRelief get samplers. These are lambdas, so each grid is
-                // computed only when the callback is invoked, once with heights and once flat.
-                foreach (var tf in cc.Source.Faces.Where(FlatRelief))
+                // Only the relief faces get samplers, not the floor. These are lambdas, so each grid
+                // is computed only when the callback is invoked, once with heights and once flat.
+                foreach (var tf in cc.Source.Faces.Where(tf => !tf.Floor))
                 {
-                    cell.Lifted.Add(() => Samples(cc.Source.Faces[tf.Face], cc.Source.FpCap, frames, s, ref unused));
-                    cell.Flat.Add(() => Samples(cc.Source.Faces[tf.Face], cc.Source.FpCap, frames, s, ref unused, flat: true));
+                    cell.Lifted.Add(() => TileSamples(cc, tf, false));
+                    cell.Flat.Add(() => TileSamples(cc, tf, true));
                 }
                 cells.Add(cell);
             }
@@ -375,7 +403,7 @@ namespace AdvancedSurfaceTools
             var wallSides = customTile is not null ? GeoCustomTile.WallSides(customTile, out solidContact) : Array.Empty<int>();
             // Any wall side ≥ 0 means faces are shared, otherwise solidContact means edge contact
             // only.
-            var level = wallSides.Any(w => w >= 0) ? GeoCustomTile.SolidContact.Faces : solidContact ? GeoCustomTile.SolidContact.Edges : GeoCustomTile.SolidContact.None;
+            var level = wallSides.Any(w => w >= 0) ? GeoCustomTile.SolidContact.Faces : solidContact ? GeoCustomTile.SolidContact.Edges : GeoCustomTile.SolidContact.Apart;
             var stitch = Stopwatch.StartNew();
             List<Body2>? solids = null;
             string unitedNote = "";

@@ -483,4 +483,337 @@ public static partial class GeoBuilder
         $"patches: fit {PatchTimes[0]:0.0} s, surface {PatchTimes[1]:0.0} s, sheet {PatchTimes[2]:0.0} s" +
         (PatchPerThousand.Count > 1
             ? " (sheets per 1,000: " + string.Join(" / ", PatchPerThousand.Select(x => x.ToString("0.0"))) + " s)" : "");
+
+    /// <summary>One way to trim a patch by a loop: the loop's placed points, edge by edge, and the
+    /// surface they trim.</summary>
+    sealed class Sketch
+    {
+        public Surface Surface;
+        public List<double[]> Edges = new List<double[]>();
+        public (Surface Surface, List<double[]> Edges) SketchPoints() => (Surface, Edges);
+    }
+
+    /// <summary>
+    /// A tile loop placed on the faces as the ways to trim the patch of control net cp by it: its
+    /// edges as they are, then the loop as one run of points. Empty when a point cannot be placed
+    /// or the surface cannot be made; every placed point also goes to trimPts.
+    /// </summary>
+    static List<Sketch> OutlineSketches(Modeler modeler, double[,,] cp, TileLoop loop, bool reversed,
+        Func<Vec3, Vec3?> place, List<Vec3> trimPts)
+    {
+        var sketches = new List<Sketch>();
+        var edges = new List<double[]>();
+        foreach (var e in reversed ? loop.Edges.AsEnumerable().Reverse() : loop.Edges)
+        {
+            var pts = new List<double>();
+            for (int k = 0; k < e.Count; k++)
+            {
+                if (place(e[reversed ? e.Count - 1 - k : k]) is not Vec3 at) return sketches;
+                trimPts.Add(at);
+                pts.AddRange(new[] { at.X, at.Y, at.Z });
+            }
+            if (pts.Count >= 6) edges.Add(pts.ToArray());
+        }
+        if (edges.Count == 0 || DisplaceWriter.Create(modeler, cp) is not Surface surf) return sketches;
+        sketches.Add(new Sketch { Surface = surf, Edges = edges });
+        // Each edge after the first starts where the one before ended, so its first point is
+        // dropped from the run.
+        sketches.Add(new Sketch { Surface = surf, Edges = new List<double[]> { edges.SelectMany((x, i) => i == 0 ? x : x.Skip(3)).ToArray() } });
+        return sketches;
+    }
+
+    /// <summary>The surface trimmed by curves through the points, at 10 µm and then at 0.1 mm;
+    /// null when a curve or the trim is refused.</summary>
+    static Body2? TrimBody(Modeler modeler, (Surface Surface, List<double[]> Edges) sketch)
+    {
+        var curves = sketch.Edges.Select(e => CurveThrough(modeler, e)).ToArray();
+        if (curves.Any(c => c == null)) return null;
+        foreach (double gap in new[] { 1e-5, 1e-4 })
+            if (sketch.Surface.CreateTrimmedSheet5(curves, false, gap) is Body2 body) return body;
+        return null;
+    }
+
+    /// <summary>The bodies among these that SOLIDWORKS' check finds faults in; the time it takes
+    /// is added to the result's check time.</summary>
+    static List<Body2> FaultyOnes(IEnumerable<Body2> bodies, GeoResult result)
+    {
+        var sw = Stopwatch.StartNew();
+        var faulty = bodies.Where(b => b.Check2() > 0).ToList();
+        result.CheckSeconds += sw.Elapsed.TotalSeconds;
+        return faulty;
+    }
+
+    /// <summary>The sheets whose faces the faulty bodies' checks name: those of the same box as a
+    /// faulty face.</summary>
+    static List<Body2> Culprits(List<Body2> faulty, List<Body2> sheets)
+    {
+        var boxes = new List<double[]>();
+        foreach (var body in faulty)
+            if (body.Check3 is FaultEntity fault)
+                for (int k = 0; k < fault.Count; k++)
+                    if (fault.get_Entity2(k) is Face2 face) boxes.Add((double[])face.GetBox());
+        return sheets.Where(sheet => (double[])sheet.GetBodyBox() is double[] box
+            && boxes.Any(b => BoxWithin(b, box) && BoxWithin(box, b))).ToList();
+    }
+
+    /// <summary>
+    /// A sketch quad's patch: the grid placed on the faces and raised by the sketch's height,
+    /// fitted with the slopes across its sides (SketchHermite) where that net does not blow up,
+    /// else the plain patch through the grid.
+    /// </summary>
+    static Body2 SketchQuad(Modeler modeler, GeoLayout layout, CreaseQuad quad, FrameCache frames,
+        GeoSettings s, ref double maxHeight, List<object> keep, out string why)
+    {
+        why = null;
+        double peak = 0;
+        Vec3? SketchStem(Vec2 m)
+        {
+            if (frames.Get(m) is not SurfaceFrame fr) return null;
+            double h = layout.SketchHeight(quad.Piece, m, s);
+            peak = Math.Max(peak, Math.Abs(h));
+            return fr.Origin + fr.Normal * (h / 1000);
+        }
+        Body2 SketchPlane(out string planeWhy)
+        {
+            int nu = quad.Grid.GetLength(0), nv = quad.Grid.GetLength(1);
+            var q = new double[nu, nv, 3];
+            for (int i = 0; i < nu; i++)
+                for (int j = 0; j < nv; j++)
+                {
+                    if (SketchStem(quad.Grid[i, j]) is not Vec3 p) { planeWhy = "a point could not be placed on the faces"; return null; }
+                    q[i, j, 0] = p.X; q[i, j, 1] = p.Y; q[i, j, 2] = p.Z;
+                }
+            var plane = Patch(modeler, q, keep);
+            planeWhy = plane == null ? "SOLIDWORKS refused the patch" : null;
+            return plane;
+        }
+        double[,,] controls = null;
+        if (!SketchHermite)
+        {
+            var plain = SketchPlane(out why); maxHeight = Math.Max(maxHeight, peak);
+            return plain;
+        }
+        controls = CreaseQuads.FitPatch(quad.Grid, SketchStem, 0.005);
+        maxHeight = Math.Max(maxHeight, peak);
+        if (controls == null) { why = "a point could not be placed on the faces"; return null; }
+        // Use the slope fit only when its control net isn't blown up relative to the grid,
+        // else fall back to the plain patch.
+        string blew = BlownUp(controls, quad.Grid);
+        Body2 body = null;
+        if (blew == null)
+        {
+            var surf = DisplaceWriter.Create(modeler, controls);
+            if (surf != null) { keep.Add(surf); body = modeler.CreateSheetFromSurface(surf, new double[] { 0, 1, 0, 1 }) as Body2; }
+        }
+        if (body != null) return body;
+        SketchPlainFits++;
+        Body2 plain2 = SketchPlane(out string planeWhy); maxHeight = Math.Max(maxHeight, peak);
+        // The slope fit is named as blown up, or if it was refused by the modeler its control
+        // net is described.
+        if (plain2 == null) why = planeWhy + "; the slope fit " + (blew ?? "was refused: " + PatchReport(controls));
+        return plain2;
+    }
+
+    // A control-net step beyond four times the grid's longest step, plus 1, means the fit reached too far.
+    static string BlownUp(double[,,] cp, Vec2[,] g)
+    {
+        double steps = 0;                       // the grid's own longest step
+        for (int j = 0; j < g.GetLength(0); j++) for (int k = 0; k < g.GetLength(1); k++)
+            { if (j > 0) steps = Math.Max(steps, (g[j, k] - g[j - 1, k]).Length); if (k > 0) steps = Math.Max(steps, (g[j, k] - g[j, k - 1]).Length); }
+        double run = 0; int nu = cp.GetLength(0), nv = cp.GetLength(1);
+        for (int j = 0; j < nu; j++) for (int k = 0; k < nv; k++)
+            for (int a = 0; a < 2; a++)
+            {
+                int j1 = j + (a == 0 ? 1 : 0), k1 = k + (a == 1 ? 1 : 0);
+                if (j1 >= nu || k1 >= nv) continue;
+                double dx = cp[j1, k1, 0] - cp[j, k, 0], dy = cp[j1, k1, 1] - cp[j, k, 1], dz = cp[j1, k1, 2] - cp[j, k, 2];
+                run = Math.Max(run, Math.Sqrt(dx * dx + dy * dy + dz * dz) * 1000);
+            }
+        // Both sides are in mm. With grid steps up to 2 mm, a control net step over 9 mm
+        // counts as blown up.
+        return run > 4 * steps + 1 ? $"blew up (a control net step of {run:0.#} mm for grid steps up to {steps:0.##} mm)" : null;
+    }
+
+    static string PatchReport(double[,,] cp)
+    {
+        int nu = cp.GetLength(0), nv = cp.GetLength(1);
+        Vec3 P(int i, int j) => new Vec3(cp[i, j, 0], cp[i, j, 1], cp[i, j, 2]);
+        string Dir(bool alongU)
+        {
+            int len = alongU ? nu : nv, across = alongU ? nv : nu;
+            double worst = 0, shortest = double.MaxValue, longest = 0; int n = 0, wi = 0, wj = 0;
+            for (int j = 0; j < across; j++) for (int k = 1; k + 1 < len; k++)
+            {
+                Vec3 a = alongU ? P(k - 1, j) : P(j, k - 1), b = alongU ? P(k, j) : P(j, k), c = alongU ? P(k + 1, j) : P(j, k + 1);
+                Vec3 d1 = b - a, d2 = c - b;
+                double l1 = d1.Length, l2 = d2.Length;
+                shortest = Math.Min(shortest, l2); longest = Math.Max(longest, l2);
+                // Zero-length steps are skipped, since their direction has no angle; a turn
+                // over 90° counts as a reversal.
+                if (l1 < 1e-12 || l2 < 1e-12) continue;
+                double cos = (d1.X * d2.X + d1.Y * d2.Y + d1.Z * d2.Z) / (l1 * l2);
+                double angle = Math.Acos(Math.Max(-1, Math.Min(1, cos))) * 180 / Math.PI;
+                if (angle > 90) n++;
+                if (angle > worst) { worst = angle; wi = alongU ? k : j; wj = alongU ? j : k; }
+            }
+            return $"{(alongU ? "along" : "across")}: sharpest turn {worst:0.#}° at [{wi},{wj}], {n} reversal(s), steps {shortest * 1000:0.###}…{longest * 1000:0.###} mm";
+        }
+        return $"control net {nu} × {nv}, {Dir(true)}; {Dir(false)}";
+    }
+
+    // Sews sheets into bodies; the sheets themselves when sewing gives nothing.
+    static List<Body2> Sew(Modeler modeler, Body2[] sheets, double tolerance = 1e-6)
+    {
+        int result = 0;
+        var sewn = modeler.CreateBodiesFromSheets2(sheets, (int)swSheetBodiesOption_e.swSewSheetBodies, tolerance, ref result) as object[];
+        var bodies = sewn?.Cast<Body2>().ToList();
+        // If sewing returns nothing, the input sheets are passed on unsewn, so callers always
+        // get bodies back.
+        return bodies == null || bodies.Count == 0 ? sheets.ToList() : bodies;
+    }
+
+    static List<Body2> SewClean(Modeler modeler, List<Body2> sheets, double tolerance, GeoResult result, HashSet<Body2> faulty, HashSet<Body2> leftOut)
+    {
+        var bodies = Sew(modeler, sheets.ToArray(), tolerance);
+        var faults = FaultyOnes(bodies, result);
+        if (faults.Count == 0) return bodies;
+        SolidFaults?.Add($"block of {sheets.Count} sheets at {tolerance * 1e6:0.#} µm: {bodies.Count} bodies, faults: "
+            + string.Join(" | ", faults.Select(Generator.FaultsAt)));
+        // Re-sew without the facets that cross others (up to twice); if that clears the faults,
+        // those facets are left out and recorded as gaps.
+        var prev = faults;
+        var all = new List<Body2>(sheets);
+        var removed = new List<Body2>();
+        // At most two removal rounds; each removes the facets found crossing in the faults of
+        // the round before.
+        for (int trial = 0; trial < 2; trial++)
+        {
+            var c = Culprits(prev, all);
+            if (CrashTrail.On) CrashTrail.Mark($"  {prev.Count} sewn bod(ies) with faults; {c.Count} facet(s) crossing others tried without");
+            if (c.Count == 0) break;
+            foreach (var x in c) { all.Remove(x); removed.Add(x); }
+            int r2 = 0;
+            // If re-sewing gives nothing, the rounds stop and the first sewing is kept.
+            if (!(modeler.CreateBodiesFromSheets2(all.ToArray(), (int)swSheetBodiesOption_e.swSewSheetBodies, tolerance, ref r2) is object[] q2) || q2.Length == 0) break;
+            var bodies2 = q2.Cast<Body2>().ToList();
+            prev = FaultyOnes(bodies2, result);
+            if (prev.Count == 0)
+            {
+                // Left-out facets are recorded only when the re-sew is fully clean; the centre
+                // of each box is logged as a gap.
+                foreach (var x in removed) { leftOut.Add(x); var box = (double[])x.GetBodyBox(); var at = new Vec3((box[0] + box[3]) / 2, (box[1] + box[4]) / 2, (box[2] + box[5]) / 2); result.GapsAt.Add(at);
+                    string msg = $"facet left out after sewing: its face crosses another (Check2 faults), around ({at.X * 1e3:0.##}, {at.Y * 1e3:0.##}, {at.Z * 1e3:0.##}) mm"; FailureLog.Add(msg, ++result.Crossing); }
+                return bodies2;
+            }
+        }
+        if (CrashTrail.On) CrashTrail.Mark($"  still faults: the first sewing kept, {faults.Count} faulty bod(ies) apart");
+        // When the faults stay, the first sewing is returned with its faulty bodies marked,
+        // and no facet is left out.
+        foreach (var x in faults) faulty.Add(x);
+        result.FaultyApart += faults.Count;
+        return bodies;
+    }
+
+    // Sews the bodies; null when sewing gives nothing or, if checked, any sewn body is faulty.
+    static List<Body2> SewChecked(Modeler modeler, List<Body2> bodies, double tolerance, bool check, GeoResult result)
+    {
+        int n = 0;
+        if (!(modeler.CreateBodiesFromSheets2(bodies.ToArray(), (int)swSheetBodiesOption_e.swSewSheetBodies, tolerance, ref n) is object[] v) || v.Length == 0) return null;
+        var done = v.Cast<Body2>().ToList();
+        // With check off, any non-empty sewing is accepted as it is.
+        if (!check || FaultyOnes(done, result).Count == 0) return done;
+        return null;
+    }
+
+    /// <summary>
+    /// A wall on one side of a sketch quad (sides 0: v = 0, 1: u = 1, 2: v = 1, 3: u = 0), from the
+    /// faces up to the sketch's height there, interpolated through four rising sections. Null
+    /// with no reason where the side has next to no height.
+    /// </summary>
+    static Body2? SketchWall(Modeler modeler, GeoLayout layout, CreaseQuad quad, int side, FrameCache frames,
+        GeoSettings s, List<object> keep, out string? why)
+    {
+        why = null;
+        Vec2[,] g = quad.Grid;
+        int nu = g.GetLength(0), nv = g.GetLength(1), count = side % 2 == 0 ? nu : nv;
+        Vec2 At(int i) => side == 0 ? g[i, 0] : side == 1 ? g[nu - 1, i] : side == 2 ? g[i, nv - 1] : g[0, i];
+        var sect = new Vec3[count, 4];
+        double rise = 0;
+        for (int k = 0; k < count; k++)
+        {
+            if (frames.Get(At(k)) is not SurfaceFrame fr) { why = "a point could not be placed on the faces"; return null; }
+            double h = layout.SketchHeight(quad.Piece, At(k), s);
+            rise = Math.Max(rise, Math.Abs(h));
+            for (int j = 0; j < 4; j++) sect[k, j] = fr.Origin + fr.Normal * (h * j / 3.0 / 1000);
+        }
+        if (rise < 0.01) return null;
+        var surf = DisplaceWriter.Create(modeler, CreaseQuads.FitPoints(sect));
+        if (surf == null) { why = "SOLIDWORKS refused the wall's surface"; return null; }
+        keep.Add(surf);
+        var wall = modeler.CreateSheetFromSurface(surf, new double[] { 0, 1, 0, 1 }) as Body2;
+        if (wall == null) why = $"SOLIDWORKS refused the wall ({count} points along it, {rise:0.###} mm high)";
+        return wall;
+    }
+
+    /// <summary>
+    /// A sketch piece built whole: a patch over its box, placed on the faces and raised by the
+    /// sketch's height, trimmed by the piece's boundary at 10 µm, at 0.1 mm, or with the boundary
+    /// put onto the patch (SketchTrimStats counts which; SketchWorstMicron keeps how far off the
+    /// patch the boundary came).
+    /// </summary>
+    static Body2? SketchPiece(Modeler modeler, GeoLayout layout, int piece, FrameCache frames, GeoSettings s,
+        ref double maxHeight, List<object> keep, out string? why)
+    {
+        why = null;
+        CreasePiece pc = layout.Network.Pieces[piece];
+        double peak = maxHeight;
+        Vec3? Place(Vec2 m)
+        {
+            if (frames.Get(m) is not SurfaceFrame fr) return null;
+            double h = layout.SketchHeight(piece, m, s);
+            peak = Math.Max(peak, Math.Abs(h));
+            return fr.Origin + fr.Normal * (h / 1000);
+        }
+        const int n = 9;
+        var grid = new double[n, n, 3];
+        for (int i = 0; i < n; i++)
+            for (int j = 0; j < n; j++)
+            {
+                var m = new Vec2(pc.Min.X + (pc.Max.X - pc.Min.X) * i / (n - 1), pc.Min.Y + (pc.Max.Y - pc.Min.Y) * j / (n - 1));
+                if (Place(m) is not Vec3 p) { why = "a point of its patch could not be placed on the faces"; maxHeight = peak; return null; }
+                grid[i, j, 0] = p.X; grid[i, j, 1] = p.Y; grid[i, j, 2] = p.Z;
+            }
+        var boundary = new List<Vec3>();
+        foreach (var m in pc.Polygon.Concat(new[] { pc.Polygon[0] }))
+        {
+            if (Place(m) is not Vec3 p) { why = "a point of its boundary could not be placed on the faces"; maxHeight = peak; return null; }
+            boundary.Add(p);
+        }
+        maxHeight = peak;
+        var surf = DisplaceWriter.Create(modeler, BsplineFit.Interpolate(grid));
+        if (surf == null) { why = "SOLIDWORKS refused its patch"; return null; }
+        keep.Add(surf);
+        // How far the boundary lies off the patch, and the boundary put onto it.
+        var onPatch = new List<Vec3>();
+        foreach (var p in boundary)
+        {
+            var c = surf.GetClosestPointOn(p.X, p.Y, p.Z) as double[];
+            var q = c != null && c.Length >= 3 ? new Vec3(c[0], c[1], c[2]) : p;
+            SketchWorstMicron = Math.Max(SketchWorstMicron, (q - p).Length * 1e6);
+            onPatch.Add(q);
+        }
+        for (int way = 0; way < 3; way++)
+        {
+            var pts = (way < 2 ? boundary : onPatch).SelectMany(p => new[] { p.X, p.Y, p.Z }).ToArray();
+            if (CurveThrough(modeler, pts) is not Curve curve) continue;
+            keep.Add(curve);
+            if (surf.CreateTrimmedSheet5(new[] { curve }, false, way == 1 ? 1e-4 : 1e-5) is Body2 body)
+            {
+                SketchTrimStats[way]++;
+                return body;
+            }
+        }
+        why = $"SOLIDWORKS could not trim its patch by its boundary (up to {SketchWorstMicron:0.#} µm off the patch)";
+        return null;
+    }
 }
