@@ -732,6 +732,15 @@ namespace AdvancedSurfaceTools
             return BsplineFit.InterpolateHermite(pts, qa, qb, ab);
         }
 
+        // The control net of the surface interpolating a grid of points.
+        public static double[,,] FitPoints(Vec3[,] p)
+        {
+            int n = p.GetLength(0), m = p.GetLength(1);
+            var pts = new double[n, m, 3];
+            for (int a = 0; a < n; a++) for (int b = 0; b < m; b++) { pts[a, b, 0] = p[a, b].X; pts[a, b, 1] = p[a, b].Y; pts[a, b, 2] = p[a, b].Z; }
+            return BsplineFit.Interpolate(pts);
+        }
+
         static void Smooth(Vec2[,] g)
         {
             int n = g.GetLength(0), m = g.GetLength(1);

@@ -104,9 +104,10 @@ namespace AdvancedSurfaceTools {
         // the facets of every custom cell (its fan where the cell is cut) and every crease quad.
         static List<StripNet> StripNets(GeoLayout layout, GeoSettings s, int n) {
             var nets = new List<StripNet>();
-            // Plus appends to nets through StripPanel, passing the layout's thickness, pitch and
-            // -Thick. Only layout facets pass top as true.
-            void Plus(GeoFacet f, bool top) => GeoFacetBuilder.StripPanel(nets, f, null, "+", top, layout.Thick, layout.PitchMm, s.Version, default, null, -layout.Thick);
+            // Plus appends a facet's net to nets; only layout facets pass top as true, and only
+            // their nets are lifted.
+            var scope = new FacetNetScope { n = n, layout = layout, nets = nets, s = s };
+            void Plus(GeoFacet f, bool top) => scope.AddFacetNet(f, top);
             foreach (var f in layout.Facets)
                 Plus(f, true);
             // Distinct keeps a tile with many facets to a single pass.
@@ -137,12 +138,12 @@ namespace AdvancedSurfaceTools {
                         Plus(fa, false);
                 }
             }
-            // Quad nets are added directly. Their height at node (i, j) comes from QuadDihederMm
-            // applied to the grid steps into and out of j.
+            // Quad nets are added directly. Their height at node (i, j) is the sketch's height
+            // on the piece's boundary there.
             if (layout.Quads != null)
                 foreach (var q in layout.Quads.Quads)
                     nets.Add(new StripNet() { Grid = q.Grid, WallSides = layout.QuadCutSides(q),
-                        Height = (i, j) => QuadDihederMm(q.Grid[i, j] - q.Grid[i, j - 1], q.Grid[i, j + 1] - q.Grid[i, j]) });
+                        Height = new CreaseScope { q = q, netScope = scope }.CreaseHeight });
             return nets;
         }
 
@@ -151,7 +152,7 @@ namespace AdvancedSurfaceTools {
         static List<(StripNet net, int side)> StripRim(List<StripNet> nets, FrameCache frames) {
             // Each key stores the first net and side seen, along with how many sides share that
             // key.
-            var keys = new Dictionary<(long, long, long), (StripNet net, int side, int count)>();
+            var keys = new Dictionary<((long, long), (long, long), (long, long)), (StripNet net, int side, int count)>();
             foreach (var net in nets)
                 for (int side = 0; side < 4; side++) {
                     var row = net.Side(side);
@@ -202,6 +203,8 @@ namespace AdvancedSurfaceTools {
                         continue;
                     if (!_lineEnds.TryGetValue(f.Of, out var set))
                         _lineEnds[f.Of] = set = new HashSet<(long, long)>();
+                    // A corner is keyed by its design point rounded to 1e-7, as Samples looks it up.
+                    void Mark(double u, double v) { var de = f.At(u, v); set.Add(((long)Math.Round(de.X * 1e7), (long)Math.Round(de.Y * 1e7))); }
                     // Bits 1, 2, 4 and 8 select the sides, and each side marks its two corners as
                     // 0/1 coordinates.
                     if ((f.CutSides & 1) != 0) { Mark(0, 0); Mark(1, 0); }

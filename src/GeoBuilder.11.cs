@@ -66,7 +66,7 @@ namespace AdvancedSurfaceTools
             log(string.Format(CultureInfo.InvariantCulture,
                 "faces {0:0.###} mm², under the nets {1:0.###}, the strip should be {2:0.###}",
                 faceArea * 1e6, under * 1e6, (faceArea - under) * 1e6));
-            // The centre node of each net (NU/2, NV/2) becomes a marker point, and UnderCells uses
+            // The centre node of each net (NU/2, NV/2) becomes a marker point, and TouchesInner uses
             // these markers later to pick faces.
             var inner = new List<Vec3>();
             foreach (StripNet net in nets)
@@ -191,9 +191,9 @@ namespace AdvancedSurfaceTools
                         if (faces1 > faces0)
                         {
                             List<Face2> before = ((object[])b.GetFaces()).Cast<Face2>().ToList();
-                            // Faces that UnderCells reports against the net centre markers are
+                            // Faces that TouchesInner finds on the net centre markers are
                             // taken as lying under the cells.
-                            List<Face2> gone = before.Where(delegate (Face2 f) { return UnderCells(f, inner); }).ToList();
+                            List<Face2> gone = before.Where(new ReportScope { inner = inner }.TouchesInner).ToList();
                             // The remaining area is logged beside faceArea − under, so a right
                             // split shows the two figures close together.
                             double rest = before.Where(delegate (Face2 f) { return !gone.Contains(f); })

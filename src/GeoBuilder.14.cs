@@ -46,7 +46,7 @@ namespace AdvancedSurfaceTools
                 // the picked faces are extended.
                 var edges = ((object[])sheet.GetEdges()).Cast<Edge>()
                     .Where(e => ((object[])e.GetTwoAdjacentFaces2()).Count(o => o != null) == 1)
-                    .Where(e => IsOnPickedFaces(e, faces))
+                    .Where(new EdgeCutter { faces = faces }.LiesOnPickedFaces)
                     .ToList();
                 // The extension distance is the height plus 0.001, so a height of 0.005 extends by
                 // 0.006.
