@@ -112,6 +112,30 @@ namespace AdvancedSurfaceTools
                 {
                     var all = closed.Concat(strip).ToList();
                     string whyNot = "";
+                    // The cells and the strip sewn at a gap; null, with the reason added to why,
+                    // when nothing comes back or a sewn body has faults.
+                    List<Body2> Welded(double gap, ref string why)
+                    {
+                        int error = 0;
+                        var made = (modeler.CreateBodiesFromSheets2(all.ToArray(), 1, gap, ref error) as object[])?.Cast<Body2>().ToList();
+                        if (made == null || made.Count == 0)
+                        {
+                            why += string.Format(" at {0:0} µm nothing came back (error {1});", gap * 1e6, error);
+                            return null;
+                        }
+                        var bad = FaultyOnes(made, result);
+                        if (bad.Count == 0) return made;
+                        why += string.Format(" at {0:0} µm: ", gap * 1e6) + string.Join(" | ", bad.Select(Generator.FaultsAt)) + ";";
+                        return null;
+                    }
+                    // The weld joined the strip to the cells only when it left fewer bodies than it
+                    // was given.
+                    bool Connect(List<Body2> welded, double gap, ref string why)
+                    {
+                        if (welded.Count < all.Count) return true;
+                        why += string.Format(" at {0:0} µm the strip stayed apart ({1} bodies);", gap * 1e6, welded.Count);
+                        return false;
+                    }
                     // Both weld gaps are tried up front so the better result can be chosen.
                     List<Body2> bodiesA = Welded(1e-5, ref whyNot), bodiesB = Welded(1e-4, ref whyNot);
                     // The 1e-4 weld goes first when the 1e-5 weld failed, when it gives fewer
@@ -230,6 +254,77 @@ namespace AdvancedSurfaceTools
             // Keeps the list of created API objects reachable until the bodies are returned.
             GC.KeepAlive(keep);
             return closed;
+        }
+
+        /// <summary>Ends the build at the stage that StopAt names (0, the default, never), to look at
+        /// what was made up to there.</summary>
+        static void Stop(int stage)
+        {
+            if (StopAt == stage) throw new InvalidOperationException($"Stopped at stage {stage} (StopAt).");
+        }
+
+        /// <summary>The sheets going into the sewing, for the crash trail.</summary>
+        static void TrailSheets(List<Body2> sheets)
+        {
+            CrashTrail.Mark($"sewing {sheets.Count} sheets (faces {string.Join(", ", sheets.Select(b => b.GetFaceCount()).OrderByDescending(x => x).Take(8))} …)");
+        }
+
+        /// <summary>Each faulty sewn body (at most eight) with its faults and how many of the sheets
+        /// lie in its box, for the crash trail.</summary>
+        static void TrailFaultDetails(List<Body2> bodies, List<Body2> sheets)
+        {
+            foreach (var body in bodies.Where(b => b.Check2() > 0).Take(8))
+            {
+                var box = (double[])body.GetBodyBox();
+                CrashTrail.Mark($"  faulty body of {body.GetFaceCount()} faces {BodyText(body)}, {sheets.Count(x => BoxWithin(box, (double[])x.GetBodyBox()))} sheet(s) in its box: {Generator.FaultsAt(body)}");
+            }
+        }
+
+        /// <summary>
+        /// The cells at the edge made ready to sew in with the solid: the side faces that their
+        /// overhanging points reach are copied, the cells imprinted on the copy, and the pieces
+        /// between the faces' edge and the cells dropped. Returns the cells and what is left of the
+        /// side faces, with pieceFaces the side faces they replace; null, with the reason in
+        /// pieceInfo, when the side faces cannot be copied or split.
+        /// </summary>
+        static List<Body2> EdgeSewPieces(Modeler modeler, IList<Face2> faces, EdgeSew sew, double height, List<object> keep,
+            out List<Face2> pieceFaces, out string pieceInfo)
+        {
+            var cells = sew.Sheets.Values.SelectMany(x => x).ToList();
+            var over = sew.Points.Values.SelectMany(x => x).Where(x => x.Item2).Select(x => x.Item1).ToList();
+            // Within the cells' height and a millimetre of a point.
+            double reach = Math.Abs(height) + 0.001;
+            bool Near(Face2 f, Vec3 p) => f.GetClosestPointOn(p.X, p.Y, p.Z) is double[] c && c.Length >= 3 && (new Vec3(c[0], c[1], c[2]) - p).Length < reach;
+            pieceFaces = new List<Face2>();
+            foreach (BoundaryEdge e in EdgeKinds.Of(faces))
+                if (e.Other != null && !pieceFaces.Any(f => f.IsSame(e.Other)) && over.Any(p => Near(e.Other, p)))
+                    pieceFaces.Add(e.Other);
+            if (pieceFaces.Count == 0)
+            {
+                pieceInfo = $"{sew.Sheets.Count} cell(s) at the edge sewn in";
+                return cells;
+            }
+            Body2 side = modeler.CreateSheetFromFaces(pieceFaces.ToArray());
+            if (side == null) { pieceInfo = $"the {pieceFaces.Count} side face(s) could not be copied"; return null; }
+            keep.Add(side);
+            int before = side.GetFaceCount();
+            Face2[] cellFaces = cells.SelectMany(b => ((object[])b.GetFaces()).Cast<Face2>()).ToArray();
+            object onSide = null, onCells = null, sideEdges = null, cellEdges = null;
+            bool split = modeler.ImprintingFaces(((object[])side.GetFaces()).Cast<Face2>().ToArray(), cellFaces, 0,
+                ref onSide, ref onCells, ref sideEdges, ref cellEdges);
+            if (!split || side.GetFaceCount() <= before) { pieceInfo = $"the cells did not split the {pieceFaces.Count} side face(s) they reach"; return null; }
+            // A piece goes when it runs along the picked faces and lies within reach of a cell.
+            var picked = new EdgeCutter { faces = faces };
+            var gone = ((object[])side.GetFaces()).Cast<Face2>()
+                .Where(f => ((object[])f.GetEdges() ?? new object[0]).Cast<Edge>().Any(picked.LiesOnPickedFaces)
+                    && InsidePoint(f) is Vec3 q && cellFaces.Any(c => Near(c, q))).ToList();
+            if (gone.Count == 0 || !modeler.DeleteFacesFromSheetBody(gone.ToArray()))
+            {
+                pieceInfo = $"no piece of the {pieceFaces.Count} side face(s) under the cells could be taken out";
+                return null;
+            }
+            pieceInfo = $"{sew.Sheets.Count} cell(s) at the edge sewn in, {gone.Count} piece(s) of {pieceFaces.Count} side face(s) under them replaced";
+            return cells.Concat(new[] { side }).ToList();
         }
 
         /// <summary>
