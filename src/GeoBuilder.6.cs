@@ -4,8 +4,9 @@
  * sheet or a patch sampled on the faces, and hands the sheets to SewAndClose. AnalyseOnModel
  * reads the faces and gets the lattice, either the one kept in the feature or a newly built one.
  * It derives the cells from that lattice, samples each lattice run into points projected onto the
- * faces and lifted off them, and joins everything into one info line through OnModelInfo. IntoSolidAgain clears the result's solid fields, runs IntoSolid, then
- * refills the timings and body figures from the bodies it returns.
+ * faces and lifted off them, and joins everything into one info line through OnModelInfo.
+ * IntoSolidAgain clears the result's solid fields, runs IntoSolid, then refills the timings and
+ * body figures from the bodies it returns.
  */
 using System;
 using System.Collections.Generic;
