@@ -531,6 +531,24 @@ namespace AdvancedSurfaceTools
 
 		public GeoPullResult Pull;
 
+		public string EdgeNote;
+
+		public int EdgeCellsLost;
+
+		public int CutCellsLeftOut;
+
+		public int FlatFacets;
+
+		public readonly List<Vec2> FailedCutAt = new List<Vec2>();
+
+		public string TightBend;
+
+		public int WallsSplit;
+
+		public bool NamedBeforeJoin;
+
+		public int LowWalls;
+
 		public string CallText()
 		{
 			// A string without a leading separator is returned when no SOLIDWORKS feature time was
@@ -553,7 +571,7 @@ namespace AdvancedSurfaceTools
 
 		public override string ToString()
 		{
-			string text = $"{Cells:N0} cells, {Facets:N0} facets{((BorderFacets > 0) ? $" ({BorderFacets:N0} at the border)" : "")} → " + $"{Bodies} {(SolidTiles ? "solid" : "surface")} bod{((Bodies == 1) ? "y" : "ies")} with {BodyFaces:N0} faces" + $"\n{Seconds:0.0} s: mapping {MapSeconds:0.0} s, facets {PatchSeconds:0.0} s, border strip {StripSeconds:0.0} s, " + $"sewing {SewSeconds:0.0} s (facets {BlockSewSeconds:0.0} s, into the solid {SolidSeconds:0.0} s, body checks {CheckSeconds:0.0} s)" + ((MapStats != null) ? (" · mapping: " + MapStats) : "") + ((SewInfo != null) ? (" · sewing: " + SewInfo) : "") + ((LockFlat > 0) ? $" · locks: {LockFlat} facets flat inside" : "") + ((KeepOutCells > 0) ? $" · keep-outs: {KeepOutCells} cell(s) left out whole" : "") + CallText() + ((Info != null) ? (" · " + Info) : "") + ((SketchName != null) ? (" · crease sketch " + SketchName) : "") + ((SketchNote != null) ? (" · ⚠ " + SketchNote) : "") + ((Crossing > 0) ? $" · ⚠ {Crossing} facet(s) crossing their neighbours left out (gaps: the lattice folds over itself there)" : "") + ((FaultyApart > 0) ? $" · ⚠ {FaultyApart} bod{((FaultyApart == 1) ? "y" : "ies")} with faults (facets crossing each other: the lattice folds over itself) kept apart, not sewn further" : "") + (SolidClosed ? " · sewn into the solid" : "") + ((SolidNote != null) ? (" · ⚠ " + SolidNote) : "") + ((Pull?.Note != null) ? (((Pull.Short > 0) ? " · ⚠ " : " · ") + "Pull: " + Pull.Note) : "");
+			string text = $"{Cells:N0} cells, {Facets:N0} facets{((BorderFacets > 0) ? $" ({BorderFacets:N0} at the border)" : "")} → " + $"{Bodies} {(SolidTiles ? "solid" : "surface")} bod{((Bodies == 1) ? "y" : "ies")} with {BodyFaces:N0} faces" + $"\n{Seconds:0.0} s: mapping {MapSeconds:0.0} s, facets {PatchSeconds:0.0} s, border strip {StripSeconds:0.0} s, " + $"sewing {SewSeconds:0.0} s (facets {BlockSewSeconds:0.0} s, into the solid {SolidSeconds:0.0} s, body checks {CheckSeconds:0.0} s)" + ((MapStats != null) ? (" · mapping: " + MapStats) : "") + ((SewInfo != null) ? (" · sewing: " + SewInfo) : "") + ((LockFlat > 0) ? $" · locks: {LockFlat} facets flat inside" : "") + ((KeepOutCells > 0) ? $" · keep-outs: {KeepOutCells} cell(s) left out whole" : "") + CallText() + ((Info != null) ? (" · " + Info) : "") + ((SketchName != null) ? (" · crease sketch " + SketchName) : "") + ((SketchNote != null) ? (" · ⚠ " + SketchNote) : "") + ((Crossing > 0) ? $" · ⚠ {Crossing} facet(s) crossing their neighbours left out (gaps: the lattice folds over itself there)" : "") + ((FaultyApart > 0) ? $" · ⚠ {FaultyApart} bod{((FaultyApart == 1) ? "y" : "ies")} with faults (facets crossing each other: the lattice folds over itself) kept apart, not sewn further" : "") + (SolidClosed ? " · sewn into the solid" : "") + ((SolidNote != null) ? (" · ⚠ " + SolidNote) : "") + ((EdgeNote != null) ? (" · " + EdgeNote) : "") + ((Pull?.Note != null) ? (((Pull.Short > 0) ? " · ⚠ " : " · ") + "Pull: " + Pull.Note) : "");
 			if (Failed > 0)
 			{
 				text = $"⚠ {Failed} facet(s) could not be built and are left out (gaps) — details in %LocalAppData%\\AdvancedSurfaceTools\\geo-errors.log\n" + text;
