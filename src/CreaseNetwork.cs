@@ -30,15 +30,16 @@ namespace AdvancedSurfaceTools
 
         public static CreaseNetwork Build(IList<(Vec2[] pts, bool closed)> curves,
             Vec2 min, Vec2 max, double step = 0.5, double distanceCell = 2.0,
-            double period = 0.0)
+            double period = 0.0, IList<(Vec2[] pts, bool closed)> cutLines = null)
         {
             // On a cylinder the strip is exactly one period wide, whatever max.X was passed.
             if (period > 0) max = new Vec2(min.X + period, max.Y);
             var net = new CreaseNetwork { Min = min, Max = max, Period = period };
 
-            // 1. every curve is cut where it leaves the boundary
+            // 1. every curve is cut where it leaves the boundary; cut lines go in as cut edges
             var segs = new List<(Vec2 a, Vec2 b, CreaseEdge kind)>();
-            foreach (var c in curves)
+            foreach (var (c, kind) in curves.Select(x => (x, CreaseEdge.Crease))
+                .Concat((cutLines ?? new List<(Vec2[] pts, bool closed)>()).Select(x => (x, CreaseEdge.Cut))))
             {
                 var p = c.pts;
                 if (p == null || p.Length < 2) continue;
@@ -62,7 +63,7 @@ namespace AdvancedSurfaceTools
                 {
                     var off = new Vec2(e * period, 0);
                     for (int i = 0; i < n; i++)
-                        AddClipped(segs, p[i] + off, p[(i + 1) % p.Length] + off, min, max, step);
+                        AddClipped(segs, p[i] + off, p[(i + 1) % p.Length] + off, min, max, step, kind);
                 }
             }
 
@@ -95,6 +96,14 @@ namespace AdvancedSurfaceTools
             foreach (var piece in Pieces)
                 if (piece.Contains(p)) return piece.Region;
             // Pieces are tested in order and the first piece that contains p wins.
+            return -1;
+        }
+
+        // which piece a point falls in, -1 if it lies in none; the first piece that contains p wins
+        public int PieceAt(Vec2 p)
+        {
+            for (int i = 0; i < Pieces.Count; i++)
+                if (Pieces[i].Contains(p)) return i;
             return -1;
         }
 
@@ -592,7 +601,7 @@ namespace AdvancedSurfaceTools
         }
 
         // Clip a segment to the boundary and append what is left of it.
-        static void AddClipped(List<(Vec2, Vec2, CreaseEdge)> into, Vec2 a, Vec2 b, Vec2 min, Vec2 max, double step)
+        static void AddClipped(List<(Vec2, Vec2, CreaseEdge)> into, Vec2 a, Vec2 b, Vec2 min, Vec2 max, double step, CreaseEdge kind = CreaseEdge.Crease)
         {
             double t0 = 0, t1 = 1;
             bool Clip(double p, double q)
@@ -612,7 +621,7 @@ namespace AdvancedSurfaceTools
 
             // Ends that were cut are put exactly on the frame.
             AddSplit(into, OnFrame(a + (b - a) * t0, t0 > 0, min, max),
-                           OnFrame(a + (b - a) * t1, t1 < 1, min, max), CreaseEdge.Crease, step);
+                           OnFrame(a + (b - a) * t1, t1 < 1, min, max), kind, step);
         }
 
         // An end that was cut and lies within 1e-9 of a side is put on that

@@ -203,7 +203,7 @@ namespace AdvancedSurfaceTools {
                         for (int j = 0; j < n; j++) {
                             Vec2 q = f.At(prm[i], prm[j]);
                             m[i, j] = layout.Warp(q);
-                            h[i, j] = layout.Height(f, prm[j], q, m[i, j], s, outline);
+                            h[i, j] = layout.HeightAt(f, prm[i], prm[j], q, m[i, j], s);
                         }
                     Visit(m, h);
                 }
@@ -212,7 +212,7 @@ namespace AdvancedSurfaceTools {
                         Vec2[,] m = q.Grid;
                         double[,] h = new double[m.GetLength(0), m.GetLength(1)];
                         for (int i = 0; i < m.GetLength(0); i++)
-                            for (int j = 0; j < m.GetLength(1); j++) h[i, j] = layout.SketchHeightOnBoundary(q.Piece, m[i, j], s, outline);
+                            for (int j = 0; j < m.GetLength(1); j++) h[i, j] = layout.SketchHeightOnBoundary(q.Piece, m[i, j], s);
                         Visit(m, h);
                     }
                 foreach (GeoCustomCell cc in layout.CustomCells)                                                                                                                                                       // Custom cells too, their sources' own grids.
@@ -240,7 +240,7 @@ namespace AdvancedSurfaceTools {
             // The fade zone is never narrower than 1 mm or two grid steps. Example: spacing 0.8
             // and EdgeFadeUsed 0.5 give 1.6.
             double zone = Math.Max(s.EdgeFadeUsed, Math.Max(1.0, 2 * spacing));
-            PullField smooth = PullField.Build(rule, field, min, max, spacing, outline, zone, s.FadeCurve, tris, mapPoint, confineToSides: true);
+            PullField smooth = PullField.Build(rule, field, min, max, spacing, outline, zone, s.FadeCurve, tris, mapPoint, across: false, sharpDeg: Generator.SharpEdgeDeg);
             Dictionary<(long, long), double> cache = new Dictionary<(long, long), double>();                                                                                                                                // Keys quantised to 1e-6.
             // Points are memoised on a 1e-6 grid. Points closer than that share one factor, and
             // frame is called once per key.
@@ -284,9 +284,9 @@ namespace AdvancedSurfaceTools {
             PullField first = Smooth(layout, s, rule, tris, mapPoint, frame, outline, min, max, n, out kept);
             checkedAs = CheckSmooth(Grids(), rule);
             double draft = rule.DraftDeg;
-            // Retries happen only under UnfitRelief.Fail and while patches are still short; other
+            // Retries happen only under UnfitRelief.LowerToFit and while patches are still short; other
             // modes take the first field as it is.
-            for (int attempt = 0; attempt < 2 && checkedAs.Item2 > 0 && rule.Unfit == UnfitRelief.Fail; attempt++) {
+            for (int attempt = 0; attempt < 2 && checkedAs.Item2 > 0 && rule.Unfit == UnfitRelief.LowerToFit; attempt++) {
                 // Each round raises the target draft by the shortfall plus a margin of at least
                 // 0.25°. Example: a 2° rule measured at 1.4° goes to 2.85°. The check still uses
                 // the unchanged rule.

@@ -510,9 +510,9 @@ namespace AdvancedSurfaceTools
                     for (int k = 0; k < piece.Polygon.Length; k++)
                     {
                         if (piece.Kinds[k] == CreaseEdge.Frame) continue;     // sheet-on-sheet: internal to its part, no edge
-                        // Ridges and cuts are solid lines and other kinds dotted. Each polygon
+                        // Creases and cuts are solid lines and other kinds dotted. Each polygon
                         // closes by joining its last point back to its first.
-                        g.DrawLine(piece.Kinds[k] == CreaseEdge.Ridge || piece.Kinds[k] == CreaseEdge.Cut ? pen : soft,
+                        g.DrawLine(piece.Kinds[k] == CreaseEdge.Crease || piece.Kinds[k] == CreaseEdge.Cut ? pen : soft,
                             ToScreen(piece.Polygon[k]), ToScreen(piece.Polygon[(k + 1) % piece.Polygon.Length]));
                     }
         }

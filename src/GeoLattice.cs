@@ -262,7 +262,7 @@ namespace AdvancedSurfaceTools
                 return;
             }
 
-            // OffsetWithLattice + Triangle offsets each ring by half a spacing —
+            // Triangles offsets each ring by half a spacing —
             // without it, ring spacing must equal the cell height 0.866·c (ringSpacing=0 applies this).
             GeoRingPattern pattern = s.RingPattern;
             int sym = Math.Max(1, s.RingSymmetry);     // count period: 1 = any
@@ -270,7 +270,7 @@ namespace AdvancedSurfaceTools
             // ring forms a polygon. For example, am = 17.3 with sym = 6 gives 18.
             int Count(double am) => Math.Max(3, (int)Math.Max(sym, Math.Round(am / sym) * sym));
             double twist = s.RingTwist * Math.PI / 180;
-            double angularStep = pattern == GeoRingPattern.OffsetWithLattice
+            double angularStep = pattern == GeoRingPattern.Triangles
                 ? c * Math.Sqrt(3) / 2 : c;
             var rings = new List<Ring>();
 
@@ -298,7 +298,7 @@ namespace AdvancedSurfaceTools
                     double r = k * spacing;
                     double am = 2 * Math.PI * r / c;
                     if (k == 1) listN = Count(am);      // the hub: count its natural value
-                    else if (pattern != GeoRingPattern.OffsetWithLattice)
+                    else if (pattern != GeoRingPattern.Triangles)
                     {
                         // Away from the hub, the count only doubles when an arc exceeds 1.5·c.
                         // Each outer ring therefore holds either the inner ring's corners or
@@ -346,9 +346,9 @@ namespace AdvancedSurfaceTools
             for (int k = 0; k + 1 < rings.Count; k++)
             {
                 var inner = rings[k]; var outer = rings[k + 1];
-                if (pattern == GeoRingPattern.OffsetWithLattice) Zipper(inner, outer, k + 1);
+                if (pattern == GeoRingPattern.Triangles) Zipper(inner, outer, k + 1);
                 else if (pattern == GeoRingPattern.Quads) Sectors(inner, outer, inner.A, twist, k + 1);
-                else Sectors(inner, outer, _bands[k], 0, k + 1);   // Triangle: from the band cuts
+                else Sectors(inner, outer, _bands[k], 0, k + 1);   // Bricks: from the band cuts
             }
             // The band list is reset so that the next Build starts empty.
             _bands = null;   // per-run state only
@@ -372,7 +372,7 @@ namespace AdvancedSurfaceTools
             var inner = rings.Count > 0 ? rings[rings.Count - 1] : null;
             double step = twoPi / n;
 
-            if (pattern == GeoRingPattern.OffsetWithLattice)
+            if (pattern == GeoRingPattern.Triangles)
             {
                 double start = (inner != null ? inner.A[0] : 0) + twist
                                + (inner != null ? step / 2 : 0);

@@ -1108,9 +1108,9 @@ namespace AdvancedSurfaceTools
                             layout.DroppedCells++;
                             continue;
                         }
-                        if (result == GeoCut.Result.Inside) layout.Facets.AddRange(own);
+                        if (result == GeoCut.Result.Whole) layout.Facets.AddRange(own);
                         // Cells cut at the edge are marked cut even when they lie wholly inside.
-                        if (result != GeoCut.Result.Inside || atEdge)
+                        if (result != GeoCut.Result.Whole || atEdge)
                         {
                             tile.Cut = true;
                             layout.CutCells++;
@@ -1783,7 +1783,7 @@ namespace AdvancedSurfaceTools
             if (_cut != null && cc.Cut)
             {
                 GeoCut.Result result = _cut.Cell(whole, fan, out string _);
-                if (result == GeoCut.Result.Inside) fan = whole;
+                if (result == GeoCut.Result.Whole) fan = whole;
                 else if (result != GeoCut.Result.Cut) fan = new List<GeoFacet>();
             }
             else

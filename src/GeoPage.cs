@@ -113,7 +113,7 @@ namespace AdvancedSurfaceTools
             _feature = feature;
             Settings = settings;
             _kind = settings.Kind;
-            _openNote = settings.UndoOnModelMix(_kind, MappingMode.Flatten, open: true);
+            _openNote = settings.UndoOnModelMix(_kind, MappingMode.Flatten, opening: true);
             _flatMode = settings.OnModel ? MappingMode.Flatten : settings.Mode;
             ProjectionPlane.Refresh(doc, settings);
             if (settings.PullOn) PullPlanes.Refresh(doc, settings.Pulls);
@@ -493,7 +493,7 @@ namespace AdvancedSurfaceTools
             // A change that mixes on-model with a setting it cannot take is undone; the controls
             // are refreshed to the undone values and the user is told why. Nothing else in this
             // change runs.
-            var off = Settings.UndoOnModelMix(_kind, _flatMode, open: false);
+            var off = Settings.UndoOnModelMix(_kind, _flatMode, opening: false);
             if (off != null)
             {
                 RefreshAll();
