@@ -618,7 +618,7 @@ namespace AdvancedSurfaceTools
             // second-to-last points so both pieces sharing it pick the same direction.
             bool rev = Less(pts[pts.Count - 1], pts[0])
                 || (pts[pts.Count - 1].Equals(pts[0]) && pts.Count > 2 && Less(pts[pts.Count - 2], pts[1]));
-            var e = rev ? pts.ToArray().Reverse().ToArray() : pts.ToArray();
+            var e = rev ? Enumerable.Reverse(pts).ToArray() : pts.ToArray();
             // Keyed on the first two points so two distinct lines between the same end nodes stay
             // separate chains.
             var key = (K(e[0]), K(e[1]));

@@ -261,7 +261,7 @@ namespace AdvancedSurfaceTools
                     {
                         done.Add(s0);
                         // A reversed side is walked from its last point back to its first.
-                        Vec2[] p = fwd ? s0.Points : s0.Points.Reverse().ToArray();
+                        Vec2[] p = fwd ? s0.Points : Enumerable.Reverse(s0.Points).ToArray();
                         // The last point of each side is left out because it is the next side's
                         // first point. This keeps the loop free of doubled points.
                         for (int k = 0; k + 1 < p.Length; k++) { loop.Add(p[k]); }

@@ -78,10 +78,10 @@ namespace AdvancedSurfaceTools
                                 ? modeler.ImprintingFaces(toolFaces, sideFaces, option, ref newTargetEdges, ref newToolEdges, ref mapB, ref mapA)
                                 : modeler.ImprintingFaces(sideFaces, toolFaces, option, ref newTargetEdges, ref newToolEdges, ref mapA, ref mapB);
                             Record(FormattableString.Invariant(
-                                $"  tool of {tool.Cells} cell(s){(tool.Pocket ? " (pocket)" : "")}, target {(onCells ? "the cells" : "the side sheet")}, option {option}: {ok}; " +
+                                $"  tool of {tool.Cells} cell(s){(tool.Pocket ? " (pocket)" : "")}, target {(onCells ? "the cells" : "the side sheet")}, option {option}: {ok}; ") +
                                 $"side {sideBefore} -> {side.GetFaceCount()} faces, cells {toolBefore} -> {toolBody.GetFaceCount()} faces; " +
                                 $"edges made {(newTargetEdges as object[])?.Length ?? 0} / {(newToolEdges as object[])?.Length ?? 0}; " +
-                                $"check side {side.Check2()}, cells {toolBody.Check2()}; {probe0.Elapsed.TotalSeconds:0.000} s"));
+                                FormattableString.Invariant($"check side {side.Check2()}, cells {toolBody.Check2()}; {probe0.Elapsed.TotalSeconds:0.000} s"));
                         }
                         catch (Exception e) { Record("  " + e.GetType().Name + " " + e.Message); }
                     }

@@ -69,7 +69,7 @@ namespace AdvancedSurfaceTools
                                 .Where(edgeTest ?? (edgeTest = LiesOnPickedFaces)).ToList();
                         // Continued a millimetre past the requested height.
                         Body2 extended = mid.Count == 0 ? null
-                            : ((Body2)sheet).ExtendSurface(mid.ToArray(), false, 0,
+                            : (Body2)((Body2)sheet).ExtendSurface(mid.ToArray(), false, 0,
                                 height + 0.001, null, null);
                         // The reason names the first step that failed: the copy, the edge match,
                         // or the extension.

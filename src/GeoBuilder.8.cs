@@ -388,7 +388,7 @@ namespace AdvancedSurfaceTools
                     // face 1 gets CustomLabel + 9.
                     int label = CustomLabel + ci * cc.Source.Faces.Count + k;
                     // If the patch's pieces cannot all be made, the whole cell is refused.
-                    Body2? sheet = WrapBuilder.Piece(modeler, tf, line => frames.Get(line) is SurfaceFrame fr ? fr.Origin : (Vec3?)null, created, out why);
+                    Body2? sheet = WrapBuilder.Piece(modeler, tf, p => field.At(cc.Map(p)) is { } at ? at.point + (cc.Tile?.Lift ?? at.normal) * (layout.Height(cc, p, cc.Map(p), s, outline) / 1000) : (Vec3?)null, created, out why);
                     // The reason is prefixed with the 1-based number of the failed face.
                     if (sheet is null) { why = $"face {k + 1} of {cc.Source.Faces.Count} ({DescribeTileFace(tf)}): {why}"; break; }
                     if (named) Label(sheet, label);

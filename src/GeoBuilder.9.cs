@@ -665,7 +665,7 @@ public static partial class GeoBuilder
     static List<Body2> Sew(Modeler modeler, Body2[] sheets, double tolerance = 1e-6)
     {
         int result = 0;
-        var sewn = modeler.CreateBodiesFromSheets2(sheets, (int)swSheetBodiesOption_e.swSewSheetBodies, tolerance, ref result) as object[];
+        var sewn = modeler.CreateBodiesFromSheets2(sheets, 1, tolerance, ref result) as object[];
         var bodies = sewn?.Cast<Body2>().ToList();
         // If sewing returns nothing, the input sheets are passed on unsewn, so callers always
         // get bodies back.
@@ -694,7 +694,7 @@ public static partial class GeoBuilder
             foreach (var x in c) { all.Remove(x); removed.Add(x); }
             int r2 = 0;
             // If re-sewing gives nothing, the rounds stop and the first sewing is kept.
-            if (!(modeler.CreateBodiesFromSheets2(all.ToArray(), (int)swSheetBodiesOption_e.swSewSheetBodies, tolerance, ref r2) is object[] q2) || q2.Length == 0) break;
+            if (!(modeler.CreateBodiesFromSheets2(all.ToArray(), 1, tolerance, ref r2) is object[] q2) || q2.Length == 0) break;
             var bodies2 = q2.Cast<Body2>().ToList();
             prev = FaultyOnes(bodies2, result);
             if (prev.Count == 0)
@@ -718,7 +718,7 @@ public static partial class GeoBuilder
     static List<Body2> SewChecked(Modeler modeler, List<Body2> bodies, double tolerance, bool check, GeoResult result)
     {
         int n = 0;
-        if (!(modeler.CreateBodiesFromSheets2(bodies.ToArray(), (int)swSheetBodiesOption_e.swSewSheetBodies, tolerance, ref n) is object[] v) || v.Length == 0) return null;
+        if (!(modeler.CreateBodiesFromSheets2(bodies.ToArray(), 1, tolerance, ref n) is object[] v) || v.Length == 0) return null;
         var done = v.Cast<Body2>().ToList();
         // With check off, any non-empty sewing is accepted as it is.
         if (!check || FaultyOnes(done, result).Count == 0) return done;

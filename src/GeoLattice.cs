@@ -496,7 +496,7 @@ namespace AdvancedSurfaceTools
             // Zero-area polygons come from coincident ring points. They are skipped, and
             // everything else is flipped to counter-clockwise.
             if (Math.Abs(area) < 1e-12) return;
-            AddCell(area > 0 ? pts : pts.Reverse().ToArray(), i, j);
+            AddCell(area > 0 ? pts : Enumerable.Reverse(pts).ToArray(), i, j);
         }
 
         private static bool InRange(int[] corners, List<Vec2> v, Vec2 min, Vec2 max)
