@@ -618,7 +618,7 @@ namespace AdvancedSurfaceTools
             // second-to-last points so both pieces sharing it pick the same direction.
             bool rev = Less(pts[pts.Count - 1], pts[0])
                 || (pts[pts.Count - 1].Equals(pts[0]) && pts.Count > 2 && Less(pts[pts.Count - 2], pts[1]));
-            var e = rev ? pts.ToArray().Reverse().ToArray() : pts.ToArray();
+            var e = rev ? Enumerable.Reverse(pts).ToArray() : pts.ToArray();
             // Keyed on the first two points so two distinct lines between the same end nodes stay
             // separate chains.
             var key = (K(e[0]), K(e[1]));
@@ -730,6 +730,15 @@ namespace AdvancedSurfaceTools
                     Put(ab, ei, ej, (xyz[i1, j1] - xyz[i1, j] - xyz[i, j1] + xyz[i, j]) * s);
                 }
             return BsplineFit.InterpolateHermite(pts, qa, qb, ab);
+        }
+
+        // The control net of the surface interpolating a grid of points.
+        public static double[,,] FitPoints(Vec3[,] p)
+        {
+            int n = p.GetLength(0), m = p.GetLength(1);
+            var pts = new double[n, m, 3];
+            for (int a = 0; a < n; a++) for (int b = 0; b < m; b++) { pts[a, b, 0] = p[a, b].X; pts[a, b, 1] = p[a, b].Y; pts[a, b, 2] = p[a, b].Z; }
+            return BsplineFit.Interpolate(pts);
         }
 
         static void Smooth(Vec2[,] g)
