@@ -125,8 +125,8 @@ namespace AdvancedSurfaceTools
         /// Six nodes on [-1, 1], symmetric about zero, with matching weights in GW; the weights sum
         /// to 2, the length of that interval.
         /// </summary>
-        private static readonly double[] GX = { -0.932469514203152, -0.6612093864662645, -0.2386191860831969, 0.2386191860831969, 0.6612093864662645, 0.932469514203152 };
-        private static readonly double[] GW = { 0.1713244923791704, 0.3607615730481386, 0.467913934572691, 0.467913934572691, 0.3607615730481386, 0.1713244923791704 };
+        internal static readonly double[] GX = { -0.932469514203152, -0.6612093864662645, -0.2386191860831969, 0.2386191860831969, 0.6612093864662645, 0.932469514203152 };
+        internal static readonly double[] GW = { 0.1713244923791704, 0.3607615730481386, 0.467913934572691, 0.467913934572691, 0.3607615730481386, 0.1713244923791704 };
         public static bool   InsideStrips     = true;
         /// <summary>
         /// Keyed by list identity, not contents, and held weakly, so an entry lives only as long as

@@ -16,7 +16,7 @@ namespace AdvancedSurfaceTools
 {
     public static partial class AfsSolver
     {
-        private const int P = 5;
+        internal const int P = 5;
 
         public const string CapNote =
             "Shape inside = Auto: the edges' faces leave the opening steeply (a cap), so Even curvature shapes the inside.";

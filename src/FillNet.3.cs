@@ -453,7 +453,7 @@ namespace AdvancedSurfaceTools
                 // With every point fixed there is nothing to solve.
                 if (unknown == 0) return full;
 
-                double[,] w = Gram(full.Knots, n);
+                double[][,] w = Gram(full.Knots, n);
                 // More passes are run for Ev or kinks, for the round shape, for flow, and for G2
                 // spans carrying curvature. When surfaces are carried in, Ev needs one pass fewer.
                 int pass = t.lay.Ev.Count > 0 || t.lay.Kinks.Count > 0 ? (carried != null ? Math.Max(1, EvPasses - 1) : EvPasses) : 1;

@@ -409,7 +409,7 @@ namespace AdvancedSurfaceTools
             // below 1/size.
             if (invMax < 1.0 / size) invMax = 1.0 / size;
             foreach (var e in lay.E)
-                if (e.Faces.Count == 2 && e.Across != FillNet.Across.None)
+                if (e.Faces.Count == 2 && e.Across != FillContinuity.G0)
                 {
                     var (f1, s1) = e.Faces[0];
                     var (f2, s2) = e.Faces[1];

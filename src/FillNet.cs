@@ -689,7 +689,7 @@ namespace AdvancedSurfaceTools
             // the rest form the open list, which SplitChord may shorten when it uses a kink as a
             // far chord end.
             var open = kinks.Where(kc => !loop.EndOf.Any(p => Math.Abs(
-                loop.Wrap(kc - loop.Arc[p.Item2])) < 0.25 * loop.Length)).ToList();
+                loop.Wrap(kc - loop.Arc[p.Value.span])) < 0.25 * loop.Length)).ToList();
             // Kinks are taken front first, and the cap of 64 passes bounds the loop whatever
             // SplitChord does to the list.
             for (int g = 0; open.Count > 0 && g < 64; ++g)
@@ -697,7 +697,7 @@ namespace AdvancedSurfaceTools
                 double sm = open[0];
                 open.RemoveAt(0);
                 bool endKink = loop.EndOf.Any(p => Math.Abs(
-                    loop.Wrap(sm - loop.Arc[p.Item2])) < loop.Length / 8);
+                    loop.Wrap(sm - loop.Arc[p.Value.span])) < loop.Length / 8);
                 if (!endKink)
                     SplitChord(loop, lay, sm, open, soft);
             }

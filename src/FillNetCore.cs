@@ -126,6 +126,10 @@ namespace AdvancedSurfaceTools
       // Four points of the loop with a middle piece inside them; a point near a kink
       // moves onto it.
       double L = loop.Length;
+      // Min is the reach within which two stations count as one; the inner corners sit a share
+      // (1 - Lambda)/2 of the way from the centre to their boundary vertex.
+      const double Min = 1e-6, Lambda = 0.2;
+      Vec3 Lerp(Vec3 a, Vec3 b, double f) => a + (b - a) * f;
       var at = new List<double>();
       if (corners.Count == 0)
       {
@@ -158,7 +162,7 @@ namespace AdvancedSurfaceTools
       var centre = new Vec3(loop.S.Average(x => x.Point.X), loop.S.Average(x => x.Point.Y), loop.S.Average(x => x.Point.Z));
       // Each inner corner lies on the line from the sample centre to its boundary vertex, a
       // fraction (1 - Lambda)/2 of the way out.
-      var M = V.Select(v => lay.AddV(Lerp(centre, lay.V[v].P, (1 - Lambda) / 2.0), false, loop.OutSide ? double.NaN : 0.0)).ToList();
+      var M = V.Select(v => lay.AddV(Lerp(centre, lay.V[v].P, (1 - Lambda) / 2.0), false, double.NaN)).ToList();
       for (int k = 0; k < 4; k++)
       {
         lay.Boundary(loop, V[k], V[(k + 1) % 4]);
@@ -184,8 +188,42 @@ namespace AdvancedSurfaceTools
       // Cuts across, by the pair of sides they start from.
       var cutsAt = new[] { new List<Cut>(), new List<Cut>() };
       // Dips are reduced to their arc positions, and usedDips marks those a curve already ends at.
-      var dipsAt = look.Dips.Select(d => d.S).ToList();
+      var dipsAt = look.Dips.Select(d => loop.JoinAt[d.After]).ToList();
       var usedDips = new HashSet<int>();
+      // Side i runs from corners[i] to corners[i + 1] round the loop.
+      double Span(int side) => loop.Wrap(corners[(side + 1) % 4] - corners[side]);
+      // The side holding station s, with the fraction along it; -1 without four corners.
+      int SideAt(List<double> cs, List<double> ks, LoopData lp, double s, out double frac)
+      {
+        frac = 0;
+        if (cs.Count != 4) return -1;
+        for (int i = 0; i < 4; i++)
+        {
+          double len = lp.Wrap(cs[(i + 1) % 4] - cs[i]), d = lp.Wrap(s - cs[i]);
+          if (len <= 0 || d > len + 1e-9) continue;
+          frac = Math.Min(1, d / len);
+          return i;
+        }
+        return -1;
+      }
+      int Corner(int i) => LoopVertex(loop, lay, corners[i], kinks);
+      // A cut's end on the loop; a kink end is marked as a kink of the network.
+      int Join(double s, bool kink)
+      {
+        int v = LoopVertex(loop, lay, s, kinks);
+        if (kink && !lay.SeamVerts.Contains(v) && lay.Kinks.Add(v)) ++lay.KinksUsed;
+        return v;
+      }
+      // Piece j of n of a cut, from vertex a to vertex b: its share of the cut's curve, if it
+      // has one, else a free inner edge; its dips at the cut's ends.
+      void Cut(int a, int b, Cut c, int j, int n)
+      {
+        var e = lay.E[lay.Inner(a, b)];
+        e.Across = c.Across;
+        if (c.Curve != null) e.Path = SubPath(c.Curve, (double)j / n, (double)(j + 1) / n);
+        if (j == 0 && c.DipA) { if (e.A == a) e.DipA = true; else e.DipB = true; }
+        if (j == n - 1 && c.DipB) { if (e.B == b) e.DipB = true; else e.DipA = true; }
+      }
       if (curves != null)
         for (int k = 0; k < curves.Count; k++)
         {
@@ -346,6 +384,27 @@ namespace AdvancedSurfaceTools
       lay.Words = lay.F.Count == 1 ? "one piece" : ny == 1 || nx == 1 ? string.Format("{0} pieces in a row", lay.F.Count) : string.Format("{0} pieces in a {1} × {2} grid", lay.F.Count, nx, ny);
       if (dips > 0) lay.Words += string.Format(", creasing from {0} dip(s)", dips);
       return null;
+    }
+
+    /// <summary>The part of a polyline between two fractions of its length.</summary>
+    private static List<Vec3> SubPath(List<Vec3> path, double f0, double f1)
+    {
+      if (f0 <= 0 && f1 >= 1) return path.ToList();
+      var at = new double[path.Count];
+      for (int i = 1; i < path.Count; i++) at[i] = at[i - 1] + (path[i] - path[i - 1]).Length;
+      double total = at[path.Count - 1];
+      Vec3 Point(double s)
+      {
+        int i = 1;
+        while (i < path.Count - 1 && at[i] < s) i++;
+        double w = at[i] - at[i - 1];
+        return w > 0 ? path[i - 1] + (path[i] - path[i - 1]) * ((s - at[i - 1]) / w) : path[i];
+      }
+      double s0 = f0 * total, s1 = f1 * total;
+      var res = new List<Vec3> { Point(s0) };
+      for (int i = 1; i < path.Count - 1; i++) if (at[i] > s0 && at[i] < s1) res.Add(path[i]);
+      res.Add(Point(s1));
+      return res;
     }
 
     private static double Nearest(LoopData loop, Vec3 p, out double dist)

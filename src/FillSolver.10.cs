@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
+using static AdvancedSurfaceTools.AfsSolver;
 
 namespace AdvancedSurfaceTools
 {
@@ -103,8 +104,8 @@ namespace AdvancedSurfaceTools
             /// The modulo maps a reversed s of 1 back to 0.
             /// </summary>
             internal double lbp((int loop, int idx, Vec3 p, double s) x) => sameSense ? x.s : (1 - x.s) % 1;
-            internal Vec2 lbq(int k) => cky(fo, to, k / 128.0);
-            internal Vec2 lbr(int k) => cky(fi, sig, k / 720.0);
+            internal Vec2 lbq(int k) => dtg(fo, to, k / 128.0);
+            internal Vec2 lbr(int k) => dtg(fi, sig, k / 720.0);
             internal (Vec3, double) lbs((int loop, int idx, Vec3 p, double s) x, int i) => (x.p, d.Uv[x.loop][x.idx].X);
         }
         private struct bcm

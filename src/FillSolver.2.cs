@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using static AdvancedSurfaceTools.AfsSolver;
 
 namespace AdvancedSurfaceTools
 {
@@ -50,8 +51,9 @@ namespace AdvancedSurfaceTools
             if (seedFrom2 == null && !dom.Ring && !dom.Flat)
                 SeamKnots(spans2, dom, o2, ref ku, ref kv);
             var cons = (constraints ?? new FillConstraint[0]).ToList();
-            double[][] cuv = null;
-            SeedField field = null;
+            Vec2[][] cuv = null;
+            List<(Vec2 Uv, Vec3 Point, double InwardBlend, double Tol)> field = null;
+            Vec2[] PlaneUv(FillConstraint c) => c.Points.Select(dom.ToUv).ToArray();
             // Shaped constraints need more freedom, so they raise the cap on control points.
             int cap = cons.Any(c => c.Shaped) ? Math.Max(MaxControl, ShapedMaxControl) : MaxControl;
             List<(Vec2, Vec3, double)> seed = null;
@@ -439,7 +441,7 @@ namespace AdvancedSurfaceTools
                 RepairTrace("seam knots: u [" + string.Join(", ", seamU.Select(x => x.ToString("0.###"))) +
                     "], v [" + string.Join(", ", seamV.Select(x => x.ToString("0.###"))) + "]");
             // InsertSeams also runs when the lists are empty.
-            ku = InsertSeams(ku, seamU); kv = InsertSeams(kv, seamV);
+            ku = dta(ku, seamU); kv = dta(kv, seamV);
             if (RepairTrace != null) RepairTrace(string.Format("after: kv [{0}] (multiplicity {1})", string.Join(" ", kv.Select(x => x.ToString("0.###"))), SeamMultiplicity));
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using static AdvancedSurfaceTools.AfsSolver;
 
 namespace AdvancedSurfaceTools
 {
@@ -332,13 +333,15 @@ namespace AdvancedSurfaceTools
             double tolIn = Math.Max(FieldTolMinM, FieldTolInside * maxLift);
             double tolOut = Math.Max(FieldTolMinM, FieldTolOutside * maxLift);
             var fieldOut = field;
+            var lifter = new bdf { dom = dom, loopUv = loopUv, fade = fadeLen, baseFill = baseFill, lifts = lifts, size = size,
+                exact = exact, clear = clear, fieldOut = fieldOut, tolIn = tolIn, tolOut = tolOut };
 
             // The reach set in uv: the whole patch on a fixed grid, then around every step of
             // each lifted constraint, in model length, a skirt of ReachSkirt reaches; the set is
             // deterministic, so every run derives one and the same set.
             void LiftTo(Vec2 at)
             {
-                FillField.Lifted(fieldOut, dom.Sample, exact, Vec2.Zero, Vec2.Zero, at);
+                lifter.lba(at);
             }
             int grid = ReachGrid;
             for (int i = 0; i < grid; i++)

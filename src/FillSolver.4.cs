@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
+using static AdvancedSurfaceTools.AfsSolver;
 
 namespace AdvancedSurfaceTools
 {
@@ -152,24 +153,26 @@ namespace AdvancedSurfaceTools
             d.LoopLength = d.Length.Sum();
             d.Uv = spans.Select(s => new Vec2[s.Samples.Count]).ToArray();
 
-            var lo = LoopSamples(0); var hi = LoopSamples(1);
-            Vec3 c0 = Cen(lo), c1 = Cen(hi);
+            var t = new bdk { spans = spans, d = d };
+            var lo = t.lbn(0); var hi = t.lbn(1);
+            Vec3 c0 = dtf(lo), c1 = dtf(hi);
             Vec3 e1, e2;
             PlaneAxes(lo.Select(x => x.Item3).ToList(), c0, out e1, out e2);
+            t.e1 = e1; t.e2 = e2;
 
-            var fo = Project(lo, c0);
-            var fi = Project(hi, c1);
-            bool sameSense = Math.Sign(Area(fo)) == Math.Sign(Area(fi));
-            double[] sig = hi.Select(Signature).ToArray();
-            double[] to = lo.Select(x => x.Item4).ToArray();
+            var fo = t.fo = t.lbo(lo, c0);
+            var fi = t.fi = t.lbo(hi, c1);
+            bool sameSense = t.sameSense = Math.Sign(Area(fo)) == Math.Sign(Area(fi));
+            double[] sig = t.sig = hi.Select(t.lbp).ToArray();
+            double[] to = t.to = lo.Select(x => x.Item4).ToArray();
 
             /* Turn the inner loop against the outer one: take the shift at which the
              * two sampled loops lie closest. */
-            Vec2[] outer = Enumerable.Range(0, 128).Select(OuterSample).ToArray();
+            Vec2[] outer = Enumerable.Range(0, 128).Select(t.lbq).ToArray();
             // Outer sample i is matched to inner sample i * 720 / 128, using integer division, so
             // it steps about 5.6 samples at a time. That gives 720 candidate shifts k / 720, and
             // each shift lies in [0, 1).
-            Vec2[] inner = Enumerable.Range(0, 720).Select(InnerSample).ToArray();
+            Vec2[] inner = Enumerable.Range(0, 720).Select(t.lbr).ToArray();
             double shift = 0, best = double.MaxValue;
             for (int k = 0; k < 720; k++)
             {
@@ -200,7 +203,7 @@ namespace AdvancedSurfaceTools
                 // Nearest sample by circular distance in u. This treats 0.98 and 0.01 as 0.03
                 // apart.
                 Vec3 A = lo.OrderBy(x => Math.Min(Math.Abs(x.Item4 - v), 1 - Math.Abs(x.Item4 - v))).First().Item3;
-                Vec3 B = hi.Select(InnerPoint).OrderBy(x => Math.Min(Math.Abs(x.Item2 - v), 1 - Math.Abs(x.Item2 - v))).First().Item1;
+                Vec3 B = hi.Select(t.lbs).OrderBy(x => Math.Min(Math.Abs(x.Item2 - v), 1 - Math.Abs(x.Item2 - v))).First().Item1;
                 waist += (A - B).Length / WN;
             }
 
@@ -360,14 +363,14 @@ namespace AdvancedSurfaceTools
                 }
             if (tri.Count == 0) return null;
 
-            MeshFlattener.Layout f;
+            FlatMesh f;
             try { f = MeshFlattener.Build(new[] { tri.ToArray() }); } catch { return null; }
             // Folded or overlapping flattenings are rejected outright rather than used.
             if (f.Folded > 0 || f.Overlap > 1e-3) return null;
 
             /* Map each chain onto the flattened mesh and turn the boundary onto its
              * principal axes. */
-            var loops = spans.Select(OnMesh).ToArray();
+            var loops = spans.Select(sp => UnfoldedSamples(f, sp)).ToArray();
             var all = loops.SelectMany(a => a).ToList();
             double sx = all.Average(p => p.X), sy = all.Average(p => p.Y);
             double Ixx = 0, Ixy = 0, Iyy = 0;

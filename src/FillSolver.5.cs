@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using static AdvancedSurfaceTools.AfsSolver;
 
 namespace AdvancedSurfaceTools
 {
@@ -73,7 +74,7 @@ namespace AdvancedSurfaceTools
         // (tangents scaled by the chord length), faded in from the v edges and weighted by RingBlendWeight.
         private static System.Collections.Generic.List<(Vec2, Vec3, double)> RingBlend(IList<FillSpan> spans, Dom dom)
         {
-            (double, Vec3, Vec3)[] start = RingSamples(spans, dom, 0), end = RingSamples(spans, dom, 1);
+            (double, Vec3, Vec3)[] start = LoopSamplesAlong(spans, dom, 0), end = LoopSamplesAlong(spans, dom, 1);
             if (start.Length < 2 || end.Length < 2) return null;
             var d = new System.Collections.Generic.List<(Vec2, Vec3, double)>();
             for (int iu = 0; iu < SeedGrid; iu++)
@@ -84,7 +85,7 @@ namespace AdvancedSurfaceTools
                     // inside it; lattice points with almost no weight are dropped.
                     double w = edge / SeedFade >= 1.0 ? 1.0 : Smooth(edge / SeedFade);
                     if (w <= 1e-3) continue;
-                    var (P0, T0) = SampleAt(start, u); var (P1, T1) = SampleAt(end, u);
+                    var (P0, T0) = dtr(start, u); var (P1, T1) = dtr(end, u);
                     double len = (P1 - P0).Length;
                     // With no usable tangent the chord is the Hermite tangent, which makes the
                     // curve a straight line.

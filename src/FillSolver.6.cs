@@ -7,13 +7,14 @@ using System.Drawing;
 using System.Linq;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
+using static AdvancedSurfaceTools.AfsSolver;
 
 public static partial class FillSolver
 {
     /// <summary>Solve the fill.</summary>
     static FillResult SolveAt(System.Collections.Generic.IList<FillSpan> spans,
-        FillOptions o, Dom dom, double[] ku, double[] kv, System.Collections.Generic.IList<FillConstraint> cons,
-        Vec2[][] cuv, List<(Vec2 Uv, Vec3 Target, double W)> seed,
+        FillOptions o, Dom dom, double[] ku, double[] kv, System.Collections.Generic.IList<FillConstraint> cons = null,
+        Vec2[][] cuv = null, List<(Vec2 Uv, Vec3 Target, double W)> seed = null,
         double outsideAtLeast = 0, List<(Vec2 Uv, Vec3 Point, double InwardBlend, double Tol)> field = null,
         double[] hold = null, double[] consHold = null)
     {
@@ -37,17 +38,18 @@ public static partial class FillSolver
         using (Time("corners"))
             corners = Corners(spans, dom, o, out cDirU, out cIn, out cGap, out cFree, out cZone);
         var lambda = Math.Pow(10, LambdaExp);
-        loopUv = dom.Ring ? new() { new(0, 0), new(1, 0), new(1, 1), new(0, 1) } : Loop(dom.Uv);
-        Func<double, double, bool> inside = dom.Square ? (u, v) => true : IsInside;
+        var sc = new SolveWeights { freeOut = freeOut, plainOut = plainOut, lambda = lambda, hold = hold };
+        sc.loopUv = dom.Ring ? new() { new(0, 0), new(1, 0), new(1, 1), new(0, 1) } : Loop(dom.Uv);
+        Func<double, double, bool> inside = sc.inside = dom.Square ? (u, v) => true : sc.InLoop;
         var sw = Stopwatch.StartNew();
         // for the outside-of-span penalty: whether the nearest point on the outline is free or a guide
-        nearFree = null;
-        if (dom.NearFree != null) nearFree = dom.NearFree;
+        sc.nearFree = null;
+        if (dom.NearFree != null) sc.nearFree = dom.NearFree;
         else if (!dom.Square && spans.Any(sp => sp.Applied == FillContinuity.Free || sp.Reference == FillReference.Guide))
         {
             // A 64 × 64 lookup over the unit square, built once and cached on the domain so later
             // solves on the same domain reuse it.
-            nearFree = new bool[64, 64];
+            sc.nearFree = new bool[64, 64];
             var bnd = new List<(Vec2 Uv, bool Free)>();
             for (int k = 0; k < spans.Count; k++)
                 for (int j = 0; j < dom.Uv[k].Length; j += 2)
@@ -62,21 +64,21 @@ public static partial class FillSolver
                         var d = (uv - p).Length;
                         if (d < best) { best = d; free = f; }
                     }
-                    nearFree[gu, gv] = free;
+                    sc.nearFree[gu, gv] = free;
                 }
-            dom.NearFree = nearFree;
+            dom.NearFree = sc.nearFree;
         }
         AddProfile("near-free grid", sw);
 
-        double mvc = o.EvenCurvature ? 1.0 : Math.Max(0, Math.Min(1, CurvatureVariation));
-        double k3 = o.EvenCurvature ? o.EvenWeight : VariationScale;
+        double mvc = sc.mvc = o.EvenCurvature ? 1.0 : Math.Max(0, Math.Min(1, CurvatureVariation));
+        double k3 = sc.k3 = o.EvenCurvature ? o.EvenWeight : VariationScale;
         bool live = ShapeReference && dom.ShapeGiven && seed != null && seed.Count > 0 && !dom.Ring;
         // With a live shape reference, the fairing energy goes into its own band as well, so it
         // can later be applied to the reference solution as a pull.
         Band sband = live ? new Band(band.N, band.B) : null;
         using (Time("energy"))
-            Energy(sband ?? band, ku, nuAll, kv, nvAll, EnergyWeight, dom.Alpha, dom.Beta, nu,
-                mvc > 0 ? VariationWeight : null);
+            Energy(sband ?? band, ku, nuAll, kv, nvAll, sc.Membrane, dom.Alpha, dom.Beta, nu,
+                mvc > 0 ? sc.Bending : null);
         // Copy the separately built energy into the main system so the solve still carries it.
         if (live) for (long i = 0; i < band.A.Length; i++) band.A[i] += sband.A[i];
         var normal = MeanNormal(spans, dom);
@@ -138,6 +140,7 @@ public static partial class FillSolver
         // If every length came out zero, fall back to equal weights, so a below cannot divide by
         // zero.
         if (!(aw > 0)) { byLength = false; aw = starts; foreach (var lens in len) for (int i = 0; i < lens.Length; i++) lens[i] = 1.0; }
+        sc.byLength = byLength; sc.len = len; sc.step = step;
 
         // Boundary weights are normalised so they sum to about one in total, e.g. 100 equal starts
         // give 0.01 each. The influence weight falls by 10⁴ from fairness 0 to 1.
@@ -181,7 +184,7 @@ public static partial class FillSolver
                             var endRadial = sp.Samples[i].Point - continued.Point;
                             // The pull fades to zero at the edge of the band through Smooth, so it
                             // does not end in a step.
-                            AddCoupledRow(band, rhs, idx, bux, Continued(continued, endRadial), 0, a * StartWeight(k, i) * (1 - Smooth(d / band0)));
+                            AddCoupledRow(band, rhs, idx, bux, Continued(continued, endRadial), 0, a * sc.Sample(k, i) * (1 - Smooth(d / band0)));
                         }
                     }
                 }
@@ -193,7 +196,7 @@ public static partial class FillSolver
                 var s = sp.Samples[i];
                 Eval(ku, nuAll, kv, nvAll, uv[i].X, uv[i].Y, idx, b, bu, bv, buu, buv, bvv, nu);
                 var radial = (s.Point - dom.Centre) * (1 / scale);
-                double w = a * StartWeight(k, i);
+                double w = a * sc.Sample(k, i);
                 double inflW = seedW * w / (hold != null ? hold[k] : 1);
                 AddPointRows(band, rhs, idx, b, radial, w);
 
@@ -262,7 +265,7 @@ public static partial class FillSolver
                 // The reference surface uses only its own energy and the seed and boundary points;
                 // the solution below is turned into a right-hand side through the separate energy
                 // band.
-                Energy(rf, ku, nuAll, kv, nvAll, ReferenceWeight, dom.Alpha, dom.Beta, nu, null);
+                Energy(rf, ku, nuAll, kv, nvAll, sc.Reference, dom.Alpha, dom.Beta, nu, null);
                 foreach (var (uv, target, _) in seed)
                 {
                     Eval(ku, nuAll, kv, nvAll, uv.X, uv.Y, idx, b, bu, bv, buu, buv, bvv, nu);
@@ -314,7 +317,7 @@ public static partial class FillSolver
                     for (int j = 0; j < K; j++)
                     { bux[j] = du.X * bu[j] + du.Y * bv[j]; buux[j] = du.X * du.X * buu[j] + 2 * du.X * du.Y * buv[j] + du.Y * du.Y * bvv[j]; }
                     g2.Add(((int[])idx.Clone(), bux, buux, (s.Tangent.Cross(s.Inward)).Normalized(), s, cZone[k][i],
-                        a * StartWeight(k, i) * cGap[k][i] * (dom.ShapeGiven ? ShapeG2Weight : dom.Developed ? DevelopedG2Weight : 1)));
+                        a * sc.Sample(k, i) * cGap[k][i] * (dom.ShapeGiven ? ShapeG2Weight : dom.Developed ? DevelopedG2Weight : 1)));
                 }
             }
             bool newton = o.G2Newton || (NewtonOnDeveloped && dom.Developed) || (ShapeNewton && dom.ShapeGiven);
@@ -399,7 +402,7 @@ public static partial class FillSolver
         var result = new FillResult
         {
             Surface = surf, ControlPoints = cust, KnotsU = ku, KnotsV = kv, NU = nuAll, NV = nvAll,
-            Domain = dom.Kind, G2Iterations = solved, Corners = corners, LoopUv = loopUv, G2RanAway = blewUp,
+            Domain = dom.Kind, G2Iterations = solved, Corners = corners, LoopUv = sc.loopUv, G2RanAway = blewUp,
             Untrimmed = dom.Square, Periodic = dom.Ring, ZoneG1 = cIn, ZoneG2 = cFree,
         };
         using (Time("measure")) Measure(spans, dom, result, o, cIn, cFree);
@@ -425,7 +428,7 @@ public static partial class FillSolver
             result.ConstraintTargets.Add(cons[c].Points.ToList());
         }
         result.Passed = result.Quality.All(OK1p) && result.ConstraintQuality.All(OKc);
-        bool OK1p(FillSpanQuality q) => q.Pinched <= q.Allow && q.DivergeM <= q.Allow;   // the section 6.6.1 allowance
+        bool OK1p(FillSpanQuality q) => q.Passes(o);
         bool OKc(FillConstraintQuality c) => c.GapMaxM <= (c.Shaped ? Math.Max(o.GapTargetM, ShapedGapTargetM) : o.GapTargetM);
         if (field != null)
         {

@@ -1,4 +1,5 @@
 using System.Linq;
+using static AdvancedSurfaceTools.AfsSolver;
 
 namespace AdvancedSurfaceTools;
 

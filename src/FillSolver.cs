@@ -62,6 +62,16 @@ namespace AdvancedSurfaceTools
         public Func<Vec3, Vec3?> SeedAt;
         public double? SeedFadeShare;
         public double? SeedWeightOverride;
+        public bool Flow;                   // the net's interior follows its sides (flow)
+        public double FlatFloor = AfsSolver.FlatFloor;
+        public bool NetHeavyCurvature;      // the net weighs curvature rows heavily
+        public bool NetFallback = true;     // the net may stand in when the surface misses
+        public bool LowerOnFaults = true;   // a body with faults in SOLIDWORKS' check is built again lower
+        public bool AutoCrease = true;      // dips of the boundary become creases
+        public bool TrimOneCurve;           // trim with one closed curve only
+        public int NetN;                    // a remembered net size, 0 = none
+        public double NetBoost = 1;
+        public bool NetSkip;                // the net was remembered as missing: not tried again
 
         /// <summary>
         /// MemberwiseClone shares reference members (Hint, Legs, SeedAt, CornersAt) with the
