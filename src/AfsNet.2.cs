@@ -95,6 +95,9 @@ namespace AdvancedSurfaceTools
         static string PlanAround(LoopData loop, Layout lay, List<double> corners, List<double> kinks)
         {
             int n = corners.Count;
+            // A loop vertex at each corner, and one halfway along the loop to the next corner.
+            int NearestWithoutLine(double s) => LoopVertex(loop, lay, s, kinks);
+            int MidVertex(int k) => LoopVertex(loop, lay, loop.Wrap(corners[k] + loop.Wrap(corners[(k + 1) % n] - corners[k]) / 2), kinks);
             var eased = corners.Select(NearestWithoutLine).ToList();
             var mids = Enumerable.Range(0, n).Select(MidVertex).ToList();
             // The centre is the plain average of the loop's sample points, so densely sampled
@@ -125,6 +128,11 @@ namespace AdvancedSurfaceTools
         static string PlanRound(LoopData loop, Layout lay, List<double> corners, List<double> kinks)
         {
             double L = loop.Length;
+            // Min is the reach within which two stations count as one; the inner corners sit a
+            // share (1 - Lambda)/2 of the way from the centre to their boundary vertex.
+            const double Min = 1e-6, Lambda = 0.2;
+            double QuarterSpot(int k) => corners[0] + L * k / 4;
+            int RoundVertex(double s) => LoopVertex(loop, lay, s, kinks);
             var at = new List<double>();
             // With no corners the spots are at quarter lengths; for L = 40 they are 0, 10, 20 and
             // 30.
@@ -150,6 +158,8 @@ namespace AdvancedSurfaceTools
                 double kk = KinkNear(loop, kinks, at[i], L / 8);
                 if (!double.IsNaN(kk) && !at.Any(NearKink))
                     at[i] = kk;
+                bool NearCorner(double c) => Math.Abs(loop.Wrap(at[i] - c + L / 2) - L / 2) < Min;
+                bool NearKink(double a) => a != at[i] && Math.Abs(loop.Wrap(a - kk + L / 2) - L / 2) < Min / 2;
             }
             // Wrapping and sorting put the four spots in loop order, so v[i] to v[i+1] follows the
             // loop.
@@ -159,6 +169,7 @@ namespace AdvancedSurfaceTools
                                   loop.S.Average(w => w.Point.Z));
             // Every branch above yields exactly four spots, so v and corner each hold four entries
             // and the indices mod 4 below hold.
+            int InnerCorner(int vi) => lay.AddV(centre + (lay.V[vi].P - centre) * ((1 - Lambda) / 2), false, double.NaN);
             var corner = v.Select(InnerCorner).ToList();
             for (int i = 0; i < 4; i++)
             {
@@ -187,8 +198,46 @@ namespace AdvancedSurfaceTools
             // 1. Cuts across.
             var grid = new List<Cut>[] { new List<Cut>(), new List<Cut>() };
             // Dip positions on the loop; usedDips records which ones a curve has already claimed.
+            double DipAt(AfsJoin j) => loop.JoinAt[j.After];
             var dipsAt = look.Dips.Select(DipAt).ToList();
             var usedDips = new HashSet<int>();
+            bool DipUnused(int d) => !usedDips.Contains(d);
+            (double, bool) AsDip(int d) => (dipsAt[d], true);
+            // Side i runs from corners[i] to corners[i + 1] round the loop.
+            double SideLength(int side) => loop.Wrap(corners[(side + 1) % 4] - corners[side]);
+            // The side holding station s, with the fraction along it; -1 without four corners.
+            int SideOf(double s, out double frac)
+            {
+                frac = 0;
+                if (corners.Count != 4) return -1;
+                for (int i = 0; i < 4; i++)
+                {
+                    double len = SideLength(i), d = loop.Wrap(s - corners[i]);
+                    if (len <= 0 || d > len + 1e-9) continue;
+                    frac = Math.Min(1, d / len);
+                    return i;
+                }
+                return -1;
+            }
+            int CornerVertex(int i) => LoopVertex(loop, lay, corners[i], kinks);
+            // A cut's end on the loop; a kink end is marked as a kink of the network.
+            int CutVertex(double s, bool kink)
+            {
+                int v = LoopVertex(loop, lay, s, kinks);
+                if (kink && !lay.SeamVerts.Contains(v) && lay.Kinks.Add(v)) lay.KinksUsed++;
+                return v;
+            }
+            void grid_bound(int a, int b) => lay.Boundary(loop, a, b);
+            // Piece j of n of a cut, from vertex a to vertex b: its share of the cut's curve, if
+            // it has one, else a free inner edge; its dips at the cut's ends.
+            void grid_seam(int a, int b, Cut c, int j, int n)
+            {
+                var e = lay.E[lay.Inner(a, b)];
+                e.Across = c.Across;
+                if (c.Curve != null) e.Path = SubPath(c.Curve, (double)j / n, (double)(j + 1) / n);
+                if (j == 0 && c.DipA) { if (e.A == a) e.DipA = true; else e.DipB = true; }
+                if (j == n - 1 && c.DipB) { if (e.B == b) e.DipB = true; else e.DipA = true; }
+            }
             if (curves != null)
                 for (int c = 0; c < curves.Count; c++)
                 {
@@ -371,6 +420,11 @@ namespace AdvancedSurfaceTools
             // half is the arc from c0 forward to c1; curve ends are classed by FromStart against
             // it, and each curve must have one end in each class.
             double half = loop.Wrap(c1 - c0);
+            double FromStart(double s) => loop.Wrap(s - c0);
+            double ByStart((double A, double B, List<Vec3> P, AfsContinuity W) x) => FromStart(x.A);
+            // A loop vertex halfway along the loop from a to b.
+            int Between(double a, double b) => LoopVertex(loop, lay, loop.Wrap(a + loop.Wrap(b - a) / 2), kinks);
+            Vec3 Middle(int[] vs) => vs.Aggregate(new Vec3(0, 0, 0), (s, v) => s + lay.V[v].P) * (1.0 / vs.Length);
             // Each curve's two ends, as positions round the loop with its path
             // between them pointing that way round.
             var all = new List<(double A, double B, List<Vec3> P, AfsContinuity W)>();
@@ -452,6 +506,27 @@ namespace AdvancedSurfaceTools
             return null;
         }
 
+        /// <summary>The part of a polyline between two fractions of its length.</summary>
+        static List<Vec3> SubPath(List<Vec3> path, double f0, double f1)
+        {
+            if (f0 <= 0 && f1 >= 1) return path.ToList();
+            var at = new double[path.Count];
+            for (int i = 1; i < path.Count; i++) at[i] = at[i - 1] + (path[i] - path[i - 1]).Length;
+            double total = at[path.Count - 1];
+            Vec3 Point(double s)
+            {
+                int i = 1;
+                while (i < path.Count - 1 && at[i] < s) i++;
+                double w = at[i] - at[i - 1];
+                return w > 0 ? path[i - 1] + (path[i] - path[i - 1]) * ((s - at[i - 1]) / w) : path[i];
+            }
+            double s0 = f0 * total, s1 = f1 * total;
+            var res = new List<Vec3> { Point(s0) };
+            for (int i = 1; i < path.Count - 1; i++) if (at[i] > s0 && at[i] < s1) res.Add(path[i]);
+            res.Add(Point(s1));
+            return res;
+        }
+
         static double Nearest(LoopData loop, Vec3 p, out double dist, ref int hint)
         {
             int cnt = loop.S.Count;
@@ -496,7 +571,7 @@ namespace AdvancedSurfaceTools
         static double Nearest(LoopData loop, Vec3 p, out double dist)
         { int t; return NearestIn(loop, p, out dist, out t); }
 
-        static (int Span, double[,] Values) Basis(double[] knots, int n, double t, int nd)
+        static (int Span, double[,] Values) Basis(double[] knots, int n, double t, int nd = 0)
         {
             // Returns the span less P together with BasisDerivs' table up to nd derivatives at t.
             int first = BsplineLsq.Span(knots, n, P, t);

@@ -169,7 +169,7 @@ namespace AdvancedSurfaceTools
             int capight = g2rows && G2RowAcross ? Math.Max(first1, 1 + G2MaxPasses) : first1;
             m.MaxPasses = capight;
             double bestResid = double.MaxValue;
-            double[] bestPos = null;
+            Vec3[] bestPos = null;
             var fitHist = new List<double>();
             for (int pass = 0; pass < capight; pass++)
             {
@@ -254,6 +254,42 @@ namespace AdvancedSurfaceTools
                 }
             }
             return m;
+
+            // The length of side s of q: its edge's path, or the straight line between its ends.
+            double nta(Quad q, int s)
+            {
+                var e = lay.E[q.E[s]];
+                return e.Path != null ? PathLength(e.Path) : (lay.V[e.B].P - lay.V[e.A].P).Length;
+            }
+        }
+
+        /// <summary>The net's knots at n a side: graded where the layout has extraordinary vertices, is graded or has kinks; one set per count.</summary>
+        private static double[] KnotsOf(Layout lay, int n)
+        {
+            if (lay.KnotsByN.TryGetValue(n, out var k)) return k;
+            k = Knots(n, lay.Ev.Count > 0 || lay.Graded || (GradeKinks && lay.Kinks.Count > 0) ? Grading : 0);
+            lay.KnotsByN[n] = k;
+            return k;
+        }
+
+        /// <summary>
+        /// The control points of an edge with a path, fitted at n: the path's ends snapped to the
+        /// edge's vertices, a loop edge holding the loop's tangents at ends that are no corner.
+        /// </summary>
+        private static Vec3[] FitEdge(Layout lay, LoopData loop, Edge e, int n, double[] knots, out double worst, List<(double t, double err)> residuals)
+        {
+            List<Vec3> q = e.Path.ToList();
+            q[0] = lay.V[e.A].P;
+            q[q.Count - 1] = lay.V[e.B].P;
+            bool AtCorner(double s) => loop.TangentAt(s, false).Dot(loop.TangentAt(s, true)) < Math.Cos(AfsLook.SmoothDeg * Math.PI / 180);
+            Vec3? d1 = null, d2 = null;
+            if (e.OnLoop && EndTangents)
+            {
+                if (!AtCorner(e.S0)) d1 = loop.TangentAt(e.S0, true);
+                if (!AtCorner(e.S1)) d2 = loop.TangentAt(e.S1, false);
+            }
+            return FitCurve(q, n, knots, out worst, d1, d2,
+                (!e.OnLoop || e.PathT == null || e.PathT.Count != e.Path.Count) ? null : e.PathT, null, -1, residuals);
         }
 
         /// <summary>
@@ -390,6 +426,44 @@ namespace AdvancedSurfaceTools
             }
             var rows = sys.Rec;
             var sums = new double[rows.Count];
+            // yy += scale · WeakRows · xx, from the packed lower triangle.
+            void ntb(double[] xx, double[] yy, double scale)
+            {
+                for (int rw = 0; rw < n; rw++)
+                {
+                    double xr = xx[rw], sum = 0.0;
+                    for (int k = start[rw]; k < start[rw + 1]; k++)
+                    {
+                        int c = col[k];
+                        double v = scale * val[k];
+                        sum += v * xx[c];
+                        if (c != rw) yy[c] += v * xr;
+                    }
+                    yy[rw] += sum;
+                }
+            }
+            // The recorded rows' part: yy += Σ W · s · row, with s each row's product with xx,
+            // or, as the residual, its right-hand side less that product.
+            void ntc(double[] xx, double[] yy, bool residual)
+            {
+                for (int r = 0; r < rows.Count; r++)
+                {
+                    var row = rows[r];
+                    double s = 0.0;
+                    for (int k = 0; k < row.Cols.Length; k++) s += row.Vals[k] * xx[row.Cols[k]];
+                    sums[r] = residual ? row.Rhs - s : s;
+                    for (int k = 0; k < row.Cols.Length; k++) yy[row.Cols[k]] += row.W * sums[r] * row.Vals[k];
+                }
+            }
+            // The residual of the exact system at xx: the weak right side less the weak product,
+            // plus the recorded rows' residuals.
+            double[] ntd(double[] xx)
+            {
+                var res = (double[])sys.WeakB.Clone();
+                ntb(xx, res, -1.0);
+                ntc(xx, res, true);
+                return res;
+            }
 
             double[] x = (double[])x0.Clone();
             double[] r = ntd(x);

@@ -30,6 +30,18 @@ namespace AdvancedSurfaceTools
             _mark = Clock.Elapsed.TotalSeconds;
             int N = m.N, unk = m.Unknowns;
             double lap = Clock.Elapsed.TotalSeconds;
+            // Adds the seconds since the last lap to the named total.
+            void Lap(string key)
+            {
+                double now = Clock.Elapsed.TotalSeconds;
+                Times[key] = (Times.TryGetValue(key, out double had) ? had : 0.0) + now - lap;
+                lap = now;
+            }
+            // Whether side s of q starts (or, at its end, ends) on a fixed vertex.
+            bool EndWidth(Quad q, int s, bool atEnd) => lay.V[q.V[atEnd ? (s + 1) % 4 : s]].Fixed;
+            // The glue rows read only the layout, which no pass changes, so every edge stays in
+            // the static system.
+            bool MovesNow(Edge e) => false;
             // Caching only runs when more than one pass is allowed. When the cache is on and
             // already filled, build is false and sts stays null, so every write to sts below sits
             // behind build or behind a condition that implies it.
@@ -98,6 +110,25 @@ namespace AdvancedSurfaceTools
             {
                 // The push uses the same vector n on every face, scaled by face area A·B and by
                 // the row sums of M[0], so larger faces take more of it.
+                // The loop's plane normal (Newell), turned to the side the referenced faces'
+                // normals point to.
+                Vec3 MeanNormal(LoopData lp, List<AfsSpan> sps)
+                {
+                    double nx = 0, ny = 0, nz = 0;
+                    for (int i = 0; i < lp.S.Count; i++)
+                    {
+                        Vec3 a = lp.S[i].Point, b = lp.S[(i + 1) % lp.S.Count].Point;
+                        nx += (a.Y - b.Y) * (a.Z + b.Z); ny += (a.Z - b.Z) * (a.X + b.X); nz += (a.X - b.X) * (a.Y + b.Y);
+                    }
+                    var plane = new Vec3(nx, ny, nz);
+                    if (plane.Length < 1e-15) return plane;
+                    plane = plane.Normalized();
+                    var sum = new Vec3(0, 0, 0);
+                    foreach (var sp in sps)
+                        if (sp.HasReference)
+                            foreach (var x in sp.Samples) sum += x.Tangent.Cross(x.Inward).Normalized();
+                    return sum.Length < 1e-9 || plane.Dot(sum) >= 0 ? plane : -plane;
+                }
                 Vec3 n = MeanNormal(loop, spans);
                 double d = Math.Max(1e-9, loop.Length / 4);
                 // Fullness is clamped to [-1, 1] and divided by the cube of a quarter loop length.
@@ -126,6 +157,9 @@ namespace AdvancedSurfaceTools
             // Three samples per control index along each edge. Boundary rows and inner glue rows
             // use their own sample sets.
             int samples = 3 * N;
+            // Each sample sits in the middle of its share of the edge, with that share as weight.
+            (double, double) BoundarySample(int i) => ((i + 0.5) / samples, 1.0 / samples);
+            (double, double) GlueSample(int i) => ((i + 0.5) / samples, 1.0 / samples);
             var dirs = Enumerable.Range(0, samples).Select(BoundarySample).ToArray();
             var dirsI = Enumerable.Range(0, samples).Select(GlueSample).ToArray();
 
@@ -157,6 +191,9 @@ namespace AdvancedSurfaceTools
             {
                 Quad q = lay.F[fi];
                 var map = m.Map[fi];
+                // A derivative stencil applied to the current points.
+                Vec3 Combine(IEnumerable<(int ci, int ei, double c)> terms) =>
+                    terms.Aggregate(new Vec3(0, 0, 0), (s, x) => s + m.Pos[map[x.ci, x.ei]] * x.c);
                 for (int side = 0; side < 4; side++)
                 {
                     Edge e = lay.E[q.E[side]];
@@ -173,7 +210,7 @@ namespace AdvancedSurfaceTools
                         double u = q.Rev[side] ? 1 - t : t;
                         double s0 = e.S0 + (e.S1 - e.S0) * u;
                         int segIdx;
-                        LoopSample smp = loop.At(s0, out segIdx);
+                        AfsSample smp = loop.At(s0, out segIdx);
                         AfsSpan src = spans[segIdx];
                         // Only spans applying G1 or G2 and having a reference face get tangent
                         // rows here.
@@ -198,11 +235,12 @@ namespace AdvancedSurfaceTools
                             var terms = Across(m, side, t, 1).Select(x =>
                                 new Term(map[x.Item1, x.Item2], nRef * x.Item3)).ToList();
                             if (kzone > 0) Row(m, sts, terms, 0, WeightG1 * kzone * wgt);
-                            // A second row on the same derivative, scaled by LengthDeriv2, is
-                            // asked to equal src.Influence. It is not tapered by the zones.
+                            // A second row on the same derivative, along the inward direction
+                            // over the face width, is asked to equal src.Influence. It is not
+                            // tapered by the zones.
                             var terms2 = Across(m, side, t, 1)
                                 .Select(x => new Term(map[x.Item1, x.Item2],
-                                    loop.LengthDeriv2(s0, loop, smp.Tangent) * nRef * x.Item3)).ToList();
+                                    smp.Inward * (x.Item3 / across))).ToList();
                             Row(m, sts, terms2, src.Influence, WeightSpeed * lay.SpeedBoost * wgt);
                         }
 
@@ -311,6 +349,35 @@ namespace AdvancedSurfaceTools
             Lap("boundary rows");
 
             var glueEnds = new Dictionary<(Edge, bool), (int, double, double, double, double)>();
+            // How the glue across an inner edge is held at one end: kind 0 leaves it alone (a free
+            // vertex); at a fixed vertex where the loop runs on smoothly, kind 1 holds both faces'
+            // cross scales at their corner speeds; where the loop turns there, kind 3 leaves the
+            // end free. Then the two scales and the gain along the edge.
+            (int, double, double, double) CornerAsk(Edge e, bool atStart)
+            {
+                if (glueEnds.TryGetValue((e, atStart), out var known)) return (known.Item1, known.Item2, known.Item3, known.Item4);
+                var res = (0, 1.0, 1.0, 0.0);
+                int vi = atStart ? e.A : e.B;
+                var vx = lay.V[vi];
+                if (vx.Fixed && !double.IsNaN(vx.S) && e.Faces.Count == 2)
+                {
+                    if (loop.TangentAt(vx.S, false).Dot(loop.TangentAt(vx.S, true)) < Math.Cos(AfsLook.SmoothDeg * Math.PI / 180))
+                        res = (3, 1.0, 1.0, 0.0);
+                    else
+                    {
+                        double SpeedOf((int face, int side) fs)
+                        {
+                            var q = lay.F[fs.face];
+                            int corner = q.V[fs.side] == vi ? fs.side : (fs.side + 1) % 4;
+                            return q.CornerSpeed[corner, fs.side % 2 == 0 ? 1 : 0];
+                        }
+                        double l = SpeedOf(e.Faces[0]), r = SpeedOf(e.Faces[1]);
+                        if (l > 1e-12 && r > 1e-12) res = (1, 1 / l, 1 / r, 0.0);
+                    }
+                }
+                glueEnds[(e, atStart)] = (res.Item1, res.Item2, res.Item3, res.Item4, 0.0);
+                return res;
+            }
             Lap("glue");
             foreach (var ed in lay.E)
             {
@@ -604,6 +671,7 @@ namespace AdvancedSurfaceTools
                     for (int a = 0; a <= gd; a++)
                         for (int b = 0; a + b <= gd; b++) mono.Add((a, b));
                     int K = mono.Count;
+                    double[] Monomials(double u, double v) => mono.Select(ab => Math.Pow(u, ab.Item1) * Math.Pow(v, ab.Item2)).ToArray();
                     var AtA = new double[K, K]; var Atb = new double[K];
                     // This is a least-squares fit of the height h over (u, v); AtA and Atb
                     // accumulate its normal equations.
@@ -667,7 +735,7 @@ namespace AdvancedSurfaceTools
                         // than the shared loop variable.
                         int piece = fi;
                         Func<double, double, Vec3> A = given ? (Func<double, double, Vec3>)(
-                            (u, v) => FlowSamples(m, lay, piece, u, v)) : (u, v) => prev[piece].Point(u, v);
+                            (u, v) => PointOf(m, piece, u, v)) : (u, v) => prev[piece].Point(u, v);
                         var pA = A(0, 0); var pB = A(1, 0); var pC = A(0, 1); var pD = A(1, 1);
                         for (int i = 1; i < N2; i++)
                             for (int j = 1; j < N2; j++)
@@ -713,8 +781,17 @@ namespace AdvancedSurfaceTools
                 foreach (var ss in lay.Strips)
                 {
                     int fa = ss.Item1, fb = ss.Item2;
+                    // The strip's near side is fa's side 0 and its far side fb's side 2; across,
+                    // fa runs from the near side to the middle and fb from there to the far side.
+                    Vec3 StripNear(double lon) => PointOf(m, fa, lon, 0);
+                    Vec3 StripFar(double lon) => PointOf(m, fb, lon, 1);
+                    Vec3 Across2(double lon, double s) => s < 0.5 ? PointOf(m, fa, lon, 2 * s) : PointOf(m, fb, lon, 2 * s - 1);
                     Vec3 c00 = StripNear(0), c10 = StripNear(1);
                     Vec3 c01 = StripFar(0), c11 = StripFar(1);
+                    // The Coons blend of the strip's four sides.
+                    Vec3 StripPoint(double lon, double s) =>
+                        StripNear(lon) * (1 - s) + StripFar(lon) * s + Across2(0, s) * (1 - lon) + Across2(1, s) * lon
+                        - (c00 * ((1 - lon) * (1 - s)) + c10 * (lon * (1 - s)) + c01 * ((1 - lon) * s) + c11 * (lon * s));
                     // Face fa covers the first half of the strip's cross direction and fb the
                     // second. side2 = (lat + la)/2 maps la in (0, 1) to (0, 0.5) or (0.5, 1).
                     foreach (var side in new[] { (fa, 0), (fb, 1) })
