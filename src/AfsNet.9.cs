@@ -326,5 +326,63 @@ namespace AdvancedSurfaceTools
             var (u, v) = UvOf(side, t);
             return (Math.Max(1e-3, Math.Min(1 - 1e-3, u)), Math.Max(1e-3, Math.Min(1 - 1e-3, v)));
         }
+
+        /// <summary>
+        /// EnergyTruePiece's state: the reference surface whose metric measures the bending, the
+        /// knots and count a side, the Gauss rule, the knot cells and a block per cell.
+        /// </summary>
+        private sealed class bkl
+        {
+            public NurbsSurface reference;
+            public int n;
+            public double[] kn;
+            public int K, mm;
+            public double[] gx, gw;
+            public List<(int, int)> cells;
+            public double[][] blocks;
+
+            /// <summary>
+            /// Cell ci's block: the bending energy ∫ g^ik g^jl S_ij·S_kl dA between its K×K
+            /// controls, by the Gauss rule, with the metric g and area of the reference surface.
+            /// </summary>
+            internal void nux(int ci)
+            {
+                var (c, d) = cells[ci];
+                var blk = new double[mm * mm];
+                double hu = (kn[c + 1] - kn[c]) / 2, hv = (kn[d + 1] - kn[d]) / 2;
+                double mu = (kn[c + 1] + kn[c]) / 2, mv = (kn[d + 1] + kn[d]) / 2;
+                var h = new double[mm, 3];
+                for (int gi = 0; gi < gx.Length; gi++)
+                    for (int gj = 0; gj < gx.Length; gj++)
+                    {
+                        double u = mu + hu * gx[gi], v = mv + hv * gx[gj];
+                        var bu = BsplineLsq.BasisDerivs(kn, c, P, u, 2);
+                        var bv = BsplineLsq.BasisDerivs(kn, d, P, v, 2);
+                        reference.Derivatives(u, v, out Vec3 su, out Vec3 sv);
+                        double E = su.Dot(su), F = su.Dot(sv), G = sv.Dot(sv), det = E * G - F * F;
+                        if (!(det > 1e-24)) continue;
+                        // The inverse metric, and the area element times the Gauss weight.
+                        double g11 = G / det, g12 = -F / det, g22 = E / det;
+                        double w = gw[gi] * gw[gj] * hu * hv * Math.Sqrt(det);
+                        for (int a = 0; a < mm; a++)
+                        {
+                            int i = a % K, j = a / K;
+                            h[a, 0] = bu[2, i] * bv[0, j];
+                            h[a, 1] = bu[1, i] * bv[1, j];
+                            h[a, 2] = bu[0, i] * bv[2, j];
+                        }
+                        for (int a = 0; a < mm; a++)
+                        {
+                            // g^ik g^jl H_ij, the second derivatives raised by the metric.
+                            double r11 = g11 * g11 * h[a, 0] + 2 * g11 * g12 * h[a, 1] + g12 * g12 * h[a, 2];
+                            double r12 = g11 * g12 * h[a, 0] + (g11 * g22 + g12 * g12) * h[a, 1] + g12 * g22 * h[a, 2];
+                            double r22 = g12 * g12 * h[a, 0] + 2 * g12 * g22 * h[a, 1] + g22 * g22 * h[a, 2];
+                            for (int b = 0; b < mm; b++)
+                                blk[a * mm + b] += w * (r11 * h[b, 0] + 2 * r12 * h[b, 1] + r22 * h[b, 2]);
+                        }
+                    }
+                blocks[ci] = blk;
+            }
+        }
     }
 }
