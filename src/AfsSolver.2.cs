@@ -22,7 +22,7 @@ namespace AdvancedSurfaceTools
         /// seedFrom supplies knots and a surface to resample as a seed; startFrom offers a layout
         /// to reuse; given and givenSeed replace the domain and seed outright.
         /// </summary>
-        static AfsResult SolveCore(IList<AfsSpan> spans, AfsOptions o, IList<AfsConstraint> constraints, AfsResult seedFrom, AfsResult startFrom = null, Dom given = null, List<(Vec2 uv, Vec3 point, double weight)> givenSeed = null)
+        static AfsResult SolveCore(IList<AfsSpan> spans, AfsOptions o, IList<AfsConstraint> constraints, AfsResult seedFrom = null, AfsResult startFrom = null, Dom given = null, List<(Vec2 uv, Vec3 point, double weight)> givenSeed = null)
         {
             var sw = Stopwatch.StartNew();
             // A stored layout is reused only if it has one uv array per span and each array has
@@ -108,6 +108,96 @@ namespace AdvancedSurfaceTools
 
             int stepLimit = int.MaxValue;
             AfsResult best = null;
+            Vec2[] PlanarUv(AfsConstraint c) => c.Points.Select(dom.ToUv).ToArray();
+
+            // The solve at the given knots, refined where the samples miss until it passes, the
+            // refinements run out or no knot is added; then, when it still misses, the missing
+            // spans and constraints held harder, starting from the try that missed least.
+            AfsResult Fit(Dom dm, double[] ku0, double[] kv0, double outsideAtLeast)
+            {
+                AfsResult result = null, leastMiss = null;
+                double lowest = double.MaxValue;
+                double[] ku = ku0, kv = kv0;
+                int step = 0;
+                int refinements = dm.ShapeGiven && ShapeRefineShare > 0 ? ShapeRefinements : RefinementsOf(o);
+                while (true)
+                {
+                    AfsResult r;
+                    using (Time("SolveAt total"))
+                        r = SolveAt(spans, o, dm, ku, kv, cons, cuv, seed, outsideAtLeast);
+                    r.Seeded = seed != null && seed.Count > 0 && o.SeedAt != null;
+                    r.Refinements = seedFrom?.Refinements ?? step;
+                    r.Layout = dm;
+                    result = r;
+                    RepairTrace?.Invoke(string.Format("step {0} ({1}, {2} × {3}), {4:0.##} × its targets: {5}",
+                        step, dm.Square ? "four-sided" : "trimmed", r.NU, r.NV, Miss(r, o), r.Report(o)));
+                    if (seedFrom != null || r.Passed || o.Resolution > 0) break;
+                    if (step >= refinements || step >= stepLimit) break;
+                    if (dm.Square && r.Quality.Any(q => q.GapMaxM > 0.0001)) break;
+                    lowest = Math.Min(lowest, Worst(r));
+                    if (dm.Square && step >= 2 && Worst(r) > 10 * lowest) break;
+                    bool byMiss = dm.ShapeGiven && ShapeRefineShare > 0 && r.FailMiss.Count == r.FailUv.Count;
+                    double[] nu = dm.Ring ? RefinePeriodic(ku, r.FailUv.Select(p => p.X), cap)
+                        : byMiss ? RefineWorst(ku, r.FailUv.Select(p => p.X).ToList(), r.FailMiss, cap)
+                        : Refine(ku, r.FailUv.Select(p => p.X), cap);
+                    double[] nv = byMiss ? RefineWorst(kv, r.FailUv.Select(p => p.Y).ToList(), r.FailMiss, cap)
+                        : Refine(kv, r.FailUv.Select(p => p.Y), cap);
+                    if (nu.Length == ku.Length && nv.Length == kv.Length) break;
+                    if (HoldPasses > 0 && (leastMiss == null || MissAll(r, o) < MissAll(leastMiss, o))) leastMiss = r;
+                    ku = nu; kv = nv;
+                    step++;
+                }
+                if (HoldPasses > 0 && !result.Passed && !o.Quick && o.Resolution <= 0)
+                {
+                    if (leastMiss != null && MissAll(leastMiss, o) < MissAll(result, o))
+                    {
+                        var held = HoldHarder(leastMiss, dm, outsideAtLeast);
+                        if (held.Passed) result = held;
+                    }
+                    if (!result.Passed) result = HoldHarder(result, dm, outsideAtLeast);
+                }
+                using (Time("ripples")) result.Ripples = Ripples(result);
+                return result;
+            }
+
+            // Solves again with the missing spans and constraints weighed more, pass by pass,
+            // while the miss is over its targets but within HoldWithin of them.
+            AfsResult HoldHarder(AfsResult start, Dom dm, double outsideAtLeast)
+            {
+                if (start.Quality.Count != spans.Count || start.Quality.Any(q => q.FoldedBack > 0)) return start;
+                AfsResult keep = start, last = start;
+                double miss = MissAll(start, o);
+                double[] spanHold = spans.Select(x => 1.0).ToArray();
+                double[] consHold = cons.Select(x => 1.0).ToArray();
+                for (int pass = 0; pass < HoldPasses && !keep.Passed && miss > 1 && miss <= HoldWithin; pass++)
+                {
+                    for (int k = 0; k < spans.Count; k++) spanHold[k] *= dsx(Miss(last.Quality[k], o));
+                    for (int l = 0; l < consHold.Length && l < last.ConstraintQuality.Count; l++)
+                        consHold[l] *= dsx(last.ConstraintQuality[l].GapMaxM / Math.Max(1e-12, o.GapTargetM));
+                    AfsResult r;
+                    using (Time("SolveAt total"))
+                        r = SolveAt(spans, o, dm, start.KnotsU, start.KnotsV, cons, cuv, seed, outsideAtLeast, spanHold, consHold);
+                    r.Seeded = start.Seeded; r.Refinements = start.Refinements; r.Layout = dm;
+                    double rMiss = MissAll(r, o);
+                    RepairTrace?.Invoke(string.Format("held harder, pass {0} ({1} × {2}): {3:0.##} → {4:0.##} × its targets: {5}",
+                        pass + 1, r.NU, r.NV, miss, rMiss, r.Report(o)));
+                    last = r;
+                    if (rMiss < miss && r.Quality.All(q => q.FoldedBack == 0)) { keep = r; miss = rMiss; continue; }
+                    if (rMiss >= 1.5 * miss) break;
+                }
+                return keep;
+            }
+
+            // The fit held harder beyond the boundary at strength s, from the best fit's knots;
+            // each strength is solved once and kept in held.
+            AfsResult Repair(double s, Dictionary<double, AfsResult> held, double[] unused, List<AfsConstraint> c, Vec2[][] cu,
+                List<(Vec2 uv, Vec3 point, double weight)> sd)
+            {
+                lock (held) if (held.TryGetValue(s, out var done)) return done;
+                var r = Fit(dom, best.KnotsU, best.KnotsV, s);
+                lock (held) held[s] = r;
+                return r;
+            }
             // This first fit is the baseline every later retry must beat.
             if (best == null) best = Fit(dom, knotsU, knotsV, 0);
 

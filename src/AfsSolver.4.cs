@@ -212,6 +212,25 @@ namespace AdvancedSurfaceTools
             d.LoopLength = d.Length.Sum();
             d.Uv = spans.Select(s => new Vec2[s.Samples.Count]).ToArray();
 
+            // A loop's samples in order with their span, index, point and share of the loop's
+            // length (the closing chord included).
+            List<(int loop, int idx, Vec3 p, double s)> RingRun(IList<AfsSpan> sps, int loop)
+            {
+                var w = new List<(int loop, int idx, Vec3 p, double s)>();
+                double len = 0; Vec3? lastP = null;
+                for (int i = 0; i < sps.Count; i++)
+                {
+                    if (sps[i].Loop != loop) continue;
+                    for (int j = 0; j < sps[i].Samples.Count; j++)
+                    {
+                        Vec3 p = sps[i].Samples[j].Point;
+                        if (lastP != null) len += (p - lastP.Value).Length;
+                        w.Add((i, j, p, len)); lastP = p;
+                    }
+                }
+                double total = len + (w.Count > 1 ? (w[0].p - w[w.Count - 1].p).Length : 0);
+                return w.Select(x => (x.loop, x.idx, x.p, total > 0 ? x.s / total : 0)).ToList();
+            }
             // One anchor on the outer boundary and one on the inner.
             var outer = RingRun(spans, 0);
             // From the uses below, Item1 and Item2 index a sample, Item3 is its point and Item4 is
@@ -220,10 +239,21 @@ namespace AdvancedSurfaceTools
             Vec3 A = dtf(outer), B = dtf(inner);
             // The plane axes for the ring come from the outer boundary alone.
             PlaneAxes(outer.Select(x => x.Item3).ToList(), A, out var e1, out var e2);
+            // A run in the ring's plane about c, scaled to a root-mean-square radius of 1.
+            List<Vec2> RingFlat(List<(int loop, int idx, Vec3 p, double s)> w, Vec3 c)
+            {
+                var q = w.Select(x => new Vec2((x.p - c).Dot(e1), (x.p - c).Dot(e2))).ToList();
+                double rms = Math.Sqrt(q.Average(v => v.X * v.X + v.Y * v.Y));
+                return q.Select(v => v * (1.0 / Math.Max(rms, 1e-12))).ToList();
+            }
             var fo = RingFlat(outer, A); var fi = RingFlat(inner, B);
             bool sameSense = Math.Sign(Area(fo)) == Math.Sign(Area(fi));
+            // The inner parameter runs the outer loop's way round; a reversed 1 maps back to 0.
+            double InnerParameter((int loop, int idx, Vec3 p, double s) x) => sameSense ? x.s : (1 - x.s) % 1;
             var sig = inner.Select(InnerParameter).ToArray();
             var to = outer.Select(x => x.Item4).ToArray();
+            Vec2 InnerVertex(int k) => dtg(fi, sig, k / 128.0);
+            Vec2 OuterVertex(int k) => dtg(fo, to, k / 720.0);
             var fiVerts = Enumerable.Range(0, 128).Select(InnerVertex).ToArray();
             var foVerts = Enumerable.Range(0, 720).Select(OuterVertex).ToArray();
             // Turn the inner boundary round until it lies closest to the outer one.
@@ -262,6 +292,7 @@ namespace AdvancedSurfaceTools
                 double u = i / 128.0;
                 // Parameter distance is taken round the period, so 0.95 and 0.02 are 0.07 apart.
                 var a = outer.OrderBy(x => Math.Min(Math.Abs(x.Item4 - u), 1 - Math.Abs(x.Item4 - u))).First().Item3;
+                (Vec3, double) InnerPointAt((int loop, int idx, Vec3 p, double s) x, int k) => (x.p, d.Uv[x.loop][x.idx].X);
                 var b = inner.Select(InnerPointAt)
                              .OrderBy(q => Math.Min(Math.Abs(q.Item2 - u), 1 - Math.Abs(q.Item2 - u))).First().Item1;
                 wv += (a - b).Length / 128.0;
@@ -420,6 +451,12 @@ namespace AdvancedSurfaceTools
             }
 
             var tri = new List<double>();
+            // A triangle of kept grid points, each corner's point in turn.
+            void AddTriangle(int i0, int j0, int i1, int j1, int i2, int j2)
+            {
+                if (!keepM[i0, j0] || !keepM[i1, j1] || !keepM[i2, j2]) return;
+                foreach (var p in new[] { pt[i0, j0], pt[i1, j1], pt[i2, j2] }) { tri.Add(p.X); tri.Add(p.Y); tri.Add(p.Z); }
+            }
             for (int i = 0; i < size; i++) for (int j = 0; j < size; j++)
             {
                 AddTriangle(i, j, i + 1, j, i + 1, j + 1);
@@ -428,7 +465,7 @@ namespace AdvancedSurfaceTools
             // Gives up when no triangle was collected.
             if (tri.Count == 0) return null;
 
-            Mesh mesh;
+            FlatMesh mesh;
             try
             {
                 // Any exception from the flattener means no flattened layout, not a failure of the
@@ -442,6 +479,8 @@ namespace AdvancedSurfaceTools
             // Folded triangles or overlap above 0.001 rule the layout out.
             if (mesh.Folded > 0 || mesh.Overlap > 0.001) return null;
 
+            // A span's samples unfolded onto the flat mesh, in metres.
+            Vec2[] FlatSpan(AfsSpan sp) => sp.Samples.Select(x => mesh.Unfold(x.Point, out _, out _) * 0.001).ToArray();
             var flat = spans.Select(FlatSpan).ToArray();
 
             // Turn the layout onto its principal axes.

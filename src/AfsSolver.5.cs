@@ -52,6 +52,9 @@ static Vec2[][] DevelopedLayout(IList<AfsSpan> spans,Dom d){int n=spans.Count;if
    x+=l*Math.Cos(t);y+=l*Math.Sin(t);ang+=a0*turn[s][k];oc[s][k+1]=new Vec2(x,y);}
   // After the last span, (x,y) is the gap that is left open.
   ang+=a0*join[s];}
+ // A span owns a corner when the joint after it turns; its run starts and ends where its
+ // developed samples do.
+ bool OwnsCorner(int s)=>join[s]!=0;Vec2 SpanStart(int s)=>oc[s][0];Vec2 SpanEnd(int s)=>oc[s][oc[s].Length-1];
  var own=Enumerable.Range(0,n).Where(OwnsCorner).ToList();int nc=own.Count;
  if(nc>=3){
   var chain=new List<int>[nc];var far=new Vec2[nc];

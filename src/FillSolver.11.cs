@@ -192,5 +192,17 @@ namespace AdvancedSurfaceTools
             public List<(Vec2, Vec3, double, double)> fieldOut;
             public double tolIn, tolOut;
         }
+
+        /// <summary>FlatterPlane's cone of the referenced sides' normals about the centre c, and the
+        /// plane axes a trial projects the boundary with.</summary>
+        private sealed class BoundaryCone
+        {
+            public readonly Vec3 c;
+            public readonly List<Vec3> Normals = new List<Vec3>();
+            public Vec3 e1, e2;
+            public BoundaryCone(Vec3 centre) { c = centre; }
+            public double CosineImbalance(Vec3 n) => LeastAlignment(Normals, n);
+            public Vec2[] Project(FillSpan s) => FrameSamples(s, c, e1, e2);
+        }
     }
 }
