@@ -37,7 +37,7 @@ namespace AdvancedSurfaceTools
             {
                 if (p == null) return null;
                 if (!IsClosed)
-                    return p.Reverse().ToArray();
+                    return Enumerable.Reverse(p).ToArray();
                 // A closed segment keeps its seam point first and reverses the rest, so Start and
                 // End stay on the same point and only the direction of travel flips.
                 return new[] { p[0] }.Concat(p.Skip(1).Reverse()).ToArray();

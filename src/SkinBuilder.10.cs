@@ -166,7 +166,7 @@ namespace AdvancedSurfaceTools
 		/// Strips the axial part of the offset from the frame centre. A point on the axis returns
 		/// the zero vector.
 		/// </summary>
-		private static Vec3 RadialDir(Vec3 p, ref SpikeFrame c)
+		private static Vec3 RadialDir(Vec3 p, ref ArcState c)
 		{
 			Vec3 v = p - c.c;
 			Vec3 d = v - c.axis * v.Dot(c.axis);
@@ -182,7 +182,7 @@ namespace AdvancedSurfaceTools
 		/// the height along the axis. off is the distance from the tube surface. For big=10 and
 		/// small=2, a point at radius 12 with h=0 gives angle 0 and off 0.
 		/// </summary>
-		private static double TubeAngle(Vec3 p, out double off, ref SpikeFrame c)
+		private static double TubeAngle(Vec3 p, out double off, ref ArcState c)
 		{
 			Vec3 v = p - c.c;
 			double h = v.Dot(c.axis);
@@ -194,12 +194,12 @@ namespace AdvancedSurfaceTools
 		/// <summary>
 		/// Angle f is measured from mid, in the e/axis plane around centre, at radius small.
 		/// </summary>
-		private static Vec3 TubePoint(double f, ref SpikeFrame c)
+		private static Vec3 TubePoint(double f, ref ArcState c)
 		{
 			return c.centre + (c.e * Math.Cos(c.mid + f) + c.axis * Math.Sin(c.mid + f)) * c.small;
 		}
 
-		private static Surface SpikeSurface(bool reversed, ref SpikeFrame c)
+		private static Surface SpikeSurface(bool reversed, ref ArcState c)
 		{
 			Curve spine;
 			// When reversed, the arc's ends are swapped and turn is negated, so the arc runs the

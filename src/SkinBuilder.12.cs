@@ -1,7 +1,7 @@
 /*
  * Small holder classes for SkinBuilder: each keeps the values one step needs plus a link back to
  * its parent holder, and exposes methods that build curves, surfaces, topology records or filters
- * later on demand. For one drilling, bbi welds the outline parts into closed loops of shared V
+ * later on demand. For one drilling, AcrossFit welds the outline parts into closed loops of shared V
  * vertices and E edges whose curves are made only when called. The bbr/bbs/bbt chain shares one
  * vertex dictionary and one set of edge and vertex lists, so rims seen from both sides of an
  * overlap are recorded once. bcn and its children pick, cut, offset and share top surfaces, and
@@ -19,7 +19,7 @@ namespace AdvancedSurfaceTools
     {
         // --------------------------------------------------------------- one drilling
 
-        private sealed partial class bbi
+        private sealed partial class AcrossFit
         {
             // =================================================================== per drilling
             /// <summary>
@@ -29,7 +29,7 @@ namespace AdvancedSurfaceTools
             /// </summary>
             internal bool mgi(List<SkinCross.Part> parts, bool atFar, out SkinBuilder.E[] es, out SkinBuilder.V[] starts, out double[] tols)
             {
-                // Each part gets its control points from mgh; one null locus fails the whole
+                // Each part gets its control points from FitSide; one null locus fails the whole
                 // outline, leaving the out arrays only partly filled.
                 int n = parts.Count;
                 es = new SkinBuilder.E[n]; starts = new SkinBuilder.V[n];
@@ -37,7 +37,7 @@ namespace AdvancedSurfaceTools
                 var loci = new Vec3[n][]; var knobs = new double[n][]; var straight = new bool[n];
                 for (int p = 0; p < n; p++)
                 {
-                    loci[p] = mgh(parts[p], atFar, out knobs[p], out straight[p]);
+                    loci[p] = FitSide(parts[p], atFar, out knobs[p], out straight[p]);
                     if (loci[p] == null) return false;
                     // Tolerances start at -1 so that the later "tols[p] > 0" check tells widened
                     // parts apart; any weld at a crossing sets a value of at least 5e-9.
@@ -139,7 +139,7 @@ namespace AdvancedSurfaceTools
         {
             public Vec3 pa;
             public Vec3 pb;
-            public SkinBuilder.bbi mgt;
+            public SkinBuilder.AcrossFit mgt;
 
             internal Curve mgu() => SkinBuilder.Line(mgt.modeler, pa, pb);
         }
@@ -149,7 +149,7 @@ namespace AdvancedSurfaceTools
             public Vec3 a;
             public Vec3 look;
             public Vec3 dir;
-            public SkinBuilder.bbi mgv;
+            public SkinBuilder.AcrossFit mgv;
 
             /// <summary>
             /// A plane through a, with look as its normal and dir as its reference direction.
@@ -163,7 +163,7 @@ namespace AdvancedSurfaceTools
         {
             public double[,,] net;
             public double[] ku;
-            public SkinBuilder.bbi mgx;
+            public SkinBuilder.AcrossFit mgx;
 
             /// <summary>
             /// Writes a surface from the control net and knots ku, with the fixed knot vector from
@@ -350,8 +350,8 @@ namespace AdvancedSurfaceTools
             /// NearGap.
             /// </summary>
             internal bool mhy((double level, double[] box, Vec2[] o) y) => y.level != mhx.mhw.mhu.plans[mhx.i].level
-                        && doh(mhx.mhw.mhu.plans[mhx.i].box, y.box)
-                        && (HeightsByBox || doi(oi, y.o) || OutlineGap(oi, y.o) < NearGap);
+                        && ClearOfOwnLoops(mhx.mhw.mhu.plans[mhx.i].box, y.box)
+                        && (HeightsByBox || PolysOverlap(oi, y.o) || OutlineGap(oi, y.o) < NearGap);
         }
 
         private sealed class bcf
@@ -624,10 +624,10 @@ namespace AdvancedSurfaceTools
                 return d.Length < 1e-15 ? default : n.Cross(d).Normalized();
             }
 
-            internal Vec3 mjy(Vec3[] plan, double[] lam, double t, ref SkinBuilder.bcz a) =>
+            internal Vec3 mjy(Vec3[] plan, double[] lam, double t, ref SkinBuilder.KnotHolder a) =>
                         SkinMath.CubicPoint(plan, a.knots, t) + n * SkinMath.SplineValue(lam, a.knots, t);
 
-            internal Vec3 mjz(double t, double w, ref SkinBuilder.bcz a, ref SkinBuilder.bda b, ref SkinBuilder.bdb c)
+            internal Vec3 mjz(double t, double w, ref SkinBuilder.KnotHolder a, ref SkinBuilder.FitHolder b, ref SkinBuilder.FramePoints c)
             {
                 Vec3 p0 = mjy(c.fp0, b.fit[0], t, ref a), p1 = mjy(c.tp0, b.fit[1], t, ref a);
                 // A straight blend of the two lifted curves: w 0 gives p0, 1 gives p1, 0.5 the

@@ -53,9 +53,9 @@ namespace AdvancedSurfaceTools
             {
                 // A cubic needs at least four control points, both before the split at 0.5 and in
                 // each of the two halves after it.
-                if (p.Sides[0].Cp.Length < 4)
+                if (p.Sides[0].P.Length < 4)
                 { why = "its outline has too few points"; return null; }
-                SkinMath.SplitCurve(p.Sides[0].Cp, 0.5, out var t1, out var k1, out var t2, out var k2);
+                SkinMath.SplitCurve(p.Sides[0].P, 0.5, out var t1, out var k1, out var t2, out var k2);
                 if (t1.Length < 4 || t2.Length < 4)
                 { why = "its outline has too few points"; return null; }
                 runs.Add((t1, k1, null));
@@ -64,9 +64,9 @@ namespace AdvancedSurfaceTools
             else
                 foreach (var s in p.Sides)
                 {
-                    var W = s.Cp;
+                    var W = s.P;
                     Vec3 s0 = W[0], s1 = W[W.Length - 1];
-                    bool span = s.Ep || W.Length <= 2;
+                    bool span = s.Rising || W.Length <= 2;
                     // A side marked so, or with no more than its two ends, is ruled straight between them.
                     int pts = Math.Max(8, (int)Math.Ceiling((s1 - s0).Length / StepLen)) + 1;
                     SkinMath.AsCubic(span ? new[] { s0, s1 } : W, pts, out var co, out var ku);
@@ -138,7 +138,7 @@ namespace AdvancedSurfaceTools
                 var net = new double[65 * 3];
                 for (int t = 0; t < 65; t++)
                 {
-                    Vec3 v = SkinMath.Offset(pfA.Ns, farA[t].U, farA[t].V, far * pfA.NsSide);
+                    Vec3 v = SkinMath.Offset(pfA.Ns, farA[t].Item1, farA[t].Item2, far * pfA.NsSide);
                     net[3 * t] = v.X; net[3 * t + 1] = v.Y; net[3 * t + 2] = v.Z;
                 }
                 // A chord-length interpolation through the 65 offset points must return exactly 65
@@ -157,18 +157,21 @@ namespace AdvancedSurfaceTools
             }
             if (fit == null) { why = "it lies on more than one face (" + lastWhy + ")"; return null; }
 
-            double lo = double.MaxValue, hi = double.MinValue;
-            var farBoxB = new[] { double.MaxValue, double.MinValue, double.MaxValue, double.MinValue };
-            string fitWhy = null;
-            double worstGap = 0d;
+            // The state of the fit over the two faces: the lifts widen lo, hi, farBoxB and
+            // worstGap, and a refusal leaves its reason in fitWhy.
+            var fitter = new AcrossFit { pfA = pfA, pfB = pfB, far = far, ex = ex, ey = ey, n = n, geo = geo,
+                farBoxB = new[] { double.MaxValue, double.MinValue, double.MaxValue, double.MinValue },
+                lo = double.MaxValue, hi = double.MinValue, runs = runs.Select(x => (x.Cp, x.Ku, x.Ep)).ToList(),
+                modeler = modeler, m = m, emboss = emboss };
+            var farBoxB = fitter.farBoxB;
             E[] farE;
             // Meshes the base pieces and the far pieces. The edges and vertices come back
             // index-aligned with PF and PFB, which the indexing below relies on.
-            if (!Mesh(PF, false, out E[] E1, out V[] V1, out _)) { why = "it lies on more than one face (" + fitWhy + ")"; return null; }
-            if (!Mesh(PFB, true, out farE, out V[] V2, out _))  { why = "it lies on more than one face (" + fitWhy + ")"; return null; }
+            if (!fitter.mgi(PF, false, out E[] E1, out V[] V1, out _)) { why = "it lies on more than one face (" + fitter.fitWhy + ")"; return null; }
+            if (!fitter.mgi(PFB, true, out farE, out V[] V2, out _))  { why = "it lies on more than one face (" + fitter.fitWhy + ")"; return null; }
             // worstGap is in model units and is shown multiplied by 1e6.
-            if (worstGap > AcrossGapMax)
-            { why = string.Format("it lies on more than one face (the faces miss each other by {0:0.##} µm where it crosses their edge)", worstGap * 1e6); return null; }
+            if (fitter.worstGap > AcrossGapMax)
+            { why = string.Format("it lies on more than one face (the faces miss each other by {0:0.##} µm where it crosses their edge)", fitter.worstGap * 1e6); return null; }
             int x1 = FirstTo(PFB), x2 = SecondTo(PFB);
             // These are the far-level vertices at the ends of the pieces that reach each crossing.
             V cornerA = V2[(x1 + 1) % PFB.Count], cornerB = V2[(x2 + 1) % PFB.Count];
@@ -206,14 +209,15 @@ namespace AdvancedSurfaceTools
             // The edge tolerance is twice the worst miss plus 5e-9; for example, a miss of 1e-5
             // gives 2.0005e-5. The corners are raised to at least this value.
             double ctol = 2 * Math.Max(gapA, Math.Max(gapB, chk)) + 5e-9;
-            var common = new E { Curve = () => CAM(), A = cornerA, B = cornerB, Tol = ctol,
+            fitter.cc = CACp; fitter.ck = CAKu;
+            var common = new E { Curve = fitter.mgj, A = cornerA, B = cornerB, Tol = ctol,
                              What = string.Format("a shape over two faces: the edge between the halves of its top / floor, {0} control points", CACp.Length) };
             cornerA.Tol = Math.Max(cornerA.Tol, ctol);
             cornerB.Tol = Math.Max(cornerB.Tol, ctol);
-            foreach (var aa in pfA.Ns.ProjectRun(onCommon)) geo.Far(aa.U, aa.V);
+            foreach (var aa in pfA.Ns.ProjectRun(onCommon)) geo.Far(aa.Item1, aa.Item2);
             // farBoxB holds the u-min, u-max, v-min and v-max of the common edge's samples on the
             // second face's net.
-            foreach (var aa in pfB.Ns.ProjectRun(onCommon)) { farBoxB[0] = Math.Min(farBoxB[0], aa.U); farBoxB[1] = Math.Max(farBoxB[1], aa.U); farBoxB[2] = Math.Min(farBoxB[2], aa.V); farBoxB[3] = Math.Max(farBoxB[3], aa.V); }
+            foreach (var aa in pfB.Ns.ProjectRun(onCommon)) { farBoxB[0] = Math.Min(farBoxB[0], aa.Item1); farBoxB[1] = Math.Max(farBoxB[1], aa.Item1); farBoxB[2] = Math.Min(farBoxB[2], aa.Item2); farBoxB[3] = Math.Max(farBoxB[3], aa.Item2); }
             geo.Vertices.AddRange(V1);
             geo.Vertices.AddRange(V2);
             geo.Edges.AddRange(E1);
@@ -231,20 +235,20 @@ namespace AdvancedSurfaceTools
             var FFV = emboss ? V2 : V1;
             // For each run t, these pick the vertex on each level that the standing edge Big[t]
             // joins.
-            var iEW = offsets(EW);
-            var iFW = offsets(FW);
+            var iEW = fitter.mgk(EW);
+            var iFW = fitter.mgk(FW);
             var Big = new E[m];
             for (int t = 0; t < m; t++)
             {
                 var a = FV[iEW[t]];
                 var b = FFV[iFW[t]];
                 Vec3 pa = a.P, pb = b.P;
-                Big[t] = new E { Curve = () => SkinMath.CurveThrough(new[] { pa, pb }, out _), A = a, B = b, What = "a shape over two faces: a standing edge" };
+                Big[t] = new E { Curve = () => Line(modeler, pa, pb), A = a, B = b, What = "a shape over two faces: a standing edge" };
                 geo.Edges.Add(Big[t]);
             }
             // The walls overhang the range from lo to hi by 2e-4 at each end, so their loops trim
             // inside the surface.
-            double wLo = lo - 2e-4, wHi = hi + 2e-4;
+            double wLo = fitter.lo - 2e-4, wHi = fitter.hi + 2e-4;
             for (int t = 0; t < m; t++)
             {
                 // Wall t is bounded by Big[t] and the next run's standing edge Big[j], wrapping
@@ -258,7 +262,7 @@ namespace AdvancedSurfaceTools
                     var pa = runs[t].Ep[0];
                     Vec3 dir = (runs[t].Ep[1] - pa).Normalized();
                     Vec3 look = dir.Cross(n).Normalized();
-                    f.Surface = () => SkinMath.SpanSurface(pa, dir, look);
+                    f.Surface = () => modeler.CreatePlanarSurface2(new[] { pa.X, pa.Y, pa.Z }, new[] { look.X, look.Y, look.Z }, new[] { dir.X, dir.Y, dir.Z }) as Surface;
                 }
                 else
                 {
@@ -273,8 +277,7 @@ namespace AdvancedSurfaceTools
                             Vec3 v = Cp[i] + n * (wLo + (wHi - wLo) * j2 / 3.0);
                             net[i, j2, 0] = v.X; net[i, j2, 1] = v.Y; net[i, j2, 2] = v.Z;
                         }
-                    f.Surface = () =>
-                        BuildSurface(new SurfaceBuildSpec { NetPoints = net, UKnots = ku, VKnots = new[] { 0d, 0d, 1d / 3, 1d / 3, 2d / 3, 2d / 3, 1 } });
+                    f.Surface = () => DisplaceWriter.Create(modeler, net, ku, BsplineFit.Knots(4, 3));
                 }
                 // The loop runs over the E-level pieces of run t forwards, up Big[j], back along
                 // the F-level pieces of run t in reverse, and down Big[t].
@@ -297,12 +300,13 @@ namespace AdvancedSurfaceTools
             // The direction of the first half's loop depends on whether its chain starts at
             // cornerA; the second half takes the opposite direction.
             bool atV1 = ReferenceEquals(V2[cA[0]], cornerA);
-            var faceT = new F { Surface = () => OverA(), Role = emboss ? "top" : "floor" };
-            faceT.Loops.Add(Loop(cA, atV1));
+            fitter.farE = farE; fitter.common = common;
+            var faceT = new F { Surface = fitter.mgm, Role = emboss ? "top" : "floor" };
+            faceT.Loops.Add(fitter.mgl(cA, atV1));
             geo.Faces.Add(faceT);
             // This half is not added to geo.Faces; it is handed on through res.FarB.
-            var faceFl = new F { Surface = () => OverB(), Role = emboss ? "top" : "floor" };
-            faceFl.Loops.Add(Loop(cAB, !atV1));
+            var faceFl = new F { Surface = fitter.mgn, Role = emboss ? "top" : "floor" };
+            faceFl.Loops.Add(fitter.mgl(cAB, !atV1));
 
             var ia1 = FirstTo(PF);
             var ia2 = SecondTo(PF);
@@ -363,6 +367,11 @@ namespace AdvancedSurfaceTools
             var tver = new List<double>();
             var surfs = new List<Surface>();
             var tvtol = new List<double>();
+            // Topology records: Inc adds an entity and gives its index, Rel a parent–child link
+            // with its sense.
+            int Inc(swTopoEntity_e t) { topo.Add((int)t); return topo.Count - 1; }
+            void Rel(int a, int b, int s) { par.Add(a); chi.Add(b); sen.Add(s); }
+            bool IsFront(Face2 f, int id) => f.GetFaceId() == id;
             // A single shell holds both the front and the back copies of the face.
             int cell = Inc(swTopoEntity_e.swTopoShell);
             // Distinct lets a vertex shared by several edges be entered only once; its front and

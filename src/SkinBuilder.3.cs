@@ -112,7 +112,7 @@ namespace AdvancedSurfaceTools
                         double tol = Math.Max(Math.Max(shared.Tol, bodyTol), stray > 3e-09 ? 2d * stray + 5e-09 : -1d);
                         piece = new E
                         {
-                            Curve = () => BuildCurve(modeler, controls, knots),
+                            Curve = () => Cubic(modeler, controls, knots),
                             A = from,
                             B = to,
                             Tol = tol,
@@ -174,6 +174,33 @@ namespace AdvancedSurfaceTools
                 return true;
             }
             return false;
+        }
+
+        /// <summary>The vertex at p: points whose Key matches share one V, new ones are added to the list too.</summary>
+        private static V VertexFor(Dictionary<(long, long, long), V> vertexAt, List<V> vertices, double[] p)
+        {
+            if (!vertexAt.TryGetValue(Key(p), out V v)) { vertexAt[Key(p)] = v = new V { P = new Vec3(p[0], p[1], p[2]) }; vertices.Add(v); }
+            return v;
+        }
+
+        /// <summary>
+        /// The rim of one side of an overlap: its edges and vertices are recorded once (known and
+        /// knownV hold those seen before), the side is marked done, and the edges come back in
+        /// order from vin, each with its walk direction.
+        /// </summary>
+        private static List<(E, int)> NotchRing(Across over, bool onA, V vin, SharedFit shared, HashSet<E> known, HashSet<V> knownV,
+            Modeler modeler, Dictionary<(long, long, long), V> vertexAt, List<V> vertices, List<E> edges)
+        {
+            var rim = onA ? over.RimA : over.RimB;
+            foreach (var q in rim)
+            {
+                if (known.Add(q.Item1)) edges.Add(q.Item1);
+                if (knownV.Add(q.Item2)) vertices.Add(q.Item2);
+                if (knownV.Add(q.Item3)) vertices.Add(q.Item3);
+            }
+            if (onA) over.DoneA = true; else over.DoneB = true;
+            return rim[0].Item2 == vin ? rim.Select(x => (x.Item1, 1)).ToList()
+                                       : rim.AsEnumerable().Reverse().Select(x => (x.Item1, -1)).ToList();
         }
 
         private static long SavedBytes(IEnumerable<Body2> bodies)

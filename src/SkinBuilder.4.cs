@@ -54,15 +54,9 @@ namespace AdvancedSurfaceTools
                 int n; reasons[key] = reasons.TryGetValue(key, out n) ? n + 1 : 1;
             }
             string Rest() => string.Join(", ", reasons.Select(kv => kv.Value + " x " + kv.Key));
-            double High(ReliefRegion r)
-            {
-                // A shape spanning the full Relief2D.Min to Max range takes the requested height;
-                // otherwise its height is r.Max minus Relief2D.Thickness, floored at zero. The
-                // sign is negative whenever r.Min is not Relief2D.Min.
-                double top = r.Min == Relief2D.Min && r.Max == Relief2D.Max ? height
-                           : Math.Max(0.0, r.Max - Relief2D.Thickness);
-                return r.Min == Relief2D.Min ? top : -top;   // recessed shapes sit below the surface
-            }
+            // A shape's height is the requested one times its depth, to the micrometre, so
+            // heights that differ by rounding count as one.
+            double High(ReliefRegion r) => Math.Round(height * r.Depth * 1e6) / 1e6;
             var plans = new List<(ReliefRegion R, Stand Stand, double High, double[] Box)>(inside.Count);
             var rests = new Dictionary<ReliefRegion, List<Stand>>();
             foreach (var r in inside)
@@ -111,12 +105,12 @@ namespace AdvancedSurfaceTools
                 for (int i = 0; i < plans.Count; i++)
                 {
                     var o = plans[i].R.Outer;
-                    // A kept shape whose box meets a refused shape's box goes out unless doj holds
-                    // for the two outlines.
-                    if (others.Any(p => MouldOverlaps(plans[i].Box, p.Box) && !doj(o, p.Outer))) { inBack.Add(i); continue; }
+                    // A kept shape of another height whose box meets a refused shape's box goes
+                    // out, when their outlines meet too (or boxes are enough).
+                    if (others.Any(p => p.High != plans[i].High && ClearOfOwnLoops(plans[i].Box, p.Box) && (HeightsByBox || PolysOverlap(o, p.Outer)))) { inBack.Add(i); continue; }
                     for (int j = 0; j < i; j++)
-                        if (plans[j].High != plans[i].High && doh(plans[i].Box, plans[j].Box))
-                            if (HeightsByBox || doi(o, plans[j].R.Outer)) { inBack.Add(i); inBack.Add(j); }
+                        if (plans[j].High != plans[i].High && ClearOfOwnLoops(plans[i].Box, plans[j].Box))
+                            if (HeightsByBox || PolysOverlap(o, plans[j].R.Outer)) { inBack.Add(i); inBack.Add(j); }
                 }
                 if (inBack.Count > 0)
                 {
@@ -299,7 +293,7 @@ namespace AdvancedSurfaceTools
                                 var h = v.R.Holes[i];
                                 // Only shapes on the same face, and not pads that cross two faces,
                                 // are matched against holes.
-                                if (doj(h, at))
+                                if (PointInPoly(h, at))
                                 {
                                     double a = Math.Abs(Relief2D.SignedArea(h));
                                     // Floors is indexed like Holes, so the floor under hole i is

@@ -38,7 +38,7 @@ namespace AdvancedSurfaceTools
             var area = 0.0;
             for (var i = 0; i < raw.Length; i++)
             { var p = raw[i]; var q = raw[(i + 1) % raw.Length]; area += p.X * q.Y - q.X * p.Y; }
-            if (area < 0) { raw = raw.Reverse().ToArray(); loop = loop.Reverse().ToArray(); }
+            if (area < 0) { raw = Enumerable.Reverse(raw).ToArray(); loop = Enumerable.Reverse(loop).ToArray(); }
             var mid = new Vec2(raw.Average(p => p.X), raw.Average(p => p.Y));
             // The frame is taken at the centroid, or at the first point when the centroid does not
             // land on the faces.
@@ -232,7 +232,7 @@ namespace AdvancedSurfaceTools
                         if (v == null) { why = "a side leaves the faces"; return null; }
                         q3[i] = b.miq(v.Value);
                     }
-                    sideList.Add((q3, s.small));
+                    sideList.Add((q3, s.Item2));
                 }
                 // A short side, measured by dok, is removed after both neighbours' shared ends are
                 // moved to its midpoint. The neighbour arrays are edited in place, i-- rechecks
@@ -241,7 +241,7 @@ namespace AdvancedSurfaceTools
                 {
                     var s = sideList[i];
                     var pts = s.Item1;
-                    if (dok(pts) >= 2e-05) continue;
+                    if (RingLength(pts) >= 2e-05) continue;
                     var joint = (pts[0] + pts[pts.Length - 1]) * 0.5;
                     var before = sideList[(i - 1 + sideList.Count) % sideList.Count].Item1;
                     var after = sideList[(i + 1) % sideList.Count].Item1;
@@ -251,7 +251,7 @@ namespace AdvancedSurfaceTools
                 }
                 // After merging, any side still short, or whose ends nearly meet, refuses the
                 // whole outline.
-                if (sideList.Count < 2 || sideList.Any(s => dok(s.Item1) < 2e-05
+                if (sideList.Count < 2 || sideList.Any(s => RingLength(s.Item1) < 2e-05
                     || (s.Item1[s.Item1.Length - 1] - s.Item1[0]).Length < 1e-6))
                 { why = "a side too short"; return null; }
                 // Each piece must start where the last one ended.
@@ -300,14 +300,14 @@ namespace AdvancedSurfaceTools
             // Flipping reverses both the order of the sides and the points within each side, so
             // the walk runs the other way while each side keeps its small flag.
             if ((sense < 0) != clockwise)
-                fa.Sides = fa.Sides.Select(s => (s.Item1.Reverse().ToArray(), s.Item2)).Reverse().ToList();
+                fa.Sides = fa.Sides.Select(s => (Enumerable.Reverse(s.Item1).ToArray(), s.Item2)).Reverse().ToList();
             // Cross product of (b2 - a) and (p2 - a): positive when p2 lies left of the line from
             // a to b2.
             double Side(Vec2 a, Vec2 b2, Vec2 p2) { return (b2.X - a.X) * (p2.Y - a.Y) - (b2.Y - a.Y) * (p2.X - a.X); }
             return fa;
         }
         /// <summary>
-        /// Plans an outline whose walls follow the faces. Sides are built through don, and their X
+        /// Plans an outline whose walls follow the faces. Sides are built through Lift, and their X
         /// and Y are read back as mapping coordinates for the area, crossing and probe steps.
         /// </summary>
         private static Stand PlanFollow(SurfaceMapper mapper, Vec2[] raw, int face, Vec3 o, Vec3 n, Vec3 x,
@@ -336,7 +336,7 @@ namespace AdvancedSurfaceTools
                 fo.Closed = true;
                 var lv = Generator.Smooth(raw, true);
                 var wall = new List<Vec3>();
-                foreach (var q in lv.Select(don))
+                foreach (var q in lv.Select(Lift))
                 {
                     // Near-duplicates use a coarser tolerance here than in PlanOf; the same
                     // four-point minimum applies before closing.
@@ -352,12 +352,12 @@ namespace AdvancedSurfaceTools
             else
             {
                 // A short piece is joined to its neighbours at its midpoint.
-                var pts = pieces.Select(pc => (pts: pc.pts.Select(don).ToArray(), small: pc.small)).ToList();
+                var pts = pieces.Select(pc => (pts: pc.pts.Select(Lift).ToArray(), small: pc.Item2)).ToList();
                 for (var i = 0; i < pts.Count && pts.Count > 2; i++)
                 {
                     var pt = pts[i];
                     // The same midpoint merge as in PlanOf, but measured with doo against 0.02.
-                    if (doo(pt.Item1) >= 0.02) continue;
+                    if (PathLength(pt.Item1) >= 0.02) continue;
                     var mp = (pt.Item1[0] + pt.Item1[pt.Item1.Length - 1]) * 0.5;
                     var bf = pts[(i - 1 + pts.Count) % pts.Count].Item1;
                     var af = pts[(i + 1) % pts.Count].Item1;
@@ -365,7 +365,7 @@ namespace AdvancedSurfaceTools
                     af[0] = mp;
                     pts.RemoveAt(i--);
                 }
-                if (pts.Count < 2 || pts.Any(pt => doo(pt.Item1) < 0.02)) { why = "a side too short"; return null; }
+                if (pts.Count < 2 || pts.Any(pt => PathLength(pt.Item1) < 0.02)) { why = "a side too short"; return null; }
                 fo.Sides = pts.Select(pt => (pt.Item1, pt.small)).ToList();
                 // Sides are split by a share of the surface's period, when it has one.
                 var period = mapper.Outline != null ? mapper.Outline.Period : 0.0;
@@ -403,7 +403,7 @@ namespace AdvancedSurfaceTools
             // clockwise. FlipFollow inverts that choice.
             var reverse = area * gw < 0 != clockwise;
             if (reverse != FlipFollow)
-                fo.Sides = fo.Sides.Select(pt => (pt.Item1.Reverse().ToArray(), pt.Item2)).Reverse().ToList();
+                fo.Sides = fo.Sides.Select(pt => (Enumerable.Reverse(pt.Item1).ToArray(), pt.Item2)).Reverse().ToList();
             // The shoelace sum is halved to report the area.
             if (Dump) Log.Info("Relief", string.Format("skin dump: a follow outline, area {0:0.#} mm² in the mapping, hand {1}, clockwise wanted {2}, turned {3}", area / 2, gw, clockwise, reverse != FlipFollow));
             // Probes are sampled along the outline rather than taken at every point,

@@ -463,7 +463,7 @@ internal static partial class SkinBuilder {
             double k0 = knots[0], k1 = knots[knots.Length - 1];
             // Reversed knots are mirrored within their span: [0,0,0,0.5,2,2,2] read backwards is
             // [2,2,2,0.5,0,0,0], which maps by 2 - t to [0,0,0,1.5,2,2,2].
-            double[] ks = reversed ? knots.Reverse().Select(t => k0 + k1 - t).ToArray() : knots;
+            double[] ks = reversed ? Enumerable.Reverse(knots).Select(t => k0 + k1 - t).ToArray() : knots;
             return modeler.CreateBsplineCurve(packed, ks, poles) as Curve;
         }
 

@@ -86,7 +86,7 @@ namespace AdvancedSurfaceTools
                 roof.Loops.Add(highRing.Select(x => (x, 1)).ToArray());
                 // The foot is the ring lying on the face, reversed with sense −1 so it runs
                 // opposite to the roof's loop.
-                geo.Foot = lowRing.Reverse().Select(x => (x, -1)).ToArray();
+                geo.Foot = Enumerable.Reverse(lowRing).Select(x => (x, -1)).ToArray();
                 foreach (var h in holes)
                 {
                     if (!(h.Follow ? RingFollow(modeler, pf, h, lo, hi, geo, out var hLow, out var hHigh, out why)
@@ -96,7 +96,7 @@ namespace AdvancedSurfaceTools
                     // on the face, closes an island of the face itself.
                     roof.Loops.Add(hHigh.Select(x => (x, 1)).ToArray());
                     var island = new F { Surface = pf.Between, Role = "island" };
-                    island.Loops.Add(hLow.Reverse().Select(x => (x, -1)).ToArray());
+                    island.Loops.Add(Enumerable.Reverse(hLow).Select(x => (x, -1)).ToArray());
                     geo.Faces.Add(island);
                     geo.Floors.Add(island);
                 }
@@ -107,7 +107,7 @@ namespace AdvancedSurfaceTools
                 // In a pocket the roles swap: the low ring bounds the floor and the high ring,
                 // lying on the face, becomes the foot.
                 var floor = new F { Surface = () => pf.Offset(-height, geo.FarBox), Role = "floor" };
-                floor.Loops.Add(lowRing.Reverse().Select(x => (x, -1)).ToArray());
+                floor.Loops.Add(Enumerable.Reverse(lowRing).Select(x => (x, -1)).ToArray());
                 geo.Foot = highRing.Select(x => (x, 1)).ToArray();
                 foreach (var h in holes)
                 {
@@ -116,7 +116,7 @@ namespace AdvancedSurfaceTools
                     { why = "an island in it: " + why; return null; }
                     // A hole in a pocket leaves its low ring as an inner loop of the floor and
                     // caps its top with an island of the face.
-                    floor.Loops.Add(hLow.Reverse().Select(x => (x, -1)).ToArray());
+                    floor.Loops.Add(Enumerable.Reverse(hLow).Select(x => (x, -1)).ToArray());
                     var island = new F { Surface = pf.Between, Role = "island" };
                     island.Loops.Add(hHigh.Select(x => (x, 1)).ToArray());
                     geo.Faces.Add(island);
