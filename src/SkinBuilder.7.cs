@@ -32,6 +32,12 @@ internal static partial class SkinBuilder {
         // Only the very first Locate call is unseeded; every later search starts from the point
         // before it.
         bool seeded = false;
+        // The net's parameters of a point of the outline, searched afresh or from the last ones;
+        // false when the point does not lie on the net within 1e-6.
+        bool Locate(Vec3 q, ref double u0, ref double v0, bool fresh) {
+            if (fresh) ns.Project(q, out u0, out v0); else ns.ProjectFrom(q, ref u0, ref v0);
+            return (ns.Point(u0, v0) - q).Length <= 1e-6;
+        }
         var starts = new List<(Vec3[], double[])>();
         if (p.Closed) {
             // A closed outline has a single side, split at half its parameter into two halves, so
@@ -169,6 +175,9 @@ internal static partial class SkinBuilder {
             Vec3[] footPoles = far0[s], topPoles = small0[s];
             double[] sideKnots = starts[s].Item2;
             Vec3 footStart = footAt[s].P, topStart = topAt[s].P;
+            Curve FootCurve() => Cubic(modeler, footPoles, sideKnots);
+            Curve TopCurve() => Cubic(modeler, topPoles, sideKnots);
+            Curve RiseCurve() => Line(modeler, footStart, topStart);
             footEdges[s] = new E { Curve = FootCurve, A = footAt[s], B = footAt[next] };
             topEdges[s] = new E { Curve = TopCurve, A = topAt[s], B = topAt[next] };
             // The rise of side s runs from its foot vertex up to its top vertex at the side's
@@ -192,6 +201,7 @@ internal static partial class SkinBuilder {
                     net[k, r, 1] = q.Y;
                     net[k, r, 2] = q.Z;
                 }
+            Surface WallSurface() => DisplaceWriter.Create(modeler, net, wallKnots, BsplineFit.Knots(4, 3));
             var wall = new F { Surface = WallSurface, Role = "wall" };
             // The loop runs foot forward, the next side's rise upward, the top edge backward and
             // its own rise downward: footAt[s] → footAt[next] → topAt[next] → topAt[s] →
@@ -234,6 +244,8 @@ internal static partial class SkinBuilder {
                                                kindCode, rawErr != null ? ", " + rawErr : ""); return null; }
         NurbsSurface ns;
         try { ns = NurbsSurface.FromPacked(raw, true); } catch (Exception e) { why = e.Message; return null; }
+        // The face's state for the surfaces handed out below.
+        var held = new bcn { ns = ns, first = first, raw = raw, modeler = modeler, surf = surf, bsurf = kindCode == 4006 };
 
         if (FollowWalls && Dump)
             Log.Info("Relief", string.Format("skin spike: face kind {0}, net {1} × {2} (orders {3} / {4}, dim {5}), periodic u {6} v {7}, ",
@@ -241,7 +253,7 @@ internal static partial class SkinBuilder {
                 + string.Format("u {0:0.####} … {1:0.####}, v {2:0.####} … {3:0.####}; its ends meet: u {4:0.#} nm, v {5:0.#} nm apart; "
                                 + "face uv {6:0.####} … {7:0.####} / {8:0.####} … {9:0.####}",
                     ns.UMin, ns.UMax, ns.VMin, ns.VMax,
-                    periodic_at(true) * 1e9, periodic_at(false) * 1e9,
+                    held.mjb(true) * 1e9, held.mjb(false) * 1e9,
                     uv[0], uv[1], uv[2], uv[3]));
 
         // Our reading of the net against SOLIDWORKS' own surface, at 4 × 4 inner points
@@ -264,6 +276,7 @@ internal static partial class SkinBuilder {
         }
         ns.Project(point, out double cu, out double cv);
         var onFace = ns.Point(cu, cv);
+        held.onFace = onFace;
         // The projected point must land within 1e-6 of the chosen point, otherwise the point is
         // not on this face's surface.
         if ((onFace - point).Length > 1e-6) { why = "a shape's point was not found on its surface"; return null; }
@@ -272,6 +285,7 @@ internal static partial class SkinBuilder {
         var unitN = ns.Normal(cu, cv);
         // A zero dot product counts as looking out (+1).
         double nsSide = unitN.Dot(away) >= 0 ? +1 : -1;
+        held.nsSide = nsSide;
         // The first three values of SOLIDWORKS' own evaluation are used as its normal; senseOut
         // records whether that normal looks along the outward direction.
         double[] er = (surf as ISurface).EvaluateAtPoint(onFace.X, onFace.Y, onFace.Z) as double[];
@@ -287,13 +301,14 @@ internal static partial class SkinBuilder {
         if (FollowWalls && Dump && kindCode == 4005) {
             var copied = (surf as ISurface).Copy() as Surface;
             Log.Info("Relief", string.Format("skin spike: torus — outward {0:0.###} {1:0.###} {2:0.###}; the face's surface: normal {3}, params {4}; its copy: normal {5}, params {6}; face in its surface's sense {7}",
-                away.X, away.Y, away.Z, normal_at_point(surf), Tp(surf), normal_at_point(copied), Tp(copied), senseFace));
+                away.X, away.Y, away.Z, held.mjd(surf), Tp(surf), held.mjd(copied), Tp(copied), senseFace));
         }
 
         var pf = new Picked { Face = face, Ns = ns, NsSide = nsSide, Sw = surf, Kind = kindCode };
         bool patch_kind = kindCode == 4006;
         var sharedTops = new Dictionary<double, Surface>();
-        pf.Fresh = Refresh;
+        held.sharedTops = sharedTops;
+        pf.Fresh = held.mjf;
         // With FollowWalls and OwnNet, any face that is neither the 4001 plane nor kind 4006 skips
         // the first two branches and is offset from its own net, even when it already looks out.
         bool owndet = FollowWalls && OwnNet && kindCode != 4001 && !patch_kind;
@@ -301,17 +316,19 @@ internal static partial class SkinBuilder {
         // in uses the plane's data; kind 4006, or any face under FollowWalls, uses its net;
         // anything else is refused.
         if (senseOut && !owndet) {
-            pf.Between = SameSurface;
-            pf.Offset = SameOffset;
+            pf.Between = held.mjh;
+            pf.Offset = held.mji;
         } else if (kindCode == 4001 && !owndet) { // a plane looking against its surface's normal: made from the plane's own data
             var nrm2 = new Vec3(-er[0], -er[1], -er[2]).Normalized();
             var along = (Math.Abs(nrm2.X) < 0.9 ? new Vec3(1, 0, 0) : new Vec3(0, 1, 0)).Cross(nrm2).Normalized();
-            pf.Between = PlaneBetween;
-            pf.Offset = PlaneOffset;
+            var plane = new bco { nrm = nrm2, along = along, mjk = held };
+            pf.Between = plane.mjm;
+            pf.Offset = plane.mjn;
         } else if (patch_kind || FollowWalls) { // any other surface: made from its own net, turned round where it looks inwards
             var from = nsSide > 0 ? raw : SkinMath.SwappedPacked(raw);
-            pf.Between = PatchBetween;
-            pf.Offset = PatchOffset;
+            var patch = new bcp { data = from, mjo = held };
+            pf.Between = patch.mjp;
+            pf.Offset = patch.mjq;
         } else { why = "it looks against its surface's normal, and the surface is no plane or B-spline surface"; return null; }
 
         // (FollowWalls) a surface of revolution rebuilt from the face's net, or from the torus' arc
@@ -331,7 +348,8 @@ internal static partial class SkinBuilder {
             if (spun != null) {
                 // A successful rebuild replaces the handlers chosen above; a failed one leaves
                 // them in place.
-                pf.Between = () => Between(spun); pf.Offset = (sf, d) => Offset(spun, sf, d);
+                var rebuilt = new bcq { spun = spun, mjr = held };
+                pf.Between = rebuilt.mjs; pf.Offset = rebuilt.mjt;
             } else if (Dump) Log.Info("Relief", string.Format("skin: face kind {0} not revolved: ", kindCode) + why2);
         }
         return pf;
@@ -359,7 +377,7 @@ internal static partial class SkinBuilder {
             Vec3 ring, axis;
             // Each ring's centre and axis come from three points a third of the way apart around
             // it; collinear points give no circle.
-            if (!Center(At(profile, 0), At(profile, 1.0/3), At(profile, 2.0/3), out ring, out axis)) {
+            if (!Circle(At(profile, 0), At(profile, 1.0/3), At(profile, 2.0/3), out ring, out axis)) {
                 why = "a row around is no circle (its points in a line)"; return null;
             }
             double offAxis; // a circle at every place, its axis one axis
@@ -525,10 +543,18 @@ internal static partial class SkinBuilder {
         var c = new Vec3(tp[0], tp[1], tp[2]);
         var axis = new Vec3(tp[3], tp[4], tp[5]).Normalized();
         double big = tp[6], small = tp[7];
+        // The torus' frame, completed below as its parts are found.
+        var st = new ArcState { c = c, axis = axis, big = big, small = small, modeler = modeler, at = at, outward = outward };
+        Vec3 radial(Vec3 p) => RadialDir(p, ref st);
+        double tube(Vec3 p, out double dist) => TubeAngle(p, out dist, ref st);
+        Surface Spun(bool reversed) => SpikeSurface(reversed, ref st);
+        double Along(Surface sf, out string said) => LooksAlong(sf, at, outward, out said);
         var e = radial(at);
+        st.e = e;
         // A radial direction shorter than 0.5 is taken to mean the point lies on the torus' axis.
         if (e.Length < .5) { why = "the point lies on the axis"; return null; }
         double mid = tube(at, out double tubeError);
+        st.mid = mid;
 
         // Tube angles of the net's points around the point's own, and how far the net lies off the tube
         double lo = 0, hi = 0;
@@ -543,10 +569,12 @@ internal static partial class SkinBuilder {
         // becomes −0.225 … 0.325.
         double pad = Math.Max(0.05 * (hi - lo), 1e-5);
         lo -= pad; hi += pad;
+        st.lo = lo; st.hi = hi;
         // The point at distance big from the torus centre along the radial direction; turn is
         // perpendicular to both the radial direction and the axis.
         var centre = c + e * big;
         var turn = e.Cross(axis);
+        st.centre = centre; st.turn = turn;
 
         // Try the arc this way; if it does not look out of the material, the reversed arc
         var spun = Spun(false);

@@ -155,6 +155,31 @@ namespace AdvancedSurfaceTools
             var n = p.N;
             var across = p.X;
             var rightw = n.Cross(across);
+            // The outline's outward direction at t: its tangent flattened against n and turned
+            // by n; a vanishing tangent gives zero.
+            Vec3 Outward(Vec3[] c, double[] kn, double t)
+            {
+                const double eps = 1e-4;
+                double t0 = Math.Max(0, t - eps), t1 = Math.Min(1, t + eps);
+                Vec3 d = SkinMath.CubicPoint(c, kn, t1) - SkinMath.CubicPoint(c, kn, t0);
+                d -= n * d.Dot(n);
+                return d.Length < 1e-15 ? default : n.Cross(d).Normalized();
+            }
+            // A wall edge: the outline lifted along n by the fitted heights lam; the wall between
+            // the foot edge fp and the top edge tp, straight across at w.
+            Vec3 EdgeAt(Vec3[] plan, double[] lam, double t, double[] kn) => SkinMath.CubicPoint(plan, kn, t) + n * SkinMath.SplineValue(lam, kn, t);
+            Vec3 SheetAt(double t, double w, double[] kn, double[][] fit, Vec3[] fp, Vec3[] tp)
+            {
+                Vec3 p0 = EdgeAt(fp, fit[0], t, kn), p1 = EdgeAt(tp, fit[1], t, kn);
+                return p0 + (p1 - p0) * w;
+            }
+            // The cubic through the poles c, its ends snapped onto the two vertices.
+            Curve Snapped(Vec3[] c, double[] kn, Vec3 a0, Vec3 b0)
+            {
+                var q = (Vec3[])c.Clone();
+                q[0] = a0; q[q.Length - 1] = b0;
+                return Cubic(modeler, q, kn);
+            }
             // a and b are the requested heights signed to the side the face's normals point to,
             // and are what OnLine searches for.
             double a = low * pf.NsSide, b = high * pf.NsSide;
@@ -483,11 +508,11 @@ namespace AdvancedSurfaceTools
                 var f1_ = links[j].P;
                 var t0_ = rechts[i].P;
                 var t1_ = rechts[j].P;
-                lowers[i] = new E { Curve = line_[i, 0] ? new Func<Curve>(() => Line(f0_, f1_)) : () => Curve(f, kn, f0_, f1_), A = links[i], B = links[j] };
-                uppers[i] = new E { Curve = line_[i, 1] ? new Func<Curve>(() => Line(t0_, t1_)) : () => Curve(t, kn, t0_, t1_), A = rechts[i], B = rechts[j] };
+                lowers[i] = new E { Curve = line_[i, 0] ? new Func<Curve>(() => Line(modeler, f0_, f1_)) : () => Snapped(f, kn, f0_, f1_), A = links[i], B = links[j] };
+                uppers[i] = new E { Curve = line_[i, 1] ? new Func<Curve>(() => Line(modeler, t0_, t1_)) : () => Snapped(t, kn, t0_, t1_), A = rechts[i], B = rechts[j] };
                 // The vertical edge at each ring's start is a straight line from foot to top, and
                 // is shared by this wall and the previous one.
-                vertikal[i] = new E { Curve = () => Line(f0_, t0_), A = links[i], B = rechts[i] };
+                vertikal[i] = new E { Curve = () => Line(modeler, f0_, t0_), A = links[i], B = rechts[i] };
                 edges.Add(lowers[i]);
                 edges.Add(uppers[i]);
                 edges.Add(vertikal[i]);
@@ -513,14 +538,14 @@ namespace AdvancedSurfaceTools
                         var y = foot[x] + (top[x] - foot[x]) * (-0.1 + 1.2 * i2 / 3.0);
                         net[x, i2, 0] = y.X; net[x, i2, 1] = y.Y; net[x, i2, 2] = y.Z;
                     }
-                    f.Surface = () => ToNurbs(modeler, net, kk);
+                    f.Surface = () => DisplaceWriter.Create(modeler, net, kk, BsplineFit.Knots(4, 3));
                 }
                 else if (rings[i].Box != null)
                 {
                     var origin = rings[i].Box[0];
                     var d = (rings[i].Box[1] - origin).Normalized();
                     var right = d.Cross(n).Normalized();
-                    f.Surface = () => Cyl(origin, d, right);
+                    f.Surface = () => modeler.CreatePlanarSurface2(origin.ToArray(), right.ToArray(), d.ToArray()) as Surface;
                 }
                 else
                 {
@@ -534,7 +559,7 @@ namespace AdvancedSurfaceTools
                         var y = line[x] + n * (lo + (hi - lo) * i2 / 3.0);
                         net[x, i2, 0] = y.X; net[x, i2, 1] = y.Y; net[x, i2, 2] = y.Z;
                     }
-                    f.Surface = () => ToNurbs(modeler, net, kk);
+                    f.Surface = () => DisplaceWriter.Create(modeler, net, kk, BsplineFit.Knots(4, 3));
                 }
                 // The loop runs along the foot, up the next corner, back along the top and down
                 // its own corner, so the senses alternate between 1 and −1.
