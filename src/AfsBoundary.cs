@@ -583,8 +583,8 @@ namespace AdvancedSurfaceTools
         /// </summary>
         public static Func<Vec3, Vec3?> Surrounding(Loop loop, AfsShapeFrom mode)
         {
-            // Only the Surrounding mode gets a projector.
-            if (mode != AfsShapeFrom.Surrounding)
+            // Only the Auto mode (the surrounding surface) gets a projector.
+            if (mode != AfsShapeFrom.Auto)
             {
                 return null;
             }
@@ -592,7 +592,7 @@ namespace AdvancedSurfaceTools
             var faces = new List<Face2>();
             foreach (Segment s in loop.Segments)
             {
-                if (s.Free || s.Reference == null || s.Span.Reference != AfsReference.None)
+                if (s.Free || s.Reference == null || s.Span.Reference != AfsReference.Face)
                 {
                     continue;      // a free side has no surface, and a mirrored side is not a fitting reference
                 }
@@ -606,7 +606,7 @@ namespace AdvancedSurfaceTools
             }
 
             // Two or more distinct reference faces mean there is no single face to fit to.
-            if (faces.Count == 0 || (mode == AfsShapeFrom.Surrounding && faces.Count > 1))
+            if (faces.Count == 0 || (mode == AfsShapeFrom.Auto && faces.Count > 1))
             {
                 return null;
             }

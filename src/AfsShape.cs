@@ -880,7 +880,7 @@ namespace AdvancedSurfaceTools
             // The inward-length threshold matches Build's, so a set that passes here never reaches
             // Build's missing-face exception.
             return spans.Count > 0 && spans.All(sp => sp.Loop == 0 && sp.Samples.Count > 2
-                && sp.Continuity != AfsContinuity.Free && sp.Continuity != AfsContinuity.C0
+                && sp.Continuity != AfsContinuity.Free && sp.Continuity != AfsContinuity.G0
                 && sp.Samples.All(x => x.Inward.Dot(x.Inward) > 0.25));
         }
 

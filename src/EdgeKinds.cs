@@ -1,6 +1,6 @@
 /*
  * Finds the edges where a selected face meets a face outside the selection, and sorts each one as
- * Smooth, ContinueUp or Corner. The sort uses the angle between the two faces' mesh normals at the
+ * Smooth, convex or concave. The sort uses the angle between the two faces' mesh normals at the
  * edge's middle point. Edge points come in millimetres and are scaled to metres for every face
  * query. The local NormalAt reads each face's tessellation once and caches it for the whole call.
  * For Smooth edges a normal is also worked out at every point, from the surface where possible.
@@ -99,7 +99,7 @@ namespace AdvancedSurfaceTools
                 if (points == null || points.Count < 2) continue;
                 // The middle point: for 5 points this is index 2.
                 var mid = points[points.Count / 2] * 0.001;               // metres, like the faces
-                var nOwner = NormalAt(f, mid), nOther = NormalAt(other, mid);
+                Vec3? nOwner = NormalAt(f, mid), nOther = NormalAt(other, mid);
                 if (nOwner == null || nOther == null) continue;
                 // The dot product is clamped so that rounding just above 1 cannot give NaN.
                 // Perpendicular normals give 90 degrees.
@@ -123,8 +123,8 @@ namespace AdvancedSurfaceTools
                     var turnN = ((Vec3)nOwner).Cross(chordN).Normalized();
                     var turnIn = Offside(f, mid + turnN * 5e-5) >= Offside(f, mid - turnN * 5e-5) ? turnN : -turnN;
                     // When the other face's normal leans towards the side off the owner face, the
-                    // edge is ContinueUp; otherwise it is Corner.
-                    kind = ((Vec3)nOther).Dot(turnIn) > 0 ? EdgeKind.ContinueUp : EdgeKind.Corner;
+                    // edge is convex; otherwise it is concave.
+                    kind = ((Vec3)nOther).Dot(turnIn) > 0 ? EdgeKind.Convex : EdgeKind.Concave;
                 }
                 // For a smooth edge the owner face's normal is read at each point: from its surface where it can
                 // be, turned to agree with the mesh normal there.

@@ -115,15 +115,15 @@ namespace AdvancedSurfaceTools
                 }
                 for (int i = 0; i < order.Count; i++)
                 {
-                    var chain = chains[order[i].I];
+                    var chain = chains[order[i].idx];
                     // A reversed run is walked back to front, with each piece's own direction
                     // flipped.
-                    ordered.AddRange(order[i].Rev ? chain.Pieces
-                        .Select(p => (p.P, !p.Reversed)).Reverse() : chain.Pieces);
+                    ordered.AddRange(order[i].rev ? chain.Pieces
+                        .Select(p => (p.piece, !p.forward)).Reverse() : chain.Pieces);
                     var nxt = order[(i + 1) % order.Count];
-                    var nextChain = chains[nxt.I];
-                    var end = order[i].Rev ? chain.Points[0] : chain.Points[^1];
-                    var start = nxt.Rev ? nextChain.Points[^1] : nextChain.Points[0];
+                    var nextChain = chains[nxt.idx];
+                    var end = order[i].rev ? chain.Points[0] : chain.Points[^1];
+                    var start = nxt.rev ? nextChain.Points[^1] : nextChain.Points[0];
                     // Each side starts after the last piece of run i and goes from that run's end
                     // to the start of the next run, wrapping to the first. N runs therefore give N
                     // sides.
@@ -318,14 +318,14 @@ namespace AdvancedSurfaceTools
         }
 
         /// <summary>Closest point on the surfaces of the faces the loop is read on, for placing
-        /// the fill onto the shape beside it; null for Straight and EvenCurvature, when no
+        /// the fill onto the shape beside it; null for Smoothest and EvenCurvature, when no
         /// surface is known, or when Auto meets more than one face.</summary>
         public static Func<Vec3, Vec3?>? Surrounding(Loop loop, FillShapeFrom mode)
         {
-            if (mode == FillShapeFrom.Straight || mode == FillShapeFrom.EvenCurvature) return null;
+            if (mode == FillShapeFrom.Smoothest || mode == FillShapeFrom.EvenCurvature) return null;
             var faces = new List<Face2>();
             foreach (var s in loop.Segments)
-                if (!s.Free && s.Reference != null && s.Span.Reference == FillReference.On
+                if (!s.Free && s.Reference != null && s.Span.Reference == FillReference.Face
                     && !faces.Any(f => ReferenceEquals(f, s.Reference) || f.IsSame(s.Reference)))
                     faces.Add(s.Reference);
             // In Auto mode, more than one reference face leaves the shape undecided, so null is

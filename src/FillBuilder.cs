@@ -1024,7 +1024,7 @@ namespace AdvancedSurfaceTools {
                                     // The curvature error is relative to the largest of |N|, a
                                     // share of |L| and the floor. For example, a target N of 2, a
                                     // surface value of 2.1 and a smaller share and floor give 5 %.
-                                    m.CurvatureMaxPct = Math.Max(m.CurvatureMaxPct, 100d * Math.Abs(kn - q.N) / Math.Max(Math.Max(Math.Abs(q.N), FillSolver.CurvatureAlongShare * Math.Abs(q.L)), floor));
+                                    m.CurvatureMaxPct = Math.Max(m.CurvatureMaxPct, 100d * Math.Abs(kn - q.N) / Math.Max(Math.Max(Math.Abs(q.N), AfsSolver.CurvatureAlongShare * Math.Abs(q.L)), floor));
                                 }
                             }
                         }
@@ -1218,7 +1218,7 @@ namespace AdvancedSurfaceTools {
                         m.AngleMaxDeg = Math.Max(m.AngleMaxDeg, Math.Acos(Math.Min(1d, Math.Abs(on.Normal(pu, pv).Dot(normal)))) * 180d / Math.PI);
                         if (span.Applied == FillContinuity.G2) {
                             double kn = FillBoundary.NormalCurvature(on, pu, pv, q.Inward, normal);
-                            m.CurvatureMaxPct = Math.Max(m.CurvatureMaxPct, 100d * Math.Abs(kn - q.N) / Math.Max(Math.Max(Math.Abs(q.N), FillSolver.CurvatureAlongShare * Math.Abs(q.L)), floor));
+                            m.CurvatureMaxPct = Math.Max(m.CurvatureMaxPct, 100d * Math.Abs(kn - q.N) / Math.Max(Math.Max(Math.Abs(q.N), AfsSolver.CurvatureAlongShare * Math.Abs(q.L)), floor));
                         }
                     }
                 }
@@ -1435,7 +1435,7 @@ namespace AdvancedSurfaceTools {
                             m.AngleMaxDeg = Math.Max(m.AngleMaxDeg, Math.Acos(Math.Min(1d, Math.Abs(on.Normal(u, v).Dot(normal)))) * 180d / Math.PI);
                         if (span.Applied == FillContinuity.G2 && !output.Core.ZoneG2[si][k]) {
                             double kn = FillBoundary.NormalCurvature(on, u, v, q.Inward, normal);
-                            m.CurvatureMaxPct = Math.Max(m.CurvatureMaxPct, 100d * Math.Abs(kn - q.N) / Math.Max(Math.Max(Math.Abs(q.N), FillSolver.CurvatureAlongShare * Math.Abs(q.L)), floor));
+                            m.CurvatureMaxPct = Math.Max(m.CurvatureMaxPct, 100d * Math.Abs(kn - q.N) / Math.Max(Math.Max(Math.Abs(q.N), AfsSolver.CurvatureAlongShare * Math.Abs(q.L)), floor));
                         }
                     }
                 }

@@ -163,7 +163,7 @@ namespace AdvancedSurfaceTools
             }
             // The hole is checked before any selection is touched. A bad boundary therefore throws
             // here with the model's selection unchanged.
-            FillBoundary.Loop loop = FillBoundary.Read(boundary, i => s.Segments[i], options: s.Tension, legs: s.Legs, chordEnds: s.ChordEnds);
+            FillBoundary.Loop loop = FillBoundary.Read(boundary, i => s.Segments[i], freeEdgeTension: s.Tension, legs: s.Legs);
             if (loop.Error != null) throw new InvalidOperationException(loop.Error);
             double tCheck = t.Elapsed.TotalSeconds;
             // The XML is taken after the references have been updated, so the saved settings carry
@@ -242,7 +242,7 @@ namespace AdvancedSurfaceTools
 
         /// <summary>One boundary reference per pick: an edge is fingerprinted, a sketch segment is read for its reference.</summary>
         public static List<PathItemRef> Refs(IEnumerable<object> objects)
-            => objects.Select(o => o is Edge e ? PathBodies.Fingerprint(e) : (o as SketchSegment) is SketchSegment sg ? PathBodies.ReadSegment(sg)?.Ref : null)
+            => objects.Select(o => o is Edge e ? PathBodies.Fingerprint(e) : (o as SketchSegment) is SketchSegment sg ? PathBodies.ReadSegment(sg, 0)?.Ref : null)
                 .Select(r => r ?? throw new InvalidOperationException("A selected curve could not be read.")).ToList();
 
         /// <summary>The feature's boundary again, as persist references — the picks a reopened cursor shows.
@@ -353,7 +353,7 @@ namespace AdvancedSurfaceTools
                 // lambda given to FillBoundary.Read relies on.
                 List<object> objects = Resolve(data, s, out string missing);
                 if (missing != null) return Fail(name, missing);
-                FillBoundary.Loop loop = FillBoundary.Read(objects, i => s.Segments[i], options: s.Tension, legs: s.Legs, chordEnds: s.ChordEnds);
+                FillBoundary.Loop loop = FillBoundary.Read(objects, i => s.Segments[i], freeEdgeTension: s.Tension, legs: s.Legs);
                 if (loop.Error != null) return Fail(name, loop.Error);
                 string cErr;
                 List<FillConstraint> constraints = FillConstraints.Read(s.Constraints, q => ((PartDoc)modelDoc).FeatureByName(q) as Feature, ConstraintEntities(data), out cErr);

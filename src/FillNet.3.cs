@@ -96,7 +96,7 @@ namespace AdvancedSurfaceTools
             {
                 double ts = Clock.Elapsed.TotalSeconds;
                 // Once per run of fills: the shape is found for a face list and kept for it.
-                if (!ReferenceEquals(_shapeFor, spans)) { _shapeFound = FillShape.Find(spans, FillSolver.ShapeVertices); _shapeFor = spans; }
+                if (!ReferenceEquals(_shapeFor, spans)) { _shapeFound = FillShape.Find(spans, AfsSolver.ShapeVertices); _shapeFor = spans; }
                 // The cache is keyed by the identity of the span list, not its contents; a new
                 // list holding the same spans searches again, and a failed search caches null.
                 var found = _shapeFound;

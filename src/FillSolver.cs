@@ -150,6 +150,7 @@ namespace AdvancedSurfaceTools
         public double ZoneG2M;
         public double ZoneAngleDeg, ZoneCurvaturePct; // relaxation caused at the junction
         public bool FreeEnd;            // an end at a free side: G2 best effort
+        public bool Twist;              // the two references' normals twist apart at the joint
         public int Run;
         public bool AtRunStart;
         // The edge's curvature jumps at the join; curvature is best effort

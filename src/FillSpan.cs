@@ -10,6 +10,7 @@ namespace AdvancedSurfaceTools
         public string Name = "";
         public FillReference Reference;
         public FillContinuity Continuity = FillContinuity.G1;
+        public FillContinuity? Asked;       // the user's continuity while a lower one is tried
         public double Influence = 1.0;      // 0..1
         public List<FillSample> Samples = new List<FillSample>();
 

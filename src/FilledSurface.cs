@@ -200,9 +200,9 @@ namespace AdvancedSurfaceTools
         public FillBlendProfile Blend { get; set; }
 
         [XmlIgnore, System.ComponentModel.Browsable(false)]
-        public bool UsesLegs => Blend != FillBlendProfile.TensionAndSmoothest;
+        public bool UsesLegs => Blend != FillBlendProfile.Tension;
         [XmlIgnore, System.ComponentModel.Browsable(false)]
-        public FillLegs Legs => UsesLegs ? new FillLegs { Profile = Blend == FillBlendProfile.Arc ? LegProfile.Arc : LegProfile.EqualLegs,
+        public FillLegs Legs => UsesLegs ? new FillLegs { Profile = Blend == FillBlendProfile.Arc ? LegProfile.Arc : LegProfile.Equal,
             Percent = Math.Max(10, Math.Min(400, LegPercent)) } : null;
         [XmlIgnore, System.ComponentModel.Browsable(false)]
         public double Tension => Math.Max(0.2, Math.Min(2, FreeEdgeTension));

@@ -133,14 +133,14 @@ namespace AdvancedSurfaceTools
                     j.InSurfaceDeg = j.TurnDeg * along;
                     j.OutOfSurfaceDeg = j.TurnDeg * Math.Sqrt(Math.Max(0, 1 - along * along));
                 } else j.InSurfaceDeg = j.TurnDeg;          // parallel tangents: all in it
-                // Order matters: below KinkDeg is straight, then tip, corner and dip; anything
-                // else that turned at least KinkDeg is a fold.
-                j.Kind = j.TurnDeg < KinkDeg ? AfsJoinKind.Straight
+                // Order matters: below KinkDeg is smooth, then tip, corner and dip; anything
+                // else that turned at least KinkDeg is a kink.
+                j.Kind = j.TurnDeg < KinkDeg ? AfsJoinKind.Smooth
                     : j.InSurfaceDeg >= TipDeg ? AfsJoinKind.Tip
                     : j.InSurfaceDeg >= CornerDeg ? AfsJoinKind.Corner
                     : j.OutOfSurfaceDeg >= DipDeg ? AfsJoinKind.Dip
-                    : j.TurnDeg >= KinkDeg ? AfsJoinKind.Fold
-                    : AfsJoinKind.Straight;
+                    : j.TurnDeg >= KinkDeg ? AfsJoinKind.Kink
+                    : AfsJoinKind.Smooth;
                 r.Joins.Add(j);
             }
             if (constraints != null) {
@@ -194,7 +194,7 @@ namespace AdvancedSurfaceTools
                 foreach (int ci in ends) {
                     var c = made[ci];
                     if (AfsProfiles.Splits(c.Profile)) continue;            // the profile is the user's
-                    if (c.Profile != AfsProfile.Curve) {                    // Rail / Tangent: named, not touched
+                    if (c.Profile != AfsProfile.Smooth) {                    // Rail / Tangent: named, not touched
                         Say(at + ". '" + c.Name + "' starts there: with Profile = Crease the surface could follow it.");
                         continue;
                     }

@@ -67,7 +67,7 @@ namespace AdvancedSurfaceTools
             if (Refused != null) return "not laid out: " + Refused;
             return string.Format("{0}, {1} × {2} each, {3:0.00} s — ", Layout, N, N, Seconds) + string.Join("; ",
                 Quality.Select(q => string.Format("{0} {1}: gap {2:0.###} µm", q.Name, q.Continuity, q.GapMaxM * 1e6)
-                    + (q.Continuity != AfsContinuity.C0 ? string.Format(", angle {0:0.####}°", q.AngleMaxDeg) : "")
+                    + (q.Continuity != AfsContinuity.G0 ? string.Format(", angle {0:0.####}°", q.AngleMaxDeg) : "")
                     + (q.Continuity == AfsContinuity.G2 ? string.Format(", curvature {0:0.##} %", q.CurvatureMaxPct) : "")
                     + (q.FoldedBack > 0 ? string.Format(", {0} folded back", q.FoldedBack) : "")
                     + (q.Passes(o) ? "" : " ✗")))
