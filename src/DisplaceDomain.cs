@@ -47,7 +47,7 @@ namespace AdvancedSurfaceTools
             // any other case falls back to Flattened.
             var mode = (s.Mode == MappingMode.Cylindrical || s.Mode == MappingMode.Projection)
                 ? s.Mode                                                   // explicit choice
-                : (s.Mode == MappingMode.UV && faces.Count == 1 ? MappingMode.UV : MappingMode.Flattened);
+                : (s.Mode == MappingMode.UV && faces.Count == 1 ? MappingMode.UV : MappingMode.Flatten);
 
             // closed faces cannot be laid out in the other modes — say so, with a fix
             if (mode != MappingMode.Cylindrical && faces.Any(f => Closes(f.Nurbs)))
@@ -60,7 +60,7 @@ namespace AdvancedSurfaceTools
             else d.BuildFlat();
 
             // orientation: rotate about the laid-out centre / mirror about its vertical centre line
-            if (s.Orientation != MappingOrientation.Default && mode != MappingMode.Cylindrical)
+            if (s.Orientation != MappingOrientation.FaceU && mode != MappingMode.Cylindrical)
                 d._frame = d.ComputeFrame(s.Orientation);
             // The extra mirror flips both the mirror flag and the turning direction, so the
             // rotation still reads the same way in the mirrored picture.
@@ -574,7 +574,7 @@ namespace AdvancedSurfaceTools
             m = _frame.Inverse(m);
             // Single faces fade only towards their own boundary and ignore the creases and the
             // FadeOuter setting.
-            if (s.Output == DisplaceOutput.SingleFaces) return _faceEdges[face].Distance(m, maxDist);
+            if (s.Output == DisplaceOutput.ReplaceFaces) return _faceEdges[face].Distance(m, maxDist);
             double topSurface = SurfaceEdges(s).Distance(m, maxDist);
             if (s.FadeOuter || s.Output == DisplaceOutput.Solid) topSurface = Math.Min(topSurface, _outerOnly.Distance(m, maxDist));
             return topSurface;

@@ -27,9 +27,9 @@ namespace AdvancedSurfaceTools
         {
             var sw = Stopwatch.StartNew();
             int c = Displacer.MaxOf(s);
-            // Manifold output caps a grid at c samples per axis, and any other output at
+            // Replace faces caps a grid at c samples per axis, and any other output at
             // 4*(c-1)+1; e.g. c=65 allows 257.
-            int reach = s.Output == DisplaceOutput.Manifold ? c : 4 * (c - 1) + 1;
+            int reach = s.Output == DisplaceOutput.ReplaceFaces ? c : 4 * (c - 1) + 1;
 
             // One grid per face, from that face's own extent, capped at `reach`.
             var want = data.Select(d =>

@@ -71,7 +71,7 @@ namespace AdvancedSurfaceTools
             }
             return new DisplacePull { _field = PullField.Build(rule, m => Displacer.Height(m, s, field, domain.Outline),
                 domain.Min, domain.Max, spacingMm, domain.Outline, s.EdgeFade, s.FadeCurve,
-                tris, domain.MapPoint, s.Output != DisplaceOutput.Flat, s.SharpAngle) };
+                tris, domain.MapPoint, s.AcrossFaces, s.SharpAngle) };
         }
 
         // How pulled the relief leaves the surface at this node: the factor
