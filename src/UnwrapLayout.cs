@@ -186,7 +186,7 @@ namespace AdvancedSurfaceTools
             {
                 // Points are lifted to z = 0 for PointRuns and brought back by dropping Z; 3 is
                 // the jump passed to SplitAtJumps, the same as RunsThrough's default.
-                if (ExactRuns.Shape(run).Kind != ArcShapes.ShapeKind.NotArc) result.Add(run);
+                if (ExactRuns.Shape(run).Kind != RunKind.Curve) result.Add(run);
                 else result.AddRange(PointRuns.SplitAtJumps(run.Select(p => new Vec3(p.X, p.Y, 0)).ToList(), 3).Select(piece => piece.Select(p => new Vec2(p.X, p.Y)).ToArray()));
             }
             return result;
