@@ -388,7 +388,7 @@ namespace AdvancedSurfaceTools
 		{
 			// Every exception is caught inside RegenerateGuarded, so a failed rebuild returns
 			// Fail's message string instead of a body.
-			return FeatureChecks.Callback<object>("Regenerate", true, () => RegenerateGuarded(app, modelDoc, feature), null);
+			return FeatureChecks.Callback("Regenerate", true, () => RegenerateGuarded(app, modelDoc, feature), null);
 		}
 
 		private object RegenerateGuarded(object app, object modelDoc, object feature)
@@ -444,7 +444,7 @@ namespace AdvancedSurfaceTools
 
 		public object Edit(object app, object modelDoc, object feature)
 		{
-			return FeatureChecks.Callback<object>("Edit", false, () => EditGuarded(app, modelDoc, feature), app);
+			return FeatureChecks.Callback("Edit", false, () => EditGuarded(app, modelDoc, feature), app);
 		}
 
 		private object EditGuarded(object app, object modelDoc, object feature)
