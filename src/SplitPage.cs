@@ -339,7 +339,7 @@ namespace AdvancedSurfaceTools
 
             const short leftPlain = (short)swPropertyManagerPageControlLeftAlign_e
                 .swControlAlign_LeftEdge;
-            _builder = new PmpBuilder(Page);
+            _builder = new PmpBuilder(Page, 100);
             _builder.FollowTyping(_doc, OnNumberboxChanged);
 
             var body = (PropertyManagerPageGroup)Page.AddGroupBox(GSplit,
@@ -398,7 +398,7 @@ namespace AdvancedSurfaceTools
 
             _builder.AddGroups(
                 typeof(SplitSettings),
-                () => Settings);
+                () => Settings, EditorScope.All);
         }
 
         private void RefreshAll()

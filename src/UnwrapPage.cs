@@ -216,7 +216,7 @@ namespace AdvancedSurfaceTools
             PmpBuilder.TitleIcon(Page, 3);
             const int B = (int)(swAddControlOptions_e.swControlOptions_Visible | swAddControlOptions_e.swControlOptions_Enabled);
             const short V = (short)swPropertyManagerPageControlLeftAlign_e.swControlAlign_LeftEdge;
-            _builder = new PmpBuilder(Page, id: 100);
+            _builder = new PmpBuilder(Page, 100);
             // The same handler as the number box event is used, so typed input goes through Guard
             // and UserSets.
             _builder.FollowTyping(_doc, OnNumberboxChanged); // live mesh preview while a value is typed, not just on Tab
@@ -245,8 +245,8 @@ namespace AdvancedSurfaceTools
                 _controls.Add(fullPreview);
             }
             _controls.Add(fg);
-            _builder.AddGroups(typeof(UnwrapSettings), () => Settings, EditorScope.All, exclude: null,
-                section: "", keepFirstOpen: true, mark: null, start: null);
+            _builder.AddGroups(typeof(UnwrapSettings), () => Settings, EditorScope.All, null,
+                "", true, null, null);
             var mapping = _builder.Group("1 Mapping");
             // The plane box is added only when a Mapping group exists.
             if (mapping != null)
