@@ -599,8 +599,8 @@ namespace AdvancedSurfaceTools
                     (int)swMessageBoxBtn_e.swMbOk);
                 return null;
             }
-            AddIn.Instance.EditWrap(model: ((ModelDoc2)modelDoc).GetTitle(),
-                                    feature: feat.Name, storedSettings: xml);
+            AddIn.Instance.EditWrap(docTitle: ((ModelDoc2)modelDoc).GetTitle(),
+                                    featureName: feat.Name, settingsXml: xml);
             return null;
         }
 
