@@ -35,7 +35,7 @@ namespace AdvancedSurfaceTools
             var want = data.Select(d =>
             {
                 var g = Displacer.GridWant(d.Nurbs, s);
-                return (nu: Math.Max(4, Math.Min(reach, g.Nu)), nv: Math.Max(4, Math.Min(reach, g.Nv)));
+                return (nu: Math.Max(4, Math.Min(reach, g.nu)), nv: Math.Max(4, Math.Min(reach, g.nv)));
             }).ToList();
             double total = want.Sum(z => (double)z.nu * z.nv);
             // Scale both axes by the square root so the product of samples lands near the budget;

@@ -294,6 +294,12 @@ namespace AdvancedSurfaceTools
             return period / copies;
         }
 
+        // The field the push and twist modifiers bend the image's space with, or null when none
+        // acts or there is no outline.
+        public static PositionField PositionFor(DisplaceSettings s, FaceOutline outline)
+            => outline == null || outline.IsEmpty ? null
+             : PositionField.Build(s.Modifiers, PositionField.ForDisplace, outline, outline.Min, outline.Max);
+
         public static DisplaceGrid Grid(int index, DisplaceFace face, DisplaceDomain domain,
             DisplaceSettings s, HeightField field, int nu, int nv)
             => Grid(index, face, domain, s, field, nu, nv, 0, 1, 0, 1, null, null);
