@@ -627,7 +627,7 @@ namespace AdvancedSurfaceTools
             {
                 var frame = offerFrame ? UvMap.FindFrame(path) : null;
                 var png = HeightField.Import(path, 4096);
-                var img = HeightField.FromPng(png, 0, invert: false);
+                var img = HeightField.FromPng(png, 0, false);
                 // An image of the size of the last export is taken as that export
                 if (offerFrame && frame == null && Settings.LastFrame?.Fits(img.Width, img.Height) == true) frame = Settings.LastFrame;
                 Settings.ImagePng = png;

@@ -173,7 +173,7 @@ namespace AdvancedSurfaceTools
             var srf = ((Surface)f.GetSurface()).GetBSurfParams2(false, false, uv, 1e-7, out _) as double[]
                       ?? throw new InvalidOperationException(string.Format("SOLIDWORKS gave no surface data for face {0}.", face + 1));
             _raws[face] = srf;
-            var surface = NurbsSurface.FromPacked(srf, collapseU: true);
+            var surface = NurbsSurface.FromPacked(srf, true);
             Mark(clock, string.Format("face {0} surface {1}x{2}, {3}x{4} points", face + 1, surface.UOrder, surface.VOrder, surface.NU, surface.NV));
             // The face's own edges, chained into its loops.
             var pieces = new List<PathPiece>();

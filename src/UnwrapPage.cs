@@ -458,9 +458,7 @@ namespace AdvancedSurfaceTools
 
         void DrawCut(List<Vec3[]> cut)
         {
-            // The anchor is kept while a new cut follows. It is forgotten only when nothing is
-            // drawn next.
-            if (_cut.Bodies > 0) _cut.Clear(_doc, forgetAnchor: cut.Count == 0);
+            if (_cut.Bodies > 0) _cut.Clear(_doc);
             // This is the summed polyline length in mm. Points at 0, 0.01 and 0.03 m along a line
             // give 0.01 + 0.02 = 0.03 m, which is 30 mm. A one-point run adds nothing.
             CutLengthMm = cut.Sum(r => Enumerable.Range(1, r.Length - 1).Sum(i => (r[i] - r[i - 1]).Length)) * 1000;
@@ -586,7 +584,7 @@ namespace AdvancedSurfaceTools
             _overlay?.Dispose();
             _overlay = null;
             _meshMapper = null;
-            if (_cut.Bodies > 0) _cut.Clear(_doc, forgetAnchor: true);
+            if (_cut.Bodies > 0) _cut.Clear(_doc);
             // On OK only the displayed bodies go. _built stays so that OK can take the previewed
             // build; a cancel drops it too.
             if (_ok) HidePreview(); else ClearPreview();
