@@ -263,7 +263,7 @@ namespace AdvancedSurfaceTools
 				return area > 0 && area <= faceArea * (1 + 5e-4);
 			}
 			// Each run between corners becomes one curve through its points.
-			Curve[] Curves(List<Vec3> closed) { return GeoBuilder.CurveThrough(modeler, closed.SelectMany(p => new[]{p.X, p.Y, p.Z}).ToArray()); }
+			Curve Curves(List<Vec3> closed) { return GeoBuilder.CurveThrough(modeler, closed.SelectMany(p => new[]{p.X, p.Y, p.Z}).ToArray()); }
 			foreach(bool flip in new[]{false, true})
 			{
 				// Reversing the loop lets the trimmed region be taken on the other side of the
