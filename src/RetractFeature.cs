@@ -111,7 +111,7 @@ namespace AdvancedSurfaceTools
 					if(count < picked.Count)
 						throw new InvalidOperationException("Could not select the edges and faces for the feature (" + count + " of " + picked.Count + ").");
 					Feature created = ((IFeatureManager)((IModelDoc2)model).FeatureManager).InsertMacroFeature3(
-						BaseName, ProgIdName, null, new[]{SettingsParam}, new[]{(int)swMacroFeatureParamType_e.swMacroFeatureParamTypeInteger},
+						BaseName, ProgIdName, null, new[]{SettingsParam}, new[]{0},
 						new[]{s.ToXml()}, null, null, new[]{body}, AddIn.FeatureIcons(Icon), 0);
 					if(created == null)
 						throw new InvalidOperationException(_lastError ?? "SOLIDWORKS did not create the Retract Surface feature (is the add-in registered? run Register-AddIn.cmd as administrator).");
