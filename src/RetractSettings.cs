@@ -98,7 +98,7 @@ namespace AdvancedSurfaceTools
         /// <summary>
         /// The distance for a pick with no stored item; it is hidden from the property grid.
         /// </summary>
-        [Browsable(false)]
+        [Browsable(false), DisplayName("Distance (mm)"), Description("How far the next picks retract: each pick keeps the distance set when it was picked.")]
         public double NewDistanceMm { get; set; } = 5;
         [Browsable(false)]
         public List<RetractItem> Items { get; set; } = new List<RetractItem>();
