@@ -123,7 +123,7 @@ internal static class ModifierUi
         string U(double v) => ObjectEditor.Format(v) + (unit == "°" ? "°" : " " + unit);
         // A row with a non-default position shows one value, "effect near". Otherwise it shows the
         // range "effect near → far", and only the far value carries the unit.
-        return m.PositionIn(scope) != default(ModifierPosition)
+        return m.PositionIn(scope) != default(PositionKind)
             ? e + " " + U(m.NearValue)
             : e + " " + ObjectEditor.Format(m.NearValue) + " → " + U(m.FarValue);
     }

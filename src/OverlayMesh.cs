@@ -89,6 +89,18 @@ public sealed class OverlayMesh : IDisposable
         public float R, G, B;
     }
     public float LineWidth = 1.5f; // the width every line set is drawn with
+
+    /// <summary>Hooks the frame event of the document's active view; Dispose unhooks it.</summary>
+    public OverlayMesh(ModelDoc2 doc)
+    {
+        _doc = doc;
+        _handler = OnSwap;
+        if (doc?.ActiveView is ModelView view)
+        {
+            view.BufferSwapNotify += _handler;
+            _views.Add(view);
+        }
+    }
     /// <summary>
     /// Log-once flags. They are static, so the first instance to draw logs for the whole session.
     /// </summary>
