@@ -5,15 +5,6 @@ using System.Linq;
 
 namespace AdvancedSurfaceTools
 {
-    /// <summary>Which geometric quantity drives a field.</summary>
-    public enum SurfaceQuantity
-    {
-        Curvature,
-        Draft,
-        Height,
-        Distance,
-    }
-
     /// <summary>Curvature, draft against the pull, height along an axis, or distance from a point —
     /// read off the selected face itself.</summary>
     public class SurfaceField : Modifier
