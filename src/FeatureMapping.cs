@@ -28,6 +28,15 @@ namespace AdvancedSurfaceTools
         }
         public System.Func<System.Collections.Generic.List<System.ValueTuple<Vec2, Vec2>>> SharpEdgesSource { get; set; }
 
+        private System.Collections.Generic.List<System.ValueTuple<Vec2, Vec2>> _soft;
+        /// <summary>Outline segments on smooth edges of the faces. Computed once, on demand, like SharpEdges.</summary>
+        public System.Collections.Generic.List<System.ValueTuple<Vec2, Vec2>> SoftEdges
+            => _soft ?? (_soft = SoftEdgesSource?.Invoke() ?? new System.Collections.Generic.List<System.ValueTuple<Vec2, Vec2>>());
+        public System.Func<System.Collections.Generic.List<System.ValueTuple<Vec2, Vec2>>> SoftEdgesSource { get; set; }
+
+        /// <summary>Every edge of every loop is a real edge, so the distance to the edges bounds the inside.</summary>
+        public bool BoundedByEdges => Real.All(r => r.All(x => x));
+
         public System.Collections.Generic.List<Vec2[]> Loops { get; } = new System.Collections.Generic.List<Vec2[]>();
 
         /// <summary>per loop, per edge: real / approximation</summary>
@@ -75,7 +84,7 @@ namespace AdvancedSurfaceTools
             for (int pass = 0; pass < 2; pass++)
             {
                 int start = h.Count;
-                var seq = pass == 0 ? (System.Collections.Generic.IEnumerable<Vec2>)p : p.Reverse();
+                var seq = pass == 0 ? (System.Collections.Generic.IEnumerable<Vec2>)p : Enumerable.Reverse(p);
                 foreach (var q in seq)
                 {
                     while (h.Count >= start + 2 && Cross(h[h.Count - 2], h[h.Count - 1], q) <= 0) h.RemoveAt(h.Count - 1);

@@ -249,35 +249,38 @@ namespace AdvancedSurfaceTools
         // it and its distance; -1 for an empty mesh.
         int Closest(Vec3 p, out double u, out double v, out double w, out double distance)
         {
-            u = v = w = 0;
-            distance = double.MaxValue;
-            if (TriangleCount == 0) return -1;
-            lock (_lock) if (_grid3 == null) BuildGrid3();
-            var c = Key(p);
+            double bu = 0, bv = 0, bw = 0, bestDistance = double.MaxValue;
             int best = -1;
-            // Shells of cells around the point's own; once the best distance is within r cells,
-            // no farther shell can beat it.
-            for (int r = 0; r < 64; r++)
+            if (TriangleCount > 0)
             {
-                for (long dx = -r; dx <= r; dx++)
-                    for (long dy = -r; dy <= r; dy++)
-                        for (long dz = -r; dz <= r; dz++)
-                        {
-                            if (Math.Max(Math.Abs(dx), Math.Max(Math.Abs(dy), Math.Abs(dz))) != r) continue;
-                            if (!_grid3.TryGetValue((c.Item1 + dx, c.Item2 + dy, c.Item3 + dz), out var list)) continue;
-                            foreach (int t in list) Try(t);
-                        }
-                if (best >= 0 && distance <= r * _h) return best;
+                lock (_lock) if (_grid3 == null) BuildGrid3();
+                var c = Key(p);
+                bool found = false;
+                // Shells of cells around the point's own; once the best distance is within r
+                // cells, no farther shell can beat it.
+                for (int r = 0; r < 64 && !found; r++)
+                {
+                    for (long dx = -r; dx <= r; dx++)
+                        for (long dy = -r; dy <= r; dy++)
+                            for (long dz = -r; dz <= r; dz++)
+                            {
+                                if (Math.Max(Math.Abs(dx), Math.Max(Math.Abs(dy), Math.Abs(dz))) != r) continue;
+                                if (!_grid3.TryGetValue((c.Item1 + dx, c.Item2 + dy, c.Item3 + dz), out var list)) continue;
+                                foreach (int t in list) Try(t);
+                            }
+                    found = best >= 0 && bestDistance <= r * _h;
+                }
+                // Farther than 64 cells: every triangle is tried.
+                if (!found) for (int t = 0; t < TriangleCount; t++) Try(t);
             }
-            // Farther than 64 cells: every triangle is tried.
-            for (int t = 0; t < TriangleCount; t++) Try(t);
+            u = bu; v = bv; w = bw; distance = bestDistance;
             return best;
 
             void Try(int t)
             {
                 Vec3 q = ClosestOnTriangle(p, P[Tri[3 * t]], P[Tri[3 * t + 1]], P[Tri[3 * t + 2]], out double a, out double b, out double g);
                 double d = (q - p).Length;
-                if (d < distance) { distance = d; best = t; u = a; v = b; w = g; }
+                if (d < bestDistance) { bestDistance = d; best = t; bu = a; bv = b; bw = g; }
             }
         }
 

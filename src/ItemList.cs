@@ -525,7 +525,7 @@ namespace AdvancedSurfaceTools
                     // up across rows.
                     int x = r.X + 3;
                     if (live != null)
-                        g.DrawImage(PanelChrome.Glyph(live == true ? PanelGlyph.Eye : PanelGlyph.EyeClosed, icon),
+                        g.DrawImage(PanelChrome.Glyph(live == true ? PanelGlyph.Eye : PanelGlyph.EyeOff, icon),
                                     x, r.Y + (rowH - icon) / 2, icon, icon);
                     x += icon + 4;
 

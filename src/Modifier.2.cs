@@ -210,7 +210,7 @@ namespace AdvancedSurfaceTools
             // Both a successful compile and a failure are cached; only a new Formula value resets
             // them.
             if (_compiled != null || _error != null) return _compiled;
-            try { _compiled = GeoExpression.Compile(_formula, "x", "y", "L"); }
+            try { _compiled = GeoExpression.Compile(_formula, new[] { "x", "y", "L" }); }
             catch (FormatException fe) { _error = fe.Message; }
             return _compiled;
         }
@@ -222,7 +222,7 @@ namespace AdvancedSurfaceTools
             // evaluation.
             if (expr == null) return 0;
             // L is 0 on open surfaces, as the formula help states.
-            double v = expr.Eval(p.X, p.Y, outline?.Period ?? 0);
+            double v = expr.Eval(new[] { p.X, p.Y, outline?.Period ?? 0 });
             return double.IsNaN(v) ? 0 : v;
         }
     }
@@ -291,7 +291,7 @@ namespace AdvancedSurfaceTools
             // Errors add nothing: a bad formula gives 0 mm everywhere.
             if (expr == null) return 0;
             // Argument order must match Variables: x, y, c, L.
-            double v = expr.Eval(p.X, p.Y, CellSize, outline?.Period ?? 0);
+            double v = expr.Eval(new[] { p.X, p.Y, CellSize, outline?.Period ?? 0 });
             return double.IsNaN(v) ? 0 : v;
         }
     }

@@ -527,7 +527,7 @@ namespace AdvancedSurfaceTools
             _internalOutline = Outline;
             // Cylindrical and OnModel use the identity frame. ComputeFrame samples through
             // MapInternal and the extents, so it has to run after both are set.
-            _frame = s.Orientation == MappingOrientation.Default || Mode == MappingMode.Cylindrical || Mode == MappingMode.OnModel ? MappingFrame.Identity : ComputeFrame(s.Orientation);
+            _frame = s.Orientation == MappingOrientation.FaceU || Mode == MappingMode.Cylindrical || Mode == MappingMode.OnModel ? MappingFrame.Identity : ComputeFrame(s.Orientation);
             // A non-zero fixedPeriod is the seam's repeat vector in the internal plane: along x
             // for a closed chain or a face closed in U, and along y for a face closed in V.
             Vec2 fixedPeriod = new Vec2();

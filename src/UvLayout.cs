@@ -12,7 +12,7 @@ namespace AdvancedSurfaceTools
         public MappingMode Mode;
         public int Faces;
         public List<(Vec2 A, Vec2 B)> InternalEdges = new List<(Vec2, Vec2)>();
-        public List<(Vec2 P, double Dist)> Distortion = new List<(Vec2, double)>();
+        public List<(Vec2 Pos, double Scale)> Distortion = new List<(Vec2, double)>();
         /// <summary>
         /// Dot spacing for the distortion display; the default 2 gives about one dot per 2 × 2 mm.
         /// </summary>
