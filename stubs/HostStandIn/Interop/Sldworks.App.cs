@@ -33,7 +33,12 @@ namespace SolidWorks.Interop.sldworks
         CommandManager GetCommandManager(int Cookie);
         bool SetAddinCallbackInfo2(long ModuleHandle, object AddinCallbacks, int Cookie);
     }
-    public interface SldWorks : ISldWorks { }
+    public delegate int DSldWorksEvents_ActiveModelDocChangeNotifyEventHandler();
+
+    public interface SldWorks : ISldWorks
+    {
+        event DSldWorksEvents_ActiveModelDocChangeNotifyEventHandler ActiveModelDocChangeNotify;
+    }
 
     public interface CommandManager
     {

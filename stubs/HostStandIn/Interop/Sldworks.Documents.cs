@@ -41,7 +41,12 @@ namespace SolidWorks.Interop.sldworks
         object GetTessNorms();
         object CreateFeatureFromBody3(object Body, bool MakeRefSurface, int Options);
     }
-    public interface PartDoc : IPartDoc { }
+    public delegate int DPartDocEvents_SketchSolveNotifyEventHandler(string featName);
+
+    public interface PartDoc : IPartDoc
+    {
+        event DPartDocEvents_SketchSolveNotifyEventHandler SketchSolveNotify;
+    }
 
     public interface IModelDocExtension
     {
