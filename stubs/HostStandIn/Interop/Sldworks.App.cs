@@ -132,14 +132,14 @@ namespace SolidWorks.Interop.sldworks
 
     public interface IMathTransform
     {
-        object ArrayData { get; set; }
+        object ArrayData { get; }
         object Inverse();
     }
     public interface MathTransform : IMathTransform { }
 
     public interface MathPoint
     {
-        object ArrayData { get; set; }
+        object ArrayData { get; }
         object MultiplyTransform(object Transform);
     }
 

@@ -10,7 +10,7 @@ namespace SolidWorks.Interop.sldworks
         SketchManager SketchManager { get; }
         FeatureManager FeatureManager { get; }
         object ActiveView { get; }
-        object MaterialPropertyValues { get; set; }
+        object MaterialPropertyValues { get; }
         string GetTitle();
         string GetPathName();
         void ClearSelection2(bool All);

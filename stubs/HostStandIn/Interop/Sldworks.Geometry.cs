@@ -5,7 +5,7 @@ namespace SolidWorks.Interop.sldworks
 {
     public interface IBody2
     {
-        string Name { get; set; }
+        string Name { get; }
         FaultEntity Check3 { get; }
         object MaterialPropertyValues2 { get; set; }
         int GetType();

@@ -85,9 +85,9 @@ namespace SolidWorks.Interop.sldworks
 
     public interface ISketchPoint
     {
-        double X { get; set; }
-        double Y { get; set; }
-        double Z { get; set; }
+        double X { get; }
+        double Y { get; }
+        double Z { get; }
         object GetID();
         Sketch GetSketch();
         bool SetCoords(double X, double Y, double Z);

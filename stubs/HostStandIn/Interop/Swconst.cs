@@ -24,7 +24,6 @@ namespace SolidWorks.Interop.swconst
     {
         swPropertyManagerOptions_OkayButton = 1, swPropertyManagerOptions_CancelButton = 2,
         swPropertyManagerOptions_CanEscapeCancel = 128, swPropertyManagerOptions_PreviewButton = 256,
-        swPropertyManagerOptions_UndoButton = 2048, swPropertyManagerOptions_RedoButton = 4096,
         swPropertyManagerOptions_SupportsChainSelection = 65536,
         swPropertyManagerPageOption_OkayButton = 1, swPropertyManagerPageOption_CancelButton = 2,
         swPropertyManagerPageOptions_OkayButton = 1, swPropertyManagerPageOptions_CancelButton = 2,
@@ -32,7 +31,7 @@ namespace SolidWorks.Interop.swconst
         swPropertyManagerPageOptions_RedoButton = 4096
     }
 
-    public enum swPropertyManagerPageCloseReasons_e { swPropertyManagerPageClose_Okay = 1, swPropertyManagerPageClose_Cancel = 2 }
+    public enum swPropertyManagerPageCloseReasons_e { swPropertyManagerPageClose_Okay = 1 }
 
     public enum swPropertyManagerPageStatus_e { swPropertyManagerPage_Okay = 0, swPropertyManagerPageStatus_Okay = 0 }
 
@@ -56,20 +55,20 @@ namespace SolidWorks.Interop.swconst
 
     public enum swMessageBoxBtn_e { swMbOk = 3, swMbYesNo = 5 }
     public enum swMessageBoxIcon_e { swMbWarning = 1, swMbInformation = 2, swMbQuestion = 3, swMbStop = 4 }
-    public enum swMessageBoxResult_e { swMbHitNo = 3, swMbHitOk = 4, swMbHitYes = 6 }
+    public enum swMessageBoxResult_e { swMbHitYes = 6 }
 
-    public enum swBodyType_e { swAllBodies = -1, swSolidBody = 0, swSheetBody = 1, swWireBody = 2 }
+    public enum swBodyType_e { swAllBodies = -1, swSolidBody = 0, swSheetBody = 1 }
 
     public enum swBodyOperationType_e { SWBODYINTERSECT = 15901, SWBODYCUT = 15902, SWBODYADD = 15903 }
     public enum swBodyOperation_e { SWBODYINTERSECT = 15901, SWBODYCUT = 15902, SWBODYADD = 15903 }
 
-    /// <summary>Error codes of body operations; the add-in only prints them (and compares with 1067).</summary>
-    public enum swBodyOperationError_e { swBodyOperationNoError = 0 }
+    /// <summary>Error codes of body operations; the add-in only prints them (and compares one with 1067).</summary>
+    public enum swBodyOperationError_e { }
 
     public enum swBodyCheckStatus_e { swBodyCheckNoFaultFound = 0 }
 
     /// <summary>Fault codes of a body check; the add-in only prints them.</summary>
-    public enum swFaultEntityErrorCode_e { swFaultEntityNoError = 0 }
+    public enum swFaultEntityErrorCode_e { }
 
     public enum swSelectType_e
     {
@@ -87,8 +86,8 @@ namespace SolidWorks.Interop.swconst
 
     public enum swTopoEntity_e { swTopoVertex = 1, swTopoEdge = 2, swTopoLoop = 3, swTopoFace = 4, swTopoShell = 5 }
 
-    public enum swObjectEquality { swObjectNotSame = 0, swObjectSame = 1 }
-    public enum swObjectEquality_e { swObjectNotSame = 0, swObjectSame = 1 }
+    public enum swObjectEquality { swObjectSame = 1 }
+    public enum swObjectEquality_e { swObjectSame = 1 }
 
     public enum swTempBodySelectOptions_e { swTempBodySelectOptionNone = 0 }
 
