@@ -1,0 +1,436 @@
+/* Stand-in for the host's modeler, written from the add-in's callers, not from the host's code. It
+   makes curves, surfaces, sheets, primitive solids, sewn bodies and swept solids from the add-in's
+   data for real. Kernel operations a plain stand-in can't do for real answer plainly from their
+   inputs, as each says: booleans of overlapping bodies keep both operands' faces, imprinting
+   leaves faces whole, extending a surface gives a copy. */
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using SolidWorks.Interop.sldworks;
+
+namespace HostStandIn
+{
+    public sealed class Modeler : SolidWorks.Interop.sldworks.Modeler
+    {
+        static V Pt(object o) => V.Of(o);
+
+        public object CreateBsplineCurve(object Props, object Knots, object CtrlPtCoords)
+        {
+            int[] h = Packed.Ints(Packed.Doubles(Props));
+            int dim = h[0], order = h[1], n = h[2];
+            var c = Packed.Doubles(CtrlPtCoords);
+            return new SplineData { Dimension = dim, Order = order, ControlPointsCount = n, Knots = Packed.Doubles(Knots), Points = c }.ToCurve();
+        }
+        public object CreateLine(object RootPoint, object Direction) => new LineCurve(Pt(RootPoint), Pt(Direction));
+        public object CreateArc(object Center, object Axis, double Radius, object StartPoint, object EndPoint)
+        {
+            V c = Pt(Center), s = Pt(StartPoint), e = Pt(EndPoint);
+            var arc = new ArcCurve(c, Pt(Axis), s - c, Radius);
+            double end = arc.Param(e);
+            if (end <= 1e-9) end = 2 * Math.PI;
+            return arc.Trim(0, end);
+        }
+        public object CreatePlanarSurface2(object RootPoint, object Normal, object RefDirection)
+            => new PlaneSurf(Pt(RootPoint), Pt(Normal), RefDirection == null ? Pt(Normal).Perp : Pt(RefDirection));
+        public object CreateSphericalSurface2(object Center, object Axis, object RefDirection, double Radius)
+            => new SphereSurf(Pt(Center), Pt(Axis), Pt(RefDirection), Radius);
+        public object CreateBsplineSurface(object Props, object UKnots, object VKnots, object CtrlPtCoords)
+        {
+            int[] h = Packed.Ints(Packed.Doubles(Props));
+            double[] ku = Packed.Doubles(UKnots), kv = Packed.Doubles(VKnots), c = Packed.Doubles(CtrlPtCoords);
+            int ou = h[0], ov = h[1], nu = ku.Length - ou, nv = kv.Length - ov, dim = h[6] >= 3 ? h[6] : 3;
+            if (nu * nv * dim != c.Length) throw new ArgumentException("the control points do not match the knots");
+            var net = new V[nu * nv]; double[] w = dim == 4 ? new double[nu * nv] : null;
+            for (int f = 0; f < net.Length; f++) { net[f] = new V(c[f * dim], c[f * dim + 1], c[f * dim + 2]); if (w != null) w[f] = c[f * dim + 3]; }
+            return new BSurf(ou, ov, ku, kv, nu, nv, net, w);
+        }
+        public object CreateRevolutionSurface(object ProfileCurve, object AxisPoint, object AxisDirection, object ProfileEndPtParams)
+            => FuncSurf.Revolve((CurveBase)ProfileCurve, Pt(AxisPoint), Pt(AxisDirection));
+        public object CreateOffsetSurface(object Surface, double Distance) => FuncSurf.Offset((SurfaceBase)Surface, Distance);
+        public object CreateSheetFromSurface(object Surface, object UvRange)
+        {
+            var s = (SurfaceBase)Surface;
+            var b = Packed.Doubles(UvRange) ?? new[] { s.U0, s.U1, s.V0, s.V1 };
+            return BodyImpl.Build(1, new[] { Topo.Rect(s, b, true) });
+        }
+        public Body2 CreateSheetFromFaces(object Faces)
+        {
+            var faces = ((object[])Faces).Cast<FaceImpl>().ToList();
+            return faces.Count == 0 ? null : BodyImpl.Build(1, faces.Select(f => BodyImpl.SpecOf(f)));
+        }
+        public Body2 CreateWireBody(object Curves, int Options)
+        {
+            var b = new BodyImpl { Kind = 2 };
+            foreach (CurveBase c in (object[])Curves)
+            {
+                var e = new EdgeImpl { Body = b, C = c, A = b.VertexAt(c.P(c.Lo), 1e-9), B = b.VertexAt(c.P(c.Hi), 1e-9) };
+                b.Edges.Add(e); e.A.Edges.Add(e); if (e.B != e.A) e.B.Edges.Add(e);
+            }
+            return b;
+        }
+        public Body2 CreateBodyFromBox3(object BoxDimArray)
+        {
+            // base centre, axis, width, length, height
+            var d = Packed.Doubles(BoxDimArray);
+            V c = new V(d[0], d[1], d[2]), z = new V(d[3], d[4], d[5]).Unit, x = z.Perp, y = z.Cross(x);
+            return Topo.Box(c - x * (d[6] / 2) - y * (d[7] / 2), x * d[6], y * d[7], z * d[8]);
+        }
+        public object CreateBodyFromCyl(object CylDimArray)
+        {
+            var d = Packed.Doubles(CylDimArray);
+            return Topo.Cone(new V(d[0], d[1], d[2]), new V(d[3], d[4], d[5]), d[6], d[6], d[7]);
+        }
+        public object CreateBodyFromCone(object ConeDimArray)
+        {
+            var d = Packed.Doubles(ConeDimArray);
+            return Topo.Cone(new V(d[0], d[1], d[2]), new V(d[3], d[4], d[5]), d[6], d[7], d[8]);
+        }
+        public Body2 CreateExtrudedBody(Body2 Profile, MathVector Direction, double Depth)
+        {
+            V dir = ((MathVec)Direction).P.Unit;
+            return Topo.Sweep((BodyImpl)Profile, (f, p, t) => p + dir * t, 0, Depth);
+        }
+        public Body2 ThickenSheet(object Sheet, double Thickness, int Direction)
+        {
+            // side 1 along the faces' normals, side 2 against them, both: half each way
+            double a = Direction == 0 ? 0 : Direction == 1 ? -Thickness : -Thickness / 2, b = a + Thickness;
+            return Topo.Sweep((BodyImpl)Sheet, (f, p, t) =>
+            {
+                if (t == 0) return p;
+                var (u, v) = f.S.Closest(p, f.Uv());
+                return p + f.Normal(u, v) * t;
+            }, a, b);
+        }
+        public object CreateBodiesFromSheets2(object SheetBodies, int Options, double Tolerance, ref int Error)
+        {
+            Error = 0;
+            var faces = ((object[])SheetBodies).Cast<BodyImpl>().SelectMany(s => s.Faces).Select(f => BodyImpl.SpecOf(f)).ToList();
+            var sewn = BodyImpl.Build(1, faces, Math.Max(Tolerance, 1e-7));
+            return Topo.Components(sewn).Cast<object>().ToArray();
+        }
+        public bool ImprintingFaces(object TargetFaces, object ToolFaces, int Options, ref object TargetEdges, ref object ToolEdges, ref object TargetVertices, ref object ToolVertices)
+        {
+            // the stand-in does not imprint: the faces stay whole and no new edges are made
+            TargetEdges = new object[0]; ToolEdges = new object[0]; TargetVertices = new object[0]; ToolVertices = new object[0];
+            return true;
+        }
+        public bool DeleteFacesFromSheetBody(object Faces)
+        {
+            var gone = ((object[])Faces).Cast<FaceImpl>().ToList();
+            foreach (var b in gone.Select(f => f.Body).Distinct().ToList())
+            {
+                var kept = b.Faces.Where(f => !gone.Contains(f)).Select(f => BodyImpl.SpecOf(f)).ToList();
+                var rebuilt = BodyImpl.Build(1, kept);
+                b.Faces = rebuilt.Faces; b.Edges = rebuilt.Edges; b.Verts = rebuilt.Verts; b.Kind = 1;
+                foreach (var f in b.Faces) f.Body = b;
+                foreach (var e in b.Edges) e.Body = b;
+                foreach (var v in b.Verts) v.Body = b;
+            }
+            return true;
+        }
+        public bool ReplaceSurfaces(int NumFaces, object Faces, object Surfaces, object Senses, double Tolerance)
+        {
+            var faces = ((object[])Faces).Cast<FaceImpl>().ToArray();
+            var surfaces = ((object[])Surfaces).Cast<SurfaceBase>().ToArray();
+            var senses = Senses as int[];
+            for (int i = 0; i < NumFaces; i++)
+            {
+                var f = faces[i];
+                if (senses != null && senses[i] < 0) f.Sense = !f.Sense;
+                f.S = surfaces[i];
+                if (f.Natural && f.S is BSurf) f.UvBox = new[] { f.S.U0, f.S.U1, f.S.V0, f.S.V1 };
+                else if (!f.Natural) f.UvBox = null;
+                f.Moved();
+            }
+            return true;
+        }
+        public object Restore(object Stream) => BodyStreams.Restore(Stream);
+
+        public object CreateBrepBody3(int Type, int NumTopology, object Topology, object EdgeTolerances, object VertexTolerances, object Points,
+            object Curves, object PCurves, object PCurveSurfaces, object PCurveRanges, object Surfaces, int NumRelations,
+            object Parents, object Children, object Senses, int Options)
+        {
+            var topo = (int[])Topology; var pts = Packed.Doubles(Points);
+            var curves = ((object[])Curves).Cast<CurveBase>().ToArray(); var surfs = ((object[])Surfaces).Cast<SurfaceBase>().ToArray();
+            int[] par = (int[])Parents, chi = (int[])Children, sen = (int[])Senses;
+            // the n-th vertex, edge and face entity take the n-th point, curve and surface
+            var nth = new int[topo.Length]; var count = new Dictionary<int, int>();
+            for (int i = 0; i < topo.Length; i++) { count.TryGetValue(topo[i], out int n); nth[i] = n; count[topo[i]] = n + 1; }
+            var kids = new Dictionary<int, List<(int child, int sense)>>();
+            for (int i = 0; i < NumRelations; i++)
+            {
+                if (!kids.TryGetValue(par[i], out var l)) kids[par[i]] = l = new List<(int, int)>();
+                l.Add((chi[i], sen[i]));
+            }
+            List<(int child, int sense)> Kids(int i) => kids.TryGetValue(i, out var l) ? l : new List<(int, int)>();
+            V VertexP(int i) => new V(pts[3 * nth[i]], pts[3 * nth[i] + 1], pts[3 * nth[i] + 2]);
+            var specs = new List<FaceSpec>();
+            for (int i = 0; i < topo.Length; i++)
+            {
+                if (topo[i] != 4) continue;   // swTopoFace
+                var spec = new FaceSpec { S = surfs[nth[i]], Id = i };
+                foreach (var (loop, _) in Kids(i))
+                {
+                    var pieces = new List<Piece>();
+                    foreach (var (edge, sense) in Kids(loop))
+                    {
+                        var c = curves[nth[edge]];
+                        var ends = Kids(edge).Where(k => topo[k.child] == 1).Select(k => VertexP(k.child)).ToList();
+                        bool fwd = sense >= 0;
+                        if (ends.Count == 2)
+                        {
+                            double t0 = c.Param(ends[0]), t1 = c.Param(ends[1]);
+                            if (c.Periodic && t1 <= t0 + 1e-12) t1 += 2 * Math.PI;
+                            if (t1 < t0) { var t = t0; t0 = t1; t1 = t; fwd = !fwd; }
+                            c = c.Trim(t0, t1);
+                        }
+                        pieces.Add(new Piece { C = c, Fwd = fwd, Key = edge });
+                    }
+                    spec.Loops.Add(pieces);
+                }
+                specs.Add(spec);
+            }
+            var body = BodyImpl.Build(1, specs, 1e-8);
+            // a face's normal follows its outer loop, run anticlockwise seen from the outside
+            foreach (var f in body.Faces)
+            {
+                var uv = Tess.UvLoops(f);
+                if (uv.Count > 0) f.Sense = Tess.Signed(uv.OrderByDescending(l => Math.Abs(Tess.Signed(l))).First()) > 0;
+                f.Moved();
+            }
+            body.Kind = body.Edges.All(e => e.Co.Count == 2) ? 0 : 1;
+            return body;
+        }
+
+        /// <summary>Booleans. Bodies whose boxes do not meet are combined exactly (kept apart, unchanged or
+        /// nothing); for bodies that overlap the stand-in has no boolean kernel and keeps both operands'
+        /// faces in one body (the tool's turned inward for a cut).</summary>
+        public static object Boolean(BodyImpl target, BodyImpl[] tools, int op, out int error)
+        {
+            error = 0;
+            double[] tb = target.Box();
+            bool Meets(BodyImpl t) { var b = t.Box(); for (int i = 0; i < 3; i++) if (b[i] > tb[i + 3] + 1e-9 || b[i + 3] < tb[i] - 1e-9) return false; return true; }
+            var over = tools.Where(Meets).ToList();
+            const int Intersect = 15901, Cut = 15902, Add = 15903;
+            if (op == Intersect && over.Count < tools.Length) return new object[0];
+            if (over.Count == 0) return op == Add ? new object[] { target.Clone() }.Concat(tools.Select(t => t.Clone())).ToArray() : new object[] { target.Clone() };
+            var specs = target.Faces.Select(f => BodyImpl.SpecOf(f)).ToList();
+            foreach (var t in over)
+                foreach (var f in t.Faces) { var s = BodyImpl.SpecOf(f); if (op == Cut) s.Sense = !s.Sense; specs.Add(s); }
+            var r = BodyImpl.Build(target.Kind, specs);
+            var extra = op == Add ? tools.Except(over).Select(t => (object)t.Clone()) : new object[0];
+            return new object[] { r }.Concat(extra).ToArray();
+        }
+
+        /// <summary>Extending a surface needs a kernel; the stand-in gives the body back as a copy, not extended.</summary>
+        public static object Extend(BodyImpl b, double distance) => b.Clone();
+    }
+
+    /// <summary>Building blocks of bodies: rectangles of surfaces, boxes, cones, sweeps, trimmed sheets, intersections.</summary>
+    public static class Topo
+    {
+        /// <summary>The curve along a surface at a fixed parameter.</summary>
+        public static CurveBase Iso(SurfaceBase s, bool alongU, double at, double lo, double hi)
+        {
+            if (s is PlaneSurf p)
+                return alongU ? new LineCurve(p.P(0, at), p.X, lo, hi) : new LineCurve(p.P(at, 0), p.Y, lo, hi);
+            if (s is CylSurf c)
+                return alongU ? new ArcCurve(c.C + c.A * at, c.A, c.X, c.R, lo, hi) : new LineCurve(c.P(at, 0), c.A, lo, hi);
+            return alongU ? new FuncCurve(t => s.P(t, at), lo, hi, 3006, x => t => s.Transformed(x).P(t, at))
+                          : new FuncCurve(t => s.P(at, t), lo, hi, 3006, x => t => s.Transformed(x).P(at, t));
+        }
+
+        /// <summary>A face over the uv rectangle b of s, bounded by its four iso-curves (those of no length left out).</summary>
+        public static FaceSpec Rect(SurfaceBase s, double[] b, bool sense)
+        {
+            var pieces = new List<Piece>
+            {
+                new Piece { C = Iso(s, true, b[2], b[0], b[1]) }, new Piece { C = Iso(s, false, b[1], b[2], b[3]) },
+                new Piece { C = Iso(s, true, b[3], b[0], b[1]), Fwd = false }, new Piece { C = Iso(s, false, b[0], b[2], b[3]), Fwd = false }
+            };
+            pieces = pieces.Where(p => p.C.Length(p.C.Lo, p.C.Hi) > 1e-9).ToList();
+            var f = new FaceSpec { S = s, Sense = sense, Box = b.ToArray(), Natural = true };
+            if (pieces.Count > 0) f.Loops.Add(pieces);
+            return f;
+        }
+
+        public static FaceSpec Quad(V corner, V du, V dv)
+            => Rect(new PlaneSurf(corner, du.Cross(dv), du), new[] { 0, du.Len, 0, dv.Len }, true);
+
+        public static BodyImpl Box(V o, V x, V y, V z)
+            => BodyImpl.Build(0, new[]
+            {
+                Quad(o, y, x), Quad(o + z, x, y), Quad(o, x, z), Quad(o + y, z, x), Quad(o, z, y), Quad(o + x, y, z)
+            });
+
+        /// <summary>A cylinder (r0 == r1) or cone frustum standing on its base circle.</summary>
+        public static BodyImpl Cone(V c, V axis, double r0, double r1, double h)
+        {
+            V a = axis.Unit, x = a.Perp, y = a.Cross(x);
+            SurfaceBase side = r0 == r1 ? new CylSurf(c, a, x, r0)
+                : (SurfaceBase)new FuncSurf((u, v) => c + a * v + (x * Math.Cos(u) + y * Math.Sin(u)) * (r0 + (r1 - r0) * v / h), 0, 2 * Math.PI, 0, h, 4003, true);
+            var faces = new List<FaceSpec> { Rect(side, new[] { 0, 2 * Math.PI, 0, h }, true) };
+            foreach (var (at, r, up) in new[] { (c, r0, false), (c + a * h, r1, true) })
+            {
+                if (r < 1e-12) continue;
+                var f = new FaceSpec { S = new PlaneSurf(at, up ? a : -a, x), Sense = true };
+                f.Loops.Add(new List<Piece> { new Piece { C = new ArcCurve(at, a, x, r) } });
+                faces.Add(f);
+            }
+            return BodyImpl.Build(0, faces);
+        }
+
+        /// <summary>A solid swept from a sheet: the faces moved to offset a and to offset b, joined by ruled walls along the open edges.</summary>
+        public static BodyImpl Sweep(BodyImpl sheet, Func<FaceImpl, V, double, V> move, double a, double b)
+        {
+            CurveBase Moved(FaceImpl f, CurveBase c, double t)
+                => t == 0 ? c : new FuncCurve(s => move(f, c.P(s), t), c.Lo, c.Hi, 3006);
+            var specs = new List<FaceSpec>();
+            foreach (var f in sheet.Faces)
+                foreach (var (t, sense) in new[] { (a, !f.Sense), (b, f.Sense) })
+                {
+                    SurfaceBase s = t == 0 ? f.S : new FuncSurf((u, v) => move(f, f.S.P(u, v), t), f.S.U0, f.S.U1, f.S.V0, f.S.V1, 4008, f.S.PeriodicU);
+                    specs.Add(new FaceSpec
+                    {
+                        S = s, Sense = sense, Box = f.UvBox, Natural = f.Natural, Tag = t == b ? f.Tag : null,
+                        Loops = f.Loops.Select(l => l.Co.Select(c => new Piece { C = Moved(f, c.Edge.C, t), Fwd = c.Sense }).ToList()).ToList()
+                    });
+                }
+            foreach (var e in sheet.OpenEdges)
+            {
+                var f = e.Co[0].Loop.Face;
+                CurveBase lo = Moved(f, e.C, a), hi = Moved(f, e.C, b);
+                var wall = FuncSurf.Ruled(lo, hi);
+                var loop = new List<Piece> { new Piece { C = lo } };
+                V l1 = lo.P(lo.Hi), h1 = hi.P(hi.Hi), l0 = lo.P(lo.Lo), h0 = hi.P(hi.Lo);
+                if ((h1 - l1).Len > 1e-12) loop.Add(new Piece { C = new LineCurve(l1, h1 - l1, 0, (h1 - l1).Len) });
+                loop.Add(new Piece { C = hi, Fwd = false });
+                if ((h0 - l0).Len > 1e-12) loop.Add(new Piece { C = new LineCurve(l0, h0 - l0, 0, (h0 - l0).Len), Fwd = false });
+                specs.Add(new FaceSpec { S = wall, Sense = e.Co[0].Sense, Box = new[] { lo.Lo, lo.Hi, 0, 1.0 }, Natural = true, Loops = { loop } });
+            }
+            return BodyImpl.Build(0, specs, 1e-7);
+        }
+
+        /// <summary>A sheet on s bounded by the given curves, chained end to end into loops.</summary>
+        public static BodyImpl TrimmedSheet(SurfaceBase s, List<CurveBase> curves)
+        {
+            var left = curves.ToList(); var loops = new List<List<Piece>>();
+            while (left.Count > 0)
+            {
+                var loop = new List<Piece> { new Piece { C = left[0] } }; left.RemoveAt(0);
+                while (left.Count > 0 && (loop[0].Start - loop[loop.Count - 1].End).Len > 1e-6)
+                {
+                    V end = loop[loop.Count - 1].End;
+                    int i = Enumerable.Range(0, left.Count).OrderBy(k => Math.Min((left[k].P(left[k].Lo) - end).Len, (left[k].P(left[k].Hi) - end).Len)).First();
+                    var c = left[i]; left.RemoveAt(i);
+                    loop.Add(new Piece { C = c, Fwd = (c.P(c.Lo) - end).Len <= (c.P(c.Hi) - end).Len });
+                }
+                loops.Add(loop);
+            }
+            var spec = new FaceSpec { S = s, Sense = true, Loops = loops };
+            var body = BodyImpl.Build(1, new[] { spec }, 1e-6);
+            foreach (var f in body.Faces) f.UvBox = Tess.UvBounds(f);
+            return body;
+        }
+
+        /// <summary>The connected pieces of a body, each a body of its own (solid when closed).</summary>
+        public static List<BodyImpl> Components(BodyImpl b)
+        {
+            var group = b.Faces.ToDictionary(f => f, f => f);
+            FaceImpl Root(FaceImpl f) { while (group[f] != f) f = group[f] = group[group[f]]; return f; }
+            foreach (var e in b.Edges) { var fs = e.Faces.ToList(); for (int i = 1; i < fs.Count; i++) group[Root(fs[i])] = Root(fs[0]); }
+            var parts = b.Faces.GroupBy(Root).ToList();
+            if (parts.Count == 1) { b.Kind = b.Edges.All(e => e.Co.Count == 2) ? 0 : 1; return new List<BodyImpl> { b }; }
+            return parts.Select(g =>
+            {
+                var p = BodyImpl.Build(1, g.Select(f => BodyImpl.SpecOf(f)));
+                p.Kind = p.Edges.All(e => e.Co.Count == 2) ? 0 : 1;
+                return p;
+            }).ToList();
+        }
+
+        /// <summary>Where two surfaces meet: the zero set of b's signed distance to a over b's domain, traced on a grid and refined onto both.</summary>
+        public static List<CurveBase> Intersect(SurfaceBase a, SurfaceBase b)
+        {
+            if (a is PlaneSurf pa && b is PlaneSurf pb)
+            {
+                V d = pa.N.Cross(pb.N);
+                if (d.Len < 1e-12) return new List<CurveBase>();
+                // the point on both planes nearest a's origin
+                V n1 = pa.N, n2 = pb.N; double d1 = n1.Dot(pa.O), d2 = n2.Dot(pb.O);
+                V p = (n2 * d1 - n1 * d2).Cross(d) / d.Dot(d);
+                return new List<CurveBase> { new LineCurve(p, d) };
+            }
+            if (b is PlaneSurf && !(a is PlaneSurf)) { var t = a; a = b; b = t; }
+            int n = 48;
+            double Dist(double u, double v) { V p = b.P(u, v); var (su, sv) = a.Closest(p); return (p - a.P(su, sv)).Dot(a.Normal(su, sv)); }
+            var grid = new double[n + 1, n + 1];
+            double U(int i) => b.U0 + (b.U1 - b.U0) * i / n;
+            double W(int j) => b.V0 + (b.V1 - b.V0) * j / n;
+            for (int i = 0; i <= n; i++) for (int j = 0; j <= n; j++) grid[i, j] = Dist(U(i), W(j));
+            // crossing points on grid lines, joined cell by cell
+            var segs = new List<(V, V)>();
+            for (int i = 0; i < n; i++) for (int j = 0; j < n; j++)
+            {
+                var hits = new List<V>();
+                void Edge(int i0, int j0, int i1, int j1)
+                {
+                    double g0 = grid[i0, j0], g1 = grid[i1, j1];
+                    if ((g0 < 0) == (g1 < 0)) return;
+                    double s = g0 / (g0 - g1);
+                    hits.Add(b.P(U(i0) + (U(i1) - U(i0)) * s, W(j0) + (W(j1) - W(j0)) * s));
+                }
+                Edge(i, j, i + 1, j); Edge(i + 1, j, i + 1, j + 1); Edge(i + 1, j + 1, i, j + 1); Edge(i, j + 1, i, j);
+                if (hits.Count >= 2) segs.Add((hits[0], hits[1]));
+                if (hits.Count == 4) segs.Add((hits[2], hits[3]));
+            }
+            var result = new List<CurveBase>();
+            while (segs.Count > 0)
+            {
+                var chain = new List<V> { segs[0].Item1, segs[0].Item2 }; segs.RemoveAt(0);
+                for (bool grown = true; grown;)
+                {
+                    grown = false;
+                    for (int k = 0; k < segs.Count; k++)
+                    {
+                        var (p, q) = segs[k];
+                        if ((p - chain[chain.Count - 1]).Len < 1e-12) chain.Add(q);
+                        else if ((q - chain[chain.Count - 1]).Len < 1e-12) chain.Add(p);
+                        else if ((p - chain[0]).Len < 1e-12) chain.Insert(0, q);
+                        else if ((q - chain[0]).Len < 1e-12) chain.Insert(0, p);
+                        else continue;
+                        segs.RemoveAt(k); grown = true; break;
+                    }
+                }
+                var pts = chain.Where((p, i) => i == 0 || (p - chain[i - 1]).Len > 1e-9).ToList();
+                if (pts.Count < 2) continue;
+                var (knots, ctrl) = Nurbs.Interpolate(pts);
+                result.Add(new BCurve(Math.Min(4, pts.Count), knots, ctrl, null));
+            }
+            return result;
+        }
+    }
+
+    /// <summary>Bodies saved to and restored from a stream: the stream holds a handle to the saved copy, valid in this process.</summary>
+    public static class BodyStreams
+    {
+        static readonly List<BodyImpl> saved = new List<BodyImpl>();
+        public static void Save(BodyImpl b, object stream)
+        {
+            int id; lock (saved) { saved.Add(b.Clone()); id = saved.Count - 1; }
+            var bytes = BitConverter.GetBytes(id);
+            if (stream is System.Runtime.InteropServices.ComTypes.IStream s) s.Write(bytes, bytes.Length, IntPtr.Zero);
+            else if (stream is System.IO.Stream st) st.Write(bytes, 0, bytes.Length);
+            else throw new ArgumentException("not a stream");
+        }
+        public static object Restore(object stream)
+        {
+            var bytes = new byte[4];
+            if (stream is System.Runtime.InteropServices.ComTypes.IStream s) s.Read(bytes, 4, IntPtr.Zero);
+            else if (stream is System.IO.Stream st) st.Read(bytes, 0, 4);
+            else return null;
+            int id = BitConverter.ToInt32(bytes, 0);
+            lock (saved) { return id >= 0 && id < saved.Count ? saved[id].Clone() : null; }
+        }
+    }
+}
