@@ -128,9 +128,10 @@ namespace HostStandIn
         }
 
         /// <summary>Interpolating cubic through the points (chord-length parameters): knots and control points.</summary>
-        public static (double[] knots, V[] ctrl) Interpolate(IList<V> pts, double[] at = null)
+        public static (double[] knots, V[] ctrl) Interpolate(IList<V> pts, double[] at = null, V? d0 = null, V? d1 = null)
         {
             int n = pts.Count;
+            if ((d0 != null || d1 != null) && n + (d0 != null ? 1 : 0) + (d1 != null ? 1 : 0) >= 4) return WithEnds(pts, d0, d1);
             if (n < 4)
             {
                 // a polyline of order n (n >= 2): degree n-1 through its ends
@@ -156,6 +157,34 @@ namespace HostStandIn
             }
             var ctrl = Solve(A, pts.ToArray());
             return (k, ctrl);
+        }
+
+        /// <summary>A cubic through the points whose end derivatives (over parameters 0..1) are given.</summary>
+        static (double[], V[]) WithEnds(IList<V> pts, V? d0, V? d1)
+        {
+            int n = pts.Count, m = n + (d0 != null ? 1 : 0) + (d1 != null ? 1 : 0);
+            var t = new double[n];
+            for (int i = 1; i < n; i++) t[i] = t[i - 1] + Math.Max((pts[i] - pts[i - 1]).Len, 1e-12);
+            for (int i = 0; i < n; i++) t[i] /= t[n - 1];
+            var k = new double[m + 4];
+            for (int i = 0; i < 4; i++) { k[i] = 0; k[m + i] = 1; }
+            for (int j = 1; j <= m - 4; j++)
+            {
+                double x = j * (n - 1.0) / (m - 3); int a = Math.Min((int)x, n - 2);
+                k[3 + j] = t[a] + (t[a + 1] - t[a]) * (x - a);
+            }
+            var A = new double[m, m]; var b = new V[m]; int row = 0;
+            A[row, 0] = 1; b[row++] = pts[0];
+            if (d0 != null) { double f = 3 / k[4]; A[row, 0] = -f; A[row, 1] = f; b[row++] = d0.Value; }
+            for (int i = 1; i < n - 1; i++)
+            {
+                int s = Span(k, 4, m, t[i]); var N = Basis(k, 4, s, t[i]);
+                for (int j = 0; j < 4; j++) A[row, s - 3 + j] = N[j];
+                b[row++] = pts[i];
+            }
+            if (d1 != null) { double f = 3 / (1 - k[m - 1]); A[row, m - 2] = -f; A[row, m - 1] = f; b[row++] = d1.Value; }
+            A[row, m - 1] = 1; b[row] = pts[n - 1];
+            return (k, Solve(A, b));
         }
 
         static V[] Solve(double[,] A, V[] b)
