@@ -185,7 +185,7 @@ namespace AdvancedSurfaceTools
 
             // cells where the faces bend tighter than the cells' height are left out
             List<Vec2> tightFailed = new List<Vec2>();
-            // FrameAt gives the bend radius under each cell. Cells whose height exceeds it are
+            // The frames give the bend radius under each cell. Cells whose height exceeds it are
             // removed, and their centres are collected for gap markers.
             int tightBends = layout.LeaveTightBendsOut(frames.Get, out double tightRadius, tightFailed);
             if (tightBends > 0)
