@@ -34,7 +34,7 @@ namespace AdvancedSurfaceTools
             double mod = ((current.Rotation % 360) + 360) % 360;
             bool clean = Math.Abs(Math.IEEERemainder(mod, 90)) < 1e-6;
             if (OutlineMask.IsRectangle(outline) && outline.Period <= 0
-                && (current.Layout == PatternLayout.Cartesian || current.Layout == PatternLayout.HexGrid) && (clean || rotate))
+                && (current.Layout == PatternLayout.SquareGrid || current.Layout == PatternLayout.HexGrid) && (clean || rotate))
             {
                 double baseAngle = clean ? mod : 0;
                 var angles = new List<double> { baseAngle };
@@ -69,7 +69,7 @@ namespace AdvancedSurfaceTools
         {
             // The shape is measured from a composition with offset 0,0. It does not use the fit's
             // compose, so ScoreOnly is not set for it.
-            var first = PatternComposer.Compose(s, Pattern2D.Generate(s, 0, 0)).FirstOrDefault();
+            var first = PatternComposer.Compose(s, Pattern2D.Generate(s, 0, 0), null).FirstOrDefault();
             var pts = first?.Pieces.SelectMany(pc => pc.Points).ToList();
             if (pts == null || pts.Count == 0) return (0, 0);
             return (pts.Max(p => Math.Abs(p.X - first.Center.X)), pts.Max(p => Math.Abs(p.Y - first.Center.Y)));
