@@ -80,5 +80,25 @@ namespace AdvancedSurfaceTools {
                     }
             return m.Finish();
         }
+
+        /// <summary>
+        /// As FromTriangles, with the vertex normals given beside each triangle list (three values
+        /// a vertex); a list without normals of its length keeps the computed ones.
+        /// </summary>
+        public static PreviewMesh FromTriangles(IEnumerable<double[]> triangleLists, IEnumerable<double[]> normalLists) {
+            var tris = new List<double[]>(triangleLists);
+            var norms = normalLists == null ? new List<double[]>() : new List<double[]>(normalLists);
+            PreviewMesh m = FromTriangles(tris);
+            int at = 0;
+            for (int k = 0; k < tris.Count; k++) {
+                if (tris[k] == null) continue;
+                int used = tris[k].Length / 9 * 9;
+                double[] n = k < norms.Count ? norms[k] : null;
+                if (n != null && n.Length >= used)
+                    for (int i = 0; i < used; i++) m.Normals[at + i] = (float)n[i];
+                at += used;
+            }
+            return m;
+        }
     }
 }
