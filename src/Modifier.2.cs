@@ -210,7 +210,7 @@ namespace AdvancedSurfaceTools
             // Both a successful compile and a failure are cached; only a new Formula value resets
             // them.
             if (_compiled != null || _error != null) return _compiled;
-            try { _compiled = GeoExpression.Compile(_formula, "x", "y", "L"); }
+            try { _compiled = GeoExpression.Compile(_formula, new[] { "x", "y", "L" }); }
             catch (FormatException fe) { _error = fe.Message; }
             return _compiled;
         }
@@ -222,7 +222,7 @@ namespace AdvancedSurfaceTools
             // evaluation.
             if (expr == null) return 0;
             // L is 0 on open surfaces, as the formula help states.
-            double v = expr.Eval(p.X, p.Y, outline?.Period ?? 0);
+            double v = expr.Eval(new[] { p.X, p.Y, outline?.Period ?? 0 });
             return double.IsNaN(v) ? 0 : v;
         }
     }
@@ -291,7 +291,7 @@ namespace AdvancedSurfaceTools
             // Errors add nothing: a bad formula gives 0 mm everywhere.
             if (expr == null) return 0;
             // Argument order must match Variables: x, y, c, L.
-            double v = expr.Eval(p.X, p.Y, CellSize, outline?.Period ?? 0);
+            double v = expr.Eval(new[] { p.X, p.Y, CellSize, outline?.Period ?? 0 });
             return double.IsNaN(v) ? 0 : v;
         }
     }
@@ -320,166 +320,5 @@ namespace AdvancedSurfaceTools
         public virtual void SetHandle(int i, Vec2 p) { }
 
         public override string ToString() => (Enabled ? "■" : "□") + " " + Name;
-    }
-
-    public class KeepOutRectangle : KeepOutZone
-    {
-        [Category("2 Geometry"), DisplayName("Corner 1 X (mm)")] public double X1 { get; set; }
-        [Category("2 Geometry"), DisplayName("Corner 1 Y (mm)")] public double Y1 { get; set; }
-        [Category("2 Geometry"), DisplayName("Corner 2 X (mm)")] public double X2 { get; set; }
-        [Category("2 Geometry"), DisplayName("Corner 2 Y (mm)")] public double Y2 { get; set; }
-
-        public override bool Contains(Vec2 p, double margin)
-        {
-            double dx = Math.Max(Math.Max(Math.Min(X1, X2) - p.X, 0), p.X - Math.Max(X1, X2));
-            double dy = Math.Max(Math.Max(Math.Min(Y1, Y2) - p.Y, 0), p.Y - Math.Max(Y1, Y2));
-            // Distance from the point to the rectangle, zero inside; the point counts when that is
-            // within the margin.
-            return Math.Sqrt(dx * dx + dy * dy) <= margin;
-        }
-
-        public override double SignedDistance(Vec2 p)
-        {
-            double cx = (X1 + X2) / 2, cy = (Y1 + Y2) / 2;
-            double hx = Math.Abs(X2 - X1) / 2, hy = Math.Abs(Y2 - Y1) / 2;
-            double dx = Math.Abs(p.X - cx) - hx, dy = Math.Abs(p.Y - cy) - hy;
-            // Box signed distance: the outside part is the length of the positive overshoots, the
-            // inside part the largest (least negative) one, e.g. 2 mm in from the nearest edge
-            // gives −2.
-            return Math.Sqrt(Math.Max(dx, 0) * Math.Max(dx, 0) + Math.Max(dy, 0) * Math.Max(dy, 0)) + Math.Min(Math.Max(dx, dy), 0);
-        }
-
-        public override Vec2[] Polygon(int segments) => new[]
-        {
-            new Vec2(Math.Min(X1, X2), Math.Min(Y1, Y2)), new Vec2(Math.Max(X1, X2), Math.Min(Y1, Y2)),
-            new Vec2(Math.Max(X1, X2), Math.Max(Y1, Y2)), new Vec2(Math.Min(X1, X2), Math.Max(Y1, Y2)),
-        };
-
-        public override int HandleCount => 2;
-        public override Vec2 GetHandle(int i) => i == 0 ? new Vec2(X1, Y1) : new Vec2(X2, Y2);
-        public override void SetHandle(int i, Vec2 p)
-        {
-            if (i == 0) { X1 = PointAttractor.Round(p.X); Y1 = PointAttractor.Round(p.Y); }
-            else { X2 = PointAttractor.Round(p.X); Y2 = PointAttractor.Round(p.Y); }
-        }
-    }
-
-    public class KeepOutCircle : KeepOutZone
-    {
-        [Category("2 Geometry"), DisplayName("Centre X (mm)")] public double X { get; set; }
-        [Category("2 Geometry"), DisplayName("Centre Y (mm)")] public double Y { get; set; }
-        [Category("2 Geometry"), DisplayName("Radius (mm)")] public double Radius { get; set; } = 10;
-
-        public override bool Contains(Vec2 p, double margin) => (p - new Vec2(X, Y)).Length <= Radius + margin;
-
-        public override double SignedDistance(Vec2 p) => (p - new Vec2(X, Y)).Length - Radius;
-
-        /// <summary>
-        /// At least 8 segments so a very coarse request still looks round.
-        /// </summary>
-        public override Vec2[] Polygon(int segments) =>
-            Enumerable.Range(0, Math.Max(8, segments)).Select(k =>
-                new Vec2(X, Y) + new Vec2(Math.Cos(2 * Math.PI * k / Math.Max(8, segments)),
-                                          Math.Sin(2 * Math.PI * k / Math.Max(8, segments))) * Radius).ToArray();
-
-        public override int HandleCount => 2;
-        public override Vec2 GetHandle(int i) => i == 0 ? new Vec2(X, Y) : new Vec2(X + Radius, Y);
-        public override void SetHandle(int i, Vec2 p)
-        {
-            if (i == 0) { X = PointAttractor.Round(p.X); Y = PointAttractor.Round(p.Y); }
-            else Radius = PointAttractor.Round(Math.Max(0.1, (p - new Vec2(X, Y)).Length));
-        }
-    }
-
-    /// <summary>Modifier commands that work through a file dialog.</summary>
-    internal static class ModifierUi
-    {
-        /// <summary>
-        /// Export the clip as a 'paint so the effect goes here' image, with a guide layer
-        /// saved next to it.
-        /// </summary>
-        public static void ExportPaintMap(FaceOutline outline, MappingMode mode, System.Collections.Generic.IEnumerable<Vec2[]> overlay, Action<string> status)
-        {
-            if (outline == null || outline.IsEmpty)
-            {
-                if (status != null) status("Pick faces first: the paint map needs their outline.");
-                return;
-            }
-            var dialog = new SaveFileDialog
-            {
-                Filter = "PNG image (*.png)|*.png",
-                FileName = "paint_uv.png",
-                Title = "Export paint map (paint image; the guide layer is saved next to it)",
-            };
-            using (dialog)
-            {
-                if (dialog.ShowDialog() != DialogResult.OK) return;
-                try
-                {
-                    var layout = new UvLayout { Outline = outline, Mode = mode };
-                    // The canvas is built from the outline itself rather than from any existing
-                    // image.
-                    var frame = UvMap.Frame(layout, 0.1, 2); // our own canvas: crisp mm strokes
-                    var paths = UvMap.ExportPaint(dialog.FileName, layout, frame, overlay, 0);
-                    if (status != null) status($"Paint map {frame.WidthPx} × {frame.HeightPx} px at {frame.MmPerPx:0.###} mm/px: "
-                        + string.Join(", ", paths.Select(System.IO.Path.GetFileName)) + ". Paint bright where it should act, then + Modifier → Image….");
-                }
-                catch (Exception e)
-                {
-                    if (status != null) status("The paint map could not be exported: " + e.Message);
-                }
-            }
-        }
-
-        /// <summary>+Modifier → 'Image…':
-        /// pick an image, store a copy, place it by its embedded frame — or covering the clip.</summary>
-        public static ImageField ImageFromFile(FaceOutline outline, Vec2 viewCentre, Action<string> status)
-        {
-            var dialog = new OpenFileDialog
-            {
-                Filter = "Images (*.png;*.jpg;*.jpeg;*.bmp;*.tif;*.tiff)|*.png;*.jpg;*.jpeg;*.bmp;*.tif;*.tiff|All files|*.*",
-                Title = "Image for the modifier (bright = full influence)",
-            };
-            using (dialog)
-            {
-                if (dialog.ShowDialog() != DialogResult.OK) return null;
-                try
-                {
-                    // Images are imported as PNG bytes capped at 4096 px, so the stored copy no
-                    // longer depends on the source file.
-                    var field = new ImageField { ImagePng = HeightField.Import(dialog.FileName, 4096), ImageName = System.IO.Path.GetFileName(dialog.FileName) };
-                    // A frame embedded by a paint-map export wins over fitting to the faces.
-                    var frame = UvMap.FindFrame(dialog.FileName);
-                    if (frame != null)
-                    {
-                        field.Place(frame);
-                        if (status != null) status($"'{field.ImageName}' placed by its UV map frame.");
-                    }
-                    else if (outline != null && !outline.IsEmpty)
-                    {
-                        double w = outline.Max.X - outline.Min.X, h = outline.Max.Y - outline.Min.Y;
-                        var f = HeightField.FromPng(field.ImagePng, 0, false);
-                        // Width is chosen so the image covers the whole clip in both directions:
-                        // the wider of the clip width and the clip height scaled by the aspect.
-                        field.Width = Math.Round(Math.Max(w, h * f.Width / Math.Max(1, f.Height)), 2); // covers the clip
-                        field.X = Math.Round((outline.Min.X + outline.Max.X) / 2, 2);
-                        field.Y = Math.Round((outline.Min.Y + outline.Max.Y) / 2, 2);
-                    }
-                    else
-                    {
-                        // With no faces picked, the image is centred in the view at its default
-                        // width.
-                        field.X = viewCentre.X;
-                        field.Y = viewCentre.Y;
-                    }
-                    return field;
-                }
-                catch (Exception e)
-                {
-                    MessageBox.Show("The image could not be read: " + e.Message, "Image modifier", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                    return null;
-                }
-            }
-        }
     }
 }

@@ -111,7 +111,7 @@ namespace AdvancedSurfaceTools
 					if(count < picked.Count)
 						throw new InvalidOperationException("Could not select the edges and faces for the feature (" + count + " of " + picked.Count + ").");
 					Feature created = ((IFeatureManager)((IModelDoc2)model).FeatureManager).InsertMacroFeature3(
-						BaseName, ProgIdName, null, new[]{SettingsParam}, new[]{(int)swMacroFeatureParamType_e.swMacroFeatureParamTypeInteger},
+						BaseName, ProgIdName, null, new[]{SettingsParam}, new[]{0},
 						new[]{s.ToXml()}, null, null, new[]{body}, AddIn.FeatureIcons(Icon), 0);
 					if(created == null)
 						throw new InvalidOperationException(_lastError ?? "SOLIDWORKS did not create the Retract Surface feature (is the add-in registered? run Register-AddIn.cmd as administrator).");
@@ -263,7 +263,7 @@ namespace AdvancedSurfaceTools
 				return area > 0 && area <= faceArea * (1 + 5e-4);
 			}
 			// Each run between corners becomes one curve through its points.
-			Curve[] Curves(List<Vec3> closed) { return GeoBuilder.CurveThrough(modeler, closed.SelectMany(p => new[]{p.X, p.Y, p.Z}).ToArray()); }
+			Curve Curves(List<Vec3> closed) { return GeoBuilder.CurveThrough(modeler, closed.SelectMany(p => new[]{p.X, p.Y, p.Z}).ToArray()); }
 			foreach(bool flip in new[]{false, true})
 			{
 				// Reversing the loop lets the trimmed region be taken on the other side of the
@@ -388,7 +388,7 @@ namespace AdvancedSurfaceTools
 		{
 			// Every exception is caught inside RegenerateGuarded, so a failed rebuild returns
 			// Fail's message string instead of a body.
-			return FeatureChecks.Callback<object>("Regenerate", true, () => RegenerateGuarded(app, modelDoc, feature), null);
+			return FeatureChecks.Callback("Regenerate", true, () => RegenerateGuarded(app, modelDoc, feature), null);
 		}
 
 		private object RegenerateGuarded(object app, object modelDoc, object feature)
@@ -444,7 +444,7 @@ namespace AdvancedSurfaceTools
 
 		public object Edit(object app, object modelDoc, object feature)
 		{
-			return FeatureChecks.Callback<object>("Edit", false, () => EditGuarded(app, modelDoc, feature), app);
+			return FeatureChecks.Callback("Edit", false, () => EditGuarded(app, modelDoc, feature), app);
 		}
 
 		private object EditGuarded(object app, object modelDoc, object feature)
