@@ -41,7 +41,11 @@ namespace AdvancedSurfaceTools
                         for (int y = y0; y <= y1; y++)
                         {
                             var piece = Clip(new List<Vec2>(q), x, y);
-                            if (piece.Count < 3) continue;
+                            double cut = 0;
+                            for (int i = 0; i < piece.Count; i++)
+                                cut += piece[i].X * piece[(i + 1) % piece.Count].Y - piece[i].Y * piece[(i + 1) % piece.Count].X;
+                            // A square the triangle only touches leaves no piece.
+                            if (piece.Count < 3 || Math.Abs(cut) < 1e-9) continue;
                             var mesh = ((x + y) & 1) == 0 ? light : dark;
                             // Each piece's corner back on the triangle by its barycentric weights.
                             var ids = new List<int>();
@@ -76,7 +80,7 @@ namespace AdvancedSurfaceTools
                 Vec2 a = poly[i], b = poly[(i + 1) % poly.Count];
                 double da = inside(a), db = inside(b);
                 if (da >= 0) kept.Add(a);
-                if ((da >= 0) != (db >= 0)) kept.Add(a + (b - a) * (da / (da - db)));
+                if ((da > 0 && db < 0) || (da < 0 && db > 0)) kept.Add(a + (b - a) * (da / (da - db)));
             }
             return kept;
         }
