@@ -34,7 +34,7 @@ namespace AdvancedSurfaceTools
         private AllowedArea(PathsD area) { _area = area; }
 
         public static AllowedArea Build(FaceOutline outline, double margin,
-            IEnumerable<Vec2[]> keepOuts)
+            IEnumerable<Vec2[]> keepOuts, int periods = 2)
         {
             PathsD Paths(IEnumerable<Vec2[]> loops) =>
                 new PathsD(loops.Where(u => u != null && u.Length >= 2)
@@ -71,9 +71,9 @@ namespace AdvancedSurfaceTools
                     PathsD clipped = Clipper.Intersect(area, reach, FillRule.NonZero, Decimals);
                     var repeats = new PathsD();
                     var runs = new List<Vec2[]>();
-                    // Five copies, from two periods left to two right; a curve reaching further
-                    // than two periods sees no area there.
-                    for (int k = -2; k <= 2; k++)             // the neighbouring reaches, too
+                    // Copies from the given number of periods left to as many right (five for
+                    // two); a curve reaching further sees no area there.
+                    for (int k = -periods; k <= periods; k++)             // the neighbouring reaches, too
                     {
                         repeats.AddRange(Shifted(clipped, k * L));
                         // The material runs are repeated the same way so the margin also reaches

@@ -76,6 +76,8 @@ namespace AdvancedSurfaceTools
     Round,
     [ShownAs("Flow (side to side)")]
     Flow,
+    [ShownAs("Surrounding surface")]
+    Surrounding,
   }
 
   public enum ArcSide
@@ -265,6 +267,8 @@ namespace AdvancedSurfaceTools
     Convex,
     Concave,
     Smooth,
+    ContinueUp,
+    Corner,
   }
 
   /// <summary>
