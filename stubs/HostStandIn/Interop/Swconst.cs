@@ -84,6 +84,8 @@ namespace SolidWorks.Interop.swconst
 
     public enum swConstrainedStatus_e { swOverConstrained = 4, swNoSolution = 5, swInvalidSolution = 6 }
 
+    public enum swCurveTypes_e { INTERSECTION_TYPE = 3004, SPCURVE_TYPE = 3006 }
+
     public enum swTopoEntity_e { swTopoVertex = 1, swTopoEdge = 2, swTopoLoop = 3, swTopoFace = 4, swTopoShell = 5 }
 
     public enum swObjectEquality { swObjectSame = 1 }
