@@ -241,8 +241,11 @@ namespace AdvancedSurfaceTools
         public static double Height(Vec2 m, DisplaceSettings s, HeightField field, FaceOutline outline = null)
         {
             double z = 0;
+            // The push and twist modifiers bend where the image is read, as the canvas draws it.
+            var position = PositionFor(s, outline);
+            var d = position != null ? position.ToDesign(m) : m;
             // Shift first, THEN rotate about the shifted origin.
-            var shifted = new Vec2(m.X - s.OffsetX, m.Y - s.OffsetY);
+            var shifted = new Vec2(d.X - s.OffsetX, d.Y - s.OffsetY);
             // Swapping the order would rotate the offset too, moving the image along a rotated
             // axis.
             var r = shifted.Rotated(-s.Rotation * Math.PI / 180.0);
