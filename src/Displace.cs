@@ -70,13 +70,6 @@ namespace AdvancedSurfaceTools {
       return best;
     }
 
-    // The distance from p to the nearest segment, uncapped (infinity with no segments).
-    public double Clearance(Vec2 p) {
-      double best = double.PositiveInfinity;
-      foreach (var s in _segs) best = Math.Min(best, SegDist(p, s.A, s.B));
-      return best;
-    }
-
     private static double SegDist(Vec2 p, Vec2 a, Vec2 b) {
       Vec2 ab = b - a;
       // Projection of p onto the line as a fraction of ab, clamped to 0..1 so the nearest point
