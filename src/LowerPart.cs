@@ -1,6 +1,6 @@
 /*
  * The lower part of a task pane: the list of items and, under it when an item is picked, the editor
- * of that item. The SizeBar above it drags its height; the height is kept per tool for the session.
+ * of that item. The SizeBar above it drags the list's height, which is kept per tool for the session.
  */
 using System;
 using System.Collections.Generic;
@@ -11,7 +11,8 @@ namespace AdvancedSurfaceTools
 {
     internal sealed class LowerPart : Panel
     {
-        static readonly Dictionary<string, int> Heights = new Dictionary<string, int>();
+        // The list's height per tool, kept for the session.
+        static readonly Dictionary<string, int> ListHeights = new Dictionary<string, int>();
         readonly string _key;
         readonly Control _editor;
 
@@ -21,22 +22,32 @@ namespace AdvancedSurfaceTools
             _editor = editor;
             Dock = DockStyle.Bottom;
             BackColor = SystemColors.Window;
-            int height;
-            Height = Heights.TryGetValue(key, out height) ? height : list.Height + editor.Height;
+            if (!ListHeights.ContainsKey(key)) ListHeights[key] = list.Height;
             list.Dock = DockStyle.Fill;
             editor.Dock = DockStyle.Bottom;
             Controls.Add(list);
             Controls.Add(editor);
+            Fit();
         }
 
-        /// <summary>Shows or hides the editor; the list takes the space it leaves.</summary>
-        public void ShowEditor(bool show) { _editor.Visible = show; }
+        // The list's height, and the editor's under it while it shows.
+        void Fit() { Height = ListHeights[_key] + (_editor.Visible ? _editor.Height : 0); }
 
-        /// <summary>Sets the height within the pane, leaving the canvas some room, and keeps it.</summary>
+        /// <summary>Shows or hides the editor under the list.</summary>
+        public void ShowEditor(bool show)
+        {
+            _editor.Visible = show;
+            Fit();
+        }
+
+        /// <summary>Sets the whole height within the pane, leaving the canvas some room; the list
+        /// takes the change.</summary>
         internal void SetHeight(int height)
         {
             int most = Parent == null ? height : Math.Max(60, Parent.ClientSize.Height - 160);
-            Height = Heights[_key] = Math.Max(60, Math.Min(most, height));
+            int editor = _editor.Visible ? _editor.Height : 0;
+            ListHeights[_key] = Math.Max(40, Math.Min(most, height) - editor);
+            Fit();
         }
     }
 
