@@ -96,7 +96,7 @@ namespace AdvancedSurfaceTools
             {
                 double ts = Clock.Elapsed.TotalSeconds;
                 // Once per run of fills: the shape is found for a face list and kept for it.
-                if (!ReferenceEquals(_shapeFor, spans)) { _shapeFound = FillShape.Find(spans, FillSolver.ShapeVertices); _shapeFor = spans; }
+                if (!ReferenceEquals(_shapeFor, spans)) { _shapeFound = FillShape.Find(spans, AfsSolver.ShapeVertices); _shapeFor = spans; }
                 // The cache is keyed by the identity of the span list, not its contents; a new
                 // list holding the same spans searches again, and a failed search caches null.
                 var found = _shapeFound;
@@ -453,7 +453,7 @@ namespace AdvancedSurfaceTools
                 // With every point fixed there is nothing to solve.
                 if (unknown == 0) return full;
 
-                double[,] w = Gram(full.Knots, n);
+                double[][,] w = Gram(full.Knots, n);
                 // More passes are run for Ev or kinks, for the round shape, for flow, and for G2
                 // spans carrying curvature. When surfaces are carried in, Ev needs one pass fewer.
                 int pass = t.lay.Ev.Count > 0 || t.lay.Kinks.Count > 0 ? (carried != null ? Math.Max(1, EvPasses - 1) : EvPasses) : 1;
