@@ -62,13 +62,10 @@ namespace AdvancedSurfaceTools {
             return this;
         }
 
-        // normalLists, where given, holds the vertex normals of each list (nine numbers a
-        // triangle, as the triangles); a list without them keeps the flat normals.
         public static PreviewMesh FromTriangles(
-                    IEnumerable<double[]> triangleLists, IList<double[]> normalLists = null) {
+                    IEnumerable<double[]> triangleLists) {
             PreviewMesh m = new PreviewMesh();
-            var lists = new List<double[]>(triangleLists);
-            foreach (double[] tris in lists)
+            foreach (double[] tris in triangleLists)
                 if (tris != null)
                     for (int i = 0; i + 8 < tris.Length; i += 9) {
                         // Every triangle gets three vertices of its own, so the normals are flat
@@ -81,17 +78,7 @@ namespace AdvancedSurfaceTools {
                                                tris[i + 8]));
                         m.Triangle(a, b, c);
                     }
-            m.Finish();
-            int at = 0;
-            for (int k = 0; k < lists.Count; k++) {
-                if (lists[k] == null) continue;
-                int used = lists[k].Length / 9 * 9;
-                double[] normals = normalLists != null && k < normalLists.Count ? normalLists[k] : null;
-                if (normals != null && normals.Length >= used)
-                    for (int i = 0; i < used; i++) m.Normals[at + i] = (float)normals[i];
-                at += used;
-            }
-            return m;
+            return m.Finish();
         }
 
         /// <summary>
