@@ -154,7 +154,7 @@ namespace AdvancedSurfaceTools
             else build.Trace.Add("several faces came no nearer than one face");
         }
 
-        private static AfsNetResult Net(IList<AfsSpan> spans, AfsOptions o, List<AfsConstraint> constraints, AfsShapeFrom shape, int onlyN, double boost) =>
+        private static AfsNetResult Net(IList<AfsSpan> spans, AfsOptions o, IList<AfsConstraint> constraints, AfsShapeFrom shape, int onlyN, double boost) =>
             AfsNet.Solve(spans, o, constraints.Count > 0 ? constraints : null, shape != AfsShapeFrom.Round, onlyN, boost);
 
         // The same options below the judge's level.

@@ -119,7 +119,7 @@ namespace AdvancedSurfaceTools
                     // A reversed run is walked back to front, with each piece's own direction
                     // flipped.
                     ordered.AddRange(order[i].rev ? chain.Pieces
-                        .Select(p => (p.piece, !p.forward)).Reverse() : chain.Pieces);
+                        .Select(p => (p.Piece, !p.Rev)).Reverse() : chain.Pieces);
                     var nxt = order[(i + 1) % order.Count];
                     var nextChain = chains[nxt.idx];
                     var end = order[i].rev ? chain.Points[0] : chain.Points[^1];
