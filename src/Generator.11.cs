@@ -161,7 +161,7 @@ namespace AdvancedSurfaceTools
                 }
                 double sign = 0;
                 // Kept as a factory, so each trim attempt below gets a freshly built surface.
-                exact = () => (Surface)face.CreatePlanarOffsetSurface2(((Surface)face.GetSurface()).IsPlane() ? shift : sign);
+                exact = () => (Surface)modeler.CreateOffsetSurface(((Surface)face.GetSurface()).Copy() as Surface, ((Surface)face.GetSurface()).IsPlane() ? shift : sign);
             }
 
             // Otherwise the patch is fitted through a grid of face points, pushed out by the shift,
