@@ -65,7 +65,7 @@ namespace HostStandIn
 
         public int MultiSelect2(object Objects, bool AppendFlag, SelectData Data)
         {
-            if (!AppendFlag) doc.Selection.Items.Clear();
+            if (!AppendFlag) doc.ClearSelection2(true);
             int n = 0;
             foreach (var o in Objects as object[] ?? new[] { Objects })
                 if (doc.Select(o, true, Data)) n++;
@@ -120,7 +120,7 @@ namespace HostStandIn
                     if ((Options & 2) != 0) doc.Features.Remove(sub); else sub.Owner = null;
                 if (doc.Sm.Active == f) doc.Sm.Active = null;
             }
-            doc.Selection.Items.Clear();
+            doc.ClearSelection2(true);
             if (features.Count > 0) doc.Rebuild();
             return true;
         }

@@ -276,7 +276,7 @@ namespace HostStandIn
     public sealed class AttributeDefinition : AttributeDef
     {
         public readonly string Name; public readonly List<string> Params = new List<string>(); bool registered;
-        public AttributeDefinition(string name) { Name = name; }
+        public AttributeDefinition(App app, string name) { Name = name; }
         public bool AddParameter(string NameIn, int Type, double DefaultValue, int Options) { if (registered || Params.Contains(NameIn)) return false; Params.Add(NameIn); return true; }
         public bool Register() { registered = true; return true; }
         public SolidWorks.Interop.sldworks.Attribute CreateInstance5(object OwnerDoc, object OwnerObj, string NameIn, int Options, int ConfigurationOption)

@@ -104,8 +104,8 @@ namespace HostStandIn
         public object CreateBodiesFromSheets2(object SheetBodies, int Options, double Tolerance, ref int Error)
         {
             Error = 0;
-            var faces = ((object[])SheetBodies).Cast<BodyImpl>().SelectMany(s => s.Faces).Select(f => BodyImpl.SpecOf(f)).ToList();
-            var sewn = BodyImpl.Build(1, faces, Math.Max(Tolerance, 1e-7));
+            var faces = ((object[])SheetBodies).Select(PartDocument.Unwrap).Cast<BodyImpl>().SelectMany(s => s.Faces).Select(f => BodyImpl.SpecOf(f)).ToList();
+            var sewn = Topo.Sew(faces, Math.Max(Tolerance, 1e-7));
             return Topo.Components(sewn).Cast<object>().ToArray();
         }
         public bool ImprintingFaces(object TargetFaces, object ToolFaces, int Options, ref object TargetEdges, ref object ToolEdges, ref object TargetVertices, ref object ToolVertices)
@@ -202,24 +202,55 @@ namespace HostStandIn
             return body;
         }
 
-        /// <summary>Booleans. Bodies whose boxes do not meet are combined exactly (kept apart, unchanged or
-        /// nothing); for bodies that overlap the stand-in has no boolean kernel and keeps both operands'
-        /// faces in one body (the tool's turned inward for a cut).</summary>
+        /// <summary>Booleans. Where one body lies wholly inside or wholly outside the other the result is exact
+        /// (kept, dropped, kept apart, or a void); for bodies that cross each other the stand-in has no boolean
+        /// kernel and keeps both operands' faces in one body (the tool's turned inward for a cut).</summary>
         public static object Boolean(BodyImpl target, BodyImpl[] tools, int op, out int error)
         {
             error = 0;
-            double[] tb = target.Box();
-            bool Meets(BodyImpl t) { var b = t.Box(); for (int i = 0; i < 3; i++) if (b[i] > tb[i + 3] + 1e-9 || b[i + 3] < tb[i] - 1e-9) return false; return true; }
-            var over = tools.Where(Meets).ToList();
             const int Intersect = 15901, Cut = 15902, Add = 15903;
-            if (op == Intersect && over.Count < tools.Length) return new object[0];
-            if (over.Count == 0) return op == Add ? new object[] { target.Clone() }.Concat(tools.Select(t => t.Clone())).ToArray() : new object[] { target.Clone() };
+            var result = new List<BodyImpl> { target.Clone() };
+            foreach (var tool in tools)
+            {
+                var next = new List<BodyImpl>();
+                bool toolUsed = false;
+                foreach (var t in result)
+                {
+                    // where each lies against the other: +1 inside (or on), -1 outside, 0 both
+                    int tIn = tool.Kind == 0 ? Topo.Within(t, tool) : 0, toolIn = t.Kind == 0 ? Topo.Within(tool, t) : 0;
+                    if (!Topo.BoxesMeet(t, tool)) tIn = toolIn = -1;
+                    if (op == Intersect)
+                    {
+                        if (tIn == 1) next.Add(t);
+                        else if (toolIn == 1) { next.Add(tool.Clone()); }
+                        else if (tIn == -1 && toolIn == -1) { }
+                        else next.Add(Plain(t, tool, false));
+                    }
+                    else if (op == Cut)
+                    {
+                        if (tIn == 1) { }
+                        else if (tIn == -1 && toolIn == -1) next.Add(t);
+                        else next.Add(Plain(t, tool, true));
+                    }
+                    else if (op == Add)
+                    {
+                        if (toolIn == 1) next.Add(t);
+                        else if (tIn == 1) { if (!toolUsed) next.Add(tool.Clone()); toolUsed = true; }
+                        else if (tIn == -1 && toolIn == -1) { next.Add(t); if (!toolUsed) next.Add(tool.Clone()); toolUsed = true; }
+                        else { next.Add(Plain(t, tool, false)); toolUsed = true; }
+                    }
+                    else next.Add(t);
+                }
+                result = next;
+            }
+            return result.Cast<object>().ToArray();
+        }
+
+        static BodyImpl Plain(BodyImpl target, BodyImpl tool, bool reverseTool)
+        {
             var specs = target.Faces.Select(f => BodyImpl.SpecOf(f)).ToList();
-            foreach (var t in over)
-                foreach (var f in t.Faces) { var s = BodyImpl.SpecOf(f); if (op == Cut) s.Sense = !s.Sense; specs.Add(s); }
-            var r = BodyImpl.Build(target.Kind, specs);
-            var extra = op == Add ? tools.Except(over).Select(t => (object)t.Clone()) : new object[0];
-            return new object[] { r }.Concat(extra).ToArray();
+            foreach (var f in tool.Faces) { var s = BodyImpl.SpecOf(f); if (reverseTool) s.Sense = !s.Sense; specs.Add(s); }
+            return BodyImpl.Build(target.Kind, specs);
         }
 
         /// <summary>Extending a surface needs a kernel; the stand-in gives the body back as a copy, not extended.</summary>
@@ -331,6 +362,97 @@ namespace HostStandIn
             var body = BodyImpl.Build(1, new[] { spec }, 1e-6);
             foreach (var f in body.Faces) f.UvBox = Tess.UvBounds(f);
             return body;
+        }
+
+        public static bool BoxesMeet(BodyImpl a, BodyImpl b)
+        {
+            double[] p = a.Box(), q = b.Box();
+            for (int i = 0; i < 3; i++) if (q[i] > p[i + 3] + 1e-9 || q[i + 3] < p[i] - 1e-9) return false;
+            return true;
+        }
+
+        /// <summary>Where body a lies against the solid s: +1 wholly inside (or on its boundary), -1 wholly outside, 0 both.</summary>
+        public static int Within(BodyImpl a, BodyImpl s)
+        {
+            var tris = new List<(V, V, V)>(); double size = 0;
+            foreach (var f in s.Faces) { var m = f.Mesh(); for (int i = 0; i < m.T.Count; i += 3) tris.Add((m.P[m.T[i]], m.P[m.T[i + 1]], m.P[m.T[i + 2]])); }
+            var box = s.Box(); size = new V(box[3] - box[0], box[4] - box[1], box[5] - box[2]).Len;
+            double tol = Math.Max(1e-6, size * 1e-3);
+            var pts = a.Faces.SelectMany(f => f.Mesh().P).Concat(a.Edges.Select(e => e.Mid)).Concat(a.Verts.Select(v => v.P)).ToList();
+            bool sawIn = false, sawOut = false;
+            V dir = new V(0.5773, 0.5774, 0.5775).Unit;
+            foreach (var p in pts)
+            {
+                if (p.X < box[0] - tol || p.X > box[3] + tol || p.Y < box[1] - tol || p.Y > box[4] + tol || p.Z < box[2] - tol || p.Z > box[5] + tol) { sawOut = true; continue; }
+                if (tris.Any(t => Dist(p, t) <= tol)) continue;      // on the boundary
+                int hits = tris.Count(t => Ray(p, dir, t));
+                if (hits % 2 == 1) sawIn = true; else sawOut = true;
+                if (sawIn && sawOut) return 0;
+            }
+            return sawOut ? -1 : 1;
+        }
+        static bool Ray(V o, V d, (V a, V b, V c) t)
+        {
+            V e1 = t.b - t.a, e2 = t.c - t.a, h = d.Cross(e2); double det = e1.Dot(h);
+            if (Math.Abs(det) < 1e-30) return false;
+            V s = o - t.a; double u = s.Dot(h) / det; if (u < 0 || u > 1) return false;
+            V q = s.Cross(e1); double v = d.Dot(q) / det; if (v < 0 || u + v > 1) return false;
+            return e2.Dot(q) / det > 0;
+        }
+        static double Dist(V p, (V a, V b, V c) t)
+        {
+            // the distance from p to the triangle: to its plane when p projects inside, else to its sides
+            V n = (t.b - t.a).Cross(t.c - t.a); double nl = n.Len;
+            if (nl < 1e-30) return double.MaxValue;
+            n = n / nl; double h = (p - t.a).Dot(n); V q = p - n * h;
+            bool inside = (t.b - t.a).Cross(q - t.a).Dot(n) >= 0 && (t.c - t.b).Cross(q - t.b).Dot(n) >= 0 && (t.a - t.c).Cross(q - t.c).Dot(n) >= 0;
+            if (inside) return Math.Abs(h);
+            double Seg(V a, V b) { V ab = b - a; double k = Math.Max(0, Math.Min(1, (p - a).Dot(ab) / Math.Max(ab.Dot(ab), 1e-300))); return (a + ab * k - p).Len; }
+            return Math.Min(Seg(t.a, t.b), Math.Min(Seg(t.b, t.c), Seg(t.c, t.a)));
+        }
+
+        /// <summary>Sews faces along their open edges: an open edge that other open edges' vertices lie on is
+        /// split there, so edges meet end to end and are shared.</summary>
+        public static BodyImpl Sew(List<FaceSpec> specs, double tol)
+        {
+            var b = BodyImpl.Build(1, specs, tol);
+            for (int round = 0; round < 3; round++)
+            {
+                var open = b.OpenEdges.ToList();
+                var verts = open.SelectMany(e => new[] { e.A, e.B }).Distinct().ToList();
+                var cuts = new Dictionary<EdgeImpl, List<double>>();
+                foreach (var e in open)
+                {
+                    var pts = e.C.Samples(e.C.Lo, e.C.Hi, tol, 4).Select(e.C.P).ToList();
+                    double x0 = pts.Min(p => p.X) - tol, x1 = pts.Max(p => p.X) + tol, y0 = pts.Min(p => p.Y) - tol, y1 = pts.Max(p => p.Y) + tol, z0 = pts.Min(p => p.Z) - tol, z1 = pts.Max(p => p.Z) + tol;
+                    foreach (var v in verts)
+                    {
+                        if (v == e.A || v == e.B || v.P.X < x0 || v.P.X > x1 || v.P.Y < y0 || v.P.Y > y1 || v.P.Z < z0 || v.P.Z > z1) continue;
+                        double t = e.C.Param(v.P), eps = (e.C.Hi - e.C.Lo) * 1e-6;
+                        if (t <= e.C.Lo + eps || t >= e.C.Hi - eps || (e.C.P(t) - v.P).Len > tol) continue;
+                        if (!cuts.TryGetValue(e, out var l)) cuts[e] = l = new List<double>();
+                        l.Add(t);
+                    }
+                }
+                if (cuts.Count == 0) break;
+                var next = b.Faces.Select(f => BodyImpl.SpecOf(f)).ToList();
+                for (int i = 0; i < b.Faces.Count; i++)
+                    for (int k = 0; k < b.Faces[i].Loops.Count; k++)
+                    {
+                        var loop = new List<Piece>();
+                        foreach (var c in b.Faces[i].Loops[k].Co)
+                        {
+                            if (!cuts.TryGetValue(c.Edge, out var ts)) { loop.Add(new Piece { C = c.Edge.C, Fwd = c.Sense, Tag = c.Edge.Tag }); continue; }
+                            var at = new[] { c.Edge.C.Lo }.Concat(ts.OrderBy(t => t)).Concat(new[] { c.Edge.C.Hi }).ToList();
+                            var parts = Enumerable.Range(0, at.Count - 1).Where(j => at[j + 1] > at[j]).Select(j => new Piece { C = c.Edge.C.Trim(at[j], at[j + 1]), Fwd = c.Sense, Tag = c.Edge.Tag }).ToList();
+                            if (!c.Sense) parts.Reverse();
+                            loop.AddRange(parts);
+                        }
+                        next[i].Loops[k] = loop;
+                    }
+                b = BodyImpl.Build(1, next, tol);
+            }
+            return b;
         }
 
         /// <summary>The connected pieces of a body, each a body of its own (solid when closed).</summary>

@@ -14,8 +14,9 @@ namespace HostStandIn
 {
     public sealed partial class PartDocument : ModelDoc2, PartDoc
     {
-        /// <summary>The part last made or activated; the document of bodies that belong to none.</summary>
-        public static PartDocument Current;
+        /// <summary>The active part (else the last made): the document of bodies that belong to none.</summary>
+        public static PartDocument Current => last?.App?.ActiveDoc as PartDocument ?? last;
+        static PartDocument last;
         public App App { get; }
         public string Title, PathName = "";
         public readonly List<FeatureImpl> Features = new List<FeatureImpl>();
@@ -31,7 +32,7 @@ namespace HostStandIn
 
         public PartDocument(App app, string title)
         {
-            App = app; Title = title; Current = this;
+            App = app; Title = title; last = this;
             Selection = new SelectionMgrImpl(this); Ext = new ExtensionImpl(this); Fm = new FeatureManagerImpl(this); Sm = new SketchManagerImpl(this);
             Features.Add(new PlaneFeature(this, "Front Plane", new V(), new V(1, 0, 0), new V(0, 1, 0)));
             Features.Add(new PlaneFeature(this, "Top Plane", new V(), new V(1, 0, 0), new V(0, 0, -1)));
@@ -66,7 +67,7 @@ namespace HostStandIn
                 if (RolledBack(f)) break;
                 if (!f.Suppressed) f.Build(bodies);
             }
-            Selection.Items.RemoveAll(i => Gone(i.Obj));
+            if (Selection.Items.RemoveAll(i => Gone(i.Obj)) > 0) Deselected();
         }
         bool Gone(object o) => o is FaceImpl f ? !Bodies.Contains(f.Body) : o is EdgeImpl e ? !Bodies.Contains(e.Body)
             : o is BodyImpl b ? b.Doc == this && !Bodies.Contains(b) && !Temp.Contains(b) : o is FeatureImpl ft && !Features.Contains(ft);
@@ -109,13 +110,17 @@ namespace HostStandIn
         {
             o = Unwrap(o);
             if (o == null) return false;
-            if (!append) Selection.Items.Clear();
+            if (!append) ClearSelection2(true);
             int mark = data?.Mark ?? 0;
+            // an open page hears of the pick first and may refuse it or give it its box's mark
+            if (App != null && !App.Submit(o, SelectionMgrImpl.TypeOf(o), ref mark)) return false;
             var had = Selection.Items.FirstOrDefault(i => i.Obj == o);
-            if (had != null) { had.Mark = mark; return true; }
-            Selection.Items.Add(new SelectionMgrImpl.Item { Obj = o, Mark = mark });
+            if (had != null) had.Mark = mark;
+            else Selection.Items.Add(new SelectionMgrImpl.Item { Obj = o, Mark = mark });
+            App?.SelectionChanged();
             return true;
         }
+        public void Deselected() => App?.SelectionChanged();
         public void ShowTemp(BodyImpl b, bool on) { Temp.Remove(b); if (on) Temp.Add(b); View.Redraw(); }
 
         // ---- undo ----
@@ -157,7 +162,7 @@ namespace HostStandIn
         public object MaterialPropertyValues => new[] { 0.79, 0.82, 0.93, 1, 1, 0.5, 0.31, 0, 0 };
         public string GetTitle() => Title;
         public string GetPathName() => PathName;
-        public void ClearSelection2(bool All) => Selection.Items.Clear();
+        public void ClearSelection2(bool All) { Selection.Items.Clear(); Deselected(); }
         public void GraphicsRedraw2() => View.Redraw();
         public object FirstFeature() => Features.FirstOrDefault(f => f.Owner == null);
         public object FeatureByName(string Name) => Features.FirstOrDefault(f => f.Name == Name);
@@ -275,6 +280,7 @@ namespace HostStandIn
             var idx = (IndexArray as int[] ?? new[] { Convert.ToInt32(IndexArray) }).ToList();
             var gone = With(Mark).Where((x, i) => idx.Contains(i + 1)).ToList();
             Items.RemoveAll(gone.Contains);
+            doc.Deselected();
             return gone.Count;
         }
         public SelectData CreateSelectData() => new SelectDataImpl();
