@@ -1,0 +1,180 @@
+/* The start: does what the host program does to start the add-in, on the host stand-in. It opens
+   the part file named on the command line, connects the add-in and shows one window: the command
+   group's items as buttons (a click calls the named callback, the enable callback greys it), the
+   part's faces, edges and sketches to select (right-click: the add-in's popup items), and the
+   feature tree with each feature's bodies. Pages and task panes open as their own windows;
+   closing the window disconnects the add-in. */
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using System.Windows.Forms;
+using HostStandIn;
+using SolidWorks.Interop.sldworks;
+
+namespace Host
+{
+    static class Program
+    {
+        [STAThread]
+        static void Main(string[] args)
+        {
+            var app = new App { ShowWindows = true };
+            // the host's answer codes: 3 No, 4 OK, 6 Yes; buttons 5 Yes/No; icons 1 warning, 3 question, 4 stop
+            app.Answer = (text, icon, buttons) => MessageBox.Show(text, "Host",
+                buttons == 5 ? MessageBoxButtons.YesNo : MessageBoxButtons.OK,
+                icon == 4 ? MessageBoxIcon.Error : icon == 1 ? MessageBoxIcon.Warning
+                    : icon == 3 ? MessageBoxIcon.Question : MessageBoxIcon.Information) switch
+            {
+                DialogResult.Yes => 6,
+                DialogResult.No => 3,
+                _ => 4
+            };
+            if (args.Length > 0) app.Open(args[0]);
+            var addin = new AdvancedSurfaceTools.AddIn();
+            addin.ConnectToSW(app, 1);
+            var window = new HostWindow(app);
+            window.FormClosed += (s, e) => { app.Page?.Cancel(); addin.DisconnectFromSW(); };
+            Application.Run(window);
+        }
+    }
+
+    class HostWindow : Form
+    {
+        readonly App _app;
+        readonly Dictionary<Button, CmdItem> _buttons = new Dictionary<Button, CmdItem>();
+        readonly ListBox _entities = new ListBox { Dock = DockStyle.Fill, IntegralHeight = false };
+        readonly TreeView _tree = new TreeView { Dock = DockStyle.Right, Width = 380 };
+        readonly List<object> _shown = new List<object>();
+        string _signature;
+
+        public HostWindow(App app)
+        {
+            _app = app;
+            Text = "Host stand-in";
+            Size = new Size(1100, 700);
+            var commands = new FlowLayoutPanel { Dock = DockStyle.Left, Width = 200, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true };
+            var tips = new ToolTip();
+            foreach (var item in app.Commands.Groups.SelectMany(g => g.Items).Where(i => i.MenuTBOption != 0))
+            {
+                var button = new Button { Text = item.Name, Width = 180 };
+                tips.SetToolTip(button, item.Hint);
+                button.Click += (s, e) => Run(() => app.Call(item.Callback));
+                commands.Controls.Add(button);
+                _buttons[button] = item;
+            }
+            _entities.SelectedIndexChanged += (s, e) => { if (_entities.SelectedIndex >= 0) Run(() => Select(_shown[_entities.SelectedIndex])); };
+            _entities.ContextMenuStrip = new ContextMenuStrip();
+            _entities.ContextMenuStrip.Opening += (s, e) => e.Cancel = Popup(_entities.ContextMenuStrip) == 0;
+            Controls.Add(_entities);
+            Controls.Add(_tree);
+            Controls.Add(commands);
+            var timer = new Timer { Interval = 1000 };
+            timer.Tick += (s, e) => Tick();
+            timer.Start();
+            Tick();
+        }
+
+        void Run(Action action)
+        {
+            try { action(); }
+            catch (Exception e) { MessageBox.Show(e.ToString(), "Host: the add-in failed"); }
+            Tick();
+        }
+
+        // the add-in's callbacks answer 1 enabled, 0 disabled, 4 hidden
+        int State(string callback)
+        {
+            try { return Convert.ToInt32(_app.Call(callback)); }
+            catch (Exception) { return 0; }
+        }
+
+        void Tick()
+        {
+            foreach (var pair in _buttons) pair.Key.Enabled = State(pair.Value.Enable) == 1;
+            var doc = _app.ActiveDoc as ModelDoc2;
+            var features = Features(doc).ToList();
+            string signature = doc?.GetTitle() + "|" + string.Join("|", features.Select(f => f.Name + ":" + f.GetFaceCount()));
+            if (signature == _signature) return;
+            _signature = signature;
+            Text = "Host stand-in: " + (doc?.GetTitle() ?? "no part");
+            ShowEntities(doc, features);
+            ShowTree(features);
+        }
+
+        static IEnumerable<Feature> Features(ModelDoc2 doc)
+        {
+            for (var f = doc?.FirstFeature() as Feature; f != null; f = f.GetNextFeature() as Feature) yield return f;
+        }
+
+        static object[] All(object o) => o as object[] ?? new object[0];
+
+        void ShowEntities(ModelDoc2 doc, List<Feature> features)
+        {
+            _shown.Clear();
+            _entities.Items.Clear();
+            void Add(object entity, string text) { _shown.Add(entity); _entities.Items.Add(text); }
+            var bodies = All((doc as PartDoc)?.GetBodies2(-1, false)).Cast<Body2>().ToList();
+            foreach (var (body, b) in bodies.Select((x, i) => (x, i + 1)))
+            {
+                foreach (var (face, i) in All(body.GetFaces()).Cast<Face2>().Select((x, i) => (x, i + 1)))
+                    Add(face, $"body {b} face {i}: area {face.GetArea():G4}");
+                foreach (var (edge, i) in All(body.GetEdges()).Select((x, i) => (x, i + 1)))
+                    Add(edge, $"body {b} edge {i}");
+            }
+            foreach (var f in features)
+                if (f.GetSpecificFeature2() is Sketch sketch)
+                {
+                    Add(f, "sketch " + f.Name);
+                    foreach (var (segment, i) in All(sketch.GetSketchSegments()).Cast<SketchSegment>().Select((x, i) => (x, i + 1)))
+                        Add(segment, $"  {f.Name} segment {i}: length {segment.GetLength():G4}");
+                }
+        }
+
+        void ShowTree(List<Feature> features)
+        {
+            _tree.BeginUpdate();
+            _tree.Nodes.Clear();
+            foreach (var f in features)
+            {
+                var node = _tree.Nodes.Add(f.Name + " (" + f.GetTypeName2() + ")");
+                var faces = All(f.GetFaces()).Cast<Face2>().ToList();
+                var bodies = new List<Body2>();
+                foreach (var face in faces)
+                    if (!bodies.Any(b => _app.IsSame(b, face.GetBody()) == 1)) bodies.Add(face.GetBody());
+                foreach (var body in bodies)
+                {
+                    var mine = faces.Where(x => _app.IsSame(x.GetBody(), body) == 1).ToList();
+                    var box = (double[])body.GetBodyBox();
+                    node.Nodes.Add($"{body.Name}: {mine.Count} faces, area {mine.Sum(x => x.GetArea()):G4}, box " +
+                        string.Join(" ", box.Select(v => v.ToString("G4"))));
+                }
+            }
+            _tree.ExpandAll();
+            _tree.EndUpdate();
+        }
+
+        /// <summary>A user's pick: into the page's focused selection box, or else into the selection.</summary>
+        void Select(object entity)
+        {
+            var page = _app.Page;
+            if (page?.FocusedBox != null) { page.Pick(page.FocusedBox.Id, entity); return; }
+            var doc = (ModelDoc2)_app.ActiveDoc;
+            doc.Extension.MultiSelect2(new[] { entity }, false, ((SelectionMgr)doc.SelectionManager).CreateSelectData());
+        }
+
+        // the popup items registered for the picked entity's kind: sketch segments 10
+        int Popup(ContextMenuStrip menu)
+        {
+            menu.Items.Clear();
+            int type = _entities.SelectedIndex >= 0 && _shown[_entities.SelectedIndex] is SketchSegment ? 10 : -1;
+            foreach (var p in _app.PopupItems.Where(p => p.SelectType == type))
+            {
+                int state = State(p.Update);
+                if (state == 4) continue;
+                menu.Items.Add(p.Item, null, (s, e) => Run(() => _app.Call(p.Callback))).Enabled = state == 1;
+            }
+            return menu.Items.Count;
+        }
+    }
+}
