@@ -222,7 +222,7 @@ namespace HostStandIn
             var data = ((SelectionMgr)Doc.SelectionManager).CreateSelectData();
             data.Mark = FocusedBox.Mark;
             _picking = FocusedBox;
-            try { return ((Entity)entity).Select4(true, data); }
+            try { return Doc.Extension.MultiSelect2(new[] { entity }, true, data) > 0; }
             finally { _picking = null; }
         }
 
