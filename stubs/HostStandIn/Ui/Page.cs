@@ -244,9 +244,9 @@ namespace HostStandIn
         {
             Page = page; Id = id; Caption = caption; Options = options;
             // options: 1 with a tick, 2 ticked, 4 visible, 8 expanded
-            View = new GroupBox { Text = caption, AutoSize = true, Width = 300 };
+            View = new GroupBox { Text = caption, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, MinimumSize = new Size(300, 0) };
             Visible = (options & 4) != 0;
-            _panel = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoSize = true };
+            _panel = new FlowLayoutPanel { Location = new Point(6, 18), FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoSize = true };
             View.Controls.Add(_panel);
             Expanded = (options & 8) != 0;
             if ((options & 1) == 0) return;
