@@ -30,6 +30,9 @@ namespace AdvancedSurfaceTools.Tests
                     Assert.Equal("Version 9.1.0 of VelleRel Suite is available. Download it now?", app.Messages.Single());
                     UpdateCheck.Offer(app);   // once a session
                     Assert.Single(app.Messages);
+                    // the help dialog's update row
+                    DialogTests.InDialog(() => app.Call("OpenHelp"),
+                        form => Assert.Contains(DialogTests.All(form), c => c.Text == "Version 9.1.0 is available."));
                     lock (server.Asked) Assert.Contains("0.0.0", server.Asked);
                     Assert.True(server.Counted >= 1);
                 }

@@ -1,0 +1,93 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.ExceptionServices;
+using System.Windows.Forms;
+using HostStandIn;
+using Xunit;
+
+namespace AdvancedSurfaceTools.Tests
+{
+    /// <summary>Jobs 19 and 20: the licence and help dialogs, opened by their commands.</summary>
+    public class DialogTests
+    {
+        /// <summary>Runs the command that opens a modal dialog; once the dialog shows, hands it to
+        /// <paramref name="inside"/> and closes it.</summary>
+        internal static void InDialog(Action open, Action<Form> inside)
+        {
+            Exception failed = null;
+            bool seen = false;
+            EventHandler idle = null;
+            idle = (s, e) =>
+            {
+                var form = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible);
+                if (form == null) return;
+                Application.Idle -= idle;
+                seen = true;
+                try { inside(form); } catch (Exception x) { failed = x; }
+                form.Close();
+            };
+            Application.Idle += idle;
+            try { open(); } finally { Application.Idle -= idle; }
+            Assert.True(seen, "no dialog opened");
+            if (failed != null) ExceptionDispatchInfo.Capture(failed).Throw();
+        }
+
+        internal static IEnumerable<Control> All(Control c) =>
+            c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
+
+        static App Connected()
+        {
+            var app = new App();
+            Assert.True(new AddIn().ConnectToSW(app, 5));
+            return app;
+        }
+
+        [Fact]
+        public void HelpShowsVersionLicenceLinksAndLogFolder()
+        {
+            var app = Connected();
+            InDialog(() => app.Call("OpenHelp"), form =>
+            {
+                var texts = All(form).Select(c => c.Text).ToList();
+                Assert.Contains("VelleRel Suite " + SupportLinks.Version, texts);
+                Assert.Contains("by vellerel · " + LicenseService.Describe(), texts);
+                Assert.Equal(new[] { "Documentation", "Video tutorials", "Email support…", "Open log folder", "Close" },
+                    All(form).OfType<Button>().Select(b => b.Text));
+                Assert.Contains(texts, t => t.Contains(Path.Combine(AppPaths.Local, "log.txt")));
+            });
+            Assert.Empty(app.Messages);
+        }
+
+        [Fact]
+        public void LicenceDialogShowsEveryModuleAndRefusesAKeyItCannotCheck()
+        {
+            var app = Connected();
+            bool counts = UpdateCheck.SendCounts;
+            try
+            {
+                InDialog(() => app.Call("OpenLicence"), form =>
+                {
+                    var texts = All(form).Select(c => c.Text).ToList();
+                    Assert.Contains(LicenseService.Describe(), texts);
+                    foreach (var module in LicenseCatalog.Modules)
+                        Assert.Contains(texts, t => t.StartsWith(LicenseCatalog.ModuleName(module) + "\n"));
+                    Assert.Contains("Render Export", texts);
+
+                    All(form).OfType<TextBox>().Single().Text = "TEST-KEY-0000";
+                    All(form).OfType<Button>().Single(b => b.Text == "Activate").PerformClick();
+                    Assert.Contains(All(form), c => c.Text.StartsWith("The key could not be checked (No connection to Gumroad.)"));
+
+                    var box = All(form).OfType<CheckBox>().Single();
+                    box.Checked = !counts;
+                    Assert.Equal(!counts, UpdateCheck.SendCounts);
+                });
+                Assert.Empty(LicenseService.Data.Keys);
+                Assert.True(LicenseService.Enforced);
+                Assert.Empty(app.Messages);
+            }
+            finally { UpdateCheck.SendCounts = counts; }
+        }
+    }
+}
