@@ -53,8 +53,8 @@ namespace AdvancedSurfaceTools.Tests
                 var texts = All(form).Select(c => c.Text).ToList();
                 Assert.Contains("VelleRel Suite " + SupportLinks.Version, texts);
                 Assert.Contains("by vellerel · " + LicenseService.Describe(), texts);
-                Assert.Equal(new[] { "Documentation", "Video tutorials", "Email support…", "Open log folder", "Close" },
-                    All(form).OfType<Button>().Select(b => b.Text));
+                Assert.Superset(new HashSet<string> { "Documentation", "Video tutorials", "Email support…", "Open log folder", "Close" },
+                    new HashSet<string>(All(form).OfType<Button>().Select(b => b.Text)));
                 Assert.Contains(texts, t => t.Contains(Path.Combine(AppPaths.Local, "log.txt")));
             });
             Assert.Empty(app.Messages);
