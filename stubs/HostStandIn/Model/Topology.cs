@@ -321,7 +321,8 @@ namespace HostStandIn
         public object GetEndVertex() => B;
         public object GetTwoAdjacentFaces2()
         {
-            var f = Faces.ToList();
+            // a seam (both co-edges on one face) gives that face twice, as the host does
+            var f = Co.Select(c => c.Loop.Face).ToList();
             return new object[] { f.ElementAtOrDefault(0), f.ElementAtOrDefault(1) };
         }
         public object GetCoEdges() => Co.Cast<object>().ToArray();
