@@ -1,22 +1,41 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using HostStandIn;
+using SolidWorks.Interop.sldworks;
 using Xunit;
 
 namespace AdvancedSurfaceTools.Tests
 {
-    /// <summary>Jobs 8-11 (Split Body, Retract Surface, Unwrap, Surface Wrap) and their rebuilds.</summary>
+    /// <summary>Jobs 8-11 (Split Body, Retract Surface, Unwrap, Surface Wrap), their rebuilds, and the rules under them.</summary>
     public class ToolJobTests
     {
-        static (App app, PartDocument doc) Part(string file)
+        /// <summary>The stand-in app with a part open (a file of stubs/parts, or the part text given) and the add-in connected.</summary>
+        static (App app, PartDocument doc) Part(string file, string text = null)
         {
             var dir = AppDomain.CurrentDomain.BaseDirectory;
             while (!Directory.Exists(Path.Combine(dir, "stubs", "parts"))) dir = Path.GetDirectoryName(dir);
+            file = text == null ? Path.Combine(dir, "stubs", "parts", file) : Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".part");
+            if (text != null) File.WriteAllText(file, "units mm\n" + text);
             var app = new App();
-            var doc = app.Open(Path.Combine(dir, "stubs", "parts", file));
+            var doc = app.Open(file);
+            if (text != null) File.Delete(file);
             Assert.True(new AddIn().ConnectToSW(app, 1));
             return (app, doc);
+        }
+
+        static FaceImpl Largest(BodyImpl body) => body.Faces.OrderBy(f => f.GetArea()).Last();
+        static double Area(BodyImpl body) => body.Faces.Sum(f => f.GetArea());
+        static FeatureImpl Made(PartDocument doc, string name) => doc.Features.Single(f => f.Name.StartsWith(name));
+
+        /// <summary>Opens a tool's page as its command does behind the gate, picks into its boxes (id, entity) and presses OK.</summary>
+        static void Ok(App app, Action open, params (int box, object entity)[] picks)
+        {
+            open();
+            foreach (var (box, entity) in picks) Assert.True(app.Page.Pick(box, entity));
+            app.Page.Ok();
+            Assert.Empty(app.Messages);
         }
 
         [Fact]
@@ -26,14 +45,9 @@ namespace AdvancedSurfaceTools.Tests
             var block = doc.Bodies.Single();
             var up = new V(0, 0, 1);
             var top = block.Faces.OrderBy(f => (f.Closest(up).p - up).Len).First();
-            SplitPage.Open(app, null, null);
-            var page = app.Page;
-            Assert.True(page.Pick(2, block));
-            Assert.True(page.Pick(3, top));
-            page.Ok();
+            Ok(app, () => SplitPage.Open(app, null, null), (2, block), (3, top));
 
-            Assert.Empty(app.Messages);
-            var feature = doc.Features.Single(f => f.Name.StartsWith("Split Body"));
+            var feature = Made(doc, "Split Body");
             Assert.Equal(new[] { 1, 5 }, feature.Made.Select(b => b.Faces.Count).OrderBy(n => n));
             Assert.All(feature.Made, b => Assert.Equal(1, b.Kind));
         }
@@ -42,36 +56,138 @@ namespace AdvancedSurfaceTools.Tests
         public void RetractSurfacePullsThePickedOpenEdgeInByItsDistance()
         {
             var (app, doc) = Part("sheet.part");
-            var panel = doc.Bodies.Single();
-            var left = panel.Edges.OrderBy(e => e.Mid.X).First();
-            RetractPage.Open(app, null, null);
-            Assert.True(app.Page.Pick(2, left));
-            app.Page.Ok();
+            var left = doc.Bodies.Single().Edges.OrderBy(e => e.Mid.X).First();
+            Ok(app, () => RetractPage.Open(app, null, null), (2, left));
 
-            Assert.Empty(app.Messages);
-            var feature = doc.Features.Single(f => f.Name.StartsWith("Retract Surface"));
-            var face = Assert.Single(Assert.Single(feature.Made).Faces);
+            var face = Assert.Single(Assert.Single(Made(doc, "Retract Surface").Made).Faces);
             Assert.Equal(0.115 * 0.08, face.GetArea(), 6);
             Assert.Equal(-0.055, face.Body.Edges.Min(e => e.Mid.X), 4);
         }
 
         [Fact]
-        public void UnwrapLaysTheCylinderSideFlatAtItsTrueSize()
+        public void UnwrapLaysTheCylinderSideFlatAtItsTrueSizeBesideThePart()
         {
             var (app, doc) = Part("cylinder.part");
-            var side = doc.Bodies.Single().Faces.OrderBy(f => f.GetArea()).Last();
-            UnwrapPage.Open(app, null, null);
-            Assert.True(app.Page.Pick(2, side));
+            Ok(app, () => UnwrapPage.Open(app, null, null), (2, Largest(doc.Bodies.Single())));
+
+            var flat = Assert.Single(Made(doc, "Unwrap").Made);
+            Assert.Equal(1, flat.Kind);
+            Assert.Equal(2 * Math.PI * 0.025 * 0.08, Area(flat), 5);
+            var box = ((double[])flat.GetBodyBox()).Select(d => Math.Round(d * 1000, 1)).ToArray();
+            // 2 pi 25 mm around by 80 mm high, 20 mm beside the cylinder's box, flat on the Top plane
+            Assert.Equal(new[] { 157.1, 80, 0 }, new[] { box[3] - box[0], box[4] - box[1], box[5] - box[2] }.Select(d => Math.Round(d, 1)));
+            Assert.Equal(25 + 20, box[0]);
+        }
+
+        [Fact]
+        public void SurfaceWrapLaysTheFlatSheetOntoTheCylinderSide()
+        {
+            var (app, doc) = Part(null, "cylinder Post 0 0 0  0 0 1  25 80\nsheet Badge 0 0 0  20 0 0  0 10 0\n");
+            Ok(app, () => WrapPage.Open(app, null, null), (2, Largest(doc.Bodies[0])), (4, doc.Bodies[1]));
+
+            var wrapped = Assert.Single(Made(doc, "Surface Wrap").Made);
+            Assert.Equal(1, wrapped.Kind);
+            Assert.InRange(Area(wrapped), 1.98e-4, 2.02e-4);
+            Assert.All(wrapped.Faces.SelectMany(f => f.Mesh().P), p => Assert.Equal(0.025, Math.Sqrt(p.X * p.X + p.Y * p.Y), 4));
+        }
+
+        [Fact]
+        public void ARebuildRemakesEachToolFeatureFromItsStoredSettingsAndPicks()
+        {
+            var (app, doc) = Part(null, "cylinder Post 0 0 0  0 0 1  25 80\nsheet Badge 0 0 0  20 0 0  0 10 0\n"
+                + "box Block 100 0 0  30 20 10\nsheet Panel 0 -200 0  120 0 0  0 80 0\n");
+            var side = Largest(doc.Bodies[0]);
+            Ok(app, () => SplitPage.Open(app, null, null), (2, doc.Bodies[2]));
+            Ok(app, () => RetractPage.Open(app, null, null), (2, doc.Bodies[3].Edges.OrderBy(e => e.Mid.X).First()));
+            Ok(app, () => UnwrapPage.Open(app, null, null), (2, side));
+            Ok(app, () => WrapPage.Open(app, null, null), (2, side), (4, doc.Bodies[1]));
+            var features = new[] { "Split Body", "Retract Surface", "Unwrap", "Surface Wrap" }.Select(n => Made(doc, n)).ToList();
+            var before = features.Select(f => f.Made.ToList()).ToList();
+            Assert.Equal(new[] { 6, 1, 1, 1 }, before.Select(b => b.Count));
+
+            doc.Rebuild();
+            for (int i = 0; i < features.Count; i++)
+            {
+                Assert.Null(features[i].Error);
+                Assert.Equal(before[i].Select(Area), features[i].Made.Select(Area), new Near());
+                Assert.DoesNotContain(features[i].Made, before[i].Contains);
+            }
+        }
+
+        class Near : IEqualityComparer<double>
+        {
+            public bool Equals(double a, double b) => Math.Abs(a - b) < 1e-9;
+            public int GetHashCode(double a) => 0;
+        }
+
+        [Fact]
+        public void EditingASplitTakesItsStoredPicksAndUpdatesItInPlace()
+        {
+            var (app, doc) = Part("box.part");
+            Ok(app, () => SplitPage.Open(app, null, null), (2, doc.Bodies.Single()));
+            var feature = Made(doc, "Split Body");
+            ((MacroFeatureData)feature.GetDefinition()).GetStringByName("Settings", out string xml);
+
+            SplitPage.Open(app, feature.Name, xml);
+            Assert.Equal(1, app.Page.Boxes.Single(b => b.Id == 2).ItemCount);
+            app.Page.Check(app.Page.Find("Keep the original body").Id, true);
             app.Page.Ok();
 
             Assert.Empty(app.Messages);
-            var feature = doc.Features.Single(f => f.Name.StartsWith("Unwrap"));
-            var flat = Assert.Single(feature.Made);
-            Assert.Equal(1, flat.Kind);
-            Assert.Equal(2 * Math.PI * 0.025 * 0.08, flat.Faces.Sum(f => f.GetArea()), 5);
+            Assert.Same(feature, Made(doc, "Split Body"));
+            Assert.Equal(7, feature.Made.Count);
+            Assert.Single(feature.Made, b => b.Kind == 0);
+        }
+
+        [Fact]
+        public void FlatteningTheCurvedPatchKeepsItsAreaAndLiesFlat()
+        {
+            var (app, doc) = Part("patch.part");
+            var patch = doc.Bodies.Single();
+            var settings = new UnwrapSettings { Mode = MappingMode.Flatten, OriginX = 0, OriginY = 0, OriginZ = 0 };
+            var flat = (BodyImpl)Assert.Single(UnwrapFeature.Build(app, patch.Faces.ToArray(), settings, out _));
+
+            Assert.Equal(1, Area(flat) / Area(patch), 2);
             var box = (double[])flat.GetBodyBox();
-            Assert.Equal(new[] { 157.1, 80, 0 }, new[] { box[3] - box[0], box[4] - box[1], box[5] - box[2] }
-                .Select(d => Math.Round(d * 1000, 1)).OrderByDescending(d => d));
+            Assert.Equal(0, box[5] - box[2], 9);
+        }
+
+        [Fact]
+        public void RetractingAFaceTakesAllItsOpenEdgesAndASolidIsRefused()
+        {
+            var (app, doc) = Part("sheet.part");
+            var panel = doc.Bodies.Single();
+            var made = RetractFeature.Build(app, panel, new object[] { panel.Faces[0] }, new RetractSettings(), out _);
+            Assert.Equal(0.11 * 0.07, Area((BodyImpl)Assert.Single(made)), 6);
+
+            var (app2, doc2) = Part("box.part");
+            RetractPage.Open(app2, null, null);
+            app2.Page.Pick(2, doc2.Bodies.Single().Edges[0]);
+            app2.Page.Ok();
+            Assert.Contains("works on surface bodies", Assert.Single(app2.Messages));
+            Assert.DoesNotContain(doc2.Features, f => f.Name.StartsWith("Retract Surface"));
+        }
+
+        [Fact]
+        public void ToolSettingsSurviveTheirXmlAndANewerFormatIsRefused()
+        {
+            var wrap = new WrapSettings { Mode = MappingMode.Cylindrical, CutAtDeg = 90, OffsetX = 3, SourceName = "Badge" };
+            wrap.Footprint.Add(new ShapeCurve { Closed = true, Points = new[] { 0, 0, 20, 0, 20, 10.0 } });
+            var xml = wrap.ToXml();
+            // a turned cut is the newest thing in it: the lowest format that holds it
+            Assert.Equal(3, SettingsVersion.Of(xml));
+            var back = WrapSettings.FromXml(xml);
+            Assert.Equal((MappingMode.Cylindrical, 90.0, 3.0, "Badge"), (back.Mode, back.CutAtDeg, back.OffsetX, back.SourceName));
+            Assert.Equal(wrap.Footprint[0].Points, Assert.Single(back.Footprint).Points);
+
+            var retract = new RetractSettings { Items = { new RetractItem { DistanceMm = 3, Edge = new PathItemRef { Length = 0.08, MidX = -0.06 } },
+                new RetractItem { Face = true, FaceSig = "1;2;3;4" } } };
+            var items = RetractSettings.FromXml(retract.ToXml()).Items;
+            Assert.Equal((3.0, 0.08, -0.06), (items[0].DistanceMm, items[0].Edge.Length, items[0].Edge.MidX));
+            Assert.True(items[1].Face && items[1].FaceSig == "1;2;3;4" && items[1].Edge == null);
+
+            Assert.False(UnwrapSettings.FromXml(new UnwrapSettings().ToXml()).HasOrigin);
+            Assert.Throws<NewerSettingsException>(() => SplitSettings.FromXml(new SplitSettings().ToXml().Replace("version=\"1\"", "version=\"2\"")));
         }
     }
 }
