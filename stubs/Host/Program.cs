@@ -1,9 +1,9 @@
 /* The start: does what the host program does to start the add-in, on the host stand-in. It opens
    the part file named on the command line, connects the add-in and shows one window: the command
    group's items as buttons (a click calls the named callback, the enable callback greys it), the
-   part's faces, edges and sketches to select (right-click: the add-in's popup items), and the
-   feature tree with each feature's bodies. Pages and task panes open as their own windows;
-   closing the window disconnects the add-in. */
+   part's faces, edges and sketches to select (double-click: edit a sketch; right-click: the add-in's
+   popup items), and the feature tree with each feature's bodies. Pages and task panes open as
+   their own windows; closing the window disconnects the add-in. */
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -64,6 +64,8 @@ namespace Host
                 _buttons[button] = item;
             }
             _entities.SelectedIndexChanged += (s, e) => { if (_entities.SelectedIndex >= 0) Run(() => Select(_shown[_entities.SelectedIndex])); };
+            // a sketch double-clicked opens for editing
+            _entities.DoubleClick += (s, e) => { if (_entities.SelectedIndex >= 0 && _shown[_entities.SelectedIndex] is Feature) Run(((ModelDoc2)_app.ActiveDoc).EditSketch); };
             _entities.ContextMenuStrip = new ContextMenuStrip();
             _entities.ContextMenuStrip.Opening += (s, e) => e.Cancel = Popup(_entities.ContextMenuStrip) == 0;
             Controls.Add(_entities);
@@ -154,13 +156,13 @@ namespace Host
             _tree.EndUpdate();
         }
 
-        /// <summary>A user's pick: into the page's focused selection box, or else into the selection.</summary>
+        /// <summary>A user's pick: into the page's focused selection box, or else into the selection (added to it with Ctrl).</summary>
         void Select(object entity)
         {
             var page = _app.Page;
             if (page?.FocusedBox != null) { page.Pick(page.FocusedBox.Id, entity); return; }
             var doc = (ModelDoc2)_app.ActiveDoc;
-            doc.Extension.MultiSelect2(new[] { entity }, false, ((SelectionMgr)doc.SelectionManager).CreateSelectData());
+            doc.Extension.MultiSelect2(new[] { entity }, (ModifierKeys & Keys.Control) != 0, ((SelectionMgr)doc.SelectionManager).CreateSelectData());
         }
 
         // the popup items registered for the picked entity's kind: sketch segments 10
