@@ -224,7 +224,7 @@ namespace AdvancedSurfaceTools
             _dispatcher = null;
             // Released once and then nulled, so a later RemoveCommands returns at its null check
             // instead of touching a released object.
-            if (_commands != null) Marshal.ReleaseComObject(_commands);
+            if (_commands != null && Marshal.IsComObject(_commands)) Marshal.ReleaseComObject(_commands);
             _commands = null;
             _app = null;
             // Collecting and waiting for finalizers lets the remaining COM wrappers release their
