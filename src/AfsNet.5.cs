@@ -457,11 +457,11 @@ namespace AdvancedSurfaceTools
                         }
                     }
 
-                    // G1 glue: the left cross derivative times -lAcl plus the right cross
+                    // G1 glue: the left cross derivative times lAcl plus the right cross
                     // derivative times rAcl is asked, as a vector, to vanish, so the two scaled
                     // derivatives must cancel.
                     var glCon = Across(m, aL, tL, 1)
-                        .Select(x => (m.Map[fL][x.Item1, x.Item2], -lAcl * x.Item3))
+                        .Select(x => (m.Map[fL][x.Item1, x.Item2], lAcl * x.Item3))
                         .Concat(Across(m, aR, tR, 1)
                             .Select(x => (m.Map[fR][x.Item1, x.Item2], rAcl * x.Item3))).ToList();
                     if (gEff != 0)

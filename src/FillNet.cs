@@ -225,7 +225,7 @@ namespace AdvancedSurfaceTools
         /// </summary>
         public static bool UseCornerSpeed = false;
 
-        public static bool JoinInterp;
+        public static bool JoinInterp = true;
         /// <summary>
         /// Soft glue: the two boundaries not given starts compete for the
         /// junctions, each through its own scheme (folding corner, line
@@ -242,25 +242,25 @@ namespace AdvancedSurfaceTools
         public static double GlueFlat = 0.20;
         public static int GlueOutside = 5;
 
-        public static double InnerTargetDeg;
-        public static double InnerCurvFrom;
-        public static bool InnerByKnots;
-        public static int InnerPerSpan;
-        public static int InnerSamples;
-        public static int RowsAtEnds;
+        public static double InnerTargetDeg = 0;
+        public static double InnerCurvFrom = 0.15;
+        public static bool InnerByKnots = true;
+        public static int InnerPerSpan = 4;
+        public static int InnerSamples = 40;
+        public static int RowsAtEnds = 2;
         /// <summary>How close sampled kinks must lie to a fixed vertex, share of the loop length.</summary>
-        public static double KinkZone;
-        public static double C2Zone;
-        public static bool G2ByInward;
-        public static int G2MaxPasses;
-        public static double G2SettledPct;
-        public static bool G2RowAcross;
-        public static double G2ZoneHold;
-        public static bool G2EaseAtCorners;
-        public static bool StrictCorners;
-        public static bool InnerZones;
+        public static double KinkZone = 1.0;
+        public static double C2Zone = 0.8;
+        public static bool G2ByInward = true;
+        public static int G2MaxPasses = 12;
+        public static double G2SettledPct = 0.5;
+        public static bool G2RowAcross = true;
+        public static double G2ZoneHold = 0.4;
+        public static bool G2EaseAtCorners = true;
+        public static bool StrictCorners = true;
+        public static bool InnerZones = true;
         /// <summary>Mark fixed corner vertices at kinks of the loop as kinks of the network.</summary>
-        public static bool SoftCorners;
+        public static bool SoftCorners = true;
 
         private const string FarNote = "Far from its targets at two control-point counts running: not tried further.";
 
@@ -273,7 +273,7 @@ namespace AdvancedSurfaceTools
         /// go above twice the snap tolerance (spec 0029).
         /// </summary>
         public static double GiveUpAt = 2.0;
-        public static double GiveUpUnless;
+        public static double GiveUpUnless = 0.8;
         private const string BudgetNote = "Stopped at its time limit: the nearest result so far.";
         /// <summary>Stop descending the level when further pieces pass its own best by less than this; 0 is off (spec 0006).</summary>
         public static double FitStall = 0.01;
@@ -286,7 +286,7 @@ namespace AdvancedSurfaceTools
         public static double PromisingGain = 0.85;
         public static int PcgSteps = 12;
         public static int EvPasses = 12;
-        public static double EvZone;
+        public static double EvZone = 0.35;
         /// <summary>Seconds spent by stage.</summary>
         public static readonly Dictionary<string, double> Times = new Dictionary<string, double>();
         private static readonly System.Diagnostics.Stopwatch Clock = new System.Diagnostics.Stopwatch();
@@ -295,7 +295,7 @@ namespace AdvancedSurfaceTools
         [ThreadStatic] private static object _shapeFor;
         [ThreadStatic] private static FillShape.Found _shapeFound;
 
-        public static bool PlainFallback;
+        public static bool PlainFallback = true;
 
         // ------------------------------------------------------------------
         //  Setting up
