@@ -26,7 +26,7 @@ namespace AdvancedSurfaceTools.Tests
                 Application.Idle -= idle;
                 seen = true;
                 try { inside(form); } catch (Exception x) { failed = x; }
-                form.Close();
+                if (form.DialogResult == DialogResult.None) form.Close();
             };
             Application.Idle += idle;
             try { open(); } finally { Application.Idle -= idle; }
