@@ -18,18 +18,21 @@ namespace AdvancedSurfaceTools.Tests
         {
             Exception failed = null;
             bool seen = false;
-            EventHandler idle = null;
-            idle = (s, e) =>
+            // a timer, as it ticks in every message loop (a modal one inside DoEvents too)
+            using (var timer = new Timer { Interval = 50 })
             {
-                var form = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible);
-                if (form == null) return;
-                Application.Idle -= idle;
-                seen = true;
-                try { inside(form); } catch (Exception x) { failed = x; }
-                if (form.DialogResult == DialogResult.None) form.Close();
-            };
-            Application.Idle += idle;
-            try { open(); } finally { Application.Idle -= idle; }
+                timer.Tick += (s, e) =>
+                {
+                    var form = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible);
+                    if (form == null) return;
+                    timer.Stop();
+                    seen = true;
+                    try { inside(form); } catch (Exception x) { failed = x; }
+                    if (form.DialogResult == DialogResult.None) form.Close();
+                };
+                timer.Start();
+                open();
+            }
             Assert.True(seen, "no dialog opened");
             if (failed != null) ExceptionDispatchInfo.Capture(failed).Throw();
         }
