@@ -94,3 +94,30 @@ namespace AdvancedSurfaceTools.Tests
         }
     }
 }
+
+namespace AdvancedSurfaceTools.Tests
+{
+    /// <summary>What a key check's answer decides (job 19): accepted, refused by its purchase or its key, or unknown.</summary>
+    public class LicenseVerdictTests
+    {
+        [Fact]
+        public void TheAnswerDecidesValidRefusedOrUnknown()
+        {
+            var ok = LicenseVerdict.From(200, "{\"success\":true,\"uses\":3,\"purchase\":{\"email\":\"a@b.example\",\"test\":true,\"refunded\":false}}");
+            Assert.True(ok.Valid);
+            Assert.Equal((3, "a@b.example", true), (ok.Uses, ok.Email, ok.Test));
+
+            var refunded = LicenseVerdict.From(200, "{\"success\":true,\"purchase\":{\"refunded\":true}}");
+            Assert.True(refunded.Refused && refunded.OfThisProduct && !refunded.Valid);
+
+            var unknownKey = LicenseVerdict.From(404, "{\"success\":false,\"message\":\"That license does not exist.\"}");
+            Assert.True(unknownKey.Refused && !unknownKey.OfThisProduct);
+            Assert.Equal("That license does not exist.", unknownKey.Message);
+
+            Assert.Equal("No connection to Gumroad.", LicenseVerdict.From(0, null).Message);
+            Assert.Equal("Gumroad answered 503: busy", LicenseVerdict.From(503, "{\"message\":\"busy\"}").Message);
+            Assert.All(new[] { LicenseVerdict.From(0, null), LicenseVerdict.From(200, "<html>"), LicenseVerdict.From(503, "{}") },
+                v => Assert.True(v.Unknown));
+        }
+    }
+}
