@@ -88,18 +88,23 @@ namespace HostStandIn
         public Body2 CreateExtrudedBody(Body2 Profile, MathVector Direction, double Depth)
         {
             V dir = ((MathVec)Direction).P.Unit;
-            return Topo.Sweep((BodyImpl)Profile, (f, p, t) => p + dir * t, 0, Depth);
+            return Topo.Sweep((BodyImpl)Profile, f => p => dir, (f, u, v) => dir, 0, Depth);
         }
         public Body2 ThickenSheet(object Sheet, double Thickness, int Direction)
         {
             // side 1 along the faces' normals, side 2 against them, both: half each way
             double a = Direction == 0 ? 0 : Direction == 1 ? -Thickness : -Thickness / 2, b = a + Thickness;
-            return Topo.Sweep((BodyImpl)Sheet, (f, p, t) =>
+            return Topo.Sweep((BodyImpl)Sheet, f =>
             {
-                if (t == 0) return p;
-                var (u, v) = f.S.Closest(p, f.Uv());
-                return p + f.Normal(u, v) * t;
-            }, a, b);
+                // the normal where a point of an edge lies on the face, found from the last one
+                double hu = double.NaN, hv = 0;
+                return p =>
+                {
+                    var (u, v) = double.IsNaN(hu) ? f.S.Closest(p, f.Uv()) : f.S.Near(p, hu, hv);
+                    hu = u; hv = v;
+                    return f.Normal(u, v);
+                };
+            }, (f, u, v) => f.Normal(u, v), a, b);
         }
         public object CreateBodiesFromSheets2(object SheetBodies, int Options, double Tolerance, ref int Error)
         {
@@ -311,26 +316,34 @@ namespace HostStandIn
             return BodyImpl.Build(0, faces);
         }
 
-        /// <summary>A solid swept from a sheet: the faces moved to offset a and to offset b, joined by ruled walls along the open edges.</summary>
-        public static BodyImpl Sweep(BodyImpl sheet, Func<FaceImpl, V, double, V> move, double a, double b)
+        /// <summary>A solid swept from a sheet: the faces moved to offset a and to offset b along a direction
+        /// (given at a point of an edge, or at a face's parameters), joined by ruled walls along the open edges.</summary>
+        public static BodyImpl Sweep(BodyImpl sheet, Func<FaceImpl, Func<V, V>> dirAt, Func<FaceImpl, double, double, V> dirUv, double a, double b)
         {
-            CurveBase Moved(FaceImpl f, CurveBase c, double t)
-                => t == 0 ? c : new FuncCurve(s => move(f, c.P(s), t), c.Lo, c.Hi, 3006);
+            var dirs = sheet.Faces.ToDictionary(f => f, dirAt);
+            var moved = new Dictionary<(EdgeImpl, FaceImpl, double), CurveBase>();
+            CurveBase Moved(FaceImpl f, EdgeImpl e, double t)
+            {
+                if (t == 0) return e.C;
+                if (moved.TryGetValue((e, f, t), out var m)) return m;
+                var dir = dirs[f]; var c = e.C; var seen = new Dictionary<double, V>();
+                return moved[(e, f, t)] = new FuncCurve(s => seen.TryGetValue(s, out var q) ? q : seen[s] = c.P(s) + dir(c.P(s)) * t, c.Lo, c.Hi, 3006);
+            }
             var specs = new List<FaceSpec>();
             foreach (var f in sheet.Faces)
                 foreach (var (t, sense) in new[] { (a, !f.Sense), (b, f.Sense) })
                 {
-                    SurfaceBase s = t == 0 ? f.S : new FuncSurf((u, v) => move(f, f.S.P(u, v), t), f.S.U0, f.S.U1, f.S.V0, f.S.V1, 4008, f.S.PeriodicU);
+                    SurfaceBase s = t == 0 ? f.S : new FuncSurf((u, v) => f.S.P(u, v) + dirUv(f, u, v) * t, f.S.U0, f.S.U1, f.S.V0, f.S.V1, 4008, f.S.PeriodicU);
                     specs.Add(new FaceSpec
                     {
                         S = s, Sense = sense, Box = f.UvBox, Natural = f.Natural, Tag = t == b ? f.Tag : null,
-                        Loops = f.Loops.Select(l => l.Co.Select(c => new Piece { C = Moved(f, c.Edge.C, t), Fwd = c.Sense }).ToList()).ToList()
+                        Loops = f.Loops.Select(l => l.Co.Select(c => new Piece { C = Moved(f, c.Edge, t), Fwd = c.Sense }).ToList()).ToList()
                     });
                 }
             foreach (var e in sheet.OpenEdges)
             {
                 var f = e.Co[0].Loop.Face;
-                CurveBase lo = Moved(f, e.C, a), hi = Moved(f, e.C, b);
+                CurveBase lo = Moved(f, e, a), hi = Moved(f, e, b);
                 var wall = FuncSurf.Ruled(lo, hi);
                 var loop = new List<Piece> { new Piece { C = lo } };
                 V l1 = lo.P(lo.Hi), h1 = hi.P(hi.Hi), l0 = lo.P(lo.Lo), h0 = hi.P(hi.Lo);

@@ -55,10 +55,22 @@ namespace HostStandIn
             return b;
         }
 
+        Dictionary<(long, long, long), List<VertexImpl>> grid; double cell; Dictionary<object, EdgeImpl> byKey;
+        /// <summary>The vertex at p (within tol), made when there is none; found through a grid of cells.</summary>
         public VertexImpl VertexAt(V p, double tol)
         {
-            var v = Verts.FirstOrDefault(x => (x.P - p).Len <= tol);
-            if (v == null) { v = new VertexImpl { P = p, Body = this }; Verts.Add(v); }
+            (long, long, long) Key(V q, int dx = 0, int dy = 0, int dz = 0) => ((long)Math.Floor(q.X / cell) + dx, (long)Math.Floor(q.Y / cell) + dy, (long)Math.Floor(q.Z / cell) + dz);
+            if (grid == null || cell != Math.Max(tol, 1e-12) * 2)
+            {
+                cell = Math.Max(tol, 1e-12) * 2; grid = new Dictionary<(long, long, long), List<VertexImpl>>();
+                foreach (var x in Verts) { var k = Key(x.P); if (!grid.TryGetValue(k, out var l)) grid[k] = l = new List<VertexImpl>(); l.Add(x); }
+            }
+            for (int dx = -1; dx <= 1; dx++) for (int dy = -1; dy <= 1; dy++) for (int dz = -1; dz <= 1; dz++)
+                if (grid.TryGetValue(Key(p, dx, dy, dz), out var near))
+                    foreach (var x in near) if ((x.P - p).Len <= tol) return x;
+            var v = new VertexImpl { P = p, Body = this };
+            Verts.Add(v);
+            var key = Key(p); if (!grid.TryGetValue(key, out var list)) grid[key] = list = new List<VertexImpl>(); list.Add(v);
             return v;
         }
 
@@ -68,12 +80,13 @@ namespace HostStandIn
             var a = VertexAt(p.C.P(p.C.Lo), tol); var z = VertexAt(p.C.P(p.C.Hi), tol);
             V mid = p.C.P((p.C.Lo + p.C.Hi) / 2);
             double mtol = Math.Max(tol * 100, 1e-6);
-            var e = p.Key != null ? Edges.FirstOrDefault(x => x.Key == p.Key)
-                : Edges.FirstOrDefault(x => x.Key == null && ((x.A == a && x.B == z) || (x.A == z && x.B == a)) && (x.Mid - mid).Len <= mtol && x.Co.Count < 2);
+            var e = p.Key != null ? (byKey != null && byKey.TryGetValue(p.Key, out var k) ? k : null)
+                : a.Edges.FirstOrDefault(x => x.Key == null && ((x.A == a && x.B == z) || (x.A == z && x.B == a)) && (x.Mid - mid).Len <= mtol && x.Co.Count < 2);
             bool sense = p.Fwd;
             if (e == null)
             {
                 e = new EdgeImpl { Body = this, C = p.C, A = a, B = z, Tag = p.Tag, Key = p.Key };
+                if (p.Key != null) (byKey = byKey ?? new Dictionary<object, EdgeImpl>())[p.Key] = e;
                 Edges.Add(e); a.Edges.Add(e); if (z != a) z.Edges.Add(e);
             }
             else
@@ -186,7 +199,7 @@ namespace HostStandIn
         {
             var x = ((MathXf)Xform).X;
             var moved = Clone(x);
-            Faces = moved.Faces; Edges = moved.Edges; Verts = moved.Verts;
+            Faces = moved.Faces; Edges = moved.Edges; Verts = moved.Verts; grid = null;
             foreach (var f in Faces) f.Body = this;
             foreach (var e in Edges) e.Body = this;
             foreach (var v in Verts) v.Body = this;
