@@ -126,7 +126,7 @@ namespace AdvancedSurfaceTools
         /// </summary>
         public bool Passes(FillOptions o) =>
             GapMaxM <= (Guide ? o.GuideGapTargetM : o.GapTargetM) && FoldedBack == 0 &&
-            (Continuity == FillContinuity.Free ||
+            (Continuity == FillContinuity.G0 || Continuity == FillContinuity.Free ||
              AngleMaxDeg <= (Mirror ? o.MirrorTargetDeg : Guide ? o.GuideTargetDeg : o.AngleTargetDeg)) &&
             (Continuity != FillContinuity.G2 || CurvatureMaxPct <= o.CurvatureTargetPct);
     }
