@@ -97,7 +97,10 @@ namespace HostStandIn
                 case "EDGE":
                     hit = doc.Bodies.SelectMany(b => b.Edges).OrderBy(e => (e.C.P(e.C.Param(at)) - at).Len).FirstOrDefault(); break;
             }
-            return hit != null && doc.Select(hit, Append, data);
+            if (hit == null || !doc.Select(hit, Append, data)) return false;
+            // a segment, face or edge is picked at the point given
+            if (!(hit is FeatureImpl || hit is BodyImpl)) doc.Selection.Items.First(i => i.Obj == hit).At = at;
+            return true;
         }
 
         /// <summary>Deletes the selected features (2: with their sub-features) or, in an open sketch, the selected sketch entities.</summary>

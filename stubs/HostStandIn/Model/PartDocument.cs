@@ -251,7 +251,7 @@ namespace HostStandIn
 
     public sealed class SelectionMgrImpl : SelectionMgr
     {
-        public sealed class Item { public object Obj; public int Mark; }
+        public sealed class Item { public object Obj; public int Mark; public V? At; }   // At: where it was clicked
         public readonly List<Item> Items = new List<Item>();
         readonly PartDocument doc;
         public SelectionMgrImpl(PartDocument d) { doc = d; }
@@ -266,13 +266,15 @@ namespace HostStandIn
         public int GetSelectedObjectType3(int Index, int Mark) => TypeOf(GetSelectedObject6(Index, Mark));
         public object GetSelectionPoint2(int Index, int Mark)
         {
-            // where the entity was picked: its middle (a face's point nearest its box centre)
-            var o = GetSelectedObject6(Index, Mark);
+            // where the entity was clicked; else its middle (a face's point nearest its box centre),
+            // and none for a sketch entity selected without a click
+            var item = With(Mark).ElementAtOrDefault(Index - 1);
+            if (item?.At is V at) return at.A;
+            var o = item?.Obj;
             if (o is FaceImpl f) { var b = (double[])f.GetBox(); return f.Closest(new V((b[0] + b[3]) / 2, (b[1] + b[4]) / 2, (b[2] + b[5]) / 2)).p.A; }
             if (o is EdgeImpl e) return e.Mid.A;
             if (o is VertexImpl v) return v.P.A;
             if (o is PointImpl p) return p.P.A;
-            if (o is SegBase s) { var c = s.Curve; return s.Owner.Frame.Point(c.P((c.Lo + c.Hi) / 2)).A; }
             return null;
         }
         public int DeSelect2(object IndexArray, int Mark)
