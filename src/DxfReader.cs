@@ -558,7 +558,7 @@ namespace AdvancedSurfaceTools
                 {
                     // the span the knot falls in, past any copies of it already inserted
                     int s = U.FindLastIndex(k => k <= knot + eps);
-                    if (s >= U.Count - 1) s = U.FindLastIndex(k => k < knot - eps);
+                    if (s >= pk.Count) s = U.FindLastIndex(k => k < knot - eps);
                     if (s < p) s = p; // a knot on the very edge
                     var q = new List<double[]>(pk.Count + 1);
                     for (int i = 0; i <= pk.Count; i++)

@@ -1139,7 +1139,7 @@ namespace AdvancedSurfaceTools
 			}
 
 			// Open runs first, from their real ends; what is left is closed loops.
-			for (int v = 0; v < c.V.Count; v++)
+			for (int v = 0; v < at.Length; v++)
 			{
 				// Runs start only at vertices of degree other than two, so every walk from there
 				// is open.  Whatever remains afterwards is a pure loop.
