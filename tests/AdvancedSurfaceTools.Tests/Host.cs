@@ -1,10 +1,6 @@
 using System.IO;
 using System.Runtime.CompilerServices;
 using HostStandIn;
-using Xunit;
-
-// The add-in keeps its open page, its live blends and its instance in statics: one test at a time.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace AdvancedSurfaceTools.Tests
 {
