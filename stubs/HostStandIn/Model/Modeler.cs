@@ -424,6 +424,20 @@ namespace HostStandIn
             return Math.Min(Seg(t.a, t.b), Math.Min(Seg(t.b, t.c), Seg(t.c, t.a)));
         }
 
+        /// <summary>A point near both surfaces moved onto where they meet (projected on each in turn).</summary>
+        static V Onto(SurfaceBase a, SurfaceBase b, V p)
+        {
+            for (int i = 0; i < 30; i++)
+            {
+                var (u, v) = a.Closest(p); V q = a.P(u, v);
+                var (s, t) = b.Closest(q); V r = b.P(s, t);
+                V np = (q + r) / 2;
+                bool done = (np - p).Len < 1e-13; p = np;
+                if (done) break;
+            }
+            return p;
+        }
+
         /// <summary>Sews faces along their open edges: an open edge that other open edges' vertices lie on is
         /// split there, so edges meet end to end and are shared.</summary>
         public static BodyImpl Sew(List<FaceSpec> specs, double tol)
@@ -513,7 +527,7 @@ namespace HostStandIn
                     double g0 = grid[i0, j0], g1 = grid[i1, j1];
                     if ((g0 < 0) == (g1 < 0)) return;
                     double s = g0 / (g0 - g1);
-                    hits.Add(b.P(U(i0) + (U(i1) - U(i0)) * s, W(j0) + (W(j1) - W(j0)) * s));
+                    hits.Add(Onto(a, b, b.P(U(i0) + (U(i1) - U(i0)) * s, W(j0) + (W(j1) - W(j0)) * s)));
                 }
                 Edge(i, j, i + 1, j); Edge(i + 1, j, i + 1, j + 1); Edge(i + 1, j + 1, i, j + 1); Edge(i, j + 1, i, j);
                 if (hits.Count >= 2) segs.Add((hits[0], hits[1]));

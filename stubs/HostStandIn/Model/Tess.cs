@@ -177,18 +177,16 @@ namespace HostStandIn
             {
                 int hi = h.IndexOf(h.OrderByDescending(q => q.u).First());
                 var mp = h[hi];
-                var others = holes.Where(o => o != h).ToList();
-                int best = -1; double bd = double.MaxValue;
-                for (int i = 0; i < poly.Count; i++)
+                int best = -1;
+                // the nearest outline point the hole's rightmost point can see
+                foreach (int i in Enumerable.Range(0, poly.Count).OrderBy(i => Math.Pow(poly[i].u - mp.u, 2) + Math.Pow(poly[i].v - mp.v, 2)))
                 {
-                    double d = Math.Pow(poly[i].u - mp.u, 2) + Math.Pow(poly[i].v - mp.v, 2);
-                    if (d >= bd) continue;
                     bool blocked = false;
                     for (int k = 0, j = poly.Count - 1; k < poly.Count && !blocked; j = k++)
                         if (k != i && j != i && Cross(mp, poly[i], poly[j], poly[k])) blocked = true;
                     for (int k = 0, j = h.Count - 1; k < h.Count && !blocked; j = k++)
                         if (k != hi && j != hi && Cross(mp, poly[i], h[j], h[k])) blocked = true;
-                    if (!blocked) { bd = d; best = i; }
+                    if (!blocked) { best = i; break; }
                 }
                 if (best < 0) best = 0;
                 var ins = new List<(double, double)>();
@@ -201,32 +199,38 @@ namespace HostStandIn
 
         static List<int> EarClip(List<(double u, double v)> p)
         {
-            var idx = Enumerable.Range(0, p.Count).ToList();
+            int n = p.Count;
             var r = new List<int>();
+            if (n < 3) return r;
+            var prev = Enumerable.Range(0, n).Select(i => (i + n - 1) % n).ToArray();
+            var next = Enumerable.Range(0, n).Select(i => (i + 1) % n).ToArray();
             double O(int a, int b, int c) => (p[b].u - p[a].u) * (p[c].v - p[a].v) - (p[b].v - p[a].v) * (p[c].u - p[a].u);
             bool In(int q, int a, int b, int c) => O(a, b, q) >= 0 && O(b, c, q) >= 0 && O(c, a, q) >= 0;
-            int guard = 0;
-            while (idx.Count > 3 && guard++ < 100000)
+            // only corners that turn the other way can lie inside an ear
+            var reflex = new HashSet<int>(Enumerable.Range(0, n).Where(i => O(prev[i], i, next[i]) <= 0));
+            bool Ear(int i)
             {
-                bool cut = false;
-                for (int i = 0; i < idx.Count; i++)
-                {
-                    int a = idx[(i + idx.Count - 1) % idx.Count], b = idx[i], c = idx[(i + 1) % idx.Count];
-                    if (O(a, b, c) <= 0) continue;
-                    bool ear = true;
-                    foreach (int q in idx)
-                        if (q != a && q != b && q != c && p[q] != p[a] && p[q] != p[b] && p[q] != p[c] && In(q, a, b, c)) { ear = false; break; }
-                    if (!ear) continue;
-                    r.AddRange(new[] { a, b, c }); idx.RemoveAt(i); cut = true; break;
-                }
-                if (!cut)
-                {
-                    // a degenerate rest (collinear or touching points): cut the flattest corner
-                    int i = Enumerable.Range(0, idx.Count).OrderByDescending(k => O(idx[(k + idx.Count - 1) % idx.Count], idx[k], idx[(k + 1) % idx.Count])).First();
-                    r.AddRange(new[] { idx[(i + idx.Count - 1) % idx.Count], idx[i], idx[(i + 1) % idx.Count] }); idx.RemoveAt(i);
-                }
+                int a = prev[i], c = next[i];
+                if (O(a, i, c) <= 0) return false;
+                foreach (int q in reflex)
+                    if (q != a && q != i && q != c && p[q] != p[a] && p[q] != p[i] && p[q] != p[c] && In(q, a, i, c)) return false;
+                return true;
             }
-            if (idx.Count == 3) r.AddRange(idx);
+            int count = n, cur = 0, stall = 0;
+            while (count > 3)
+            {
+                // a degenerate rest (collinear or touching points) has no ear: the corner is cut anyway
+                if (Ear(cur) || stall > count)
+                {
+                    int a = prev[cur], c = next[cur];
+                    r.Add(a); r.Add(cur); r.Add(c);
+                    next[a] = c; prev[c] = a; reflex.Remove(cur); count--;
+                    foreach (int k in new[] { a, c }) { if (O(prev[k], k, next[k]) <= 0) reflex.Add(k); else reflex.Remove(k); }
+                    cur = a; stall = 0;
+                }
+                else { cur = next[cur]; stall++; }
+            }
+            r.Add(prev[cur]); r.Add(cur); r.Add(next[cur]);
             return r;
         }
 
@@ -288,5 +292,89 @@ namespace HostStandIn
         public object GetFaceFacets(object Face) => facets.TryGetValue((FaceImpl)Face, out var l) ? l.ToArray() : new int[0];
         public object GetFacetFins(int Index) => facetFins[Index];
         public object GetFinVertices(int Index) => fins[Index];
+    }
+
+    /// <summary>Imprinting curves on faces (see FaceImpl.ImprintCurve).</summary>
+    public static class Imprint
+    {
+        public static (List<EdgeImpl> edges, List<FaceImpl> faces) On(FaceImpl f, CurveBase c)
+        {
+            var made = new List<EdgeImpl>(); var split = new List<FaceImpl>();
+            var box = (double[])f.GetBox();
+            double size = new V(box[3] - box[0], box[4] - box[1], box[5] - box[2]).Len, tol = Math.Max(1e-7, size * 1e-6) * 10;
+            bool OnFace(double t) { var p = c.P(t); return (f.Closest(p).p - p).Len <= tol; }
+            // the parameter spans where the curve lies on the face
+            var ts = c.Samples(c.Lo, c.Hi, Math.Max(tol, size * 1e-3), 16);
+            var spans = new List<(double a, double b)>();
+            double? start = null;
+            for (int i = 0; i < ts.Count; i++)
+            {
+                bool on = OnFace(ts[i]);
+                if (on && start == null) start = i == 0 ? ts[0] : Edge(ts[i - 1], ts[i], OnFace);
+                if (!on && start != null) { spans.Add((start.Value, Edge(ts[i], ts[i - 1], OnFace))); start = null; }
+            }
+            if (start != null) spans.Add((start.Value, ts[ts.Count - 1]));
+            var b = f.Body;
+            foreach (var (s0, s1) in spans.Where(sp => sp.b - sp.a > (c.Hi - c.Lo) * 1e-9))
+            {
+                var piece = s0 == c.Lo && s1 == c.Hi ? c : c.Trim(s0, s1);
+                var e = new EdgeImpl { Body = b, C = piece, A = b.VertexAt(piece.P(piece.Lo), tol), B = b.VertexAt(piece.P(piece.Hi), tol), On = f };
+                b.Edges.Add(e); e.A.Edges.Add(e); if (e.B != e.A) e.B.Edges.Add(e);
+                f.Pending.Add(e); made.Add(e);
+                var cycle = Cycle(f.Pending, e);
+                if (cycle == null) continue;
+                // the loop splits the face: a hole in it, and a new face within
+                var inner = new FaceImpl { Body = b, S = f.S, Sense = f.Sense, UvBox = f.UvBox, Material = f.Material };
+                var hole = new LoopImpl { Face = f }; var outer = new LoopImpl { Face = inner, Outer = true };
+                foreach (var (x, fwd) in cycle)
+                {
+                    f.Pending.Remove(x); x.On = null;
+                    var c1 = new CoEdgeImpl { Edge = x, Sense = fwd, Loop = outer }; outer.Co.Add(c1); x.Co.Add(c1);
+                }
+                foreach (var (x, fwd) in Enumerable.Reverse(cycle))
+                {
+                    var c2 = new CoEdgeImpl { Edge = x, Sense = !fwd, Loop = hole }; hole.Co.Add(c2); x.Co.Add(c2);
+                }
+                f.Loops.Add(hole); inner.Loops.Add(outer);
+                b.Faces.Insert(b.Faces.IndexOf(f) + 1, inner);
+                f.Natural = false; f.Moved();
+                if (!split.Contains(f)) split.Add(f);
+                split.Add(inner);
+            }
+            return (made, split);
+        }
+
+        /// <summary>The parameter where the curve leaves the face, between a point off it and one on it.</summary>
+        static double Edge(double off, double on, Func<double, bool> onFace)
+        {
+            for (int i = 0; i < 30; i++) { double m = (off + on) / 2; if (onFace(m)) on = m; else off = m; }
+            return on;
+        }
+
+        /// <summary>The loop the new edge closes with the face's other imprinted edges, each with its direction; null when none.</summary>
+        static List<(EdgeImpl e, bool fwd)> Cycle(List<EdgeImpl> pending, EdgeImpl e)
+        {
+            if (e.A == e.B) return new List<(EdgeImpl, bool)> { (e, true) };
+            // from the new edge's end back to its start over the other edges
+            var from = new Dictionary<VertexImpl, (EdgeImpl e, bool fwd, VertexImpl prev)> { [e.B] = (null, true, null) };
+            var queue = new Queue<VertexImpl>(); queue.Enqueue(e.B);
+            while (queue.Count > 0)
+            {
+                var v = queue.Dequeue();
+                if (v == e.A) break;
+                foreach (var x in pending.Where(x => x != e && (x.A == v || x.B == v)))
+                {
+                    var w = x.A == v ? x.B : x.A;
+                    if (from.ContainsKey(w)) continue;
+                    from[w] = (x, x.A == v, v); queue.Enqueue(w);
+                }
+            }
+            if (!from.ContainsKey(e.A)) return null;
+            var path = new List<(EdgeImpl, bool)>();
+            for (var v = e.A; v != e.B; v = from[v].prev) path.Add((from[v].e, from[v].fwd));
+            path.Reverse();
+            path.Insert(0, (e, true));
+            return path;
+        }
     }
 }

@@ -113,12 +113,14 @@ namespace HostStandIn
             var vm = Verts.ToDictionary(v => v, v => new VertexImpl { P = x == null ? v.P : x.Point(v.P), Body = b });
             b.Verts.AddRange(vm.Values);
             var em = Edges.ToDictionary(e => e, e => new EdgeImpl { Body = b, C = x == null ? e.C : e.C.Transformed(x), A = vm[e.A], B = vm[e.B], Tag = e.Tag, User1 = e.User1, User2 = e.User2 });
+            var fm = new Dictionary<FaceImpl, FaceImpl>();
             foreach (var kv in em) { kv.Value.A.Edges.Add(kv.Value); if (kv.Value.B != kv.Value.A) kv.Value.B.Edges.Add(kv.Value); }
             b.Edges.AddRange(em.Values);
             foreach (var f in Faces)
             {
                 var g = new FaceImpl { Body = b, S = x == null ? f.S : f.S.Transformed(x), Sense = f.Sense, Id = f.Id, Tag = f.Tag, User1 = f.User1, User2 = f.User2, UvBox = f.UvBox, Natural = f.Natural, Material = f.Material };
                 if (x != null && x.S != 1 && g.UvBox != null && f.S is PlaneSurf) g.UvBox = g.UvBox.Select(d => d * x.S).ToArray();
+                g.Pending = f.Pending.Select(e => em[e]).ToList(); foreach (var e in g.Pending) e.On = g;
                 foreach (var l in f.Loops)
                 {
                     var m = new LoopImpl { Face = g, Outer = l.Outer };
@@ -146,7 +148,7 @@ namespace HostStandIn
         public List<(object entity, int code)> Faults()
         {
             var r = new List<(object, int)>();
-            foreach (var e in Edges)
+            foreach (var e in Edges.Where(x => x.On == null))
                 if (e.Co.Count == 0 && Kind != 2 || e.Co.Count > 2 || (Kind == 0 && e.Co.Count != 2)) r.Add((e, 5));
             foreach (var f in Faces)
             {
@@ -237,7 +239,7 @@ namespace HostStandIn
         {
             var (u, v) = S.Closest(p, Uv());
             if (Natural || Loops.Count == 0) return (S.P(u, v), u, v);
-            if (Tess.Inside(Tess.UvLoops(this), u, v)) return (S.P(u, v), u, v);
+            if (Tess.Inside(uvLoops ?? (uvLoops = Tess.UvLoops(this)), u, v)) return (S.P(u, v), u, v);
             // outside the trim: the nearest boundary point
             V best = S.P(u, v); double bd = double.MaxValue;
             foreach (var e in Loops.SelectMany(l => l.Co).Select(c => c.Edge).Distinct())
@@ -255,7 +257,16 @@ namespace HostStandIn
         public object GetSurface() => S;
         public object GetBox()
         {
-            var pts = Mesh().P.Concat(Loops.SelectMany(l => l.Co).SelectMany(c => c.Edge.C.Samples(c.Edge.C.Lo, c.Edge.C.Hi).Select(c.Edge.C.P))).ToList();
+            // the boundary's points and a grid over the face's inside (the middle of a curved face may stand out)
+            var b = Uv();
+            var pts = Loops.SelectMany(l => l.Co).SelectMany(c => c.Edge.C.Samples(c.Edge.C.Lo, c.Edge.C.Hi).Select(c.Edge.C.P)).ToList();
+            var loops = Natural || Loops.Count == 0 ? null : uvLoops ?? (uvLoops = Tess.UvLoops(this));
+            if (!(S is PlaneSurf) || pts.Count == 0)
+                for (int i = 0; i <= 8; i++) for (int j = 0; j <= 8; j++)
+                {
+                    double u = b[0] + (b[1] - b[0]) * i / 8, v = b[2] + (b[3] - b[2]) * j / 8;
+                    if (loops == null || Tess.Inside(loops, u, v)) pts.Add(S.P(u, v));
+                }
             return new[] { pts.Min(p => p.X), pts.Min(p => p.Y), pts.Min(p => p.Z), pts.Max(p => p.X), pts.Max(p => p.Y), pts.Max(p => p.Z) };
         }
         public double GetArea() => Mesh().Area;
@@ -289,13 +300,18 @@ namespace HostStandIn
         public bool IsEqual(object FaceIn) => ReferenceEquals(this, FaceIn) || FaceIn is FaceImpl f && f.Tag != null && f.Tag == Tag;
         public int Check2() => Body.Faults().Count(x => x.entity == this);
         public bool Select4(bool Append, SelectData Data) => Body.Part?.Select(this, Append, Data) ?? false;
+        /// <summary>Imprints the part of a curve that lies on this face: its edges stay on the face until
+        /// they close a loop inside it, which then splits the face in two (the face with a hole, and the
+        /// face within the loop). A curve that reaches the face's boundary leaves its edges but no split.</summary>
         public object ImprintCurve(object Curve, ref object NewEdges, ref object NewFaces)
         {
-            // the stand-in does not split faces: the face stays whole and no edges are made
-            NewEdges = new object[0]; NewFaces = new object[] { this };
-            return true;
+            var (edges, faces) = Imprint.On(this, (CurveBase)PartDocument.Unwrap(Curve));
+            NewEdges = edges.Cast<object>().ToArray(); NewFaces = faces.Cast<object>().ToArray();
+            return edges.Count > 0;
         }
-        internal void Moved() => mesh = null;
+        public List<EdgeImpl> Pending = new List<EdgeImpl>();   // imprinted edges not yet closed into a loop
+        List<List<(double u, double v)>> uvLoops;
+        internal void Moved() { mesh = null; uvLoops = null; }
         public override string ToString() => $"face {Tag ?? Id.ToString()} ({S.GetType().Name})";
     }
 
@@ -321,8 +337,9 @@ namespace HostStandIn
     {
         public BodyImpl Body; public CurveBase C; public VertexImpl A, B; public List<CoEdgeImpl> Co = new List<CoEdgeImpl>();
         public string Tag; public int User1, User2; public object Key;
+        public FaceImpl On;                                     // the face an imprinted edge lies on, until it bounds one
         public V Mid => C.P((C.Lo + C.Hi) / 2);
-        public IEnumerable<FaceImpl> Faces => Co.Select(c => c.Loop.Face).Distinct();
+        public IEnumerable<FaceImpl> Faces => On != null ? new[] { On } : Co.Select(c => c.Loop.Face).Distinct();
 
         public Body2 GetBody() => Body;
         public object GetCurve() => C;
