@@ -187,8 +187,9 @@ namespace HostStandIn
                 ["sgHORIZONTAL2D"] = 1, ["sgVERTICAL2D"] = 2, ["sgCOLINEAR"] = 3, ["sgSAMELENGTH"] = 10 };
             if (!codes.TryGetValue(IdStr, out int code)) code = 0;
             var pts = items.OfType<PointImpl>().ToList();
-            if ((code == 20 || code == 9) && pts.Count >= 2 && pts.Count == items.Count)
+            if ((code == 20 || code == 9) && pts.Count == items.Count)
             {
+                // points merged already are one point: nothing is left to join
                 // merging points joins them into one; a coincidence of points does the same
                 foreach (var p in pts.Skip(1)) s.Merge(pts[0], p);
                 Solved(s);

@@ -8,6 +8,7 @@
      sketch NAME [Front|Top|Right] ... end        a 2D sketch; inside: line x1 y1 x2 y2 | arc cx cy x1 y1 x2 y2 dir
                                                   | circle cx cy r | spline x1 y1 x2 y2 ... | point x y
      sketch3d NAME ... end                        a 3D sketch; the same entries with x y z points
+     sew NAME                                     the bodies read so far sewn into one body
      appearance r g b [texture]                   a colour (0-255) for the body before it
    '#' starts a comment. */
 using System;
@@ -102,6 +103,15 @@ namespace HostStandIn
                                 }
                             }
                             doc.Features.Add(sk);
+                            break;
+                        }
+                        case "sew":
+                        {
+                            var given = doc.Features.OfType<BodyFeature>().ToList();
+                            last = Topo.Sew(given.SelectMany(f => f.Given).SelectMany(b => b.Faces).Select(f => BodyImpl.SpecOf(f)).ToList(), 1e-7);
+                            last.Kind = last.Edges.All(x => x.Co.Count == 2) ? 0 : 1;
+                            foreach (var f in given) doc.Features.Remove(f);
+                            doc.AddBody(w[1], last);
                             break;
                         }
                         case "appearance":

@@ -351,7 +351,8 @@ namespace HostStandIn
         public object GetEndVertex() => B;
         public object GetTwoAdjacentFaces2()
         {
-            var f = Faces.ToList();
+            // a seam has its one face on both sides
+            var f = On != null ? new List<FaceImpl> { On } : Co.Select(c => c.Loop.Face).ToList();
             return new object[] { f.ElementAtOrDefault(0), f.ElementAtOrDefault(1) };
         }
         public object GetCoEdges() => Co.Cast<object>().ToArray();
