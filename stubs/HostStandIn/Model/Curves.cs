@@ -220,9 +220,23 @@ namespace HostStandIn
         public override V D(double t, int k)
         {
             if (k == 0) return P(t);
+            if (k == 1)
+            {
+                // from the basis functions' derivatives (rational: the quotient rule)
+                t = Math.Max(Lo, Math.Min(Hi, t));
+                int s = Nurbs.Span(Knots, Order, Ctrl.Length, t);
+                double[] b = Nurbs.Basis(Knots, Order, s, t), db = Nurbs.BasisD(Knots, Order, s, t);
+                V a = new V(), da = new V(); double w = 0, dw = 0;
+                for (int j = 0; j < Order; j++)
+                {
+                    int i = s - Order + 1 + j; double wi = W?[i] ?? 1;
+                    a += Ctrl[i] * (b[j] * wi); da += Ctrl[i] * (db[j] * wi); w += b[j] * wi; dw += db[j] * wi;
+                }
+                return (da - a / w * dw) / w;
+            }
             // one-sided near the ends so the stencil stays in the domain
-            double h = (Hi - Lo) * 1e-4, a = Math.Max(Lo, t - h), b = Math.Min(Hi, t + h);
-            return (D(b, k - 1) - D(a, k - 1)) / (b - a);
+            double h = (Hi - Lo) * 1e-4, t0 = Math.Max(Lo, t - h), t1 = Math.Min(Hi, t + h);
+            return (D(t1, k - 1) - D(t0, k - 1)) / (t1 - t0);
         }
         public override int Kind => 3005;
         public override CurveBase Transformed(Xf x) => new BCurve(Order, Knots, Ctrl.Select(x.Point).ToArray(), W) { Lo = Lo, Hi = Hi };

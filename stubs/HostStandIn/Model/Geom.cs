@@ -117,6 +117,23 @@ namespace HostStandIn
             return N;
         }
 
+        /// <summary>The first derivatives of the order non-zero basis functions at t (same indices as Basis).</summary>
+        public static double[] BasisD(double[] k, int order, int span, double t)
+        {
+            int p = order - 1;
+            var d = new double[order];
+            if (p == 0) return d;
+            var low = Basis(k, order - 1, span, t);       // degree p-1, for span-p+1 .. span
+            for (int j = 0; j <= p; j++)
+            {
+                int i = span - p + j;
+                double a = j >= 1 ? low[j - 1] : 0, b = j < p ? low[j] : 0;
+                double da = k[i + p] - k[i], db = k[i + p + 1] - k[i + 1];
+                d[j] = p * ((da == 0 ? 0 : a / da) - (db == 0 ? 0 : b / db));
+            }
+            return d;
+        }
+
         /// <summary>Clamped uniform knots for n points of the given order on [0, 1].</summary>
         public static double[] Clamped(int n, int order)
         {

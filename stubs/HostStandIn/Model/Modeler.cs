@@ -199,9 +199,8 @@ namespace HostStandIn
             // a face's normal follows its outer loop, run anticlockwise seen from the outside
             foreach (var f in body.Faces)
             {
-                var uv = Tess.UvLoops(f);
+                var uv = f.UvLoops();
                 if (uv.Count > 0) f.Sense = Tess.Signed(uv.OrderByDescending(l => Math.Abs(Tess.Signed(l))).First()) > 0;
-                f.Moved();
             }
             body.Kind = body.Edges.All(e => e.Co.Count == 2) ? 0 : 1;
             return body;
@@ -373,7 +372,7 @@ namespace HostStandIn
             }
             var spec = new FaceSpec { S = s, Sense = true, Loops = loops };
             var body = BodyImpl.Build(1, new[] { spec }, 1e-6);
-            foreach (var f in body.Faces) f.UvBox = Tess.UvBounds(f);
+            foreach (var f in body.Faces) f.Uv();
             return body;
         }
 

@@ -56,10 +56,11 @@ namespace HostStandIn
         {
             if (!(this is BSurf) && !(this is FuncSurf)) return Closest(p);
             if (PeriodicU) { while (u < U0) u += 2 * Math.PI; while (u > U1) u -= 2 * Math.PI; }
-            var r = Newton(p, u, v, U0, U1, V0, V1);
+            var r = Newton(p, u, v, U0, U1, V0, V1, false);
             return (P(r.Item1, r.Item2) - p).Len < 1e-7 ? r : Closest(p);
         }
-        protected (double, double) Newton(V p, double u, double v, double a0, double a1, double b0, double b1)
+        /// <summary>Newton steps on the squared distance; for a point on the surface the curvature terms vanish and may be left out.</summary>
+        protected (double, double) Newton(V p, double u, double v, double a0, double a1, double b0, double b1, bool curvature = true)
         {
             bool wrap = PeriodicU && a1 - a0 >= 2 * Math.PI - 1e-9;
             (double, double) Keep(double x, double y)
@@ -72,7 +73,8 @@ namespace HostStandIn
             {
                 V r = P(u, v) - p, su = D(u, v, 1, 0), sv = D(u, v, 0, 1);
                 // Newton on the squared distance, with the curvature terms
-                double a = su.Dot(su) + r.Dot(D(u, v, 2, 0)), b = su.Dot(sv) + r.Dot(D(u, v, 1, 1)), c = sv.Dot(sv) + r.Dot(D(u, v, 0, 2));
+                double a = su.Dot(su), b = su.Dot(sv), c = sv.Dot(sv);
+                if (curvature) { a += r.Dot(D(u, v, 2, 0)); b += r.Dot(D(u, v, 1, 1)); c += r.Dot(D(u, v, 0, 2)); }
                 double gu = su.Dot(r), gv = sv.Dot(r), det = a * c - b * b, du, dv;
                 if (det > 1e-30 && a > 0) { du = (c * gu - b * gv) / det; dv = (a * gv - b * gu) / det; }
                 else { double gn = su.Dot(su) + sv.Dot(sv); if (gn < 1e-30) break; du = gu / gn; dv = gv / gn; }
@@ -267,10 +269,27 @@ namespace HostStandIn
             }
             return s / ws;
         }
+        /// <summary>The point and its first partial derivatives, from the basis functions and their derivatives.</summary>
+        (V p, V du, V dv) First(double u, double v)
+        {
+            u = Math.Max(U0, Math.Min(U1, u)); v = Math.Max(V0, Math.Min(V1, v));
+            int su = Nurbs.Span(KU, OU, NU, u), sv = Nurbs.Span(KV, OV, NV, v);
+            double[] bu = Nurbs.Basis(KU, OU, su, u), bv = Nurbs.Basis(KV, OV, sv, v), du = Nurbs.BasisD(KU, OU, su, u), dv = Nurbs.BasisD(KV, OV, sv, v);
+            V a = new V(), au = new V(), av = new V(); double w = 0, wu = 0, wv = 0;
+            for (int j = 0; j < OV; j++) for (int i = 0; i < OU; i++)
+            {
+                int f = (su - OU + 1 + i) + NU * (sv - OV + 1 + j);
+                double wf = W?[f] ?? 1, b = bu[i] * bv[j] * wf, bdu = du[i] * bv[j] * wf, bdv = bu[i] * dv[j] * wf;
+                a += Net[f] * b; au += Net[f] * bdu; av += Net[f] * bdv; w += b; wu += bdu; wv += bdv;
+            }
+            V p = a / w;
+            return (p, (au - p * wu) / w, (av - p * wv) / w);
+        }
         public override V D(double u, double v, int i, int j)
         {
             if (i == 0 && j == 0) return P(u, v);
-            // differences kept inside the domain (one-sided at the borders)
+            if (i + j == 1) { var f = First(u, v); return i == 1 ? f.du : f.dv; }
+            // higher derivatives: differences of the first ones, kept inside the domain
             if (i > 0)
             {
                 double h = (U1 - U0) * 1e-5, a = Math.Max(U0, u - h), b = Math.Min(U1, u + h);

@@ -10,10 +10,15 @@ namespace HostStandIn
 {
     public sealed class Mesh
     {
-        public List<V> P = new List<V>(), N = new List<V>(); public List<int> T = new List<int>();
+        public List<V> P = new List<V>(); public List<int> T = new List<int>();
+        public List<(double u, double v)> Uv = new List<(double, double)>();
+        public FaceImpl Face;
+        List<V> n;
+        /// <summary>The face's normal at each point, worked out when first asked for.</summary>
+        public List<V> N => n ?? (n = Uv.Select(q => Face.Normal(q.u, q.v)).ToList());
         public double Area { get { double a = 0; for (int i = 0; i < T.Count; i += 3) a += (P[T[i + 1]] - P[T[i]]).Cross(P[T[i + 2]] - P[T[i]]).Len / 2; return a; } }
         public float[] Triangles() => T.SelectMany(i => new[] { (float)P[i].X, (float)P[i].Y, (float)P[i].Z }).ToArray();
-        public float[] Normals() => T.SelectMany(i => new[] { (float)N[i].X, (float)N[i].Y, (float)N[i].Z }).ToArray();
+        public float[] Normals() { var nn = N; return T.SelectMany(i => new[] { (float)nn[i].X, (float)nn[i].Y, (float)nn[i].Z }).ToArray(); }
     }
 
     public static class Tess
@@ -72,7 +77,7 @@ namespace HostStandIn
         public static double[] UvBounds(FaceImpl f)
         {
             if (f.Loops.Count == 0) return new[] { f.S.U0, f.S.U1, f.S.V0, f.S.V1 };
-            var all = UvLoops(f).SelectMany(l => l).ToList();
+            var all = f.UvLoops().SelectMany(l => l).ToList();
             if (all.Count == 0) return new[] { f.S.U0, f.S.U1, f.S.V0, f.S.V1 };
             return new[] { all.Min(q => q.u), all.Max(q => q.u), all.Min(q => q.v), all.Max(q => q.v) };
         }
@@ -105,7 +110,7 @@ namespace HostStandIn
             }
             else
             {
-                var loops = UvLoops(f).Where(l => l.Count >= 3).ToList();
+                var loops = f.UvLoops().Where(l => l.Count >= 3).Select(l => l.ToList()).ToList();
                 if (loops.Count == 0) return m;
                 loops = loops.OrderByDescending(l => Math.Abs(Signed(l))).ToList();
                 if (Signed(loops[0]) < 0) loops[0].Reverse();
@@ -129,14 +134,14 @@ namespace HostStandIn
                         tris = Split(uvs, tris);
                     }
             }
-            foreach (var (u, v) in uvs) { m.P.Add(f.S.P(u, v)); m.N.Add(f.Normal(u, v)); }
-            // wind each triangle along the face's normal
+            m.Face = f; m.Uv = uvs;
+            foreach (var (u, v) in uvs) m.P.Add(f.S.P(u, v));
+            // the triangles run anticlockwise in uv, so along the surface's normal: turned over for a face against it
             for (int i = 0; i < tris.Count; i += 3)
             {
                 int a = tris[i], c = tris[i + 1], d = tris[i + 2];
-                V n = (m.P[c] - m.P[a]).Cross(m.P[d] - m.P[a]);
-                if (n.Len < 1e-30) continue;
-                if (n.Dot(m.N[a] + m.N[c] + m.N[d]) < 0) { var t = c; c = d; d = t; }
+                if ((m.P[c] - m.P[a]).Cross(m.P[d] - m.P[a]).Len < 1e-30) continue;
+                if (!f.Sense) { var t = c; c = d; d = t; }
                 m.T.Add(a); m.T.Add(c); m.T.Add(d);
             }
             return m;

@@ -239,7 +239,7 @@ namespace HostStandIn
         {
             var (u, v) = S.Closest(p, Uv());
             if (Natural || Loops.Count == 0) return (S.P(u, v), u, v);
-            if (Tess.Inside(uvLoops ?? (uvLoops = Tess.UvLoops(this)), u, v)) return (S.P(u, v), u, v);
+            if (Tess.Inside(UvLoops(), u, v)) return (S.P(u, v), u, v);
             // outside the trim: the nearest boundary point
             V best = S.P(u, v); double bd = double.MaxValue;
             foreach (var e in Loops.SelectMany(l => l.Co).Select(c => c.Edge).Distinct())
@@ -260,7 +260,7 @@ namespace HostStandIn
             // the boundary's points and a grid over the face's inside (the middle of a curved face may stand out)
             var b = Uv();
             var pts = Loops.SelectMany(l => l.Co).SelectMany(c => c.Edge.C.Samples(c.Edge.C.Lo, c.Edge.C.Hi).Select(c.Edge.C.P)).ToList();
-            var loops = Natural || Loops.Count == 0 ? null : uvLoops ?? (uvLoops = Tess.UvLoops(this));
+            var loops = Natural || Loops.Count == 0 ? null : UvLoops();
             if (!(S is PlaneSurf) || pts.Count == 0)
                 for (int i = 0; i <= 8; i++) for (int j = 0; j <= 8; j++)
                 {
@@ -311,6 +311,8 @@ namespace HostStandIn
         }
         public List<EdgeImpl> Pending = new List<EdgeImpl>();   // imprinted edges not yet closed into a loop
         List<List<(double u, double v)>> uvLoops;
+        /// <summary>The loops in uv (kept until the face changes).</summary>
+        public List<List<(double u, double v)>> UvLoops() => uvLoops ?? (uvLoops = Tess.UvLoops(this));
         internal void Moved() { mesh = null; uvLoops = null; }
         public override string ToString() => $"face {Tag ?? Id.ToString()} ({S.GetType().Name})";
     }
