@@ -380,12 +380,23 @@ namespace HostStandIn
             double tol = Math.Max(1e-6, size * 1e-3);
             var pts = a.Faces.SelectMany(f => f.Mesh().P).Concat(a.Edges.Select(e => e.Mid)).Concat(a.Verts.Select(v => v.P)).ToList();
             bool sawIn = false, sawOut = false;
-            V dir = new V(0.5773, 0.5774, 0.5775).Unit;
+            // a nearly upright ray, and the triangles in cells over x-y: a point meets only those near its ray
+            V dir = new V(0.0013, 0.0021, 1).Unit;
+            double pad = tol + 0.0025 * (box[5] - box[2]);
+            int n = Math.Max(1, Math.Min(64, (int)Math.Sqrt(tris.Count / 8.0)));
+            double cx = (box[3] - box[0] + 2 * pad) / n, cy = (box[4] - box[1] + 2 * pad) / n;
+            int Cell(double v, double lo, double c) => Math.Max(0, Math.Min(n - 1, (int)((v - lo + pad) / Math.Max(c, 1e-12))));
+            var cells = new List<(V, V, V)>[n * n];
+            foreach (var t in tris)
+                for (int i = Cell(Math.Min(t.Item1.X, Math.Min(t.Item2.X, t.Item3.X)) - pad, box[0], cx); i <= Cell(Math.Max(t.Item1.X, Math.Max(t.Item2.X, t.Item3.X)) + pad, box[0], cx); i++)
+                    for (int j = Cell(Math.Min(t.Item1.Y, Math.Min(t.Item2.Y, t.Item3.Y)) - pad, box[1], cy); j <= Cell(Math.Max(t.Item1.Y, Math.Max(t.Item2.Y, t.Item3.Y)) + pad, box[1], cy); j++)
+                        (cells[i * n + j] ??= new List<(V, V, V)>()).Add(t);
             foreach (var p in pts)
             {
                 if (p.X < box[0] - tol || p.X > box[3] + tol || p.Y < box[1] - tol || p.Y > box[4] + tol || p.Z < box[2] - tol || p.Z > box[5] + tol) { sawOut = true; continue; }
-                if (tris.Any(t => Dist(p, t) <= tol)) continue;      // on the boundary
-                int hits = tris.Count(t => Ray(p, dir, t));
+                var near = cells[Cell(p.X, box[0], cx) * n + Cell(p.Y, box[1], cy)] ?? new List<(V, V, V)>();
+                if (near.Any(t => Dist(p, t) <= tol)) continue;      // on the boundary
+                int hits = near.Count(t => Ray(p, dir, t));
                 if (hits % 2 == 1) sawIn = true; else sawOut = true;
                 if (sawIn && sawOut) return 0;
             }
