@@ -92,8 +92,8 @@ namespace HostStandIn
         }
         public Body2 ThickenSheet(object Sheet, double Thickness, int Direction)
         {
-            // side 1 along the faces' normals, side 2 against them, both: half each way
-            double a = Direction == 0 ? 0 : Direction == 1 ? -Thickness : -Thickness / 2, b = a + Thickness;
+            // side 1 along the faces' normals, side 2 against them, both: the thickness each way
+            double a = Direction == 0 ? 0 : -Thickness, b = Direction == 1 ? 0 : Thickness;
             return Topo.Sweep((BodyImpl)Sheet, (f, p, t) =>
             {
                 if (t == 0) return p;
