@@ -15,11 +15,7 @@ namespace AdvancedSurfaceTools.Tests
         /// <summary>box.part open, the add-in connected and the block's top face (z = 20 mm) picked, as before the command.</summary>
         static (App app, PartDocument doc) Block()
         {
-            var dir = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(dir, "stubs", "parts"))) dir = Path.GetDirectoryName(dir);
-            var app = new App();
-            var doc = app.Open(Path.Combine(dir, "stubs", "parts", "box.part"));
-            Assert.True(new AddIn().ConnectToSW(app, 1));
+            var app = TestHost.Start("box", out var doc);
             doc.Bodies[0].Faces.Single(f => ((double[])f.GetBox())[2] > 0.0199).Select4(false, null);
             return (app, doc);
         }
@@ -208,6 +204,27 @@ namespace AdvancedSurfaceTools.Tests
             doc.Rebuild();
             Assert.Null(feature.Error);
             Assert.Equal(6, Assert.Single(feature.Made).Faces.Count);
+        }
+
+        [Fact]
+        public void GeoSettingsTakeTheLowestFormatThatHoldsThemAndReadBack()
+        {
+            // a feature keeps the oldest format that can hold its settings, so older add-ins still open it
+            var s = new GeoSettings();
+            var formats = new List<int> { SettingsVersion.Of(s.ToXml()) };
+            s.AtBorder = GeoBorder.Cut;
+            formats.Add(SettingsVersion.Of(s.ToXml()));
+            s.CreaseSources.Add(new CreaseHelix { Angle = 30 });
+            formats.Add(SettingsVersion.Of(s.ToXml()));
+            s.Modifiers.Add(new RectRegion { X2 = 5, Y2 = 5, GeoEffect = GeoTarget.KeepOut });
+            formats.Add(SettingsVersion.Of(s.ToXml()));
+            Assert.Equal(new[] { 9, 10, 13, 14 }, formats);
+
+            var back = GeoSettings.FromXml(s.ToXml());
+            Assert.Equal(GeoBorder.Cut, back.AtBorder);
+            Assert.Equal(30, Assert.IsType<CreaseHelix>(Assert.Single(back.CreaseSources)).Angle);
+            var keepOut = Assert.IsType<RectRegion>(Assert.Single(back.Modifiers));
+            Assert.Equal((GeoTarget.KeepOut, 5.0, 5.0), (keepOut.GeoEffect, keepOut.X2, keepOut.Y2));
         }
     }
 }
