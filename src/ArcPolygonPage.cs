@@ -108,14 +108,19 @@ namespace AdvancedSurfaceTools
             _side = (PropertyManagerPageCombobox)g.AddControl2(CbSide, (short)swPropertyManagerPageControlType_e.swControlType_Combobox, "Sides", label, five,
                 "Straight sides, or arcs that bulge out or dip in");
             _side.AddItems(new[] { "Straight", "Curved outward", "Curved inward" });
+            g.AddControl2(NbSides + 10, (short)swPropertyManagerPageControlType_e.swControlType_Label, "Number of sides", label, five, "");
             _sides = (PropertyManagerPageNumberbox)g.AddControl2(NbSides, number, "Number of sides", label, five, "2 (a lens) to " + ArcPolygon.MaxSides);
             _sides.SetRange2((int)swNumberboxUnitType_e.swNumberBox_UnitlessInteger, 2, ArcPolygon.MaxSides, true, 1, 1, 1);
+            g.AddControl2(NbLength + 10, (short)swPropertyManagerPageControlType_e.swControlType_Label, "Side length", label, five, "");
             _length = (PropertyManagerPageNumberbox)g.AddControl2(NbLength, number, "Side length", label, five, "Corner to corner");
             _length.SetRange2((int)swNumberboxUnitType_e.swNumberBox_Length, 0.000001, 10, true, 0.001, 0.01, 0.0001);
+            g.AddControl2(NbRadius + 10, (short)swPropertyManagerPageControlType_e.swControlType_Label, "Side radius", label, five, "");
             _radius = (PropertyManagerPageNumberbox)g.AddControl2(NbRadius, number, "Side radius", label, five, "The radius of a curved side: at least half the side length");
             _radius.SetRange2((int)swNumberboxUnitType_e.swNumberBox_Length, 0.000001, 100, true, 0.001, 0.01, 0.0001);
+            g.AddControl2(NbCorner + 10, (short)swPropertyManagerPageControlType_e.swControlType_Label, "Corner radius", label, five, "");
             _corner = (PropertyManagerPageNumberbox)g.AddControl2(NbCorner, number, "Corner radius", label, five, "Rounds the corners; 0 leaves them sharp");
             _corner.SetRange2((int)swNumberboxUnitType_e.swNumberBox_Length, 0, 10, true, 0.0005, 0.005, 0.0001);
+            g.AddControl2(NbTurn + 10, (short)swPropertyManagerPageControlType_e.swControlType_Label, "Rotation", label, five, "");
             _turn = (PropertyManagerPageNumberbox)g.AddControl2(NbTurn, number, "Rotation", label, five, "Turns the polygon about its centre");
             _turn.SetRange2((int)swNumberboxUnitType_e.swNumberBox_Angle, -2 * Math.PI, 2 * Math.PI, true, Math.PI / 36, Math.PI / 4, Math.PI / 180);
 

@@ -1,8 +1,8 @@
 /* The start: does what the host program does to start the add-in, on the host stand-in. It opens
    the part file named on the command line, connects the add-in and shows one window: the command
    group's items as buttons (a click calls the named callback, the enable callback greys it), the
-   part's faces, edges and sketches to select (double-click: edit a sketch; right-click: the add-in's
-   popup items), and the feature tree with each feature's bodies. Pages and task panes open as
+   part's bodies, faces, edges and sketches to select (double-click: edit a sketch; right-click: the
+   add-in's popup items), and the feature tree with each feature's bodies. Pages and task panes open as
    their own windows; closing the window disconnects the add-in. */
 using System;
 using System.Collections.Generic;
@@ -96,7 +96,7 @@ namespace Host
             foreach (var pair in _buttons) pair.Key.Enabled = State(pair.Value.Enable) == 1;
             var doc = _app.ActiveDoc as ModelDoc2;
             var features = Features(doc).ToList();
-            string signature = doc?.GetTitle() + "|" + string.Join("|", features.Select(f => f.Name + ":" + f.GetFaceCount()));
+            string signature = doc?.GetTitle() + "|" + string.Join("|", features.Select(f => f.Name + ":" + f.GetFaceCount() + ":" + All((f.GetSpecificFeature2() as Sketch)?.GetSketchSegments()).Length));
             if (signature == _signature) return;
             _signature = signature;
             Text = "Host stand-in: " + (doc?.GetTitle() ?? "no part");
@@ -119,6 +119,7 @@ namespace Host
             var bodies = All((doc as PartDoc)?.GetBodies2(-1, false)).Cast<Body2>().ToList();
             foreach (var (body, b) in bodies.Select((x, i) => (x, i + 1)))
             {
+                Add(body, $"body {b}: {body.Name}");
                 foreach (var (face, i) in All(body.GetFaces()).Cast<Face2>().Select((x, i) => (x, i + 1)))
                     Add(face, $"body {b} face {i}: area {face.GetArea():G4}");
                 foreach (var (edge, i) in All(body.GetEdges()).Select((x, i) => (x, i + 1)))

@@ -87,6 +87,7 @@ namespace HostStandIn
             IsOpen = true;
             _app.Page = this;
             foreach (var box in Boxes) box.Sync();
+            FocusedBox = FocusedBox ?? Boxes.FirstOrDefault(b => b.Visible);   // the host's picks go to the first box
             if (_app.ShowWindows) Show();
             Handler.AfterActivation();
             return 0;
