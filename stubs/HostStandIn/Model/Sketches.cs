@@ -135,14 +135,16 @@ namespace HostStandIn
     public sealed class SegSpline : SegBase, SketchSpline
     {
         public List<PointImpl> Fit;            // the points the spline runs through (null when given by its control points)
-        public BCurve Given; public readonly List<Handle> Handles = new List<Handle>();
+        public BCurve Given; public readonly List<PointImpl> Marks;   // a given spline's points at its knots
+        public readonly List<Handle> Handles = new List<Handle>();
         public SegSpline(SketchFeature s, List<PointImpl> fit, BCurve given) : base(s)
         {
             Fit = fit; Given = given;
             if (fit != null) foreach (var p in fit) Handles.Add(new Handle(this));
+            else Marks = given.Knots.Where(t => t >= given.Lo && t <= given.Hi).Distinct().Select(t => s.Point(given.P(t), false)).ToList();
         }
-        public override IEnumerable<PointImpl> Ends => Fit ?? new List<PointImpl>();
-        public override void Replace(PointImpl from, PointImpl to) { if (Fit != null) for (int i = 0; i < Fit.Count; i++) if (Fit[i] == from) Fit[i] = to; }
+        public override IEnumerable<PointImpl> Ends => Fit ?? Marks;
+        public override void Replace(PointImpl from, PointImpl to) { var l = Fit ?? Marks; for (int i = 0; i < l.Count; i++) if (l[i] == from) l[i] = to; }
         public override CurveBase Curve
         {
             get
@@ -156,7 +158,7 @@ namespace HostStandIn
             }
         }
         public override int GetType() => 3;
-        public object GetPoints2() => Fit?.Cast<object>().ToArray() ?? Given.Knots.Distinct().Select(t => (object)Owner.Point(Given.P(t), false)).ToArray();
+        public object GetPoints2() => Ends.Cast<object>().ToArray();
         public object GetSplineHandles() => Handles.Count == 0 ? null : Handles.Cast<object>().ToArray();
         /// <summary>Relaxing lets the tangents go where the points put them.</summary>
         public bool RelaxSpline() { foreach (var h in Handles) h.Driving = false; return true; }
@@ -304,9 +306,7 @@ namespace HostStandIn
             foreach (SplineData d in list.Select(PartDocument.Unwrap))
             {
                 var c = d.ToCurve();
-                var s = Sk.Add(new SegSpline(Sk, null, c));
-                Sk.Point(c.P(c.Lo), false); Sk.Point(c.P(c.Hi), false);
-                made.Add(s);
+                made.Add(Sk.Add(new SegSpline(Sk, null, c)));
             }
             return made.Count == 0 ? null : made.ToArray();
         }
