@@ -325,8 +325,8 @@ namespace HostStandIn
             {
                 if (t == 0) return e.C;
                 if (moved.TryGetValue((e, f, t), out var m)) return m;
-                var dir = dirs[f]; var c = e.C; var seen = new Dictionary<double, V>();
-                return moved[(e, f, t)] = new FuncCurve(s => seen.TryGetValue(s, out var q) ? q : seen[s] = c.P(s) + dir(c.P(s)) * t, c.Lo, c.Hi, 3006);
+                var dir = dirs[f]; var c = e.C; var seen = new System.Collections.Concurrent.ConcurrentDictionary<double, V>();
+                return moved[(e, f, t)] = new FuncCurve(s => seen.GetOrAdd(s, x => { lock (seen) return c.P(x) + dir(c.P(x)) * t; }), c.Lo, c.Hi, 3006);
             }
             var specs = new List<FaceSpec>();
             foreach (var f in sheet.Faces)
