@@ -45,14 +45,16 @@ namespace HostStandIn
             var p = Encoding.UTF8.GetString(bytes).Split('|');
             object r = null;
             BodyImpl Body(string key) => doc.Bodies.FirstOrDefault(b => b.Key == key);
+            EdgeImpl EdgeOf(string key, string tag) => Body(key)?.Edges.FirstOrDefault(e => e.Tag == tag) ?? doc.Bodies.SelectMany(b => b.Edges).FirstOrDefault(e => e.Tag == tag);
             SketchFeature Sketch(string uid) => doc.Features.OfType<SketchFeature>().FirstOrDefault(f => f.Uid.ToString() == uid);
             switch (p[0])
             {
                 case "T": r = doc.Features.FirstOrDefault(f => f.Uid.ToString() == p[1]); break;
                 case "B": r = Body(p[1]); break;
-                case "F": r = Body(p[1])?.Faces.FirstOrDefault(f => f.Tag == p[2]); break;
-                case "E": r = Body(p[1])?.Edges.FirstOrDefault(e => e.Tag == p[2]); break;
-                case "V": var e1 = Body(p[1])?.Edges.FirstOrDefault(e => e.Tag == p[2]); r = e1 == null ? null : p[3] == "0" ? e1.A : e1.B; break;
+                // a face or edge is looked for in its body first, then in the body it went to
+                case "F": r = Body(p[1])?.Faces.FirstOrDefault(f => f.Tag == p[2]) ?? doc.Bodies.SelectMany(b => b.Faces).FirstOrDefault(f => f.Tag == p[2]); break;
+                case "E": r = EdgeOf(p[1], p[2]); break;
+                case "V": var e1 = EdgeOf(p[1], p[2]); r = e1 == null ? null : p[3] == "0" ? e1.A : e1.B; break;
                 case "S": r = Sketch(p[1])?.Segs.FirstOrDefault(s => s.Id.ToString() == p[2]); break;
                 case "P": r = Sketch(p[1])?.Points.FirstOrDefault(s => s.Id.ToString() == p[2]); break;
             }
