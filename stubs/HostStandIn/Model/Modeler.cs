@@ -88,18 +88,23 @@ namespace HostStandIn
         public Body2 CreateExtrudedBody(Body2 Profile, MathVector Direction, double Depth)
         {
             V dir = ((MathVec)Direction).P.Unit;
-            return Topo.Sweep((BodyImpl)Profile, (f, p, t) => p + dir * t, 0, Depth);
+            return Topo.Sweep((BodyImpl)Profile, f => p => dir, (f, u, v) => dir, 0, Depth);
         }
         public Body2 ThickenSheet(object Sheet, double Thickness, int Direction)
         {
-            // side 1 along the faces' normals, side 2 against them, both: half each way
-            double a = Direction == 0 ? 0 : Direction == 1 ? -Thickness : -Thickness / 2, b = a + Thickness;
-            return Topo.Sweep((BodyImpl)Sheet, (f, p, t) =>
+            // side 1 along the faces' normals, side 2 against them, both: the thickness each way
+            double a = Direction == 0 ? 0 : -Thickness, b = Direction == 1 ? 0 : Thickness;
+            return Topo.Sweep((BodyImpl)Sheet, f =>
             {
-                if (t == 0) return p;
-                var (u, v) = f.S.Closest(p, f.Uv());
-                return p + f.Normal(u, v) * t;
-            }, a, b);
+                // the normal where a point of an edge lies on the face, found from the last one
+                double hu = double.NaN, hv = 0;
+                return p =>
+                {
+                    var (u, v) = double.IsNaN(hu) ? f.S.Closest(p, f.Uv()) : f.S.Near(p, hu, hv);
+                    hu = u; hv = v;
+                    return f.Normal(u, v);
+                };
+            }, (f, u, v) => f.Normal(u, v), a, b);
         }
         public object CreateBodiesFromSheets2(object SheetBodies, int Options, double Tolerance, ref int Error)
         {
@@ -194,9 +199,8 @@ namespace HostStandIn
             // a face's normal follows its outer loop, run anticlockwise seen from the outside
             foreach (var f in body.Faces)
             {
-                var uv = Tess.UvLoops(f);
+                var uv = f.UvLoops();
                 if (uv.Count > 0) f.Sense = Tess.Signed(uv.OrderByDescending(l => Math.Abs(Tess.Signed(l))).First()) > 0;
-                f.Moved();
             }
             body.Kind = body.Edges.All(e => e.Co.Count == 2) ? 0 : 1;
             return body;
@@ -311,26 +315,34 @@ namespace HostStandIn
             return BodyImpl.Build(0, faces);
         }
 
-        /// <summary>A solid swept from a sheet: the faces moved to offset a and to offset b, joined by ruled walls along the open edges.</summary>
-        public static BodyImpl Sweep(BodyImpl sheet, Func<FaceImpl, V, double, V> move, double a, double b)
+        /// <summary>A solid swept from a sheet: the faces moved to offset a and to offset b along a direction
+        /// (given at a point of an edge, or at a face's parameters), joined by ruled walls along the open edges.</summary>
+        public static BodyImpl Sweep(BodyImpl sheet, Func<FaceImpl, Func<V, V>> dirAt, Func<FaceImpl, double, double, V> dirUv, double a, double b)
         {
-            CurveBase Moved(FaceImpl f, CurveBase c, double t)
-                => t == 0 ? c : new FuncCurve(s => move(f, c.P(s), t), c.Lo, c.Hi, 3006);
+            var dirs = sheet.Faces.ToDictionary(f => f, dirAt);
+            var moved = new Dictionary<(EdgeImpl, FaceImpl, double), CurveBase>();
+            CurveBase Moved(FaceImpl f, EdgeImpl e, double t)
+            {
+                if (t == 0) return e.C;
+                if (moved.TryGetValue((e, f, t), out var m)) return m;
+                var dir = dirs[f]; var c = e.C; var seen = new System.Collections.Concurrent.ConcurrentDictionary<double, V>();
+                return moved[(e, f, t)] = new FuncCurve(s => seen.GetOrAdd(s, x => { lock (seen) return c.P(x) + dir(c.P(x)) * t; }), c.Lo, c.Hi, 3006);
+            }
             var specs = new List<FaceSpec>();
             foreach (var f in sheet.Faces)
                 foreach (var (t, sense) in new[] { (a, !f.Sense), (b, f.Sense) })
                 {
-                    SurfaceBase s = t == 0 ? f.S : new FuncSurf((u, v) => move(f, f.S.P(u, v), t), f.S.U0, f.S.U1, f.S.V0, f.S.V1, 4008, f.S.PeriodicU);
+                    SurfaceBase s = t == 0 ? f.S : new FuncSurf((u, v) => f.S.P(u, v) + dirUv(f, u, v) * t, f.S.U0, f.S.U1, f.S.V0, f.S.V1, 4008, f.S.PeriodicU);
                     specs.Add(new FaceSpec
                     {
                         S = s, Sense = sense, Box = f.UvBox, Natural = f.Natural, Tag = t == b ? f.Tag : null,
-                        Loops = f.Loops.Select(l => l.Co.Select(c => new Piece { C = Moved(f, c.Edge.C, t), Fwd = c.Sense }).ToList()).ToList()
+                        Loops = f.Loops.Select(l => l.Co.Select(c => new Piece { C = Moved(f, c.Edge, t), Fwd = c.Sense }).ToList()).ToList()
                     });
                 }
             foreach (var e in sheet.OpenEdges)
             {
                 var f = e.Co[0].Loop.Face;
-                CurveBase lo = Moved(f, e.C, a), hi = Moved(f, e.C, b);
+                CurveBase lo = Moved(f, e, a), hi = Moved(f, e, b);
                 var wall = FuncSurf.Ruled(lo, hi);
                 var loop = new List<Piece> { new Piece { C = lo } };
                 V l1 = lo.P(lo.Hi), h1 = hi.P(hi.Hi), l0 = lo.P(lo.Lo), h0 = hi.P(hi.Lo);
@@ -360,7 +372,7 @@ namespace HostStandIn
             }
             var spec = new FaceSpec { S = s, Sense = true, Loops = loops };
             var body = BodyImpl.Build(1, new[] { spec }, 1e-6);
-            foreach (var f in body.Faces) f.UvBox = Tess.UvBounds(f);
+            foreach (var f in body.Faces) f.Uv();
             return body;
         }
 
@@ -380,12 +392,23 @@ namespace HostStandIn
             double tol = Math.Max(1e-6, size * 1e-3);
             var pts = a.Faces.SelectMany(f => f.Mesh().P).Concat(a.Edges.Select(e => e.Mid)).Concat(a.Verts.Select(v => v.P)).ToList();
             bool sawIn = false, sawOut = false;
-            V dir = new V(0.5773, 0.5774, 0.5775).Unit;
+            // a nearly upright ray, and the triangles in cells over x-y: a point meets only those near its ray
+            V dir = new V(0.0013, 0.0021, 1).Unit;
+            double pad = tol + 0.0025 * (box[5] - box[2]);
+            int n = Math.Max(1, Math.Min(64, (int)Math.Sqrt(tris.Count / 8.0)));
+            double cx = (box[3] - box[0] + 2 * pad) / n, cy = (box[4] - box[1] + 2 * pad) / n;
+            int Cell(double v, double lo, double c) => Math.Max(0, Math.Min(n - 1, (int)((v - lo + pad) / Math.Max(c, 1e-12))));
+            var cells = new List<(V, V, V)>[n * n];
+            foreach (var t in tris)
+                for (int i = Cell(Math.Min(t.Item1.X, Math.Min(t.Item2.X, t.Item3.X)) - pad, box[0], cx); i <= Cell(Math.Max(t.Item1.X, Math.Max(t.Item2.X, t.Item3.X)) + pad, box[0], cx); i++)
+                    for (int j = Cell(Math.Min(t.Item1.Y, Math.Min(t.Item2.Y, t.Item3.Y)) - pad, box[1], cy); j <= Cell(Math.Max(t.Item1.Y, Math.Max(t.Item2.Y, t.Item3.Y)) + pad, box[1], cy); j++)
+                        (cells[i * n + j] ??= new List<(V, V, V)>()).Add(t);
             foreach (var p in pts)
             {
                 if (p.X < box[0] - tol || p.X > box[3] + tol || p.Y < box[1] - tol || p.Y > box[4] + tol || p.Z < box[2] - tol || p.Z > box[5] + tol) { sawOut = true; continue; }
-                if (tris.Any(t => Dist(p, t) <= tol)) continue;      // on the boundary
-                int hits = tris.Count(t => Ray(p, dir, t));
+                var near = cells[Cell(p.X, box[0], cx) * n + Cell(p.Y, box[1], cy)] ?? new List<(V, V, V)>();
+                if (near.Any(t => Dist(p, t) <= tol)) continue;      // on the boundary
+                int hits = near.Count(t => Ray(p, dir, t));
                 if (hits % 2 == 1) sawIn = true; else sawOut = true;
                 if (sawIn && sawOut) return 0;
             }
@@ -409,6 +432,20 @@ namespace HostStandIn
             if (inside) return Math.Abs(h);
             double Seg(V a, V b) { V ab = b - a; double k = Math.Max(0, Math.Min(1, (p - a).Dot(ab) / Math.Max(ab.Dot(ab), 1e-300))); return (a + ab * k - p).Len; }
             return Math.Min(Seg(t.a, t.b), Math.Min(Seg(t.b, t.c), Seg(t.c, t.a)));
+        }
+
+        /// <summary>A point near both surfaces moved onto where they meet (projected on each in turn).</summary>
+        static V Onto(SurfaceBase a, SurfaceBase b, V p)
+        {
+            for (int i = 0; i < 30; i++)
+            {
+                var (u, v) = a.Closest(p); V q = a.P(u, v);
+                var (s, t) = b.Closest(q); V r = b.P(s, t);
+                V np = (q + r) / 2;
+                bool done = (np - p).Len < 1e-13; p = np;
+                if (done) break;
+            }
+            return p;
         }
 
         /// <summary>Sews faces along their open edges: an open edge that other open edges' vertices lie on is
@@ -500,7 +537,7 @@ namespace HostStandIn
                     double g0 = grid[i0, j0], g1 = grid[i1, j1];
                     if ((g0 < 0) == (g1 < 0)) return;
                     double s = g0 / (g0 - g1);
-                    hits.Add(b.P(U(i0) + (U(i1) - U(i0)) * s, W(j0) + (W(j1) - W(j0)) * s));
+                    hits.Add(Onto(a, b, b.P(U(i0) + (U(i1) - U(i0)) * s, W(j0) + (W(j1) - W(j0)) * s)));
                 }
                 Edge(i, j, i + 1, j); Edge(i + 1, j, i + 1, j + 1); Edge(i + 1, j + 1, i, j + 1); Edge(i, j + 1, i, j);
                 if (hits.Count >= 2) segs.Add((hits[0], hits[1]));
