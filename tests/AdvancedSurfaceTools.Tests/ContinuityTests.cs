@@ -14,11 +14,7 @@ namespace AdvancedSurfaceTools.Tests
         [Fact]
         public void JoinsAreGradedListedAndSavedAsCsv()
         {
-            var dir = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(dir, "stubs", "parts"))) dir = Path.GetDirectoryName(dir);
-            var app = new App();
-            app.Open(Path.Combine(dir, "stubs", "parts", "joins.part"));
-            Assert.True(new AddIn().ConnectToSW(app, 1));
+            var app = TestHost.Start("joins", out _);
 
             ContinuityPage.Open(app);   // nothing picked: the whole part
             var page = ContinuityPage.Current;

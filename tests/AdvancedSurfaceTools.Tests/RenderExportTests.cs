@@ -16,11 +16,7 @@ namespace AdvancedSurfaceTools.Tests
         [Fact]
         public void BodiesGoOutWithTheirAppearancesAndPackedUvs()
         {
-            var dir = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(dir, "stubs", "parts"))) dir = Path.GetDirectoryName(dir);
-            var app = new App();
-            app.Open(Path.Combine(dir, "stubs", "parts", "render.part"));
-            Assert.True(new AddIn().ConnectToSW(app, 1));
+            var app = TestHost.Start("render", out _);
             new RenderExportSettings { ShowFile = false }.Save();   // the settings a new user has, without opening a file browser
 
             RenderExport.Run(app);   // nothing picked: every body
