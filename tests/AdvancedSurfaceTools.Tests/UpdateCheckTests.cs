@@ -23,6 +23,7 @@ namespace AdvancedSurfaceTools.Tests
                     UpdateCheck.SendCounts = true;
                     var app = new App { Answer = (text, icon, buttons) => 7 };   // No: nothing is downloaded
                     Assert.True(new AddIn().ConnectToSW(app, 3));
+                    key.DeleteValue("UpdateServer");   // read at connect; other add-ins on this machine need not ask it
                     Assert.True(server.Answered.WaitOne(10000));
                     for (int i = 0; i < 200 && UpdateCheck.Available == null; i++) Thread.Sleep(10);
 
