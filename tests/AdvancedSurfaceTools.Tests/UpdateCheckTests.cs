@@ -10,20 +10,27 @@ namespace AdvancedSurfaceTools.Tests
     /// <summary>Job 21: the update check asks the server the setting names and the gate offers a newer version.</summary>
     public class UpdateCheckTests
     {
+        /// <summary>Sets or (null) takes away the update server setting; each time through its own key handle, as
+        /// Mono loses changes made through a handle that was open while another to the same key closed.</summary>
+        static void ServerSetting(string url)
+        {
+            using (var key = Registry.CurrentUser.CreateSubKey(@"Software\AdvancedSurfaceTools"))
+                if (url != null) key.SetValue("UpdateServer", url); else key.DeleteValue("UpdateServer", false);
+        }
+
         [Fact]
         public void TheGateOffersTheNewerVersionTheServerNames()
         {
             bool counts = UpdateCheck.SendCounts;
             using (var server = new UpdateServer("9.1.0"))
-            using (var key = Registry.CurrentUser.CreateSubKey(@"Software\AdvancedSurfaceTools"))
             {
                 try
                 {
-                    key.SetValue("UpdateServer", server.Url);
+                    ServerSetting(server.Url);
                     UpdateCheck.SendCounts = true;
                     var app = new App { Answer = (text, icon, buttons) => 7 };   // No: nothing is downloaded
                     Assert.True(new AddIn().ConnectToSW(app, 3));
-                    key.DeleteValue("UpdateServer");   // read at connect; other add-ins on this machine need not ask it
+                    ServerSetting(null);   // read at connect; other add-ins on this machine need not ask it
                     Assert.True(server.Answered.WaitOne(10000));
                     for (int i = 0; i < 200 && UpdateCheck.Available == null; i++) Thread.Sleep(10);
 
@@ -39,7 +46,7 @@ namespace AdvancedSurfaceTools.Tests
                 }
                 finally
                 {
-                    key.DeleteValue("UpdateServer", false);
+                    ServerSetting(null);
                     UpdateCheck.SendCounts = counts;
                 }
             }
