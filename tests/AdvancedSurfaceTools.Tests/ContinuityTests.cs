@@ -27,10 +27,10 @@ namespace AdvancedSurfaceTools.Tests
             Assert.Equal(12, page.LastRun.OpenAlone);
 
             var csv = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".csv");
-            DialogTests.InDialog(() => app.Page.Press(app.Page.Find("Save report...").Id), form =>
+            TestHost.InDialog(() => app.Page.Press(app.Page.Find("Save report...").Id), form =>
             {
-                DialogTests.All(form).OfType<ComboBox>().Single(c => c.Text.EndsWith(" continuity.csv")).Text = csv;
-                DialogTests.All(form).OfType<Button>().Single(b => b.Text == "Save").PerformClick();
+                TestHost.All(form).OfType<ComboBox>().Single(c => c.Text.EndsWith(" continuity.csv")).Text = csv;
+                TestHost.All(form).OfType<Button>().Single(b => b.Text == "Save").PerformClick();
             });
             var lines = File.ReadAllLines(csv);
             File.Delete(csv);

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.ExceptionServices;
 using System.Windows.Forms;
 using HostStandIn;
 using Xunit;
@@ -12,34 +11,6 @@ namespace AdvancedSurfaceTools.Tests
     /// <summary>Jobs 19 and 20: the licence and help dialogs, opened by their commands.</summary>
     public class DialogTests
     {
-        /// <summary>Runs the command that opens a modal dialog; once the dialog shows, hands it to
-        /// <paramref name="inside"/> and closes it.</summary>
-        internal static void InDialog(Action open, Action<Form> inside)
-        {
-            Exception failed = null;
-            bool seen = false;
-            // a timer, as it ticks in every message loop (a modal one inside DoEvents too)
-            using (var timer = new Timer { Interval = 50 })
-            {
-                timer.Tick += (s, e) =>
-                {
-                    var form = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible);
-                    if (form == null) return;
-                    timer.Stop();
-                    seen = true;
-                    try { inside(form); } catch (Exception x) { failed = x; }
-                    if (form.DialogResult == DialogResult.None) form.Close();
-                };
-                timer.Start();
-                open();
-            }
-            Assert.True(seen, "no dialog opened");
-            if (failed != null) ExceptionDispatchInfo.Capture(failed).Throw();
-        }
-
-        internal static IEnumerable<Control> All(Control c) =>
-            c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
-
         static App Connected()
         {
             var app = new App();
@@ -51,13 +22,13 @@ namespace AdvancedSurfaceTools.Tests
         public void HelpShowsVersionLicenceLinksAndLogFolder()
         {
             var app = Connected();
-            InDialog(() => app.Call("OpenHelp"), form =>
+            TestHost.InDialog(() => app.Call("OpenHelp"), form =>
             {
-                var texts = All(form).Select(c => c.Text).ToList();
+                var texts = TestHost.All(form).Select(c => c.Text).ToList();
                 Assert.Contains("VelleRel Suite " + SupportLinks.Version, texts);
                 Assert.Contains("by vellerel · " + LicenseService.Describe(), texts);
                 Assert.Superset(new HashSet<string> { "Documentation", "Video tutorials", "Email support…", "Open log folder", "Close" },
-                    new HashSet<string>(All(form).OfType<Button>().Select(b => b.Text)));
+                    new HashSet<string>(TestHost.All(form).OfType<Button>().Select(b => b.Text)));
                 Assert.Contains(texts, t => t.Contains(Path.Combine(AppPaths.Local, "log.txt")));
             });
             Assert.Empty(app.Messages);
@@ -70,19 +41,19 @@ namespace AdvancedSurfaceTools.Tests
             bool counts = UpdateCheck.SendCounts;
             try
             {
-                InDialog(() => app.Call("OpenLicence"), form =>
+                TestHost.InDialog(() => app.Call("OpenLicence"), form =>
                 {
-                    var texts = All(form).Select(c => c.Text).ToList();
+                    var texts = TestHost.All(form).Select(c => c.Text).ToList();
                     Assert.Contains(LicenseService.Describe(), texts);
                     foreach (var module in LicenseCatalog.Modules)
                         Assert.Contains(texts, t => t.StartsWith(LicenseCatalog.ModuleName(module) + "\n"));
                     Assert.Contains("Render Export", texts);
 
-                    All(form).OfType<TextBox>().Single().Text = "TEST-KEY-0000";
-                    All(form).OfType<Button>().Single(b => b.Text == "Activate").PerformClick();
-                    Assert.Contains(All(form), c => c.Text.StartsWith("The key could not be checked (No connection to Gumroad.)"));
+                    TestHost.All(form).OfType<TextBox>().Single().Text = "TEST-KEY-0000";
+                    TestHost.All(form).OfType<Button>().Single(b => b.Text == "Activate").PerformClick();
+                    Assert.Contains(TestHost.All(form), c => c.Text.StartsWith("The key could not be checked (No connection to Gumroad.)"));
 
-                    var box = All(form).OfType<CheckBox>().Single();
+                    var box = TestHost.All(form).OfType<CheckBox>().Single();
                     box.Checked = !counts;
                     Assert.Equal(!counts, UpdateCheck.SendCounts);
                 });

@@ -21,14 +21,14 @@ namespace AdvancedSurfaceTools.Tests
 
             RenderExport.Run(app);   // nothing picked: every body
             var glb = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".glb");
-            DialogTests.InDialog(() =>
+            TestHost.InDialog(() =>
             {
                 app.Page.Ok();
                 for (int i = 0; i < 500 && !app.Messages.Any(); i++) { Application.DoEvents(); Thread.Sleep(10); }
             }, form =>
             {
-                DialogTests.All(form).OfType<ComboBox>().Single(c => c.Text == "render.fbx").Text = glb;
-                DialogTests.All(form).OfType<Button>().Single(b => b.Text == "Save").PerformClick();
+                TestHost.All(form).OfType<ComboBox>().Single(c => c.Text == "render.fbx").Text = glb;
+                TestHost.All(form).OfType<Button>().Single(b => b.Text == "Save").PerformClick();
             });
             Assert.StartsWith("Render Export: " + Path.GetFileName(glb) + " written", Assert.Single(app.Messages));
 

@@ -39,8 +39,8 @@ namespace AdvancedSurfaceTools.Tests
                     UpdateCheck.Offer(app);   // once a session
                     Assert.Single(app.Messages);
                     // the help dialog's update row
-                    DialogTests.InDialog(() => app.Call("OpenHelp"),
-                        form => Assert.Contains(DialogTests.All(form), c => c.Text == "Version 9.1.0 is available."));
+                    TestHost.InDialog(() => app.Call("OpenHelp"),
+                        form => Assert.Contains(TestHost.All(form), c => c.Text == "Version 9.1.0 is available."));
                     lock (server.Asked) Assert.Contains("0.0.0", server.Asked);
                     Assert.True(server.Counted >= 1);
                 }
