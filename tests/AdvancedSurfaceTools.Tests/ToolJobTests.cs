@@ -14,13 +14,12 @@ namespace AdvancedSurfaceTools.Tests
         /// <summary>The stand-in app with a part open (a file of stubs/parts, or the part text given) and the add-in connected.</summary>
         static (App app, PartDocument doc) Part(string file, string text = null)
         {
-            var dir = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(dir, "stubs", "parts"))) dir = Path.GetDirectoryName(dir);
-            file = text == null ? Path.Combine(dir, "stubs", "parts", file) : Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".part");
-            if (text != null) File.WriteAllText(file, "units mm\n" + text);
+            if (text == null) return (TestHost.Start(Path.GetFileNameWithoutExtension(file), out var part), part);
+            file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".part");
+            File.WriteAllText(file, "units mm\n" + text);
             var app = new App();
             var doc = app.Open(file);
-            if (text != null) File.Delete(file);
+            File.Delete(file);
             Assert.True(new AddIn().ConnectToSW(app, 1));
             return (app, doc);
         }
