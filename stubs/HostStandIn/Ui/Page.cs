@@ -1,8 +1,8 @@
 /* Stand-in for the host's PropertyManager page, written from the add-in's callers, not the host's
    code: a form with the page's groups and controls that calls the handler's callbacks. What the
    user does on the page, a test or the start program does through Press, Check, SetNumber,
-   SetText, Choose, FocusBox, Pick, Ok and Cancel. A selection box lists the part's selections
-   that carry its mark. */
+   SetText, Choose, FocusBox, Pick (again: takes the pick out), Ok and Cancel. A selection box lists
+   the part's selections that carry its mark. */
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -216,10 +216,12 @@ namespace HostStandIn
             Handler.OnSelectionboxFocusChanged(id);
         }
 
-        /// <summary>An entity picked in the model while this selection box has the focus.</summary>
+        /// <summary>An entity picked in the model while this selection box has the focus; picked again, it goes out of the box.</summary>
         public bool Pick(int id, object entity)
         {
             if (FocusedBox?.Id != id) FocusBox(id);
+            int at = FocusedBox.Entities.IndexOf(entity);
+            if (at >= 0) return ((SelectionMgr)Doc.SelectionManager).DeSelect2(new[] { at + 1 }, FocusedBox.Mark) > 0;
             var data = ((SelectionMgr)Doc.SelectionManager).CreateSelectData();
             data.Mark = FocusedBox.Mark;
             _picking = FocusedBox;
