@@ -1,8 +1,10 @@
 /* The start: does what the host program does to start the add-in, on the host stand-in. It opens
    the part file named on the command line, connects the add-in and shows one window: the command
-   group's items as buttons (a click calls the named callback, the enable callback greys it), the
-   part's bodies, faces, edges and sketches to select (double-click: edit a sketch; right-click: the
-   add-in's popup items), and the feature tree with each feature's bodies. Pages and task panes open as
+   group's items as buttons (a click calls the named callback, the enable callback greys it) and the
+   host's Rebuild, Undo and Exit Sketch (while a sketch is open), the part's bodies, faces, edges and
+   sketches to select (the open sketch marked; double-click: edit a sketch; right-click: the add-in's
+   popup items; a click on what the page's focused box holds takes it out), and the feature tree with
+   each feature's bodies (right-click a macro feature: Edit Feature). Pages and task panes open as
    their own windows; closing the window disconnects the add-in. */
 using System;
 using System.Collections.Generic;
@@ -46,6 +48,8 @@ namespace Host
         readonly ListBox _entities = new ListBox { Dock = DockStyle.Fill, IntegralHeight = false };
         readonly TreeView _tree = new TreeView { Dock = DockStyle.Right, Width = 380 };
         readonly List<object> _shown = new List<object>();
+        readonly Button _rebuild = new Button { Text = "Rebuild", Width = 180 }, _undo = new Button { Text = "Undo", Width = 180 },
+            _exit = new Button { Text = "Exit Sketch", Width = 180 };
         string _signature;
 
         public HostWindow(App app)
@@ -63,11 +67,29 @@ namespace Host
                 commands.Controls.Add(button);
                 _buttons[button] = item;
             }
+            _rebuild.Click += (s, e) => Run(() => ((PartDocument)_app.ActiveDoc).Rebuild());
+            _undo.Click += (s, e) => Run(() => ((PartDocument)_app.ActiveDoc).Undo());
+            // the host leaves a sketch through the command that opened it
+            _exit.Click += (s, e) => Run(() =>
+            {
+                var sketches = ((ModelDoc2)_app.ActiveDoc).SketchManager;
+                if (sketches.ActiveSketch.Is3D()) sketches.Insert3DSketch(true); else sketches.InsertSketch(true);
+            });
+            commands.Controls.AddRange(new Control[] { _rebuild, _undo, _exit });
             _entities.SelectedIndexChanged += (s, e) => { if (_entities.SelectedIndex >= 0) Run(() => Select(_shown[_entities.SelectedIndex])); };
             // a sketch double-clicked opens for editing
             _entities.DoubleClick += (s, e) => { if (_entities.SelectedIndex >= 0 && _shown[_entities.SelectedIndex] is Feature) Run(((ModelDoc2)_app.ActiveDoc).EditSketch); };
             _entities.ContextMenuStrip = new ContextMenuStrip();
             _entities.ContextMenuStrip.Opening += (s, e) => e.Cancel = Popup(_entities.ContextMenuStrip) == 0;
+            // a macro feature right-clicked in the tree: the host's Edit Feature calls its edit
+            _tree.ContextMenuStrip = new ContextMenuStrip();
+            _tree.ContextMenuStrip.Opening += (s, e) =>
+            {
+                _tree.ContextMenuStrip.Items.Clear();
+                if (_tree.GetNodeAt(_tree.PointToClient(Cursor.Position))?.Tag is MacroFeature f)
+                    _tree.ContextMenuStrip.Items.Add("Edit Feature", null, (s2, e2) => Run(() => f.Edit()));
+                e.Cancel = _tree.ContextMenuStrip.Items.Count == 0;
+            };
             Controls.Add(_entities);
             Controls.Add(_tree);
             Controls.Add(commands);
@@ -95,8 +117,12 @@ namespace Host
         {
             foreach (var pair in _buttons) pair.Key.Enabled = State(pair.Value.Enable) == 1;
             var doc = _app.ActiveDoc as ModelDoc2;
+            _rebuild.Enabled = _undo.Enabled = doc != null;
+            _exit.Enabled = doc?.SketchManager.ActiveSketch != null;
             var features = Features(doc).ToList();
-            string signature = doc?.GetTitle() + "|" + string.Join("|", features.Select(f => f.Name + ":" + f.GetFaceCount() + ":" + All((f.GetSpecificFeature2() as Sketch)?.GetSketchSegments()).Length));
+            // the bodies themselves too: a rebuild makes them anew, and the list must hold the part's own
+            string signature = doc?.GetTitle() + "|" + string.Join("|", features.Select(f => f.Name + ":" + f.GetFaceCount() + ":" + All((f.GetSpecificFeature2() as Sketch)?.GetSketchSegments()).Length))
+                + "|" + string.Join(",", All((doc as PartDoc)?.GetBodies2(-1, false)).Select(b => b.GetHashCode())) + "|" + doc?.SketchManager.ActiveSketch?.GetHashCode();
             if (signature == _signature) return;
             _signature = signature;
             Text = "Host stand-in: " + (doc?.GetTitle() ?? "no part");
@@ -128,7 +154,7 @@ namespace Host
             foreach (var f in features)
                 if (f.GetSpecificFeature2() is Sketch sketch)
                 {
-                    Add(f, "sketch " + f.Name);
+                    Add(f, "sketch " + f.Name + (sketch == doc.SketchManager.ActiveSketch ? " (open)" : ""));
                     foreach (var (segment, i) in All(sketch.GetSketchSegments()).Cast<SketchSegment>().Select((x, i) => (x, i + 1)))
                         Add(segment, $"  {f.Name} segment {i}: length {segment.GetLength():G4}");
                 }
@@ -141,6 +167,7 @@ namespace Host
             foreach (var f in features)
             {
                 var node = _tree.Nodes.Add(f.Name + " (" + f.GetTypeName2() + ")");
+                node.Tag = f;
                 var faces = All(f.GetFaces()).Cast<Face2>().ToList();
                 var bodies = new List<Body2>();
                 foreach (var face in faces)
@@ -157,7 +184,7 @@ namespace Host
             _tree.EndUpdate();
         }
 
-        /// <summary>A user's pick: into the page's focused selection box, or else into the selection (added to it with Ctrl).</summary>
+        /// <summary>A user's pick: into the page's focused selection box (out of it when it is there), or else into the selection (added to it with Ctrl).</summary>
         void Select(object entity)
         {
             var page = _app.Page;
