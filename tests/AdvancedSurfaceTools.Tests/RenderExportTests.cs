@@ -10,7 +10,7 @@ using Xunit;
 
 namespace AdvancedSurfaceTools.Tests
 {
-    /// <summary>Job 13: Render Export writes the part's bodies as a .glb with their appearances as materials and packed UVs.</summary>
+    /// <summary>Job 13: Render Export writes the part's bodies as a .glb with their appearances (colours and images) as materials and packed UVs.</summary>
     public class RenderExportTests
     {
         [Fact]
@@ -47,6 +47,12 @@ namespace AdvancedSurfaceTools.Tests
                 .Select(i => L(At(L(gltf, "materials")[(int)(double)i], "pbrMetallicRoughness"), "baseColorFactor")
                     .Take(3).Select(c => (int)Math.Round((double)c * 255)).ToArray()).ToList();
             Assert.Equal(new[] { new[] { 200, 30, 30 }, new[] { 40, 60, 220 } }, colours);
+            // the post's appearance image goes into the file as it is
+            int I(object o, string name) => (int)(double)At(o, name);
+            var post = L(gltf, "materials")[I(L(L(gltf, "meshes")[1], "primitives").Single(), "material")];
+            var texture = L(gltf, "textures")[I(At(At(post, "pbrMetallicRoughness"), "baseColorTexture"), "index")];
+            var image = L(gltf, "bufferViews")[I(L(gltf, "images")[I(texture, "source")], "bufferView")];
+            Assert.Equal(File.ReadAllBytes(Path.Combine(TestHost.Root(), "src", "Brand", "icon-suite.png")), bytes.Skip(binStart + I(image, "byteOffset")).Take(I(image, "byteLength")));
 
             float[] Uvs(object primitive, string set)
             {

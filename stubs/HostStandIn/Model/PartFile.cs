@@ -9,7 +9,7 @@
                                                   | circle cx cy r | spline x1 y1 x2 y2 ... | point x y
      sketch3d NAME ... end                        a 3D sketch; the same entries with x y z points
      sew NAME                                     the bodies read so far sewn into one body
-     appearance r g b [texture]                   a colour (0-255) for the body before it
+     appearance r g b [texture]                   a colour (0-255) and an image (from the part file's folder) for the body before it
    '#' starts a comment. */
 using System;
 using System.Collections.Generic;
@@ -116,8 +116,8 @@ namespace HostStandIn
                         }
                         case "appearance":
                         {
-                            var a = Nums(1);
-                            var m = new RenderMaterialImpl { PrimaryColor = (int)a[0] | (int)a[1] << 8 | (int)a[2] << 16, TextureFilename = w.Length > 4 ? w[4] : "" };
+                            var a = w.Skip(1).Take(3).Select(x => double.Parse(x, CultureInfo.InvariantCulture)).ToArray();
+                            var m = new RenderMaterialImpl { PrimaryColor = (int)a[0] | (int)a[1] << 8 | (int)a[2] << 16, TextureFilename = w.Length > 4 ? Path.Combine(Path.GetDirectoryName(doc.PathName), w[4]) : "" };
                             if (last != null) m.Entities.Add(last);
                             doc.Appearances.Add(m);
                             break;
