@@ -3,8 +3,9 @@
  * a binary chunk holding the vertex data and the embedded images. Every triangle corner is its own
  * vertex (positions in metres, the corner's normal, its UV sets), so the per-corner normals and UVs
  * need no welding; each body is one node and mesh, with one primitive per material it uses.
- * Materials are metallic-roughness with the base colour, opacity, emission, the albedo image and
- * the normal map. UVs are written with V flipped, since glTF's image origin is the top left.
+ * Only the materials some triangle uses are written, metallic-roughness with the base colour,
+ * opacity, emission, the albedo image and the normal map. UVs are written with V flipped, since
+ * glTF's image origin is the top left.
  */
 using System;
 using System.Collections.Generic;
@@ -72,8 +73,11 @@ namespace AdvancedSurfaceTools
                 return t;
             }
 
+            // the indices of the materials some body's triangles use, ascending; unused ones are left out
+            var usedMats = Enumerable.Range(0, materials.Count)
+                .Where(m => bodies.Any(b => b.TriMaterial.Contains(m))).ToList();
             var mats = new List<string>();
-            for (int m = 0; m < materials.Count; m++)
+            foreach (int m in usedMats)
             {
                 var d = materials[m];
                 double alpha = 1.0 - Math.Max(0, Math.Min(1, d.Transparency));
@@ -114,7 +118,7 @@ namespace AdvancedSurfaceTools
                     var attr = $"\"POSITION\":{Floats(pos, 3, true)},\"NORMAL\":{Floats(nor, 3, false)}";
                     if (uv0) attr += $",\"TEXCOORD_0\":{Floats(t0, 2, false)}";
                     if (uv1) attr += $",\"TEXCOORD_1\":{Floats(t1, 2, false)}";
-                    prims.Add($"{{\"attributes\":{{{attr}}},\"mode\":4" + (m >= 0 && m < materials.Count ? $",\"material\":{m}" : "") + "}");
+                    prims.Add($"{{\"attributes\":{{{attr}}},\"mode\":4" + (usedMats.Contains(m) ? $",\"material\":{usedMats.IndexOf(m)}" : "") + "}");
                 }
                 meshes.Add($"{{\"name\":{Str(b.Name)},\"primitives\":[{string.Join(",", prims)}]}}");
                 nodes.Add($"{{\"name\":{Str(b.Name)},\"mesh\":{meshes.Count - 1}}}");

@@ -42,15 +42,14 @@ namespace AdvancedSurfaceTools.Tests
             List<object> L(object o, string name) => (List<object>)((Dictionary<string, object>)o)[name];
             object At(object o, string name) => ((Dictionary<string, object>)o)[name];
 
-            // each body's mesh takes its appearance's colour: the block red, the post blue
-            var colours = L(gltf, "meshes").Select(m => At(L(m, "primitives").Single(), "material"))
-                .Select(i => L(At(L(gltf, "materials")[(int)(double)i], "pbrMetallicRoughness"), "baseColorFactor")
-                    .Take(3).Select(c => (int)Math.Round((double)c * 255)).ToArray()).ToList();
-            Assert.Equal(new[] { new[] { 200, 30, 30 }, new[] { 40, 60, 220 } }, colours);
+            // the materials are the appearances in use, each body's mesh takes its own: the block red, the post blue
+            var materials = L(gltf, "materials");
+            Assert.Equal(new[] { new[] { 200, 30, 30 }, new[] { 40, 60, 220 } }, materials.Select(m => L(At(m, "pbrMetallicRoughness"), "baseColorFactor")
+                .Take(3).Select(c => (int)Math.Round((double)c * 255)).ToArray()));
+            Assert.Equal(new object[] { 0.0, 1.0 }, L(gltf, "meshes").Select(m => At(L(m, "primitives").Single(), "material")));
             // the post's appearance image goes into the file as it is
             int I(object o, string name) => (int)(double)At(o, name);
-            var post = L(gltf, "materials")[I(L(L(gltf, "meshes")[1], "primitives").Single(), "material")];
-            var texture = L(gltf, "textures")[I(At(At(post, "pbrMetallicRoughness"), "baseColorTexture"), "index")];
+            var texture = L(gltf, "textures")[I(At(At(materials[1], "pbrMetallicRoughness"), "baseColorTexture"), "index")];
             var image = L(gltf, "bufferViews")[I(L(gltf, "images")[I(texture, "source")], "bufferView")];
             Assert.Equal(File.ReadAllBytes(Path.Combine(TestHost.Root(), "src", "Brand", "icon-suite.png")), bytes.Skip(binStart + I(image, "byteOffset")).Take(I(image, "byteLength")));
 
