@@ -267,8 +267,6 @@ namespace AdvancedSurfaceTools
     Convex,
     Concave,
     Smooth,
-    ContinueUp,
-    Corner,
   }
 
   /// <summary>
