@@ -68,7 +68,8 @@ public sealed class UpdateServer : IDisposable
         using (var server = new UpdateServer(args[0], args.Length > 1 ? args[1] : null))
         {
             Console.WriteLine(server.Url + "  (Enter stops)");
-            Console.ReadLine();
+            // with no input to wait on (closed, or run in the background), it serves until stopped
+            if (Console.ReadLine() == null) Thread.Sleep(Timeout.Infinite);
         }
     }
 }
