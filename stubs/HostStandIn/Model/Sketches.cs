@@ -1,7 +1,8 @@
 /* Stand-in for the host's sketches (2D sketches on a plane, 3D sketches), their segments, points,
    relations and dimensions, and the sketch manager, written from the add-in's callers, not from the
    host's code. Geometry is kept in sketch coordinates; relations and dimensions are recorded and
-   counted against the sketch's freedoms (the stand-in has no sketch solver: nothing is moved). */
+   counted against the sketch's freedoms (the stand-in has no sketch solver: nothing is moved, but
+   a spline's end a tangent relation holds turns along the curve it is tangent to). */
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -160,8 +161,20 @@ namespace HostStandIn
         public override int GetType() => 3;
         public object GetPoints2() => Ends.Cast<object>().ToArray();
         public object GetSplineHandles() => Handles.Count == 0 ? null : Handles.Cast<object>().ToArray();
-        /// <summary>Relaxing lets the tangents go where the points put them.</summary>
-        public bool RelaxSpline() { foreach (var h in Handles) h.Driving = false; return true; }
+        /// <summary>Relaxing lets the tangents go where the points put them, but at an end a tangent relation holds.</summary>
+        public bool RelaxSpline() { foreach (var h in Handles) if (HeldBy(h, 6, 63) == null) h.Driving = false; return true; }
+        /// <summary>A tangent relation to a curve turns each end it holds along that curve (the one thing the stand-in solves).</summary>
+        public void Tangent() { foreach (var h in Handles) if (HeldBy(h, 6) is CurveBase c) h.Along(c.D(c.Param(Fit[Handles.IndexOf(h)].P), 1)); }
+        /// <summary>The curve (in sketch coordinates) a relation of these types (6 tangent, 63 tangent to a face across an edge) holds this end to; null for none.</summary>
+        CurveBase HeldBy(Handle h, params int[] types)
+        {
+            int at = Handles.IndexOf(h);
+            if (at != 0 && at != Handles.Count - 1) return null;
+            var p = Fit[at].P;
+            return Owner.Relations.Where(r => types.Contains(r.Type) && r.Items.Contains(this)).SelectMany(r => r.Items)
+                .Select(o => o is SegBase s && s != this ? s.Curve : o is EdgeImpl e ? e.C.Transformed(Owner.Frame.Inverse()) : null)
+                .FirstOrDefault(c => c != null && (c.P(c.Param(p)) - p).Len < 1e-5);
+        }
 
         public sealed class Handle : SplineHandle
         {
@@ -184,6 +197,8 @@ namespace HostStandIn
                 set { var t = driving ? tangent : Current; tangent = Aim(Math.Atan2(t.Y, t.X), value, t.Len); driving = true; }
             }
             public void set_TangentMagnitude(int Side, double Value) { var t = driving ? tangent : Current; tangent = t.Unit * Value; driving = true; }
+            /// <summary>The tangent turned along d, either way (the nearer), its length kept.</summary>
+            public void Along(V d) { var t = driving ? tangent : Current; tangent = d.Unit * (d.Dot(t) < 0 ? -t.Len : t.Len); driving = true; }
             static V Aim(double radial, double polar, double len) => new V(Math.Cos(polar) * Math.Cos(radial), Math.Cos(polar) * Math.Sin(radial), Math.Sin(polar)) * len;
         }
     }
@@ -215,7 +230,9 @@ namespace HostStandIn
             var items = (Entities as object[] ?? new[] { Entities }).Select(PartDocument.Unwrap).ToList();
             if (items.Count == 0 || items.Any(o => o == null)) return null;
             var r = new RelationImpl(RelationType, items);
-            s.Relations.Add(r); s.Doc.Changed(() => s.Relations.Remove(r)); s.Doc.Solved(s);
+            s.Relations.Add(r); s.Doc.Changed(() => s.Relations.Remove(r));
+            if (RelationType == 6) foreach (var sp in items.OfType<SegSpline>()) sp.Tangent();
+            s.Doc.Solved(s);
             return r;
         }
     }
