@@ -139,6 +139,14 @@ namespace HostStandIn
             return true;
         }
         public void PushUndo(string name, Action undo) => undos.Add((name, new List<Action> { undo }));
+        public int UndoSteps => undos.Count;
+        /// <summary>The steps from the given one on become one named step (a new sketch, from its opening to its closing).</summary>
+        public void JoinSteps(int from, string name)
+        {
+            if (undos.Count <= from) return;
+            var steps = undos.Skip(from).SelectMany(u => u.undo).ToList();
+            undos.RemoveRange(from, undos.Count - from); undos.Add((name, steps));
+        }
         /// <summary>The user's undo: the last step is taken back.</summary>
         public string Undo()
         {

@@ -2,7 +2,8 @@
    relations and dimensions, and the sketch manager, written from the add-in's callers, not from the
    host's code. Geometry is kept in sketch coordinates; relations and dimensions are recorded and
    counted against the sketch's freedoms (the stand-in has no sketch solver: nothing is moved, but
-   a spline's end a tangent relation holds turns along the curve it is tangent to). */
+   a spline's end a tangent relation holds turns along the curve it is tangent to). A new sketch,
+   from its opening to its closing, is one undo step. */
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -254,6 +255,7 @@ namespace HostStandIn
         readonly PartDocument doc;
         public SketchManagerImpl(PartDocument d) { doc = d; }
         public SketchFeature Active;
+        int? opened;   // the undo step a new sketch began at: its opening to its closing is one step
         public Sketch ActiveSketch => Active;
         public bool AddToDB { get; set; }
         public bool AutoSolve { get; set; } = true;
@@ -264,20 +266,28 @@ namespace HostStandIn
         {
             if (Active != null) { Close(); return; }
             var picked = doc.Selection.Items.Select(i => i.Obj).FirstOrDefault();
-            if (picked is SketchFeature old && !old.Is3d) { Active = old; return; }
+            if (picked is SketchFeature old && !old.Is3d) { Active = old; opened = null; return; }
             Xf frame; PlaneFeature plane = picked as PlaneFeature;
             if (picked is FaceImpl f && f.S is PlaneSurf ps) frame = Xf.Frame(ps.O, ps.X, f.Sense ? ps.Y : -ps.Y, f.Sense ? ps.N : -ps.N);
             else { plane = plane ?? doc.Features.OfType<PlaneFeature>().First(); frame = plane.Frame; }
-            Active = new SketchFeature(doc, doc.NewName("Sketch"), false, frame, plane);
-            doc.Insert(Active);
+            Open(new SketchFeature(doc, doc.NewName("Sketch"), false, frame, plane));
         }
         public void Insert3DSketch(bool UpdateEditRebuild)
         {
             if (Active != null) { Close(); return; }
-            Active = new SketchFeature(doc, doc.NewName("3DSketch"), true, null, null);
-            doc.Insert(Active);
+            Open(new SketchFeature(doc, doc.NewName("3DSketch"), true, null, null));
         }
-        void Close() { var s = Active; Active = null; doc.Solved(s); doc.ClearSelection2(true); }
+        void Open(SketchFeature s)
+        {
+            opened = doc.UndoSteps; Active = s;
+            doc.Insert(s); doc.Changed(() => { doc.Features.Remove(s); if (Active == s) Active = null; });
+        }
+        void Close()
+        {
+            var s = Active; Active = null; doc.Solved(s); doc.ClearSelection2(true);
+            if (opened is int n) doc.JoinSteps(n, s.Name);
+            opened = null;
+        }
 
         SketchFeature Sk => Active ?? throw new InvalidOperationException("no sketch is open");
         bool Merge => !AddToDB;
