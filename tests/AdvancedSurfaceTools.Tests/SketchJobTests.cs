@@ -20,6 +20,9 @@ namespace AdvancedSurfaceTools.Tests
 
         static V Start(SegBase s) => s.Ends.First().P;
 
+        /// <summary>Degrees between two directions.</summary>
+        static double Deg(V a, V b) => Math.Acos(Math.Max(-1, Math.Min(1, a.Unit.Dot(b.Unit)))) * 180 / Math.PI;
+
         /// <summary>A blend of three in-betweens from the outline's bottom line (y -20) to its top left line (y 20).</summary>
         static SegLine[] Blend(App app, SketchFeature sketch)
         {
@@ -61,9 +64,41 @@ namespace AdvancedSurfaceTools.Tests
             Assert.Equal(new[] { 6, 61, 6, 61 }, held.Select(r => r.Type));
             Assert.Equal(2, held.Count(r => r.Items.Contains(spline)));
             Assert.Equal(2, held.Count(r => r.Items.Contains(bottom)));
+            // tangent to both: on from the spline's end, and into the bottom line as it runs back from its right end
+            CurveBase c = blend.Curve, s = spline.Curve;
+            Assert.InRange(Deg(c.D(c.Lo, 1), s.D(s.Hi, 1)), 0, 1);
+            Assert.InRange(Deg(c.D(c.Hi, 1), new V(-1, 0, 0)), 0, 1);
 
             Assert.Equal("Blend Curves", doc.Undo());
             Assert.DoesNotContain(blend, sketch.Segs);
+        }
+
+        [Fact]
+        public void BlendCurvesIntoANewThreeDSketchRunOnFromTheSideEdgesAndOneUndoTakesTheSketchBack()
+        {
+            var app = TestHost.Start("gap", out var doc);
+            var edges = doc.Bodies.SelectMany(b => b.Edges).ToList();
+            // the two patches' facing edges (x -20 and 20): their ends are joined across the gap
+            foreach (var e in edges.Where(e => Math.Abs(Math.Abs(e.Mid.X) - 0.02) < 1e-9)) e.Select4(true, null);
+            BlendCurvePage.Open(app);
+            Pump(() => app.Page.Message?.Contains("OK writes") == true);
+            app.Page.Ok();
+
+            var sketch = Assert.Single(doc.Features.OfType<SketchFeature>());
+            var curves = sketch.Segs.OfType<SegSpline>().Where(x => !x.ConstructionGeometry).Select(x => x.Curve).ToList();
+            Assert.Equal(2, curves.Count);
+            foreach (var c in curves)
+                foreach (var (t, way) in new[] { (c.Lo, 1.0), (c.Hi, -1.0) })
+                {
+                    // each end runs on from its patch's side edge (14 degrees up), away from the end
+                    var p = c.P(t);
+                    var side = edges.Single(e => Math.Abs(e.Mid.Y - p.Y) < 1e-9 && Math.Sign(e.Mid.X) == Math.Sign(p.X));
+                    var along = side.C.D(side.C.Param(p), 1);
+                    Assert.InRange(Deg(c.D(t, 1) * way, along.Dot(side.Mid - p) > 0 ? -along : along), 0, 1);
+                }
+
+            doc.Undo();
+            Assert.Empty(doc.Features.OfType<SketchFeature>());
         }
 
         [Fact]
