@@ -1,7 +1,9 @@
 /* Stand-in for the host's sketches (2D sketches on a plane, 3D sketches), their segments, points,
    relations and dimensions, and the sketch manager, written from the add-in's callers, not from the
    host's code. Geometry is kept in sketch coordinates; relations and dimensions are recorded and
-   counted against the sketch's freedoms (the stand-in has no sketch solver: nothing is moved). */
+   counted against the sketch's freedoms (the stand-in has no sketch solver: nothing is moved, but
+   a spline's end a tangent relation holds turns along the curve it is tangent to). A new sketch,
+   from its opening to its closing, is one undo step. */
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -160,8 +162,20 @@ namespace HostStandIn
         public override int GetType() => 3;
         public object GetPoints2() => Ends.Cast<object>().ToArray();
         public object GetSplineHandles() => Handles.Count == 0 ? null : Handles.Cast<object>().ToArray();
-        /// <summary>Relaxing lets the tangents go where the points put them.</summary>
-        public bool RelaxSpline() { foreach (var h in Handles) h.Driving = false; return true; }
+        /// <summary>Relaxing lets the tangents go where the points put them, but at an end a tangent relation holds.</summary>
+        public bool RelaxSpline() { foreach (var h in Handles) if (HeldBy(h, 6, 63) == null) h.Driving = false; return true; }
+        /// <summary>A tangent relation to a curve turns each end it holds along that curve (the one thing the stand-in solves).</summary>
+        public void Tangent() { foreach (var h in Handles) if (HeldBy(h, 6) is CurveBase c) h.Along(c.D(c.Param(Fit[Handles.IndexOf(h)].P), 1)); }
+        /// <summary>The curve (in sketch coordinates) a relation of these types (6 tangent, 63 tangent to a face across an edge) holds this end to; null for none.</summary>
+        CurveBase HeldBy(Handle h, params int[] types)
+        {
+            int at = Handles.IndexOf(h);
+            if (at != 0 && at != Handles.Count - 1) return null;
+            var p = Fit[at].P;
+            return Owner.Relations.Where(r => types.Contains(r.Type) && r.Items.Contains(this)).SelectMany(r => r.Items)
+                .Select(o => o is SegBase s && s != this ? s.Curve : o is EdgeImpl e ? e.C.Transformed(Owner.Frame.Inverse()) : null)
+                .FirstOrDefault(c => c != null && (c.P(c.Param(p)) - p).Len < 1e-5);
+        }
 
         public sealed class Handle : SplineHandle
         {
@@ -184,6 +198,8 @@ namespace HostStandIn
                 set { var t = driving ? tangent : Current; tangent = Aim(Math.Atan2(t.Y, t.X), value, t.Len); driving = true; }
             }
             public void set_TangentMagnitude(int Side, double Value) { var t = driving ? tangent : Current; tangent = t.Unit * Value; driving = true; }
+            /// <summary>The tangent turned along d, either way (the nearer), its length kept.</summary>
+            public void Along(V d) { var t = driving ? tangent : Current; tangent = d.Unit * (d.Dot(t) < 0 ? -t.Len : t.Len); driving = true; }
             static V Aim(double radial, double polar, double len) => new V(Math.Cos(polar) * Math.Cos(radial), Math.Cos(polar) * Math.Sin(radial), Math.Sin(polar)) * len;
         }
     }
@@ -215,7 +231,9 @@ namespace HostStandIn
             var items = (Entities as object[] ?? new[] { Entities }).Select(PartDocument.Unwrap).ToList();
             if (items.Count == 0 || items.Any(o => o == null)) return null;
             var r = new RelationImpl(RelationType, items);
-            s.Relations.Add(r); s.Doc.Changed(() => s.Relations.Remove(r)); s.Doc.Solved(s);
+            s.Relations.Add(r); s.Doc.Changed(() => s.Relations.Remove(r));
+            if (RelationType == 6) foreach (var sp in items.OfType<SegSpline>()) sp.Tangent();
+            s.Doc.Solved(s);
             return r;
         }
     }
@@ -237,6 +255,7 @@ namespace HostStandIn
         readonly PartDocument doc;
         public SketchManagerImpl(PartDocument d) { doc = d; }
         public SketchFeature Active;
+        int? opened;   // the undo step a new sketch began at: its opening to its closing is one step
         public Sketch ActiveSketch => Active;
         public bool AddToDB { get; set; }
         public bool AutoSolve { get; set; } = true;
@@ -247,20 +266,28 @@ namespace HostStandIn
         {
             if (Active != null) { Close(); return; }
             var picked = doc.Selection.Items.Select(i => i.Obj).FirstOrDefault();
-            if (picked is SketchFeature old && !old.Is3d) { Active = old; return; }
+            if (picked is SketchFeature old && !old.Is3d) { Active = old; opened = null; return; }
             Xf frame; PlaneFeature plane = picked as PlaneFeature;
             if (picked is FaceImpl f && f.S is PlaneSurf ps) frame = Xf.Frame(ps.O, ps.X, f.Sense ? ps.Y : -ps.Y, f.Sense ? ps.N : -ps.N);
             else { plane = plane ?? doc.Features.OfType<PlaneFeature>().First(); frame = plane.Frame; }
-            Active = new SketchFeature(doc, doc.NewName("Sketch"), false, frame, plane);
-            doc.Insert(Active);
+            Open(new SketchFeature(doc, doc.NewName("Sketch"), false, frame, plane));
         }
         public void Insert3DSketch(bool UpdateEditRebuild)
         {
             if (Active != null) { Close(); return; }
-            Active = new SketchFeature(doc, doc.NewName("3DSketch"), true, null, null);
-            doc.Insert(Active);
+            Open(new SketchFeature(doc, doc.NewName("3DSketch"), true, null, null));
         }
-        void Close() { var s = Active; Active = null; doc.Solved(s); doc.ClearSelection2(true); }
+        void Open(SketchFeature s)
+        {
+            opened = doc.UndoSteps; Active = s;
+            doc.Insert(s); doc.Changed(() => { doc.Features.Remove(s); if (Active == s) Active = null; });
+        }
+        void Close()
+        {
+            var s = Active; Active = null; doc.Solved(s); doc.ClearSelection2(true);
+            if (opened is int n) doc.JoinSteps(n, s.Name);
+            opened = null;
+        }
 
         SketchFeature Sk => Active ?? throw new InvalidOperationException("no sketch is open");
         bool Merge => !AddToDB;
