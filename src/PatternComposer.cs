@@ -1355,9 +1355,11 @@ namespace AdvancedSurfaceTools
                 foreach (var p in cs.Pieces)
                 {
                     var clipped = allowed.ClipOpen(p.Points, p.Closed);
-                    // A piece passes only when the clip returns one run whose length is within
-                    // 1e-4 of the piece's own, closing segment included.
-                    if (clipped.Count != 1 || Math.Abs(Length(clipped[0], false) - Length(p.Points, p.Closed)) > 1e-4)
+                    // A piece passes only when the clip returns one run whose length is the
+                    // piece's own, closing segment included, to within the clip's rounding: each
+                    // point is rounded to 4 decimals, which moves a segment's length by up to
+                    // 1.42e-4, so 1.5e-4 a point is allowed.
+                    if (clipped.Count != 1 || Math.Abs(Length(clipped[0], false) - Length(p.Points, p.Closed)) > 1.5e-4 * p.Points.Length)
                     { cs.Fate = ShapeFate.Border; return; }
                 }
                 return;

@@ -49,6 +49,25 @@ namespace AdvancedSurfaceTools.Tests
         }
 
         [Fact]
+        public void DropKeepsAShapeWhollyInsideTheMarginAndDropsOneAcrossIt()
+        {
+            // circles 15.8 mm across: the middle row's outer two reach x = ±47.9, just inside the margin (edge at ±48)
+            var app = TestHost.Start("box", out var doc);
+            var page = OpenOnTop(app, doc, 0);
+            page.SetNumber(page.Find("Size").Id, 0.0158);
+            page.Ok();
+            var sketch = Assert.Single(doc.Features.OfType<SketchFeature>());
+            Assert.Equal(13, sketch.Segs.Count);
+
+            // 16.2 mm across they reach ±48.1, across the margin: those two are dropped
+            doc.Extension.MultiSelect2(new object[] { sketch }, false, null);
+            PatternPage.Open(app, null, null);
+            app.Page.SetNumber(app.Page.Find("Size").Id, 0.0162);
+            app.Page.Ok();
+            Assert.Equal(11, sketch.Segs.Count);
+        }
+
+        [Fact]
         public void EmbossFeatureIsRebuiltFromItsStoredSettingsAndFaces()
         {
             var app = TestHost.Start("box", out var doc);
