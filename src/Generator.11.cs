@@ -3,8 +3,7 @@
  * outline and makes it run counter-clockwise. It maps the outline onto the faces, pushed along
  * their normals by the shift, and then builds a patch: either the face's own offset surface or a
  * B-spline fitted through a grid of face samples. It trims the patch by curves made from the
- * outline and thickens it, keeping the side whose box centre lies the requested way along the
- * outline's normal. Stage
+ * outline and thickens it, keeping the side whose volume matches the requested direction. Stage
  * times accumulate in ReliefSeconds, which ReliefTimes and Timed share. The remaining helpers map
  * lines, find recorded faces on a body copy and compare volumes against stored references.
  */
@@ -21,7 +20,7 @@ namespace AdvancedSurfaceTools
     {
         /// <summary>
         /// Returns null with a reason in why on every refusal. The form flags select the layout:
-        /// bit 4 splits the outline at corners, bit 1 opens it on its longest edge, bit 2 cuts it
+        /// bit 4 splits the outline at corners, bit 1 opens it at its sharpest bend, bit 2 cuts it
         /// into two halves, and bit 32 uses the face's own surface. With both set, one two-sided
         /// thicken is returned unchecked.
         /// </summary>
@@ -72,11 +71,11 @@ namespace AdvancedSurfaceTools
                 else sharp.Clear();
             }
 
-            // The loop is opened halfway along its longest edge.
+            // The loop is opened halfway along the segment that follows its sharpest bend.
             if ((form & 1) != 0 && loop.Length > 3)
             {
-                // Picks the edge that Bend (its length) ranks highest. The new loop starts at that
-                // edge's midpoint and so gains one point.
+                // Picks the index that Bend ranks highest. The new loop starts at the midpoint
+                // after it and so gains one point.
                 int c0 = Enumerable.Range(0, loop.Length).OrderByDescending(i => Bend(loop, i)).First();
                 var c1 = loop[c0] + (loop[(c0 + 1) % loop.Length] - loop[c0]) * 0.5;
                 loop = new[] { c1 }.Concat(loop.Skip(c0 + 1)).Concat(loop.Take(c0 + 1)).ToArray();
@@ -112,11 +111,15 @@ namespace AdvancedSurfaceTools
                 return null;
             }
             var normal = (centre * (1.0 / found)).Normalized();
-            // Length of edge i of the closed loop.
-            static double Bend(Vec2[] l, int i) => (l[(i + 1) % l.Length] - l[i]).Length;
-            // Height of a body's box centre along the outline's mean normal; NaN without a body or box.
-            double VolumeOrNaN(Body2 b) => b?.GetBodyBox() is double[] box && box.Length >= 6
-                ? new Vec3((box[0] + box[3]) / 2, (box[1] + box[4]) / 2, (box[2] + box[5]) / 2).Dot(normal) : double.NaN;
+            // The turn of the closed loop at vertex i, 0 to π, measured as for the corners above.
+            static double Bend(Vec2[] l, int i)
+            {
+                var a0 = l[i] - l[(i - 1 + l.Length) % l.Length];
+                var a1 = l[(i + 1) % l.Length] - l[i];
+                return Math.Abs(Math.Atan2(a0.X * a1.Y - a0.Y * a1.X, a0.X * a1.X + a0.Y * a1.Y));
+            }
+            // A body's volume from its mass properties; NaN without a body or its properties.
+            static double VolumeOrNaN(Body2 b) => b?.GetMassProperties(1.0) is double[] m && m.Length > 3 ? m[3] : double.NaN;
 
             // The face's own surface, offset, used as the patch when the whole outline lies on one face.
             Func<Surface> exact = null;
@@ -161,7 +164,7 @@ namespace AdvancedSurfaceTools
                 }
                 double sign = 0;
                 // Kept as a factory, so each trim attempt below gets a freshly built surface.
-                exact = () => (Surface)modeler.CreateOffsetSurface(((Surface)face.GetSurface()).Copy() as Surface, ((Surface)face.GetSurface()).IsPlane() ? shift : sign);
+                exact = () => (Surface)face.CreatePlanarOffsetSurface2(((Surface)face.GetSurface()).IsPlane() ? shift : sign);
             }
 
             // Otherwise the patch is fitted through a grid of face points, pushed out by the shift,
@@ -331,8 +334,8 @@ namespace AdvancedSurfaceTools
                     why = "SOLIDWORKS could thicken it to the other side only";
                     return null;
                 }
-                // Both sides were measurable. The outward side's box centre lies higher along the
-                // normal than the other's, so comparing the two says which of them was asked for.
+                // Both sides were measurable. The outward side's volume is larger than the other's,
+                // so comparing the two says which of them was asked for.
                 return vOut > vIn == outward ? outSide : inSide;
             }
             finally

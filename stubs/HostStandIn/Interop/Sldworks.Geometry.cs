@@ -38,6 +38,7 @@ namespace SolidWorks.Interop.sldworks
         object Normal { get; }
         Body2 GetBody();
         object GetSurface();
+        object CreatePlanarOffsetSurface2(double Distance);
         object GetBox();
         double GetArea();
         object GetUVBounds();

@@ -255,6 +255,7 @@ namespace HostStandIn
         object IFace2.Normal { get { if (!(S is PlaneSurf pl)) return new double[3]; return (Sense ? pl.N : -pl.N).A; } }
         public Body2 GetBody() => Body;
         public object GetSurface() => S;
+        public object CreatePlanarOffsetSurface2(double Distance) => FuncSurf.Offset(S, Sense ? Distance : -Distance);   // along the face's normal
         public object GetBox()
         {
             // the boundary's points and a grid over the face's inside (the middle of a curved face may stand out)
