@@ -94,6 +94,23 @@ namespace AdvancedSurfaceTools.Tests
         }
 
         [Fact]
+        public void SplitLinesSplitACylindersSide()
+        {
+            // the page's default output, Split line: circles 5 mm across, 15 mm apart, on the cylinder's side (10 around, 5 rows)
+            var app = TestHost.Start("cylinder", out var doc);
+            var side = doc.Bodies[0].Faces.Single(f => Math.Abs(f.Normal(f.Uv()[0], f.Uv()[2]).Z) < 0.1);
+            doc.Extension.MultiSelect2(new object[] { side }, false, null);
+            PatternPage.Open(app, null, null);
+            app.Page.SetNumber(app.Page.Find("Pitch").Id, 0.015);
+            app.Page.SetNumber(app.Page.Find("Size").Id, 0.005);
+            app.Page.Ok();
+
+            // each circle splits a face of its own off the side
+            Assert.StartsWith("'Pattern Split1': 50 shapes split", PatternPage.LastResult);
+            Assert.Equal(3 + 50, Assert.Single(doc.Bodies).Faces.Count);
+        }
+
+        [Fact]
         public void OldSettingsComeUpToDateAndNewerOnesAreRefused()
         {
             // before format 2 a body feature was a Point shape with a body
