@@ -5,7 +5,7 @@ using Xunit;
 
 namespace AdvancedSurfaceTools.Tests
 {
-    /// <summary>Job 2, Pattern Mapper, and job 22 for its feature: a pattern mapped on the block's top face.</summary>
+    /// <summary>Job 2, Pattern Mapper, and job 22 for its feature: a pattern mapped on the block's top face, and split lines on a cylinder's side.</summary>
     public class PatternTests
     {
         // The page as the command opens it behind the licence gate, on the block's top face: circles 8 mm across, 20 mm apart.
@@ -49,6 +49,25 @@ namespace AdvancedSurfaceTools.Tests
         }
 
         [Fact]
+        public void DropKeepsAShapeWhollyInsideTheMarginAndDropsOneAcrossIt()
+        {
+            // circles 15.8 mm across: the middle row's outer two reach x = ±47.9, just inside the margin (edge at ±48)
+            var app = TestHost.Start("box", out var doc);
+            var page = OpenOnTop(app, doc, 0);
+            page.SetNumber(page.Find("Size").Id, 0.0158);
+            page.Ok();
+            var sketch = Assert.Single(doc.Features.OfType<SketchFeature>());
+            Assert.Equal(13, sketch.Segs.Count);
+
+            // 16.2 mm across they reach ±48.1, across the margin: those two are dropped
+            doc.Extension.MultiSelect2(new object[] { sketch }, false, null);
+            PatternPage.Open(app, null, null);
+            app.Page.SetNumber(app.Page.Find("Size").Id, 0.0162);
+            app.Page.Ok();
+            Assert.Equal(11, sketch.Segs.Count);
+        }
+
+        [Fact]
         public void EmbossFeatureIsRebuiltFromItsStoredSettingsAndFaces()
         {
             var app = TestHost.Start("box", out var doc);
@@ -72,6 +91,23 @@ namespace AdvancedSurfaceTools.Tests
             doc.Rebuild();
             Assert.Null(feature.Error);
             Assert.Equal(6 + 3 * 3, Assert.Single(doc.Bodies).Faces.Count);
+        }
+
+        [Fact]
+        public void SplitLinesSplitACylindersSide()
+        {
+            // the page's default output, Split line: circles 5 mm across, 15 mm apart, on the cylinder's side (10 around, 5 rows)
+            var app = TestHost.Start("cylinder", out var doc);
+            var side = doc.Bodies[0].Faces.Single(f => Math.Abs(f.Normal(f.Uv()[0], f.Uv()[2]).Z) < 0.1);
+            doc.Extension.MultiSelect2(new object[] { side }, false, null);
+            PatternPage.Open(app, null, null);
+            app.Page.SetNumber(app.Page.Find("Pitch").Id, 0.015);
+            app.Page.SetNumber(app.Page.Find("Size").Id, 0.005);
+            app.Page.Ok();
+
+            // each circle splits a face of its own off the side
+            Assert.StartsWith("'Pattern Split1': 50 shapes split", PatternPage.LastResult);
+            Assert.Equal(3 + 50, Assert.Single(doc.Bodies).Faces.Count);
         }
 
         [Fact]
