@@ -1,8 +1,8 @@
 /* Stand-in for the host's modeler, written from the add-in's callers, not from the host's code. It
    makes curves, surfaces, sheets, primitive solids, sewn bodies and swept solids from the add-in's
    data for real. Kernel operations a plain stand-in can't do for real answer plainly from their
-   inputs, as each says: booleans of overlapping bodies keep both operands' faces, imprinting
-   leaves faces whole, extending a surface gives a copy. */
+   inputs, as each says: booleans of overlapping bodies keep both operands' faces (an intersection
+   of two solids gives the smaller), imprinting leaves faces whole, extending a surface gives a copy. */
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -208,7 +208,8 @@ namespace HostStandIn
 
         /// <summary>Booleans. Where one body lies wholly inside or wholly outside the other the result is exact
         /// (kept, dropped, kept apart, or a void); for bodies that cross each other the stand-in has no boolean
-        /// kernel and keeps both operands' faces in one body (the tool's turned inward for a cut).</summary>
+        /// kernel and keeps both operands' faces in one body (the tool's turned inward for a cut); an intersection
+        /// of two solids is the smaller of them, which holds it (both operands' faces would reach as far as either does).</summary>
         public static object Boolean(BodyImpl target, BodyImpl[] tools, int op, out int error)
         {
             error = 0;
@@ -228,6 +229,7 @@ namespace HostStandIn
                         if (tIn == 1) next.Add(t);
                         else if (toolIn == 1) { next.Add(tool.Clone()); }
                         else if (tIn == -1 && toolIn == -1) { }
+                        else if (t.Kind == 0 && tool.Kind == 0) next.Add(Size(tool) < Size(t) ? tool.Clone() : t);
                         else next.Add(Plain(t, tool, false));
                     }
                     else if (op == Cut)
@@ -250,11 +252,17 @@ namespace HostStandIn
             return result.Cast<object>().ToArray();
         }
 
+        static double Size(BodyImpl b) { var x = b.Box(); return (x[3] - x[0]) * (x[4] - x[1]) * (x[5] - x[2]); }
+
         static BodyImpl Plain(BodyImpl target, BodyImpl tool, bool reverseTool)
         {
             var specs = target.Faces.Select(f => BodyImpl.SpecOf(f)).ToList();
             foreach (var f in tool.Faces) { var s = BodyImpl.SpecOf(f); if (reverseTool) s.Sense = !s.Sense; specs.Add(s); }
-            return BodyImpl.Build(target.Kind, specs);
+            var b = BodyImpl.Build(target.Kind, specs);
+            // the faces are the same, so they keep their triangles (a tool's turned over are made again)
+            var from = target.Faces.Concat(tool.Faces).ToList();
+            for (int i = 0; i < b.Faces.Count; i++) if (i < target.Faces.Count || !reverseTool) b.Faces[i].mesh = from[i].mesh;
+            return b;
         }
 
         /// <summary>Extending a surface needs a kernel; the stand-in gives the body back as a copy, not extended.</summary>
@@ -395,18 +403,23 @@ namespace HostStandIn
             // a nearly upright ray, and the triangles in cells over x-y: a point meets only those near its ray
             V dir = new V(0.0013, 0.0021, 1).Unit;
             double pad = tol + 0.0025 * (box[5] - box[2]);
+            // the cells cover only the part of s's box over which a's points lie: other triangles meet none of their rays
+            double x0 = Math.Max(box[0], pts.Count > 0 ? pts.Min(p => p.X) : box[0]), x1 = Math.Min(box[3], pts.Count > 0 ? pts.Max(p => p.X) : box[3]);
+            double y0 = Math.Max(box[1], pts.Count > 0 ? pts.Min(p => p.Y) : box[1]), y1 = Math.Min(box[4], pts.Count > 0 ? pts.Max(p => p.Y) : box[4]);
+            tris = tris.Where(t => Math.Max(t.Item1.X, Math.Max(t.Item2.X, t.Item3.X)) >= x0 - pad && Math.Min(t.Item1.X, Math.Min(t.Item2.X, t.Item3.X)) <= x1 + pad
+                && Math.Max(t.Item1.Y, Math.Max(t.Item2.Y, t.Item3.Y)) >= y0 - pad && Math.Min(t.Item1.Y, Math.Min(t.Item2.Y, t.Item3.Y)) <= y1 + pad).ToList();
             int n = Math.Max(1, Math.Min(64, (int)Math.Sqrt(tris.Count / 8.0)));
-            double cx = (box[3] - box[0] + 2 * pad) / n, cy = (box[4] - box[1] + 2 * pad) / n;
+            double cx = (x1 - x0 + 2 * pad) / n, cy = (y1 - y0 + 2 * pad) / n;
             int Cell(double v, double lo, double c) => Math.Max(0, Math.Min(n - 1, (int)((v - lo + pad) / Math.Max(c, 1e-12))));
             var cells = new List<(V, V, V)>[n * n];
             foreach (var t in tris)
-                for (int i = Cell(Math.Min(t.Item1.X, Math.Min(t.Item2.X, t.Item3.X)) - pad, box[0], cx); i <= Cell(Math.Max(t.Item1.X, Math.Max(t.Item2.X, t.Item3.X)) + pad, box[0], cx); i++)
-                    for (int j = Cell(Math.Min(t.Item1.Y, Math.Min(t.Item2.Y, t.Item3.Y)) - pad, box[1], cy); j <= Cell(Math.Max(t.Item1.Y, Math.Max(t.Item2.Y, t.Item3.Y)) + pad, box[1], cy); j++)
+                for (int i = Cell(Math.Min(t.Item1.X, Math.Min(t.Item2.X, t.Item3.X)) - pad, x0, cx); i <= Cell(Math.Max(t.Item1.X, Math.Max(t.Item2.X, t.Item3.X)) + pad, x0, cx); i++)
+                    for (int j = Cell(Math.Min(t.Item1.Y, Math.Min(t.Item2.Y, t.Item3.Y)) - pad, y0, cy); j <= Cell(Math.Max(t.Item1.Y, Math.Max(t.Item2.Y, t.Item3.Y)) + pad, y0, cy); j++)
                         (cells[i * n + j] ??= new List<(V, V, V)>()).Add(t);
             foreach (var p in pts)
             {
                 if (p.X < box[0] - tol || p.X > box[3] + tol || p.Y < box[1] - tol || p.Y > box[4] + tol || p.Z < box[2] - tol || p.Z > box[5] + tol) { sawOut = true; continue; }
-                var near = cells[Cell(p.X, box[0], cx) * n + Cell(p.Y, box[1], cy)] ?? new List<(V, V, V)>();
+                var near = cells[Cell(p.X, x0, cx) * n + Cell(p.Y, y0, cy)] ?? new List<(V, V, V)>();
                 if (near.Any(t => Dist(p, t) <= tol)) continue;      // on the boundary
                 int hits = near.Count(t => Ray(p, dir, t));
                 if (hits % 2 == 1) sawIn = true; else sawOut = true;

@@ -118,7 +118,7 @@ namespace HostStandIn
             b.Edges.AddRange(em.Values);
             foreach (var f in Faces)
             {
-                var g = new FaceImpl { Body = b, S = x == null ? f.S : f.S.Transformed(x), Sense = f.Sense, Id = f.Id, Tag = f.Tag, User1 = f.User1, User2 = f.User2, UvBox = f.UvBox, Natural = f.Natural, Material = f.Material };
+                var g = new FaceImpl { Body = b, S = x == null ? f.S : f.S.Transformed(x), Sense = f.Sense, Id = f.Id, Tag = f.Tag, User1 = f.User1, User2 = f.User2, UvBox = f.UvBox, Natural = f.Natural, Material = f.Material, mesh = x == null ? f.mesh : null };
                 if (x != null && x.S != 1 && g.UvBox != null && f.S is PlaneSurf) g.UvBox = g.UvBox.Select(d => d * x.S).ToArray();
                 g.Pending = f.Pending.Select(e => em[e]).ToList(); foreach (var e in g.Pending) e.On = g;
                 foreach (var l in f.Loops)
@@ -227,7 +227,7 @@ namespace HostStandIn
         public BodyImpl Body; public SurfaceBase S; public bool Sense = true;
         public List<LoopImpl> Loops = new List<LoopImpl>();
         public int Id, User1, User2; public string Tag; public double[] UvBox, Material; public bool Natural;
-        Mesh mesh;
+        internal Mesh mesh;
         /// <summary>A face with no boundary (a whole closed surface).</summary>
         public bool Closed => Loops.Count == 0;
         public V Normal(double u, double v) => Sense ? S.Normal(u, v) : -S.Normal(u, v);
