@@ -79,14 +79,41 @@ namespace AdvancedSurfaceTools.Tests
         }
 
         [Fact]
+        public void UnwrapFlattensTheCylinderSideWithItsCapInOnePiece()
+        {
+            var (app, doc) = Part("cylinder.part");
+            var post = doc.Bodies.Single();
+            var cap = post.Faces.Single(f => f.S is PlaneSurf && f.Closest(new V(0, 0, 1)).p.Z > 0.07);
+            UnwrapPage.Open(app, null, null);
+            Assert.True(app.Page.Pick(2, Largest(post)));
+            Assert.True(app.Page.Pick(2, cap));
+            UnwrapPage.Current.Change(s => s.Mode = MappingMode.Flatten);   // as the panel's Mapping does
+            app.Page.Ok();
+            Assert.Empty(app.Messages);
+
+            // the side and the cap meet along the top circle's points: one patch of both faces' triangles, laid flat
+            int both = (Largest(post).Mesh().T.Count + cap.Mesh().T.Count) / 3;
+            Assert.Contains($"Unfolded {both:N0} triangles", UnwrapPage.LastResult);
+            var flat = Assert.Single(Made(doc, "Unwrap").Made);
+            Assert.Equal(1, flat.Kind);
+            Assert.Equal(0, ((double[])flat.GetBodyBox())[5] - ((double[])flat.GetBodyBox())[2], 9);
+        }
+
+        [Fact]
         public void SurfaceWrapLaysTheFlatSheetOntoTheCylinderSide()
         {
             var (app, doc) = Part(null, "cylinder Post 0 0 0  0 0 1  25 80\nsheet Badge 0 0 0  20 0 0  0 10 0\n");
-            Ok(app, () => WrapPage.Open(app, null, null), (2, Largest(doc.Bodies[0])), (4, doc.Bodies[1]));
+            WrapPage.Open(app, null, null);
+            Assert.True(app.Page.Pick(2, Largest(doc.Bodies[0])));
+            Assert.True(app.Page.Pick(4, doc.Bodies[1]));
+            WrapPage.Current.Change(s => s.Scale = 2);   // as the panel's scale does
+            app.Page.Ok();
+            Assert.Empty(app.Messages);
 
+            // the badge at twice its size, 40 x 20 mm, keeps its area on the side
             var wrapped = Assert.Single(Made(doc, "Surface Wrap").Made);
             Assert.Equal(1, wrapped.Kind);
-            Assert.InRange(Area(wrapped), 1.98e-4, 2.02e-4);
+            Assert.InRange(Area(wrapped), 7.96e-4, 8.04e-4);
             Assert.All(wrapped.Faces.SelectMany(f => f.Mesh().P), p => Assert.Equal(0.025, Math.Sqrt(p.X * p.X + p.Y * p.Y), 4));
         }
 
@@ -97,7 +124,7 @@ namespace AdvancedSurfaceTools.Tests
                 + "box Block 100 0 0  30 20 10\nsheet Panel 0 -200 0  120 0 0  0 80 0\n");
             var side = Largest(doc.Bodies[0]);
             Ok(app, () => SplitPage.Open(app, null, null), (2, doc.Bodies[2]));
-            Ok(app, () => RetractPage.Open(app, null, null), (2, doc.Bodies[3].Edges.OrderBy(e => e.Mid.X).First()));
+            Ok(app, () => RetractPage.Open(app, null, null), (2, doc.Bodies.Single(b => b.Name == "Panel").Edges.OrderBy(e => e.Mid.X).First()));
             Ok(app, () => UnwrapPage.Open(app, null, null), (2, side));
             Ok(app, () => WrapPage.Open(app, null, null), (2, side), (4, doc.Bodies[1]));
             var features = new[] { "Split Body", "Retract Surface", "Unwrap", "Surface Wrap" }.Select(n => Made(doc, n)).ToList();

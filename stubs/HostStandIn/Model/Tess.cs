@@ -1,6 +1,8 @@
 /* Stand-in for the host's tessellation of faces and bodies, written from the add-in's callers, not
-   from the host's code: each face becomes triangles on its surface (a grid over an untrimmed face,
-   its trimming loops triangulated in uv and refined to the surface otherwise). */
+   from the host's code: each edge is cut into points once, so the faces that share it share them;
+   each face becomes triangles on its surface (a grid over a face without loops or a natural plane,
+   whose corners are its edges' points; its loops triangulated in uv and refined to the surface
+   otherwise). */
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -40,14 +42,13 @@ namespace HostStandIn
         public static List<List<(double u, double v)>> UvLoops(FaceImpl f)
         {
             var r = new List<List<(double u, double v)>>();
-            double tol = Tol(f);
             foreach (var l in f.Loops)
             {
                 var pts = new List<V>();
                 foreach (var c in l.Co)
                 {
                     var e = c.Edge.C;
-                    var ts = e.Samples(e.Lo, e.Hi, tol);
+                    var ts = Points(c.Edge);
                     if (!c.Sense) ts.Reverse();
                     pts.AddRange(ts.Take(ts.Count - 1).Select(e.P));
                 }
@@ -71,6 +72,37 @@ namespace HostStandIn
                 double lo = r[0].Min(q => q.u);
                 if (lo < -1e-9 || lo >= 2 * Math.PI) { double k = Math.Floor(lo / (2 * Math.PI)) * 2 * Math.PI; r = r.Select(L => L.Select(q => (q.u - k, q.v)).ToList()).ToList(); }
             }
+            if (f.Natural && f.UvBox != null) r = r.Select(l => l.Count == 0 ? l : OnBox(l, f.UvBox)).ToList();
+            return r;
+        }
+
+        /// <summary>The edge's points as parameters, the same in each face it bounds: its chords within the tolerance of each.</summary>
+        public static List<double> Points(EdgeImpl e) => e.C.Samples(e.C.Lo, e.C.Hi, e.Faces.Select(Tol).DefaultIfEmpty(1e-5).Min());
+
+        /// <summary>A natural face's loop runs anticlockwise round its uv box (bottom, right, top, left): each point goes
+        /// onto the side it lies on, and the corners of a side left out for having no length (a cone's tip) come back.</summary>
+        static List<(double u, double v)> OnBox(List<(double u, double v)> l, double[] b)
+        {
+            double w = b[1] - b[0], h = b[3] - b[2];
+            // a spot on the outline by its way round from the first corner, one a side
+            (double u, double v) At(double s)
+            {
+                double t = s - Math.Floor(s);
+                switch ((int)Math.Floor(s) % 4) { case 0: return (b[0] + w * t, b[2]); case 1: return (b[1], b[2] + h * t); case 2: return (b[1] - w * t, b[3]); default: return (b[0], b[3] - h * t); }
+            }
+            var r = new List<(double u, double v)>(); double last = 0;
+            foreach (var (u, v) in l.Concat(new[] { l[0] }))
+            {
+                double x = Math.Max(0, Math.Min(1, (u - b[0]) / w)), y = Math.Max(0, Math.Min(1, (v - b[2]) / h));
+                // of the sides it lies on (the nearest when none), the first spot on from the last one
+                var sides = new[] { (d: y, s: x), (d: 1 - x, s: 1 + y), (d: 1 - y, s: 3 - x), (d: x, s: 4 - y) };
+                double near = sides.Min(q => q.d);
+                double at = sides.Where(q => q.d <= near + 1e-6).Select(q => q.s < last - 1e-6 ? q.s + 4 : q.s).Min();
+                if (Math.Abs(at - Math.Round(at)) < 1e-6) at = Math.Round(at);
+                for (double k = Math.Floor(last) + 1; k < at; k++) r.Add(At(k));
+                r.Add(At(at)); last = at;
+            }
+            r.RemoveAt(r.Count - 1);
             return r;
         }
 
@@ -98,7 +130,7 @@ namespace HostStandIn
             double tol = Tol(f);
             var uvs = new List<(double u, double v)>();
             var tris = new List<int>();
-            if (f.Natural || f.Loops.Count == 0)
+            if (f.Loops.Count == 0 || f.Natural && f.S is PlaneSurf)
             {
                 int nu = Pieces(f, true, b, tol), nv = Pieces(f, false, b, tol);
                 for (int j = 0; j <= nv; j++) for (int i = 0; i <= nu; i++) uvs.Add((b[0] + (b[1] - b[0]) * i / nu, b[2] + (b[3] - b[2]) * j / nv));
@@ -116,23 +148,12 @@ namespace HostStandIn
                 if (Signed(loops[0]) < 0) loops[0].Reverse();
                 for (int i = 1; i < loops.Count; i++) if (Signed(loops[i]) > 0) loops[i].Reverse();
                 var poly = Bridge(loops[0], loops.Skip(1).ToList());
-                uvs.AddRange(poly);
-                tris.AddRange(EarClip(poly));
-                // refine on curved surfaces until the triangles follow the surface
-                if (!(f.S is PlaneSurf))
-                    for (int level = 0; level < 4 && tris.Count < 20000; level++)
-                    {
-                        double worst = 0;
-                        for (int i = 0; i < tris.Count; i += 3)
-                            for (int k = 0; k < 3; k++)
-                            {
-                                var p = uvs[tris[i + k]]; var q = uvs[tris[i + (k + 1) % 3]];
-                                V mid = f.S.P((p.u + q.u) / 2, (p.v + q.v) / 2), chord = (f.S.P(p.u, p.v) + f.S.P(q.u, q.v)) / 2;
-                                worst = Math.Max(worst, (mid - chord).Len);
-                            }
-                        if (worst <= tol) break;
-                        tris = Split(uvs, tris);
-                    }
+                // the cuts to the holes run there and back: each of their points once
+                var ids = new Dictionary<(double u, double v), int>();
+                foreach (var q in poly) if (!ids.ContainsKey(q)) { ids[q] = uvs.Count; uvs.Add(q); }
+                int nu = Pieces(f, true, b, tol), nv = Pieces(f, false, b, tol);
+                tris.AddRange(f.Natural && loops.Count == 1 && nu > 2 && nv > 2 ? Zip(uvs, b, nu, nv) : EarClip(poly).Select(i => ids[poly[i]]));
+                if (!(f.S is PlaneSurf)) tris = Refine(f.S, uvs, tris, tol, nu / (b[1] - b[0]), nv / (b[3] - b[2]));
             }
             m.Face = f; m.Uv = uvs;
             foreach (var (u, v) in uvs) m.P.Add(f.S.P(u, v));
@@ -145,6 +166,29 @@ namespace HostStandIn
                 m.T.Add(a); m.T.Add(c); m.T.Add(d);
             }
             return m;
+        }
+
+        /// <summary>A natural face's triangles: a grid within it, whose outer ring is joined to the points of the
+        /// outline round its uv box (those in uvs, each on a side of the box).</summary>
+        static List<int> Zip(List<(double u, double v)> uvs, double[] b, int nu, int nv)
+        {
+            int m = uvs.Count;
+            for (int j = 1; j < nv; j++) for (int i = 1; i < nu; i++) uvs.Add((b[0] + (b[1] - b[0]) * i / nu, b[2] + (b[3] - b[2]) * j / nv));
+            int G(int i, int j) => m + (j - 1) * (nu - 1) + i - 1;
+            var r = new List<int>();
+            for (int j = 1; j < nv - 1; j++) for (int i = 1; i < nu - 1; i++) r.AddRange(new[] { G(i, j), G(i + 1, j), G(i + 1, j + 1), G(i, j), G(i + 1, j + 1), G(i, j + 1) });
+            // the ring and the outline, each anticlockwise from its first corner, by their way round their boxes
+            var ring = Enumerable.Range(1, nu - 1).Select(i => G(i, 1)).Concat(Enumerable.Range(2, nv - 2).Select(j => G(nu - 1, j)))
+                .Concat(Enumerable.Range(2, nu - 2).Select(i => G(nu - i, nv - 1))).Concat(Enumerable.Range(2, nv - 3).Select(j => G(1, nv - j))).ToList();
+            double[] inner = { uvs[G(1, 1)].u, uvs[G(nu - 1, 1)].u, uvs[G(1, 1)].v, uvs[G(1, nv - 1)].v };
+            double Round(double[] x, (double u, double v) q) => q.v == x[2] && q.u < x[1] ? (q.u - x[0]) / (x[1] - x[0]) : q.u == x[1] ? 1 + (q.v - x[2]) / (x[3] - x[2])
+                : q.v == x[3] ? 3 - (q.u - x[0]) / (x[1] - x[0]) : 4 - (q.v - x[2]) / (x[3] - x[2]);
+            var outline = Enumerable.Range(0, m).OrderBy(k => Round(b, uvs[k])).ToList();
+            double At(List<int> l, double[] x, int k) => k < l.Count ? Round(x, uvs[l[k]]) : 4;
+            for (int i = 0, k = 0; i < m || k < ring.Count;)
+                if (k == ring.Count || i < m && At(outline, b, i + 1) <= At(ring, inner, k + 1)) r.AddRange(new[] { outline[i], outline[++i % m], ring[k % ring.Count] });
+                else r.AddRange(new[] { outline[i % m], ring[++k % ring.Count], ring[k - 1] });
+            return r;
         }
 
         static int Pieces(FaceImpl f, bool alongU, double[] b, double tol)
@@ -239,23 +283,77 @@ namespace HostStandIn
             return r;
         }
 
-        /// <summary>Each triangle into four, sharing the new midpoints.</summary>
-        static List<int> Split(List<(double u, double v)> uvs, List<int> tris)
+        /// <summary>Refines the triangles until each lies within tol of the surface at the middles of its sides inside the
+        /// face and at its centre (or there are 10,000): of a triangle off it, the side furthest off is halved (and the
+        /// triangle beyond it), or it gets a point at its centre when those lie close; the face's edges keep their points.
+        /// A side is turned wherever that widens the narrowest angle of its two triangles, so no slivers stay.</summary>
+        static List<int> Refine(SurfaceBase s, List<(double u, double v)> uvs, List<int> tris, double tol, double ku, double kv)
         {
-            var mids = new Dictionary<(int, int), int>();
-            int Mid(int a, int b)
+            var p = uvs.Select(q => s.P(q.u, q.v)).ToList();
+            int Point(double u, double v) { uvs.Add((u, v)); p.Add(s.P(u, v)); return p.Count - 1; }
+            var t = new List<int[]>(); var good = new List<bool>();
+            var at = new Dictionary<(int, int), int>();                 // each side, run anticlockwise, to its triangle
+            var mid = new Dictionary<(int, int), double>();             // how far each side's middle lies off the surface
+            var turn = new Stack<(int, int)>();
+            int live = 0;
+            void Add(int a, int b, int c) { at[(a, b)] = at[(b, c)] = at[(c, a)] = t.Count; t.Add(new[] { a, b, c }); good.Add(false); live++; turn.Push((a, b)); turn.Push((b, c)); turn.Push((c, a)); }
+            void Drop(int i) { var x = t[i]; at.Remove((x[0], x[1])); at.Remove((x[1], x[2])); at.Remove((x[2], x[0])); t[i] = null; live--; }
+            int Third(int i, int a, int b) { var x = t[i]; return x[0] != a && x[0] != b ? x[0] : x[1] != a && x[1] != b ? x[1] : x[2]; }
+            double O(int a, int b, int c) => (uvs[b].u - uvs[a].u) * (uvs[c].v - uvs[a].v) - (uvs[b].v - uvs[a].v) * (uvs[c].u - uvs[a].u);
+            // the narrowest angle, in uv scaled by ku and kv, in which the surface needs as many points along u as along v
+            double Angle(int a, int b, int c)
+            {
+                double x1 = (uvs[b].u - uvs[a].u) * ku, y1 = (uvs[b].v - uvs[a].v) * kv, x2 = (uvs[c].u - uvs[a].u) * ku, y2 = (uvs[c].v - uvs[a].v) * kv;
+                return Math.Atan2(Math.Abs(x1 * y2 - y1 * x2), x1 * x2 + y1 * y2);
+            }
+            double Least(int a, int b, int c) => Math.Min(Angle(a, b, c), Math.Min(Angle(b, c, a), Angle(c, a, b)));
+            double Side(int a, int b)
             {
                 var k = a < b ? (a, b) : (b, a);
-                if (!mids.TryGetValue(k, out int m)) { m = uvs.Count; uvs.Add(((uvs[a].u + uvs[b].u) / 2, (uvs[a].v + uvs[b].v) / 2)); mids[k] = m; }
-                return m;
+                if (!mid.TryGetValue(k, out double w)) mid[k] = w = (s.P((uvs[a].u + uvs[b].u) / 2, (uvs[a].v + uvs[b].v) / 2) - (p[a] + p[b]) / 2).Len;
+                return w;
             }
-            var r = new List<int>();
-            for (int i = 0; i < tris.Count; i += 3)
+            // how far the middle of a side inside the face lies off the surface (0 on the face's edges, which keep their points)
+            double Inner(int a, int b) => at.ContainsKey((b, a)) ? Side(a, b) : 0;
+            bool Off(int a, int b, int c)
+                => Inner(a, b) > tol || Inner(b, c) > tol || Inner(c, a) > tol || (s.P((uvs[a].u + uvs[b].u + uvs[c].u) / 3, (uvs[a].v + uvs[b].v + uvs[c].v) / 3) - (p[a] + p[b] + p[c]) / 3).Len > tol;
+            void Turn()
             {
-                int a = tris[i], b = tris[i + 1], c = tris[i + 2], ab = Mid(a, b), bc = Mid(b, c), ca = Mid(c, a);
-                r.AddRange(new[] { a, ab, ca, ab, b, bc, ca, bc, c, ab, bc, ca });
+                // (a, b, c) and (b, a, d) become (a, d, c) and (d, b, c)
+                while (turn.Count > 0)
+                {
+                    var (a, b) = turn.Pop();
+                    if (!at.TryGetValue((a, b), out int i) || !at.TryGetValue((b, a), out int j)) continue;
+                    int c = Third(i, a, b), d = Third(j, a, b);
+                    if (O(a, d, c) <= 0 || O(d, b, c) <= 0 || Math.Min(Least(a, d, c), Least(d, b, c)) <= Math.Min(Least(a, b, c), Least(b, a, d)) + 1e-9) continue;
+                    Drop(i); Drop(j); Add(a, d, c); Add(d, b, c);
+                }
             }
-            return r;
+            for (int i = 0; i < tris.Count; i += 3) if (tris[i] != tris[i + 1] && tris[i + 1] != tris[i + 2] && tris[i + 2] != tris[i]) Add(tris[i], tris[i + 1], tris[i + 2]);
+            Turn();
+            while (live < 10000)
+            {
+                var off = new List<int>();
+                for (int i = 0; i < t.Count; i++) if (t[i] != null && !good[i]) { if (Off(t[i][0], t[i][1], t[i][2])) off.Add(i); else good[i] = true; }
+                if (off.Count == 0) break;
+                foreach (int i in off)
+                {
+                    if (t[i] == null || live >= 10000) continue;
+                    var x = t[i];
+                    int k = Enumerable.Range(0, 3).OrderByDescending(q => Inner(x[q], x[(q + 1) % 3])).First();
+                    if (Inner(x[k], x[(k + 1) % 3]) <= tol)
+                    {
+                        int n = Point((uvs[x[0]].u + uvs[x[1]].u + uvs[x[2]].u) / 3, (uvs[x[0]].v + uvs[x[1]].v + uvs[x[2]].v) / 3);
+                        Drop(i); Add(x[0], x[1], n); Add(x[1], x[2], n); Add(x[2], x[0], n);
+                        continue;
+                    }
+                    int a = x[k], b = x[(k + 1) % 3], j = at[(b, a)], c = Third(i, a, b), d = Third(j, a, b);
+                    int h = Point((uvs[a].u + uvs[b].u) / 2, (uvs[a].v + uvs[b].v) / 2);
+                    Drop(i); Drop(j); Add(a, h, c); Add(h, b, c); Add(b, h, d); Add(h, a, d);
+                }
+                Turn();
+            }
+            return t.Where(x => x != null).SelectMany(x => x).ToList();
         }
     }
 
