@@ -107,7 +107,10 @@ namespace AdvancedSurfaceTools.Tests
 
             // each circle splits a face of its own off the side
             Assert.StartsWith("'Pattern Split1': 50 shapes split", PatternPage.LastResult);
-            Assert.Equal(3 + 50, Assert.Single(doc.Bodies).Faces.Count);
+            var post = Assert.Single(doc.Bodies);
+            Assert.Equal(3 + 50, post.Faces.Count);
+            // and the faces still cover the cylinder once, the circles across the side's seam too: 2π·25·80 + 2·π·25² mm²
+            Assert.Equal(0.01649, post.Faces.Sum(f => f.GetArea()), 4);
         }
 
         [Fact]

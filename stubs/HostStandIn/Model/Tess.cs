@@ -147,6 +147,18 @@ namespace HostStandIn
                 loops = loops.OrderByDescending(l => Math.Abs(Signed(l))).ToList();
                 if (Signed(loops[0]) < 0) loops[0].Reverse();
                 for (int i = 1; i < loops.Count; i++) if (Signed(loops[i]) > 0) loops[i].Reverse();
+                // a hole across a periodic face's seam notches the outline on each side of it
+                double lo = loops[0].Min(q => q.u), hi = loops[0].Max(q => q.u);
+                if (f.S.PeriodicU && hi - lo > 2 * Math.PI - 1e-9)
+                    foreach (var h in loops.Skip(1).Where(h => h.Min(q => q.u) < lo - 1e-9 || h.Max(q => q.u) > hi + 1e-9).ToList())
+                    {
+                        loops.Remove(h);
+                        foreach (double k in new[] { 0, 2 * Math.PI, -2 * Math.PI })
+                        {
+                            var at = h.Select(q => (q.u + k, q.v)).ToList();
+                            loops[0] = Notch(Notch(loops[0], at, lo, true), at, hi, false);
+                        }
+                    }
                 var poly = Bridge(loops[0], loops.Skip(1).ToList());
                 // the cuts to the holes run there and back: each of their points once
                 var ids = new Dictionary<(double u, double v), int>();
@@ -213,28 +225,62 @@ namespace HostStandIn
         }
 
         static bool Cross(( double u, double v) a, (double u, double v) b, (double u, double v) c, (double u, double v) d)
+            => Turn(a, b, c) * Turn(a, b, d) < 0 && Turn(c, d, a) * Turn(c, d, b) < 0;
+
+        static double Turn((double u, double v) p, (double u, double v) q, (double u, double v) r) => (q.u - p.u) * (r.v - p.v) - (q.v - p.v) * (r.u - p.u);
+
+        /// <summary>Where a hole crosses the outline's side at u = x (its left side, or its right), the outline runs round
+        /// the hole's part within it, from where the hole crosses that side to where it crosses back.</summary>
+        static List<(double u, double v)> Notch(List<(double u, double v)> outer, List<(double u, double v)> hole, double x, bool left)
         {
-            double O((double u, double v) p, (double u, double v) q, (double u, double v) r) => (q.u - p.u) * (r.v - p.v) - (q.v - p.v) * (r.u - p.u);
-            return O(a, b, c) * O(a, b, d) < 0 && O(c, d, a) * O(c, d, b) < 0;
+            bool In((double u, double v) q) => left ? q.u > x : q.u < x;
+            if (!hole.Any(In) || hole.All(In)) return outer;
+            int n = hole.Count, s = Enumerable.Range(0, n).First(i => In(hole[i]) && !In(hole[(i + n - 1) % n]));
+            (double u, double v) Cut((double u, double v) a, (double u, double v) b) => (x, a.v + (b.v - a.v) * (x - a.u) / (b.u - a.u));
+            var run = new List<(double u, double v)> { Cut(hole[(s + n - 1) % n], hole[s]) };
+            int k = s;
+            for (; In(hole[k % n]); k++) run.Add(hole[k % n]);
+            run.Add(Cut(hole[(k - 1) % n], hole[k % n]));
+            // the outline's points on that side between the two crossings go, and the run goes in between
+            double v0 = Math.Min(run[0].v, run[run.Count - 1].v), v1 = Math.Max(run[0].v, run[run.Count - 1].v);
+            var r = outer.Where(q => Math.Abs(q.u - x) > 1e-9 || q.v <= v0 || q.v >= v1).ToList();
+            for (int i = 0; i < r.Count; i++)
+            {
+                var a = r[i]; var b = r[(i + 1) % r.Count];
+                if (Math.Abs(a.u - x) > 1e-9 || Math.Abs(b.u - x) > 1e-9 || Math.Min(a.v, b.v) > v0 || Math.Max(a.v, b.v) < v1) continue;
+                if (a.v > b.v != run[0].v > run[run.Count - 1].v) run.Reverse();
+                r.InsertRange(i + 1, run);
+                return r;
+            }
+            return outer;
         }
 
         /// <summary>Joins the holes into the outer polygon by cuts, giving one simple polygon.</summary>
         static List<(double u, double v)> Bridge(List<(double u, double v)> outer, List<List<(double u, double v)>> holes)
         {
             var poly = new List<(double u, double v)>(outer);
-            foreach (var h in holes.OrderByDescending(h => h.Max(q => q.u)))
+            var order = holes.OrderByDescending(h => h.Max(q => q.u)).ToList();
+            for (int n = 0; n < order.Count; n++)
             {
+                var h = order[n];
                 int hi = h.IndexOf(h.OrderByDescending(q => q.u).First());
                 var mp = h[hi];
                 int best = -1;
                 // the nearest outline point the hole's rightmost point can see
                 foreach (int i in Enumerable.Range(0, poly.Count).OrderBy(i => Math.Pow(poly[i].u - mp.u, 2) + Math.Pow(poly[i].v - mp.v, 2)))
                 {
-                    bool blocked = false;
+                    // it leaves the outline into its inside (of a point the outline passes more than once, the pass that does)
+                    (double u, double v) a = poly[(i + poly.Count - 1) % poly.Count], c = poly[(i + 1) % poly.Count];
+                    bool into = Turn(a, poly[i], c) > 0 ? Turn(a, poly[i], mp) > 0 && Turn(poly[i], c, mp) > 0 : Turn(a, poly[i], mp) > 0 || Turn(poly[i], c, mp) > 0;
+                    bool blocked = !into;
                     for (int k = 0, j = poly.Count - 1; k < poly.Count && !blocked; j = k++)
                         if (k != i && j != i && Cross(mp, poly[i], poly[j], poly[k])) blocked = true;
                     for (int k = 0, j = h.Count - 1; k < h.Count && !blocked; j = k++)
                         if (k != hi && j != hi && Cross(mp, poly[i], h[j], h[k])) blocked = true;
+                    // nor across a hole not joined yet
+                    foreach (var o in order.Skip(n + 1))
+                        for (int k = 0, j = o.Count - 1; k < o.Count && !blocked; j = k++)
+                            if (Cross(mp, poly[i], o[j], o[k])) blocked = true;
                     if (!blocked) { best = i; break; }
                 }
                 if (best < 0) best = 0;
