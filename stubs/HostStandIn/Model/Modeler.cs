@@ -404,8 +404,8 @@ namespace HostStandIn
             V dir = new V(0.0013, 0.0021, 1).Unit;
             double pad = tol + 0.0025 * (box[5] - box[2]);
             // the cells cover only the part of s's box over which a's points lie: other triangles meet none of their rays
-            double x0 = Math.Max(box[0], pts.Count > 0 ? pts.Min(p => p.X) : box[0]), x1 = Math.Min(box[3], pts.Count > 0 ? pts.Max(p => p.X) : box[3]);
-            double y0 = Math.Max(box[1], pts.Count > 0 ? pts.Min(p => p.Y) : box[1]), y1 = Math.Min(box[4], pts.Count > 0 ? pts.Max(p => p.Y) : box[4]);
+            double x0 = box[0], x1 = box[3], y0 = box[1], y1 = box[4];
+            if (pts.Count > 0) { x0 = Math.Max(x0, pts.Min(p => p.X)); x1 = Math.Min(x1, pts.Max(p => p.X)); y0 = Math.Max(y0, pts.Min(p => p.Y)); y1 = Math.Min(y1, pts.Max(p => p.Y)); }
             tris = tris.Where(t => Math.Max(t.Item1.X, Math.Max(t.Item2.X, t.Item3.X)) >= x0 - pad && Math.Min(t.Item1.X, Math.Min(t.Item2.X, t.Item3.X)) <= x1 + pad
                 && Math.Max(t.Item1.Y, Math.Max(t.Item2.Y, t.Item3.Y)) >= y0 - pad && Math.Min(t.Item1.Y, Math.Min(t.Item2.Y, t.Item3.Y)) <= y1 + pad).ToList();
             int n = Math.Max(1, Math.Min(64, (int)Math.Sqrt(tris.Count / 8.0)));

@@ -299,7 +299,7 @@ namespace HostStandIn
             if (n < 3) return r;
             var prev = Enumerable.Range(0, n).Select(i => (i + n - 1) % n).ToArray();
             var next = Enumerable.Range(0, n).Select(i => (i + 1) % n).ToArray();
-            double O(int a, int b, int c) => (p[b].u - p[a].u) * (p[c].v - p[a].v) - (p[b].v - p[a].v) * (p[c].u - p[a].u);
+            double O(int a, int b, int c) => Turn(p[a], p[b], p[c]);
             bool In(int q, int a, int b, int c) => O(a, b, q) >= 0 && O(b, c, q) >= 0 && O(c, a, q) >= 0;
             // only corners that turn the other way can lie inside an ear
             var reflex = new HashSet<int>(Enumerable.Range(0, n).Where(i => O(prev[i], i, next[i]) <= 0));
@@ -345,7 +345,7 @@ namespace HostStandIn
             void Add(int a, int b, int c) { at[(a, b)] = at[(b, c)] = at[(c, a)] = t.Count; t.Add(new[] { a, b, c }); good.Add(false); live++; turn.Push((a, b)); turn.Push((b, c)); turn.Push((c, a)); }
             void Drop(int i) { var x = t[i]; at.Remove((x[0], x[1])); at.Remove((x[1], x[2])); at.Remove((x[2], x[0])); t[i] = null; live--; }
             int Third(int i, int a, int b) { var x = t[i]; return x[0] != a && x[0] != b ? x[0] : x[1] != a && x[1] != b ? x[1] : x[2]; }
-            double O(int a, int b, int c) => (uvs[b].u - uvs[a].u) * (uvs[c].v - uvs[a].v) - (uvs[b].v - uvs[a].v) * (uvs[c].u - uvs[a].u);
+            double O(int a, int b, int c) => Turn(uvs[a], uvs[b], uvs[c]);
             // the narrowest angle, in uv scaled by ku and kv, in which the surface needs as many points along u as along v
             double Angle(int a, int b, int c)
             {
@@ -363,7 +363,7 @@ namespace HostStandIn
             double Inner(int a, int b) => at.ContainsKey((b, a)) ? Side(a, b) : 0;
             bool Off(int a, int b, int c)
                 => Inner(a, b) > tol || Inner(b, c) > tol || Inner(c, a) > tol || (s.P((uvs[a].u + uvs[b].u + uvs[c].u) / 3, (uvs[a].v + uvs[b].v + uvs[c].v) / 3) - (p[a] + p[b] + p[c]) / 3).Len > tol;
-            void Turn()
+            void Flip()
             {
                 // (a, b, c) and (b, a, d) become (a, d, c) and (d, b, c)
                 while (turn.Count > 0)
@@ -376,7 +376,7 @@ namespace HostStandIn
                 }
             }
             for (int i = 0; i < tris.Count; i += 3) if (tris[i] != tris[i + 1] && tris[i + 1] != tris[i + 2] && tris[i + 2] != tris[i]) Add(tris[i], tris[i + 1], tris[i + 2]);
-            Turn();
+            Flip();
             while (live < 10000)
             {
                 var off = new List<int>();
@@ -397,7 +397,7 @@ namespace HostStandIn
                     int h = Point((uvs[a].u + uvs[b].u) / 2, (uvs[a].v + uvs[b].v) / 2);
                     Drop(i); Drop(j); Add(a, h, c); Add(h, b, c); Add(b, h, d); Add(h, a, d);
                 }
-                Turn();
+                Flip();
             }
             return t.Where(x => x != null).SelectMany(x => x).ToList();
         }
