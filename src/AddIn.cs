@@ -1060,26 +1060,28 @@ namespace AdvancedSurfaceTools
                             // white.
                             g.Clear(Color.White);
                             g.InterpolationMode = InterpolationMode.HighQualityBicubic;
-                            var attrs = new ImageAttributes();
-                            // The first three rows turn every channel into the luminance 0.3 R +
-                            // 0.59 G + 0.11 B. The 0.5 alpha then blends that grey halfway into
-                            // the white background.
-                            if (k == 1)
-                                // the suppressed icon: grey, washed out at
-                                // half alpha against the white background
-                                attrs.SetColorMatrix(new ColorMatrix(
-                                    new[]
-                                    {
-                                        new[] { 0.3f, .3f, .3f, 0f, 0f },
-                                        new[] { 0.59f, .59f, .59f, 0f, 0f },
-                                        new[] { 0.11f, .11f, .11f, 0f, 0f },
-                                        new[] { 0f, 0f, 0f, 0.5f, 0f },
-                                        new[] { 0f, 0f, 0f, 0f, 1f }
-                                    }));
-                            // Drawing the 16-pixel icon at y 1 in the 16 by 18 bitmap leaves one
-                            // white row above and one below.
-                            g.DrawImage(src, new Rectangle(0, 1, BlendCurveIcon, BlendCurveIcon),
-                                0, 0, src.Width, src.Height, GraphicsUnit.Pixel, attrs);
+                            using (var attrs = new ImageAttributes())
+                            {
+                                // The first three rows turn every channel into the luminance 0.3 R +
+                                // 0.59 G + 0.11 B. The 0.5 alpha then blends that grey halfway into
+                                // the white background.
+                                if (k == 1)
+                                    // the suppressed icon: grey, washed out at
+                                    // half alpha against the white background
+                                    attrs.SetColorMatrix(new ColorMatrix(
+                                        new[]
+                                        {
+                                            new[] { 0.3f, .3f, .3f, 0f, 0f },
+                                            new[] { 0.59f, .59f, .59f, 0f, 0f },
+                                            new[] { 0.11f, .11f, .11f, 0f, 0f },
+                                            new[] { 0f, 0f, 0f, 0.5f, 0f },
+                                            new[] { 0f, 0f, 0f, 0f, 1f }
+                                        }));
+                                // Drawing the 16-pixel icon at y 1 in the 16 by 18 bitmap leaves one
+                                // white row above and one below.
+                                g.DrawImage(src, new Rectangle(0, 1, BlendCurveIcon, BlendCurveIcon),
+                                    0, 0, src.Width, src.Height, GraphicsUnit.Pixel, attrs);
+                            }
                         }
                         // If the save fails while a file exists, that file is kept and its path is
                         // still returned; with no file, the exception reaches the outer catch.
