@@ -75,8 +75,11 @@ namespace AdvancedSurfaceTools
                 var sk = _doc.SketchManager.ActiveSketch;
                 var active = sk as Feature;
                 if (active == null || active.Name != _sketch)
+                {
+                    sk = null;
                     for (var f = (Feature)_doc.FirstFeature(); f != null; f = (Feature)f.GetNextFeature())
                         if (f.Name == _sketch) { sk = f.GetSpecificFeature2() as Sketch; break; }
+                }
 
                 // Only segments whose type and full id both match a recorded one are deleted, so
                 // other geometry in the sketch is untouched; a missing sketch gives an empty list.
