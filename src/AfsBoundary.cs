@@ -561,7 +561,7 @@ namespace AdvancedSurfaceTools
                             if (atEnd) { pts.Reverse(); }
                             // The direction runs to the first point at least 0.3 mm from the
                             // corner, so tiny facets at the corner do not set it.
-                            Vec3 far = pts.FirstOrDefault(x => (x - pts[0]).Length >= 0.3);
+                            Vec3 far = pts.Where(x => (x - pts[0]).Length >= 0.3).DefaultIfEmpty(pts[pts.Count - 1]).First();
                             if ((far - pts[0]).Length < 1e-6) { far = pts[pts.Count - 1]; }
                             Vec3 dir = far - pts[0];
                             // The first other edge through the corner with a usable direction
