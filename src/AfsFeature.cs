@@ -116,9 +116,11 @@ namespace AdvancedSurfaceTools
 			// Entries already held under the new name are dropped first, so a feature that had
 			// none under the old name doesn't inherit them.
 			_info.Remove(to);
+			_trace.Remove(to);
 			_errors.Remove(to);
 			_verdict.Remove(to);
 			if (_info.TryGetValue(from, out string i)) { _info[to] = i; _info.Remove(from); }
+			if (_trace.TryGetValue(from, out string t)) { _trace[to] = t; _trace.Remove(from); }
 			if (_verdict.TryGetValue(from, out AfsBuilder.Verdict v)) { _verdict[to] = v; _verdict.Remove(from); }
 			if (_errors.TryGetValue(from, out string e)) { _errors[to] = e; _errors.Remove(from); }
 		}
