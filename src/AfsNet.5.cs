@@ -49,10 +49,10 @@ namespace AdvancedSurfaceTools
             bool build = !cache || m.Static == null;
             var sts = build ? new Sys(unk, _exact) : null;
             var dyn = new Sys(unk, _exact);
-            // In true-energy passes the bending energy goes into dyn and is rebuilt each call;
-            // otherwise it lands in the static system.
+            // In true-energy passes, or with caching on, the bending energy goes into dyn and is
+            // rebuilt each call; otherwise it lands in the static system.
             bool trueNow = TruePassesNow > 0;
-            Sys into = trueNow ? dyn : sts;
+            Sys into = (trueNow || cache) ? dyn : sts;
 
             // With a previous shape, EnergyTruePiece supplies each face's energy. A true pass
             // without one falls back to the fixed quadratic energy below, but still writes into
@@ -62,7 +62,7 @@ namespace AdvancedSurfaceTools
                 for (int fi = 0; fi < lay.F.Count; fi++)
                     EnergyTruePiece(m, dyn, fi, prev[fi]);
             }
-            else if (trueNow || build)
+            else if (trueNow || build || cache)
             {
                 for (int fi = 0; fi < lay.F.Count; fi++)
                 {
@@ -516,7 +516,7 @@ namespace AdvancedSurfaceTools
                         {
                             int sR = qR.Rev[aR] ? -1 : 1;
                             c2.AddRange(Mixed(m, aR, tR, 1, 1).Select(x => (m.Map[fR][x.Item1, x.Item2], sR * gEff * x.Item3)));
-                            c2.AddRange(Mixed(m, aR, tR, 2, 0).Select(x => (m.Map[fR][x.Item1, x.Item2], x.Item3)));
+                            c2.AddRange(Mixed(m, aR, tR, 2, 0).Select(x => (m.Map[fR][x.Item1, x.Item2], gEff * gEff * x.Item3)));
                         }
                         VectorRow(m, into2, c2, WeightC2Now * kz2c * w);
                     }
