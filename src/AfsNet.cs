@@ -784,7 +784,10 @@ namespace AdvancedSurfaceTools
                         return false;
                 }
                 for (int i = 0; i < 4; i++)
-                    lay.Boundary(loop, at[others[i]], at[others[(i + 1) % 4]]);
+                {
+                    if (!(ears.Contains(others[i]) && (others[i] + 3) % count == others[(i + 1) % 4]))
+                        lay.Boundary(loop, at[others[i]], at[others[(i + 1) % 4]]);
+                }
                 if (lay.Face(at[others[0]], at[others[1]], at[others[2]], at[others[3]]) != null)
                     return false;
                 lay.Words = string.Format("{0} arm(s) and a middle piece", ears.Count);
