@@ -1453,6 +1453,9 @@ namespace AdvancedSurfaceTools
 		{
 			if (xml == null) return;
 			Settings = AfsSettings.FromXml(xml);
+			var reading = AfsFeature.Expand(SelectedBoundary());
+			if (reading.Count == Settings.Segments.Count)
+				for (int i = 0; i < reading.Count; i++) _byKey[Key(_doc, reading[i])] = Settings.Segments[i];
 			Settings.Constraints = ConstraintRefs();
 			_builder.Invalidate();
 			Changed(commit: false);
@@ -2162,7 +2165,8 @@ namespace AdvancedSurfaceTools
 				using (var bar = new SwProgress(_app, Title, false))
 				{
 					int ticks = 0;
-					while (!wait.Task.Wait(100)) bar.Report(wait.Phase, ticks++ % 9 + 1, 10);
+					try { while (!wait.Task.Wait(100)) bar.Report(wait.Phase, ticks++ % 9 + 1, 10); }
+					catch (AggregateException) { }
 				}
 				try { FinishPending(display: false); }
 				catch (Exception e) { Log.Warn(Title, "the preview being solved at OK was not kept (OK builds it)", e); }
