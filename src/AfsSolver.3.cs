@@ -110,7 +110,7 @@ namespace AdvancedSurfaceTools
             double h = Math.Max(1.0e-9, t.LoopLength / 4.0);
             // The oscillation gradient divides neighbour differences by this spacing, and the
             // final figure is multiplied by h.
-            double step = h / G * 2.0;
+            double step = h / G;
             double x = 0.0;
             double tau = 0.0;
             double dem = 0.0, num = 0.0;
