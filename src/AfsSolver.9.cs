@@ -47,6 +47,7 @@ namespace AdvancedSurfaceTools
             var dump = Environment.GetEnvironmentVariable("SWPM_AFS_STRUCT_DUMP");
             // A dump is written only for a system larger than any dumped so far, so each later
             // file overwrites the last with a bigger case.
+            lock (StructureLog)
             if (dump != null && dump.Length > 0 && n > _dumped)
             {
                 _dumped = n;
