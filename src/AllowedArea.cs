@@ -226,7 +226,8 @@ namespace AdvancedSurfaceTools
             // runs meet there, they are joined back into one run through that point.
             if (closed && result.Count >= 2)
             {
-                var s = points[0];
+                var s = new Vec2(System.Math.Round(points[0].X, Decimals, System.MidpointRounding.AwayFromZero),
+                                 System.Math.Round(points[0].Y, Decimals, System.MidpointRounding.AwayFromZero));
                 bool TouchesStart(List<Vec2> run) =>
                     (run[0] - s).Length < 1e-6 || (run[run.Count - 1] - s).Length < 1e-6;
                 var at = result.Select((r, i) => i).Where(i => TouchesStart(result[i])).ToList();
