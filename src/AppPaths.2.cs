@@ -78,8 +78,17 @@ namespace AdvancedSurfaceTools
                 {
                     Directory.CreateDirectory(dst);
                     // Only top-level files are copied; subfolders of the old folder are skipped.
-                    foreach (string f in Directory.GetFiles(old))
-                        File.Copy(f, Path.Combine(dst, Path.GetFileName(f)));
+                    try
+                    {
+                        foreach (string f in Directory.GetFiles(old))
+                            File.Copy(f, Path.Combine(dst, Path.GetFileName(f)));
+                    }
+                    catch (Exception)
+                    {
+                        // Remove the partial copy so the migration runs again on a later call.
+                        Directory.Delete(dst, true);
+                        throw;
+                    }
                 }
             }
             catch (IOException) { }
