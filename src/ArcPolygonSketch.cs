@@ -231,7 +231,7 @@ namespace AdvancedSurfaceTools
                     // longer: a 50 mm side gives 10 mm.
                     double off = Math.Max(4, p.SideLength * 0.2);
                     SketchSegment first = polygon[n == 2 ? 0 : n - 1];
-                    Func<Vec2> mid = () => (corners[n == 2 ? 0 : n - 1] + corners[0]) * 0.5;
+                    Func<Vec2> mid = () => (corners[n == 2 ? 1 : n - 1] + corners[0]) * 0.5;
                     DisplayDimension Dim(SketchSegment seg, Vec2 text)
                     {
                         doc.ClearSelection2(true);
