@@ -1044,13 +1044,13 @@ namespace AdvancedSurfaceTools
             string sketchName = null;
             bool recorded = false;
             bool held = Settings.Kind == BlendCurveKind.Held;
-            // Writes one planned curve: exact curves are counted by the sketch pieces written, a
+            // Writes one planned curve: an exact curve is counted once when any piece was written, a
             // held spline once when it was made, and its note kept.
             void One(Sketch sketch, Planned p)
             {
                 if (!held)
                 {
-                    written += BlendCurveSketch.WriteExact(_doc, p.Curve, true, false).Count;
+                    if (BlendCurveSketch.WriteExact(_doc, p.Curve, true, false).Count > 0) written++;
                     return;
                 }
                 // Held ends in a 3D sketch are limited to order 2, matching the preview's note
@@ -1272,7 +1272,7 @@ namespace AdvancedSurfaceTools
             _follow?.Stop();
             _ok = Reason == (int)swPropertyManagerPageCloseReasons_e.swPropertyManagerPageClose_Okay;
             // A preview still waiting for its tick is made now, so OK writes the latest picks.
-            if (_ok && pending && SelectedItems().Count > 0) Guard(Preview);
+            if (_ok && pending) Guard(Preview);
             // In a 2D sketch the blends are written here, while the sketch is still open.
             if (_ok && In2D)
             {

@@ -74,6 +74,23 @@ namespace AdvancedSurfaceTools.Tests
         }
 
         [Fact]
+        public void BlendCurvesWritesNothingWhenThePicksAreTakenOutJustBeforeOk()
+        {
+            var sketch = EditSketch1(out var app, out var doc);
+            int before = sketch.Segs.Count;
+            doc.Extension.SelectByID2("", "SKETCHSEGMENT", 0.058, -0.0405, 0, true, 0, null, 0);
+            doc.Extension.SelectByID2("", "SKETCHSEGMENT", 0.037, -0.0201, 0, true, 0, null, 0);
+            BlendCurvePage.Open(app);
+            Pump(() => app.Page.Message?.Contains("OK writes") == true);
+
+            // both picks taken out, and OK pressed before the preview's timer comes round
+            doc.ClearSelection2(true);
+            app.Page.Ok();
+
+            Assert.Equal(before, sketch.Segs.Count);
+        }
+
+        [Fact]
         public void BlendCurvesIntoANewThreeDSketchRunOnFromTheSideEdgesAndOneUndoTakesTheSketchBack()
         {
             var app = TestHost.Start("gap", out var doc);
