@@ -134,6 +134,7 @@ namespace AdvancedSurfaceTools
             var plans = new List<(BlendDefinition B, List<List<BlendEntity>> W, string Src)>();
             bool dirty = false;
             int refused = 0;
+            int failed = 0;
             foreach (BlendDefinition b in store.Blends.ToList())
             {
                 var outputs = BlendSketch.Outputs(by, b);
@@ -160,14 +161,16 @@ namespace AdvancedSurfaceTools
                 catch (Exception ex)
                 {
                     Log.Warn("Blend", "a blend in '" + sketchName + "' could not follow its sources", ex);
+                    failed++;
                 }
             }
             string withheld = refused == 0 ? "" : string.Format(", {0} let go (an in-between deleted or changed)", refused);
+            if (failed > 0) withheld += string.Format(", {0} could not follow changed sources", failed);
 
             if (plans.Count == 0)
             {
                 if (dirty) BlendSketch.Save(_app, doc, sf, store, out _);
-                LastUpdate = "'" + sketchName + "': sources unchanged" + withheld;
+                LastUpdate = "'" + sketchName + (failed == 0 ? "': sources unchanged" : "': no blend updated") + withheld;
                 return;
             }
             // _updating is set before writing, so the solves these writes cause are not queued
