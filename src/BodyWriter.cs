@@ -295,7 +295,7 @@ namespace AdvancedSurfaceTools
             {
                 // Faces already given a user Id are left alone. Faces with an Id of zero or less
                 // fall into a group with body tag 0.
-                if (data.GetFaceIdType(f) == UserId && f.GetFaceId() <= 0) continue;
+                if (data.GetFaceIdType(f) == UserId && f.GetFaceId() > 0) continue;
                 var box = f.GetBox() as double[];
                 // The face Id from Instance stands in for the body tag, so faces of one body group
                 // together. A negative Id is treated as 0.
