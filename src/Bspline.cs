@@ -861,7 +861,7 @@ public sealed class CacheFile {
 		for (int i = 0; i < a.Length && worst <= 1; i++)
 			worst = Math.Max(worst, double.IsNaN(a[i]) || double.IsNaN(b[i])
 				? (double.IsNaN(a[i]) && double.IsNaN(b[i]) ? 0 : 2)
-				: Math.Abs(a[i] - b[i]) / tolerances[i]);
+				: a[i] == b[i] ? 0 : Math.Abs(a[i] - b[i]) / tolerances[i]);
 		return worst;
 	}
 
