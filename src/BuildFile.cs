@@ -83,7 +83,7 @@ namespace AdvancedSurfaceTools
                 // FirstOrDefault yields 0 when nothing matches, so Connects is tested again on the
                 // result to tell a real match from that default.
                 int hole = order.FirstOrDefault(c => Connects(outer, inner, creases[c]));
-                int first = Connects(outer, inner, creases[hole]) ? hole : -1;
+                int first = order.Count > 0 && Connects(outer, inner, creases[hole]) ? hole : -1;
                 if (first < 0)
                 {
                     error = "In a fill with a hole, two creases must run from the outer boundary to "
