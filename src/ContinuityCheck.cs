@@ -174,10 +174,14 @@ namespace AdvancedSurfaceTools
                         // stations that is 4, and with 6 stations it is 2.
                         if (near < Math.Max(2, eidx.Count / 5)) continue;
                         // Of the partner's faces, the one measured cleanly and meeting at the smallest angle.
+                        int unreadableBefore = run.Unreadable;
                         var j = c.Faces.Select(f => Join(e, c.Edge, face, f, pts, c.Pts, s, tol, faces, run, search))
                                        .OrderBy(x => x.Note != null || x.Samples.Count == 0)
                                        .ThenBy(x => x.Result.MaxAngleDeg)
                                        .First();
+                        // Only the join that is kept counts toward the unreadable total.
+                        run.Unreadable = unreadableBefore;
+                        if (Read(j.FaceA, faces).Ns == null || Read(j.FaceB, faces).Ns == null) run.Unreadable++;
                         run.Joins.Add(j);
                         consumed.Add((e, c.Edge));
                         paired = true;
