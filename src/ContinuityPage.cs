@@ -124,6 +124,7 @@ namespace AdvancedSurfaceTools
             if (r != (int)swPropertyManagerPageStatus_e.swPropertyManagerPageStatus_Okay)
             {
                 Current = null;
+                page.AfterClose();
                 Log.Warn(Title, $"SOLIDWORKS did not show the page (Show2 returned {r})", null);
                 app.SendMsgToUser2($"{Title}: SOLIDWORKS did not show the page (code {r}).",
                     (int)swMessageBoxIcon_e.swMbWarning, (int)swMessageBoxBtn_e.swMbOk);
