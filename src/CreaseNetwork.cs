@@ -142,7 +142,7 @@ namespace AdvancedSurfaceTools
                 default: // Linear
                     // Below 0.7 this rises linearly, reaching 1.4/1.7 at t = 0.7; above it, a
                     // curve reaches 1 at t = 1.
-                    return t > 0.7 ? 1 - (1 - t) * (1 - t) / (0.7 * 0.7) : t * 2 / 1.7;
+                    return t > 0.7 ? 1 - (1 - t) * (1 - t) / (0.3 * 1.7) : t * 2 / 1.7;
             }
         }
         static double Slope(GeoProfile p)
