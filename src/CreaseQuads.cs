@@ -43,6 +43,7 @@ namespace AdvancedSurfaceTools
                     var poly = net.Pieces[kv.Key].Polygon;
                     int n = poly.Length;
                     var ni = NodeIndices(poly, used);
+                    int piecePrev = added;
                     // From each node along the bisector of its corner to the
                     // nearest outline point across the piece.
                     foreach (int l in ni)
@@ -74,7 +75,7 @@ namespace AdvancedSurfaceTools
                     }
                     // Bisector nodes were found for this piece, so the midpoint fallback is
                     // skipped for it.
-                    if (added > 0) continue;
+                    if (added > piecePrev) continue;
                     // Otherwise each long enough run between nodes gets one at its middle.
                     for (int a = 0; a < ni.Count; a++)
                     {
