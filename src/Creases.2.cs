@@ -376,9 +376,9 @@ namespace AdvancedSurfaceTools
             if (lo > hi) yield break;
             // Levels are Level + k × Step for integer k. For example, a range of 0 to 10 with step
             // 4 and level 1 gives k from −2 to 4.
-            int first = (int)Math.Floor((lo - Level) / Step) - 1, last = (int)Math.Ceiling((hi - Level) / Step) + 1;
+            double first = Math.Floor((lo - Level) / Step) - 1, last = Math.Ceiling((hi - Level) / Step) + 1;
             if (last - first > 500) { f.Notes.Add(Name + ": more than 500 lines — raise the step"); yield break; }
-            var levels = Enumerable.Range(first, last - first + 1).Select(k => Level + k * Step).ToList();
+            var levels = Enumerable.Range(0, (int)(last - first) + 1).Select(k => Level + (first + k) * Step).ToList();
             foreach (var l in Contours.Trace(field, levels, f, res)) yield return l;
         }
     }
