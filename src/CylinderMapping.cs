@@ -636,6 +636,7 @@ namespace AdvancedSurfaceTools
     private Vec3 Refine(Vec3 start, int face, double theta, double h, (Tri t, double a, double b, double c) at, out double error)
     {
       var ns = _surfaces[face];
+      if (ns == null) { error = 0; return start; }
       // The snapper is created on first use.
       if (_snap == null) _snap = new MeshSnap(_surfaces);
       double u, v;
