@@ -25,6 +25,8 @@ namespace AdvancedSurfaceTools
         bool _imageInverted;
         Point _last;
         bool _moved;
+        Vec2 _grabWorld;                 // world point where the image drag started
+        double _grabOffX, _grabOffY;     // image offset when the drag started
 
         public DisplaceSettings Settings { get; set; }
         public event Action Edited;          // on every change
@@ -289,6 +291,7 @@ namespace AdvancedSurfaceTools
                 }
             }
             g.Clip = was;
+            was.Dispose();
         }
 
         void DrawOutline(Graphics g)
@@ -337,6 +340,8 @@ namespace AdvancedSurfaceTools
             Focus();
             _last = e.Location;
             _moved = false;
+            _grabWorld = ToWorld(e.Location);
+            if (Settings != null) { _grabOffX = Settings.OffsetX; _grabOffY = Settings.OffsetY; }
             if (e.Button == MouseButtons.Left && Settings != null
                 && ModifierOverlay.HitHandle(Editables(), _selected, e.Location, ToScreen,
                                               out _dragOwner, out _dragHandle))
@@ -387,10 +392,11 @@ namespace AdvancedSurfaceTools
                 ModifierOverlay.SetHandle(_dragOwner, _dragHandle, now);
                 _moved = true; Invalidate(); Edited?.Invoke(); return;
             }
-            // Dragging the image moves the offset by the world distance of the mouse move, rounded
-            // to two decimals, so the image follows the cursor.
-            Settings.OffsetX = Math.Round(Settings.OffsetX + delta.X, 2);
-            Settings.OffsetY = Math.Round(Settings.OffsetY + delta.Y, 2);
+            // Dragging the image sets the offset to its start value plus the world distance from
+            // the grab point, rounded to two decimals, so the image follows the cursor.
+            Vec2 total = now - _grabWorld;
+            Settings.OffsetX = Math.Round(_grabOffX + total.X, 2);
+            Settings.OffsetY = Math.Round(_grabOffY + total.Y, 2);
             _moved = true; Invalidate(); Edited?.Invoke();
         }
 
