@@ -349,6 +349,7 @@ using SolidWorks.Interop.swconst;
         }
       }
       g.Restore(state);
+      m.Dispose();
     }
 
     /// <summary>
@@ -498,6 +499,7 @@ using SolidWorks.Interop.swconst;
       }
       // Puts back the clip that was in place before the face intersection.
       g.Clip = saved;
+      saved.Dispose();
     }
 
     private void DrawOutline(Graphics g)
