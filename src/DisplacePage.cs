@@ -913,6 +913,7 @@ namespace AdvancedSurfaceTools
                     _prepared = false;
                     EndReplacing();
                 }
+                else if (_feature != null) EndReplacing();
                 LastResult = $"failed: {ex.Message}";
                 Log.Warn(CommandName, "OK failed", ex);
                 if (!Quiet) _app.SendMsgToUser2($"Surface Displace: {ex.Message}", (int)swMessageBoxIcon_e.swMbStop, (int)swMessageBoxBtn_e.swMbOk);
