@@ -104,7 +104,7 @@ namespace AdvancedSurfaceTools
                     return null;
                 }
 
-                var tangent = (north * se.Y - west * se.X) * outward;
+                var tangent = (west * se.Y - north * se.X) * outward;
                 // The normal leans toward the pull by c of its length, the rest across; c stays
                 // below 1 by the check above.
                 double c = lean / tilt;
