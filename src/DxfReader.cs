@@ -116,7 +116,7 @@ namespace AdvancedSurfaceTools
                     i = ReadEntities(pairs, i, block.Entities, "ENDBLK");
                     if (name != null) blocks[name] = block;
                 }
-                else if (section == "ENTITIES" && p.Code == 0)
+                else if (section == "ENTITIES" && p.Code == 0 && p.Value != "EOF")
                     i = ReadEntities(pairs, i, entities, "ENDSEC") - 1;
             }
 

@@ -29,6 +29,18 @@ namespace AdvancedSurfaceTools.Tests
         }
 
         [Fact]
+        public void AnEntitiesSectionThatEndsAtEofIsRead()
+        {
+            // no ENDSEC before EOF
+            var dxf = "0\nSECTION\n2\nENTITIES\n0\nLINE\n8\n0\n10\n0\n20\n0\n11\n40\n21\n0\n0\nEOF\n";
+
+            var read = System.Threading.Tasks.Task.Run(() => DxfReader.Parse(new StringReader(dxf)));
+
+            Assert.True(read.Wait(10000), "the reader returns");
+            Assert.Equal(CleanKind.Line, Assert.Single(read.Result.Entities).Kind);
+        }
+
+        [Fact]
         public void CurvesAsArcsRefitsClosedAndOpenSplines()
         {
             var ellipse = CleanEntity.Spline(Enumerable.Range(0, 41).Select(i => new Vec2(10 * Math.Cos(i * Math.PI / 20), 5 * Math.Sin(i * Math.PI / 20))).ToArray());
