@@ -452,7 +452,8 @@ namespace AdvancedSurfaceTools
             if (guides == null || guides.Count == 0) return "";
             // Round-trip ("R") formatting gives each distinct double its own text. GuideEndFade is
             // included because it changes the guide weights and can be set at any time.
-            var sb = new StringBuilder("|guides:").Append(GuideEndFade.ToString("R")).Append(':');
+            var sb = new StringBuilder("|guides:").Append(GuideEndFade.ToString("R")).Append(':')
+                .Append(KeepSpacing.ToString("R")).Append(':');
             foreach (var g in guides)
             {
                 sb.Append(g.Influence.ToString("R")).Append(',').Append(g.Reach.ToString("R")).Append(',');
@@ -620,6 +621,7 @@ namespace AdvancedSurfaceTools
                 var fam = FamilyFor(new OutlineSide { Number = -1, Points = guide.Points }, EdgeLines.Auto, families);
                 if (fam == null) continue;
                 keyText.Append("g:").Append(GuideEndFade.ToString("R")).Append('/')
+                    .Append(KeepSpacing.ToString("R")).Append('/')
                     .Append(fam.Normal.X.ToString("0.#########")).Append(',')
                     .Append(fam.Normal.Y.ToString("0.#########")).Append(':');
                 foreach (var q in guide.Points)
@@ -669,6 +671,7 @@ namespace AdvancedSurfaceTools
             {
                 flow.Note = string.Format("Position: follow — the bending spreads {0:0.#} mm, not {1:0.#} mm (the curve leaves its row by {2:0.#} mm: less would fold the pattern)", 2.5 * maxGuideShift, reach, maxGuideShift);
                 reach = 2.5 * maxGuideShift;
+                keyText.Append("r:").Append(reach.ToString("R")).Append(';');
             }
 
             // Stiffness: squared Laplacian, Laplacian and anchor, scaled by the reach in cells.
