@@ -290,14 +290,14 @@ namespace AdvancedSurfaceTools
             var bodies = RestoreBodies(modeler, streams);
             // A restore failure or a result of another type discards the entry for good, releasing
             // its streams.
-            if (bodies == null || !(unreal is TResult s)) { Drop(i); ++Misses; Note("hit, but not restored"); return null; }
+            if (bodies == null || (unreal != null && !(unreal is TResult))) { Drop(i); ++Misses; Note("hit, but not restored"); return null; }
             // A hit counts as a use: the most recently used entry goes last.
             _entries.RemoveAt(i);   // a hit counts as a use: most recent stored goes last
             _entries.Add(e);
             ++Hits;
             Note($"hit: {bodies.Count} bod(ies) restored in {sw.Elapsed.TotalSeconds:0.00} s");
             // The caller receives a copy, so changes to it never reach the stored result.
-            result = Clone(s);
+            result = Clone(unreal as TResult);
             return bodies;
         }
 
