@@ -844,7 +844,7 @@ namespace AdvancedSurfaceTools
                     {
                         try { File.Delete(e.File); } catch (Exception) { }
                     }
-                    DiskWrites++;
+                    System.Threading.Interlocked.Increment(ref DiskWrites);
                     Note($"disk: kept ({file.Bodies.Count} bod(ies), {entry.Bytes / 1048576.0:0.00} MB"
                         + (gone.Count > 0 ? ", " + gone.Count + " older file(s) gone" : "") + ")");
                 }
