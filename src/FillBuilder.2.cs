@@ -101,7 +101,7 @@ namespace AdvancedSurfaceTools
                 result.SolveSeconds = timer.Elapsed.TotalSeconds;
                 // With no modeler the call only solves, so the timings and results are returned
                 // without building.
-                if (modeler == null) return result;
+                if (modeler == null) { result.Split = splitCandidate; result.Core = splitCandidate.Center; return result; }
                 if (BuildSplit(modeler, loop, o, splitCandidate, result)) return result;
             }
             // Bridge and split builds below take given, not o, so a fallback there fails instead
@@ -164,7 +164,7 @@ namespace AdvancedSurfaceTools
             {
                 var kept = result.Core;
                 if (modeler == null) return result;
-                if (BuildSplit(modeler, loop, o, splitCandidate, result)) return result;
+                if (BuildSplit(modeler, loop, given, splitCandidate, result)) return result;
                 // Building the split may have written into result; the solved core is put back so
                 // the trimmed build goes on from it.
                 result = new Output { Core = kept, SolveSeconds = timer.Elapsed.TotalSeconds };
@@ -399,7 +399,8 @@ namespace AdvancedSurfaceTools
                         origin.AddRange(region.Members.Select(m => m.Origin));
                         continue; // no more of this region needed; the seams sew
                     }
-                    result.Core.Warnings.Add($"Region {k + 1} (a strip through {region.Sections.Count} seam(s)) is one face: SOLIDWORKS refused to cut it along its seams.");
+                    var oneFace = $"Region {k + 1} (a strip through {region.Sections.Count} seam(s)) is one face: SOLIDWORKS refused to cut it along its seams.";
+                    if (!result.Core.Warnings.Contains(oneFace)) result.Core.Warnings.Add(oneFace);
                 }
                 if (r.Untrimmed)
                 {
