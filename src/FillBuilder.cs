@@ -694,7 +694,7 @@ namespace AdvancedSurfaceTools {
             if (split != null && split.Arms.All(a => a.Result.Untrimmed) && !x.Core.Passed && split.Center != null && Worst(split) < Worst(x.Core)) {
                 FillResult core = x.Core;
                 if (modeler == null) return x;
-                if (BuildSplit(modeler, loop, o, split, x)) return x;
+                if (BuildSplit(modeler, loop, given, split, x)) return x;
                 // When the split cannot be built, the core solve and the time so far are kept on a
                 // new output.
                 x = new Output { Core = core, SolveSeconds = clock.Elapsed.TotalSeconds };
