@@ -482,18 +482,19 @@ namespace AdvancedSurfaceTools
             // its fingerprint.
             var positional = edges.Count + sketchSegments.Count == current.Count;
 
-            // The pool of boundary edges.
-            var pool = edges.Concat(sketchSegments).ToList();
+            // The pool of boundary edges, in pick order, with each reference curve's edges in its place.
+            var pool = picks.SelectMany(p => p is Edge e ? new object[] { e }
+                    : (p as Feature)?.GetSpecificFeature2() is ReferenceCurve rc ? (rc.GetSegments() as object[] ?? new object[0]) : new object[0])
+                .OfType<Edge>().ToList();
             for (var i = 0; i < s.Segments.Count; i++)
             {
                 var item = s.Segments[i].Item;
                 if (!item.Segment)
                 {
-                    // In positional mode the plain edges are consumed first, then the
-                    // reference-curve edges. This follows the order the pool is built in, not the
-                    // order the segments were saved in.
+                    // In positional mode the edges are consumed in the order they were picked,
+                    // reference-curve edges in the place of their curve.
                     var matched = positional
-                        ? (ei < edges.Count ? edges[ei++] : sketchSegments[si++])
+                        ? pool[ei++]
                         : pool.FirstOrDefault(c => PathBodies.Matches(PathBodies.Fingerprint(c), item));
                     if (matched == null) { missing = $"segment {i + 1} (an edge {item.Length:0.##} mm long) is missing — pick the boundary again."; return null; }
                     resolved.Add(matched);
