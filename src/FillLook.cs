@@ -15,6 +15,7 @@ namespace AdvancedSurfaceTools
     public sealed class FillJoin
     {
         public int After;                    // span index; the join is after it, i.e. before the next one
+        public int Next = -1;                // span index of the side actually joined after After; -1 if unset
         public Vec3 Point;
         /// <summary>
         /// All in degrees: the whole turn between tangents, then its parts around and off the
@@ -63,7 +64,7 @@ namespace AdvancedSurfaceTools
                 var sb = b.Samples[0];
                 var ta = sa.Tangent.Normalized(); var tb = sb.Tangent.Normalized();
                 double cos = Math.Max(-1, Math.Min(1, ta.Dot(tb)));
-                var join = new FillJoin { After = loop[k], Point = (sa.Point + sb.Point) * 0.5, TurnDeg = Math.Acos(cos) * 180 / Math.PI };
+                var join = new FillJoin { After = loop[k], Next = loop[(k + 1) % loop.Count], Point = (sa.Point + sb.Point) * 0.5, TurnDeg = Math.Acos(cos) * 180 / Math.PI };
                 var fa = Face(sa); var fb = Face(sb);
                 var normal = plane;
                 if (fa.HasValue && fb.HasValue)
@@ -212,6 +213,6 @@ namespace AdvancedSurfaceTools
         /// Said where the dip is: it is the part's, not of a span, that the surface cannot be pulled across -- and the
         /// span on the far side is the one the constraint would run between.
         public static string Said(FillJoin j, Func<int, string> label, int count) =>
-            $"{label(j.After)} and {label((j.After + 1) % count)} meet in a sharp dip ({j.OutOfSurfaceDeg:0}°): one smooth surface cannot follow it";
+            $"{label(j.After)} and {label(j.Next >= 0 ? j.Next : (j.After + 1) % count)} meet in a sharp dip ({j.OutOfSurfaceDeg:0}°): one smooth surface cannot follow it";
     }
 }
