@@ -68,6 +68,7 @@ namespace AdvancedSurfaceTools
                 double[] z = fac.Solve(r), p = (double[])z.Clone(), ap = new double[n];
                 double rz = Dot(r, z);
                 steps = 1;
+                if (Math.Sqrt(Dot(r, r)) <= 1e-11 * bn) return x;
                 while (steps <= PcgSteps)
                 {
                     Multiply(sys, p, ap);
