@@ -272,9 +272,9 @@ namespace AdvancedSurfaceTools
                         if (!done)
                         {
                             // The fallback is used when the projected form was not built. It dots
-                            // the second across-derivative with nRef, and dividing by across²
-                            // converts the parameter curvature target into length units.
-                            List<Term> curvTerms = Across(m, side, t, 2).Select(x => new Term(map[x.Item1, x.Item2], nRef * x.Item3)).ToList();
+                            // the second across-derivative with nRef, and dividing both the
+                            // stencil and the target by across² converts them into length units.
+                            List<Term> curvTerms = Across(m, side, t, 2).Select(x => new Term(map[x.Item1, x.Item2], nRef * (x.Item3 / (across * across)))).ToList();
                             Row(m, sys, curvTerms, normalCurv / (across * across), G2W * g2 * w);
                         }
                     }
