@@ -38,7 +38,7 @@ namespace AdvancedSurfaceTools
             Vec3 e = (sa.Tangent.Cross(sa.Inward)).Normalized() + (sb.Tangent.Cross(sb.Inward)).Normalized();
             Vec3 ev = e.Normalized();
             // Opposed seam normals cancel in the sum, so the seam is not measured.
-            if (!(ev.Length > 0.5)) return null;
+            if (!(e.Length > 0.5)) return null;
             // One-sided curvature from the first sample at least a short distance from the seam on each side.
             double lA = Math.Min(1e-3, 0.2 * dom.Length[i]), lB = Math.Min(1e-3, 0.2 * dom.Length[j]);
             // Walk back from the second-to-last sample until at least lA of arc lies before the
