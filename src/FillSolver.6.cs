@@ -111,7 +111,7 @@ public static partial class FillSolver
             {
                 // the segment this start stands for, from the sample's neighbours: halves at the two ends
                 double L = weighted
-                    ? (i == 0 ? A[1] - A[0] : i == n2 - 1 ? A[n2 - 1] - A[n2 - 2] : (A[i + 1] - A[i - 1]) / 2)
+                    ? (i == 0 ? (A[1] - A[0]) / 2 : i == n2 - 1 ? (A[n2 - 1] - A[n2 - 2]) / 2 : (A[i + 1] - A[i - 1]) / 2)
                     : double.NaN;
                 // A non-increasing arc sequence would give a negative length; it is clamped to
                 // zero so it adds no weight.
