@@ -256,7 +256,8 @@ namespace AdvancedSurfaceTools
             $"{NU} × {NV}{(Refinements > 0 ? $" ({Refinements} refinements)" : "")}, {Domain}" +
             $"{(Seeded ? ", follows " + SeedName : "")}" +
             $"{(EvenSpeed > 0 ? $", even curvature (speed × {EvenSpeed:0.##})" : "")}" +
-            $", {Seconds:0.00} s, ripples {Ripples}" + $" — {string.Join("; ", Quality.Select(q => q.Continuity == FillContinuity.Free ? q.Name + " free" :
+            $", {Seconds:0.00} s, ripples {Ripples}" + $" — {string.Join("; ", Quality.Select(q => q.Continuity == FillContinuity.Free ? q.Name + " free" +
+                $": gap {q.GapMaxM * 1e6:0.###} µm" + (q.FoldedBack > 0 ? $", {q.FoldedBack} folded back" : "") + (q.Passes(o) ? "" : " ✗") :
                 $"{q.Name} {(q.Mirror ? "mirror" : q.Guide ? "guide " + q.Continuity : q.Continuity.ToString())}: " +
                 $"gap {q.GapMaxM * 1e6:0.###} µm" +
                 (q.Continuity != FillContinuity.Free ? $", angle {q.AngleMaxDeg:0.####}°" : "") +
