@@ -140,8 +140,8 @@ namespace AdvancedSurfaceTools
                     bool own = mine.Contains(side.Number);
                     bool held = others.Contains(side.Number);
                     // A side no item follows gets no line, only its number box.
-                    if (own) g.DrawLines(penMine, pts);
-                    else if (held) g.DrawLines(penOther, pts);
+                    if (own && pts.Length > 1) g.DrawLines(penMine, pts);
+                    else if (held && pts.Length > 1) g.DrawLines(penOther, pts);
                     // The number sits ON the line, in a box of the side's colour.
                     var at = toScreen(side.Mid);
                     string label = side.Number.ToString();
