@@ -162,7 +162,7 @@ namespace AdvancedSurfaceTools
                         }
                     }
                 }
-                double sign = 0;
+                double sign = shift;
                 // Kept as a factory, so each trim attempt below gets a freshly built surface.
                 exact = () => (Surface)face.CreatePlanarOffsetSurface2(((Surface)face.GetSurface()).IsPlane() ? shift : sign);
             }
