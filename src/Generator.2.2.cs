@@ -106,11 +106,12 @@ namespace AdvancedSurfaceTools
             }
             Log.Info("Relief", built.Note);
             result.SkinBuilt = true;
-            if (run != null && split.Rest.Count == 0)
+            if (run != null && (split.Rest.Count == 0 || !s.ParallelWalls))
             {
-                // Only when every region went into the skin does the pull account cover all of
-                // them; otherwise BuildReliefFrom already accounted the pull through the same run,
-                // and doing it again here would count the skinned regions twice.
+                // The pull is accounted here when every region went into the skin, or when the
+                // ordinary build has no parallel walls and so never accounts the run; with parallel
+                // walls BuildReliefFrom already accounted the pull through the same run, and doing
+                // it again here would count the skinned regions twice.
                 result.Pull = run.Account(s);
                 built.UserNote = result.Pull.Note + "; " + built.UserNote;
             }
