@@ -362,8 +362,8 @@ namespace AdvancedSurfaceTools
                 result.Pull = pull.Account(s);
                 built.UserNote = result.Pull.Note + "; " + built.UserNote;
             }
-            // When the skin made everything, its plan alone supplies the counts and placements.
-            if (plan.Rest.Count == 0)
+            // When no leftovers were cut, the skin's plan alone supplies the counts and placements.
+            if (!cutRest)
             {
                 result.Bodies = new BodyStats { Placed = plan.Made.Count };
                 result.Placements = plan.Made;
