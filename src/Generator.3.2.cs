@@ -31,10 +31,11 @@ namespace AdvancedSurfaceTools
             if (s.SplitsFaces)
             {
                 var edges = Relief2D.EdgeToEdge(shapes, mapper.Outline, 0.2);
-                foreach (var band in edges.Select(c => Relief2D.Band(c, 0.3, 0.5)).Where(b => b != null))
+                var bandsMade = edges.Select(c => Relief2D.Band(c, 0.3, 0.5)).Where(b => b != null).ToList();
+                foreach (var band in bandsMade)
                     regions.Add(new ReliefRegion { Outer = band });
                 // Open curves drawn as bands are no longer counted as left out.
-                openLines -= edges.Count;
+                openLines -= bandsMade.Count;
             }
             var modeler = (Modeler)app.GetModeler();
             // Emboss depth is ReliefHeight in mm turned into metres, with a floor of 0.001 mm; for
@@ -66,6 +67,13 @@ namespace AdvancedSurfaceTools
                 {
                     // With the pull on, nothing is left for the per-shape loop, even when
                     // ParallelPreview returned null.
+                    if (together != null)
+                        foreach (var r in leftOver)
+                        {
+                            missed++;
+                            var at = mapper.Map(r.Centre);
+                            if (at != null) result.Bodies.LeftOutAt.Add(at.Value);
+                        }
                     regions = new List<ReliefRegion>();   // the pull covers every region of the pass
                     if (pull == null)
                         result.MapperInfo = (result.MapperInfo != null ? result.MapperInfo + " · " : "")
