@@ -563,10 +563,12 @@ namespace AdvancedSurfaceTools
                 Poly(regions[r].Outer, true); foreach (var hole in regions[r].Holes) Poly(hole, true);
                 if (lines.Count == mark) skipped++;
             }
+            int thinMark = lines.Count;
             foreach (var seg in thin) Poly(seg, false);
-            result.Bodies.Placed = regions.Count - skipped + thin.Count;
+            int thinSkipped = thin.Count - (lines.Count - thinMark);
+            result.Bodies.Placed = regions.Count - skipped + thin.Count - thinSkipped;
             result.ShapesDrawn = result.Bodies.Placed;
-            result.ShapesMissed = skipped;
+            result.ShapesMissed = skipped + thinSkipped;
             if (open > 0)
                 result.MapperInfo = (result.MapperInfo != null ? result.MapperInfo + " · " : "")
                     + $"{open} open curve(s) left out " +
