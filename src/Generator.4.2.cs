@@ -279,7 +279,7 @@ namespace AdvancedSurfaceTools
                 }
             }
             if (pull != null)
-                foreach (var i in rest.Where(k => refused.Contains(k)))
+                foreach (var i in rest.Where(LeftOut))
                     pull.NotBuilt(builtOf[i], refused.Contains(i) ? "SOLIDWORKS refused its cut" : "its tool did not meet the faces");
 
             var shaping = t0.Elapsed.TotalSeconds - deb - prep - cutting;
@@ -397,6 +397,7 @@ namespace AdvancedSurfaceTools
             {
                 foreach (int i in rest.Where(LeftOut)) remainingR.Add(tools[i].R);
                 foreach (int i in damaged.Concat(at)) remainingR.Add(tools[i].R);
+                foreach (var r in regions.Where(r => r.Holes.Count > 0)) remainingR.Add(r);
             }
             remaining = remainingR;
 
