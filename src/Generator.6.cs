@@ -49,6 +49,7 @@ namespace AdvancedSurfaceTools
             int layersMade = 0;
             // Only regions in the Up band become pieces.
             var work = regions.Where(r => r.Band == BandSign.Up).ToList();
+            remaining.AddRange(regions.Where(r => r.Band != BandSign.Up));
 
             // ---- 1. each shape its own piece: layer on its own faces cut to the shape; layers are shared between
             //         shapes over the same faces and the same height, and cut to each shape only after the copy
