@@ -56,13 +56,13 @@ namespace AdvancedSurfaceTools
 				return body;
 			}
 
-			// Deboss: the base is intersected with the layer. webOnly holds when the target's
+			// Deboss: the layer is cut from the base. webOnly holds when the target's
 			// volume equals the layer plus that result to within a millionth of the target; for
 			// example 10, 2 and 8 give a difference of zero. In that case the webs are used as
 			// given and no volume guard follows.
 			double volumeBefore = BodyWriter.Volume(target);
 			double volumeLayer = BodyWriter.Volume(layer);
-			var layered = BodyWriter.Apply(BaseOf(target), layer, op1, out _);
+			var layered = BodyWriter.Apply(BaseOf(target), layer, sub, out _);
 			double volumeCore = layered == null ? 0d : BodyWriter.Volume(layered);
 			var webOnly = layered != null && Math.Abs(volumeBefore - volumeLayer - volumeCore) <= 1e-6 * volumeBefore;
 			var piece = layered;
@@ -102,7 +102,7 @@ namespace AdvancedSurfaceTools
 				}
 				foreach (var tool in tools)
 				{
-					// When the layer intersection failed, piece starts as null, so the first tool
+					// When the layer cut failed, piece starts as null, so the first tool
 					// becomes the piece and counts as put back.
 					if (piece == null) { piece = tool; cored++; continue; }
 					var core = webOnly ? 0d : BodyWriter.Volume(tool);
