@@ -132,7 +132,7 @@ namespace AdvancedSurfaceTools
                 int prior = imprinted, priorMade = made; var loops = runs[ri];
                 // Only the first run of an open curve may extend past its start, and only the last
                 // past its end, each when its flag asks.
-                bool runOpen = !closed && extendStart && ri == 0, runEnd = !closed && extendEnd && ri == runs.Count - 1;
+                bool runOpen = !closed && extendStart && loops[0] == 0, runEnd = !closed && extendEnd && ri == runs.Count - 1;
                 List<Vec2> paint;
                 int[] hit = null;
                 // The key packs first index, last index and count into one long, so halves of a
