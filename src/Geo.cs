@@ -325,13 +325,12 @@ namespace AdvancedSurfaceTools {
                         Vec3? nb = NormalOrNull(patchFit.Patch, pu, pv), nl = NormalOrNull(baseFit.Patch, u, v);
                         if (nb == null || nl == null) continue;
                         // Here nb is the skin's normal and nl the base's. The skin normal is
-                        // oriented against At and picks the pull label, while the base normal
-                        // gives the drive.
+                        // oriented against At, picks the pull label and gives the drive.
                         bool outward = nb.Value.Dot(at) < 0;
                         Vec3 nbO = outward ? nb.Value * -1 : nb.Value, nlO = outward ? nl.Value * -1 : nl.Value;
                         int label = rule.Direction(p, nbO, out _);
                         if (label < 0) continue;
-                        double drive = nlO.Dot(rule.Pull(label));
+                        double drive = nbO.Dot(rule.Pull(label));
                         worst = Math.Min(worst, Math.Asin(Math.Max(-1, Math.Min(1, drive))) * 180 / Math.PI);
                         // The 1e-3 slack is on the sine, and only the first short point of a patch
                         // is marked.
