@@ -60,9 +60,9 @@ namespace AdvancedSurfaceTools
     if (gcp != null && gcp.Length >= 3)
     {
      var q = new Vec3(gcp[0], gcp[1], gcp[2]);
-     // The curve's point is taken only when it lies within 5e-6 of the chord point; otherwise the
+     // The curve's point is taken when it lies within the same 1e-3 search radius of p; otherwise the
      // polyline point stands.
-     if ((q - bestP).Length < 5e-6) bestP = q; // same point, refined
+     if ((q - p).Dot(q - p) < 1e-6) bestP = q; // true point on the edge
     }
     Snapped++; MaxMove = Math.Max(MaxMove, (bestP - p).Length);
     return bestP;
