@@ -48,10 +48,10 @@ namespace AdvancedSurfaceTools
                 if (mid == null) return false;
                 return faces.Any(f =>
                 {
-                    double[] q = (double[])f.GetClosestPointOn(mid[0], mid[1], mid[2]);
-                    // The midpoint counts as on a face when the closest point is within 2e-6. The
-                    // result of GetClosestPointOn is cast directly, unlike in OffFaces.
-                    return Math.Sqrt(Math.Pow(q[0] - mid[0], 2) + Math.Pow(q[1] - mid[1], 2) + Math.Pow(q[2] - mid[2], 2)) < 2e-6;
+                    var q = f.GetClosestPointOn(mid[0], mid[1], mid[2]) as double[];
+                    // The midpoint counts as on a face when the closest point is within 2e-6. A
+                    // face whose closest-point query gives no array is skipped, as in OffFaces.
+                    return q != null && Math.Sqrt(Math.Pow(q[0] - mid[0], 2) + Math.Pow(q[1] - mid[1], 2) + Math.Pow(q[2] - mid[2], 2)) < 2e-6;
                 });
             }
             internal bool OffFaces(Edge e)
