@@ -479,7 +479,9 @@ namespace AdvancedSurfaceTools
                 }
                 GeoFacet f = layout.Facets[i];
                 if (CrashTrail.On) CrashTrail.Mark($"facet {i} cell ({f.Tile.Cell.Center.X:0.##}, {f.Tile.Cell.Center.Y:0.##})");
+                int sheetsBefore = sheets.Count;
                 BuildFacet(oi, i, f);
+                if (builtOf != null && sheets.Count > sheetsBefore) builtOf[i] = sheets.GetRange(sheetsBefore, sheets.Count - sheetsBefore).Select(x => x.Body).ToList();
                 // The rebuild runs once, right after the last flat lid. It needs at least one
                 // refused cut cell, no more than MaxCellsLeftOut of them, and strip nets.
                 if (reorder && oi == lastCut && refusedCutTiles.Count > 0 && refusedCutTiles.Count <= MaxCellsLeftOut && stripNets != null)
@@ -675,7 +677,7 @@ namespace AdvancedSurfaceTools
                     // Sheets are matched by exact cell centre, so every sheet of a dropped cell
                     // goes, walls included.
                     sheets.RemoveAll(x => centres.Contains(x.At));
-                    stripNets.RemoveAll(x => refusedCutTiles.Contains(x.Facet.Tile));
+                    stripNets.RemoveAll(x => x.Facet?.Tile != null && refusedCutTiles.Contains(x.Facet.Tile));
                     foreach (GeoTile t in refusedCutTiles) { stripLeft.Add(t); atEdgeTools?.Remove(t); edgePoints?.Remove(t); }
                 }
                 // nothing of the rim is left off the faces: no tool is needed
