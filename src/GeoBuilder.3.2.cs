@@ -84,7 +84,7 @@ namespace AdvancedSurfaceTools
                                         relief.Count, rest0.Length, tol * 1e3, kind));
                     int err = 0;
                     object kr = modeler.CreateBodiesFromSheets2(
-                        ((kind == 0 ? relief.Select(b => (Body2)b.Copy2(false)) : relief)).Concat(rest0).ToArray(),
+                        relief.Select(b => (Body2)b.Copy2(false)).Concat(rest0).ToArray(),
                         (int)swSheetToBodyConnectType_e.swSheetToBody_Union, tol, ref err);
                     var sewn = kr as object[] == null ? null : ((object[])kr).Cast<Body2>().ToList();
                     var ck = Stopwatch.StartNew();
