@@ -107,8 +107,8 @@ namespace AdvancedSurfaceTools
                         Grid(run.Count, 6, (k, i) => pts[k] + aways[k] * (span * i)),
                         Grid(run.Count, 4, (k, i) => i == 0 ? pts[k] : pts[k] + nrms[k] * thick + aways[k] * Geom.Along(pts[k], pts[last], pts[0]) * span * 0.08 + (last - k) * 0.001 * nrms[k]),
                         Grid(run.Count, 4, (k, i) => i == 3 ? pts[k] : pts[k] + nrms[k] * thick + aways[k] * ((i == 2 ? 0 : (double)i / 2) + Geom.Along(pts[k], pts[last], pts[0]) * (2 - (i == 2 ? 0 : (double)i / 2))) * span * 0.5 + (last - k) * 0.001 * nrms[k]),
-                        Grid(4, 6, (i, j) => j == 0 ? pts[run[i]] : j == 5 ? pts[run[3 - i]] : pts[run[i]] + nrms[run[i]] * (thick * j / 5)),
-                        Grid(4, 6, (i, j) => j == 0 ? pts[run[i]] + aways[run[i]] * span : j == 5 ? pts[run[3 - i]] + aways[run[3 - i]] * span : pts[run[i]] + aways[run[i]] * (span * j / 5))
+                        Grid(4, 6, (i, j) => j == 0 ? pts[i] : j == 5 ? pts[3 - i] : pts[i] + nrms[i] * (thick * j / 5)),
+                        Grid(4, 6, (i, j) => j == 0 ? pts[i] + aways[i] * span : j == 5 ? pts[3 - i] + aways[3 - i] * span : pts[i] + aways[i] * (span * j / 5))
                     })
                             {
                                 var sheet = Patch(modeler, g, keep);
@@ -237,8 +237,13 @@ namespace AdvancedSurfaceTools
                         object[] r = null; int rerr = 0;
                         // The box test uses the tool's original box, so a piece left by an earlier
                         // cut may still be tested against a cutter it no longer reaches.
-                        r = ((Body2)piece.Copy2(false)).Operations2((int)swBodyOperation_e.SWBODYCUT, (Body2)b.Copy2(false), out rerr) as object[];
-                        if (r == null || r.Length == 0)
+                        try { r = ((Body2)piece.Copy2(false)).Operations2((int)swBodyOperation_e.SWBODYCUT, (Body2)b.Copy2(false), out rerr) as object[]; } catch (OperationCanceledException) { throw; } catch { rerr = -1; }
+                        if ((r == null || r.Length == 0) && rerr == 0)
+                        {
+                            // The piece lies wholly inside the cutter and is cut away entirely.
+                            kept++;
+                        }
+                        else if (r == null || r.Length == 0)
                         {
                             // A failed cut keeps the piece uncut and counts it as not trimmed, so
                             // the tool is still joined with its overhang.
