@@ -278,14 +278,14 @@ public static partial class GeoBuilder
             var face = Trim(Outline(holes[k - 1], true)) ?? Trim(Outline(holes[k - 1], false));
             if (face == null)
             {
-                why = $"SOLIDWORKS could not trim hole {k}"; return null;
+                why = $"SOLIDWORKS could not trim hole {k}"; maxHeight = maxH; return null;
             }
             // Thickening by EdgeBase in both directions gives a thin cutter that straddles the
             // patch.
             var plug = modeler.ThickenSheet(face, tol, (int)swThickenDirection_e.swThickenDirection_Both);
             if (plug == null)
             {
-                why = $"SOLIDWORKS could not thicken hole {k} into a cutter"; return null;
+                why = $"SOLIDWORKS could not thicken hole {k} into a cutter"; maxHeight = maxH; return null;
             }
             // Each piece is cut by a fresh copy of the cutter, so the cutter can be used for every
             // piece; a cut may split a piece into several.
@@ -293,6 +293,7 @@ public static partial class GeoBuilder
                 (int)swBodyOperationType_e.SWBODYCUT, (Body2)plug.Copy2(false), out _) is object[] c
                     ? c.Cast<Body2>() : new[] { p }).ToList();
         }
+        maxHeight = maxH;
         return result;
     }
 
