@@ -281,14 +281,14 @@ namespace AdvancedSurfaceTools
                         inTiles.Select(i => assign.Tile(i)).ToList(), inTiles.Select(i => direct[i].Facet).ToList(), result,
                         ct, (b, fs) =>
                         {
-                            Label(b, 1 + direct[fs[0]].Facet);
+                            Label(b, 1 + direct[inTiles[fs[0]]].Facet);
                             directBodies.Add(b);
                             directFacets += fs.Count;
                         }, (b, fs) =>
                         {
-                            Label(b, 1 + direct[fs[0]].Facet);
-                            sheets.Add((b, direct[fs[0]].Center));
-                        }, f => work.Add(direct[f].Facet));
+                            Label(b, 1 + direct[inTiles[fs[0]]].Facet);
+                            sheets.Add((b, direct[inTiles[fs[0]]].Center));
+                        }, f => work.Add(direct[inTiles[f]].Facet));
                     tPatch += tRst.Elapsed.TotalSeconds;
                 }
             }
