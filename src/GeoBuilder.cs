@@ -130,10 +130,10 @@ namespace AdvancedSurfaceTools
                     _bandUsed = false; _imprintUsed = _edgeSewnUsed = false;
                     Exception held = null;
                     System.Collections.Generic.List<Body2> built = null;
+                    System.Collections.Generic.List<Body2> heldSheets = null;
                     string note = null;
                     try
                     {
-                        System.Collections.Generic.List<Body2> heldSheets = null;
                         // Sheets are captured instead of being passed to relief at once, so relief
                         // runs a single time, for whichever build is finally kept.
                         built = BuildOnce(app, faces, s, result, report, ct, relief == null
@@ -309,6 +309,7 @@ namespace AdvancedSurfaceTools
                                 + (result.EdgeNote != null ? " · " + result.EdgeNote : "");
                         // Without an exception, the last bodies are returned even though the solid
                         // did not close, with the notes explaining what was tried.
+                        if (heldSheets != null) relief(heldSheets);
                         return built;
                     }
                     // The result goes back to its pre-attempt state before the next rebuild.
