@@ -200,7 +200,7 @@ namespace AdvancedSurfaceTools
                 double[] scores = new double[candidates.Count];
                 // Scores run in parallel but are written to separate slots. The pick is made
                 // serially in index order, so the result does not depend on thread timing.
-                Parallel.For(0, candidates.Count, i => scores[i] = Score(candidates[i], mask));
+                Parallel.For(0, candidates.Count, new ParallelOptions { MaxDegreeOfParallelism = FitThreads > 0 ? FitThreads : -1 }, i => scores[i] = Score(candidates[i], mask));
                 for (int i = 0; i < candidates.Count; i++)
                     if (scores[i] < bestScore - 1e-9) { bestScore = scores[i]; best = candidates[i]; }
             }
