@@ -320,7 +320,7 @@ namespace AdvancedSurfaceTools
                 double f = Math.Exp(2 * Math.PI / n * (angularStep / c));
                 // The innermost ring is chosen so that its cell width is at least max(0.4,
                 // 0.15·c). Going further would produce slivers at the centre.
-                int first = (int)Math.Floor(Math.Log(Math.Max(0.4, 0.15 * c) * n / (2 * Math.PI) / r) / Math.Log(f));
+                int first = (int)Math.Ceiling(Math.Log(Math.Max(0.4, 0.15 * c) * n / (2 * Math.PI) / r) / Math.Log(f));
                 int last = (int)Math.Ceiling(Math.Log((reach + c) / r) / Math.Log(f));
                 if (last - first > 4000)
                     throw new InvalidOperationException("Too many rings: increase the cell size.");
