@@ -397,9 +397,8 @@ namespace AdvancedSurfaceTools
                         s = s.Clone();
                         s.CellSize = newSize;
                     }
-                    // The length shown is the pitch scaled by how much the size changed, which is
-                    // the fitted pitch.
-                    note = $"fitted around: {count} {(s.Lattice == GeoLatticeType.Strips ? "strips" : "cells")} × {pitch * newSize / s.CellSize:0.###} mm";
+                    // The length shown is the period over the count, which is the fitted pitch.
+                    note = $"fitted around: {count} {(s.Lattice == GeoLatticeType.Strips ? "strips" : "cells")} × {period / count:0.###} mm";
                 }
                 else if (s.CellSize > 0 && atZero)
                 {
@@ -992,7 +991,7 @@ namespace AdvancedSurfaceTools
                     // The largest group stays and every other group at this corner is dropped.
                     // When two groups are the same size, the order of the list decides which one
                     // stays.
-                    foreach (var g in group.GroupBy(Root).OrderByDescending(grp => grp.Count()).Skip(1))
+                    foreach (var g in Enumerable.Range(0, list.Count).GroupBy(Root).OrderByDescending(grp => grp.Count()).Skip(1))
                         foreach (int k in g) drop.Add(list[k].Tile);
                 }
                 if (drop.Count == 0) break;
