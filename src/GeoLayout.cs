@@ -659,7 +659,7 @@ namespace AdvancedSurfaceTools
                         s = s.Clone();
                         s.CellSize = size;
                     }
-                    note = string.Format("fitted around: {0} {1} × {2:0.###} mm", count, s.Lattice == GeoLatticeType.Strips ? "strips" : "cells", step * size / s.CellSize);
+                    note = string.Format("fitted around: {0} {1} × {2:0.###} mm", count, s.Lattice == GeoLatticeType.Strips ? "strips" : "cells", period / count);
                 }
                 else if (s.CellSize > 0 && along)
                 {
