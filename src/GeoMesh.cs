@@ -262,16 +262,25 @@ namespace AdvancedSurfaceTools {
                                             foreach (TileCutPart p in parts) {
                                                 foreach (int ei in p.CutEdges) {
                                                     TileEdge edge = p.Outer.Edges[ei];
-                                                    AddGrid(r.Mesh, edge.Count, 2, (k, j) => {
+                                                    var wall = new Vec3[edge.Count, 2];
+                                                    for (int k = 0; k < edge.Count && ok; k++) {
                                                         Vec3 v = edge[k];
-                                                        return place(j == 1 ? v : new Vec3(v.X, v.Y, 0));
-                                                    });
+                                                        wall[k, 0] = place(new Vec3(v.X, v.Y, 0));
+                                                        wall[k, 1] = place(v);
+                                                    }
+                                                    if (ok) {
+                                                        AddGrid(r.Mesh, edge.Count, 2, (k, j) => wall[k, j]);
+                                                    }
                                                 }
                                             }
                                         }
-                                        // Counted per face once its points are placed, even if
-                                        // every triangle fell outside the cut.
-                                        r.Shown++;
+                                        // Counted per face once its points and walls are placed,
+                                        // even if every triangle fell outside the cut.
+                                        if (ok) {
+                                            r.Shown++;
+                                        } else {
+                                            r.Unplaced++;
+                                        }
                                     }
                                 }
                             }
