@@ -23,7 +23,7 @@ namespace AdvancedSurfaceTools
             // and a cell size of equal value give different keys; R keeps the double exact. The up
             // direction and the rotation count only for a geodesic layout.
             double frequency = s.UsesFrequency ? s.Frequency : s.CellSize;
-            string sphere = s.IsGeodesic ? string.Format("{0},{1},{2}|{3:R}", s.ModelUp.X, s.ModelUp.Y, s.ModelUp.Z, s.Rotation) : "";
+            string sphere = s.IsGeodesic ? FormattableString.Invariant($"{s.ModelUp.X},{s.ModelUp.Y},{s.ModelUp.Z}|{s.Rotation:R}") : "";
             return FormattableString.Invariant($"{s.ModelLayout}|{(s.UsesFrequency ? "f" : "c")}{frequency:R}|{sphere}|{faces}");
         }
 
