@@ -291,6 +291,11 @@ namespace AdvancedSurfaceTools
                         latMax = System.Math.Max(latMax, lat);
                         lons[k] = lon;
                     }
+                    // The edges and interior can reach latitudes beyond those of the corners.
+                    var tp = t[ti];
+                    for (int k = 0; k < 3; k++) ArcLat(p[tp[k]] - centre, p[tp[(k + 1) % 3]] - centre, ref latMin, ref latMax);
+                    if (Hit(centre, _ax, p[tp[0]], p[tp[1]], p[tp[2]], out _)) latMax = System.Math.PI / 2;
+                    if (Hit(centre, _ax * -1, p[tp[0]], p[tp[1]], p[tp[2]], out _)) latMin = -System.Math.PI / 2;
                     // One extra bin on each side covers rays grazing an edge of the triangle's
                     // span.
                     int y0 = System.Math.Max(0, LatBin(latMin) - 1);
@@ -317,6 +322,24 @@ namespace AdvancedSurfaceTools
                         }
                     }
                 }
+            }
+
+            private void ArcLat(Vec3 a, Vec3 b, ref double latMin, ref double latMax)
+            {
+                // The great-circle arc from a to b reaches its extreme latitudes where the axis,
+                // projected onto the arc's plane, lies between a and b.
+                var n = a.Cross(b);
+                if (n.Length <= 0) return;
+                n = n.Normalized();
+                var q = _ax - n * n.Dot(_ax);
+                if (q.Length <= 0) return;
+                foreach (var e in new[] { q, q * -1 })
+                    if (a.Cross(e).Dot(n) >= 0 && e.Cross(b).Dot(n) >= 0)
+                    {
+                        var (lat, _) = LatLon(e);
+                        latMin = System.Math.Min(latMin, lat);
+                        latMax = System.Math.Max(latMax, lat);
+                    }
             }
 
             private void Add(int x, int y, int tri)
