@@ -55,8 +55,8 @@ namespace AdvancedSurfaceTools
         public bool[] SideOnEdge;
         public bool Flat;
         /// <summary>
-        /// A cell with zero sides is taken to be at the edge.
+        /// A cell with zero sides, or with any side on the edge, is taken to be at the edge.
         /// </summary>
-        public bool AtEdge { get { return Sides == 0; } }
+        public bool AtEdge { get { return Sides == 0 || (SideOnEdge != null && System.Array.IndexOf(SideOnEdge, true) >= 0); } }
     }
 }
