@@ -58,19 +58,33 @@ namespace AdvancedSurfaceTools
             // Skips a segment whose two ends lie off the same side of the picture; a segment
             // crossing the picture is clipped pixel by pixel below.
             if ((ax < 0 && bx < 0) || (ay < 0 && by < 0) || ax >= _w && bx >= _w || ay >= _h && by >= _h) return;
-            double dx = bx - ax, dy = by - ay;
+            double dx = bx - ax, dy = by - ay, t0 = 0, t1 = 1;
+            // Trims the segment to the picture plus a one-pixel margin so only the visible part is stepped.
+            if (!ClipEdge(-dx, ax + 1.0, ref t0, ref t1) || !ClipEdge(dx, _w + 1.0 - ax, ref t0, ref t1)
+                || !ClipEdge(-dy, ay + 1.0, ref t0, ref t1) || !ClipEdge(dy, _h + 1.0 - ay, ref t0, ref t1)) return;
+            double cx = ax + t0 * dx, cy = ay + t0 * dy;
+            dx *= t1 - t0; dy *= t1 - t0;
             // One step per pixel along the longer axis: from (0,0) to (10,3), n is 10 and each
             // step moves 1 in x and 0.3 in y, writing 11 pixels including both ends.
             int n = (int)Math.Ceiling(Math.Max(Math.Abs(dx), Math.Abs(dy)));
             if (n < 1) n = 1;
             if (n > 4 * (_w + _h)) return; // degenerate coordinates would otherwise take far too many steps
-            double sx = dx / n, sy = dy / n, x = ax, y = ay;
+            double sx = dx / n, sy = dy / n, x = cx, y = cy;
             for (int i = 0; i <= n; i++)
             {
                 int px = (int)Math.Floor(x), py = (int)Math.Floor(y);
                 if (px >= 0 && py >= 0 && px < _w && py < _h) _pixels[py * _w + px] = argb;
                 x += sx; y += sy;
             }
+        }
+
+        static bool ClipEdge(double p, double q, ref double t0, ref double t1)
+        {
+            if (p == 0) return q >= 0;
+            double r = q / p;
+            if (p < 0) { if (r > t1) return false; if (r > t0) t0 = r; }
+            else { if (r < t0) return false; if (r < t1) t1 = r; }
+            return true;
         }
 
         /// <summary>Marker for a point: a small square.</summary>
