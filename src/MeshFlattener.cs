@@ -1030,6 +1030,15 @@ namespace AdvancedSurfaceTools
             }
             // Bridge each hole by a fan from its centroid; the fan triangles are weak but must not flip.
             var filled = new FlatMesh { P = vertices.ToArray(), Tri = triangles.ToArray() };
+            // The original triangles keep their target lengths; the fan triangles use their chords.
+            if (mesh.Rest != null)
+            {
+                var rest = new double[triangles.Count];
+                System.Array.Copy(mesh.Rest, rest, mesh.Rest.Length);
+                for (int i = mesh.Rest.Length; i < rest.Length; i++)
+                    rest[i] = (vertices[triangles[i - i % 3 + (i % 3 + 1) % 3]] - vertices[triangles[i]]).Length;
+                filled.Rest = rest;
+            }
             // A new Operator over the filled mesh; the fan triangles come last, from index op.NT
             // on.
             var op2 = Prepare(filled);
