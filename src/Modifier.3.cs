@@ -115,7 +115,7 @@ namespace AdvancedSurfaceTools
         public override double Weight(Vec2 p, FaceOutline outline)
         {
             if (_curves == null || _curves.Count == 0 || Distance <= 0) return 0;
-            if (_grid == null)
+            if (_grid == null || _cell != Distance)
             {
                 // The segments bucketed in a grid of Distance-sized cells.
                 _cell = Distance;
