@@ -94,9 +94,9 @@ namespace AdvancedSurfaceTools
                 // Bilinear scaling blends the coarse samples into a smooth gradient rather than
                 // visible blocks.
                 g.InterpolationMode = InterpolationMode.Bilinear;
-                // The half-cell shift puts each sample's centre back over the pixel it was taken
+                // Each sample's cell is drawn with its centre over the pixel it was taken
                 // at.
-                g.DrawImage(bmp, new Rectangle(-HeatStep / 2, -HeatStep / 2,
+                g.DrawImage(bmp, new Rectangle(0, 0,
                                                bw * HeatStep, bh * HeatStep));
                 // The caller's interpolation mode is restored so later drawing on the same
                 // graphics is unaffected.
@@ -139,7 +139,8 @@ namespace AdvancedSurfaceTools
                     {
                         // The arrow cap points from the first handle to the second, showing the
                         // gradient's direction.
-                        thin.CustomEndCap = new AdjustableArrowCap(4f, 6f);
+                        using (AdjustableArrowCap cap = new AdjustableArrowCap(4f, 6f))
+                            thin.CustomEndCap = cap;
                         g.DrawLine(thin, toScreen(((LinearGradient)o).GetHandle(0)),
                                          toScreen(((LinearGradient)o).GetHandle(1)));
                     }
