@@ -132,7 +132,7 @@ namespace AdvancedSurfaceTools
         {
             base.OnMouseUp(e);
             int was = _pressed;
-            _pressed = 0; _repeat.Stop();
+            _pressed = 0; _repeat.Stop(); _hover = Part(e.Location);
             // Releasing the track sends one last value, taken at the release point, with finalise
             // set to true; releasing an arrow raises Released once, after any repeats.
             if (was == 2) Slid?.Invoke(ValueAt(e.X), true);
@@ -146,7 +146,7 @@ namespace AdvancedSurfaceTools
             // pressed look.
             if (_hover != 0 && _pressed == 0) { _hover = 0; Invalidate(); }
         }
-        protected override void OnEnabledChanged(EventArgs e) { base.OnEnabledChanged(e); Box.Enabled = Enabled; Invalidate(); }
+        protected override void OnEnabledChanged(EventArgs e) { base.OnEnabledChanged(e); Box.Enabled = Enabled; if (!Enabled) { _pressed = 0; _repeat.Stop(); } Invalidate(); }
         protected override void OnPaint(PaintEventArgs e)
         {
             var g = e.Graphics;
