@@ -49,6 +49,12 @@ namespace AdvancedSurfaceTools
             Controls.Add(_table);
         }
 
+        protected override void Dispose(bool disposing)
+        {
+            base.Dispose(disposing);
+            if (disposing) { _tips.Dispose(); _bold?.Dispose(); _bold = null; }
+        }
+
         public object Target
         {
             get { return _target; }
@@ -128,6 +134,7 @@ namespace AdvancedSurfaceTools
                 // Accepts a whole number written with decimals; 40.0 becomes 40, while 40.5 is
                 // rejected.
                 return TryDouble(text, styles, out d) && Math.Abs(d - Math.Round(d)) < 1e-9
+                       && Math.Round(d) >= int.MinValue && Math.Round(d) <= int.MaxValue
                     ? (object)(value = (int)Math.Round(d)) != null
                     : false;
             }
@@ -366,7 +373,8 @@ namespace AdvancedSurfaceTools
             if (_setting || _target == null || p.IsReadOnly) return;
             // Unchanged text writes nothing, so leaving a box without editing does not raise
             // ValueChanged.
-            if (box.Text == Format(p.GetValue(_target))) return;
+            string shown = Format(p.GetValue(_target));
+            if (box.Text == (box.Multiline ? NewLines(shown) : shown)) return;
             // Text that does not parse is replaced with the current value rather than kept.
             if (!TryParse(p.PropertyType, box.Text, out object v)) { Show(p, box); return; }
             // A value that parses to what is already set, such as "2.50" for 2.5, is not written.
