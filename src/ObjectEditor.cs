@@ -313,6 +313,10 @@ namespace AdvancedSurfaceTools
                 // Clearing each tooltip before disposal stops the shared ToolTip from keeping
                 // entries for controls that are going away.
                 _tips.SetToolTip(c, null);
+                if (c is NumberField nf)
+                {
+                    _tips.SetToolTip(nf.Box, null);
+                }
             }
 
             // The list is copied before Clear empties the collection, so the removed controls can
@@ -1334,7 +1338,8 @@ namespace AdvancedSurfaceTools
 
             // Text equal to the formatted value writes nothing, so tabbing through an untouched
             // field changes nothing.
-            if (box.Text == Format(p.GetValue(_target)))
+            string held = Format(p.GetValue(_target));
+            if (box.Text == (box.Multiline ? NewLines(held) : held))
             {
                 return;
             }
