@@ -556,8 +556,8 @@ public sealed class OverlayMesh : IDisposable
             var pm = new double[16];
             glGetDoublev(GL_PROJECTION_MATRIX, pm);
             var eyeZ = new Vec3(-pm[2], -pm[6], -pm[10]).Normalized();  // away from the viewer
-            var screenRight = new Vec3(pm[1], pm[5], pm[9]).Normalized();  // on screen, left to right
-            var screenUp = new Vec3(pm[0], pm[4], pm[8]).Normalized();  // on screen, bottom to top
+            var screenRight = new Vec3(pm[0], pm[4], pm[8]).Normalized();  // on screen, left to right
+            var screenUp = new Vec3(pm[1], pm[5], pm[9]).Normalized();  // on screen, bottom to top
             // The light comes from over the viewer's shoulder.
             var eyeDir = (eyeZ + screenRight * 0.5 + screenUp * 0.3).Normalized();
 
