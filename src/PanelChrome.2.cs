@@ -168,7 +168,7 @@ namespace AdvancedSurfaceTools
                     case PanelGlyph.Modifier:
                         g.DrawEllipse(accent, 1.5f, 7f, 2.5f, 2.5f);
                         g.DrawEllipse(accent, 5.5f, 5.8f, 4.5f, 4.5f);
-                        g.DrawEllipse(accent, 10.5f, 4.3f, 7f, 7f);
+                        g.DrawEllipse(accent, 10.5f, 5.4f, 4.8f, 4.8f);
                         g.DrawLine(pen, 1.5f, 14f, 14.5f, 14f);
                         break;
                     case PanelGlyph.KeepOut:
