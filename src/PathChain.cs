@@ -69,12 +69,12 @@ namespace AdvancedSurfaceTools
             // The look-ahead is 0.2 % of the chain, kept between 0.0001 and 0.25 mm: a 50 mm chain
             // looks 0.1 mm ahead, a 500 mm chain 0.25 mm.
             var d = Math.Min(0.25, Math.Max(0.0001, Length * 0.002));
-            var here = At(s, out _);
+            var here = At(s, out var tangent);
             var a = At(forward ? s + d : s - d, out _);
             // Astern the vector still points the way the chain runs, from the earlier point to
             // here.
             var v = forward ? a - here : here - a;
-            return v.Length > 1e-12 ? v.Normalized() : new Vec3(1, 0, 0);
+            return v.Length > 1e-12 ? v.Normalized() : tangent;
         }
     }
 }
