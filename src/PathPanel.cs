@@ -228,10 +228,11 @@ namespace AdvancedSurfaceTools
         {
             // The curve settings with nothing left in them go again when another one is
             // chosen; a default in progress is left alone until there is a change to keep.
-            if (_shownCurve != null && !ReferenceEquals(_shownCurve, target))
-                Prune(_shownCurve);
+            PathEdge old = _shownCurve;
             _shownCurve = target as PathEdge;
             _grid.Target = target;
+            if (old != null && !ReferenceEquals(old, target))
+                Prune(old);
             _grid.Visible = target != null;
             // Only the ramp's range is marked on the chain; the curve's own settings have
             // nothing to draw.
