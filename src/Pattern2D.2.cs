@@ -120,7 +120,7 @@ namespace AdvancedSurfaceTools
                 {
                     // Cell grows with the cells: the mm parameters are scaled to the local cell size.
                     shape.Scale = 1;
-                    shape.Pieces.AddRange(CellPieces(cell.Corners, s, 1 / f));
+                    shape.Pieces.AddRange(CellPieces(cell.Corners, s, Math.Pow(f, follow - 1)));
                 }
                 else foreach (var p in corn)
                     shape.Pieces.Add(new Piece2D
