@@ -216,6 +216,7 @@ namespace AdvancedSurfaceTools
                 {
                     // Nulls are dropped before the count, so a list of only nulls asks the user to
                     // pick again.
+                    List<int> keptAt = items.Select((i, n) => i != null ? n : -1).Where(n => n >= 0).ToList();
                     items = items.Where(i => i != null).ToList();
                     if (items.Count == 0) throw new InvalidOperationException("Pick the edges or sketch curves to place bodies along.");
                     PathBodies.Analysis a = PathBodies.Analyse(items, s);
@@ -227,10 +228,10 @@ namespace AdvancedSurfaceTools
                     CheckCombine(target, s);
                     Body2 custom = s.Body == BodyType.Custom ? CustomBody(app, model, s, target) : null;
                     s.PathItems = items.Select(i => i.Ref).ToList();
-                    // Only edges whose item index is within the remaining items and that differ
-                    // from the default are kept; null items were removed above, so the indexes
-                    // match the new list.
-                    s.PathEdges = s.PathEdges.Where(e => e.Item >= 0 && e.Item < items.Count && !e.IsDefault).ToList();
+                    // Only edges whose item is among the remaining items and that differ from the
+                    // default are kept; their indexes are moved to the positions in the new list.
+                    s.PathEdges = s.PathEdges.Where(e => keptAt.Contains(e.Item) && !e.IsDefault).ToList();
+                    foreach (var e in s.PathEdges) e.Item = keptAt.IndexOf(e.Item);
                     s.PathTargetRef = model.Extension.GetPersistReference3(target) as byte[];
 
                     // Rebuild the selection: edges straight, a sketch curve through its sketch
