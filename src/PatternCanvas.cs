@@ -347,6 +347,7 @@ namespace AdvancedSurfaceTools
                          { LineJoin = LineJoin.Round, StartCap = LineCap.Round, EndCap = LineCap.Round })
                         DrawSegments(g, hatch, real: true);
                     g.Clip = oldClip;
+                    oldClip.Dispose();
                 }
             }
             // Real edges are drawn solid and thicker, virtual edges dashed; DrawSegments picks
@@ -611,6 +612,7 @@ namespace AdvancedSurfaceTools
                     foreach (var pc in cs.Pieces)
                     {
                         var pts = pc.Points.Select(q => ToScreen(q + shift)).ToArray();
+                        if (pts.Length == 0) continue;
                         // A single-point piece is drawn as a 4-pixel dot in the pen's colour.
                         if (pts.Length == 1) { using (var b = new SolidBrush(pen.Color)) g.FillEllipse(b, pts[0].X - 2, pts[0].Y - 2, 4, 4); continue; }
                         if (pc.Closed) g.DrawPolygon(pen, pts); else g.DrawLines(pen, pts);
