@@ -1023,7 +1023,13 @@ namespace AdvancedSurfaceTools
             var kept = new List<Piece2D>();
             foreach (var p in cs.Pieces)
             {
-                if (p.Points.Length < 2) continue;
+                if (p.Points.Length < 2)
+                {
+                    // A dot or label stays when its single point lies in the allowed area.
+                    if (p.Points.Length == 1 && Classify(p.Points[0], outline, margin, zones) == ShapeFate.Kept)
+                        kept.Add(p);
+                    continue;
+                }
                 if (closeCut && p.Closed && p.Points.Length >= 3)
                 {
                     // A closed piece is clipped as a region, so it stays closed.
