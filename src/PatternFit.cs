@@ -15,6 +15,9 @@ namespace AdvancedSurfaceTools
     {
         const double MaxChange = 0.15;   // per-axis step for the searched pitch
         public static int FitThreads;    // from SWPM_FIT_THREADS; 0 = use all cores
+        static readonly object scoreGate = new object();
+        static int scoreDepth;
+        static bool scoreWas;
 
         static PatternFit()
         {
@@ -27,10 +30,13 @@ namespace AdvancedSurfaceTools
             if (outline == null || outline.IsEmpty) { note = "no faces to fit to"; return current.Clone(); }
             // Every candidate is composed with PatternComposer.ScoreOnly set, restored afterwards.
             var plain = compose;
-            // The flag is saved and restored in finally, so an exception in compose still leaves
-            // it as it was. It is a single static value shared by every thread the search runs on.
-            compose = ps => { bool was = PatternComposer.ScoreOnly; PatternComposer.ScoreOnly = true;
-                try { return plain(ps); } finally { PatternComposer.ScoreOnly = was; } };
+            // The flag is saved when the first of any overlapping calls starts and restored in finally
+            // when the last one ends, so an exception in compose still leaves it as it was. It is a
+            // single static value shared by every thread the search runs on.
+            compose = ps => {
+                lock (scoreGate) { if (scoreDepth++ == 0) { scoreWas = PatternComposer.ScoreOnly; PatternComposer.ScoreOnly = true; } }
+                try { return plain(ps); }
+                finally { lock (scoreGate) { if (--scoreDepth == 0) PatternComposer.ScoreOnly = scoreWas; } } };
             double mod = ((current.Rotation % 360) + 360) % 360;
             bool clean = Math.Abs(Math.IEEERemainder(mod, 90)) < 1e-6;
             if (OutlineMask.IsRectangle(outline) && outline.Period <= 0
