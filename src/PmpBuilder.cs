@@ -409,7 +409,7 @@ namespace AdvancedSurfaceTools
                         p.GetCustomAttribute<HideValuesAttribute>()?.Names);
                     // target() is read while the page is built, so the offered choices are fixed
                     // from the holder at that moment and do not change later.
-                    IPageChoices choices = target() as IPageChoices;
+                    IPageChoices choices = owner.IsInstanceOfType(target()) ? target() as IPageChoices : null;
                     if (choices != null)
                     {
                         // only the values the holder offers, and always the one it holds
