@@ -268,7 +268,7 @@ namespace AdvancedSurfaceTools
                     // that target, while by parameter dnl clamps it to the end.
                     double q = (lk + offset) / (fixedCount - 1);
                     double s = CountByParameter ? dnl(qa + (1 - 2 * qa) * q) : inset + end * q;
-                    if (s <= total + 1e-9) targets.Add(s);
+                    if (CountByParameter || s <= total - inset + 1e-9) targets.Add(s);
                 }
             }
             else
