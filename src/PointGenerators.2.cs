@@ -35,7 +35,7 @@ namespace AdvancedSurfaceTools
                     bool closed = c.Item2;
                     if (splitCorners)
                         foreach (var piece in SplitAtCorners(raw, closed, 35.0))
-                            pieces.Add(piece);
+                            pieces.Add(new Piece2D { Points = piece.Points, Closed = piece.Closed, NonZero = g is GenText });
                     else
                         pieces.Add(new Piece2D { Points = raw, Closed = closed && raw.Length >= 3, NonZero = g is GenText });
                 }
