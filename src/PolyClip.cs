@@ -178,8 +178,8 @@ public static class PolyClip {
         return (loops.Select(toPlane).ToList(), neg.Select(toPlane).ToList());
     }
 
-    // Intersects `loop` with every region loop and every complement loop
-    // extracted around it and returns all resulting pieces.
+    // Intersects `loop` with every region loop extracted around it and returns
+    // the resulting pieces, dropping any that lie inside a complement loop.
     public static List<Vec2[]> ClipToAllowed(Vec2[] loop, Func<Vec2, bool> allowed, double cell = 0.1) {
         var bb = new Vec2(loop.Min(p => p.X), loop.Min(p => p.Y));
         var BB = new Vec2(loop.Max(p => p.X), loop.Max(p => p.Y));
@@ -188,7 +188,7 @@ public static class PolyClip {
         var (regions, complement) = Allowed(allowed, new Vec2(bb.X - pad, bb.Y - pad), new Vec2(BB.X + pad, BB.Y + pad), cell);
         var result = new List<Vec2[]>();
         foreach (var r in regions) result.AddRange(Intersect(loop, r));
-        foreach (var q in complement) result.AddRange(Intersect(loop, q));
+        foreach (var q in complement) result.RemoveAll(piece => piece.All(v => Inside(v, q)));
         return result;
     }
 
