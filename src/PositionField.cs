@@ -96,6 +96,16 @@ namespace AdvancedSurfaceTools
             for (int i = 0; i < _twists.Count; i++) if (_twistAt[i] >= 0 && _twistAt[i] < all.Count) _twists[i] = (all[_twistAt[i]], all, _twists[i].c, _twists[i].deg);
         }
         /// <summary>
+        /// A field sharing this one's grid, with its own twist list bound to the given stack.
+        /// </summary>
+        PositionField Rebound(IList<Modifier> all)
+        {
+            var f = new PositionField { _scale = _scale, _x0 = _x0, _y0 = _y0, _h = _h, _nx = _nx, _ny = _ny, _dx = _dx, _dy = _dy, _period = _period, _outline = _outline, MaxShift = MaxShift, Note = Note };
+            f._twists.AddRange(_twists); f._twistAt.AddRange(_twistAt);
+            f.Bind(all);
+            return f;
+        }
+        /// <summary>
         /// The last eight fields built, newest first, by key.
         /// </summary>
         static readonly List<(string, PositionField)> _cache = new List<(string, PositionField)>();
@@ -186,7 +196,7 @@ namespace AdvancedSurfaceTools
             {
                 // A linear search over at most eight entries.
                 int i = _cache.FindIndex(c => c.Item1 == k);
-                if (i >= 0) { _cache[i].Item2.Bind(all); return _cache[i].Item2; }  // twists rebind to the stack handed in
+                if (i >= 0) return _cache[i].Item2.Rebound(all);  // twists rebind to the stack handed in
             }
             var f = new PositionField();
             var sw = Stopwatch.StartNew();
