@@ -188,7 +188,7 @@ namespace AdvancedSurfaceTools
                     // the same dictionary entry.
                     var key = ka < kb ? (ka, kb) : (kb, ka);
                     if (edges.TryGetValue(key, out var seen))
-                        edges[key] = (seen.first, seen.second < 0 ? t : -2, seen.a, seen.b);
+                        edges[key] = (seen.first, seen.second == -1 ? t : -2, seen.a, seen.b);
                     else edges[key] = (t, -1, a, b);
                 }
             }
