@@ -67,7 +67,7 @@ namespace AdvancedSurfaceTools
         private RenderStats _stats;
         private RenderPanel _panel;
         private TaskPaneHost _host;
-        private OverlayMesh _checkLight, _checkDark;
+        private OverlayMesh _checkLight, _checkDark, _lineMesh;
         /// <summary>
         /// Triangles drawn by the light and dark checker meshes together; it is 0 whenever the
         /// checkerboard is off or was cleared.
@@ -109,11 +109,10 @@ namespace AdvancedSurfaceTools
             // Returns null after release, so the line previews can't create overlays on a closed
             // page.
             if (_released) return null;
-            // Creates the two checker meshes together, the same way ShowChecker does, and hands
-            // out the dark one. Line previews and the dark checker therefore draw through one
-            // overlay.
-            if (_checkLight == null) { _checkLight = new OverlayMesh(_doc); _checkDark = new OverlayMesh(_doc); }
-            return _checkDark;
+            // Creates the line previews' own overlay, apart from the checker meshes, so clearing
+            // the checkerboard leaves the lines alone.
+            if (_lineMesh == null) _lineMesh = new OverlayMesh(_doc);
+            return _lineMesh;
         }
 
         /// <summary>Start here, from a command. Bodies selected before the click say which bodies: none - the
@@ -428,8 +427,7 @@ namespace AdvancedSurfaceTools
                 Show(trueSize ? "No true-size UVs to show (True-size UVs too is off)." : "No UVs to show (Unwrap UVs is off).", false);
                 return;
             }
-            // Created lazily, the same way LineOverlay creates them, if the line previews haven't
-            // done so already.
+            // Created lazily, the first time a board is drawn.
             if (_checkLight == null) { _checkLight = new OverlayMesh(_doc); _checkDark = new OverlayMesh(_doc); }
             _checkLight.Show(light, 0xE8E8E8, null);
             _checkDark.Show(dark, 0x4A4A4A, null);
@@ -649,6 +647,7 @@ namespace AdvancedSurfaceTools
                 _checkLight?.Dispose(); _checkDark?.Dispose(); _checkLight = _checkDark = null;
                 _island.Clear(_doc, false);
                 _seams.Clear(_doc, true);
+                _lineMesh?.Dispose(); _lineMesh = null;
                 _host?.Dispose(); _host = null;
                 _panel = null;
             }
