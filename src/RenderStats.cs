@@ -159,18 +159,19 @@ namespace AdvancedSurfaceTools
                 if (m.UvArea <= 0 || m.AreaMm2 <= 0) continue;
                 // The mm covered by one map side: 10,000 mm² on 0.25 of the map gives sqrt(40,000)
                 // = 200 mm.
-                m.MmPerUv = Math.Sqrt(m.AreaMm2 / m.UvArea);
+                double mapped = cover[mi].Sum(x => x.a);
+                m.MmPerUv = Math.Sqrt(mapped / m.UvArea);
                 var c = cover[mi].OrderBy(x => x.r).ToList();
                 // This is an area-weighted median: the ratio at which the sorted triangles reach
                 // half the area. c is never empty here because UvArea is above zero.
-                double half = m.AreaMm2 / 2, acc = 0, median = c[c.Count / 2].r;
+                double half = mapped / 2, acc = 0, median = c[c.Count / 2].r;
                 foreach (var (r, a) in c) { acc += a; if (acc >= half) { median = r; break; } }
                 double bad2 = 0;
                 // q compares linear scale, the square root of the area ratio, with the median.
                 // Twice the median ratio gives q ≈ 1.41, so that area counts as stretched, as does
                 // any q below 0.8.
                 if (median > 0) foreach (var (r, a) in c) { double q = Math.Sqrt(r / median); if (q > 1.25 || q < 0.8) bad2 += a; }
-                m.Stretched = bad2 / m.AreaMm2;
+                m.Stretched = bad2 / mapped;
                 if (m.Stretched > 0.10) s.Warnings.Add($"⚠ {m.Name}: {m.Stretched:P0} of its area is stretched or squeezed by more than 25 % in the map");
                 // Tiled materials are not checked for map use.
                 if (!m.Tiled && m.UvArea < 0.3 && m.Triangles > 0) s.Warnings.Add($"{m.Name}: only {m.UvArea:P0} of its map is used (long or many small islands)");
