@@ -139,6 +139,11 @@ namespace AdvancedSurfaceTools
                 // or through the whole island that stands in for its covered, split parts.
                 World(islands.Where(i => !i.Covered).Concat(whole).ToList(), worldTileMm, grainAxis);
             }
+            else
+            {
+                foreach (var body in bodies)
+                    body.CornerUV2 = null;
+            }
             Trace?.Invoke(string.Format("true-size set: {0:0.00} s", clock.Elapsed.TotalSeconds));
 
             clock.Restart();
@@ -1241,7 +1246,7 @@ namespace AdvancedSurfaceTools
             {
                 for (int h = 0; h < 3; h++)
                 {
-                    Vec3 p = b.Points[b.Tris[3 * island.Tris[g] + h]];
+                    Vec3 p = b.Points[b.Tris[3 * island.Tris[g] + h]] * 0.001;
                     island.Corners[3 * g + h] = new Vec2(p.Dot(axisU), p.Dot(axisV));
                 }
             }
