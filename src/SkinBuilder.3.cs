@@ -76,6 +76,8 @@ namespace AdvancedSurfaceTools
                 HashSet<E> known = new HashSet<E>(edges);
                 HashSet<V> knownV = new HashSet<V>(vertices);
                 List<E> pieces = new List<E>();
+                // End vertex tolerances as they were before any piece raised them.
+                Dictionary<V, double> tolWas = new Dictionary<V, double>();
                 // The first piece starts at whichever end of the face's edge has the lower
                 // parameter.
                 V from = VertexFor(vertexAt, vertices, ts < te ? s : e);
@@ -126,6 +128,8 @@ namespace AdvancedSurfaceTools
                         foreach (var (vertex, at) in new (V, Vec3)[] { (from, controls[0]), (to, controls[controls.Length - 1]) })
                         {
                             double gap = (vertex.P - at).Length;
+                            if (!tolWas.ContainsKey(vertex))
+                                tolWas[vertex] = vertex.Tol;
                             if (tol > 0d)
                                 vertex.Tol = Math.Max(vertex.Tol, tol);
                             if (gap > 3e-09)
@@ -146,7 +150,22 @@ namespace AdvancedSurfaceTools
                     }
                 }
                 if (pieces.Any(x => x == null))
+                {
+                    // Pieces already added for this cubic are taken back out, and the end
+                    // vertices get their earlier tolerances again.
+                    for (int k = 0; k < pieces.Count; k++)
+                    {
+                        if (pieces[k] == null)
+                            continue;
+                        edges.Remove(pieces[k]);
+                        string pieceKey = string.Format("notch|{0}|{1}|{2}", Key(s), Key(e), k);
+                        if (edgeAt.TryGetValue(pieceKey, out E stored) && stored == pieces[k])
+                            edgeAt.Remove(pieceKey);
+                    }
+                    foreach (KeyValuePair<V, double> was in tolWas)
+                        was.Key.Tol = was.Value;
                     continue;
+                }
 
                 // When the face's edge runs the cubic's way, the pieces are added forward with
                 // sense 1 and each notch is entered at its low vertex. Otherwise they are added
