@@ -137,7 +137,7 @@ namespace AdvancedSurfaceTools
                     // An interior edge's back copy gets a second, separately made curve rather
                     // than sharing the front's.
                     other = e.Curve();
-                    if (other == null) { missingCurve = true; break; }
+                    if (other == null) { missingCurve = true; MissingCurve(e); break; }
                     e.Back = NewEntity(swTopoEntity_e.swTopoEdge);
                     curves.Add(other); cTol.Add(e.Tol);
                     if (e.A != null) { Link(e.Back, e.A.Back, 0); Link(e.Back, e.B.Back, 0); }
