@@ -33,7 +33,7 @@ namespace AdvancedSurfaceTools {
         var hs = rows.Select(q => q - normal * (q - root).Dot(normal)).ToList();
         // Walking backwards keeps the indexes still to be visited valid while coincident flattened
         // points are removed, along with their rows so both lists stay in step.
-        for (int i = hs.Count - 2; i > 0; i--)
+        for (int i = hs.Count - 2; i >= 0; i--)
           if ((hs[i] - hs[i + 1]).Length < 1e-9) { hs.RemoveAt(i); rows.RemoveAt(i); }
         // A stretch whose points all flatten onto one spot is skipped rather than failing the
         // whole chain.
@@ -99,6 +99,7 @@ namespace AdvancedSurfaceTools {
         if (c == null) { why = "SOLIDWORKS made no curve"; return null; }
         made.Add(c); a = b;
       }
+      if (made.Count == 0) why = "its points give no curve";
       return made.Count > 0 ? made : null;
     }
 
