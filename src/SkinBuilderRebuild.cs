@@ -450,6 +450,7 @@ namespace AdvancedSurfaceTools
             {
                 _held = null;
                 GC.KeepAlive(held);
+                LetGo(held);
             }
         }
     }
