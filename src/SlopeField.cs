@@ -15,14 +15,14 @@ namespace AdvancedSurfaceTools
         public SlopeField(Func<Vec2, double> height, Vec2 min, Vec2 max, double step, double radius)
         {
             _step = step;
-            // The grid origin sits two radii plus one step outside the bounds, so the max and mean
+            // The grid origin sits three radii plus one step outside the bounds, so the max and mean
             // windows read real samples at the edges of the region.
-            _x0 = min.X - 2.0 * radius - step;
-            _y0 = min.Y - 2.0 * radius - step;
-            // Four radii plus two steps cover the padding on both sides, and the +1 counts the
+            _x0 = min.X - 3.0 * radius - step;
+            _y0 = min.Y - 3.0 * radius - step;
+            // Six radii plus two steps cover the padding on both sides, and the +1 counts the
             // fencepost, so the last sample reaches or passes max.
-            _nx = (int)Math.Ceiling((max.X - min.X + 4 * radius + 2 * step) / step) + 1;
-            _ny = (int)Math.Ceiling((max.Y - min.Y + 4 * radius + 2 * step) / step) + 1;
+            _nx = (int)Math.Ceiling((max.X - min.X + 6 * radius + 2 * step) / step) + 1;
+            _ny = (int)Math.Ceiling((max.Y - min.Y + 6 * radius + 2 * step) / step) + 1;
             var hs = new double[_nx * _ny];
             System.Threading.Tasks.Parallel.For(0, _ny, j =>
             {
@@ -72,10 +72,10 @@ namespace AdvancedSurfaceTools
         public SlopeField(IEnumerable<(Vec2 at, double h, double s)> samples, Vec2 min, Vec2 max, double step, double radius)
         {
             _step = step;
-            _x0 = min.X - 2.0 * radius - step;
-            _y0 = min.Y - 2.0 * radius - step;
-            _nx = (int)Math.Ceiling((max.X - min.X + 4 * radius + 2 * step) / step) + 1;
-            _ny = (int)Math.Ceiling((max.Y - min.Y + 4 * radius + 2 * step) / step) + 1;
+            _x0 = min.X - 3.0 * radius - step;
+            _y0 = min.Y - 3.0 * radius - step;
+            _nx = (int)Math.Ceiling((max.X - min.X + 6 * radius + 2 * step) / step) + 1;
+            _ny = (int)Math.Ceiling((max.Y - min.Y + 6 * radius + 2 * step) / step) + 1;
             var vh = new double[_nx * _ny];
             var sm = new double[_nx * _ny];
             foreach (var (at, h, s) in samples)
@@ -157,10 +157,10 @@ namespace AdvancedSurfaceTools
                         double step, double radius)
         {
             _step = step;
-            _x0 = min.X - 2.0 * radius - step;
-            _y0 = min.Y - 2.0 * radius - step;
-            _nx = (int)Math.Ceiling((max.X - min.X + 4 * radius + 2 * step) / step) + 1;
-            _ny = (int)Math.Ceiling((max.Y - min.Y + 4 * radius + 2 * step) / step) + 1;
+            _x0 = min.X - 3.0 * radius - step;
+            _y0 = min.Y - 3.0 * radius - step;
+            _nx = (int)Math.Ceiling((max.X - min.X + 6 * radius + 2 * step) / step) + 1;
+            _ny = (int)Math.Ceiling((max.Y - min.Y + 6 * radius + 2 * step) / step) + 1;
             var u = new double[_nx * _ny];
             foreach (var (at, slope) in samples)
             {
