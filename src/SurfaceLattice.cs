@@ -21,7 +21,7 @@ namespace AdvancedSurfaceTools
         public Vec3 Normal;
         public bool[] SideOnEdge;
         public bool Flat;
-        public bool AtEdge => Sides == 0;
+        public bool AtEdge => SideOnEdge != null && Array.IndexOf(SideOnEdge, true) >= 0;
     }
 
     /// <summary>The lattice's geometry: points, normals and triangles.</summary>
