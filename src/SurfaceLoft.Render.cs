@@ -86,10 +86,10 @@ namespace AdvancedSurfaceTools
                 // Called before each pass, so a delegate that throws stops refinement between
                 // passes and leaves the body as the last finished pass left it.
                 cancel?.Invoke();
-                // Checked before each pass. With the default budget of 4,000,000, a body of
-                // 2,500,000 triangles stops here, since 5,000,000 would exceed it. The long
-                // product keeps the doubling from overflowing int.
-                if (b.TriangleCount * 2L > maxTriangles) { Capped = true; break; }
+                // Checked before each pass. A pass can at most quadruple the count, so with the
+                // default budget of 4,000,000, a body of 1,500,000 triangles stops here, since
+                // 6,000,000 could exceed it. The long product keeps the growth from overflowing int.
+                if (b.TriangleCount * 4L > maxTriangles) { Capped = true; break; }
                 Stopwatch sw = Trace != null ? Stopwatch.StartNew() : null;
                 int before = b.TriangleCount;
                 // Degrees become radians here, and a negative tolerance acts as zero.
