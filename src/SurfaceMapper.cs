@@ -593,6 +593,19 @@ namespace AdvancedSurfaceTools
                 // length.
                 Outline.SetPeriod(Outline.Min.X, fixedPeriod.Length, true);
             }
+            // The single-face UV outline may be the shared cached instance, so this mapper takes
+            // its own copy before setting its key, edge sources and surface on it.
+            if (Mode == MappingMode.UV && _chain == null && Outline != null && ReferenceEquals(Outline, _internalOutline))
+            {
+                double ownAround = Outline.Around;
+                PlanScale ownScale = Outline.Scale;
+                double ownPeriod = Outline.Period;
+                double ownPeriodStart = Outline.PeriodStart;
+                Outline = new FaceOutline(Outline.Loops, Outline.Real);
+                Outline.Around = ownAround;
+                Outline.Scale = ownScale;
+                if (ownPeriod > 0.0) Outline.SetPeriod(ownPeriodStart, ownPeriod, false);
+            }
 
             // Joins every setting that shapes the mapping into one string. The OnModel numbers are
             // formatted with the invariant culture, so the key does not depend on the decimal
