@@ -101,11 +101,14 @@ namespace AdvancedSurfaceTools
         /// <summary>Point the other way — for faces whose outward side is the wrong way.</summary>
         public void Flip()
         {
-            for (int k = 0; k < _n.Length; k++)
-                _n[k] = -_n[k];
-            // Cached values built from the old normals (curvature, draft) would be stale, so the
-            // whole cache is cleared.
-            lock (_derived) _derived.Clear();
+            lock (_derived)
+            {
+                for (int k = 0; k < _n.Length; k++)
+                    _n[k] = -_n[k];
+                // Cached values built from the old normals (curvature, draft) would be stale, so the
+                // whole cache is cleared.
+                _derived.Clear();
+            }
         }
 
         private int Index(int i, int j)
