@@ -203,7 +203,7 @@ namespace AdvancedSurfaceTools
             // the centre sits.
             double r = Interp(mid.AlongLen, mid.AlongS, x / 2 - mid.X0);
             // The centre of the way across.
-            chain.YShift = -mid.Y(r, 0.5);
+            chain.YShift = -(mid.Y(r, 0) + mid.Y(r, 1)) / 2;
             // The width across at the same place; the shift cancels out.
             chain.Width = mid.Y(r, 1) - mid.Y(r, 0);
             return chain;
