@@ -227,7 +227,8 @@ namespace AdvancedSurfaceTools
                     // Min and Max need at least one sample. Export only calls this when Distortion
                     // is non-empty.
                     double worst = layout.Distortion.Min(d => d.Scale), best = layout.Distortion.Max(d => d.Scale);
-                    g.FillRectangle(new SolidBrush(Color.FromArgb(200, 255, 255, 255)), 4, 2, fontPx * 34, fontPx * 1.5f);
+                    using (var back = new SolidBrush(Color.FromArgb(200, 255, 255, 255)))
+                        g.FillRectangle(back, 4, 2, fontPx * 34, fontPx * 1.5f);
                     g.DrawString($"Image scale on the part: {worst * 100:0}% … {best * 100:0}%  (green 100%, red stretched, blue compressed)",
                         font, Brushes.Black, 6, 4);
                 }
