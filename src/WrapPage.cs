@@ -801,6 +801,8 @@ namespace AdvancedSurfaceTools
                 catch (Exception ex)
                 {
                     Log.Warn("Surface Wrap", "drawing the outline failed", ex);
+                    try { if (editing) FeatureReplace.RollToEnd(doc); }
+                    catch (Exception rex) { Log.Warn("Surface Wrap", "rolling forward failed", rex); }
                     app.SendMsgToUser2("Surface Wrap: " + ex.Message,
                         (int)swMessageBoxIcon_e.swMbStop, (int)swMessageBoxBtn_e.swMbOk);
                 }
