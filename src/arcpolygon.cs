@@ -273,7 +273,7 @@ namespace AdvancedSurfaceTools
 					// plus any positive Rise; for two sides an equal extra downward shift is
 					// added.
 					w.SideLength = dim(side[n == 2 ? 0 : n - 1], outside(
-						(corners[n == 2 ? 0 : n - 1] + corners[0]) * 0.5,
+						(corners[n == 2 ? 1 : n - 1] + corners[0]) * 0.5,
 						off + Math.Max(0, p.Rise)) + (n == 2 ? new Vec2(0, -off - Math.Max(0, p.Rise)) : new Vec2(0, 0)));
 					if (w.SideLength == null) failed.Add("side length dimension");
 					if (bowed)
