@@ -155,6 +155,9 @@ namespace AdvancedSurfaceTools
                 // is needed before the middle can read the edge from it.
                 arm.Result = FillSolver.Solve(arm.Spans, FillBlend.WithTarget(arm.Spans, o.With(true).Plate(), out _, null), null);
             }
+            // An arm solved without a surface leaves the middle unsolved: the result fails, and
+            // every arm still has its result.
+            if (arms.Any(a => a.Result?.Surface == null)) return result;
 
             var center = new List<FillSpan>();
             var byStart = arms.ToDictionary(a => a.P);
