@@ -82,15 +82,23 @@ namespace AdvancedSurfaceTools
             // files of the old one are copied over. The old folder is never deleted.
             try
             {
-                // Migration runs only while the new folder is missing. Because the folder is
-                // created before copying, a copy that fails partway is not resumed later.
+                // Migration runs only while the new folder is missing. A copy that fails partway
+                // removes the folder again, so a later call starts the migration afresh.
                 if (!Directory.Exists(folder) && Directory.Exists(oldFolder))
                 {
                     Directory.CreateDirectory(folder);
                     // Only top-level files are copied, not subfolders. The folder was just
                     // created, so there is nothing to overwrite.
-                    foreach (var file in Directory.GetFiles(oldFolder))
-                        File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+                    try
+                    {
+                        foreach (var file in Directory.GetFiles(oldFolder))
+                            File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+                    }
+                    catch (Exception)
+                    {
+                        Directory.Delete(folder, true);
+                        throw;
+                    }
                 }
             }
             catch (IOException) { } // migration is best effort
