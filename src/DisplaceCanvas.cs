@@ -60,6 +60,9 @@ using SolidWorks.Interop.swconst;
     /// </summary>
     private Point _last;
     private bool _moved;
+    // The world point where an image drag started and the image offset then.
+    private Vec2 _grabWorld;
+    private double _grabOffX, _grabOffY;
     public event Action<object> SelectionRequested;
     public object Selected { get { return _selected; } set { _selected = value; Invalidate(); } }
     public DisplaceSettings Settings { get; set; }
@@ -599,6 +602,8 @@ using SolidWorks.Interop.swconst;
       Focus();
       _last = e.Location;
       _moved = false;
+      _grabWorld = ToWorld(e.Location);
+      if (Settings != null) { _grabOffX = Settings.OffsetX; _grabOffY = Settings.OffsetY; }
       // A curve click taken by the overlay is a complete edit, so both events fire and no drag or
       // capture starts.
       if (Settings != null && ModifierOverlay.CurveClick(_selected,
@@ -673,9 +678,11 @@ using SolidWorks.Interop.swconst;
         Edited?.Invoke();
         return;
       }
-      // Offsets are rounded to two decimals at each step.
-      Settings.OffsetX = Math.Round(Settings.OffsetX + delta.X, 2);
-      Settings.OffsetY = Math.Round(Settings.OffsetY + delta.Y, 2);
+      // The offset is its start value plus the world distance from the grab point, rounded to
+      // two decimals, so small moves add up instead of rounding away.
+      Vec2 total = ToWorld(e.Location) - _grabWorld;
+      Settings.OffsetX = Math.Round(_grabOffX + total.X, 2);
+      Settings.OffsetY = Math.Round(_grabOffY + total.Y, 2);
       _moved = true;
       Invalidate();
       Edited?.Invoke();
