@@ -918,7 +918,8 @@ namespace AdvancedSurfaceTools {
                         origin.AddRange(region.Members.Select(mm => mm.Origin));
                         continue;
                     }
-                    x.Core.Warnings.Add(string.Format("Region {0} (a strip through {1} seam(s)) is one face: SOLIDWORKS refused to cut it along its seams.", s + 1, region.Sections.Count));
+                    string oneFace = string.Format("Region {0} (a strip through {1} seam(s)) is one face: SOLIDWORKS refused to cut it along its seams.", s + 1, region.Sections.Count);
+                    if (!x.Core.Warnings.Contains(oneFace)) x.Core.Warnings.Add(oneFace);
                 }
                 // A region solved untrimmed becomes a plain sheet. Otherwise, or if SOLIDWORKS
                 // refuses it, the surface is trimmed to the region's pieces.
