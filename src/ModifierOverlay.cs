@@ -101,10 +101,10 @@ namespace AdvancedSurfaceTools
                 // shared Graphics is left unchanged.
                 var mode = g.InterpolationMode;
                 g.InterpolationMode = InterpolationMode.Bilinear;
-                // Each sample pixel is stretched over HeatStep screen pixels and shifted half a
-                // step up and left; bilinear filtering blends neighbouring samples into a smooth
-                // wash.
-                g.DrawImage(bmp, new Rectangle(-HeatStep / 2, -HeatStep / 2,
+                // Each sample pixel is stretched over HeatStep screen pixels, its centre over the
+                // cell centre it was taken at; bilinear filtering blends neighbouring samples into
+                // a smooth wash.
+                g.DrawImage(bmp, new Rectangle(0, 0,
                                                cols * HeatStep, rows * HeatStep));
                 g.InterpolationMode = mode;
             }
@@ -162,7 +162,8 @@ namespace AdvancedSurfaceTools
                     else if (o is LinearGradient lg)
                     {
                         // the arrow shows which way the gradient leads: its full end to the other end
-                        pen.CustomEndCap = new AdjustableArrowCap(4, 6);     // filled arrow (StartCap stays Flat)
+                        using (var cap = new AdjustableArrowCap(4, 6))     // filled arrow (StartCap stays Flat)
+                            pen.CustomEndCap = cap;
                         g.DrawLine(pen, toScreen(lg.GetHandle(0)), toScreen(lg.GetHandle(1)));
                     }
                     else if (o is DrawnCurve dc)
