@@ -271,7 +271,8 @@ namespace AdvancedSurfaceTools
                     return true;
                 }
 
-                if (TryDouble(text, styles, out double dd) && Math.Abs(dd - Math.Round(dd)) < 1e-9)
+                if (TryDouble(text, styles, out double dd) && Math.Abs(dd - Math.Round(dd)) < 1e-9
+                    && Math.Round(dd) >= int.MinValue && Math.Round(dd) <= int.MaxValue)
                 {
                     value = (int)Math.Round(dd);
                     return true;
