@@ -269,7 +269,7 @@ namespace AdvancedSurfaceTools
                     case PanelGlyph.Modifier:
                         g.DrawEllipse(accentPen, 1.5f, 7, 2.5f, 2.5f);
                         g.DrawEllipse(accentPen, 5.5f, 5.8f, 4.5f, 4.5f);
-                        g.DrawEllipse(accentPen, 10.5f, 4.3f, 7, 7);
+                        g.DrawEllipse(accentPen, 10.5f, 5.4f, 4.8f, 4.8f);
                         g.DrawLine(pen, 1.5f, 14, 14.5f, 14);
                         break;
                     case PanelGlyph.KeepOut:
