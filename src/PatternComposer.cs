@@ -1368,7 +1368,13 @@ namespace AdvancedSurfaceTools
             var Pieces = new List<Piece2D>();
             foreach (var p in cs.Pieces)
             {
-                if (p.Points.Length < 2) continue;
+                if (p.Points.Length < 2)
+                {
+                    // A dot or label stays when its single point lies in the allowed area.
+                    if (p.Points.Length == 1 && Classify(p.Points[0], outline, margin, zones) == ShapeFate.Kept)
+                        Pieces.Add(p);
+                    continue;
+                }
                 // Closed relief pieces are cut as loops, so the parts inside stay closed.
                 if (closeCut && p.Closed && p.Points.Length >= 3)
                 {
