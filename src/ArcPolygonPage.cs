@@ -81,6 +81,7 @@ namespace AdvancedSurfaceTools
             if (page.Page.Show2(0) != (int)swPropertyManagerPageStatus_e.swPropertyManagerPageStatus_Okay)
             {
                 Current = null;
+                PmpBuilder.DisposeHelpers(page); PmpBuilder.ReleasePage(page);
                 return;
             }
             page._center.SetSelectionFocus();
