@@ -184,6 +184,7 @@ namespace AdvancedSurfaceTools
             if (show != 0)
             {
                 Current = null;
+                PmpBuilder.DisposeHelpers(page); PmpBuilder.ReleasePage(page);
                 Log.Warn("Surface Displace", $"SOLIDWORKS did not show the page (Show2 returned {show})");
                 app.SendMsgToUser2($"Surface Displace: SOLIDWORKS did not show the page (code {show}).", (int)swMessageBoxIcon_e.swMbWarning, (int)swMessageBoxBtn_e.swMbOk);
                 return;
@@ -913,6 +914,7 @@ namespace AdvancedSurfaceTools
                     _prepared = false;
                     EndReplacing();
                 }
+                else if (_feature != null) EndReplacing();
                 LastResult = $"failed: {ex.Message}";
                 Log.Warn(CommandName, "OK failed", ex);
                 if (!Quiet) _app.SendMsgToUser2($"Surface Displace: {ex.Message}", (int)swMessageBoxIcon_e.swMbStop, (int)swMessageBoxBtn_e.swMbOk);

@@ -694,7 +694,7 @@ namespace AdvancedSurfaceTools {
             if (split != null && split.Arms.All(a => a.Result.Untrimmed) && !x.Core.Passed && split.Center != null && Worst(split) < Worst(x.Core)) {
                 FillResult core = x.Core;
                 if (modeler == null) return x;
-                if (BuildSplit(modeler, loop, o, split, x)) return x;
+                if (BuildSplit(modeler, loop, given, split, x)) return x;
                 // When the split cannot be built, the core solve and the time so far are kept on a
                 // new output.
                 x = new Output { Core = core, SolveSeconds = clock.Elapsed.TotalSeconds };
@@ -918,7 +918,8 @@ namespace AdvancedSurfaceTools {
                         origin.AddRange(region.Members.Select(mm => mm.Origin));
                         continue;
                     }
-                    x.Core.Warnings.Add(string.Format("Region {0} (a strip through {1} seam(s)) is one face: SOLIDWORKS refused to cut it along its seams.", s + 1, region.Sections.Count));
+                    string oneFace = string.Format("Region {0} (a strip through {1} seam(s)) is one face: SOLIDWORKS refused to cut it along its seams.", s + 1, region.Sections.Count);
+                    if (!x.Core.Warnings.Contains(oneFace)) x.Core.Warnings.Add(oneFace);
                 }
                 // A region solved untrimmed becomes a plain sheet. Otherwise, or if SOLIDWORKS
                 // refuses it, the surface is trimmed to the region's pieces.

@@ -271,7 +271,8 @@ namespace AdvancedSurfaceTools
                     return true;
                 }
 
-                if (TryDouble(text, styles, out double dd) && Math.Abs(dd - Math.Round(dd)) < 1e-9)
+                if (TryDouble(text, styles, out double dd) && Math.Abs(dd - Math.Round(dd)) < 1e-9
+                    && Math.Round(dd) >= int.MinValue && Math.Round(dd) <= int.MaxValue)
                 {
                     value = (int)Math.Round(dd);
                     return true;
@@ -313,6 +314,10 @@ namespace AdvancedSurfaceTools
                 // Clearing each tooltip before disposal stops the shared ToolTip from keeping
                 // entries for controls that are going away.
                 _tips.SetToolTip(c, null);
+                if (c is NumberField nf)
+                {
+                    _tips.SetToolTip(nf.Box, null);
+                }
             }
 
             // The list is copied before Clear empties the collection, so the removed controls can
@@ -1334,7 +1339,8 @@ namespace AdvancedSurfaceTools
 
             // Text equal to the formatted value writes nothing, so tabbing through an untouched
             // field changes nothing.
-            if (box.Text == Format(p.GetValue(_target)))
+            string held = Format(p.GetValue(_target));
+            if (box.Text == (box.Multiline ? NewLines(held) : held))
             {
                 return;
             }

@@ -188,6 +188,7 @@ namespace AdvancedSurfaceTools
                 // The page never appeared, so Current is cleared. For an edit, the finally block
                 // in Open then reports the failure.
                 Current = null;
+                PmpBuilder.DisposeHelpers(page); PmpBuilder.ReleasePage(page);
                 Log.Warn("Surface Wrap",
                     $"SOLIDWORKS did not show the page (Show2 returned {err})");
                 app.SendMsgToUser2($"Surface Wrap: SOLIDWORKS did not show the page (code {err}).",
@@ -801,6 +802,8 @@ namespace AdvancedSurfaceTools
                 catch (Exception ex)
                 {
                     Log.Warn("Surface Wrap", "drawing the outline failed", ex);
+                    try { if (editing) FeatureReplace.RollToEnd(doc); }
+                    catch (Exception rex) { Log.Warn("Surface Wrap", "rolling forward failed", rex); }
                     app.SendMsgToUser2("Surface Wrap: " + ex.Message,
                         (int)swMessageBoxIcon_e.swMbStop, (int)swMessageBoxBtn_e.swMbOk);
                 }
