@@ -5,7 +5,7 @@ using Xunit;
 
 namespace AdvancedSurfaceTools.Tests
 {
-    /// <summary>Job 1: the add-in loads into the host and unloads again.</summary>
+    /// <summary>The add-in loads into the host and unloads again.</summary>
     public class AddInTests
     {
         [Fact]

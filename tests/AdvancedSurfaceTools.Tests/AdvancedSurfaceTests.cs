@@ -7,7 +7,7 @@ using Xunit;
 
 namespace AdvancedSurfaceTools.Tests
 {
-    /// <summary>Jobs 5 and 6 (Advanced Surface, Fill feature edit), their features' rebuilds, and the rules under them.</summary>
+    /// <summary>Advanced Surface and the Fill feature edit, their features' rebuilds, and the rules under them.</summary>
     public class AdvancedSurfaceTests
     {
         /// <summary>The stand-in app with stubs/parts/skirt.part open (a 30 mm square hole between four sloping sheets) and the add-in connected.</summary>

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace AdvancedSurfaceTools.Tests
 {
-    /// <summary>Job 12: Continuity Check measures the joins of the whole part, lists them and saves them as CSV.</summary>
+    /// <summary>Continuity Check measures the joins of the whole part, lists them and saves them as CSV.</summary>
     public class ContinuityTests
     {
         [Fact]

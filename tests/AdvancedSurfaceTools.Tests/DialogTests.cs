@@ -8,7 +8,7 @@ using Xunit;
 
 namespace AdvancedSurfaceTools.Tests
 {
-    /// <summary>Jobs 19 and 20: the licence and help dialogs, opened by their commands.</summary>
+    /// <summary>The licence and help dialogs, opened by their commands.</summary>
     public class DialogTests
     {
         static App Connected()
@@ -68,7 +68,7 @@ namespace AdvancedSurfaceTools.Tests
 
 namespace AdvancedSurfaceTools.Tests
 {
-    /// <summary>What a key check's answer decides (job 19): accepted, refused by its purchase or its key, or unknown.</summary>
+    /// <summary>What a key check's answer decides: accepted, refused by its purchase or its key, or unknown.</summary>
     public class LicenseVerdictTests
     {
         [Fact]

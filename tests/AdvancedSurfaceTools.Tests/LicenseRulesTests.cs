@@ -3,7 +3,7 @@ using Xunit;
 
 namespace AdvancedSurfaceTools.Tests
 {
-    // The licence rules every tool's gate rests on (job 19): trial, clock, key freshness, modules.
+    // The licence rules every tool's gate rests on: trial, clock, key freshness, modules.
     public class LicenseRulesTests
     {
         static readonly DateTime T0 = new DateTime(2026, 3, 1, 12, 0, 0, DateTimeKind.Utc);

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace AdvancedSurfaceTools.Tests
 {
-    /// <summary>Job 2, Pattern Mapper, and job 22 for its feature: a pattern mapped on the block's top face, and split lines on a cylinder's side.</summary>
+    /// <summary>Pattern Mapper and its feature: a pattern mapped on the block's top face, and split lines on a cylinder's side.</summary>
     public class PatternTests
     {
         // The page as the command opens it behind the licence gate, on the block's top face: circles 8 mm across, 20 mm apart.

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace AdvancedSurfaceTools.Tests
 {
-    /// <summary>Job 13: Render Export writes the part's bodies as a .glb with their appearances (colours and images) as materials and packed UVs.</summary>
+    /// <summary>Render Export writes the part's bodies as a .glb with their appearances (colours and images) as materials and packed UVs.</summary>
     public class RenderExportTests
     {
         [Fact]

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace AdvancedSurfaceTools.Tests
 {
-    /// <summary>Jobs 7 and 14-18: the sketch tools, each from its page behind the licence gate to what it wrote.</summary>
+    /// <summary>The sketch tools, each from its page behind the licence gate to what it wrote.</summary>
     public class SketchJobTests
     {
         /// <summary>Sketch1 of stubs/parts/sketch.part open for editing: an outline of lines and an arc, a circle, a spline.</summary>

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace AdvancedSurfaceTools.Tests
 {
-    /// <summary>Jobs 3 and 4 (Surface Displace, Geometric Surface) on the block's top face, their features' rebuilds, and the rules under them.</summary>
+    /// <summary>Surface Displace and Geometric Surface on the block's top face, their features' rebuilds, and the rules under them.</summary>
     public class SurfaceJobTests
     {
         /// <summary>box.part open, the add-in connected and the block's top face (z = 20 mm) picked, as before the command.</summary>
@@ -58,7 +58,7 @@ namespace AdvancedSurfaceTools.Tests
             Click(button)(form);
         };
 
-        // ----- job 3: Surface Displace -----
+        // ----- Surface Displace -----
 
         [Fact]
         public void AGeneratedTextureDisplacesTheTopFaceInTheSolid()
@@ -134,7 +134,7 @@ namespace AdvancedSurfaceTools.Tests
             Assert.Equal(20, Top(Assert.Single(Made(doc, "Surface Displace").Made)), 3);
         }
 
-        // ----- job 4: Geometric Surface -----
+        // ----- Geometric Surface -----
 
         [Fact]
         public void TilesCoverTheTopFaceAsASurfaceBodyAndAnEditRaisesThem()

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace AdvancedSurfaceTools.Tests
 {
-    /// <summary>Jobs 8-11 (Split Body, Retract Surface, Unwrap, Surface Wrap), their rebuilds, and the rules under them.</summary>
+    /// <summary>Split Body, Retract Surface, Unwrap and Surface Wrap, their rebuilds, and the rules under them.</summary>
     public class ToolJobTests
     {
         /// <summary>The stand-in app with a part open (a file of stubs/parts, or the part text given) and the add-in connected.</summary>

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace AdvancedSurfaceTools.Tests
 {
-    /// <summary>Job 21: the update check asks the server the setting names and the gate offers a newer version.</summary>
+    /// <summary>The update check asks the server the setting names and the gate offers a newer version.</summary>
     public class UpdateCheckTests
     {
         /// <summary>Sets or (null) takes away the update server setting; each time through its own key handle, as
