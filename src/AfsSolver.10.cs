@@ -1,6 +1,6 @@
 /*
- * Holds the solver's process-wide tuning values and a set of small helpers. dta builds knot
- * vectors with extra knots at seam parameters, while dtg, dtr and dtv look up or interpolate
+ * Holds the solver's process-wide tuning values and a set of small helpers. WithSeamKnots builds knot
+ * vectors with extra knots at seam parameters, while NearestOnCycle, CyclicPointAt and dtv look up or interpolate
  * values on a cyclic [0, 1) parameter. Band stores a symmetric banded matrix as its lower band.
  * Conditions.Start copies that band into compressed rows and, together with added weighted rows,
  * evaluates the residual g − Hx + AᵀW(b − Ax) for a guess x. Timed adds up elapsed time per key,
@@ -93,8 +93,8 @@ namespace AdvancedSurfaceTools
         public static bool   NSidedPlate  = true;
         public static double SeamJump = 0.05;
         /// <summary>
-        /// With SeamMultiplicity at zero or above, dta repeats each seam parameter until that many
-        /// equal knots exist. A negative value switches dta to graded knots instead: SeamGrades
+        /// With SeamMultiplicity at zero or above, WithSeamKnots repeats each seam parameter until that many
+        /// equal knots exist. A negative value switches WithSeamKnots to graded knots instead: SeamGrades
         /// pairs spread over a width set by SeamGradeWidth.
         /// </summary>
         public static int  SeamGrades    = 4;
@@ -170,7 +170,7 @@ namespace AdvancedSurfaceTools
         /// Returns 1 for x up to 1. Above that it gives 1.5 times x, capped at 4: x = 1.2 gives
         /// 1.8, x = 2 gives 3, and x = 3 gives 4 instead of 4.5.
         /// </summary>
-        internal static double dsx(double x)
+        internal static double MissBoost(double x)
         {
             return x > 1 ? Math.Min(4, Math.Max(1.5, 1.5 * x)) : 1;
         }
@@ -193,7 +193,7 @@ namespace AdvancedSurfaceTools
         /// Works on a copy of k, so the caller's array is unchanged, adds knots for each seam
         /// parameter in ts, and returns the whole list sorted.
         /// </summary>
-        internal static double[] dta(double[] k, List<double> ts)
+        internal static double[] WithSeamKnots(double[] k, List<double> ts)
         {
             List<double> ds = k.ToList();
             foreach (double q in ts)
@@ -229,7 +229,7 @@ namespace AdvancedSurfaceTools
         /// Component-wise mean of the Vec3 in each tuple; the other items are ignored. An empty
         /// list makes Average throw InvalidOperationException.
         /// </summary>
-        internal static Vec3 dtf(List<(int, int, Vec3, double)> w)
+        internal static Vec3 MeanPoint(List<(int, int, Vec3, double)> w)
         {
             return new Vec3(w.Average(x => x.Item3.X), w.Average(x => x.Item3.Y), w.Average(x => x.Item3.Z));
         }
@@ -238,7 +238,7 @@ namespace AdvancedSurfaceTools
         /// Returns the entry of f at the index of the value in t nearest to q, reading f and t as
         /// parallel arrays; an empty t falls back to f[0].
         /// </summary>
-        internal static Vec2 dtg(List<Vec2> f, double[] t, double q)
+        internal static Vec2 NearestOnCycle(List<Vec2> f, double[] t, double q)
         {
             // Wraps q into [0, 1): 1.02 becomes 0.02 and -0.1 becomes 0.9.
             q -= Math.Floor(q);
@@ -256,7 +256,7 @@ namespace AdvancedSurfaceTools
             return f[k];
         }
         // Position and first derivative at u, taking the first control point above u cyclically.
-        internal static (Vec3, Vec3) dtr(
+        internal static (Vec3, Vec3) CyclicPointAt(
             (double u, Vec3 p, Vec3 d)[] cps, double u)
         {
             // cps must not be empty, since cps[0] is read, and bracketing assumes the entries
@@ -282,7 +282,7 @@ namespace AdvancedSurfaceTools
             return a.dir != 0 ? new Vec2(tt, a.a / 40) : new Vec2(a.a / 40, tt);
         }
         // Counts sign changes among values beyond one percent of the largest magnitude, then clears the list.
-        internal static int dtw(List<double> list)
+        internal static int SignChanges(List<double> list)
         {
             int f = 0;
             // With two or fewer values nothing is counted, but the list is still cleared.

@@ -171,9 +171,9 @@ namespace AdvancedSurfaceTools
                 double[] consHold = cons.Select(x => 1.0).ToArray();
                 for (int pass = 0; pass < HoldPasses && !keep.Passed && miss > 1 && miss <= HoldWithin; pass++)
                 {
-                    for (int k = 0; k < spans.Count; k++) spanHold[k] *= dsx(Miss(last.Quality[k], o));
+                    for (int k = 0; k < spans.Count; k++) spanHold[k] *= MissBoost(Miss(last.Quality[k], o));
                     for (int l = 0; l < consHold.Length && l < last.ConstraintQuality.Count; l++)
-                        consHold[l] *= dsx(last.ConstraintQuality[l].GapMaxM / Math.Max(1e-12, o.GapTargetM));
+                        consHold[l] *= MissBoost(last.ConstraintQuality[l].GapMaxM / Math.Max(1e-12, o.GapTargetM));
                     AfsResult r;
                     using (Time("SolveAt total"))
                         r = SolveAt(spans, o, dm, start.KnotsU, start.KnotsV, cons, cuv, seed, outsideAtLeast, spanHold, consHold);

@@ -293,10 +293,10 @@ namespace AdvancedSurfaceTools
                 RepairTrace("seam knots: u [" + string.Join(", ", seamU.Select(x => x.ToString("0.###"))) + "], v [" + string.Join(", ", seamV.Select(x => x.ToString("0.###"))) + "]");
             }
 
-            // The seam positions pass through dta, and the results replace the caller's
+            // The seam positions pass through WithSeamKnots, and the results replace the caller's
             // knot arrays through the ref parameters.
-            ku = dta(ku, seamU);
-            kv = dta(kv, seamV);
+            ku = WithSeamKnots(ku, seamU);
+            kv = WithSeamKnots(kv, seamV);
             if (RepairTrace != null)
             {
                 RepairTrace(string.Format("after: kv [{0}] (multiplicity {1})", string.Join(" ", kv.Select(x => x.ToString("0.###"))), SeamMultiplicity));

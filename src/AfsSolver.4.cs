@@ -236,7 +236,7 @@ namespace AdvancedSurfaceTools
             // From the uses below, Item1 and Item2 index a sample, Item3 is its point and Item4 is
             // the outer parameter stored as u.
             var inner = RingRun(spans, 1);
-            Vec3 A = dtf(outer), B = dtf(inner);
+            Vec3 A = MeanPoint(outer), B = MeanPoint(inner);
             // The plane axes for the ring come from the outer boundary alone.
             PlaneAxes(outer.Select(x => x.Item3).ToList(), A, out var e1, out var e2);
             // A run in the ring's plane about c, scaled to a root-mean-square radius of 1.
@@ -252,8 +252,8 @@ namespace AdvancedSurfaceTools
             double InnerParameter((int loop, int idx, Vec3 p, double s) x) => sameSense ? x.s : (1 - x.s) % 1;
             var sig = inner.Select(InnerParameter).ToArray();
             var to = outer.Select(x => x.Item4).ToArray();
-            Vec2 InnerVertex(int k) => dtg(fi, sig, k / 128.0);
-            Vec2 OuterVertex(int k) => dtg(fo, to, k / 720.0);
+            Vec2 InnerVertex(int k) => NearestOnCycle(fi, sig, k / 128.0);
+            Vec2 OuterVertex(int k) => NearestOnCycle(fo, to, k / 720.0);
             var fiVerts = Enumerable.Range(0, 128).Select(InnerVertex).ToArray();
             var foVerts = Enumerable.Range(0, 720).Select(OuterVertex).ToArray();
             // Turn the inner boundary round until it lies closest to the outer one.

@@ -477,8 +477,8 @@ namespace AdvancedSurfaceTools
                     // 0 or 1; points with fade near zero are dropped.
                     double fade = edge / SeedFade >= 1 ? 1 : Smooth(edge / SeedFade);
                     if (fade <= 0.001) continue;
-                    var (p0, t0) = dtr(a, u);
-                    var (p1, t1) = dtr(b, u);
+                    var (p0, t0) = CyclicPointAt(a, u);
+                    var (p1, t1) = CyclicPointAt(b, u);
                     double chord = (p1 - p0).Length;
                     // End derivatives are the side tangents scaled by the chord, the second
                     // negated, or the chord itself when a tangent is zero.

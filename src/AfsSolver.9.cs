@@ -505,7 +505,7 @@ namespace AdvancedSurfaceTools
         /// <summary>
         /// Scans 39 constant-v lines and 39 constant-u lines of the parameter square. Along each,
         /// it samples the signed second difference of the surface along its normal and sums the
-        /// counts dtw returns.
+        /// counts SignChanges returns.
         /// </summary>
         public static int Ripples(AfsResult r)
         {
@@ -522,8 +522,8 @@ namespace AdvancedSurfaceTools
                     double t = i / 200.0, h = 0.005;
                     var p = At(t);
                     // If either neighbour lies outside the boundary loop, the samples gathered so
-                    // far are passed to dtw and this point is skipped.
-                    if (!Inside(r.LoopUv, At(t - h)) || !Inside(r.LoopUv, At(t + h))) { c += dtw(acc); continue; }
+                    // far are passed to SignChanges and this point is skipped.
+                    if (!Inside(r.LoopUv, At(t - h)) || !Inside(r.LoopUv, At(t + h))) { c += SignChanges(acc); continue; }
                     var pm = r.Surface.Point(At(t - h).X, At(t - h).Y);
                     var p0 = r.Surface.Point(p.X, p.Y);
                     var pp = r.Surface.Point(At(t + h).X, At(t + h).Y);
@@ -531,7 +531,7 @@ namespace AdvancedSurfaceTools
                     // the sample.
                     acc.Add((pm + pp - p0 * 2).Dot(r.Surface.Normal(p.X, p.Y)));
                 }
-                counts[line] = c + dtw(acc);
+                counts[line] = c + SignChanges(acc);
             });
             // Each task writes only its own slot, so summing after the loop is race-free.
             return counts.Sum();

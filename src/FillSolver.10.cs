@@ -9,9 +9,9 @@ namespace AdvancedSurfaceTools
 {
     public static partial class FillSolver
     {
-        private sealed partial class bdf
+        private sealed partial class ReachLifter
         {
-            internal void lba(Vec2 uv)
+            internal void Lift(Vec2 uv)
             {
                 if (uv.X < 0 || uv.X > 1 || uv.Y < 0 || uv.Y > 1) return;
                 if (!dom.Square && !Inside(loopUv, uv)) return;
@@ -61,7 +61,7 @@ namespace AdvancedSurfaceTools
                 fieldOut.Add((uv, bnd + lift * bndW, bndW, lift.Length > 0 ? tolIn : tolOut));
             }
         }
-        private sealed class bdk
+        private sealed class RingRuns
         {
             public double[] sig;
             public List<Vec2> fo;
@@ -73,7 +73,7 @@ namespace AdvancedSurfaceTools
             public Dom d;
             public Vec3 e2;
             public bool sameSense;
-            internal List<(int loop, int idx, Vec3 p, double s)> lbn(int loop)
+            internal List<(int loop, int idx, Vec3 p, double s)> RingRun(int loop)
             {
                 var w = new List<(int loop, int idx, Vec3 p, double s)>();
                 double len = 0; Vec3? lastP = null;
@@ -92,7 +92,7 @@ namespace AdvancedSurfaceTools
                 double total = len + (w.Count > 1 ? (w[0].p - w[w.Count - 1].p).Length : 0);
                 return w.Select(x => (x.loop, x.idx, x.p, total > 0 ? x.s / total : 0)).ToList();
             }
-            internal List<Vec2> lbo(List<(int loop, int idx, Vec3 p, double s)> w, Vec3 c)
+            internal List<Vec2> RingFlat(List<(int loop, int idx, Vec3 p, double s)> w, Vec3 c)
             {
                 var q = w.Select(x => new Vec2((x.p - c).Dot(e1), (x.p - c).Dot(e2))).ToList();
                 double rms = Math.Sqrt(q.Average(v => v.X * v.X + v.Y * v.Y));
@@ -103,10 +103,10 @@ namespace AdvancedSurfaceTools
             /// <summary>
             /// The modulo maps a reversed s of 1 back to 0.
             /// </summary>
-            internal double lbp((int loop, int idx, Vec3 p, double s) x) => sameSense ? x.s : (1 - x.s) % 1;
-            internal Vec2 lbq(int k) => dtg(fo, to, k / 128.0);
-            internal Vec2 lbr(int k) => dtg(fi, sig, k / 720.0);
-            internal (Vec3, double) lbs((int loop, int idx, Vec3 p, double s) x, int i) => (x.p, d.Uv[x.loop][x.idx].X);
+            internal double InnerParameter((int loop, int idx, Vec3 p, double s) x) => sameSense ? x.s : (1 - x.s) % 1;
+            internal Vec2 OuterVertex(int k) => NearestOnCycle(fo, to, k / 128.0);
+            internal Vec2 InnerVertex(int k) => NearestOnCycle(fi, sig, k / 720.0);
+            internal (Vec3, double) PointAndU((int loop, int idx, Vec3 p, double s) x, int i) => (x.p, d.Uv[x.loop][x.idx].X);
         }
         private struct bcm
         {

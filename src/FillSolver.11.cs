@@ -2,7 +2,7 @@
  * The fill solver's own tuning values, those the surface solver (AfsSolver) has no counterpart
  * for; the shared ones are AfsSolver's, which the solver's pieces read through using static.
  * Also the solve entry (Solve: shape first, then the seeded or the plain core), CapLike, the
- * blocked band factor, the field half of the reach lifter bdf and the progress of the calling
+ * blocked band factor, the field half of the reach lifter ReachLifter and the progress of the calling
  * flow.
  */
 using System;
@@ -179,7 +179,7 @@ namespace AdvancedSurfaceTools
 
         /// <summary>The reach lifter's state: the layout and its loop, the base fill, the lifted
         /// constraints, the model size, the exact points and their clearance, and the field it adds to.</summary>
-        private sealed partial class bdf
+        private sealed partial class ReachLifter
         {
             public Dom dom;
             public List<Vec2> loopUv;

@@ -441,7 +441,7 @@ namespace AdvancedSurfaceTools
                 RepairTrace("seam knots: u [" + string.Join(", ", seamU.Select(x => x.ToString("0.###"))) +
                     "], v [" + string.Join(", ", seamV.Select(x => x.ToString("0.###"))) + "]");
             // InsertSeams also runs when the lists are empty.
-            ku = dta(ku, seamU); kv = dta(kv, seamV);
+            ku = WithSeamKnots(ku, seamU); kv = WithSeamKnots(kv, seamV);
             if (RepairTrace != null) RepairTrace(string.Format("after: kv [{0}] (multiplicity {1})", string.Join(" ", kv.Select(x => x.ToString("0.###"))), SeamMultiplicity));
         }
 

@@ -333,7 +333,7 @@ namespace AdvancedSurfaceTools
             double tolIn = Math.Max(FieldTolMinM, FieldTolInside * maxLift);
             double tolOut = Math.Max(FieldTolMinM, FieldTolOutside * maxLift);
             var fieldOut = field;
-            var lifter = new bdf { dom = dom, loopUv = loopUv, fade = fadeLen, baseFill = baseFill, lifts = lifts, size = size,
+            var lifter = new ReachLifter { dom = dom, loopUv = loopUv, fade = fadeLen, baseFill = baseFill, lifts = lifts, size = size,
                 exact = exact, clear = clear, fieldOut = fieldOut, tolIn = tolIn, tolOut = tolOut };
 
             // The reach set in uv: the whole patch on a fixed grid, then around every step of
@@ -341,7 +341,7 @@ namespace AdvancedSurfaceTools
             // deterministic, so every run derives one and the same set.
             void LiftTo(Vec2 at)
             {
-                lifter.lba(at);
+                lifter.Lift(at);
             }
             int grid = ReachGrid;
             for (int i = 0; i < grid; i++)

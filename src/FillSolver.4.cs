@@ -153,26 +153,26 @@ namespace AdvancedSurfaceTools
             d.LoopLength = d.Length.Sum();
             d.Uv = spans.Select(s => new Vec2[s.Samples.Count]).ToArray();
 
-            var t = new bdk { spans = spans, d = d };
-            var lo = t.lbn(0); var hi = t.lbn(1);
-            Vec3 c0 = dtf(lo), c1 = dtf(hi);
+            var t = new RingRuns { spans = spans, d = d };
+            var lo = t.RingRun(0); var hi = t.RingRun(1);
+            Vec3 c0 = MeanPoint(lo), c1 = MeanPoint(hi);
             Vec3 e1, e2;
             PlaneAxes(lo.Select(x => x.Item3).ToList(), c0, out e1, out e2);
             t.e1 = e1; t.e2 = e2;
 
-            var fo = t.fo = t.lbo(lo, c0);
-            var fi = t.fi = t.lbo(hi, c1);
+            var fo = t.fo = t.RingFlat(lo, c0);
+            var fi = t.fi = t.RingFlat(hi, c1);
             bool sameSense = t.sameSense = Math.Sign(Area(fo)) == Math.Sign(Area(fi));
-            double[] sig = t.sig = hi.Select(t.lbp).ToArray();
+            double[] sig = t.sig = hi.Select(t.InnerParameter).ToArray();
             double[] to = t.to = lo.Select(x => x.Item4).ToArray();
 
             /* Turn the inner loop against the outer one: take the shift at which the
              * two sampled loops lie closest. */
-            Vec2[] outer = Enumerable.Range(0, 128).Select(t.lbq).ToArray();
+            Vec2[] outer = Enumerable.Range(0, 128).Select(t.OuterVertex).ToArray();
             // Outer sample i is matched to inner sample i * 720 / 128, using integer division, so
             // it steps about 5.6 samples at a time. That gives 720 candidate shifts k / 720, and
             // each shift lies in [0, 1).
-            Vec2[] inner = Enumerable.Range(0, 720).Select(t.lbr).ToArray();
+            Vec2[] inner = Enumerable.Range(0, 720).Select(t.InnerVertex).ToArray();
             double shift = 0, best = double.MaxValue;
             for (int k = 0; k < 720; k++)
             {
@@ -203,7 +203,7 @@ namespace AdvancedSurfaceTools
                 // Nearest sample by circular distance in u. This treats 0.98 and 0.01 as 0.03
                 // apart.
                 Vec3 A = lo.OrderBy(x => Math.Min(Math.Abs(x.Item4 - v), 1 - Math.Abs(x.Item4 - v))).First().Item3;
-                Vec3 B = hi.Select(t.lbs).OrderBy(x => Math.Min(Math.Abs(x.Item2 - v), 1 - Math.Abs(x.Item2 - v))).First().Item1;
+                Vec3 B = hi.Select(t.PointAndU).OrderBy(x => Math.Min(Math.Abs(x.Item2 - v), 1 - Math.Abs(x.Item2 - v))).First().Item1;
                 waist += (A - B).Length / WN;
             }
 

@@ -85,7 +85,7 @@ namespace AdvancedSurfaceTools
                     // inside it; lattice points with almost no weight are dropped.
                     double w = edge / SeedFade >= 1.0 ? 1.0 : Smooth(edge / SeedFade);
                     if (w <= 1e-3) continue;
-                    var (P0, T0) = dtr(start, u); var (P1, T1) = dtr(end, u);
+                    var (P0, T0) = CyclicPointAt(start, u); var (P1, T1) = CyclicPointAt(end, u);
                     double len = (P1 - P0).Length;
                     // With no usable tangent the chord is the Hermite tangent, which makes the
                     // curve a straight line.

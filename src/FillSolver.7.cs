@@ -670,13 +670,13 @@ namespace AdvancedSurfaceTools
                     double t = i / 200.0, d = 0.005;
                     var total = P(t);
                     // A sample whose neighbours leave the boundary loop closes the current run.
-                    if (!Inside(r.LoopUv, P(t - d)) || !Inside(r.LoopUv, P(t + d))) { count += dtw(sgn); continue; }
+                    if (!Inside(r.LoopUv, P(t - d)) || !Inside(r.LoopUv, P(t + d))) { count += SignChanges(sgn); continue; }
                     var p0 = r.Surface.Point(P(t - d).X, P(t - d).Y); var p1 = r.Surface.Point(total.X, total.Y); var p2 = r.Surface.Point(P(t + d).X, P(t + d).Y);
                     // The second difference along the normal: its sign shows which way the line
                     // bends at t.
                     sgn.Add((p0 + p2 - p1 * 2.0).Dot(r.Surface.Normal(total.X, total.Y)));
                 }
-                counts[line] = count + dtw(sgn);
+                counts[line] = count + SignChanges(sgn);
             });
             return counts.Sum();
         }

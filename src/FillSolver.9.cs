@@ -309,9 +309,9 @@ namespace AdvancedSurfaceTools
                 for (int pass = 0; pass < HoldPasses && !best.Passed && miss > 1 && miss <= HoldWithin; pass++)
                 {
                     for (int k = 0; k < Spans.Count; k++)
-                        spanHold[k] *= dsx(Miss(last.Quality[k], Options));
+                        spanHold[k] *= MissBoost(Miss(last.Quality[k], Options));
                     for (int l = 0; l < constraintHold.Length && l < last.ConstraintQuality.Count; l++)
-                        constraintHold[l] *= dsx(last.ConstraintQuality[l].GapMaxM
+                        constraintHold[l] *= MissBoost(last.ConstraintQuality[l].GapMaxM
                             / Math.Max(1e-12, FillConstraintQuality.Target(Options, last.ConstraintQuality[l].Shaped)));
 
                     FillResult r;
