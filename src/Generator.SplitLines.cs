@@ -73,7 +73,7 @@ namespace AdvancedSurfaceTools
             bool solid = target.GetType() == (int)swBodyType_e.swSolidBody;
             int faults0 = target.Check2();
             double volumeBefore = volume0, volumeSeen = double.NaN;
-            // Each pass's base and damage checks: the helpers of Generator.11.cs over this split's
+            // Each pass's base and damage checks: the helpers of Generator.Slab.cs over this split's
             // target, face boxes and volumes.
             Scratch Pad(List<(double[] Box, double Area)> b, bool so, int f0, double v0, double vb, double vs) =>
                 new Scratch { target = target, boxes = b, mapper = mapper, solid = so, faults0 = f0, volume0 = v0, volumeBefore = vb, volumeSeen = vs };

@@ -2,7 +2,7 @@
  * The filling network's own records: the loop sampled by arc length (LoopData), the layout of
  * vertices, edges and four-sided pieces (Layout, Vert, Edge, Quad, Cut), the sparse system of
  * the net's points (Sys, Term), the solved net (Model) and the other half of Factor. They are the
- * Fill twins of AfsNet's records (AfsNet.7.cs, AfsNet.8.cs), over FillSample and FillContinuity;
+ * Fill twins of AfsNet's records (AfsNet.Layout.cs, AfsNet.Envelope.cs), over FillSample and FillContinuity;
  * the rows are AfsNet's RowMap. Frame is SolveAs's local frame (centre and size) and BuildScope
  * the layout and loop that Build reads its side lengths from.
  */

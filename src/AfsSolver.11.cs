@@ -1,6 +1,0 @@
-namespace AdvancedSurfaceTools
-{
-    public static partial class AfsSolver
-    {
-    }
-}
