@@ -391,7 +391,7 @@ namespace AdvancedSurfaceTools
         /// Blends the four corners bilinearly, with corner 0 at (0,0), 1 at (1,0), 2 at (1,1) and 3
         /// at (0,1); at (0.5, 0.5) the result is the average of the four.
         /// </summary>
-        private static Vec3 CellPoint(double u, double v, ref agf cell)
+        private static Vec3 CellPoint(double u, double v, ref CellCorners cell)
         {
             return cell.corner[0] * ((1 - u) * (1 - v)) + cell.corner[1] * (u * (1 - v)) + cell.corner[2] * (u * v) + cell.corner[3] * ((1 - u) * v);
         }
@@ -401,7 +401,7 @@ namespace AdvancedSurfaceTools
         /// the cell and a surface frame exists at the warped design point. The lift is Tile.Lift
         /// when set, else the frame's normal.
         /// </summary>
-        private static Vec3 CellPointAbove(Vec2 st, Vec2 design, ref age cut, ref agf cell)
+        private static Vec3 CellPointAbove(Vec2 st, Vec2 design, ref CutFrames cut, ref CellCorners cell)
         {
             Vec3 flat = CellPoint(st.X, st.Y, ref cell);
             if (!FlatCutAbove) return flat;
@@ -448,7 +448,7 @@ namespace AdvancedSurfaceTools
         /// Gives the offset CellPointAbove adds at the sub-cell point; it is zero whenever
         /// CellPointAbove falls back to the flat point.
         /// </summary>
-        private static Vec3 CellShift(double sa, double tb, ref age cut, ref agf cell)
+        private static Vec3 CellShift(double sa, double tb, ref CutFrames cut, ref CellCorners cell)
         {
             Vec2 st = cut.f.Sub(sa, tb);
             return CellPointAbove(st, cut.f.At(sa, tb), ref cut, ref cell) - CellPoint(st.X, st.Y, ref cell);
@@ -480,7 +480,7 @@ namespace AdvancedSurfaceTools
         /// Coordinates are rounded to steps of 1e-7, so near-equal points share a key; an X of
         /// 0.12345678 becomes 1234568.
         /// </summary>
-        private static void AddDesignKey(double u, double v, ref adl piece, ref adm keys)
+        private static void AddDesignKey(double u, double v, ref KeyPiece piece, ref KeySet keys)
         {
             Vec2 at = piece.p.At(u, v);
             keys.@set.Add(((long)Math.Round(at.X * 1e+07), (long)Math.Round(at.Y * 1e+07)));
@@ -488,9 +488,9 @@ namespace AdvancedSurfaceTools
 
         // What the cell helpers above read: the four cell corners, the cut's frames, layout and
         // facet, the piece a design key is taken on and the set the keys go into.
-        private struct agf { public Vec3[] corner; }
-        private struct age { public FrameCache frames; public GeoLayout layout; public GeoFacet f; }
-        private struct adl { public GeoFacet p; }
-        private struct adm { public HashSet<(long, long)> set; }
+        private struct CellCorners { public Vec3[] corner; }
+        private struct CutFrames { public FrameCache frames; public GeoLayout layout; public GeoFacet f; }
+        private struct KeyPiece { public GeoFacet p; }
+        private struct KeySet { public HashSet<(long, long)> set; }
     }
 }
