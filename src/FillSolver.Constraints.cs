@@ -332,9 +332,8 @@ namespace AdvancedSurfaceTools
             double maxLift = lifts.SelectMany(l => l.Samples).Select(s => s.R.Length).DefaultIfEmpty(0d).Max();
             double tolIn = Math.Max(FieldTolMinM, FieldTolInside * maxLift);
             double tolOut = Math.Max(FieldTolMinM, FieldTolOutside * maxLift);
-            var fieldOut = field;
             var lifter = new ReachLifter { dom = dom, loopUv = loopUv, fade = fadeLen, baseFill = baseFill, lifts = lifts, size = size,
-                exact = exact, clear = clear, fieldOut = fieldOut, tolIn = tolIn, tolOut = tolOut };
+                exact = exact, clear = clear, fieldOut = field, tolIn = tolIn, tolOut = tolOut };
 
             // The reach set in uv: the whole patch on a fixed grid, then around every step of
             // each lifted constraint, in model length, a skirt of ReachSkirt reaches; the set is
