@@ -207,13 +207,13 @@ namespace AdvancedSurfaceTools
             var active = app.ActiveDoc as ModelDoc2;
             // Visibility, command state and the active document are captured first so the finally
             // block can put each back whatever happens.
-            bool wasVisible = app.GetDocumentVisible(1);
+            bool wasVisible = app.GetDocumentVisible((int)swDocumentTypes_e.swDocPART);
             bool wasCommand = app.CommandInProgress;
             ModelDoc2 made = null;
             try
             {
                 // Keep the new part from flashing up while it is read.
-                if (hidden) app.DocumentVisible(false, 1); // swDocPART
+                if (hidden) app.DocumentVisible(false, (int)swDocumentTypes_e.swDocPART);
                 made = app.NewDocument(app.GetUserPreferenceStringValue(8), 0, 0, 0) as ModelDoc2; // swDefaultTemplatePart
                 if (made == null) { why = "SOLIDWORKS could not make the part it imports the file into."; return null; }
 
@@ -260,7 +260,7 @@ namespace AdvancedSurfaceTools
                 try { if (made != null) app.CloseDoc(made.GetTitle()); }
                 catch (Exception ex) { Log.Warn("Clean DXF Import", "the part of the DWG import could not be closed", ex); }
                 if (hidden)
-                    app.DocumentVisible(wasVisible, 1);
+                    app.DocumentVisible(wasVisible, (int)swDocumentTypes_e.swDocPART);
                 try { if (active != null && app.ActiveDoc != active) { int errors = 0; app.ActivateDoc3(active.GetTitle(), false, (int)swRebuildOnActivation_e.swDontRebuildActiveDoc, ref errors); } }
                 catch (Exception ex) { Log.Warn("Clean DXF Import", "the document could not be made active again", ex); }
             }
