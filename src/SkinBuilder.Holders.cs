@@ -2,10 +2,10 @@
  * Small holder classes for SkinBuilder: each keeps the values one step needs plus a link back to
  * its parent holder, and exposes methods that build curves, surfaces, topology records or filters
  * later on demand. For one drilling, AcrossFit welds the outline parts into closed loops of shared V
- * vertices and E edges whose curves are made only when called. The bbr/bbs/bbt chain shares one
+ * vertices and E edges whose curves are made only when called. The RimVertices/SharedEdgeHolder/StretchHolder chain shares one
  * vertex dictionary and one set of edge and vertex lists, so rims seen from both sides of an
- * overlap are recorded once. bcn and its children pick, cut, offset and share top surfaces, and
- * bbw counts the shapes left to the booleans.
+ * overlap are recorded once. TopHolder and its children pick, cut, offset and share top surfaces, and
+ * PadTally counts the shapes left to the booleans.
  */
 using System;
 using System.Collections.Generic;
@@ -27,7 +27,7 @@ namespace AdvancedSurfaceTools
             /// Each part is a straight line where that outline is straight, a cubic
             /// through its control points otherwise.
             /// </summary>
-            internal bool mgi(List<SkinCross.Part> parts, bool atFar, out SkinBuilder.E[] es, out SkinBuilder.V[] starts, out double[] tols)
+            internal bool FitOutline(List<SkinCross.Part> parts, bool atFar, out SkinBuilder.E[] es, out SkinBuilder.V[] starts, out double[] tols)
             {
                 // Each part gets its control points from FitSide; one null locus fails the whole
                 // outline, leaving the out arrays only partly filled.
@@ -93,14 +93,14 @@ namespace AdvancedSurfaceTools
             /// <summary>
             /// Builds the cubic through the holder's cc points and ck knots when called.
             /// </summary>
-            internal Curve mgj() => SkinBuilder.Cubic(modeler, cc, ck);
+            internal Curve CommonCurve() => SkinBuilder.Cubic(modeler, cc, ck);
 
             // =================================================================== per pad / notch
             /// <summary>
             /// For each run, the index of the part whose Run is that run, or -1 where
             /// no part stands for it.
             /// </summary>
-            internal int[] mgk(List<SkinCross.Part> parts)
+            internal int[] PartOfRun(List<SkinCross.Part> parts)
             {
                 // FindIndex returns the first match, so where two parts claim one run the lower
                 // index wins. Example: with m = 3 and parts whose Runs are 2 and 0, r is [1, -1,
@@ -112,7 +112,7 @@ namespace AdvancedSurfaceTools
 
             // A chain of far edges closed by the common edge, each with its walk
             // direction: forwards when embossed, backwards otherwise.
-            internal (E e, int dir)[] mgl(List<int> chain, bool startsAtFirst)
+            internal (E e, int dir)[] FarLoop(List<int> chain, bool startsAtFirst)
             {
                 // Example: for chain [2, 5], embossed gives far2 +, far5 +, then common; otherwise
                 // far5 -, far2 -, then common with the opposite direction, so the loop runs the
@@ -124,59 +124,59 @@ namespace AdvancedSurfaceTools
             }
 
             // The two faces' surfaces pushed off to the far end.
-            internal Surface mgm() => pfA.Offset(far, geo.FarBox);
+            internal Surface FarSurfaceA() => pfA.Offset(far, geo.FarBox);
             /// <summary>
             /// The second face is offset to its own box, farBoxB, not to geo.FarBox.
             /// </summary>
-            internal Surface mgn() => pfB.Offset(far, farBoxB);
+            internal Surface FarSurfaceB() => pfB.Offset(far, farBoxB);
         }
 
         /// <summary>
         /// Keeps two end points so that a straight edge between them can be made later through the
         /// parent's modeler.
         /// </summary>
-        private sealed class bbm
+        private sealed class LineHolder
         {
             public Vec3 pa;
             public Vec3 pb;
-            public SkinBuilder.AcrossFit mgt;
+            public SkinBuilder.AcrossFit parent;
 
-            internal Curve mgu() => SkinBuilder.Line(mgt.modeler, pa, pb);
+            internal Curve MakeLine() => SkinBuilder.Line(parent.modeler, pa, pb);
         }
 
-        private sealed class bbn
+        private sealed class PlaneHolder
         {
             public Vec3 a;
             public Vec3 look;
             public Vec3 dir;
-            public SkinBuilder.AcrossFit mgv;
+            public SkinBuilder.AcrossFit parent;
 
             /// <summary>
             /// A plane through a, with look as its normal and dir as its reference direction.
             /// </summary>
-            internal Surface mgw() => mgv.modeler.CreatePlanarSurface2(
+            internal Surface MakePlane() => parent.modeler.CreatePlanarSurface2(
                         new[] { a.X, a.Y, a.Z }, new[] { look.X, look.Y, look.Z },
                         new[] { dir.X, dir.Y, dir.Z }) as Surface;
         }
 
-        private sealed class bbo
+        private sealed class NetHolder
         {
             public double[,,] net;
             public double[] ku;
-            public SkinBuilder.AcrossFit mgx;
+            public SkinBuilder.AcrossFit parent;
 
             /// <summary>
             /// Writes a surface from the control net and knots ku, with the fixed knot vector from
             /// BsplineFit.Knots(4, 3).
             /// </summary>
-            internal Surface mgy() => DisplaceWriter.Create(mgx.modeler, net, ku, BsplineFit.Knots(4, 3));
+            internal Surface MakeNetSurface() => DisplaceWriter.Create(parent.modeler, net, ku, BsplineFit.Knots(4, 3));
         }
 
         /// <summary>
         /// Topology records in parallel lists: index k of par, chi and sen together describe one
         /// parent–child link and its sense.
         /// </summary>
-        private sealed class bbq
+        private sealed class FrontTopology
         {
             public List<int> topo;
             public List<int> par;
@@ -185,15 +185,15 @@ namespace AdvancedSurfaceTools
             public int frontId;
 
             /// <summary>
-            /// The returned index is the entity's place in topo and is what mhb takes as a or b, so
+            /// The returned index is the entity's place in topo and is what LinkFront takes as a or b, so
             /// an entity must be added before it is linked.
             /// </summary>
-            internal int mha(swTopoEntity_e t) { topo.Add((int)t); return topo.Count - 1; }
-            internal void mhb(int a, int b, int s) { par.Add(a); chi.Add(b); sen.Add(s); }
-            internal bool mhc(Face2 f) => f.GetFaceId() == frontId;
+            internal int AddFrontEntity(swTopoEntity_e t) { topo.Add((int)t); return topo.Count - 1; }
+            internal void LinkFront(int a, int b, int s) { par.Add(a); chi.Add(b); sen.Add(s); }
+            internal bool IsFrontFace(Face2 f) => f.GetFaceId() == frontId;
         }
 
-        private sealed class bbr
+        private sealed class RimVertices
         {
             /// <summary>
             /// Points whose Key matches share one V, so edges meeting at the same place join at a
@@ -204,7 +204,7 @@ namespace AdvancedSurfaceTools
             public Modeler modeler;
             public List<E> edges;
 
-            internal V mhd(double[] p)
+            internal V VertexAt(double[] p)
             {
                 // A new vertex goes into both the dictionary and the list, so the list holds each
                 // vertex once, in the order first seen.
@@ -213,41 +213,41 @@ namespace AdvancedSurfaceTools
             }
         }
 
-        private sealed class bbs
+        private sealed class SharedEdgeHolder
         {
             public SharedFit shared;
-            public SkinBuilder.bbr mhe;
+            public SkinBuilder.RimVertices parent;
 
             /// <summary>
             /// Matches only crossings on the shared edge being handled.
             /// </summary>
-            internal bool mhf((Across a, bool onA) x) => x.a.Edge == shared;
+            internal bool OnSharedEdge((Across a, bool onA) x) => x.a.Edge == shared;
         }
 
-        private sealed class bbt
+        private sealed class StretchHolder
         {
             public double t0;
             public double t1;
             public HashSet<E> known;
             public HashSet<V> knownV;
-            public SkinBuilder.bbs mhg;
+            public SkinBuilder.SharedEdgeHolder parent;
 
             /// <summary>
             /// The bounds are strict, so a crossing touching t0 or t1 is not counted as inside.
             /// </summary>
-            internal bool mhh((Across a, bool onA) x) => x.a.Edge == mhg.shared && x.a.SLow > t0 && x.a.SHigh < t1;
+            internal bool InsideStretch((Across a, bool onA) x) => x.a.Edge == parent.shared && x.a.SLow > t0 && x.a.SHigh < t1;
 
             /// <summary>
             /// The rim of one side of an overlap: its edges and vertices are recorded
             /// once, the side is marked done, and the edges come back in order from
             /// <paramref name="vin"/>, each with its walk direction.
             /// </summary>
-            internal IEnumerable<(E e, int dir)> mhi(Across over, bool onA, V vin)
+            internal IEnumerable<(E e, int dir)> RimOf(Across over, bool onA, V vin)
             {
                 var rim = onA ? over.RimA : over.RimB;
                 // known and knownV persist across calls, so a rim edge or vertex already recorded
                 // from the other side is not added again.
-                foreach (var q in rim) { if (known.Add(q.Item1)) mhg.mhe.edges.Add(q.Item1); if (knownV.Add(q.Item2)) mhg.mhe.vertices.Add(q.Item2); if (knownV.Add(q.Item3)) mhg.mhe.vertices.Add(q.Item3); }
+                foreach (var q in rim) { if (known.Add(q.Item1)) parent.parent.edges.Add(q.Item1); if (knownV.Add(q.Item2)) parent.parent.vertices.Add(q.Item2); if (knownV.Add(q.Item3)) parent.parent.vertices.Add(q.Item3); }
                 if (onA) over.DoneA = true; else over.DoneB = true;
                 // The method is not an iterator, so recording and marking happen at the call. It
                 // expects a non-empty rim: if its first start vertex is vin it is walked forwards
@@ -257,19 +257,19 @@ namespace AdvancedSurfaceTools
             }
         }
 
-        private sealed class bbu
+        private sealed class CubicHolder
         {
             public Vec3[] c;
             public double[] k;
-            public SkinBuilder.bbt mhj;
+            public SkinBuilder.StretchHolder parent;
 
             /// <summary>
             /// The modeler is reached through the chain of parent holders.
             /// </summary>
-            internal Curve mhk() => SkinBuilder.Cubic(mhj.mhg.mhe.modeler, c, k);
+            internal Curve MakeCubic() => SkinBuilder.Cubic(parent.parent.parent.modeler, c, k);
         }
 
-        private sealed class bbv
+        private sealed class PadLevels
         {
             public double height;
             public Planned plan;
@@ -278,34 +278,34 @@ namespace AdvancedSurfaceTools
             /// Level is height times depth rounded to 1e-6, so near-equal levels compare equal.
             /// Example: height 2, depth 0.3333333 gives 0.6666666, stored as 0.666667.
             /// </summary>
-            internal double mhl(ReliefRegion r) => Math.Round(height * r.Depth * 1e6) / 1e6;
+            internal double LevelOf(ReliefRegion r) => Math.Round(height * r.Depth * 1e6) / 1e6;
             /// <summary>
             /// The 1e-6 threshold matches the rounding step; anything lower would round to a level
             /// of zero or near it.
             /// </summary>
-            internal bool mhm(ReliefRegion r) => r.Depth * height >= 1e-6;
+            internal bool IsRaised(ReliefRegion r) => r.Depth * height >= 1e-6;
             /// <summary>
             /// The box order here is minX, minY, maxX, maxY, taken from the outer outline only;
             /// holes are ignored.
             /// </summary>
-            internal (double level, double[] box, Vec2[] o) mhn(ReliefRegion r) =>
-                (mhl(r), new[] { r.Outer.Min(q => q.X), r.Outer.Min(q => q.Y), r.Outer.Max(q => q.X), r.Outer.Max(q => q.Y) }, r.Outer);
+            internal (double level, double[] box, Vec2[] o) LevelBoxOf(ReliefRegion r) =>
+                (LevelOf(r), new[] { r.Outer.Min(q => q.X), r.Outer.Min(q => q.Y), r.Outer.Max(q => q.X), r.Outer.Max(q => q.Y) }, r.Outer);
         }
 
-        private sealed class bbw
+        private sealed class PadTally
         {
             public Dictionary<string, int> reasons;
             public List<(ReliefRegion region, Stand stand, double level, double[] box)> plans;
             public Dictionary<int, Picked> picked;
-            public SkinBuilder.bbv mho;
+            public SkinBuilder.PadLevels parent;
             public Func<int, bool> mhp;
 
             // A shape left to the booleans, counted by its reason.
-            internal void mhq(ReliefRegion r, string reason)
+            internal void LeaveToBooleans(ReliefRegion r, string reason)
             {
                 // Logged only when Dump is set; the count below is kept either way.
                 if (Dump) Log.Info("Relief", $"skin dump: left to the booleans — {reason}: a shape at ({r.Centre.X:0.###}, {r.Centre.Y:0.###}) mm in the view, {r.Outer.Length} points, {r.Holes.Count} hole(s)");
-                mho.plan.Rest.Add(r);
+                parent.plan.Rest.Add(r);
                 // Counts start at 1 on a reason's first use.
                 reasons[reason] = reasons.TryGetValue(reason, out int count) ? count + 1 : 1;
             }
@@ -313,48 +313,48 @@ namespace AdvancedSurfaceTools
             /// <summary>
             /// Example: reasons {x: 1, y: 3} give "3 × y, 1 × x".
             /// </summary>
-            internal string mhr() => string.Join(", ", reasons.OrderByDescending(x => x.Value).Select(x => x.Value + " × " + x.Key));
-            internal double mhs(int i) => plans[i].box[0];
+            internal string ReasonText() => string.Join(", ", reasons.OrderByDescending(x => x.Value).Select(x => x.Value + " × " + x.Key));
+            internal double BoxMinX(int i) => plans[i].box[0];
             /// <summary>
             /// True when face f has neither pads nor notches; the indexer throws if f was never
             /// picked.
             /// </summary>
-            internal bool mht(int f) => picked[f].Pads.Count == 0 && picked[f].Notches.Count == 0;
+            internal bool IsUntouched(int f) => picked[f].Pads.Count == 0 && picked[f].Notches.Count == 0;
         }
 
-        private sealed class bbx
+        private sealed class DroppedPlans
         {
             public HashSet<int> out_;
-            public SkinBuilder.bbw mhu;
+            public SkinBuilder.PadTally parent;
 
             /// <summary>
             /// Keeps plans whose index is not in out_; the plan itself is not looked at.
             /// </summary>
-            internal bool mhv((ReliefRegion region, Stand stand, double level, double[] box) x, int i) => !out_.Contains(i);
+            internal bool IsKept((ReliefRegion region, Stand stand, double level, double[] box) x, int i) => !out_.Contains(i);
         }
 
-        private sealed class bby
+        private sealed class PlanAt
         {
             public int i;
-            public SkinBuilder.bbx mhw;
+            public SkinBuilder.DroppedPlans parent;
         }
 
-        private sealed class bbz
+        private sealed class NeighbourTest
         {
             public Vec2[] oi;
-            public SkinBuilder.bby mhx;
+            public SkinBuilder.PlanAt parent;
 
             /// <summary>
             /// A neighbour counts only at a different level, and only when the boxes pass doh and
             /// HeightsByBox is set, doi holds for the outlines, or the outlines come closer than
             /// NearGap.
             /// </summary>
-            internal bool mhy((double level, double[] box, Vec2[] o) y) => y.level != mhx.mhw.mhu.plans[mhx.i].level
-                        && ClearOfOwnLoops(mhx.mhw.mhu.plans[mhx.i].box, y.box)
+            internal bool IsNeighbour((double level, double[] box, Vec2[] o) y) => y.level != parent.parent.parent.plans[parent.i].level
+                        && ClearOfOwnLoops(parent.parent.parent.plans[parent.i].box, y.box)
                         && (HeightsByBox || PolysOverlap(oi, y.o) || OutlineGap(oi, y.o) < NearGap);
         }
 
-        private sealed class bcf
+        private sealed class BackTopology
         {
             public List<int> topo;
             public List<int> par;
@@ -363,36 +363,36 @@ namespace AdvancedSurfaceTools
             public HashSet<int> backIds;
             public Dictionary<int, int> tagOf;
 
-            internal int mig(swTopoEntity_e t) { topo.Add((int)t); return topo.Count - 1; }
-            internal void mih(int a, int b, int s) { par.Add(a); chi.Add(b); sen.Add(s); }
+            internal int AddBackEntity(swTopoEntity_e t) { topo.Add((int)t); return topo.Count - 1; }
+            internal void LinkBack(int a, int b, int s) { par.Add(a); chi.Add(b); sen.Add(s); }
             /// <summary>
             /// True for faces not in backIds.
             /// </summary>
-            internal bool mii(Face2 f) => !backIds.Contains(f.GetFaceId());
+            internal bool IsNotBack(Face2 f) => !backIds.Contains(f.GetFaceId());
             /// <summary>
             /// True only for faces tagged with a positive value; untagged faces are false.
             /// </summary>
-            internal bool mij(Face2 f) => tagOf.TryGetValue(f.GetFaceId(), out int tC) && tC > 0;
+            internal bool IsTagged(Face2 f) => tagOf.TryGetValue(f.GetFaceId(), out int tC) && tC > 0;
         }
 
-        private sealed class bcg
+        private sealed class EdgeLabels
         {
             public bool back;
-            public Func<(E e, int dir), string> mik;
-            public Func<(E e, int dir)[], string> mil;
+            public Func<(E e, int dir), string> labelOne;
+            public Func<(E e, int dir)[], string> labelAll;
 
             /// <summary>
-            /// The per-edge formatter is cached in mik on first use and reused after.
+            /// The per-edge formatter is cached in labelOne on first use and reused after.
             /// </summary>
-            internal string mim((E e, int dir)[] l) => string.Join(",", l.Select(mik ?? (mik = mio)));
+            internal string LabelList((E e, int dir)[] l) => string.Join(",", l.Select(labelOne ?? (labelOne = LabelOf)));
             /// <summary>
             /// On the back side the label comes from Back and the sign is flipped. Example: dir 1
             /// with back true gives e.Back followed by "-".
             /// </summary>
-            internal string mio((E e, int dir) x) => (back ? x.e.Back : x.e.Front) + (x.dir * (back ? -1 : 1) > 0 ? "+" : "-");
+            internal string LabelOf((E e, int dir) x) => (back ? x.e.Back : x.e.Front) + (x.dir * (back ? -1 : 1) > 0 ? "+" : "-");
         }
 
-        private sealed class bch
+        private sealed class RingFrame
         {
             public int[] faceOf;
             public int m;
@@ -406,7 +406,7 @@ namespace AdvancedSurfaceTools
             /// -1 when f is absent or fills every entry. Example: m = 6, faceOf [1,1,0,1,1,1], f 1:
             /// the run starts at 3 with length 5, giving (3 + 2) % 6 = 5.
             /// </summary>
-            internal int mip(int f)
+            internal int MiddleOfLongestRun(int f)
             {
                 int bs = -1, be = 0;
                 for (int j = 0; j < m; j++)
@@ -422,14 +422,14 @@ namespace AdvancedSurfaceTools
             /// <summary>
             /// Drops q onto the plane through o along n, assuming n is a unit vector.
             /// </summary>
-            internal Vec3 miq(Vec3 q) => q - n * (q - o).Dot(n);
+            internal Vec3 OntoPlane(Vec3 q) => q - n * (q - o).Dot(n);
             /// <summary>
             /// Coordinates of q in the plane along the axes x and ey, measured from o.
             /// </summary>
-            internal Vec2 mir(Vec3 q) => new Vec2((q - o).Dot(x), (q - o).Dot(ey));
+            internal Vec2 InPlane(Vec3 q) => new Vec2((q - o).Dot(x), (q - o).Dot(ey));
         }
 
-        private sealed class bci
+        private sealed class StandProjection
         {
             public SkinBuilder.Stand p;
             public NurbsSurface ns;
@@ -440,7 +440,7 @@ namespace AdvancedSurfaceTools
             /// search near the last parameters. A miss over 1e-6 retries globally and fails if it
             /// is still off; a plan point that Map cannot place fails at once.
             /// </summary>
-            internal bool mis(Vec3 plan, ref double uu, ref double vv, bool first)
+            internal bool ProjectPlan(Vec3 plan, ref double uu, ref double vv, bool first)
             {
                 Vec3? tgt = p.Map(new Vec2(plan.X, plan.Y)); if (!tgt.HasValue) return false;
                 if (first) ns.Project(tgt.Value, out uu, out vv); else ns.ProjectNear(tgt.Value, ref uu, ref vv, 1e-9);
@@ -449,33 +449,33 @@ namespace AdvancedSurfaceTools
             }
         }
 
-        private sealed class bcl
+        private sealed class SideCurves
         {
             public Vec3[] fk;
             public double[] kk;
             public Vec3[] rk;
             public Vec3 f0;
             public Vec3 t0;
-            public SkinBuilder.bci mit;
+            public SkinBuilder.StandProjection parent;
 
             /// <summary>
             /// Both cubics share the knots kk, so the front and rear curves are parametrised alike.
             /// </summary>
-            internal Curve miu() => SkinBuilder.Cubic(mit.modeler, fk, kk);
-            internal Curve miv() => SkinBuilder.Cubic(mit.modeler, rk, kk);
-            internal Curve miw() => SkinBuilder.Line(mit.modeler, f0, t0);
+            internal Curve FrontCubic() => SkinBuilder.Cubic(parent.modeler, fk, kk);
+            internal Curve RearCubic() => SkinBuilder.Cubic(parent.modeler, rk, kk);
+            internal Curve EndLine() => SkinBuilder.Line(parent.modeler, f0, t0);
         }
 
-        private sealed class bcm
+        private sealed class StandNet
         {
             public double[,,] net;
             public double[] ku;
-            public SkinBuilder.bci miy;
+            public SkinBuilder.StandProjection parent;
 
-            internal Surface miz() => DisplaceWriter.Create(miy.modeler, net, ku, BsplineFit.Knots(4, 3));
+            internal Surface MakeStandSurface() => DisplaceWriter.Create(parent.modeler, net, ku, BsplineFit.Knots(4, 3));
         }
 
-        private sealed class bcn
+        private sealed class TopHolder
         {
             public NurbsSurface ns;
             public SkinBuilder.Stand first;
@@ -486,9 +486,9 @@ namespace AdvancedSurfaceTools
             public double nsSide;
             public Dictionary<double, Surface> sharedTops;
             public Surface surf;
-            public Func<Surface> mja;
+            public Func<Surface> wholeFactory;
 
-            internal double mjb(bool alongU)
+            internal double SideSpread(bool alongU)
             {
                 double rd = 0;
                 // Largest distance between the two opposite boundaries, sampled at nine points;
@@ -500,9 +500,9 @@ namespace AdvancedSurfaceTools
             /// <summary>
             /// Distance from the pair's first point to first.First.
             /// </summary>
-            internal double mjc((Vec3 p, Vec3 q) q) => (q.p - first.First).Length;
+            internal double FromFirst((Vec3 p, Vec3 q) q) => (q.p - first.First).Length;
 
-            internal string mjd(Surface sf)
+            internal string PointOnText(Surface sf)
             {
                 // Gives "none" when sf is not an ISurface or the evaluation returns fewer than
                 // three values.
@@ -515,7 +515,7 @@ namespace AdvancedSurfaceTools
             /// TopMargin, or null when tops are not cut, the surface is not a B-spline,
             /// the box is empty or the cut fails.
             /// </summary>
-            internal Surface mje(double[] box)
+            internal Surface CutTop(double[] box)
             {
                 // Here the box order is u0, u1, v0, v1; the negated comparisons also reject NaN
                 // bounds.
@@ -539,79 +539,79 @@ namespace AdvancedSurfaceTools
                 return Hold(cut3);
             }
 
-            internal void mjf() => sharedTops.Clear();
-            internal Surface mjg(double d, double[] box, Func<Surface> whole)
+            internal void ClearSharedTops() => sharedTops.Clear();
+            internal Surface OffsetTop(double d, double[] box, Func<Surface> whole)
             {
                 // With TopSurfaces 0 every call offsets the whole surface afresh; otherwise a cut
                 // top is tried, and failing that one whole offset per distance is shared.
                 if (TopSurfaces == 0) { _topsWhole++; return Hold(modeler.CreateOffsetSurface(whole(), d) as Surface); }
-                Surface f0 = mje(box);
+                Surface f0 = CutTop(box);
                 if (f0 != null) return Hold(modeler.CreateOffsetSurface(f0, d) as Surface);
-                // The cache is keyed by the exact distance and is emptied by mjf; whole() runs
+                // The cache is keyed by the exact distance and is emptied by ClearSharedTops; whole() runs
                 // only on a miss, and callers with the same d get the same instance.
                 if (!sharedTops.TryGetValue(d, out Surface s)) sharedTops[d] = s = Hold(modeler.CreateOffsetSurface(whole(), d) as Surface);
                 _topsShared++;
                 return s;
             }
-            internal Surface mjh() => Hold(surf.Copy() as Surface);
+            internal Surface SurfaceCopy() => Hold(surf.Copy() as Surface);
             /// <summary>
-            /// The whole-surface factory is cached in mja on first use.
+            /// The whole-surface factory is cached in wholeFactory on first use.
             /// </summary>
-            internal Surface mji(double d, double[] box) => mjg(d, box, mja ?? (mja = mjj));
-            internal Surface mjj() => Hold(surf.Copy() as Surface);
+            internal Surface OffsetCopyTop(double d, double[] box) => OffsetTop(d, box, wholeFactory ?? (wholeFactory = WholeCopy));
+            internal Surface WholeCopy() => Hold(surf.Copy() as Surface);
         }
 
-        private sealed class bco
+        private sealed class PlaneTop
         {
             public Vec3 nrm;
             public Vec3 along;
-            public SkinBuilder.bcn mjk;
+            public SkinBuilder.TopHolder parent;
 
-            internal Surface mjl(double d)
+            internal Surface PlaneAt(double d)
             {
                 // The plane is moved by d along nrm from onFace; the box is never used, so planes
                 // are never cut.
-                Vec3 org = mjk.onFace + nrm * d;
-                return mjk.modeler.CreatePlanarSurface2(
+                Vec3 org = parent.onFace + nrm * d;
+                return parent.modeler.CreatePlanarSurface2(
                         new[] { org.X, org.Y, org.Z },
                         new[] { nrm.X, nrm.Y, nrm.Z },
                         new[] { along.X, along.Y, along.Z }) as Surface;
             }
 
-            internal Surface mjm() => mjl(0);
-            internal Surface mjn(double d, double[] box) => mjl(d);
+            internal Surface BasePlane() => PlaneAt(0);
+            internal Surface OffsetPlane(double d, double[] box) => PlaneAt(d);
         }
 
-        private sealed class bcp
+        private sealed class PackedTop
         {
             public double[] data;
-            public SkinBuilder.bcn mjo;
+            public SkinBuilder.TopHolder parent;
 
-            internal Surface mjp() => SkinBuilder.Hold(FromPacked(mjo.modeler, data));
+            internal Surface WholePacked() => SkinBuilder.Hold(FromPacked(parent.modeler, data));
             /// <summary>
-            /// Same choice as mjg, with the surface rebuilt from the packed data as the whole.
+            /// Same choice as OffsetTop, with the surface rebuilt from the packed data as the whole.
             /// </summary>
-            internal Surface mjq(double d, double[] box) => mjo.mjg(d, box, mjp);
+            internal Surface OffsetPacked(double d, double[] box) => parent.OffsetTop(d, box, WholePacked);
         }
 
-        private sealed class bcq
+        private sealed class SpunTop
         {
             public Surface spun;
-            public SkinBuilder.bcn mjr;
+            public SkinBuilder.TopHolder parent;
 
-            internal Surface mjs() => Hold(spun.Copy() as Surface);
+            internal Surface SpunCopy() => Hold(spun.Copy() as Surface);
             /// <summary>
             /// Always a fresh offset of a copy: never cut to the box and never shared.
             /// </summary>
-            internal Surface mjt(double d, double[] box) => Hold(mjr.modeler.CreateOffsetSurface(spun.Copy() as Surface, d) as Surface);
+            internal Surface OffsetSpun(double d, double[] box) => Hold(parent.modeler.CreateOffsetSurface(spun.Copy() as Surface, d) as Surface);
         }
 
-        private sealed class bcy
+        private sealed class LiftFrame
         {
             public Vec3 n;
             public Modeler modeler;
 
-            internal Vec3 mjx(Vec3[] c, double[] kn, double t)
+            internal Vec3 AcrossTangent(Vec3[] c, double[] kn, double t)
             {
                 // The tangent is a difference over t ± 1e-4, clamped to 0–1 so the curve's ends
                 // still work.
@@ -624,12 +624,12 @@ namespace AdvancedSurfaceTools
                 return d.Length < 1e-15 ? default : n.Cross(d).Normalized();
             }
 
-            internal Vec3 mjy(Vec3[] plan, double[] lam, double t, ref SkinBuilder.KnotHolder a) =>
+            internal Vec3 LiftedPoint(Vec3[] plan, double[] lam, double t, ref SkinBuilder.KnotHolder a) =>
                         SkinMath.CubicPoint(plan, a.knots, t) + n * SkinMath.SplineValue(lam, a.knots, t);
 
-            internal Vec3 mjz(double t, double w, ref SkinBuilder.KnotHolder a, ref SkinBuilder.FitHolder b, ref SkinBuilder.FramePoints c)
+            internal Vec3 BlendedPoint(double t, double w, ref SkinBuilder.KnotHolder a, ref SkinBuilder.FitHolder b, ref SkinBuilder.FramePoints c)
             {
-                Vec3 p0 = mjy(c.fp0, b.fit[0], t, ref a), p1 = mjy(c.tp0, b.fit[1], t, ref a);
+                Vec3 p0 = LiftedPoint(c.fp0, b.fit[0], t, ref a), p1 = LiftedPoint(c.tp0, b.fit[1], t, ref a);
                 // A straight blend of the two lifted curves: w 0 gives p0, 1 gives p1, 0.5 the
                 // midpoint.
                 return p0 + (p1 - p0) * w;
@@ -640,7 +640,7 @@ namespace AdvancedSurfaceTools
         /// Four sides of a patch: lines f0–f1 and t0–t1, cubics fk and rk sharing knots kk, plus
         /// the line f0–t0.
         /// </summary>
-        private sealed class bdc
+        private sealed class PatchSides
         {
             public Vec3 f0;
             public Vec3 f1;
@@ -649,22 +649,22 @@ namespace AdvancedSurfaceTools
             public Vec3 t0;
             public Vec3 t1;
             public Vec3[] rk;
-            public SkinBuilder.bcy mka;
+            public SkinBuilder.LiftFrame parent;
 
-            internal Curve mkb() => SkinBuilder.Line(mka.modeler, f0, f1);
-            internal Curve mkc() => SkinBuilder.Cubic(mka.modeler, fk, kk);
-            internal Curve mkd() => SkinBuilder.Line(mka.modeler, t0, t1);
-            internal Curve mke() => SkinBuilder.Cubic(mka.modeler, rk, kk);
-            internal Curve mkf() => SkinBuilder.Line(mka.modeler, f0, t0);
+            internal Curve FrontLine() => SkinBuilder.Line(parent.modeler, f0, f1);
+            internal Curve FrontCurve() => SkinBuilder.Cubic(parent.modeler, fk, kk);
+            internal Curve RearLine() => SkinBuilder.Line(parent.modeler, t0, t1);
+            internal Curve RearCurve() => SkinBuilder.Cubic(parent.modeler, rk, kk);
+            internal Curve StartLine() => SkinBuilder.Line(parent.modeler, f0, t0);
         }
 
-        private sealed class bdd
+        private sealed class PatchNet
         {
             public double[,,] net;
             public double[] ku;
-            public SkinBuilder.bcy mkg;
+            public SkinBuilder.LiftFrame parent;
 
-            internal Surface mkh() => DisplaceWriter.Create(mkg.modeler, net, ku, BsplineFit.Knots(4, 3));
+            internal Surface MakePatchSurface() => DisplaceWriter.Create(parent.modeler, net, ku, BsplineFit.Knots(4, 3));
         }
     }
 }

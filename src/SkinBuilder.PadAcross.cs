@@ -167,8 +167,8 @@ namespace AdvancedSurfaceTools
             E[] farE;
             // Meshes the base pieces and the far pieces. The edges and vertices come back
             // index-aligned with PF and PFB, which the indexing below relies on.
-            if (!fitter.mgi(PF, false, out E[] E1, out V[] V1, out _)) { why = "it lies on more than one face (" + fitter.fitWhy + ")"; return null; }
-            if (!fitter.mgi(PFB, true, out farE, out V[] V2, out _))  { why = "it lies on more than one face (" + fitter.fitWhy + ")"; return null; }
+            if (!fitter.FitOutline(PF, false, out E[] E1, out V[] V1, out _)) { why = "it lies on more than one face (" + fitter.fitWhy + ")"; return null; }
+            if (!fitter.FitOutline(PFB, true, out farE, out V[] V2, out _))  { why = "it lies on more than one face (" + fitter.fitWhy + ")"; return null; }
             // worstGap is in model units and is shown multiplied by 1e6.
             if (fitter.worstGap > AcrossGapMax)
             { why = string.Format("it lies on more than one face (the faces miss each other by {0:0.##} µm where it crosses their edge)", fitter.worstGap * 1e6); return null; }
@@ -210,7 +210,7 @@ namespace AdvancedSurfaceTools
             // gives 2.0005e-5. The corners are raised to at least this value.
             double ctol = 2 * Math.Max(gapA, Math.Max(gapB, chk)) + 5e-9;
             fitter.cc = CACp; fitter.ck = CAKu;
-            var common = new E { Curve = fitter.mgj, A = cornerA, B = cornerB, Tol = ctol,
+            var common = new E { Curve = fitter.CommonCurve, A = cornerA, B = cornerB, Tol = ctol,
                              What = string.Format("a shape over two faces: the edge between the halves of its top / floor, {0} control points", CACp.Length) };
             cornerA.Tol = Math.Max(cornerA.Tol, ctol);
             cornerB.Tol = Math.Max(cornerB.Tol, ctol);
@@ -235,8 +235,8 @@ namespace AdvancedSurfaceTools
             var FFV = emboss ? V2 : V1;
             // For each run t, these pick the vertex on each level that the standing edge Big[t]
             // joins.
-            var iEW = fitter.mgk(EW);
-            var iFW = fitter.mgk(FW);
+            var iEW = fitter.PartOfRun(EW);
+            var iFW = fitter.PartOfRun(FW);
             var Big = new E[m];
             for (int t = 0; t < m; t++)
             {
@@ -301,12 +301,12 @@ namespace AdvancedSurfaceTools
             // cornerA; the second half takes the opposite direction.
             bool atV1 = ReferenceEquals(V2[cA[0]], cornerA);
             fitter.farE = farE; fitter.common = common;
-            var faceT = new F { Surface = fitter.mgm, Role = emboss ? "top" : "floor" };
-            faceT.Loops.Add(fitter.mgl(cA, atV1));
+            var faceT = new F { Surface = fitter.FarSurfaceA, Role = emboss ? "top" : "floor" };
+            faceT.Loops.Add(fitter.FarLoop(cA, atV1));
             geo.Faces.Add(faceT);
             // This half is not added to geo.Faces; it is handed on through res.FarB.
-            var faceFl = new F { Surface = fitter.mgn, Role = emboss ? "top" : "floor" };
-            faceFl.Loops.Add(fitter.mgl(cAB, !atV1));
+            var faceFl = new F { Surface = fitter.FarSurfaceB, Role = emboss ? "top" : "floor" };
+            faceFl.Loops.Add(fitter.FarLoop(cAB, !atV1));
 
             var ia1 = FirstTo(PF);
             var ia2 = SecondTo(PF);

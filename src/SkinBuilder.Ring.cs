@@ -245,7 +245,7 @@ internal static partial class SkinBuilder {
         NurbsSurface ns;
         try { ns = NurbsSurface.FromPacked(raw, true); } catch (Exception e) { why = e.Message; return null; }
         // The face's state for the surfaces handed out below.
-        var held = new bcn { ns = ns, first = first, raw = raw, modeler = modeler, surf = surf, bsurf = kindCode == 4006 };
+        var held = new TopHolder { ns = ns, first = first, raw = raw, modeler = modeler, surf = surf, bsurf = kindCode == 4006 };
 
         if (FollowWalls && Dump)
             Log.Info("Relief", string.Format("skin spike: face kind {0}, net {1} × {2} (orders {3} / {4}, dim {5}), periodic u {6} v {7}, ",
@@ -253,7 +253,7 @@ internal static partial class SkinBuilder {
                 + string.Format("u {0:0.####} … {1:0.####}, v {2:0.####} … {3:0.####}; its ends meet: u {4:0.#} nm, v {5:0.#} nm apart; "
                                 + "face uv {6:0.####} … {7:0.####} / {8:0.####} … {9:0.####}",
                     ns.UMin, ns.UMax, ns.VMin, ns.VMax,
-                    held.mjb(true) * 1e9, held.mjb(false) * 1e9,
+                    held.SideSpread(true) * 1e9, held.SideSpread(false) * 1e9,
                     uv[0], uv[1], uv[2], uv[3]));
 
         // Our reading of the net against SOLIDWORKS' own surface, at 4 × 4 inner points
@@ -301,14 +301,14 @@ internal static partial class SkinBuilder {
         if (FollowWalls && Dump && kindCode == 4005) {
             var copied = (surf as ISurface).Copy() as Surface;
             Log.Info("Relief", string.Format("skin spike: torus — outward {0:0.###} {1:0.###} {2:0.###}; the face's surface: normal {3}, params {4}; its copy: normal {5}, params {6}; face in its surface's sense {7}",
-                away.X, away.Y, away.Z, held.mjd(surf), Tp(surf), held.mjd(copied), Tp(copied), senseFace));
+                away.X, away.Y, away.Z, held.PointOnText(surf), Tp(surf), held.PointOnText(copied), Tp(copied), senseFace));
         }
 
         var pf = new Picked { Face = face, Ns = ns, NsSide = nsSide, Sw = surf, Kind = kindCode };
         bool patch_kind = kindCode == 4006;
         var sharedTops = new Dictionary<double, Surface>();
         held.sharedTops = sharedTops;
-        pf.Fresh = held.mjf;
+        pf.Fresh = held.ClearSharedTops;
         // With FollowWalls and OwnNet, any face that is neither the 4001 plane nor kind 4006 skips
         // the first two branches and is offset from its own net, even when it already looks out.
         bool owndet = FollowWalls && OwnNet && kindCode != 4001 && !patch_kind;
@@ -316,19 +316,19 @@ internal static partial class SkinBuilder {
         // in uses the plane's data; kind 4006, or any face under FollowWalls, uses its net;
         // anything else is refused.
         if (senseOut && !owndet) {
-            pf.Between = held.mjh;
-            pf.Offset = held.mji;
+            pf.Between = held.SurfaceCopy;
+            pf.Offset = held.OffsetCopyTop;
         } else if (kindCode == 4001 && !owndet) { // a plane looking against its surface's normal: made from the plane's own data
             var nrm2 = new Vec3(-er[0], -er[1], -er[2]).Normalized();
             var along = (Math.Abs(nrm2.X) < 0.9 ? new Vec3(1, 0, 0) : new Vec3(0, 1, 0)).Cross(nrm2).Normalized();
-            var plane = new bco { nrm = nrm2, along = along, mjk = held };
-            pf.Between = plane.mjm;
-            pf.Offset = plane.mjn;
+            var plane = new PlaneTop { nrm = nrm2, along = along, parent = held };
+            pf.Between = plane.BasePlane;
+            pf.Offset = plane.OffsetPlane;
         } else if (patch_kind || FollowWalls) { // any other surface: made from its own net, turned round where it looks inwards
             var from = nsSide > 0 ? raw : SkinMath.SwappedPacked(raw);
-            var patch = new bcp { data = from, mjo = held };
-            pf.Between = patch.mjp;
-            pf.Offset = patch.mjq;
+            var patch = new PackedTop { data = from, parent = held };
+            pf.Between = patch.WholePacked;
+            pf.Offset = patch.OffsetPacked;
         } else { why = "it looks against its surface's normal, and the surface is no plane or B-spline surface"; return null; }
 
         // (FollowWalls) a surface of revolution rebuilt from the face's net, or from the torus' arc
@@ -348,8 +348,8 @@ internal static partial class SkinBuilder {
             if (spun != null) {
                 // A successful rebuild replaces the handlers chosen above; a failed one leaves
                 // them in place.
-                var rebuilt = new bcq { spun = spun, mjr = held };
-                pf.Between = rebuilt.mjs; pf.Offset = rebuilt.mjt;
+                var rebuilt = new SpunTop { spun = spun, parent = held };
+                pf.Between = rebuilt.SpunCopy; pf.Offset = rebuilt.OffsetSpun;
             } else if (Dump) Log.Info("Relief", string.Format("skin: face kind {0} not revolved: ", kindCode) + why2);
         }
         return pf;

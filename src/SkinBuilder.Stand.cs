@@ -24,7 +24,7 @@ namespace AdvancedSurfaceTools
             out string why, Stand outer = null, bool clockwise = false, Vec3? along = null,
             bool follow = false)
         {
-            var b = new bch();
+            var b = new RingFrame();
             why = null;
             var loop = loop0;
             // raw is the smoothed point list used for measuring and mapping. loop keeps the given
@@ -105,10 +105,10 @@ namespace AdvancedSurfaceTools
             { why = "it lies on more than one face"; return null; }
             if (other >= 0)
             {
-                // Where b.mip gives a non-negative index, it overrides start for the main face and
+                // Where b.MiddleOfLongestRun gives a non-negative index, it overrides start for the main face and
                 // picks byOther from at for the other face.
-                var ok = b.mip(face);
-                var oo = b.mip(other);
+                var ok = b.MiddleOfLongestRun(face);
+                var oo = b.MiddleOfLongestRun(other);
                 if (ok >= 0) start = ok;
                 if (oo >= 0) byOther = at[oo];
             }
@@ -204,7 +204,7 @@ namespace AdvancedSurfaceTools
                 // Starting at the first point on the main face; a 'closed' plan is one wall on its own.
                 IEnumerable<Vec3> stream = other >= 0 && start > 0
                     ? at.Skip(start).Concat(at.Take(start)) : at;
-                foreach (var q in stream.Select(b.miq))
+                foreach (var q in stream.Select(b.OntoPlane))
                 {
                     // Consecutive near-duplicates are dropped, and trailing points that return
                     // onto the first are trimmed. At least four distinct points are needed before
@@ -230,7 +230,7 @@ namespace AdvancedSurfaceTools
                     {
                         var v = mapper.Map(p[i]);
                         if (v == null) { why = "a side leaves the faces"; return null; }
-                        q3[i] = b.miq(v.Value);
+                        q3[i] = b.OntoPlane(v.Value);
                     }
                     sideList.Add((q3, s.Item2));
                 }
@@ -280,7 +280,7 @@ namespace AdvancedSurfaceTools
                 sense += a.Dot(b.x) * c.Dot(b.ey) - c.Dot(b.x) * a.Dot(b.ey);
             }
             // An outline that crosses itself is refused.
-            var q2 = ring.Select(b.mir).ToArray();
+            var q2 = ring.Select(b.InPlane).ToArray();
             for (var i = 0; i < q2.Length && why == null; i++)
             {
                 var a1 = q2[i];

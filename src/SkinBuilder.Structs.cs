@@ -73,7 +73,7 @@ namespace AdvancedSurfaceTools
 
             public Vec3 dir;
 
-            public bcy scope;
+            public LiftFrame scope;
 
             public PlaneMaker()
             {
@@ -93,7 +93,7 @@ namespace AdvancedSurfaceTools
 
             public double[] ku;
 
-            public bcy scope;
+            public LiftFrame scope;
 
             public NetMaker()
             {
