@@ -493,10 +493,10 @@ namespace AdvancedSurfaceTools
 			// Each span adds x, y and z of every sample, then its applied, influence, loop and
 			// sample-count values. Each constraint's points are followed by a NaN, so points
 			// (a)(b,c) and (a,b)(c) give different arrays.
-			var arrays = loop.Spans.SelectMany(sp => sp.Samples.SelectMany(x => new[] { dqu(x.Point.X), dqu(x.Point.Y), dqu(x.Point.Z) })
+			var arrays = loop.Spans.SelectMany(sp => sp.Samples.SelectMany(x => new[] { AsIs(x.Point.X), AsIs(x.Point.Y), AsIs(x.Point.Z) })
 				.Concat(new[] { (double)sp.Applied, sp.Influence, sp.Loop, sp.Samples.Count }))
 				// each constraint by its points too, so that an edited constraint sketch rebuilds even when it didn't move the boundary.
-				.Concat(constraints.SelectMany(c => c.Points.SelectMany(p => new[] { dqu(p.X), dqu(p.Y), dqu(p.Z) }).Concat(new[] { double.NaN })));
+				.Concat(constraints.SelectMany(c => c.Points.SelectMany(p => new[] { AsIs(p.X), AsIs(p.Y), AsIs(p.Z) }).Concat(new[] { double.NaN })));
 			return FeatureCache.Key(doc, name, xml, faceFp, null, arrays);
 		}
 
@@ -652,7 +652,7 @@ namespace AdvancedSurfaceTools
 			// the edges the boundary doesn't run through get their own ids.
 			foreach (var e in all) if (!assigned.ContainsKey(e)) data.SetEdgeUserId(e, 3001, ++aid);
 		}
-		internal static double dqu(double v) => v;
+		internal static double AsIs(double v) => v;
 
 		// the edit callback - opens the add-in's dialog over this feature.
 		public object Edit(object app, object modelDoc, object feature) => FeatureChecks.Callback("Edit", false,

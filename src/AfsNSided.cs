@@ -310,11 +310,11 @@ namespace AdvancedSurfaceTools
             // At the smallest circumradius, lmax / 2, chord angles summing to at least 2π mean the
             // centre lies inside the polygon; otherwise the longest chord subtends the reflex side
             // of the circle.
-            bool inside = l.Sum(x => drp(x / lmax)) >= 2 * Math.PI;
+            bool inside = l.Sum(x => ChordAngle(x / lmax)) >= 2 * Math.PI;
             // finc is zero at the wanted radius: in the inside case the chord angles sum to 2π,
             // and in the outside case the other chords' angles equal the longest one's.
-            double finc(double R) => inside ? l.Sum(x => drp(x / (2 * R))) - 2 * Math.PI
-                                            : l.Where((x, i) => i != big).Sum(x => drp(x / (2 * R))) - drp(lmax / (2 * R));
+            double finc(double R) => inside ? l.Sum(x => ChordAngle(x / (2 * R))) - 2 * Math.PI
+                                            : l.Where((x, i) => i != big).Sum(x => ChordAngle(x / (2 * R))) - ChordAngle(lmax / (2 * R));
             // bracket the circumradius, then bisect
             double lo = lmax / 2, hi = lmax;
             // hi is doubled, at most 60 times, until finc takes the sign opposite to its value at
@@ -330,7 +330,7 @@ namespace AdvancedSurfaceTools
                 pos[i] = new Vec2(R * Math.Cos(th), R * Math.Sin(th));
                 // In the outside case the longest side takes the reflex angle 2π minus its chord
                 // angle, so the walk still closes a full turn.
-                th += (!inside && i == big) ? 2 * Math.PI - drp(l[i] / (2 * R)) : drp(l[i] / (2 * R));
+                th += (!inside && i == big) ? 2 * Math.PI - ChordAngle(l[i] / (2 * R)) : ChordAngle(l[i] / (2 * R));
             }
             // A walk that does not close to a full turn means no fitting radius was found.
             if (Math.Abs(th - 2 * Math.PI) > 1e-6) return false;
@@ -344,7 +344,7 @@ namespace AdvancedSurfaceTools
         }
 
         /// <summary>Central angle subtended by a chord of relative length x.</summary>
-        internal static double drp(double x) => 2 * Math.Asin(Math.Min(1.0, x));
+        internal static double ChordAngle(double x) => 2 * Math.Asin(Math.Min(1.0, x));
 
         /// <summary>
         /// Unit direction from sample before to sample at, used for a side's last tangent; a zero

@@ -28,7 +28,7 @@ namespace AdvancedSurfaceTools
         /// </summary>
         private static void EnergyTruePiece(Model m, Sys stat, int fi, NurbsSurface reference)
         {
-            var bk = new bkl();
+            var bk = new BendingCells();
             bk.reference = reference;
             bk.n = m.N;
             int[,] m1 = m.Map[fi];
@@ -53,9 +53,9 @@ namespace AdvancedSurfaceTools
                 }
             }
             bk.blocks = new double[bk.cells.Count][];
-            // Runs bk.nux once per cell index in parallel; the loop below reads bk.blocks[ci] as a
+            // Runs bk.CellBending once per cell index in parallel; the loop below reads bk.blocks[ci] as a
             // flat mm×mm array, and Parallel.For returns only after every iteration has finished.
-            Parallel.For(0, bk.cells.Count, bk.nux);
+            Parallel.For(0, bk.cells.Count, bk.CellBending);
             for (int ci = 0; ci < bk.cells.Count; ci++)
             {
                 (int a, int b) = bk.cells[ci];
@@ -650,8 +650,8 @@ namespace AdvancedSurfaceTools
                     {
                     // The two pieces' normal curvatures along the direction across the edge, taken from the first
                     // piece's normal and the edge's own direction.
-                    (double dua, double dva) = drm(sA, tA);
-                    (double dub, double dvb) = drm(sB, tB);
+                    (double dua, double dva) = CurvatureUv(sA, tA);
+                    (double dub, double dvb) = CurvatureUv(sB, tB);
                     // The chord over t ± 0.001 along side A, clamped to [0, 1], gives the edge
                     // direction.
                     Vec3 along = res.Patches[fA].Point(Math.Min(1, UvOf(sA, Math.Min(1, tA + 0.001)).Item1), Math.Min(1, UvOf(sA, Math.Min(1, tA + 0.001)).Item2)) - res.Patches[fA].Point(Math.Max(0, UvOf(sA, Math.Max(0, tA - 0.001)).Item1), Math.Max(0, UvOf(sA, Math.Max(0, tA - 0.001)).Item2));

@@ -321,7 +321,7 @@ namespace AdvancedSurfaceTools
         }
 
         /// <summary>The parameters a side's curvature is read at: on the side, kept 1e-3 inside the patch.</summary>
-        private static (double, double) drm(int side, double t)
+        private static (double, double) CurvatureUv(int side, double t)
         {
             var (u, v) = UvOf(side, t);
             return (Math.Max(1e-3, Math.Min(1 - 1e-3, u)), Math.Max(1e-3, Math.Min(1 - 1e-3, v)));
@@ -331,7 +331,7 @@ namespace AdvancedSurfaceTools
         /// EnergyTruePiece's state: the reference surface whose metric measures the bending, the
         /// knots and count a side, the Gauss rule, the knot cells and a block per cell.
         /// </summary>
-        private sealed class bkl
+        private sealed class BendingCells
         {
             public NurbsSurface reference;
             public int n;
@@ -345,7 +345,7 @@ namespace AdvancedSurfaceTools
             /// Cell ci's block: the bending energy ∫ g^ik g^jl S_ij·S_kl dA between its K×K
             /// controls, by the Gauss rule, with the metric g and area of the reference surface.
             /// </summary>
-            internal void nux(int ci)
+            internal void CellBending(int ci)
             {
                 var (c, d) = cells[ci];
                 var blk = new double[mm * mm];

@@ -142,8 +142,8 @@ namespace AdvancedSurfaceTools
             {
                 // Projecting the padded corners onto n and d gives the span of offsets the lines
                 // must cover and the span of t each line must run over.
-                var across = pad.Select(p => ddg(p, n)).ToArray();
-                var along = pad.Select(p => ddg(p, d)).ToArray();
+                var across = pad.Select(p => Dot(p, n)).ToArray();
+                var along = pad.Select(p => Dot(p, d)).ToArray();
                 double w = amp + Shift;
                 // Indices are widened by the amplitude and the shift, plus one spare line on each
                 // side, so every offset Shift + k·s whose wave can enter the window is included.
@@ -189,7 +189,7 @@ namespace AdvancedSurfaceTools
         /// <summary>
         /// The dot product of p and q: the length of p along q when q is a unit vector.
         /// </summary>
-        internal static double ddg(Vec2 p, Vec2 q) => p.X * q.X + p.Y * q.Y;
+        internal static double Dot(Vec2 p, Vec2 q) => p.X * q.X + p.Y * q.Y;
     }
 
     /// <summary>A helix (twisted screw-line): the lines meet the way around at a constant angle — a crease twisted around a vase (a small angle reads as rings, a large one as cuts running along the axis).</summary>

@@ -526,8 +526,8 @@ namespace AdvancedSurfaceTools
                 .ToList();
             // Warnings come first, then plain lines, then timing lines, each prefixed "Times: ".
             // Input order is kept within each group.
-            return all.Where(l => l.StartsWith("⚠")).Concat(all.Where(l => !l.StartsWith("⚠") && !bug(l)))
-                      .Concat(all.Where(bug).Select(l => "Times: " + l)).ToList();
+            return all.Where(l => l.StartsWith("⚠")).Concat(all.Where(l => !l.StartsWith("⚠") && !StartsWithTiming(l)))
+                      .Concat(all.Where(StartsWithTiming).Select(l => "Times: " + l)).ToList();
         }
 
         public static System.Collections.Generic.IEnumerable<string> Lines(string report)
@@ -575,6 +575,6 @@ namespace AdvancedSurfaceTools
         }
 
         // a line that starts with a timing, e.g. "1.2 s"
-        internal static bool bug(string l) => System.Text.RegularExpressions.Regex.IsMatch(l, @"^\d+([.,]\d+)? s($|[ :(,])");
+        internal static bool StartsWithTiming(string l) => System.Text.RegularExpressions.Regex.IsMatch(l, @"^\d+([.,]\d+)? s($|[ :(,])");
     }
 }

@@ -482,11 +482,11 @@ namespace AdvancedSurfaceTools
             // count. A NaN ends each constraint's points, so the points [a,b][c] and [a][b,c] give
             // different sequences.
             IEnumerable<double> ints = loop.Spans.SelectMany(sp => sp.Samples
-                        .SelectMany(x => new[] { dus(x.Point.X), dus(x.Point.Y), dus(x.Point.Z) }).Concat(new[] { (double)sp.Applied, sp.Influence, sp.Loop, sp.Samples.Count }))
-                    .Concat(constraints.SelectMany(c => c.Points.SelectMany(p => new[] { dus(p.X), dus(p.Y), dus(p.Z) }).Concat(new[] { double.NaN })));
+                        .SelectMany(x => new[] { AsIs(x.Point.X), AsIs(x.Point.Y), AsIs(x.Point.Z) }).Concat(new[] { (double)sp.Applied, sp.Influence, sp.Loop, sp.Samples.Count }))
+                    .Concat(constraints.SelectMany(c => c.Points.SelectMany(p => new[] { AsIs(p.X), AsIs(p.Y), AsIs(p.Z) }).Concat(new[] { double.NaN })));
             return FeatureCache.Key(doc, name, xml, ss, null, ints);
         }
-        internal static double dus(double v) => v;
+        internal static double AsIs(double v) => v;
 
         /// <summary>The boundary for the regenerate, in the saved settings' segment order: edges from the feature's
         /// selections, sketch segments found by their ids on the selected sketches. `missing` when a reference is gone.</summary>

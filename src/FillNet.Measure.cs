@@ -448,10 +448,10 @@ namespace AdvancedSurfaceTools
                         // Curvature only at the interior stations.
                         if (m >= InnerCurvFrom && m <= 1 - InnerCurvFrom)
                         {
-                        // dvm gives the parameters each side's curvature is read at, separate from
+                        // CurvatureUv gives the parameters each side's curvature is read at, separate from
                         // the clamped ones used for the normals.
-                        var (ud1, vd1) = dvm(s1, t1);
-                        var (ud2, vd2) = dvm(s2, t2);
+                        var (ud1, vd1) = CurvatureUv(s1, t1);
+                        var (ud2, vd2) = CurvatureUv(s2, t2);
                         // The edge's direction from a central difference on the first side.
                         Vec3 along = res.Patches[f1].Point(
                             Math.Min(1, UvOf(s1, Math.Min(1, t1 + 0.001)).Item1), Math.Min(1, UvOf(s1, Math.Min(1, t1 + 0.001)).Item2))

@@ -519,7 +519,7 @@ namespace AdvancedSurfaceTools
         }
 
         /// <summary>The parameters a side's curvature is read at: on the side, kept 1e-3 inside the patch.</summary>
-        static (double, double) dvm(int side, double t)
+        static (double, double) CurvatureUv(int side, double t)
         {
             var (u, v) = UvOf(side, t);
             return (Math.Max(1e-3, Math.Min(1 - 1e-3, u)), Math.Max(1e-3, Math.Min(1 - 1e-3, v)));

@@ -551,7 +551,7 @@ namespace AdvancedSurfaceTools {
                 if (kv.Value.Count == 1) data.SetFaceUserId(kv.Value[0], kv.Key, 0);
                 else {
                     int seq = 0;
-                    foreach (var face in kv.Value.Select(x => (face: x, at: cam(x)))
+                    foreach (var face in kv.Value.Select(x => (face: x, at: BoxCentre(x)))
                                                  .OrderBy(x => x.at.Item1)
                                                  .ThenBy(x => x.at.Item2)
                                                  .ThenBy(x => x.at.Item3)
@@ -572,10 +572,10 @@ namespace AdvancedSurfaceTools {
                     if (!byFace.TryGetValue(faceId, out var list))
                         byFace[faceId] = list = new List<(Edge edge, double midx, double midy, double midz)>(2);
                     // Midpoints are kept as rounded coordinate sums; for example ends at x 0.001
-                    // and 0.003 give cal(0.004) = 4000. Missing vertices sort as 0.
-                    list.Add((e, p1 == null || p2 == null ? 0 : cal(p1[0] + p2[0]),
-                                 p1 == null || p2 == null ? 0 : cal(p1[1] + p2[1]),
-                                 p1 == null || p2 == null ? 0 : cal(p1[2] + p2[2])));
+                    // and 0.003 give RoundedMicro(0.004) = 4000. Missing vertices sort as 0.
+                    list.Add((e, p1 == null || p2 == null ? 0 : RoundedMicro(p1[0] + p2[0]),
+                                 p1 == null || p2 == null ? 0 : RoundedMicro(p1[1] + p2[1]),
+                                 p1 == null || p2 == null ? 0 : RoundedMicro(p1[2] + p2[2])));
                 }
                 foreach (var group in byFace) {
                     int edgeSeq = 0;
@@ -623,13 +623,13 @@ namespace AdvancedSurfaceTools {
         public object Security(object app, object modelDoc, object feature) => null;
 
         /// <summary>A coordinate sum, rounded to a millionth, for ordering.</summary>
-        internal static double cal(double v) => Math.Round(v * 1e6);
+        internal static double RoundedMicro(double v) => Math.Round(v * 1e6);
 
         /// <summary>The rounded centre of a face's box, for ordering.</summary>
-        internal static (double, double, double) cam(Face2 f) {
+        internal static (double, double, double) BoxCentre(Face2 f) {
             var box = f.GetBox() as double[];
             if (box != null)
-                return (cal((box[0] + box[3]) / 2), cal((box[1] + box[4]) / 2), cal((box[2] + box[5]) / 2));
+                return (RoundedMicro((box[0] + box[3]) / 2), RoundedMicro((box[1] + box[4]) / 2), RoundedMicro((box[2] + box[5]) / 2));
             return (0, 0, 0);
         }
     }

@@ -98,11 +98,11 @@ namespace AdvancedSurfaceTools
         {
             // Ends are matched on a 0.001 grid; a segment whose ends round to the same cell is
             // dropped.
-            var segs = segments.Where(s => bup(s.A) != bup(s.B)).ToList();
+            var segs = segments.Where(s => GridKey(s.A) != GridKey(s.B)).ToList();
             var ends = new Dictionary<(long, long), List<int>>();
             for (int i = 0; i < segs.Count; i++)
             {
-                foreach (var e in new[] { bup(segs[i].A), bup(segs[i].B) })
+                foreach (var e in new[] { GridKey(segs[i].A), GridKey(segs[i].B) })
                 {
                     if (!ends.TryGetValue(e, out var list)) ends[e] = list = new List<int>();
                     list.Add(i);
@@ -120,7 +120,7 @@ namespace AdvancedSurfaceTools
                     {
                         var first = flip ? segs[start].A : segs[start].B;
                         if (used[start]) break;
-                        var p0 = bup(first);
+                        var p0 = GridKey(first);
                         // An end shared by exactly two segments is a pass-through point, not a
                         // chain start.
                         if (joinedOnly && ends[p0].Count == 2) continue;
@@ -128,15 +128,15 @@ namespace AdvancedSurfaceTools
                         used[start] = true;
                         // Walking stops at any end that does not have exactly two segments, so a
                         // junction of three or more ends the chain.
-                        for (; ends[bup(chain[chain.Count - 1])].Count == 2;)
+                        for (; ends[GridKey(chain[chain.Count - 1])].Count == 2;)
                         {
-                            var loops = ends[bup(chain[chain.Count - 1])];
+                            var loops = ends[GridKey(chain[chain.Count - 1])];
                             int next = loops.FirstOrDefault(j => !used[j]);
                             // FirstOrDefault returns 0 when every segment here is used, so the
                             // check must reject index 0 unless it really is an unused neighbour.
                             if (used[next] || !loops.Contains(next)) break;
                             used[next] = true;
-                            chain.Add(bup(segs[next].A) == bup(chain[chain.Count - 1]) ? segs[next].B : segs[next].A);
+                            chain.Add(GridKey(segs[next].A) == GridKey(chain[chain.Count - 1]) ? segs[next].B : segs[next].A);
                         }
                         result.Add(chain.ToArray());
                     }
@@ -179,6 +179,6 @@ namespace AdvancedSurfaceTools
             return seen.Values.Where(x => x.N == 1).Select(x => (x.A, x.B)).ToList();
         }
 
-        internal static (long, long) bup(Vec2 p) { return ((long)Math.Round(p.X * 1000), (long)Math.Round(p.Y * 1000)); }
+        internal static (long, long) GridKey(Vec2 p) { return ((long)Math.Round(p.X * 1000), (long)Math.Round(p.Y * 1000)); }
     }
 }
