@@ -104,6 +104,14 @@ namespace AdvancedSurfaceTools.Tests
             doc.Rebuild();
             Assert.Null(feature.Error);
             Assert.Equal(after, Top(doc.Bodies[0]), 6);
+
+            // an edit that fails at OK (the pull asked for with no plane) still rolls the part forward
+            feature.Edit();
+            Until(() => app.Page != null);
+            app.Page.Check(app.Page.Find("Along a pull direction").Id, true);
+            app.Page.Ok();
+            Assert.Contains(app.Messages, m => m.Contains("pick at least one reference plane"));
+            Assert.False(doc.RolledBack(feature));
         }
 
         [Fact]
