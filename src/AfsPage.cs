@@ -394,7 +394,7 @@ namespace AdvancedSurfaceTools
 			if (rc != 0)
 			{
 				Current = null;
-				PmpBuilder.DisposeHelpers(page); PmpBuilder.ReleasePage(page);
+				PmpBuilder.Abandon(page, Title);
 				if (feature != null) FeatureReplace.RollToEnd(doc); // the page never opened: put the part back
 				Log.Warn(Title, $"SOLIDWORKS did not show the page (Show2 returned {rc})");
 				app.SendMsgToUser2($"{Title}: SOLIDWORKS did not show the page (code {rc}).",

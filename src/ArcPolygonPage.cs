@@ -81,7 +81,7 @@ namespace AdvancedSurfaceTools
             if (page.Page.Show2(0) != (int)swPropertyManagerPageStatus_e.swPropertyManagerPageStatus_Okay)
             {
                 Current = null;
-                PmpBuilder.DisposeHelpers(page); PmpBuilder.ReleasePage(page);
+                PmpBuilder.Abandon(page, "Arc Polygon");
                 return;
             }
             page._center.SetSelectionFocus();

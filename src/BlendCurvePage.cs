@@ -206,7 +206,7 @@ namespace AdvancedSurfaceTools
             if (err != (int)swPropertyManagerPageStatus_e.swPropertyManagerPage_Okay)
             {
                 Current = null;
-                PmpBuilder.DisposeHelpers(page); PmpBuilder.ReleasePage(page);
+                PmpBuilder.Abandon(page, Title);
                 Log.Warn(Title, $"SOLIDWORKS did not show the page (Show2 returned {err})");
                 app.SendMsgToUser2($"{Title}: SOLIDWORKS did not show the page (code {err}).",
                     (int)swMessageBoxIcon_e.swMbWarning, (int)swMessageBoxBtn_e.swMbOk);

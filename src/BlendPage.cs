@@ -172,7 +172,7 @@ namespace AdvancedSurfaceTools
       if (page.ShowResult != (int)swPropertyManagerPageStatus_e.swPropertyManagerPageStatus_Okay)
       {
         Current = null;
-        PmpBuilder.DisposeHelpers(page); PmpBuilder.ReleasePage(page);
+        PmpBuilder.Abandon(page, "Blend");
         OpenTrace += "SOLIDWORKS did not show the page";
         return;
       }

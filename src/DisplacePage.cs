@@ -184,7 +184,7 @@ namespace AdvancedSurfaceTools
             if (show != 0)
             {
                 Current = null;
-                PmpBuilder.DisposeHelpers(page); PmpBuilder.ReleasePage(page);
+                PmpBuilder.Abandon(page, "Surface Displace");
                 Log.Warn("Surface Displace", $"SOLIDWORKS did not show the page (Show2 returned {show})");
                 app.SendMsgToUser2($"Surface Displace: SOLIDWORKS did not show the page (code {show}).", (int)swMessageBoxIcon_e.swMbWarning, (int)swMessageBoxBtn_e.swMbOk);
                 return;

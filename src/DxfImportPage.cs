@@ -252,7 +252,7 @@ namespace AdvancedSurfaceTools
             if (result != 0)
             {
                 Current = null;
-                PmpBuilder.DisposeHelpers(page); PmpBuilder.ReleasePage(page);
+                PmpBuilder.Abandon(page, Title);
                 Log.Warn(Title, string.Format("SOLIDWORKS did not show the page (Show2 returned {0})", result), null);
                 app.SendMsgToUser2(string.Format("{0}: SOLIDWORKS did not show the page (code {1}).", Title, result),
                     (int)swMessageBoxIcon_e.swMbWarning, (int)swMessageBoxBtn_e.swMbOk);
@@ -382,7 +382,7 @@ namespace AdvancedSurfaceTools
             if (result != 0)
             {
                 Current = null;
-                PmpBuilder.DisposeHelpers(page); PmpBuilder.ReleasePage(page);
+                PmpBuilder.Abandon(page, SketchTitle);
                 Log.Warn(SketchTitle, string.Format("SOLIDWORKS did not show the page (Show2 returned {0})", result), null);
                 Say(string.Format("SOLIDWORKS did not show the page (code {0}).", result));
                 return;

@@ -97,7 +97,7 @@ namespace AdvancedSurfaceTools
 			if (rc != 0)
 			{
 				Current = null;
-				PmpBuilder.DisposeHelpers(page); PmpBuilder.ReleasePage(page);
+				PmpBuilder.Abandon(page, Title);
 				FeatureReplace.RollToEnd(doc);
 				Log.Warn(Title, $"SOLIDWORKS did not show the page (Show2 returned {rc})");
 				app.SendMsgToUser2($"{Title}: SOLIDWORKS did not show the page (code {rc}).",

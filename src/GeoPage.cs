@@ -230,7 +230,7 @@ namespace AdvancedSurfaceTools
             if (show != 0)
             {
                 Current = null;
-                PmpBuilder.DisposeHelpers(page); PmpBuilder.ReleasePage(page);
+                PmpBuilder.Abandon(page, "Geometric Surface");
                 Log.Warn("Geometric Surface", $"SOLIDWORKS did not show the page (Show2 returned {show})");
                 app.SendMsgToUser2($"Geometric Surface: SOLIDWORKS did not show the page (code {show}).",
                     (int)swMessageBoxIcon_e.swMbWarning, (int)swMessageBoxBtn_e.swMbOk);

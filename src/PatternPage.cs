@@ -319,7 +319,7 @@ namespace AdvancedSurfaceTools
             if (showError != (int)swPropertyManagerPageStatus_e.swPropertyManagerPageStatus_Okay)
             {
                 Current = null;
-                PmpBuilder.DisposeHelpers(page); PmpBuilder.ReleasePage(page);
+                PmpBuilder.Abandon(page, "Pattern Mapper");
                 Log.Warn("Pattern Mapper",
                     $"SOLIDWORKS did not show the page (Show2 returned {showError})");
                 app.SendMsgToUser2(

@@ -153,7 +153,7 @@ namespace AdvancedSurfaceTools
             if (showed != 0)
             {
                 Current = null;
-                PmpBuilder.DisposeHelpers(page); PmpBuilder.ReleasePage(page);
+                PmpBuilder.Abandon(page, Title);
                 Log.Warn(Title, "SOLIDWORKS did not show the page (Show2 returned " + showed + ")");
                 app.SendMsgToUser2(Title + ": SOLIDWORKS did not show the page (code " + showed + ").",
                     (int)swMessageBoxIcon_e.swMbWarning, (int)swMessageBoxBtn_e.swMbOk);

@@ -137,7 +137,7 @@ namespace AdvancedSurfaceTools
             if (showRc != (int)swPropertyManagerPageStatus_e.swPropertyManagerPage_Okay)
             {
                 Current = null;
-                PmpBuilder.DisposeHelpers(page); PmpBuilder.ReleasePage(page);
+                PmpBuilder.Abandon(page, Title);
                 Log.Warn(Title, string.Format("SOLIDWORKS did not show the page (Show2 returned {0})", showRc));
                 app.SendMsgToUser2(string.Format("{0}: SOLIDWORKS did not show the page (code {1}).", Title, showRc),
                     (int)swMessageBoxIcon_e.swMbWarning, (int)swMessageBoxBtn_e.swMbOk);

@@ -143,7 +143,7 @@ namespace AdvancedSurfaceTools
             if (r2 != 0)
             {
                 Current = null;
-                PmpBuilder.DisposeHelpers(page); PmpBuilder.ReleasePage(page);
+                PmpBuilder.Abandon(page, "Unwrap");
                 Log.Warn("Unwrap", $"SOLIDWORKS did not show the page (Show2 returned {r2})");
                 app.SendMsgToUser2($"Unwrap: SOLIDWORKS did not show the page (code {r2}).", (int)swMessageBoxIcon_e.swMbWarning, (int)swMessageBoxBtn_e.swMbOk);
                 return;

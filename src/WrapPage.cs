@@ -188,7 +188,7 @@ namespace AdvancedSurfaceTools
                 // The page never appeared, so Current is cleared. For an edit, the finally block
                 // in Open then reports the failure.
                 Current = null;
-                PmpBuilder.DisposeHelpers(page); PmpBuilder.ReleasePage(page);
+                PmpBuilder.Abandon(page, "Surface Wrap");
                 Log.Warn("Surface Wrap",
                     $"SOLIDWORKS did not show the page (Show2 returned {err})");
                 app.SendMsgToUser2($"Surface Wrap: SOLIDWORKS did not show the page (code {err}).",
