@@ -481,7 +481,7 @@ namespace AdvancedSurfaceTools
                 if (CrashTrail.On) CrashTrail.Mark($"facet {i} cell ({f.Tile.Cell.Center.X:0.##}, {f.Tile.Cell.Center.Y:0.##})");
                 int sheetsBefore = sheets.Count;
                 BuildFacet(oi, i, f);
-                if (builtOf != null && sheets.Count > sheetsBefore) builtOf[i] = sheets.GetRange(sheetsBefore, sheets.Count - sheetsBefore).Select(x => x.Body).ToList();
+                foreach (var made in sheets.Skip(sheetsBefore)) OutNote(i, made.Body);
                 // The rebuild runs once, right after the last flat lid. It needs at least one
                 // refused cut cell, no more than MaxCellsLeftOut of them, and strip nets.
                 if (reorder && oi == lastCut && refusedCutTiles.Count > 0 && refusedCutTiles.Count <= MaxCellsLeftOut && stripNets != null)
