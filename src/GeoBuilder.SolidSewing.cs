@@ -108,11 +108,11 @@ namespace AdvancedSurfaceTools
                 // non-null.
                 foreach (var (t, kind) in tols)
                 {
-                    // Kind 0 copies the replacement pieces on every try, so the originals in
-                    // replacements stay unchanged for the next try.
-                    var sheetRest = kind == 1 ? RestForSewn()
+                    // Every kind copies its rest pieces on every try, so the originals in
+                    // replacements, restOriginal and cleanedOriginal stay unchanged for the next try.
+                    var sheetRest = kind == 1 ? RestForSewn()?.Select(b => (Body2)b.Copy2(false)).ToArray()
                         : kind == 0 ? (replacements == null ? null : replacements.Select(b => (Body2)b.Copy2(false)).ToArray())
-                        : RestForSewn() != null ? cleanedOriginal : null;
+                        : RestForSewn() != null ? cleanedOriginal?.Select(b => (Body2)b.Copy2(false)).ToArray() : null;
                     if (sheetRest == null)
                     {
                         // A missing rest set skips to the next pair, except for kind 1 when
@@ -128,9 +128,9 @@ namespace AdvancedSurfaceTools
                             CrashTrail.Mark($"into the solid: sew {relief.Count} relief + {sheetRest.Length} rest at {t * 1000} mm (kind {kind})");
                         }
                         var error = 0;
-                        // Relief is copied only for kind 0; kinds 1 and 2 hand the relief bodies
-                        // themselves to the sewing call.
-                        var reliefIn = kind == 0 ? relief.Select(b => (Body2)b.Copy2(false)) : relief;
+                        // Relief is copied for every kind, as the sewing call alters its inputs
+                        // and the relief list is returned unchanged when no try is approved.
+                        var reliefIn = relief.Select(b => (Body2)b.Copy2(false));
                         // The sheets are sewn at tolerance t with option 0; error receives the
                         // code printed on failure, and trial may come back null.
                         var trial = modeler.CreateBodiesFromSheets2(reliefIn.Concat(sheetRest).ToArray(), 0, t, ref error) as object[];
