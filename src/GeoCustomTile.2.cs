@@ -87,6 +87,11 @@ namespace AdvancedSurfaceTools
             if (merged.Count > 1 && (merged[0] - merged[merged.Count - 1]).Length <= 0.05 * perimeter)
                 merged.RemoveAt(merged.Count - 1);
             int n = merged.Count;
+            if (n != 3 && n != 4 && n != 6)
+            {
+                why = string.Format("its outline has {0} corners (a cell has 3, 4 or 6)", n);
+                return null;
+            }
             if (n >= 3)
                 merged = ExactCorners(merged, pts);
             Vec2 centre = new Vec2(merged.Average(p => p.X), merged.Average(p => p.Y));
@@ -102,11 +107,6 @@ namespace AdvancedSurfaceTools
             });
             double[] edges = Enumerable.Range(0, n).Select(i => (merged[(i + 1) % n] - merged[i]).Length).ToArray();
             double mean = edges.Average();
-            if (n != 3 && n != 4 && n != 6)
-            {
-                why = string.Format("its outline has {0} corners (a cell has 3, 4 or 6)", n);
-                return null;
-            }
             // Every side must be within 2% of the mean side length.
             if (edges.Any(l => Math.Abs(l - mean) > 0.02 * mean))
             {

@@ -120,14 +120,14 @@ namespace AdvancedSurfaceTools
             // n is taken before the snapping; ExactCorners returns the same number of corners
             // either way.
             int n = merged.Count;
+            if (n != 3 && n != 4 && n != 6)
+                { why = "its outline has " + n + " corners (a cell has 3, 4 or 6)"; return null; }
             if (n >= 3) merged = ExactCorners(merged, points.Select(Flat).ToList());
             // The average of the corners is the centre of a regular polygon, which is all that
             // passes the checks below.
             var centre = new Vec2(merged.Average(p => p.X), merged.Average(p => p.Y));
             var sides = Enumerable.Range(0, n).Select(i => (merged[(i + 1) % n] - merged[i]).Length).ToArray();
             double mean = sides.Average();
-            if (n != 3 && n != 4 && n != 6)
-                { why = "its outline has " + n + " corners (a cell has 3, 4 or 6)"; return null; }
             // Every side must be within 2% of the mean: for a mean of 10 mm, sides from 9.8 to
             // 10.2 mm pass.
             if (sides.Any(l => Math.Abs(l - mean) > 0.02 * mean))
