@@ -207,7 +207,7 @@ public static partial class GeoBuilder
         outerLoop ??= tf.Loops[0];
         holes ??= tf.Loops.Skip(1).ToList();
         var maxH = maxHeight;
-        bool Bounded(int c) => c == 0 || c == tf.Nu - 1;
+        bool Bounded(int c, int n) => c == 0 || c == n - 1;
         Vec3 GridPoint(int u, int v) => tf.At(u, v);
         // Returns null where the frame cache has no frame for the mapped point. Otherwise the
         // height h is divided by 1000 and applied along the tile's Lift, or else the frame normal,
@@ -221,8 +221,9 @@ public static partial class GeoBuilder
             return f.Origin + (cc.Tile?.Lift ?? f.Normal) * (h / 1000);
         }
 
-        // a side that is not bounded gets an extra row of grid points beyond it
-        int lo = !Bounded(0) ? 1 : 0, hi = !Bounded(1) ? 1 : 0, lv = !Bounded(2) ? 1 : 0, hv = !Bounded(3) ? 1 : 0;
+        // a side that is not bounded gets an extra row of grid points beyond it; each side is
+        // judged by its own grid row: u = 0, u = Nu − 1, v = 0 and v = Nv − 1
+        int lo = !Bounded(0, tf.Nu) ? 1 : 0, hi = !Bounded(tf.Nu - 1, tf.Nu) ? 1 : 0, lv = !Bounded(0, tf.Nv) ? 1 : 0, hv = !Bounded(tf.Nv - 1, tf.Nv) ? 1 : 0;
         // Each side that is not bounded adds one row of grid points, asked for at index −1 or Nu
         // (or Nv): with both u sides unbounded, Nu 5 gives 7 rows, placed at u −1 through 5.
         int nU = tf.Nu + lo + hi, nV = tf.Nv + lv + hv;

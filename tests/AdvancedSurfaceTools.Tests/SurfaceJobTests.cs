@@ -215,6 +215,31 @@ namespace AdvancedSurfaceTools.Tests
         }
 
         [Fact]
+        public void ACustomTileModelledBesideTheBlockIsLaidOverItsTopFace()
+        {
+            var app = TestHost.Start("tile", out var doc);
+            doc.Bodies[0].Faces.Single(f => ((double[])f.GetBox())[2] > 0.0199).Select4(false, null);
+            GeoPage.Open(app, null, null);
+            var tiles = app.Page;
+            Choose(app, "Mode", 1);                          // Custom tile: the page opens again for it
+            Until(() => app.Page != null && app.Page != tiles);
+            Assert.True(app.Page.Pick(app.Page.Find("Custom tile").Id, doc.Bodies[1]));
+            Assert.StartsWith("recognised: Square, cell size 10 mm", app.Page.Message);
+            Choose(app, "Output", 0);
+            app.Page.Ok();
+
+            Assert.Empty(app.Messages);
+            var made = Assert.Single(Made(doc, "Geometric Surface").Made);
+            Assert.Equal(32, made.Faces.Count);
+            Assert.Equal(21.69, Top(made), 2);              // the tile's 1.668 mm dome on the 20 mm face
+
+            // a round outline has no corners: the tile is refused with the reason
+            var round = Enumerable.Range(0, 72).Select(k => new Vec3(5 * Math.Cos(k * Math.PI / 36), 5 * Math.Sin(k * Math.PI / 36), 0)).ToList();
+            Assert.Null(GeoCustomTile.DetectCell(round, out var why));
+            Assert.Equal("its outline has 0 corners (a cell has 3, 4 or 6)", why);
+        }
+
+        [Fact]
         public void GeoSettingsTakeTheLowestFormatThatHoldsThemAndReadBack()
         {
             // a feature keeps the oldest format that can hold its settings, so older add-ins still open it
