@@ -238,17 +238,18 @@ namespace AdvancedSurfaceTools
             if (failure == null)
             {
                 // Kinks are split first with soft set, so their new vertices land in lay.Kinks;
-                // two-sided layouts skip this.
+                // two-sided layouts skip this. A split whose rebuilt pieces are refused gives its
+                // reason as the failure.
                 if (SplitChords && !lay.TwoSided)
-                    SplitAtKinks(loop, lay, kinks, true);
+                    failure = SplitAtKinks(loop, lay, kinks, true);
                 // Seam splitting runs only when every entry in lay.V is Fixed. The face count
                 // before and after shows whether any seam actually cut a chord before the
                 // description is extended.
-                if (SplitChords && SeamRate > 0.0 && lay.V.All(v => v.Fixed))
+                if (failure == null && SplitChords && SeamRate > 0.0 && lay.V.All(v => v.Fixed))
                 {
                     List<double> seams = Seams(loop, look);
                     int faceCount = lay.F.Count;
-                    SplitAtKinks(loop, lay, seams, false);
+                    failure = SplitAtKinks(loop, lay, seams, false);
                     if (lay.F.Count > faceCount)
                     {
                         lay.Words += string.Format(", lines from {0} place(s) where the curvature along the boundary changes fast", seams.Count);
@@ -400,17 +401,19 @@ namespace AdvancedSurfaceTools
         /// Cuts a chord from each position not already on a vertex. Each position is checked again
         /// before use, because an earlier chord may have ended there or removed it from the queue.
         /// At most 64 chords are tried, and a position that no boundary edge contains is dropped.
+        /// Null, or why a chord's rebuilt pieces were refused.
         /// </summary>
-        private static void SplitAtKinks(LoopData loop, Layout lay, List<double> kinks, bool soft)
+        private static string SplitAtKinks(LoopData loop, Layout lay, List<double> kinks, bool soft)
         {
             List<double> open = kinks.Where(s => !OnVertex(s)).ToList();
             for (int guard = 0; open.Count > 0 && guard < 64; guard++)
             {
                 double next = open[0];
                 open.RemoveAt(0);
-                if (!OnVertex(next))
-                    SplitChord(loop, lay, next, open, soft);
+                if (!OnVertex(next) && !SplitChord(loop, lay, next, open, soft, out string why) && why != null)
+                    return why;
             }
+            return null;
 
             bool OnVertex(double at)
             {
@@ -423,10 +426,11 @@ namespace AdvancedSurfaceTools
         /// Starts a chord at loop position sm and walks through quads, cutting each in two across
         /// to its opposite side, until it reaches the loop or a side with no neighbour. It edits
         /// copies of the faces and edges, then rebuilds lay.E and lay.F. Returns false when no
-        /// boundary edge contains sm or lay.Face rejects a quad.
+        /// boundary edge contains sm or lay.Face rejects a quad, with the rejection in why.
         /// </summary>
-        private static bool SplitChord(LoopData loop, Layout lay, double sm, List<double> open, bool soft)
+        private static bool SplitChord(LoopData loop, Layout lay, double sm, List<double> open, bool soft, out string why)
         {
+            why = null;
             int edgeIndex = -1;
             double along = 0.0;
             for (int i = 0; i < lay.E.Count; i++)
@@ -578,7 +582,7 @@ namespace AdvancedSurfaceTools
             lay.E.AddRange(props.Values);
             foreach (int[] quad in faces)
             {
-                if (lay.Face(quad[0], quad[1], quad[2], quad[3]) != null)
+                if ((why = lay.Face(quad[0], quad[1], quad[2], quad[3])) != null)
                     return false;
             }
             return true;

@@ -530,9 +530,10 @@ namespace AdvancedSurfaceTools
             if (answer == null)
             {
                 // Kink splits run first and mark their new chord ends as counted kinks; seam
-                // splits run second and mark theirs as seam vertices.
-                if (SplitChords) SplitAtKinks(loop, lay, kinks, true);
-                if (SplitChords && SeamRate > 0
+                // splits run second and mark theirs as seam vertices. A split whose rebuilt
+                // pieces are refused gives its reason as the answer.
+                if (SplitChords) answer = SplitAtKinks(loop, lay, kinks, true);
+                if (answer == null && SplitChords && SeamRate > 0
                     //  Only when every vertex of the network is fixed.
                     && lay.V.All(v => v.Fixed))
                 {
@@ -542,7 +543,7 @@ namespace AdvancedSurfaceTools
                     // The face count before the seam pass shows whether any seam actually cut a
                     // chord; only then is the plan's wording extended and Graded set.
                     int cut = lay.F.Count;
-                    SplitAtKinks(loop, lay, seams, false);
+                    answer = SplitAtKinks(loop, lay, seams, false);
                     if (lay.F.Count > cut)
                     {
                         lay.Words +=
@@ -679,9 +680,10 @@ namespace AdvancedSurfaceTools
         /// <summary>
         /// Split a chord at each sharp place, splitting across the boundary
         /// row and along the far boundary, repeatedly for a place whose cut
-        /// crosses a strip two kinks apart.
+        /// crosses a strip two kinks apart. Null, or why a cut's rebuilt
+        /// pieces were refused.
         /// </summary>
-        private static void SplitAtKinks(LoopData loop, Layout lay, List<double> kinks,
+        private static string SplitAtKinks(LoopData loop, Layout lay, List<double> kinks,
             bool soft)
         {
             // A kink is left out when it lies within a quarter of the loop length, measured
@@ -698,9 +700,10 @@ namespace AdvancedSurfaceTools
                 open.RemoveAt(0);
                 bool endKink = loop.EndOf.Any(p => Math.Abs(
                     loop.Wrap(sm - loop.Arc[p.Value.span])) < loop.Length / 8);
-                if (!endKink)
-                    SplitChord(loop, lay, sm, open, soft);
+                if (!endKink && !SplitChord(loop, lay, sm, open, soft, out string why) && why != null)
+                    return why;
             }
+            return null;
         }
 
         /// <summary>
@@ -709,8 +712,9 @@ namespace AdvancedSurfaceTools
         /// with the rest of the loop following (spec 0009).
         /// </summary>
         private static bool SplitChord(LoopData loop, Layout lay, double sm, List<double> open,
-            bool soft)
+            bool soft, out string why)
         {
+            why = null;
             // bs and frac name the boundary edge holding sm and how far along it sm lies; bs of -1
             // means no edge was found, and nothing is changed.
             int bs = -1; double frac = 0;
@@ -905,11 +909,11 @@ namespace AdvancedSurfaceTools
             //  Rebuild the edges and faces in the order found
             foreach (var e in props.Values) e.Faces.Clear();
             // lay.E is refilled from props in its iteration order, and lay.Face re-registers each
-            // quad; a non-null return from Face ends the rebuild with false.
+            // quad; a non-null return from Face ends the rebuild with false and its reason in why.
             lay.E.Clear(); lay.F.Clear();
             lay.E.AddRange(props.Values);
             foreach (var q in faces)
-                if (lay.Face(q[0], q[1], q[2], q[3]) != null) return false;
+                if ((why = lay.Face(q[0], q[1], q[2], q[3])) != null) return false;
             // True means the cut was made and every rebuilt face was accepted.
             return true;
         }
