@@ -108,11 +108,9 @@ namespace AdvancedSurfaceTools
                 // non-null.
                 foreach (var (t, kind) in tols)
                 {
-                    // Every kind copies its rest pieces on every try, so the originals in
-                    // replacements, restOriginal and cleanedOriginal stay unchanged for the next try.
-                    var sheetRest = kind == 1 ? RestForSewn()?.Select(b => (Body2)b.Copy2(false)).ToArray()
-                        : kind == 0 ? (replacements == null ? null : replacements.Select(b => (Body2)b.Copy2(false)).ToArray())
-                        : RestForSewn() != null ? cleanedOriginal?.Select(b => (Body2)b.Copy2(false)).ToArray() : null;
+                    var sheetRest = kind == 1 ? RestForSewn()
+                        : kind == 0 ? replacements
+                        : RestForSewn() != null ? cleanedOriginal : null;
                     if (sheetRest == null)
                     {
                         // A missing rest set skips to the next pair, except for kind 1 when
@@ -128,12 +126,12 @@ namespace AdvancedSurfaceTools
                             CrashTrail.Mark($"into the solid: sew {relief.Count} relief + {sheetRest.Length} rest at {t * 1000} mm (kind {kind})");
                         }
                         var error = 0;
-                        // Relief is copied for every kind, as the sewing call alters its inputs
-                        // and the relief list is returned unchanged when no try is approved.
-                        var reliefIn = relief.Select(b => (Body2)b.Copy2(false));
                         // The sheets are sewn at tolerance t with option 0; error receives the
-                        // code printed on failure, and trial may come back null.
-                        var trial = modeler.CreateBodiesFromSheets2(reliefIn.Concat(sheetRest).ToArray(), 0, t, ref error) as object[];
+                        // code printed on failure, and trial may come back null. The sewing call
+                        // alters its inputs, so every try sews copies of the relief and rest
+                        // bodies: the originals stay unchanged for the next try and for the relief
+                        // list returned when no try is approved.
+                        var trial = modeler.CreateBodiesFromSheets2(relief.Concat(sheetRest).Select(b => (Body2)b.Copy2(false)).ToArray(), 0, t, ref error) as object[];
                         var trialBodies = trial?.Cast<Body2>().ToList();
                         // The stopwatch times only the fault check, and CheckSeconds adds it up
                         // across all tries.

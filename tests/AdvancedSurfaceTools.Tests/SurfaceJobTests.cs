@@ -12,10 +12,10 @@ namespace AdvancedSurfaceTools.Tests
     /// <summary>Surface Displace and Geometric Surface on the block's top face, their features' rebuilds, and the rules under them.</summary>
     public class SurfaceJobTests
     {
-        /// <summary>box.part open, the add-in connected and the block's top face (z = 20 mm) picked, as before the command.</summary>
-        static (App app, PartDocument doc) Block()
+        /// <summary>box.part (or another part with the block first) open, the add-in connected and the block's top face (z = 20 mm) picked, as before the command.</summary>
+        static (App app, PartDocument doc) Block(string part = "box")
         {
-            var app = TestHost.Start("box", out var doc);
+            var app = TestHost.Start(part, out var doc);
             doc.Bodies[0].Faces.Single(f => ((double[])f.GetBox())[2] > 0.0199).Select4(false, null);
             return (app, doc);
         }
@@ -217,8 +217,7 @@ namespace AdvancedSurfaceTools.Tests
         [Fact]
         public void ACustomTileModelledBesideTheBlockIsLaidOverItsTopFace()
         {
-            var app = TestHost.Start("tile", out var doc);
-            doc.Bodies[0].Faces.Single(f => ((double[])f.GetBox())[2] > 0.0199).Select4(false, null);
+            var (app, doc) = Block("tile");
             GeoPage.Open(app, null, null);
             var tiles = app.Page;
             Choose(app, "Mode", 1);                          // Custom tile: the page opens again for it
