@@ -307,8 +307,8 @@ namespace AdvancedSurfaceTools
                     // The direction is measured 0.3 mm along the edge, so the junction's local
                     // kink does not decide it. On an edge shorter than that, no point qualifies,
                     // and the edge's far end is used instead.
-                    var q = pts.Select(x => (Vec3?)x)
-                        .FirstOrDefault(x => (x!.Value - pts[0]).Length >= 0.3) ?? pts[^1];   // leave the junction behind
+                    var q = pts.Where(x => (x - pts[0]).Length >= 0.3).DefaultIfEmpty(pts[^1]).First();   // leave the junction behind
+                    if ((q - pts[0]).Length < 1e-6) q = pts[^1];
                     var d = q - pts[0];
                     if (d.Length > 1e-9) return d.Normalized();
                 }
